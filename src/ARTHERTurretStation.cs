@@ -1,0 +1,502 @@
+using System;
+using UnityEngine;
+
+/// <summary>
+/// Powered turret that picks a nearby hostile mob, confirms line of sight with a raycast, then
+/// turns toward it and fires on a timer while ARTHERDocked is set.
+/// </summary>
+public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
+{
+    public ARTHERTurretStation(Segment segment, long x, long y, long z, ushort cube, byte flags, ushort lValue) : base(eSegmentEntity.ARTHERTurret, SpawnableObjectEnum.ARTHER_Turret, x, y, z, cube, flags, lValue, Vector3.zero, segment)
+    {
+        base.mbNeedsLowFrequencyUpdate = true;
+        base.mbNeedsUnityUpdate = true;
+        this.rand = new System.Random();
+        // The facing comes from the rotation flags and is recomputed in OnUpdateRotation so the
+        // two stay in step.
+        this.mForwards = SegmentCustomRenderer.GetRotationQuaternion(this.mFlags) * Vector3.forward;
+        this.mForwards.Normalize();
+    }
+
+    public override void DropGameObject()
+    {
+        // The cached children belong to the dropped object, so they are cleared and mbLinkedToGO
+        // is reset; UnityUpdate relinks them once a new object exists.
+        this.mTurretObject = null;
+        this.mMuzzleFlash = null;
+        base.DropGameObject();
+        this.mbLinkedToGO = false;
+    }
+
+    /// <summary>
+    /// Runs a state machine: with no target it searches, with a target but no raycast it requests
+    /// one, and once the raycast result arrives it either starts tracking or drops the target.
+    /// </summary>
+    public override void LowFrequencyUpdate()
+    {
+        // Low power means mrShotPower is below one shot's cost. This file never adds to
+        // mrShotPower, and power from DeliverPower goes into mrCurrentPower.
+        bool flag = this.mrShotPower < this.PowerPerShot;
+        if (flag)
+        {
+            this.mbPowerLow = true;
+        }
+        else
+        {
+            this.mbPowerLow = false;
+        }
+        bool ARTHERDocked = this.ARTHERDocked;
+        if (ARTHERDocked)
+        {
+            bool flag2 = !this.mbTrackingAndFiringAtTarget;
+            if (flag2)
+            {
+                // With low power no search or raycast is started, so an idle turret costs nothing
+                // until power returns.
+                if (this.mbPowerLow)
+                {
+                    return;
+                }
+                bool flag4 = this.mTargetMob == null;
+                if (flag4)
+                {
+                    // A search is attempted only here, and any old raycast is cleared so the next
+                    // target gets a fresh line-of-sight check.
+                    this.SetPotentialTarget(8);
+                    this.raycast = null;
+                }
+                else
+                {
+                    bool flag3 = this.raycast == null;
+                    if (flag3)
+                    {
+                        // The raycast is asynchronous. This update only files the request, and
+                        // later updates poll mResult until it is set.
+                        this.raycast = RaycastManager.instance.RequestRaycast(this.mnX, this.mnY, this.mnZ, Vector3.zero, this.mTargetMob.mnX, this.mTargetMob.mnY, this.mTargetMob.mnZ, this.mTargetMob.mBlockOffset, null, null);
+                        // The ray starts inside the turret's own cube, so that cube must not count
+                        // as a hit or every check would fail.
+                        this.raycast.mbHitStartCube = false;
+                        this.mbTrackingAndFiringAtTarget = false;
+                    }
+                    else
+                    {
+                        bool flag5 = this.raycast.mResult != null;
+                        if (flag5)
+                        {
+                            // A clear line of sight starts tracking. The swing timer is set to 1
+                            // so the first shot fires about a second later, giving the barrel time
+                            // to turn.
+                            if (!this.raycast.mResult.mbHitSomething)
+                            {
+                                this.mbTrackingAndFiringAtTarget = true;
+                                this.mrSwingTimer = 1f;
+                            }
+                            else
+                            {
+                                // Anything in the way drops the target entirely, so the next
+                                // update runs a new search rather than retrying the same mob.
+                                this.mbTrackingAndFiringAtTarget = false;
+                                this.mTargetMob = null;
+                                this.raycast = null;
+                            }
+                        }
+                    }
+                }
+            }
+            else
+            {
+                bool flag6 = this.mTargetMob == null;
+                if (flag6)
+                {
+                    this.mbTrackingAndFiringAtTarget = false;
+                }
+                else
+                {
+                    // An inactive mob stops tracking but stays in mTargetMob, so the next update
+                    // sends a new raycast to the same mob instead of searching.
+                    bool flag7 = !this.mTargetMob.mbActive;
+                    if (flag7)
+                    {
+                        this.mbTrackingAndFiringAtTarget = false;
+                    }
+                    else
+                    {
+                        bool flag8 = (int)this.mTargetMob.mnHealth <= 0;
+                        if (flag8)
+                        {
+                            this.mbTrackingAndFiringAtTarget = false;
+                            this.mTargetMob = null;
+                        }
+                        else
+                        {
+                            // The target's position is copied every update so that UnityUpdate
+                            // aims at its latest cube even though it never reads mTargetMob.
+                            this.mShootX = this.mTargetMob.mnX;
+                            this.mShootY = this.mTargetMob.mnY;
+                            this.mShootZ = this.mTargetMob.mnZ;
+                            bool flag9 = this.mbPowerLow;
+                            if (!flag9)
+                            {
+                                // The timer counts down in low-frequency time. Adding 2 after each
+                                // shot keeps the rate at one shot every 2 seconds, and any
+                                // overshoot carries over instead of being lost.
+                                this.mrSwingTimer -= LowFrequencyThread.mrPreviousUpdateTimeStep;
+                                bool flag10 = this.mrSwingTimer < 0f;
+                                if (flag10)
+                                {
+                                    this.mrShotPower -= this.PowerPerShot;
+                                    this.mrSwingTimer += 2f;
+                                    this.mrMuzzleTimer = 0.5f;
+                                    this.mrTimeSinceShoot = 0f;
+                                    // Each shot deals 33 damage, so a mob with 100 health needs 4
+                                    // shots, about 7 seconds counting the 1 second wind-up.
+                                    bool flag11 = (int)this.mTargetMob.TakeDamage(33) <= 0;
+                                    if (flag11)
+                                    {
+                                        this.mnKills++;
+                                        MobSpawnManager.AddKill();
+                                        // After a kill, clearing both the target and the raycast
+                                        // sends the next update back to searching, with tracking
+                                        // still on until the null check at the top of that branch
+                                        // turns it off.
+                                        this.mTargetMob = null;
+                                        this.raycast = null;
+                                    }
+                                    this.mnShots++;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+        }
+    }
+
+    public override void UnityUpdate()
+    {
+        // The child objects are looked up once, when the wrapper first has a GameObject, and stay
+        // cached until DropGameObject.
+        bool flag = !this.mbLinkedToGO;
+        if (flag)
+        {
+            bool flag2 = this.mWrapper == null || !this.mWrapper.mbHasGameObject;
+            if (flag2)
+            {
+                return;
+            }
+            this.mbLinkedToGO = true;
+            this.mTurretObject = this.mWrapper.mGameObjectList[0].gameObject.transform.Search("Turret").gameObject;
+            this.mMuzzleFlash = this.mWrapper.mGameObjectList[0].gameObject.transform.Search("MuzzleFlash").gameObject;
+            this.mMuzzleFlash.SetActive(false);
+        }
+        bool ARTHERDocked = this.ARTHERDocked;
+        if (ARTHERDocked)
+        {
+            bool flag3 = !this.mbTrackingAndFiringAtTarget;
+            if (flag3)
+            {
+                // While idle, volume and pitch fall by 5% every frame. When there is power, the
+                // floors below stop them at 0.2 and 0.75 so an idle hum remains.
+                this.mTurretObject.GetComponent<AudioSource>().volume *= 0.95f;
+                this.mTurretObject.GetComponent<AudioSource>().pitch *= 0.95f;
+                bool mbPowerLow = this.mbPowerLow;
+                if (mbPowerLow)
+                {
+                    // Without power the barrel sags toward forward and down. Adding the difference
+                    // times deltaTime eases it there instead of snapping.
+                    this.mTurretObject.transform.forward += (Vector3.forward + Vector3.down - this.mTurretObject.transform.forward) * Time.deltaTime;
+                }
+                else
+                {
+                    bool flag4 = this.mrTimeSinceShoot > 5f;
+                    if (flag4)
+                    {
+                        this.mTurretObject.transform.forward += (Vector3.forward - this.mTurretObject.transform.forward) * Time.deltaTime;
+                    }
+                    else
+                    {
+                        // Within 5 seconds of the last shot the idle turret keeps sweeping around
+                        // the vertical axis, and after that it settles facing forward.
+                        this.mTurretObject.transform.Rotate(0f, 1f, 0f);
+                    }
+                    bool flag5 = this.mTurretObject.GetComponent<AudioSource>().volume < 0.2f;
+                    if (flag5)
+                    {
+                        this.mTurretObject.GetComponent<AudioSource>().volume = 0.2f;
+                    }
+                    bool flag6 = this.mTurretObject.GetComponent<AudioSource>().pitch < 0.75f;
+                    if (flag6)
+                    {
+                        this.mTurretObject.GetComponent<AudioSource>().pitch = 0.75f;
+                    }
+                }
+            }
+            else
+            {
+                bool flag7 = this.mbPowerLow;
+                if (flag7)
+                {
+                    this.mTurretObject.GetComponent<AudioSource>().volume *= 0.975f;
+                    this.mTurretObject.GetComponent<AudioSource>().pitch *= 0.975f;
+                }
+                else
+                {
+                    Vector3 vector;
+                    // World coordinates are longs with a large origin offset, so the offset is
+                    // subtracted before the cast to float; casting the raw value would lose all
+                    // precision.
+                    float mShootX = (float)(this.mShootX - 4611686017890516992L);
+                    float mShootY = (float)(this.mShootY - 4611686017890516992L);
+                    float mShootZ = (float)(this.mShootZ - 4611686017890516992L);
+                    // Adding 0.5 moves the aim point from the cube's corner to its centre.
+                    mShootX += 0.5f;
+                    mShootY += 0.5f;
+                    mShootZ += 0.5f;
+                    // This vector points from the target to the turret, not from the turret to the
+                    // target, and it is not normalised, so its length grows with distance.
+                    vector.x = (float)(this.mnX - 4611686017890516992L) - mShootX;
+                    vector.y = (float)(this.mnY - 4611686017890516992L) - mShootY;
+                    vector.z = (float)(this.mnZ - 4611686017890516992L) - mShootZ;
+                    Vector3 vector2 = this.mTurretObject.transform.forward - vector;
+                    this.mTurretObject.transform.forward += vector2 * Time.deltaTime;
+                    // Volume and pitch follow how far the barrel still has to turn, so a far or
+                    // swinging target sounds louder. The value 250 sets how that length maps to
+                    // the 0–1 range.
+                    this.mTurretObject.GetComponent<AudioSource>().volume = vector2.magnitude / 250f;
+                    this.mTurretObject.GetComponent<AudioSource>().pitch = vector2.magnitude / 250f;
+                }
+            }
+            this.mrTimeSinceShoot += Time.deltaTime;
+            // The flash stays on for the 0.5 seconds set by each shot, timed in frame time
+            // independently of the firing logic.
+            bool flag8 = this.mrMuzzleTimer > 0f;
+            if (flag8)
+            {
+                this.mrMuzzleTimer -= Time.deltaTime;
+                this.mMuzzleFlash.SetActive(true);
+                bool flag9 = this.mrMuzzleTimer <= 0f;
+                if (flag9)
+                {
+                    this.mMuzzleFlash.SetActive(false);
+                }
+            }
+        }
+        else
+        {
+            // When not docked the barrel returns to the block's own facing and the sound is muted.
+            Vector3 lhs = SegmentCustomRenderer.GetRotationQuaternion(this.mFlags) * Vector3.forward;
+            this.mTurretObject.transform.forward += (lhs - this.mTurretObject.transform.forward) * Time.deltaTime;
+            this.mMuzzleFlash.SetActive(false);
+            this.mTurretObject.GetComponent<AudioSource>().volume = 0f;
+            this.mTurretObject.GetComponent<AudioSource>().pitch = 0f;
+        }
+    }
+
+    /// <summary>
+    /// Runs up to lnMaxSearches scans with a shrinking range and stops at the first hit. With 8
+    /// scans and range 64 the limits are 512, 256, 170.7, 128 and so on down to 64, never below 8.
+    /// </summary>
+    private void SetPotentialTarget(int lnMaxSearches)
+    {
+        float num = 0f;
+        int i = 0;
+        for (;;)
+        {
+            bool flag = i >= lnMaxSearches;
+            if (flag)
+            {
+                break;
+            }
+            float num2 = (float)lnMaxSearches * this.mrRange / (float)(i + 1);
+            bool flag2 = num2 < 8f;
+            if (flag2)
+            {
+                num2 = 8f;
+            }
+            this.SearchForTarget(num2);
+            bool flag3 = this.mTargetMob != null;
+            if (flag3)
+            {
+                break;
+            }
+            i++;
+        }
+    }
+
+    /// <summary>
+    /// Scans a random window of at most 32 active mobs rather than the whole list, so the cost of
+    /// each call stays bounded however many mobs exist.
+    /// </summary>
+    private void SearchForTarget(float lrRange)
+    {
+        int count = MobManager.instance.mActiveMobs.Count;
+        bool flag = count == 0;
+        if (!flag)
+        {
+            // The window start is chosen from [0, count-32), kept at least [0,1) so that
+            // Random.Next always gets a valid upper bound when there are fewer than 33 mobs.
+            int num = count - 32;
+            bool flag2 = num < 1;
+            if (flag2)
+            {
+                num = 1;
+            }
+            int num2 = this.rand.Next(0, num);
+            bool flag3 = num2 < 0;
+            if (flag3)
+            {
+                num2 = 0;
+            }
+            // The window length is random from 0 to 31, so a call may check no mobs at all; the
+            // end is clamped to count.
+            int num3 = num2 + this.rand.Next(0, 32);
+            bool flag4 = num3 >= count;
+            if (flag4)
+            {
+                num3 = count;
+            }
+            for (int num4 = num2; num4 < num3; num4++)
+            {
+                MobEntity mobEntity = MobManager.instance.mActiveMobs[num4];
+                bool flag5 = mobEntity != null;
+                if (flag5)
+                {
+                    bool flag6 = !mobEntity.mbHostile;
+                    if (!flag6)
+                    {
+                        // Mobs at exactly zero health still pass this test.
+                        bool flag7 = (int)mobEntity.mnHealth < 0;
+                        if (!flag7)
+                        {
+                            bool flag8 = true;
+                            if (flag8)
+                            {
+                                Vector3 lhs = default(Vector3);
+                                // Offsets are taken as long differences before going into the
+                                // float vector, which keeps the relative position precise.
+                                lhs.x = mobEntity.mnX - this.mnX;
+                                lhs.y = mobEntity.mnY - this.mnY;
+                                lhs.z = mobEntity.mnZ - this.mnZ;
+                                bool flag9 = lhs.magnitude < lrRange;
+                                if (flag9)
+                                {
+                                    // The scan does not stop here, so the last mob in the window
+                                    // within range wins, not the nearest one.
+                                    this.mTargetMob = mobEntity;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+        }
+    }
+
+    public override void OnUpdateRotation(byte newFlags)
+    {
+        base.OnUpdateRotation(newFlags);
+        this.mFlags = newFlags;
+        this.mForwards = SegmentCustomRenderer.GetRotationQuaternion(this.mFlags) * Vector3.forward;
+        this.mForwards.Normalize();
+    }
+
+    public float GetRemainingPowerCapacity()
+    {
+        // Power from DeliverPower fills mrCurrentPower, capped by mrMaxPower at 150.
+        return this.mrMaxPower - this.mrCurrentPower;
+    }
+
+    public float GetMaximumDeliveryRate()
+    {
+        return 100f;
+    }
+
+    public float GetMaxPower()
+    {
+        return this.mrMaxPower;
+    }
+
+    public bool WantsPowerFromEntity(SegmentEntity entity)
+    {
+        return true;
+    }
+
+    public bool DeliverPower(float amount)
+    {
+        // A delivery larger than the spare room is refused as a whole, not partly accepted.
+        bool flag = amount > this.GetRemainingPowerCapacity();
+        bool result;
+        if (flag)
+        {
+            result = false;
+        }
+        else
+        {
+            this.mrCurrentPower += amount;
+            base.MarkDirtyDelayed();
+            result = true;
+        }
+        return result;
+    }
+
+    public override HoloMachineEntity CreateHolobaseEntity(Holobase holobase)
+    {
+        HolobaseEntityCreationParameters holobaseEntityCreationParameters = new HolobaseEntityCreationParameters(this);
+        holobaseEntityCreationParameters.AddVisualisation(holobase.mPreviewCube);
+        return holobase.CreateHolobaseEntity(holobaseEntityCreationParameters);
+    }
+
+    public const float mrMaxShotPower = 10f;
+
+    public bool Active;
+
+    public float mrCurrentPower;
+
+    public float mrShotPower;
+
+    public float mrNormalisedPower;
+
+    public float mrPowerSpareCapacity;
+
+    public bool ARTHERDocked;
+
+    private MobEntity mTargetMob;
+
+    private RaycastRequest raycast;
+
+    private System.Random rand;
+
+    private float mrTimeSinceShoot;
+
+    private float mrSwingTimer;
+
+    private float mrMuzzleTimer;
+
+    public bool mbTrackingAndFiringAtTarget;
+
+    public float mrMaxPower = 150f;
+
+    public bool mbPowerLow;
+
+    private long mShootX;
+
+    private long mShootY;
+
+    private long mShootZ;
+
+    public float PowerPerShot = 5f;
+
+    private Vector3 mForwards;
+
+    public int mnShots;
+
+    public int mnKills;
+
+    private float mrRange = 64f;
+
+    private bool mbLinkedToGO;
+
+    public GameObject mTurretObject;
+
+    public GameObject mMuzzleFlash;
+}

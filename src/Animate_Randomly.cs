@@ -1,0 +1,37 @@
+using System;
+using UnityEngine;
+
+/// <summary>
+/// Plays one randomly chosen clip at a random speed, then removes itself; the Animation component
+/// keeps playing.
+/// </summary>
+public class Animate_Randomly : MonoBehaviour
+{
+	public string[] mAnims;
+
+	public float MinRate = 1f;
+
+	public float MaxRate = 1f;
+
+	private void Start()
+	{
+		if (mAnims.Length == 0)
+		{
+			Debug.LogError(base.gameObject.name + " has no animation list attached, cannot randomise");
+			UnityEngine.Object.Destroy(this);
+			return;
+		}
+		// The integer overload of Range excludes the upper bound, so every index is valid.
+		int num = UnityEngine.Random.Range(0, mAnims.Length);
+		if (base.gameObject.GetComponent<Animation>().GetClip(mAnims[num]) == null)
+		{
+			Debug.LogError(base.gameObject.name + " tried to play animation " + mAnims[num] + " but [Animation] reported this clip didn't exist!");
+			UnityEngine.Object.Destroy(this);
+			return;
+		}
+		base.gameObject.GetComponent<Animation>().Play(mAnims[num]);
+		float speed = UnityEngine.Random.Range(MinRate, MaxRate);
+		base.gameObject.GetComponent<Animation>()[mAnims[num]].speed = speed;
+		UnityEngine.Object.Destroy(this);
+	}
+}

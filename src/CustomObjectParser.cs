@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class CustomObjectParser
+{
+	public CustomObjectParser (CustomObjectManager lManager)
+	{
+	}
+}

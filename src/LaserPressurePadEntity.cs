@@ -1,0 +1,26 @@
+using UnityEngine;
+
+/// <summary>
+/// Shows the pressure pad model; the flags byte is passed to the spawned model unchanged.
+/// </summary>
+public class LaserPressurePadEntity : SegmentEntity
+{
+	byte flags;
+	public LaserPressurePadEntity( Segment segment, long x, long y, long z, byte flags )
+		: base( eSegmentEntity.LaserPressurePad, x, y, z, Vector3.zero, segment )
+	{
+		this.flags = flags;
+	}
+
+	public override void SpawnGameObject()
+	{
+		mWrapper = SpawnableObjectManagerScript.instance.SpawnObject( eGameObjectWrapperType.StaticModel, SpawnableObjectEnum.LaserPressurePad, mnX, mnY, mnZ, flags, null );    
+	}
+
+	public override void DropGameObject()
+	{
+		// Releases the spawned model and clears the wrapper reference.
+		SpawnableObjectManagerScript.instance.ClearObject( mWrapper );
+		mWrapper = null;
+	}
+}

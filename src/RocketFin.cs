@@ -1,0 +1,59 @@
+using UnityEngine;
+
+using System.Xml.Serialization;
+
+/// <summary>
+/// 
+/// RocketFin scripterino
+/// 
+/// 
+/// Used as an app-side attachment that places drag on the rocket using its rigidbody
+/// 
+/// </summary>
+
+public class RocketFin : MonoBehaviour
+{
+    private Rigidbody mRigidBody;
+    private RocketSim mParent;
+
+    /// <summary>
+    /// Drag is per-axis velocity squared times this factor times atmosphere rarity, e.g. 20 m/s up
+    /// gives 400 * 0.05 = 20 before rarity.
+    /// </summary>
+    private float DragFactor = 0.05f;
+
+    private void Awake()
+    {
+        mRigidBody = transform.root.GetComponent<Rigidbody>();
+        mParent = transform.root.GetComponent<RocketSim>();
+    }
+
+    private void FixedUpdate()
+    {
+        if (mRigidBody == null)
+        {
+            return;
+        }
+
+        if (mParent.mrAtmosphereRarity <= 0)
+        {
+            return;
+        }
+
+        Vector3 VelSqared = mRigidBody.velocity;
+        // Squaring per component loses sign, so the drag force points along negative axes whatever
+        // the direction of travel.
+        VelSqared.x *= VelSqared.x;
+        VelSqared.y *= VelSqared.y;
+        VelSqared.z *= VelSqared.z;
+
+        VelSqared *= DragFactor;
+
+        VelSqared *= mParent.mrAtmosphereRarity;
+
+        mRigidBody.AddForceAtPosition(-VelSqared, transform.position);
+        
+        Debug.DrawRay(transform.position, -VelSqared, Color.magenta, (5+0.1f));
+
+    }
+}
