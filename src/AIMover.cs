@@ -383,7 +383,7 @@ public class AIMover : MachineEntity, PowerConsumerInterface
                         {
                             // A source is valid only while its permissions allow removal. They are
                             // re-checked on arrival because they can change during the trip.
-                            if (sh.mPermissions == StorageHopper.ePermissions.RemoveOnly || sh.mPermissions == StorageHopper.ePermissions.DoubleWay)
+                            if (sh.mPermissions == StorageHopper.ePermissions.RemoveOnly || sh.mPermissions == StorageHopper.ePermissions.AddAndRemove)
                             {
                                 if (sh.mnStorageUsed > 0)
                                 {
@@ -470,7 +470,7 @@ public class AIMover : MachineEntity, PowerConsumerInterface
 
                         if (sh != null)
                         {
-                            if (sh.mPermissions == StorageHopper.ePermissions.AddOnly || sh.mPermissions == (StorageHopper.ePermissions.DoubleWay))
+                            if (sh.mPermissions == StorageHopper.ePermissions.AddOnly || sh.mPermissions == (StorageHopper.ePermissions.AddAndRemove))
                             {
                                 // An item is only added while there is free space. Otherwise the
                                 // robot waits up to 90 seconds, then drops this destination.

@@ -1309,7 +1309,7 @@ public class ARTHERPetSurvival : MonoBehaviour {
             lv3TargetPos.y += 32.0f;
         }
 
-        if (WeaponSelectScript.meActiveWeapon == WeaponSelectScript.eActiveWeapon.Builder)
+        if (WeaponSelectScript.meActiveWeapon == eWeaponType.eBlockEditor)
         {
             lv3TargetPos.y += 32.0f;
         }

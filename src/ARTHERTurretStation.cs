@@ -72,7 +72,7 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
                     {
                         // The raycast is asynchronous. This update only files the request, and
                         // later updates poll mResult until it is set.
-                        this.raycast = RaycastManager.instance.RequestRaycast(this.mnX, this.mnY, this.mnZ, Vector3.zero, this.mTargetMob.mnX, this.mTargetMob.mnY, this.mTargetMob.mnZ, this.mTargetMob.mBlockOffset, null, null);
+                        this.raycast = RaycastManager.instance.RequestRaycast(this.mnX, this.mnY, this.mnZ, Vector3.zero, this.mTargetMob.mnX, this.mTargetMob.mnY, this.mTargetMob.mnZ, this.mTargetMob.mBlockOffset);
                         // The ray starts inside the turret's own cube, so that cube must not count
                         // as a hit or every check would fail.
                         this.raycast.mbHitStartCube = false;

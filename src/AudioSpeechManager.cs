@@ -129,7 +129,7 @@ public class AudioSpeechManager : MonoBehaviour
                 mSource.PlayOneShot( SH_Locked_Short, lrVol );
             if (lePermissions == StorageHopper.ePermissions.AddOnly)
                 mSource.PlayOneShot( SH_AddOnly_Short, lrVol );
-            if (lePermissions == StorageHopper.ePermissions.AddRemove)
+            if (lePermissions == StorageHopper.ePermissions.AddAndRemove)
                 mSource.PlayOneShot( SH_AddRemove_Short, lrVol );
             if (lePermissions == StorageHopper.ePermissions.RemoveOnly)
                 mSource.PlayOneShot( SH_RemoveOnly_Short, lrVol );
@@ -141,7 +141,7 @@ public class AudioSpeechManager : MonoBehaviour
                 mSource.PlayOneShot( SH_Locked_Long, lrVol );
             if (lePermissions == StorageHopper.ePermissions.AddOnly)
                 mSource.PlayOneShot(SH_AddOnly_Long, lrVol);
-            if (lePermissions == StorageHopper.ePermissions.AddRemove)
+            if (lePermissions == StorageHopper.ePermissions.AddAndRemove)
                 mSource.PlayOneShot(SH_AddRemove_Long, lrVol);
             if (lePermissions == StorageHopper.ePermissions.RemoveOnly)
                 mSource.PlayOneShot(SH_RemoveOnly_Long, lrVol);

@@ -343,22 +343,22 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
                         {
                             // The piece is placed using the builder's own rotation flags, so it
                             // faces the same way as the builder.
-                            WorldScript.instance.BuildOrientationFromEntity(segment, num, num2, num3, 513, 11, this.mFlags, false);
+                            WorldScript.instance.BuildOrientationFromEntity(segment, num, num2, num3, 513, 11, this.mFlags);
                         }
                         bool flag12 = this.meCarriedObject == AutoBuilder.eCarriedObject.eConveyor;
                         if (flag12)
                         {
-                            WorldScript.instance.BuildOrientationFromEntity(segment, num, num2, num3, 513, 0, this.mFlags, false);
+                            WorldScript.instance.BuildOrientationFromEntity(segment, num, num2, num3, 513, 0, this.mFlags);
                         }
                         bool flag13 = this.meCarriedObject == AutoBuilder.eCarriedObject.eTransportPipe;
                         if (flag13)
                         {
-                            WorldScript.instance.BuildOrientationFromEntity(segment, num, num2, num3, 513, 2, this.mFlags, false);
+                            WorldScript.instance.BuildOrientationFromEntity(segment, num, num2, num3, 513, 2, this.mFlags);
                         }
                         bool flag14 = this.meCarriedObject == AutoBuilder.eCarriedObject.eMinecartTrack;
                         if (flag14)
                         {
-                            WorldScript.instance.BuildOrientationFromEntity(segment, num, num2, num3, 538, 0, this.mFlags, false);
+                            WorldScript.instance.BuildOrientationFromEntity(segment, num, num2, num3, 538, 0, this.mFlags);
                         }
                         // After placing, the builder is empty, so the next update takes a new item
                         // from the hopper before moving further out.

@@ -39,7 +39,7 @@ public class BalanceShadowForFPS : MonoBehaviour {
 	}
 	void FixedUpdate() {
         mnUpdates++;
-        if (GameManager.instance == null || ((GameManager.instance.mIntroManager != null && (IntroManager.IntroState)GameManager.instance.mIntroManager.mState < IntroManager.IntroState.eGotNoXP)))
+        if (GameManager.instance == null || ((GameManager.instance.mIntroManager != null && (IntroManager.IntroState)GameManager.instance.mIntroManager.mState < IntroManager.IntroState.WaitForExplosion)))
         {
             // During the intro, the distance ramps down from 250 by 1 every 5 fixed steps. It
             // reaches the floor of 5 after 1225 steps.

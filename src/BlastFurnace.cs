@@ -1028,7 +1028,7 @@ public class BlastFurnace : MachineEntity, PowerConsumerInterface
 			else
 			{
 				// Hoppers set to other permissions are never drawn from.
-				if (hopper.mPermissions == StorageHopper.ePermissions.Unset || hopper.mPermissions == StorageHopper.ePermissions.RemoveOnly)
+				if (hopper.mPermissions == StorageHopper.ePermissions.AddAndRemove || hopper.mPermissions == StorageHopper.ePermissions.RemoveOnly)
 				{
 					hopper.IterateContents(IterateHopperItem);
 				}

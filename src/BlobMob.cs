@@ -172,7 +172,7 @@ public class BlobMob : MobEntity
 		{
 			int nKeyType = GetItemDrop ();
 			ItemBase key = ItemManager.SpawnItem (nKeyType);
-			ItemManager.instance.DropItem (key, (float)(mnX), (float)(mnY), (float)(mnZ), UnityEngine.Vector3.up);
+			ItemManager.instance.DropItem (key, mnX, mnY, mnZ, UnityEngine.Vector3.up);
 		}
 		else
 		{
@@ -188,7 +188,7 @@ public class BlobMob : MobEntity
 			return;
 		}
 		ItemBase lcsUp = ItemManager.SpawnCubeStack (lType, TerrainData.GetDefaultValue (lType), lCount);
-		ItemManager.instance.DropItem (lcsUp, (float)(mnX), (float)(mnY), (float)(mnZ), UnityEngine.Vector3.zero);
+		ItemManager.instance.DropItem (lcsUp, mnX, mnY, mnZ, UnityEngine.Vector3.zero);
 	}
 	private int GetItemDrop ()
 	{

@@ -5,5 +5,7 @@ public enum CacheUsageType : int {
 	NoCache = 0,
 	CompressDuringPlay = 1,
 	CompressOnExit = 2,
-	CacheOnly = 3
+	CacheOnly = 3,
+	None = NoCache,
+	InfinitePlay = CacheOnly
 }

@@ -22,6 +22,7 @@ public class CamoBotMob : MobEntity
 		Dead,
 		SuckingPower,
 		Unknown,
+		WindUp,
 	};
 
 	private float mMoveTime = 0;
@@ -97,7 +98,7 @@ public class CamoBotMob : MobEntity
 	private void Drop (ushort lType, int lCount)
 	{
 		ItemBase lcsUp = ItemManager.SpawnCubeStack (lType, TerrainData.GetDefaultValue (lType), lCount);
-		ItemManager.instance.DropItem (lcsUp, (float)(mnX), (float)(mnY), (float)(mnZ), UnityEngine.Vector3.zero);
+		ItemManager.instance.DropItem (lcsUp, mnX, mnY, mnZ, UnityEngine.Vector3.zero);
 	}
 
 	private ushort GetDropType ()

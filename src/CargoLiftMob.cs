@@ -648,7 +648,7 @@ public class CargoLiftMob : MobEntity
                     {
                         hopper = null;
                     }
-                    else if (hopper != null && (hopper.mPermissions != StorageHopper.ePermissions.Unrestricted) && (hopper.mPermissions != permission))
+                    else if (hopper != null && (hopper.mPermissions != StorageHopper.ePermissions.AddAndRemove) && (hopper.mPermissions != permission))
                     {
                         hopper = null;
                     }

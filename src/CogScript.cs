@@ -50,7 +50,7 @@ public class CogScript : MonoBehaviour
 		{
 			meWeapon = WeaponSelectScript.meActiveWeapon;
 			mbHadMK2 = WeaponSelectScript.mbHadMK2Gun;
-			if (meWeapon == eWeaponType.eHuband)
+			if (meWeapon == eWeaponType.eNone)
 			{
 				flag = false;
 			}
@@ -80,7 +80,7 @@ public class CogScript : MonoBehaviour
 			}
 			if (IsCogs)
 			{
-				if (meWeapon == eWeaponType.eHuband)
+				if (meWeapon == eWeaponType.eNone)
 				{
 					GetComponent<Renderer>().material = BuildMaterial;
 				}

@@ -7,4 +7,5 @@ public enum ConsoleMessageType : int {
     Error = 2,
     Trace = 3,
     Special = 4,
+    Default = Log,
 }

@@ -1210,7 +1210,7 @@ public class CraftingPanelLabel : MonoBehaviour
 			if (!DLCOwnership.mbHasDapperDLC)
 			{
 				SteamFriends.ActivateGameOverlayToWebPage("http://store.steampowered.com/app/400400/");
-				UIManager.instance.SetInfoText("Dapper DLC not present!", 5f, blink: false);
+				UIManager.instance.SetInfoText("Dapper DLC not present!", 5f);
 				if (!lbSilent)
 				{
 					AudioHUDManager.instance.HUDFail();
@@ -1224,7 +1224,7 @@ public class CraftingPanelLabel : MonoBehaviour
 			{
 				AudioHUDManager.instance.HUDFail();
 			}
-			UIManager.instance.SetInfoText("Lacking Materials to craft a " + CraftData.GetName(craftData), 1.8f, blink: false);
+			UIManager.instance.SetInfoText("Lacking Materials to craft a " + CraftData.GetName(craftData), 1.8f);
 			return;
 		}
 		if (craftData.CraftableCubeType != 0)
@@ -1242,7 +1242,7 @@ public class CraftingPanelLabel : MonoBehaviour
 			}
 			else
 			{
-				UIManager.instance.SetInfoText("Inventory full!", 1.2f, blink: false);
+				UIManager.instance.SetInfoText("Inventory full!", 1.2f);
 				if (!lbSilent)
 				{
 					AudioHUDManager.instance.HUDFail();
@@ -1300,7 +1300,7 @@ public class CraftingPanelLabel : MonoBehaviour
 		{
 			AudioHUDManager.instance.HUDClick();
 		}
-		UIManager.instance.SetInfoText("Crafted a " + CraftData.GetName(craftData), 1.2f, blink: false);
+		UIManager.instance.SetInfoText("Crafted a " + CraftData.GetName(craftData), 1.2f);
 		// Each cost is removed only if still fully present; the tutorial step completes whether or
 		// not it was removed.
 		for (int j = 0; j < craftData.Costs.Count; j++)

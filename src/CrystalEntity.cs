@@ -59,7 +59,7 @@ public class CrystalEntity : SegmentEntity
         }
 
         // In survival mode the audio is forced off every frame and the scanner is never fed.
-        if (WorldScript.meGameMode == WorldScript.eGameMode.eSurvival)
+        if (WorldScript.meGameMode == eGameMode.eSurvival)
         {
             mWrapper.mGameObjectList[0].gameObject.GetComponent<AudioSource>().enabled = false;
             mWrapper.mGameObjectList[0].gameObject.GetComponent<AudioSource>().Stop();

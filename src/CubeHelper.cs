@@ -39,6 +39,10 @@ public abstract class CubeHelper
 	/// </summary>
 	public const byte FACEMASK = 0x3F;
 	public const byte ORIENTATIONMASK=0xC0;
+
+	// A segment is 16 cubes a side; SEGMENT_MOVE is the shift for one step of z in a cube index.
+	public const int SEGMENT_SIZE = 16;
+	public const int SEGMENT_MOVE = 4;
 	
 	public static bool[] mabIsCubeTypePhysicsFluid;
 	public static bool[] mabIsCubeTypeTransparent;

@@ -24,6 +24,8 @@ public struct CubeType : IEquatable<CubeType>
     /// exactly two parts.
     /// </summary>
     public static readonly CubeType Invalid = new CubeType(0, -1);
+    /// <summary>The empty block kind, as a plain id.</summary>
+    public const ushort None = eCubeTypes.NULL;
 
     public bool Equals(CubeType other)
     {

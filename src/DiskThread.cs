@@ -409,7 +409,7 @@ public class DiskThread
 					if(!triedBackup)
 					{
 						FCFileLoadAttemptResult primaryLoadResult = LoadManagedFile(managedFile, fileName, false);
-						if(primaryLoadResult == FCFileLoadAttemptResult.Success)
+						if(primaryLoadResult == FCFileLoadAttemptResult.Successful)
 						{
 							managedFile.meLoadStatus = FCFileLoadStatus.Loaded;
 							continue;
@@ -437,7 +437,7 @@ public class DiskThread
 					if(backupFileExists)
 					{
 						FCFileLoadAttemptResult backupLoadResult = LoadManagedFile(managedFile, backupFileName, true);
-						if(backupLoadResult == FCFileLoadAttemptResult.Success)
+						if(backupLoadResult == FCFileLoadAttemptResult.Successful)
 						{
 							managedFile.meLoadStatus = FCFileLoadStatus.Loaded;
 						}

@@ -152,4 +152,5 @@ public enum MaterialCategories : int {
     /// Num is 11, the count of the categories before it.
     /// </summary>
     Num = 11,
+    Cube = Material,
 }

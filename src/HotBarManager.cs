@@ -945,6 +945,23 @@ public class HotBarManager : MonoBehaviour
         this.SelectPlayerSlot(slot);
     }
 
+    /// <summary>
+    /// A block dropped on a slot fills that slot of the current tab; other items are ignored.
+    /// </summary>
+    public void DragEnd(string name, ItemBase item)
+    {
+        ItemCubeStack lStack = item as ItemCubeStack;
+        if (lStack == null)
+            return;
+        int lIndex = GetIndex(name);
+        maBlocks[CurrentTab, lIndex] = lStack.mCubeType;
+        maBlockValues[CurrentTab, lIndex] = lStack.mCubeValue;
+        mbNetworkConfigDirty = true;
+        MarkAsDirty();
+        if (lIndex == CurrentBlock)
+            SelectPlayerSlot(CurrentBlock);
+    }
+
     public void RightClicked(string name)
     {
     }

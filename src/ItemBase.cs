@@ -43,9 +43,9 @@ public abstract class ItemBase
 	{
 		int currentStackSize = ItemManager.GetCurrentStackSize( this );
 		string itemName;
-		// The real name is shown in arcade mode, when there is no local player, or once the item
+		// The real name is shown in creative mode, when there is no local player, or once the item
 		// is known.
-		if( WorldScript.meGameMode == eGameMode.Arcade || WorldScript.mLocalPlayer == null || (WorldScript.mLocalPlayer.mResearch.IsKnown( this )) )
+		if( WorldScript.meGameMode == eGameMode.eCreative || WorldScript.mLocalPlayer == null || (WorldScript.mLocalPlayer.mResearch.IsKnown( this )) )
 		{
             itemName = ItemManager.GetItemName(this);
 		}

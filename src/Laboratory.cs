@@ -16,7 +16,8 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 	public enum OperationalMode
 	{
 		Decompose,
-		Project
+		Project,
+		Reverse = Decompose
 	}
 
 	public enum OperationalState

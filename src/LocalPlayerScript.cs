@@ -1266,7 +1266,7 @@ public class LocalPlayerScript : MonoBehaviour
                 if ( lrdmg > 0 && mrDeathDebounce <= 0.0f )
                 {
                     SurvivalPlayerScript.instance.DoDamageAnim( lrdmg * 2.0f );
-                    SurvivalPowerPanel.Hurt( lrdmg );
+                    SurvivalPowerPanel.Hurt( lrdmg, false );
 
                     AudioHUDManager.instance.DoBoneBreak( transform.gameObject.transform.position);
 

@@ -670,7 +670,7 @@ public class MBOreExtractorMotor : MachineEntity, PowerConsumerInterface
                 // position still advances, so the next hopper in line is skipped once.
                 mAttachedHoppers.RemoveAt((mnHopperRoundRobinPosition % mAttachedHoppers.Count));
             }
-            else if (hopper.mPermissions == StorageHopper.ePermissions.ReadWrite || hopper.mPermissions == StorageHopper.ePermissions.AddOnly)
+            else if (hopper.mPermissions == StorageHopper.ePermissions.AddAndRemove || hopper.mPermissions == StorageHopper.ePermissions.AddOnly)
             {
                 // Only hoppers that allow adding and have free space take ore. A hopper takes one
                 // unit per pass.

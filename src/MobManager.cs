@@ -580,9 +580,9 @@ public class MobManager
         {
             Console.LogTargetFunction(@"usage: spawnmob <type>", ConsoleMessageType.Log);
             string valid = "valid types: ";
-            foreach(MobType mobTypes in Enum.GetValues(typeof(MobType)))
+            foreach(MobType lType in Enum.GetValues(typeof(MobType)))
             {
-                valid += " " + mobTypes;
+                valid += " " + lType;
             }
             Console.LogTargetFunction(valid, ConsoleMessageType.Log);
             return;

@@ -157,7 +157,7 @@ public class MobSpawnManager
 
 	public void Save()
 	{
-		if (WorldScript.meGameMode == eGameMode.eSurvival_Creative)
+		if (WorldScript.meGameMode == eGameMode.eCreative)
 		{
 			return;
 		}
@@ -505,7 +505,7 @@ public class MobSpawnManager
 		UpdateQuadrants();
 		mrTimeSinceKill += MobUpdateThread.mrPreviousUpdateTimeStep;
 		MynockSpawnDebounce -= MobUpdateThread.mrPreviousUpdateTimeStep;
-		if (WorldScript.meGameMode == eGameMode.eSurvival_Creative)
+		if (WorldScript.meGameMode == eGameMode.eCreative)
 		{
 			return;
 		}
@@ -663,7 +663,7 @@ public class MobSpawnManager
 			{
 				// A default load status means the load is still pending, so the check is repeated
 				// on the next update.
-				if (mTdFile.LoadStatus == default(FCFileLoadAttemptResult))
+				if (mTdFile.LoadStatus == default(FCFileLoadStatus))
 				{
 					return;
 				}

@@ -421,7 +421,7 @@ public class NetworkClientIO
 
         if (target == null)
         {
-            message.Write((Int32)eSegmentEntity.None);
+            message.Write((Int32)eSegmentEntity.Num);
             message.Write(0);
 
             message.Write(0L);

@@ -24,4 +24,7 @@ public enum NetworkClientPacketType : int {
     RequestFullResearchState = 61,
     MobRequest = 62,
     Unknown = 63,
+    QueryServerInfo = Query, Acknowledge = HandshakeAck, RequestInitialWorldView = RequestInitialWorldData,
+    CustomRequests = CustomDesignRequest, BuildOrders = BuildCommands, InterfaceCommands = InterfaceCommand,
+    RequestResearchState = RequestFullResearchState, DroppedItemCommands = DropItemCommand, Chat = ChatEntry,
 }

@@ -558,7 +558,7 @@ public class NetworkManager
         }
     }
 
-    public void SendInterfaceCommand(string interfaceName, string command, string payload, ItemBase itemContext, SegmentEntity target, float holdPeriod )
+    public void SendInterfaceCommand(string interfaceName, string command, string payload, ItemBase itemContext, SegmentEntity target, float holdPeriod = 0f )
     {
         NetworkInterfaceCommand nic = new NetworkInterfaceCommand();
 

@@ -43,4 +43,11 @@ public enum NetworkServerPacketType : int {
     ServerFull = 102,
     AccessDenied = 103,
     Unknown = 104,
+    QueryResp = ServerQueryInfo, HandshakeResp = ServerAck, InitialWorldDataResp = WorldViewInformation,
+    InitialPlayerDataResp = CreativePlayerData, InitialPlayerDataInventoryResp = SurvivalPlayerDataInventory,
+    CustomDesign = CustomDesigns, QueueSegmentResponse = SegmentContent, LoadingComplete = FrustrumComplete,
+    Shift = FrustrumShift, BuildCommand = BuildCommands, CreateEntity = EntityCreation, UpdateEntity = EntityUpdates,
+    DeleteEntity = EntityDeletion, DropItemLocalIDResponse = DropItemCommandResponse, CreateMob = MobCreation,
+    DeleteMob = MobDeletion, InterfaceCommand = InterfaceCommandResponse, Teleport = PlayerTeleport,
+    ResearchUpdate = FullResearchState,
 }

@@ -113,7 +113,7 @@ public class OozeScript_Unity : MonoBehaviour
             mob.mbRequestAttackOnPlayer = false;
 
             // MobDifficulty is not Easy
-            if (DifficultySettings.MobDifficulty != eMobDifficulty.Easy)
+            if (DifficultySettings.MobDifficulty != DifficultySettings.eMobDifficulty.Easy)
             { 
                 // set to swing again in some seconds
 

@@ -617,7 +617,7 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 			}
 			mbLinkedToGO = true;
 			mMesh = mWrapper.mGameObjectList[0].transform.Search("OET GFX").gameObject;
-			mMaterial = AsyncTextureLoader.LoadMaterial(mMesh, "MultiBlockTextures/Energy Transmitter Diffuse", hqOnly: false, mMaterial);
+			mMaterial = AsyncTextureLoader.LoadMaterial(mMesh, "MultiBlockTextures/Energy Transmitter Diffuse", false, mMaterial);
 			mChargeEffect = mWrapper.mGameObjectList[0].transform.Search("_ChargeEffect").gameObject;
 			mFailMesh = mWrapper.mGameObjectList[0].transform.Search("FailMesh").gameObject;
 			mFailMesh.SetActive(value: false);

@@ -339,7 +339,7 @@ public class Player
             {
                 if (NetworkManager.instance.mClientThread.mConnectionState == eNetworkConnectionState.Closing)
                     UIManager.instance.ShowConfirmationPanel("Disconnected!", "It looks like you've been disconnected!\nMore information will be added soon!\n" + NetworkManager.instance.mClientThread.mConnectionState.ToString(), "Sorry", null, DisconnectedPanelClosed);
-                if (NetworkManager.instance.mClientThread.mConnectionState == eNetworkConnectionState.Disconnected)
+                if (NetworkManager.instance.mClientThread.mConnectionState == eNetworkConnectionState.NotConnected)
                     UIManager.instance.ShowConfirmationPanel("Disconnected!", "It looks like you've been disconnected!\nMore information will be added soon!\n" + NetworkManager.instance.mClientThread.mConnectionState.ToString(), "Sorry", null, DisconnectedPanelClosed);
             }
         }

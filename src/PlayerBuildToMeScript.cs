@@ -174,7 +174,7 @@ public class PlayerBuildToMeScript : MonoBehaviour {
                             }
 
                             ushort lType = lSegment.GetCube(lnSegmentX, lnSegmentY, lnSegmentZ);
-                            int lnValue = TerrainData.GetDefaultValue(lType);
+                            ushort lnValue = TerrainData.GetDefaultValue(lType);
                             float lrHardness = TerrainData.GetHardness(lType, lnValue);
                             // In survival, hitting a hard, machine or ore block ends the whole
                             // update. Blocks already queued stay queued, but PlayerStats is not

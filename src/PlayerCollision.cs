@@ -803,11 +803,10 @@ public class PlayerCollision {
 						// If the source point was already inside a moving collider, the collider
 						// moved into the player. Its motion since last frame is kept per axis,
 						// keeping the value with the larger magnitude in each sign.
+						float compareOffsetX = collider.mnX - sourcePosX;
+						float compareOffsetY = collider.mnY - sourcePosY;
+						float compareOffsetZ = collider.mnZ - sourcePosZ;
 						if(collider.mbUpdated && !data.mbSkipColliderMovementCheck){
-							float compareOffsetX = collider.mnX - sourcePosX;
-							float compareOffsetY = collider.mnY - sourcePosY;
-							float compareOffsetZ = collider.mnZ - sourcePosZ;
-								
 							if(sourceOffsetX > compareOffsetX + collider.mrOffsetX && sourceOffsetX < compareOffsetX + collider.mrOffsetX + collider.mrSizeX){
 							
 								if(sourceOffsetY > compareOffsetY + collider.mrOffsetY && sourceOffsetY < compareOffsetY + collider.mrOffsetY + collider.mrSizeY){
@@ -843,9 +842,6 @@ public class PlayerCollision {
 						int directionY = 0;
 						int directionZ = 0;
 						
-						float compareOffsetX = collider.mnX - sourcePosX;
-						float compareOffsetY = collider.mnY - sourcePosY;
-						float compareOffsetZ = collider.mnZ - sourcePosZ;
 							
 						// The face the player approached from is chosen with a 0.01 tolerance. A
 						// direction of +1 means the player was below the collider's minimum face,

@@ -56,7 +56,7 @@ public partial class PlayerConsumer
 
         // Runs for every action that reaches this point; MarkLocation, None, and a Custom result
         // that is null or declines consumption have already returned, so they never lose an item.
-        if (WorldScript.meGameMode != eGameMode.Sandbox) //sandbox mode has unlimited items
+        if (WorldScript.meGameMode != eGameMode.eCreative) //sandbox mode has unlimited items
         {
             if (itemOrBlockToUse.mType == ItemType.ItemStack) //item stack
             {

@@ -446,7 +446,7 @@ public class PopupTurretEntity : MachineEntity
                         bisReasonableHit = true;
 
                         // A worm boss cannot be targeted while it is spawning.
-                        if (((WormBoss)(Mob)).meState == WormBoss.State.Spawn)
+                        if (((WormBoss)(Mob)).meState == WormBoss.eState.Spawn)
                         {
                             bisReasonableHit = false;
                         }

@@ -360,7 +360,7 @@ public class SpiderBlaster : MonoBehaviour
 				if((lbValid == true))
 				{
 					// A random roll out of 100 skips some wasps so that turrets spread their
-					// picks: Fast passes only on a roll of 0 to 10, Main 0 to 25, Heavy 0 to 75,
+					// picks: Fast passes only on a roll of 0 to 10, Normal 0 to 25, Heavy 0 to 75,
 					// other types always.
 					int lnChance = 100;
 					// The cast to TD_WaspMob relies on lbValid only being set for the TD_Wasp mob
@@ -369,7 +369,7 @@ public class SpiderBlaster : MonoBehaviour
 					{
 						lnChance = 10;
 					}
-					if(((TD_WaspMob)lTarget).mWaspType == TD_WaspMob.eWaspType.Main)
+					if(((TD_WaspMob)lTarget).mWaspType == TD_WaspMob.eWaspType.Normal)
 					{
 						lnChance = 25;
 					}

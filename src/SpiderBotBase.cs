@@ -1156,7 +1156,7 @@ public class SpiderBotBase : MachineEntity, PowerConsumerInterface
     }
     #endregion
 
-    public override bool IsBuildObstruction()
+    public bool IsBuildObstruction()
     {
         return true;
     }

@@ -2877,7 +2877,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
 
                 if (lType == eRequestType.eAnyCraftedItem)
                 {
-                    if (maItemInventory[j].mType == ItemType.ItemResource)
+                    if (maItemInventory[j].mType == ItemType.ItemSingle)
                     {
                         lNewItem = DecrementInventorySlot(j);
                         if (lNewItem != null)

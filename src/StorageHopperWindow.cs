@@ -66,7 +66,7 @@ public abstract class StorageHopperWindow
                         {
                             color = UnityEngine.Color.cyan;
                         }
-                        if (item.mType == ItemType.ItemSingleStack)
+                        if (item.mType == ItemType.ItemSingle)
                         {
                             color = UnityEngine.Color.white;
                         }
@@ -143,7 +143,7 @@ public abstract class StorageHopperWindow
             {
                 color = UnityEngine.Color.cyan;
             }
-            if (item.mType == ItemType.ItemSingleStack)
+            if (item.mType == ItemType.ItemSingle)
             {
                 color = UnityEngine.Color.white;
             }

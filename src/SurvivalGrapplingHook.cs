@@ -52,7 +52,7 @@ public class SurvivalGrapplingHook : MonoBehaviour {
             return;
 
         // In survival mode the hook stays locked until the tool tutorial reaches Complete1.
-        if (WorldScript.meGameMode == eGameMode.eSurvival && SurvivalPlayerScript.meTutorialState < ToolTutorialState.Complete1)
+        if (WorldScript.meGameMode == eGameMode.eSurvival && SurvivalPlayerScript.meTutorialState < SurvivalPlayerScript.eTutorialState.NowFuckOff)
             return;
 
         if (lbMetodDos)

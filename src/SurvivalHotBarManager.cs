@@ -305,7 +305,7 @@ public class SurvivalHotBarManager : MonoBehaviour
     {
         // Initialise is retried from Update every frame until it completes; these early returns
         // leave mbInited false, so it runs again later.
-        if(WorldScript.meGameMode == eGameMode.eSurvival && SurvivalPlayerScript.meTutorialState < TutorialState.HotbarUnlocked)
+        if(WorldScript.meGameMode == eGameMode.eSurvival && SurvivalPlayerScript.meTutorialState < SurvivalPlayerScript.eTutorialState.NowFuckOff)
         {
             return;
         }
@@ -1296,7 +1296,7 @@ public class SurvivalHotBarManager : MonoBehaviour
 
             if (lEntry.cubeType != BlockType.BlockTypeNull)
             {
-                WorldScript.instance.localPlayerInstance.mBuilder.SetBuildBlock(lEntry.cubeType, lEntry.cubeValue);
+                WorldScript.instance.localPlayerInstance.mBuilder.SetBuildBlock(lEntry.cubeType, lEntry.cubeValue, -1);
                 lBlockName = WorldScript.mLocalPlayer.GetCubeName(lEntry.cubeType, lEntry.cubeValue);
             }
             else if(lEntry.itemType >= 0)
@@ -1418,7 +1418,7 @@ public class SurvivalHotBarManager : MonoBehaviour
     {
         var lItem = ItemEntry.mEntries[itemType];
         // Items with no action are never added to this bar.
-        if (lItem.ItemAction == ItemAction.ActionNone)
+        if (lItem.ItemAction == ItemActions.None)
         {
             // Not usable in this kind of hotbar.
             return;

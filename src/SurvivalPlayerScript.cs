@@ -20,6 +20,7 @@ public class SurvivalPlayerScript : MonoBehaviour
 		ResearchSomething,
 		CraftSomething,
 		NowFuckOff,
+		GetIron = ScanSomething, ScannedSomething = ResearchSomething, TutorialComplete = NowFuckOff,
 	}
 
 	static public eTutorialState meTutorialState = eTutorialState.PutFuelInCPH;

@@ -89,7 +89,7 @@ public class SurvivalPowerPanel : MonoBehaviour
 
 
 
-        if (WorldScript.meGameMode == eGameMode.eClassic)
+        if (WorldScript.meGameMode == eGameMode.eCreative)
 		{
 			Debug.LogError("Survival power panel active in Creative mode!");
 		}

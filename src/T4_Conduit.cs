@@ -916,7 +916,7 @@ public class T4_Conduit : MachineEntity
 			Debug.LogError("Errror, non centre T4B had LFU!");
 		}
 
-        mrStateTimer = mrStateTimer + MachineEntity.LowFrequencyThread.mrPreviousUpdateTimeStep;
+        mrStateTimer = mrStateTimer + LowFrequencyThread.mrPreviousUpdateTimeStep;
 
         if( mState == eConduitState.eError )
         {

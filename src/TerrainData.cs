@@ -4,12 +4,6 @@ using System.IO;
 using System.Xml;
 using UnityEngine;
 
-public enum MaterialCategories
-{
-	Wiring,
-	Material,
-}
-
 public class TerrainData : MonoBehaviour
 {
     public const ushort COLORISED_WHITE = 0x0FFF;

@@ -122,11 +122,11 @@ public class TerrainGenThread
 			this.internalFrustrum = null;
 			PerlinCache perlinCache = null;
 			perlinCache = GeneratePerlinCache();
-			this.thread.Priority = ThreadPriority.Highest;
+			this.thread.Priority = System.Threading.ThreadPriority.Highest;
 			while (!this.mbQuit)
 			{
 				WatchDogTimer = 0f;
-				this.thread.Priority = ThreadPriority.BelowNormal;
+				this.thread.Priority = System.Threading.ThreadPriority.BelowNormal;
 				if (GameState.State == GameStateEnum.LoadingWorld || GameState.State == GameStateEnum.Playing)
 				{
 					if (this.internalFrustrum != null)

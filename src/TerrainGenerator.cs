@@ -350,11 +350,11 @@ public class TerrainGenerator
 				else
 				{
 					// No content: the segment is marked empty and non-solid, and its memory block
-					// is released. Biome types up to Lake in enum order count as sunlit, so
-					// reordering BiomeLayer.eType changes which empty segments are lit.
+					// is released. Layer types up to Surface in enum order count as sunlit, so
+					// reordering BiomeLayerType changes which empty segments are lit.
 					s.mbIsEmpty = true;
 					s.mbSegmentIsSolid = false;
-					if ( t.mType <= BiomeLayer.eType.Lake )
+					if ( t.mType <= BiomeLayerType.Surface )
 						s.mbSunLit = true;
 
 					s.DropMemoryBlock();

@@ -178,7 +178,7 @@ public class TorchLightEntity : MonoBehaviour
 			
 			// A random counter above 10 makes this block run only once, while different torches
 			// still vary.
-			mnUpdates = Random.Range (0, 120);
+			mnUpdates = UnityEngine.Random.Range (0, 120);
 			long lnX, lnY, lnZ;
 			WorldScript.instance.mPlayerFrustrum.GetCoordsFromUnity (this.transform.position, out lnX, out lnY, out lnZ);
 			
@@ -239,7 +239,7 @@ public class TorchLightEntity : MonoBehaviour
 		{
 			// Random intervals of 5 to 15 seconds keep torches from all changing together when the
 			// sun crosses the threshold.
-			mrDayNightCheckTime += Random.Range(5, 15);
+			mrDayNightCheckTime += UnityEngine.Random.Range(5, 15);
 			if (SurvivalWeatherManager.mrSunAngle < 0.2f)
 			{
 				mbDimForDayTime = false;

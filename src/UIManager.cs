@@ -1970,7 +1970,7 @@ public class UIManager : MonoBehaviour {
 
                     if (!station.mbHasHopper) {
                         lstrText += "\nLooking for valid attached Storage Hopper!";
-                    } else if ((station.meCarriedObject == AutoBuilder.eCarriedObject.eNotSet) && (station.mnTimeSinceBuild > 6)) {
+                    } else if ((station.meCarriedObject == AutoBuilder.eCarriedObject.eNone) && (station.mnTimeSinceBuild > 6)) {
                         // Cycles through the four "Looking for" messages by frame count. The
                         // modulo tests overlap, so the shares are not equal.
                         if (mnUpdates % 240 < 60) {
@@ -2329,10 +2329,10 @@ public class UIManager : MonoBehaviour {
                     if (controller.mOperatingState == RefineryController.OperatingState.Processing) {
                         lsText += "\nProcessing " + controller.mCurrentRecipe.CraftedName + ". " + controller.GetPercentage().ToString("P0") + " complete";
                     }
-                    if (controller.mOperatingState == RefineryController.OperatingState.WaitingForResources) {
+                    if (controller.mOperatingState == RefineryController.OperatingState.Idle) {
                         lsText += "\n" + controller.mText;
                     }
-                } else if (controller.mVatState == RefineryController.VatState.NotConnected) {
+                } else if (controller.mVatState == RefineryController.VatState.Unconnected) {
                     lsText += "\nNot connected to a reactor vat.\nMust be connected in order to operate.";
                 }
 
@@ -3034,7 +3034,7 @@ public class UIManager : MonoBehaviour {
                     if (laser.meState == LaserPowerTransmitter.eState.NothingFound) {
                         lsText = "Laser has found nothing - please re-align!";
                     }
-                    if (laser.meState == LaserPowerTransmitter.eState.Searching) {
+                    if (laser.meState == LaserPowerTransmitter.eState.SearchingForEntity) {
                         lsText = "Laser searching for Power Interface Consumer..." + laser.mnBeamStrokeLength + "/" + laser.mnBeamMax;
                     }
                 }
@@ -3776,7 +3776,7 @@ public class UIManager : MonoBehaviour {
 
                 if (machine.meState == ResearchAssembler.eState.eCrafting) {
                     text += "\nCrafting : " + machine.mrCraftingTimer.ToString("F1") + "s";
-                } else if (machine.meState == ResearchAssembler.eState.Idle) {
+                } else if (machine.meState == ResearchAssembler.eState.eLookingForResources) {
                     text += "\nLooking for Plates and PCBs...";
                 } else {
                     text += "\n" + machine.meState;

@@ -471,11 +471,11 @@ public class UniStormWeatherSystem_C : MonoBehaviour
 		Hour = currentTimeOfDay * 24;
 		timeOfDay = mrTargetSunlightIntensity * 24;
 
-		// While the intro is still before LoopStart, the sun is dark and the clock does not
+		// While the intro is still before WaitForExplosion, the sun is dark and the clock does not
 		// advance.
 		if( GameManager.instance != null
 				&& GameManager.instance.mIntroManager != null
-				&& GameManager.instance.mIntroManager.mState < IntroManager.IntroState.LoopStart )
+				&& GameManager.instance.mIntroManager.mState < IntroManager.IntroState.WaitForExplosion )
 		{
 			mSunLight.intensity = 0;
 		}

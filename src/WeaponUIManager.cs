@@ -183,7 +183,7 @@ public class WeaponUIManager : MonoBehaviour {
       Color lCol = Color.red;
       if(lWeapon.maSockets[lni].meType ==  global::ModSocket.eType.eLocked)
         lCol = Color.gray;
-      if(lWeapon.maSockets[lni].meType ==  global::ModSocket.eType.eNormal)
+      if(lWeapon.maSockets[lni].meType ==  global::ModSocket.eType.eEmpty)
         lCol = Color.white;
       WeaponPanel.transform.Search(lStrSock).GetComponent<UISprite> ().color = lCol;
     }

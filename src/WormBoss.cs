@@ -17,6 +17,7 @@ public class WormBoss : MobEntity {
 		eSurfaced,
 		eAttacking,
 		eDead,
+		Spawn,
 	};
 
 	public eBossType mBossType;
@@ -87,7 +88,7 @@ public class WormBoss : MobEntity {
 		if ( meState == eState.eHiding)
 		{
 			if ( mDistanceToPlayer < mnEruptDistance )
-				if ( WorldScript.instance.localPlayerInstance.mPlayer.meState == PlayerState.Active )
+				if ( WorldScript.instance.localPlayerInstance.mPlayer.meState == PlayState.Normal )
 					SetNewState(eState.eSurfaced);
 		}
 

@@ -240,7 +240,7 @@ public class WormBossUnity : MonoBehaviour
         }
 
 		if ( mob.meState == WormBoss.eState.eHiding && mob.mDistanceToPlayer < mob.mnEruptDistance
-			&& WorldScript.instance.localPlayerInstance.mPlayer.meState == PlayState.Alive) {
+			&& WorldScript.instance.localPlayerInstance.mPlayer.meState == PlayState.Normal) {
             mob.meState = WormBoss.eState.eSurfaced;
             mnStateTimer = 0;
         }

@@ -35,6 +35,7 @@ public enum eBlockWalkAudioType : int {
     Wood = 4,
     Metal = 5,
     Num = 6,
+    None = Dirt,
 }
 
 /// <summary>
@@ -132,6 +133,8 @@ public enum eGameMode : int {
     eCreative = 0,
     eSurvival = 1,
     eUnknown = 2,
+    // Modes that nothing sets yet.
+    eArena = 3, eFirstPerson = 4, eMiniWorld = 5, eSingleplayer = 6, eTutorial = 7,
 }
 
 public enum eGameObjectWrapperType : int {
@@ -147,4 +150,5 @@ public enum eHandbookContextType : int {
     Material = 1,
     EligibleProject = 2,
     CompletedProject = 3,
+    Chapter = Guide,
 }

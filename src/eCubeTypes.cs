@@ -308,5 +308,12 @@ public abstract class eCubeTypes
 	/// </summary>
 	public const ushort Count = 65535;
 	public const ushort MAX  = 65535;
+
+	// Other names callers use for kinds above: Null/Default (not found or not loaded), Nothing (cleared
+	// to air), MachineBlock/MachineBase (the multi-block placement block) and the fusion reactor parts.
+	public const ushort Null = NULL, Default = NULL, Nothing = Air, Leaf = Leaves, Coal = OreCoal, BuildBlock = Torch;
+	public const ushort MachineBlock = MachinePlacementBlock, MachineBase = MachinePlacementBlock, FusionReactorDummy = MachinePlacementBlock;
+	public const ushort FusionReactor = FusionPowerCore, FusionReactorPylon = FusionPowerPylon, Workshop = WorkshopBlock;
+	public const ushort StructuralTech = 108;
 	
 }

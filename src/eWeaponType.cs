@@ -13,4 +13,5 @@ public enum eWeaponType
 	eHandheldScanner,
 	eRayGun,
   eTutorialNone,
+	eBlockEditor,
 }
