@@ -244,6 +244,15 @@ public class DiskSerialiser
 			entity = segment.FetchEntity(type, x, y, z);
 			isNew = entity == null;
 		}
+		if (entity == null && type == eSegmentEntity.Workshop && length >= 5)
+		{
+			// A workshop's extent is fixed when it is made; its data starts with size and facing.
+			long start = reader.BaseStream.Position;
+			int dimension = reader.ReadInt32();
+			byte direction = reader.ReadByte();
+			reader.BaseStream.Seek(start, SeekOrigin.Begin);
+			entity = new Workshop(segment, x, y, z, dimension, direction);
+		}
 		if (entity == null)
 			entity = EntityManager.instance.CreateStoredEntity(segment, type, x, y, z, network);
 		if (entity == null)

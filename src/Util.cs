@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-public abstract class Util
+public static class Util
 {
     public static string InvalidCharsPattern;
     /// <summary>
@@ -37,7 +37,7 @@ public abstract class Util
     /// An unknown sprite name falls back to the "NoIcon" sprite, so the widget never shows a
     /// missing atlas entry.
     /// </summary>
-    public static void SetNGUIIcon(UISprite sprite, string spriteName)
+    public static void SetNGUIIcon(this UISprite sprite, string spriteName)
     {
         sprite.spriteName = spriteName;
         if (sprite.GetAtlasSprite() == null)

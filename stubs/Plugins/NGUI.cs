@@ -286,7 +286,7 @@ public class UISlider : MonoBehaviour
 			float before = sliderValue;
 			mValue = Mathf.Clamp01(value);
 			if (before != sliderValue && eventReceiver != null && !string.IsNullOrEmpty(functionName))
-				eventReceiver.SendMessage(functionName, sliderValue);
+				eventReceiver.SendMessage(functionName, sliderValue, SendMessageOptions.DontRequireReceiver);
 		}
 	}
 }
@@ -304,7 +304,7 @@ public class UIDraggablePanel : MonoBehaviour
 	Vector3 mStartPos;
 	Vector4 mStartClip;
 
-	void Awake()
+	void Start()
 	{
 		mStartPos = transform.localPosition;
 		UIPanel p = GetComponent<UIPanel>();
