@@ -26,8 +26,7 @@ public class AutoUpgrader : MachineEntity, PowerConsumerInterface
 		: base(eSegmentEntity.AutoUpgrader, SpawnableObjectEnum.Num, x, y, z, cube, flags, lValue, Vector3.zero, segment)
 	{
 		mbNeedsLowFrequencyUpdate = true;
-		mForwards = SegmentCustomRenderer.GetRotationQuaternion(flags) * Vector3.forward;
-		mForwards.Normalize();
+		mForwards = ConveyorEntity.RoundToAxis(SegmentCustomRenderer.GetRotationQuaternion(flags) * Vector3.forward);
 	}
 
 	public override void SpawnGameObject()
@@ -37,8 +36,7 @@ public class AutoUpgrader : MachineEntity, PowerConsumerInterface
 	public override void OnUpdateRotation(byte newFlags)
 	{
 		base.OnUpdateRotation(newFlags);
-		mForwards = SegmentCustomRenderer.GetRotationQuaternion(newFlags) * Vector3.forward;
-		mForwards.Normalize();
+		mForwards = ConveyorEntity.RoundToAxis(SegmentCustomRenderer.GetRotationQuaternion(newFlags) * Vector3.forward);
 		Reset();
 	}
 

@@ -79,10 +79,16 @@ public class ConveyorEntity : MachineEntity
 	void SetDirections(byte flags)
 	{
 		Quaternion rotation = SegmentCustomRenderer.GetRotationQuaternion(flags);
-		mForwards = rotation * Vector3.forward;
-		mForwards.Normalize();
-		mUp = rotation * Vector3.up;
-		mUp.Normalize();
+		mForwards = RoundToAxis(rotation * Vector3.forward);
+		mUp = RoundToAxis(rotation * Vector3.up);
+	}
+
+	/// <summary>
+	/// Rotations leave small float errors; neighbours are found by whole-cube offsets.
+	/// </summary>
+	public static Vector3 RoundToAxis(Vector3 direction)
+	{
+		return new Vector3(Mathf.Round(direction.x), Mathf.Round(direction.y), Mathf.Round(direction.z));
 	}
 
 	/// <summary>
@@ -315,11 +321,14 @@ public class ConveyorEntity : MachineEntity
 			if (hopper != null && hopper.mPermissions != StorageHopper.ePermissions.Locked && hopper.mPermissions != StorageHopper.ePermissions.RemoveOnly)
 				delivered = hopper.AddItem(GetCargoAsItem());
 		}
-		else if (cube == eCubeTypes.OreSmelter && mCarriedCube != 0)
+		else if (cube == eCubeTypes.OreSmelter)
 		{
 			OreSmelter smelter = segment.FetchEntity(eSegmentEntity.OreSmelter, x, y, z) as OreSmelter;
-			if (smelter != null)
+			ItemCubeStack stack = mCarriedItem as ItemCubeStack;
+			if (smelter != null && mCarriedCube != 0)
 				delivered = smelter.AcceptOre(mCarriedCube, 1);
+			else if (smelter != null && stack != null)
+				delivered = smelter.AcceptOre(stack.mCubeType, stack.mnAmount);
 		}
 
 		if (delivered)

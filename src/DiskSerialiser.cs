@@ -6,9 +6,10 @@ using UnityEngine;
 /// Writes a segment to a stream and reads it back, for the segment files on disk and for the
 /// segment content the server sends to clients. Layout, in order:
 /// format version, segment version, base x/y/z, the segment's state flags, then (unless empty) the
-/// 4096 cubes as type, flags, value and three light levels; then the entity records and the mobs.
-/// An entity record is its type, (network only) its id, its position, its data version and the
-/// byte length of its data, then the data, so a record a reader cannot use is skipped whole.
+/// 4096 cubes as type, flags, value and three light levels; then the entity records, the mobs
+/// and (on disk only) the dropped items. An entity record is its type, (network only) its id, its
+/// position, its data version and the byte length of its data, then the data, so a record a reader
+/// cannot use is skipped whole.
 /// Disk files hold only entities and mobs that want saving; network content holds all of them.
 /// </summary>
 public class DiskSerialiser
@@ -112,7 +113,44 @@ public class DiskSerialiser
 		foreach (MobEntity mob in mobs)
 			MobFile.SerialiseMob(mob, writer, network);
 
+		// Dropped items are kept on disk only; clients are sent them by the item messages.
+		List<DroppedItemData> items = new List<DroppedItemData>();
+		List<DroppedItemData> itemList = segment.mDroppedItems;
+		if (!network && itemList != null)
+		{
+			int count = itemList.Count;
+			for (int i = 0; i < count && i < itemList.Count; i++)
+			{
+				DroppedItemData item = itemList[i];
+				if (item != null && item.mItem != null)
+					items.Add(item);
+			}
+		}
+		writer.Write(items.Count);
+		foreach (DroppedItemData item in items)
+		{
+			ItemFile.SerialiseItem(item.mItem, writer);
+			writer.Write(item.mWorldX);
+			writer.Write(item.mWorldY);
+			writer.Write(item.mWorldZ);
+			WriteVector(writer, item.mBlockInternalOffset);
+			WriteVector(writer, item.mVelocity);
+			writer.Write(item.mrLifeRemaining);
+		}
+
 		return true;
+	}
+
+	static void WriteVector(BinaryWriter writer, Vector3 v)
+	{
+		writer.Write(v.x);
+		writer.Write(v.y);
+		writer.Write(v.z);
+	}
+
+	static Vector3 ReadVector(BinaryReader reader)
+	{
+		return new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
 	}
 
 	// Patches the length placeholder at lengthPosition with the bytes written after it.
@@ -230,6 +268,23 @@ public class DiskSerialiser
 			mob.mSegment = segment;
 			segment.AddMob(mob, false);
 			MobManager.instance.AddMob(mob);
+		}
+
+		int itemCount = reader.ReadInt32();
+		for (int i = 0; i < itemCount; i++)
+		{
+			ItemBase item = ItemFile.DeserialiseItem(reader);
+			long ix = reader.ReadInt64();
+			long iy = reader.ReadInt64();
+			long iz = reader.ReadInt64();
+			Vector3 offset = ReadVector(reader);
+			Vector3 velocity = ReadVector(reader);
+			float life = reader.ReadSingle();
+			if (item == null || !makeEntities)
+				continue;
+			DroppedItemData dropped = ItemManager.instance.DropItemServer(item, segment, ix, iy, iz, offset, velocity, -1);
+			if (dropped != null)
+				dropped.mrLifeRemaining = life;
 		}
 
 		return true;

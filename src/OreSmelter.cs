@@ -312,6 +312,8 @@ public class OreSmelter : MachineEntity, PowerConsumerInterface
 		{
 			if (mnOreCount == 0)
 				meState = eState.eWaitingOnMatTrigger;
+			else if (mnOreCount < mnOrePerBar && !outputFull && meState == eState.eObtainingMats)
+				meState = eState.eObtainingMats;
 			else if (mnOreCount < mnOrePerBar || outputFull)
 				meState = eState.Idle;
 			else if (meState != eState.eHeating)

@@ -577,7 +577,7 @@ public class PlayerBuilder
 		return false;
 	}
 
-	public void SetBuildBlock( ushort lType, ushort lValue, int lItemType )
+	public void SetBuildBlock( ushort lType, ushort lValue, int lItemType = -1 )
 	{
 		if (mPlayer == null)
 		{

@@ -1296,7 +1296,7 @@ public class SurvivalHotBarManager : MonoBehaviour
 
             if (lEntry.cubeType != BlockType.BlockTypeNull)
             {
-                WorldScript.instance.localPlayerInstance.mBuilder.SetBuildBlock(lEntry.cubeType, lEntry.cubeValue, -1);
+                WorldScript.instance.localPlayerInstance.mBuilder.SetBuildBlock(lEntry.cubeType, lEntry.cubeValue);
                 lBlockName = WorldScript.mLocalPlayer.GetCubeName(lEntry.cubeType, lEntry.cubeValue);
             }
             else if(lEntry.itemType >= 0)

@@ -254,7 +254,7 @@ public class WaypointManager
 			{
 				if(checking.mWrapper == null)
 				{
-					checking.mWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.StaticModel,SpawnableObjectEnum.WaypointObject,checking.x,checking.y,checking.z,65,optionalData: checking);
+					checking.mWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.StaticModel,SpawnableObjectEnum.WaypointObject,checking.x,checking.y,checking.z,65,checking);
 				}
 			}
 			else 
@@ -283,7 +283,7 @@ public class WaypointManager
 			
 		}
 		if (mLocationMarkerWrapper == null) {
-			mLocationMarkerWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.StaticModel,SpawnableObjectEnum.WaypointObject,mLocationMarkerWaypoint.x,mLocationMarkerWaypoint.y,mLocationMarkerWaypoint.z,65,optionalData: mLocationMarkerWaypoint);
+			mLocationMarkerWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.StaticModel,SpawnableObjectEnum.WaypointObject,mLocationMarkerWaypoint.x,mLocationMarkerWaypoint.y,mLocationMarkerWaypoint.z,65,mLocationMarkerWaypoint);
 		}
 		
 		if(mLocationMarkerLabel == null)

@@ -739,7 +739,7 @@ public class WorldFrustrum : FrustrumBase
 
     }
 
-    public bool Build(long x, long y, long z, ushort leType, ushort leValue)
+    public bool Build(long x, long y, long z, ushort leType, ushort leValue = 0)
     {
         Segment segment = GetSegment(x, y, z);
         // Orders for segments that are not ready are dropped rather than queued for later.

@@ -311,6 +311,7 @@ public abstract class eCubeTypes
 
 	// Other names callers use for kinds above: Null/Default (not found or not loaded), Nothing (cleared
 	// to air), MachineBlock/MachineBase (the multi-block placement block) and the fusion reactor parts.
+	// StructuralTech is its own kind, the walls and floor of a workshop, in the free run 108 to 123.
 	public const ushort Null = NULL, Default = NULL, Nothing = Air, Leaf = Leaves, Coal = OreCoal, BuildBlock = Torch;
 	public const ushort MachineBlock = MachinePlacementBlock, MachineBase = MachinePlacementBlock, FusionReactorDummy = MachinePlacementBlock;
 	public const ushort FusionReactor = FusionPowerCore, FusionReactorPylon = FusionPowerPylon, Workshop = WorkshopBlock;
