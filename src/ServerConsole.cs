@@ -211,6 +211,7 @@ public class ServerConsole : MonoBehaviour
                     
                 }
             }
+            return true;
 
         }
 		else if (pCommand == "inventory")
@@ -282,6 +283,7 @@ public class ServerConsole : MonoBehaviour
                 MobManager.UpdateDivRate = lnDivRate;
                 SendGlobalMessage("Rate set to " + (1.0f / lnDivRate).ToString("P0") + "/sec");
             }
+            return true;
         }
 
 		else if (pCommand == "rate")
