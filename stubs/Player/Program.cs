@@ -8,6 +8,8 @@ static class Program
 	{
 		// The scripts' assembly is referenced so that it lies beside this program and its types resolve.
 		System.GC.KeepAlive(typeof(BootStrap));
-		return PlayerLoop.Run("Boot");
+		// Worker threads of the scripts may still be running: the player ends the process, as the engine does.
+		System.Environment.Exit(PlayerLoop.Run("Boot"));
+		return 0;
 	}
 }

@@ -105,7 +105,7 @@ namespace UnityEngine
 		public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
 
 		public Vector3 forward { get { return rotation * new Vector3(0f, 0f, 1f); } set { rotation = Quaternion.LookRotation(value); } }
-		public Vector3 up { get { return rotation * new Vector3(0f, 1f, 0f); } }
+		public Vector3 up { get { return rotation * new Vector3(0f, 1f, 0f); } set { rotation = FromTo(new Vector3(0f, 1f, 0f), value); } }
 		public Vector3 right { get { return rotation * new Vector3(1f, 0f, 0f); } }
 
 		// ---- Movement
@@ -145,6 +145,23 @@ namespace UnityEngine
 
 		// ---- Math helpers (unit quaternions; scale applied per axis)
 		static Quaternion Inverse(Quaternion q) { return new Quaternion(-q.x, -q.y, -q.z, q.w); }
+		// The shortest rotation taking direction a onto direction b.
+		static Quaternion FromTo(Vector3 a, Vector3 b)
+		{
+			a = a.normalized; b = b.normalized;
+			float d = Vector3.Dot(a, b);
+			if (d < -0.999999f)
+			{
+				Vector3 lAxis = Vector3.Cross(new Vector3(1f, 0f, 0f), a);
+				if (lAxis.sqrMagnitude < 1e-6f) lAxis = Vector3.Cross(new Vector3(0f, 1f, 0f), a);
+				lAxis = lAxis.normalized;
+				return new Quaternion(lAxis.x, lAxis.y, lAxis.z, 0f);
+			}
+			Vector3 c = Vector3.Cross(a, b);
+			float n = Mathf.Sqrt(c.sqrMagnitude + (1f + d) * (1f + d));
+			return new Quaternion(c.x / n, c.y / n, c.z / n, (1f + d) / n);
+		}
+
 		static Vector3 Scale(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
 		static float Div(float a, float b) { return b == 0f ? 0f : a / b; }
 		static Vector3 Div(Vector3 a, Vector3 b) { return new Vector3(Div(a.x, b.x), Div(a.y, b.y), Div(a.z, b.z)); }
