@@ -38,3 +38,40 @@ static class Game
 		return true;
 	}
 }
+
+// The program itself, started as its users start it (mono Player.exe ...), in this folder, with its own data folder.
+class PlayerProcess : IDisposable
+{
+	public readonly System.Diagnostics.Process mProcess;
+	readonly System.Text.StringBuilder mOutput = new System.Text.StringBuilder();
+
+	public PlayerProcess(string dataFolder, params string[] args)
+	{
+		System.Diagnostics.ProcessStartInfo lInfo = new System.Diagnostics.ProcessStartInfo("mono", "bin/Player.exe " + string.Join(" ", args));
+		lInfo.UseShellExecute = false;
+		lInfo.RedirectStandardInput = lInfo.RedirectStandardOutput = true;
+		lInfo.EnvironmentVariables["UNITY_PERSISTENT_DATA_PATH"] = Path.Combine(dataFolder, "persistent");
+		lInfo.EnvironmentVariables["UNITY_DATA_PATH"] = Path.Combine(dataFolder, "data");
+		mProcess = System.Diagnostics.Process.Start(lInfo);
+		mProcess.OutputDataReceived += (s, e) => { if (e.Data != null) lock (mOutput) mOutput.AppendLine(e.Data); };
+		mProcess.BeginOutputReadLine();
+	}
+
+	public string Output { get { lock (mOutput) return mOutput.ToString(); } }
+
+	public void Type(string line) { mProcess.StandardInput.WriteLine(line); mProcess.StandardInput.Flush(); }
+
+	// Waits until the output holds the text (after the given start index); true when it came.
+	public bool WaitFor(string text, int seconds = 60, int from = 0)
+	{
+		DateTime lEnd = DateTime.UtcNow.AddSeconds(seconds);
+		while (Output.IndexOf(text, from, StringComparison.Ordinal) < 0)
+		{
+			if (DateTime.UtcNow > lEnd || mProcess.HasExited) return Output.IndexOf(text, from, StringComparison.Ordinal) >= 0;
+			Thread.Sleep(50);
+		}
+		return true;
+	}
+
+	public void Dispose() { if (!mProcess.HasExited) mProcess.Kill(); mProcess.Dispose(); }
+}
