@@ -21,7 +21,7 @@ public class  Irc : IDisposable
 	
 	[HideInInspector]
 	public string user = "UnityIrcChat", user2 = "localhost", about = "about";
-	public string host = "irc.freenode.net";
+	public string host = "127.0.0.1";
 	public int port = 6667;
 	public string SOCKS5Server = "127.0.0.1";
 	public int SOCKS5Port = 1080;
@@ -127,7 +127,6 @@ public class  Irc : IDisposable
 			
 			
 			
-			Write ("PASS oauth:YOUR_OAUTH_TOKEN");//twitchtv spesific
 			Write (string.Format ("NICK {0}", ircNick));
 			Write ("USER " + user + " " + user2 + " server :" + about);
 			
@@ -221,9 +220,9 @@ public class  Irc : IDisposable
 	{
 		Debug.Log ("OM:"+m);
 		
-		// Only the first two pieces are forwarded: "bob: a:b" gives "bob" and " a"; text without a
-		// colon is only logged.
-		string[] ss = m.Split(':');
+		// Split at the first colon only: "bob: a:b" gives "bob" and " a:b"; text without a colon is
+		// only logged.
+		string[] ss = m.Split(new char[] {':'}, 2);
 		if(ss.Length>=2)
 		{
 			Debug.Log (ss[0]+ " said " + ss[1]);
@@ -259,7 +258,8 @@ public class  Irc : IDisposable
 			 _Socket = new TcpClient(host, port).Client;
 		}
 		_NetworkStream = new NetworkStream(_Socket);
-		sw = new StreamWriter(_NetworkStream,System.Text.Encoding.Default);
+		// IRC lines end in CR LF, and a byte order mark would spoil the first command.
+		sw = new StreamWriter(_NetworkStream,new UTF8Encoding(false)) { NewLine = "\r\n" };
 		sr = new StreamReader(_NetworkStream,System.Text.Encoding.Default);
 		// Without AutoFlush, NICK and USER would stay buffered and registration would stall.
 		sw.AutoFlush = true;

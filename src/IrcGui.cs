@@ -45,10 +45,15 @@ public class IrcGui : IrcGuiBase, iIrc
 
 	public void OnPm(string user, string message)
 	{
-		GameObject lWindow = new GameObject(user);
-		PmWnd lPm = lWindow.AddComponent<PmWnd>();
-		lPm.ircProtocol = ircProtocol;
-		lPm.nick = user;
+		// One window per user: a later message goes to the window still open for that user.
+		GameObject lWindow = GameObject.Find(user);
+		PmWnd lPm = lWindow == null ? null : lWindow.GetComponent<PmWnd>();
+		if (lPm == null)
+		{
+			lPm = new GameObject(user).AddComponent<PmWnd>();
+			lPm.ircProtocol = ircProtocol;
+			lPm.nick = user;
+		}
 		lPm.Msgs += message + "\n";
 	}
 

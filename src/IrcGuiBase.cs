@@ -64,7 +64,6 @@ public class PmWnd: IrcGuiBase
 		// same id.
 		id = UnityEngine.Random.Range(0,9999);
 		wndRect = new Rect(UnityEngine.Random.Range(0,Screen.width/2),UnityEngine.Random.Range(0,Screen.height/2), wndRect.width, wndRect.height);
-		Destroy(gameObject);
 	}
 	bool onfront = false;
 	public void OnGUI()

@@ -306,7 +306,7 @@ public class OreSmelter : MachineEntity, PowerConsumerInterface
 		eState oldState = meState;
 		// Bars of another ore still waiting in the output block it as much as a full output does.
 		int outputCount = ItemManager.GetCurrentStackSize(mOutputHopper);
-		bool outputFull = outputCount > 0 && (outputCount >= MAX_OUTPUT || mOutputHopper.mnItemID != GetBarIDFromOreType(mOreType));
+		bool outputFull = outputCount > 0 && (outputCount >= MAX_OUTPUT || (mOreType != 0 && mOutputHopper.mnItemID != GetBarIDFromOreType(mOreType)));
 
 		if (meState != eState.eSmelting)
 		{

@@ -1,0 +1,96 @@
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+// The game's front end without -batchmode: the menu's clickable objects and the world select panel's
+// buttons get the messages NGUI sends them on a click (OnClick, OnPress), nothing else.
+public class FrontEndTests
+{
+	// Boot runs, the saved worlds are replaced by the given ones before the menu reads them, and the
+	// menu's "World" object is clicked: the world select panel shows the first slot.
+	static void StartMenu(params string[] savedWorlds)
+	{
+		MainMenuCamScript.mnCurrentlySelectedWorld = 0;
+		WorldLoadState.State = WorldLoadStateEnum.Menu;
+		PersistentSettings.mbHeadlessServer = false;
+		Game.Start("Boot");
+		foreach (string lDir in Directory.GetDirectories(DiskWorld.GetWorldsDir())) Directory.Delete(lDir, true);
+		PersistentSettings.PersistentInit(); // once per process, as the menu does it; worlds are made with its rules
+		foreach (string lName in savedWorlds) DiskWorld.CreateWorldData(lName, eGameMode.eSurvival);
+		Assert.True(Game.RunUntil(() => GameObject.Find("World") != null, 10));
+		PlayerLoop.Step();
+		GameObject.Find("World").SendMessage("OnClick");
+		PlayerLoop.Step();
+		PlayerLoop.Step();
+	}
+
+	static void Press(string button)
+	{
+		GameObject.Find(button).SendMessage("OnPress", false);
+		PlayerLoop.Step();
+	}
+
+	static string ShownName()
+	{
+		return GameObject.Find("WorldSelectPanel/World_Name_Label").GetComponent<UILabel>().text;
+	}
+
+	static void AssertLoads(string world)
+	{
+		Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 60));
+		Assert.Equal(world, WorldScript.instance.mWorldData.mPath);
+		Assert.NotNull(UIManager.instance);
+		Assert.Equal("Not Attached to Steam", PersistentSettings.UserName);
+	}
+
+	[Fact]
+	public void WithNoWorldYetCreateMakesANewWorldAndLoadsIt()
+	{
+		StartMenu();
+		Assert.Equal("World", ShownName());
+		Assert.Null(GameObject.Find("Enter_World_Button"));
+		Press("Create_World_Button");
+		AssertLoads("World");
+		Assert.True(File.Exists(Path.Combine(DiskWorld.GetWorldsDir(), "World/" + DiskArchiver.WORLD_SETTINGS_FILE)));
+	}
+
+	[Fact]
+	public void TheSecondSavedWorldSelectedIsTheOneLoaded()
+	{
+		StartMenu("Alpha", "Beta");
+		Assert.Equal(WorldSelectConsole.maWorldData[0].mPath, ShownName());
+		Assert.Null(GameObject.Find("Create_World_Button"));
+		Press("World_Name_Right_Arrow");
+		string lSecond = WorldSelectConsole.maWorldData[1].mPath;
+		Assert.Equal(lSecond, ShownName());
+		// The slot after the saved worlds offers a new world under the first unused suggested name.
+		Press("World_Name_Right_Arrow");
+		Assert.Equal("World", ShownName());
+		Assert.NotNull(GameObject.Find("Create_World_Button"));
+		Press("World_Name_Left_Arrow");
+		Press("Enter_World_Button");
+		AssertLoads(lSecond);
+		Assert.Equal(2, Directory.GetDirectories(DiskWorld.GetWorldsDir()).Length);
+	}
+
+	[Fact]
+	public void DeletingASavedWorldAsksFirstAndFreesItsSlot()
+	{
+		StartMenu("Alpha");
+		string lFolder = Path.Combine(DiskWorld.GetWorldsDir(), "Alpha");
+		Press("Reset_World_On_Button");
+		Assert.True(MainMenuCamScript.mbModularWindow);
+		Assert.Equal("Delete World", GameObject.Find("Confirmation_Title_Label").GetComponent<UILabel>().text);
+		Press("Confirmation_Right_Button");
+		Assert.True(Directory.Exists(lFolder));
+		Assert.Equal("Alpha", ShownName());
+		Press("Reset_World_On_Button");
+		Press("Confirmation_Left_Button");
+		Assert.False(Directory.Exists(lFolder));
+		Assert.False(MainMenuCamScript.mbModularWindow);
+		Assert.Equal("World", ShownName());
+		Assert.Equal("No World", GameObject.Find("World Console 1/Table Name").GetComponent<TextMesh>().text);
+		Press("Create_World_Button");
+		AssertLoads("World");
+	}
+}
