@@ -29,7 +29,7 @@ public abstract class MultiplayerConsoleCommands
 		for (var i = 0; i < NetworkManager.instance.mServerThread.connections.Count; i++)
 		{
 			var c = NetworkManager.instance.mServerThread.connections[i];
-			if (c.mPlayer != null && c.mPlayer.mUserName != null && c.mPlayer.mUserName.Equals(args[(0)], StringComparison.OrdinalIgnoreCase))
+			if (c.mPlayer != null && c.mPlayer.mUserName != null && c.mPlayer.mUserName.Equals(string.Join(" ", args), StringComparison.OrdinalIgnoreCase))
 			{
 				target = c;
 				break;
@@ -59,7 +59,7 @@ public abstract class MultiplayerConsoleCommands
 		for (var i = 0; i < NetworkManager.instance.mServerThread.connections.Count; i++)
 		{
 			var c = NetworkManager.instance.mServerThread.connections[i];
-			if (c.mPlayer != null && c.mPlayer.mUserName != null && c.mPlayer.mUserName.Equals(args[(0)], StringComparison.OrdinalIgnoreCase))
+			if (c.mPlayer != null && c.mPlayer.mUserName != null && c.mPlayer.mUserName.Equals(string.Join(" ", args), StringComparison.OrdinalIgnoreCase))
 			{
 				target = c;
 				break;
@@ -85,12 +85,12 @@ public abstract class MultiplayerConsoleCommands
 		args = ConsoleHelper.Filter(args);
 		if (args.Length == 0)
 		{
-			Console.LogTargetFunction("usage: ban <playername>", ConsoleMessageType.Log);
+			Console.LogTargetFunction("usage: unban <playername>", ConsoleMessageType.Log);
 			return;
 		}
 		// The raw name argument is passed straight to the ban list manager, with no lookup among
 		// the current connections.
-		NetworkManager.instance.mBanListManager.UnbanPlayer(args[(0)]);
+		NetworkManager.instance.mBanListManager.UnbanPlayer(string.Join(" ", args));
 	}
 
 	public static void WhitelistPlayer(string parameters)

@@ -7,9 +7,9 @@ public enum eBuildOrderCommand
 	AddCube = 0,
 	RemoveCube = 1,
 	AddSource = 2,
-	CreateFacetSingle = 3,
+	RemoveSource = 3,
 	AddClusterCube = 4,
-	RemoveSource = 5,
+	CreateFacetSingle = 5,
 	RotateCubeData = 6,
 	CreateEntity = 7,
 }

@@ -21,13 +21,13 @@ public class FrontEndTests
 		PlayerLoop.Step();
 		GameObject.Find("World").SendMessage("OnClick");
 		PlayerLoop.Step();
-		PlayerLoop.Step();
 	}
 
+	// A frame passes (a shown panel's buttons start), then the button is released.
 	static void Press(string button)
 	{
-		GameObject.Find(button).SendMessage("OnPress", false);
 		PlayerLoop.Step();
+		GameObject.Find(button).SendMessage("OnPress", false);
 	}
 
 	static string ShownName()
@@ -35,12 +35,13 @@ public class FrontEndTests
 		return GameObject.Find("WorldSelectPanel/World_Name_Label").GetComponent<UILabel>().text;
 	}
 
-	static void AssertLoads(string world)
+	// The world handed to the World level, whose load is under way. The game data is read once per
+	// process (a world is left by quitting), so one test here loads a world to the end.
+	static void AssertChosen(string world)
 	{
-		Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 60));
-		Assert.Equal(world, WorldScript.instance.mWorldData.mPath);
-		Assert.NotNull(UIManager.instance);
-		Assert.Equal("Not Attached to Steam", PersistentSettings.UserName);
+		Assert.Equal(world, PersistentSettings.SelectedWorld.mPath);
+		Assert.True(Directory.Exists(Path.Combine(DiskWorld.GetWorldsDir(), world)));
+		Assert.False(PersistentSettings.mAsyncOperation.isDone);
 	}
 
 	[Fact]
@@ -50,12 +51,16 @@ public class FrontEndTests
 		Assert.Equal("World", ShownName());
 		Assert.Null(GameObject.Find("Enter_World_Button"));
 		Press("Create_World_Button");
-		AssertLoads("World");
-		Assert.True(File.Exists(Path.Combine(DiskWorld.GetWorldsDir(), "World/" + DiskArchiver.WORLD_SETTINGS_FILE)));
+		AssertChosen("World");
+		Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 60));
+		Assert.Equal("World", WorldScript.instance.mWorldData.mPath);
+		Assert.NotNull(UIManager.instance);
+		Assert.NotNull(WorldScript.mLocalPlayer);
+		Assert.Equal("Not Attached to Steam", PersistentSettings.UserName);
 	}
 
 	[Fact]
-	public void TheSecondSavedWorldSelectedIsTheOneLoaded()
+	public void TheSecondSavedWorldSelectedIsTheOneHandedToTheWorldLevel()
 	{
 		StartMenu("Alpha", "Beta");
 		Assert.Equal(WorldSelectConsole.maWorldData[0].mPath, ShownName());
@@ -69,7 +74,7 @@ public class FrontEndTests
 		Assert.NotNull(GameObject.Find("Create_World_Button"));
 		Press("World_Name_Left_Arrow");
 		Press("Enter_World_Button");
-		AssertLoads(lSecond);
+		AssertChosen(lSecond);
 		Assert.Equal(2, Directory.GetDirectories(DiskWorld.GetWorldsDir()).Length);
 	}
 
@@ -91,6 +96,6 @@ public class FrontEndTests
 		Assert.Equal("World", ShownName());
 		Assert.Equal("No World", GameObject.Find("World Console 1/Table Name").GetComponent<TextMesh>().text);
 		Press("Create_World_Button");
-		AssertLoads("World");
+		AssertChosen("World");
 	}
 }

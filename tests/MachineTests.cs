@@ -15,9 +15,14 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 			if (Directory.Exists(Path.Combine(lPersistent, "Worlds"))) Directory.Delete(Path.Combine(lPersistent, "Worlds"), true);
 			Directory.CreateDirectory(lPersistent);
 			File.WriteAllText(Path.Combine(lPersistent, "settings.ini"), "[multiplayer]\nPort=27104\n");
+			// PersistentSettings.Awake does both on seeing -batchmode on the command line.
 			PersistentSettings.mbHeadlessServer = true;
 			Game.Start("Boot");
-			Assert.True(Game.RunUntil(() => NetworkManager.instance != null && NetworkManager.instance.mServerThread != null, 90));
+			Assert.True(Game.RunUntil(() => PersistentSettings.instance != null, 10));
+			if (ServerConsole.instance == null) PersistentSettings.instance.gameObject.AddComponent<ServerConsole>();
+			// Hosting starts once the world has loaded; the server's own player spawns and its frustrum settles after it.
+			Assert.True(Game.RunUntil(() => NetworkManager.instance != null && NetworkManager.instance.mServerThread != null && GameState.PlayerSpawned, 90));
+			Game.RunUntil(() => false, 3);
 		}
 
 		public void Dispose()
@@ -34,6 +39,7 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 
 	static void Build(long x, long y, long z, ushort cube, byte flags = 0)
 	{
+		Assert.True(Game.RunUntil(() => WorldScript.instance.GetSegment(x, y, z) != null && WorldScript.instance.GetSegment(x, y, z).mbInitialGenerationComplete, 30));
 		Assert.True(WorldScript.instance.BuildOrientationFromEntity(WorldScript.instance.GetSegment(x, y, z), x, y, z, cube, 0, flags));
 	}
 

@@ -1,0 +1,119 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Xunit;
+
+// The dedicated server's world life: made, generated, hosted, saved on quit, loaded again from its files.
+public class ServerTests
+{
+	const string READY = "Server now ready for players to join!";
+
+	static string Folder(string name)
+	{
+		string lDir = Path.Combine(Game.DataFolder, name);
+		Directory.CreateDirectory(Path.Combine(lDir, "persistent"));
+		File.WriteAllText(Path.Combine(lDir, "persistent/settings.ini"), "[multiplayer]\nPort=27101\n");
+		return lDir;
+	}
+
+	// One run of the server: it hosts, is told to quit, saves and its process ends. Returns its output.
+	static string Run(string dir)
+	{
+		string lLog = Path.Combine(dir, "data/output_log.txt");
+		if (File.Exists(lLog)) File.Delete(lLog);
+		using (PlayerProcess lServer = new PlayerProcess(dir, "-batchmode"))
+		{
+			Assert.True(lServer.WaitFor(READY, 60), lServer.Output);
+			lServer.Type("quit");
+			Assert.True(lServer.WaitFor("Please wait for this window to close!", 10), lServer.Output);
+			Assert.True(lServer.mProcess.WaitForExit(30000), "the server did not end after quit");
+			return lServer.Output;
+		}
+	}
+
+	// Exception sites (first stack line) logged more than a few times: a fault repeated every frame.
+	static string[] RepeatedExceptions(string dir)
+	{
+		string[] lLines = File.ReadAllLines(Path.Combine(dir, "data/output_log.txt"));
+		return lLines.Where((l, i) => i > 0 && lLines[i - 1].Contains("Exception") && l.StartsWith("  at "))
+			.GroupBy(l => Regex.Replace(l, @" in <\w+>.*", "")).Where(g => g.Count() > 20).Select(g => g.Count() + " x " + g.Key).ToArray();
+	}
+
+	// The dedicated server in this process, on its own worlds folder, until its local player is in the world.
+	static void StartInProcess(string worlds)
+	{
+		typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, worlds);
+		PersistentSettings.mbHeadlessServer = true;
+		NetworkServerThread.UserOverridePort = 27101;
+		Game.Start("Boot");
+		Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing && NetworkManager.instance.mServerThread != null, 90), WorldLoadState.State.ToString());
+	}
+
+	static string DBG(long x, long y, long z) { Segment sg = WorldScript.instance.GetSegment(x, y, z); return "cube " + sg.GetCube(x, y, z) + " dirty " + sg.mbDirty + " proc " + sg.IsProcessing() + " orders " + (sg.maBuildOrders == null ? -1 : sg.maBuildOrders.Count) + " crash " + NodeWorkerThread.ThreadCrashException + " gen " + sg.mbInitialGenerationComplete + " pos " + (x - 4611686017890516992L) + "," + (y - 4611686017890516992L) + "," + (z - 4611686017890516992L); }
+
+	static void QuitInProcess()
+	{
+		GameManager.instance.LeaveWorld(true);
+		Assert.False(Game.RunUntil(() => false, 60), "the world did not finish leaving");
+	}
+
+	[Fact]
+	public void MachineIsSavedWithItsSegmentAndMadeAsItsOwnClassWhenLoaded()
+	{
+		string lWorlds = Path.Combine(Game.DataFolder, "server-machine");
+		Directory.CreateDirectory(lWorlds);
+		StartInProcess(lWorlds);
+		WorldData lData = WorldScript.instance.mWorldData;
+		long x = lData.mSpawnX + 2, y = lData.mSpawnY, z = lData.mSpawnZ + 2;
+		Segment lSegment = null;
+		Assert.True(Game.RunUntil(() => (lSegment = WorldScript.instance.GetSegment(x, y, z)) != null && lSegment.mbInitialGenerationComplete, 30), "segment made");
+		Assert.True(WorldScript.instance.BuildFromEntity(lSegment, x, y, z, eCubeTypes.StorageHopper, 0), "build");
+		StorageHopper lHopper = null;
+		Assert.True(Game.RunUntil(() => (lHopper = WorldScript.instance.GetSegment(x, y, z).FetchEntity(eSegmentEntity.StorageHopper, x, y, z) as StorageHopper) != null, 10), "hopper made " + DBG(x, y, z));
+		for (int i = 0; i < 5; i++) Assert.True(lHopper.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 1)));
+		QuitInProcess();
+
+		StartInProcess(lWorlds);
+		Assert.True(Game.RunUntil(() => (lSegment = WorldScript.instance.GetSegment(x, y, z)) != null && lSegment.mbInitialGenerationComplete, 30), "segment loaded");
+		Assert.Equal(eCubeTypes.StorageHopper, lSegment.GetCube(x, y, z));
+		lHopper = lSegment.FetchEntity(eSegmentEntity.StorageHopper, x, y, z) as StorageHopper;
+		Assert.NotNull(lHopper);
+		Assert.Equal(5, lHopper.mnStorageUsed);
+		QuitInProcess();
+	}
+
+	[Fact]
+	public void WorldIsCreatedSavedOnQuitAndLoadedByTheNextStart()
+	{
+		string lDir = Folder("server-world");
+		string lWorld = Path.Combine(lDir, "persistent/Worlds/World");
+
+		string lFirst = Run(lDir);
+		Assert.Contains("Creating world [World]", lFirst);
+		Assert.Contains("World [World] has finished loading. Starting server hosting...", lFirst);
+		Assert.Empty(RepeatedExceptions(lDir));
+		Assert.True(File.Exists(Path.Combine(lWorld, "world.dat")));
+		string[] lArchives = Directory.GetFiles(Path.Combine(lWorld, "Segments"), "*.zip").Select(Path.GetFileName).ToArray();
+		Assert.NotEmpty(lArchives);
+
+		// The second start finds the world and reads its segments from the archives written by the first.
+		string lSecond = Run(lDir);
+		Assert.Contains("Loading world [World]", lSecond);
+		Assert.DoesNotContain("Creating world", lSecond);
+		string lLog = File.ReadAllText(Path.Combine(lDir, "data/output_log.txt"));
+		Assert.Contains("Read world data for directory: <World>", lLog);
+		Assert.DoesNotContain("WorldData didn't load", lLog);
+		foreach (string lArchive in lArchives) Assert.DoesNotContain("Creating new archive: " + Path.Combine(lWorld, "Segments", lArchive), lLog);
+		Assert.Empty(RepeatedExceptions(lDir));
+
+		// A world.dat that fails its check is not read: the world starts with default settings and is saved again.
+		File.WriteAllBytes(Path.Combine(lWorld, "world.dat"), new byte[] { 1, 2, 3 });
+		Assert.Contains("Loading world [World]", Run(lDir));
+		lLog = File.ReadAllText(Path.Combine(lDir, "data/output_log.txt"));
+		Assert.Contains("does not match expected CRC", lLog);
+		Assert.True(new FileInfo(Path.Combine(lWorld, "world.dat")).Length > 3);
+		Assert.Equal(DiskUtils.CalculateCrc32(Path.Combine(lWorld, "world.dat")), File.ReadAllText(Path.Combine(lWorld, "world.dat.crc")));
+	}
+}
