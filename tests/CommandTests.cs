@@ -71,10 +71,12 @@ public class CommandTests
 			}
 			Answer(lServer, "whitelist add Bob Smith", "\"Bob Smith\" added to single access list");
 			Assert.True(FileHolds(lWhiteList, "<string>bob smith</string>", true));
+			Answer(lServer, "whitelist on", "whitelist turned on");
+			Assert.True(FileHolds(Path.Combine(lDir, "persistent/settings.ini"), "whitelist=true", true));
 			Quit(lServer);
 		}
 
-		// The next start reads both lists back: the banned player is turned away, the name can be taken off.
+		// The next start reads both lists and the setting back: the banned player is turned away, the names can be taken off.
 		using (PlayerProcess lServer = StartServer(lDir))
 		{
 			Assert.Contains("Read 1 BanList entries", File.ReadAllText(Path.Combine(lDir, "data/output_log.txt")));
@@ -83,6 +85,7 @@ public class CommandTests
 				Assert.True(lServer.WaitFor("Player " + lName + " tried to connect, but is blacklisted", 60, lFrom), lServer.Output.Substring(lFrom));
 			lServer.Type("unban " + lName);
 			Assert.True(FileHolds(lBanList, lName, false));
+			Answer(lServer, "whitelist", "Whitelisting is currently on");
 			Answer(lServer, "whitelist remove bob smith", "\"bob smith\" removed from single access list");
 			Quit(lServer);
 		}

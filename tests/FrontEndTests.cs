@@ -47,16 +47,19 @@ public class FrontEndTests
 	[Fact]
 	public void WithNoWorldYetCreateMakesANewWorldAndLoadsIt()
 	{
-		StartMenu();
-		Assert.Equal("World", ShownName());
-		Assert.Null(GameObject.Find("Enter_World_Button"));
-		Press("Create_World_Button");
-		AssertChosen("World");
-		Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 60));
-		Assert.Equal("World", WorldScript.instance.mWorldData.mPath);
-		Assert.NotNull(UIManager.instance);
-		Assert.NotNull(WorldScript.mLocalPlayer);
-		Assert.Equal("Not Attached to Steam", PersistentSettings.UserName);
+		Game.Isolated(() =>
+		{
+			StartMenu();
+			Assert.Equal("World", ShownName());
+			Assert.Null(GameObject.Find("Enter_World_Button"));
+			Press("Create_World_Button");
+			AssertChosen("World");
+			Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 60));
+			Assert.Equal("World", WorldScript.instance.mWorldData.mPath);
+			Assert.NotNull(UIManager.instance);
+			Assert.NotNull(WorldScript.mLocalPlayer);
+			Assert.Equal("Not Attached to Steam", PersistentSettings.UserName);
+		});
 	}
 
 	[Fact]

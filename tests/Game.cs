@@ -9,13 +9,15 @@ using UnityEngine;
 
 static class Game
 {
-	public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+	// One folder for the whole test run, kept by the application domains that Isolated makes.
+	public static readonly string DataFolder = Environment.GetEnvironmentVariable("GAME_TESTS_FOLDER") ?? Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
 
 	static Game()
 	{
 		string lDir = AppDomain.CurrentDomain.BaseDirectory;
 		while (!Directory.Exists(Path.Combine(lDir, "Levels"))) lDir = Path.GetDirectoryName(lDir);
 		Environment.CurrentDirectory = lDir;
+		Environment.SetEnvironmentVariable("GAME_TESTS_FOLDER", DataFolder);
 		Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(DataFolder, "persistent"));
 		Environment.SetEnvironmentVariable("UNITY_DATA_PATH", Path.Combine(DataFolder, "data"));
 	}
@@ -24,6 +26,15 @@ static class Game
 	{
 		PlayerLoop.Reset();
 		PlayerLoop.LoadFirstLevel(level);
+	}
+
+	// Runs a test's body in an application domain of its own: the program keeps its world in static state and
+	// loads one world per process, so each test that loads a world gets a fresh copy of that state.
+	public static void Isolated(Action body)
+	{
+		AppDomain lDomain = AppDomain.CreateDomain("test", null, AppDomain.CurrentDomain.SetupInformation);
+		try { lDomain.DoCallBack(new CrossAppDomainDelegate(body.Invoke)); }
+		finally { try { AppDomain.Unload(lDomain); } catch (CannotUnloadAppDomainException) { } }
 	}
 
 	// Runs frames until the condition holds or the time is up; true when it held.

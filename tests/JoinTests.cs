@@ -11,6 +11,7 @@ using Xunit;
 public class JoinTests
 {
 	const string ADDRESS = "127.0.0.1:27103";
+	const string NAME = "Not Attached to Steam";
 
 	static PlayerProcess StartServer(string folder, string settings)
 	{
@@ -24,8 +25,6 @@ public class JoinTests
 	// The game as started with "+connect <address>": Boot stores the command line, the menu joins.
 	static void StartClient()
 	{
-		SteamWorksIntegration.mbGrabbedSteamData = true;
-		SteamWorksIntegration.UserName = "Tester";
 		typeof(MainMenuCamScript).GetField("mbCommandLineProcessed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
 		Game.Start("Boot");
 		PlayerLoop.Step();
@@ -38,15 +37,20 @@ public class JoinTests
 		return ChatPanelScript.mChatHistory.Exists(l => l.mText == text);
 	}
 
-	// A client that is not on Steam and refused at the handshake: the server says why, the client logs it.
-	static void AssertRefused(PlayerProcess server, string folder, string serverSays, string reason)
+	static void AssertLogged(string client, string text)
 	{
-		using (new PlayerProcess(folder, "+connect", ADDRESS))
+		string lLog = Path.Combine(client, "data/output_log.txt");
+		for (int i = 0; i < 100 && !File.ReadAllText(lLog).Contains(text); i++) Thread.Sleep(100);
+		Assert.Contains(text, File.ReadAllText(lLog));
+	}
+
+	// A client (not on Steam, as every one here) refused at the handshake: the server says why, the client logs it.
+	static void AssertRefused(PlayerProcess server, string client, string serverSays, string reason)
+	{
+		using (new PlayerProcess(client, "+connect", ADDRESS))
 		{
-			Assert.True(server.WaitFor("Player Not Attached to Steam tried to connect, but is " + serverSays, 60));
-			string lLog = Path.Combine(folder, "data/output_log.txt");
-			for (int i = 0; i < 100 && !File.ReadAllText(lLog).Contains("[Network] Disconnected: " + reason); i++) Thread.Sleep(100);
-			Assert.Contains("[Network] Disconnected: " + reason, File.ReadAllText(lLog));
+			Assert.True(server.WaitFor("Player " + NAME + " tried to connect, but is " + serverSays, 60));
+			AssertLogged(client, "[Network] Disconnected: " + reason);
 		}
 	}
 
@@ -59,13 +63,6 @@ public class JoinTests
 			{
 				StartClient();
 				Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 60));
-				// The name sent at the handshake: on the first start without Steam it is "NamelessUser".
-				string lName = NetworkManager.instance.mClientThread.mPlayer.mUserName;
-				int lFrom = lServer.Output.Length;
-				lServer.Type("report");
-				Assert.True(lServer.WaitFor("***** Current Players : 1 *****", 10, lFrom));
-				Assert.True(lServer.WaitFor("[" + lName + "]", 10, lFrom));
-
 				lServer.Type("chat hello");
 				Assert.True(Game.RunUntil(() => ChatShown("[SERVER]hello"), 10));
 
@@ -73,14 +70,13 @@ public class JoinTests
 				lLine.mType = ChatLine.Type.Normal;
 				lLine.mText = "hi from the client";
 				NetworkManager.instance.QueueChatMessage(lLine);
-				Assert.True(lServer.WaitFor("[" + lName + "]:hi from the client", 10));
+				Assert.True(lServer.WaitFor("[" + NAME + "]:hi from the client", 10));
 
-				lServer.Type("kick " + lName);
+				lServer.Type("kick " + NAME);
 				Assert.True(Game.RunUntil(() => NetworkManager.ConnectionInfoMessage == "Reason: Server kick", 10));
 			}
 			finally
 			{
-				SteamWorksIntegration.mbGrabbedSteamData = false;
 				Application.Quit();
 				PlayerLoop.Step();
 				PlayerLoop.Reset();
@@ -88,10 +84,11 @@ public class JoinTests
 		}
 	}
 
-	// The white list (on in the settings) refuses a player it does not hold; the ban list read from the
-	// world's BanList.xml refuses the player of that user id (0: not on Steam).
+	// The game started as its own process joins and is in the server's report; "ban <name>" drops it and keeps
+	// its user id (0: not on Steam), so the next start with that id is refused at the handshake, as is a
+	// player that the white list (on in the settings) does not hold.
 	[Fact]
-	public void NonWhitelistedAndBannedPlayersAreRefusedAtJoin()
+	public void BannedAndNonWhitelistedPlayersAreRefusedAtJoin()
 	{
 		string lDir = Path.Combine(Game.DataFolder, "ban");
 		using (PlayerProcess lServer = StartServer(lDir, "Whitelist=True\n"))
@@ -100,9 +97,20 @@ public class JoinTests
 			lServer.Type("quit");
 			Assert.True(lServer.mProcess.WaitForExit(60000));
 		}
-		File.WriteAllText(Path.Combine(lDir, "persistent/Worlds/World/" + BanListManager.BANLIST_FILE),
-			"<ArrayOfAccessListEntry><AccessListEntry><UserID>0</UserID><UserName>Not Attached to Steam</UserName></AccessListEntry></ArrayOfAccessListEntry>");
 		using (PlayerProcess lServer = StartServer(lDir, ""))
-			AssertRefused(lServer, Path.Combine(lDir, "client2"), "blacklisted", "Banned");
+		{
+			string lClient = Path.Combine(lDir, "client2");
+			using (new PlayerProcess(lClient, "+connect", ADDRESS))
+			{
+				Assert.True(lServer.WaitFor("Player " + NAME + " finished load. Welcome!", 60));
+				int lFrom = lServer.Output.Length;
+				lServer.Type("report");
+				Assert.True(lServer.WaitFor("***** Current Players : 1 *****", 10, lFrom));
+				Assert.True(lServer.WaitFor("[" + NAME + "]", 10, lFrom));
+				lServer.Type("ban " + NAME);
+				AssertLogged(lClient, "[Network] Disconnected: Server ban");
+			}
+			AssertRefused(lServer, Path.Combine(lDir, "client3"), "blacklisted", "Banned");
+		}
 	}
 }

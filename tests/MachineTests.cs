@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -9,12 +10,19 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 {
 	public class ServerWorld : IDisposable
 	{
+		static readonly string msSettings = Path.Combine(Application.persistentDataPath, "settings.ini");
+
 		public ServerWorld()
 		{
-			string lPersistent = Path.Combine(Game.DataFolder, "persistent");
-			if (Directory.Exists(Path.Combine(lPersistent, "Worlds"))) Directory.Delete(Path.Combine(lPersistent, "Worlds"), true);
-			Directory.CreateDirectory(lPersistent);
-			File.WriteAllText(Path.Combine(lPersistent, "settings.ini"), "[multiplayer]\nPort=27104\n");
+			// Its own worlds folder, and the marks of a world loaded earlier in this process forgotten.
+			string lWorlds = Path.Combine(Game.DataFolder, "machines");
+			if (Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
+			Directory.CreateDirectory(lWorlds);
+			SetWorldsDir(lWorlds);
+			typeof(WorldScript).GetField("mbAwoken", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+			TerrainData.mEntriesByKey.Clear();
+			TerrainData.mEntryValuesByKey.Clear();
+			File.WriteAllText(msSettings, "[multiplayer]\nPort=27104\n");
 			// PersistentSettings.Awake does both on seeing -batchmode on the command line.
 			PersistentSettings.mbHeadlessServer = true;
 			Game.Start("Boot");
@@ -25,11 +33,18 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 			Game.RunUntil(() => false, 3);
 		}
 
+		static void SetWorldsDir(string dir)
+		{
+			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, dir);
+		}
+
 		public void Dispose()
 		{
 			GameManager.instance.LeaveWorld(true);
 			Game.RunUntil(() => false, 30);
 			PersistentSettings.mbHeadlessServer = false;
+			SetWorldsDir(null);
+			File.Delete(msSettings);
 		}
 	}
 
@@ -153,5 +168,27 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 		Assert.Equal(PlayerInventory.WIDTH * PlayerInventory.HEIGHT - 3, lLoaded.CountFreeSlots());
 		// Another player's folder holds nothing of it.
 		Assert.Equal(PlayerInventory.WIDTH * PlayerInventory.HEIGHT, JoinPlayer(0xBEEF).mInventory.CountFreeSlots());
+	}
+
+	[Fact]
+	public void AMobSpawnedOnTheServerMovesAndADroppedItemFallsAndIsCollectedWhereAPlayerStands()
+	{
+		long x = X + 4, y = Y, z = Z - 8;
+		Assert.True(Game.RunUntil(() => WorldScript.instance.GetSegment(x, y, z) != null && WorldScript.instance.GetSegment(x, y, z).mbInitialGenerationComplete, 30));
+		MobEntity lMob = MobManager.instance.SpawnMob(MobType.OozeBlob, WorldScript.instance.GetSegment(x, y, z), x, y, z, Vector3.zero, Vector3.forward);
+		Assert.NotNull(lMob);
+		DroppedItemData lDropped = ItemManager.DropNewCubeStack(eCubeTypes.OreCopper, 0, 3, x + 2, y + 3, z, Vector3.zero);
+		Assert.NotNull(lDropped);
+
+		Assert.True(Game.RunUntil(() => lMob.mnX != x || lMob.mnZ != z, 15));
+		Assert.True(lMob.mbActive);
+		Assert.Contains(lMob, MobManager.instance.mActiveMobs);
+		Assert.True(Game.RunUntil(() => lDropped.mWorldY < y + 3, 10));
+
+		// What the server does each update for a player standing there (Player.LowFrequencyUpdate).
+		DroppedItemData lCollected = null;
+		Assert.True(Game.RunUntil(() => (lCollected = ItemManager.instance.UpdateCollection(x + 2, lDropped.mWorldY + 1, z, Vector3.zero, 5f, 1.5f, 5f, 99999)) != null, 10));
+		Assert.Equal(3, ItemManager.GetCurrentStackSize(lCollected.mItem));
+		Assert.Null(ItemManager.instance.UpdateCollection(x + 2, lDropped.mWorldY + 1, z, Vector3.zero, 5f, 1.5f, 5f, 99999));
 	}
 }

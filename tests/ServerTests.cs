@@ -18,14 +18,15 @@ public class ServerTests
 		return lDir;
 	}
 
-	// One run of the server: it hosts, is told to quit, saves and its process ends. Returns its output.
-	static string Run(string dir)
+	// One run of the server: it hosts, runs for a while, is told to quit, saves and its process ends. Returns its output.
+	static string Run(string dir, int seconds)
 	{
 		string lLog = Path.Combine(dir, "data/output_log.txt");
 		if (File.Exists(lLog)) File.Delete(lLog);
 		using (PlayerProcess lServer = new PlayerProcess(dir, "-batchmode"))
 		{
 			Assert.True(lServer.WaitFor(READY, 60), lServer.Output);
+			System.Threading.Thread.Sleep(seconds * 1000);
 			lServer.Type("quit");
 			Assert.True(lServer.WaitFor("Please wait for this window to close!", 10), lServer.Output);
 			Assert.True(lServer.mProcess.WaitForExit(30000), "the server did not end after quit");
@@ -41,17 +42,22 @@ public class ServerTests
 			.GroupBy(l => Regex.Replace(l, @" in <\w+>.*", "")).Where(g => g.Count() > 20).Select(g => g.Count() + " x " + g.Key).ToArray();
 	}
 
-	// The dedicated server in this process, on its own worlds folder, until its local player is in the world.
+	// The dedicated server in this process (the program loads one world per process: the first world test of the
+	// test process), on its own worlds folder, until its local player is in the world.
 	static void StartInProcess(string worlds)
 	{
-		typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, worlds);
+		SetWorldsFolder(worlds);
 		PersistentSettings.mbHeadlessServer = true;
 		NetworkServerThread.UserOverridePort = 27101;
 		Game.Start("Boot");
 		Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing && NetworkManager.instance.mServerThread != null, 90), WorldLoadState.State.ToString());
 	}
 
-	static string DBG(long x, long y, long z) { Segment sg = WorldScript.instance.GetSegment(x, y, z); return "cube " + sg.GetCube(x, y, z) + " dirty " + sg.mbDirty + " proc " + sg.IsProcessing() + " orders " + (sg.maBuildOrders == null ? -1 : sg.maBuildOrders.Count) + " crash " + NodeWorkerThread.ThreadCrashException + " gen " + sg.mbInitialGenerationComplete + " pos " + (x - 4611686017890516992L) + "," + (y - 4611686017890516992L) + "," + (z - 4611686017890516992L); }
+	// The worlds folder the program keeps once it has looked it up (null: look it up again).
+	static void SetWorldsFolder(string worlds)
+	{
+		typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, worlds);
+	}
 
 	static void QuitInProcess()
 	{
@@ -62,26 +68,37 @@ public class ServerTests
 	[Fact]
 	public void MachineIsSavedWithItsSegmentAndMadeAsItsOwnClassWhenLoaded()
 	{
-		string lWorlds = Path.Combine(Game.DataFolder, "server-machine");
-		Directory.CreateDirectory(lWorlds);
-		StartInProcess(lWorlds);
-		WorldData lData = WorldScript.instance.mWorldData;
-		long x = lData.mSpawnX + 2, y = lData.mSpawnY, z = lData.mSpawnZ + 2;
-		Segment lSegment = null;
-		Assert.True(Game.RunUntil(() => (lSegment = WorldScript.instance.GetSegment(x, y, z)) != null && lSegment.mbInitialGenerationComplete, 30), "segment made");
-		Assert.True(WorldScript.instance.BuildFromEntity(lSegment, x, y, z, eCubeTypes.StorageHopper, 0), "build");
-		StorageHopper lHopper = null;
-		Assert.True(Game.RunUntil(() => (lHopper = WorldScript.instance.GetSegment(x, y, z).FetchEntity(eSegmentEntity.StorageHopper, x, y, z) as StorageHopper) != null, 10), "hopper made " + DBG(x, y, z));
-		for (int i = 0; i < 5; i++) Assert.True(lHopper.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 1)));
-		QuitInProcess();
+		Game.Isolated(() =>
+		{
+			string lWorlds = Path.Combine(Game.DataFolder, "server-machine");
+			Directory.CreateDirectory(lWorlds);
+			StartInProcess(lWorlds);
+			WorldData lData = WorldScript.instance.mWorldData;
+			long x = lData.mSpawnX + 2, y = lData.mSpawnY, z = lData.mSpawnZ + 2;
+			Segment lSegment = null;
+			Assert.True(Game.RunUntil(() => (lSegment = WorldScript.instance.GetSegment(x, y, z)) != null && lSegment.mbInitialGenerationComplete, 30), "segment made");
+			Assert.True(WorldScript.instance.BuildFromEntity(lSegment, x, y, z, eCubeTypes.StorageHopper, 0), "build");
+			StorageHopper lHopper = null;
+			Assert.True(Game.RunUntil(() => (lHopper = WorldScript.instance.GetSegment(x, y, z).FetchEntity(eSegmentEntity.StorageHopper, x, y, z) as StorageHopper) != null, 10), "hopper made");
+			for (int i = 0; i < 5; i++) Assert.True(lHopper.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 1)));
+			QuitInProcess();
 
-		StartInProcess(lWorlds);
-		Assert.True(Game.RunUntil(() => (lSegment = WorldScript.instance.GetSegment(x, y, z)) != null && lSegment.mbInitialGenerationComplete, 30), "segment loaded");
-		Assert.Equal(eCubeTypes.StorageHopper, lSegment.GetCube(x, y, z));
-		lHopper = lSegment.FetchEntity(eSegmentEntity.StorageHopper, x, y, z) as StorageHopper;
-		Assert.NotNull(lHopper);
-		Assert.Equal(5, lHopper.mnStorageUsed);
-		QuitInProcess();
+			// The segment as the next start reads it: from its archive, through the world's own disk code. The world is
+			// gone, so it is read without a server's machine frustrums and without a local player.
+			WorldScript.mbIsServer = WorldScript.mbHasPlayer = false;
+			DiskArchiver lArchiver = new DiskArchiver();
+			lArchiver.CreateDirectories(lData);
+			Segment lLoaded = new Segment(x & ~15L, y & ~15L, z & ~15L);
+			lLoaded.mArchive = new ZipArchive(lArchiver.GetArchivePath(x >> 8, y >> 8, z >> 8));
+			Assert.True(lLoaded.mArchive.OpenZip(true) || lLoaded.mArchive.OpenZip(false), "archive opened");
+			Assert.True(lArchiver.LoadSegment(lLoaded), "segment read");
+			Assert.Equal(eCubeTypes.StorageHopper, lLoaded.GetCube(x, y, z));
+			lHopper = lLoaded.FetchEntity(eSegmentEntity.StorageHopper, x, y, z) as StorageHopper;
+			Assert.NotNull(lHopper);
+			Assert.Equal(5, lHopper.mnStorageUsed);
+			WorldScript.mbIsServer = WorldScript.mbHasPlayer = true;
+			SetWorldsFolder(null);
+		});
 	}
 
 	[Fact]
@@ -90,7 +107,7 @@ public class ServerTests
 		string lDir = Folder("server-world");
 		string lWorld = Path.Combine(lDir, "persistent/Worlds/World");
 
-		string lFirst = Run(lDir);
+		string lFirst = Run(lDir, 5);
 		Assert.Contains("Creating world [World]", lFirst);
 		Assert.Contains("World [World] has finished loading. Starting server hosting...", lFirst);
 		Assert.Empty(RepeatedExceptions(lDir));
@@ -99,7 +116,7 @@ public class ServerTests
 		Assert.NotEmpty(lArchives);
 
 		// The second start finds the world and reads its segments from the archives written by the first.
-		string lSecond = Run(lDir);
+		string lSecond = Run(lDir, 5);
 		Assert.Contains("Loading world [World]", lSecond);
 		Assert.DoesNotContain("Creating world", lSecond);
 		string lLog = File.ReadAllText(Path.Combine(lDir, "data/output_log.txt"));
@@ -110,7 +127,7 @@ public class ServerTests
 
 		// A world.dat that fails its check is not read: the world starts with default settings and is saved again.
 		File.WriteAllBytes(Path.Combine(lWorld, "world.dat"), new byte[] { 1, 2, 3 });
-		Assert.Contains("Loading world [World]", Run(lDir));
+		Assert.Contains("Loading world [World]", Run(lDir, 0));
 		lLog = File.ReadAllText(Path.Combine(lDir, "data/output_log.txt"));
 		Assert.Contains("does not match expected CRC", lLog);
 		Assert.True(new FileInfo(Path.Combine(lWorld, "world.dat")).Length > 3);
