@@ -18,10 +18,7 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 			string lWorlds = Path.Combine(Game.DataFolder, "machines");
 			if (Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
 			Directory.CreateDirectory(lWorlds);
-			SetWorldsDir(lWorlds);
-			typeof(WorldScript).GetField("mbAwoken", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-			TerrainData.mEntriesByKey.Clear();
-			TerrainData.mEntryValuesByKey.Clear();
+			ForgetWorld(lWorlds);
 			File.WriteAllText(msSettings, "[multiplayer]\nPort=27104\n");
 			// PersistentSettings.Awake does both on seeing -batchmode on the command line.
 			PersistentSettings.mbHeadlessServer = true;
@@ -33,9 +30,14 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 			Game.RunUntil(() => false, 3);
 		}
 
-		static void SetWorldsDir(string dir)
+		// The program loads one world per process (leaving a world ends it): these are the marks a loaded world leaves.
+		static void ForgetWorld(string worlds)
 		{
-			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, dir);
+			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, worlds);
+			typeof(WorldScript).GetField("mbAwoken", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+			TerrainData.mEntriesByKey.Clear();
+			TerrainData.mEntryValuesByKey.Clear();
+			CubeHelper.mabIsCubeTypeTransparent = null;
 		}
 
 		public void Dispose()
@@ -43,7 +45,7 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 			GameManager.instance.LeaveWorld(true);
 			Game.RunUntil(() => false, 30);
 			PersistentSettings.mbHeadlessServer = false;
-			SetWorldsDir(null);
+			ForgetWorld(null);
 			File.Delete(msSettings);
 		}
 	}
