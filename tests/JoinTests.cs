@@ -57,31 +57,34 @@ public class JoinTests
 	[Fact]
 	public void ClientJoinsChatsBothWaysAndIsKicked()
 	{
-		using (PlayerProcess lServer = StartServer(Path.Combine(Game.DataFolder, "join"), ""))
+		Game.Isolated(() =>
 		{
-			try
+			using (PlayerProcess lServer = StartServer(Path.Combine(Game.DataFolder, "join"), ""))
 			{
-				StartClient();
-				Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 60));
-				lServer.Type("chat hello");
-				Assert.True(Game.RunUntil(() => ChatShown("[SERVER]hello"), 10));
+				try
+				{
+					StartClient();
+					Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 60));
+					lServer.Type("chat hello");
+					Assert.True(Game.RunUntil(() => ChatShown("[SERVER]hello"), 10));
 
-				ChatLine lLine = new ChatLine();
-				lLine.mType = ChatLine.Type.Normal;
-				lLine.mText = "hi from the client";
-				NetworkManager.instance.QueueChatMessage(lLine);
-				Assert.True(lServer.WaitFor("[" + NAME + "]:hi from the client", 10));
+					ChatLine lLine = new ChatLine();
+					lLine.mType = ChatLine.Type.Normal;
+					lLine.mText = "hi from the client";
+					NetworkManager.instance.QueueChatMessage(lLine);
+					Assert.True(lServer.WaitFor("[" + NAME + "]:hi from the client", 10));
 
-				lServer.Type("kick " + NAME);
-				Assert.True(Game.RunUntil(() => NetworkManager.ConnectionInfoMessage == "Reason: Server kick", 10));
+					lServer.Type("kick " + NAME);
+					Assert.True(Game.RunUntil(() => NetworkManager.ConnectionInfoMessage == "Reason: Server kick", 10));
+				}
+				finally
+				{
+					Application.Quit();
+					PlayerLoop.Step();
+					PlayerLoop.Reset();
+				}
 			}
-			finally
-			{
-				Application.Quit();
-				PlayerLoop.Step();
-				PlayerLoop.Reset();
-			}
-		}
+		});
 	}
 
 	// The game started as its own process joins and is in the server's report; "ban <name>" drops it and keeps
