@@ -7,11 +7,15 @@ public enum SpawnableObjectEnum
 {
 	AIMover, ARTHERRechargeStation, ARTHER_Turret, AirInductor, AirInductor_T2,
 	AirInductor_T3, AirInductor_T4, AirInductor_T5, Arachnid_Rock, AssemblyStation,
-	AutoBuilder, BFL9000, BasicRocketCargoHold, BasicRocketEngine, BasicRocketFin,
-	BasicRocketFramework, BasicRocketFuelTank, BasicRocketNoseCone, BasicRocketSRB, BasicRocketStabiliser,
+	AutoBuilder, BFL9000,
 	BlastFurnace, CamoBot_Mob, CargoLift, CastingPipe, CastingPipeBend,
 	CentralPowerHub, CentralPowerHub_MB, ChargeExplosive, ChipEtcher, CoalEnricher,
-	Coiler_T1, Compressor, ContinuousCastingBasin, CoreRocket, CreativeGreenScreen,
+	Coiler_T1, Compressor, ContinuousCastingBasin,
+	// The eight rocket parts follow CoreRocket in the order of their block values (0 to 7): RocketManager and
+	// Launchpad index the parts by their kind less CoreRocket.
+	CoreRocket, BasicRocketFramework = CoreRocket, BasicRocketEngine, BasicRocketFuelTank, BasicRocketStabiliser,
+	BasicRocketCargoHold, BasicRocketSRB, BasicRocketNoseCone, BasicRocketFin,
+	CreativeGreenScreen,
 	CreativeWaterLarge, CreativeWaterMed, CreativeWaterSmall, CreeperSpawn, CryoHopper,
 	Crystal_Diamond, Crystal_Emerald, Crystal_Ruby, Crystal_Sapphire, Crystal_Sugilite,
 	Crystal_Topaz, ElectricLight, EmergencyOrange, EmergencyRedLight, EmergencySiren,
