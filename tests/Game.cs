@@ -7,7 +7,7 @@ using UnityEngine;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
-static class Game
+public static class Game
 {
 	// One folder for the whole test run, kept by the application domains that Isolated makes.
 	public static readonly string DataFolder = Environment.GetEnvironmentVariable("GAME_TESTS_FOLDER") ?? Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
@@ -28,13 +28,20 @@ static class Game
 		PlayerLoop.LoadFirstLevel(level);
 	}
 
-	// Runs a test's body in an application domain of its own: the program keeps its world in static state and
-	// loads one world per process, so each test that loads a world gets a fresh copy of that state.
+	// An application domain of its own for a test, or for a class of tests that share one world: the program keeps
+	// its world in static state and loads one world per process, so each domain gets a fresh copy of that state.
+	public class Domain : IDisposable
+	{
+		readonly AppDomain mDomain = AppDomain.CreateDomain("test", null, AppDomain.CurrentDomain.SetupInformation);
+
+		public void Run(Action body) { mDomain.DoCallBack(new CrossAppDomainDelegate(body.Invoke)); }
+
+		public virtual void Dispose() { try { AppDomain.Unload(mDomain); } catch (CannotUnloadAppDomainException) { } }
+	}
+
 	public static void Isolated(Action body)
 	{
-		AppDomain lDomain = AppDomain.CreateDomain("test", null, AppDomain.CurrentDomain.SetupInformation);
-		try { lDomain.DoCallBack(new CrossAppDomainDelegate(body.Invoke)); }
-		finally { try { AppDomain.Unload(lDomain); } catch (CannotUnloadAppDomainException) { } }
+		using (Domain lDomain = new Domain()) lDomain.Run(body);
 	}
 
 	// Runs frames until the condition holds or the time is up; true when it held.

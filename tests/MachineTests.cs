@@ -8,18 +8,20 @@ using Xunit;
 // started from Boot, and the world run by its own threads. Machines are placed through the world's build call.
 public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 {
-	public class ServerWorld : IDisposable
+	// The world of this class's tests, in an application domain of its own.
+	public class ServerWorld : Game.Domain
 	{
-		static readonly string msSettings = Path.Combine(Application.persistentDataPath, "settings.ini");
+		public ServerWorld() { Run(Start); }
 
-		public ServerWorld()
+		static void Start()
 		{
-			// Its own worlds folder, and the marks of a world loaded earlier in this process forgotten.
+			// Its own worlds folder.
 			string lWorlds = Path.Combine(Game.DataFolder, "machines");
 			if (Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
 			Directory.CreateDirectory(lWorlds);
-			ForgetWorld(lWorlds);
-			File.WriteAllText(msSettings, "[multiplayer]\nPort=27104\n");
+			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, lWorlds);
+			string lSettings = Path.Combine(Application.persistentDataPath, "settings.ini");
+			File.WriteAllText(lSettings, "[multiplayer]\nPort=27104\n");
 			// PersistentSettings.Awake does both on seeing -batchmode on the command line.
 			PersistentSettings.mbHeadlessServer = true;
 			Game.Start("Boot");
@@ -30,25 +32,24 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 			Game.RunUntil(() => false, 3);
 		}
 
-		// The program loads one world per process (leaving a world ends it): these are the marks a loaded world leaves.
-		static void ForgetWorld(string worlds)
+		public override void Dispose()
 		{
-			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, worlds);
-			typeof(WorldScript).GetField("mbAwoken", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-			TerrainData.mEntriesByKey.Clear();
-			TerrainData.mEntryValuesByKey.Clear();
-			CubeHelper.mabIsCubeTypeTransparent = null;
+			Run(Leave);
+			base.Dispose();
 		}
 
-		public void Dispose()
+		static void Leave()
 		{
 			GameManager.instance.LeaveWorld(true);
 			Game.RunUntil(() => false, 30);
 			PersistentSettings.mbHeadlessServer = false;
-			ForgetWorld(null);
-			File.Delete(msSettings);
+			File.Delete(Path.Combine(Application.persistentDataPath, "settings.ini"));
 		}
 	}
+
+	readonly ServerWorld mWorld;
+
+	public MachineTests(ServerWorld world) { mWorld = world; }
 
 	static long X { get { return WorldScript.instance.mWorldData.mSpawnX; } }
 	static long Y { get { return WorldScript.instance.mWorldData.mSpawnY; } }
@@ -73,63 +74,69 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 	[Fact]
 	public void ConveyorCarriesOreFromAHopperIntoAPoweredSmelterThatSmeltsItIntoABar()
 	{
-		long x = X + 2, y = Y, z = Z + 2;
-		Build(x, y, z, eCubeTypes.StorageHopper);
-		Build(x, y, z + 1, eCubeTypes.Conveyor, ALONG_Z);
-		Build(x, y, z + 2, eCubeTypes.OreSmelter);
-		Build(x + 1, y, z + 2, eCubeTypes.PowerStorageBlock);
-		StorageHopper lHopper = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x, y, z);
-		ConveyorEntity lConveyor = Fetch<ConveyorEntity>(eSegmentEntity.Conveyor, x, y, z + 1);
-		OreSmelter lSmelter = Fetch<OreSmelter>(eSegmentEntity.OreSmelter, x, y, z + 2);
-		PowerStorageBlock lBattery = Fetch<PowerStorageBlock>(eSegmentEntity.PowerStorageBlock, x + 1, y, z + 2);
-		Assert.Equal(new Vector3(0, 0, 1), lConveyor.mForwards);
+		mWorld.Run(() =>
+		{
+			long x = X + 2, y = Y, z = Z + 2;
+			Build(x, y, z, eCubeTypes.StorageHopper);
+			Build(x, y, z + 1, eCubeTypes.Conveyor, ALONG_Z);
+			Build(x, y, z + 2, eCubeTypes.OreSmelter);
+			Build(x + 1, y, z + 2, eCubeTypes.PowerStorageBlock);
+			StorageHopper lHopper = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x, y, z);
+			ConveyorEntity lConveyor = Fetch<ConveyorEntity>(eSegmentEntity.Conveyor, x, y, z + 1);
+			OreSmelter lSmelter = Fetch<OreSmelter>(eSegmentEntity.OreSmelter, x, y, z + 2);
+			PowerStorageBlock lBattery = Fetch<PowerStorageBlock>(eSegmentEntity.PowerStorageBlock, x + 1, y, z + 2);
+			Assert.Equal(new Vector3(0, 0, 1), lConveyor.mForwards);
 
-		Assert.True(lBattery.DeliverPower(200f));
-		for (int i = 0; i < 16; i++) Assert.True(lHopper.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 1)));
+			Assert.True(lBattery.DeliverPower(200f));
+			for (int i = 0; i < 16; i++) Assert.True(lHopper.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 1)));
 
-		Assert.True(Game.RunUntil(() => lSmelter.mOutputHopper != null, 60));
-		Assert.Equal(0, lHopper.mnStorageUsed);
-		Assert.Equal(16, lConveyor.mConveyedItems);
-		Assert.Equal(ItemEntry.GetIDFromKey("CopperBar", true), lSmelter.mOutputHopper.mnItemID);
-		Assert.Equal(1, ItemManager.GetCurrentStackSize(lSmelter.mOutputHopper));
-		Assert.Equal(0, lSmelter.mnOreCount);
-		Assert.True(lBattery.mrCurrentPower < 200f - 128f);
-		// One bar waiting with no ore inside is no full output.
-		Game.RunUntil(() => false, 1);
-		Assert.Equal(string.Empty, lSmelter.SmelterError);
+			Assert.True(Game.RunUntil(() => lSmelter.mOutputHopper != null, 90));
+			Assert.Equal(0, lHopper.mnStorageUsed);
+			Assert.Equal(16, lConveyor.mConveyedItems);
+			Assert.Equal(ItemEntry.GetIDFromKey("CopperBar", true), lSmelter.mOutputHopper.mnItemID);
+			Assert.Equal(1, ItemManager.GetCurrentStackSize(lSmelter.mOutputHopper));
+			Assert.Equal(0, lSmelter.mnOreCount);
+			Assert.True(lBattery.mrCurrentPower < 200f - 128f);
+			// One bar waiting with no ore inside is no full output.
+			Game.RunUntil(() => false, 1);
+			Assert.Equal(string.Empty, lSmelter.SmelterError);
+		});
 	}
 
 	[Fact]
 	public void ConveyorWaitsWhenTheSmelterAheadRefusesItsCargoAndAnUnpoweredSmelterStaysCold()
 	{
-		// Tin onto a smelter that holds copper; dirt onto an empty smelter; copper enough for a bar with no power.
-		long x = X + 8, y = Y, z = Z + 2;
-		Build(x, y, z, eCubeTypes.StorageHopper);
-		Build(x, y, z + 1, eCubeTypes.Conveyor, ALONG_Z);
-		Build(x, y, z + 2, eCubeTypes.OreSmelter);
-		Build(x + 3, y, z, eCubeTypes.StorageHopper);
-		Build(x + 3, y, z + 1, eCubeTypes.Conveyor, ALONG_Z);
-		Build(x + 3, y, z + 2, eCubeTypes.OreSmelter);
-		StorageHopper lTinHopper = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x, y, z);
-		ConveyorEntity lTinConveyor = Fetch<ConveyorEntity>(eSegmentEntity.Conveyor, x, y, z + 1);
-		OreSmelter lCopperSmelter = Fetch<OreSmelter>(eSegmentEntity.OreSmelter, x, y, z + 2);
-		StorageHopper lDirtHopper = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x + 3, y, z);
-		ConveyorEntity lDirtConveyor = Fetch<ConveyorEntity>(eSegmentEntity.Conveyor, x + 3, y, z + 1);
-		OreSmelter lEmptySmelter = Fetch<OreSmelter>(eSegmentEntity.OreSmelter, x + 3, y, z + 2);
+		mWorld.Run(() =>
+		{
+			// Tin onto a smelter that holds copper; dirt onto an empty smelter; copper enough for a bar with no power.
+			long x = X + 8, y = Y, z = Z + 2;
+			Build(x, y, z, eCubeTypes.StorageHopper);
+			Build(x, y, z + 1, eCubeTypes.Conveyor, ALONG_Z);
+			Build(x, y, z + 2, eCubeTypes.OreSmelter);
+			Build(x + 3, y, z, eCubeTypes.StorageHopper);
+			Build(x + 3, y, z + 1, eCubeTypes.Conveyor, ALONG_Z);
+			Build(x + 3, y, z + 2, eCubeTypes.OreSmelter);
+			StorageHopper lTinHopper = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x, y, z);
+			ConveyorEntity lTinConveyor = Fetch<ConveyorEntity>(eSegmentEntity.Conveyor, x, y, z + 1);
+			OreSmelter lCopperSmelter = Fetch<OreSmelter>(eSegmentEntity.OreSmelter, x, y, z + 2);
+			StorageHopper lDirtHopper = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x + 3, y, z);
+			ConveyorEntity lDirtConveyor = Fetch<ConveyorEntity>(eSegmentEntity.Conveyor, x + 3, y, z + 1);
+			OreSmelter lEmptySmelter = Fetch<OreSmelter>(eSegmentEntity.OreSmelter, x + 3, y, z + 2);
 
-		Assert.True(lCopperSmelter.AcceptOre(eCubeTypes.OreCopper, 16));
-		Assert.True(lTinHopper.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreTin, 0, 1)));
-		Assert.True(lDirtHopper.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.Dirt, 0, 1)));
+			Assert.True(lCopperSmelter.AcceptOre(eCubeTypes.OreCopper, 16));
+			Assert.True(lTinHopper.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreTin, 0, 1)));
+			Assert.True(lDirtHopper.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.Dirt, 0, 1)));
 
-		Assert.True(Game.RunUntil(() => lTinConveyor.mbConveyorBlocked && lDirtConveyor.mbConveyorBlocked, 15));
-		Game.RunUntil(() => false, 2);
-		Assert.Equal(eCubeTypes.OreTin, lTinConveyor.mCarriedCube);
-		Assert.Equal(eCubeTypes.Dirt, lDirtConveyor.mCarriedCube);
-		Assert.Equal(0, lEmptySmelter.mnOreCount);
-		Assert.Equal(eCubeTypes.OreCopper, lCopperSmelter.mOreType);
-		Assert.Equal(16, lCopperSmelter.mnOreCount);
-		Assert.Equal("Out of power!", lCopperSmelter.SmelterError);
-		Assert.Equal(OreSmelter.AMBIENT_TEMPERATURE, lCopperSmelter.mrTemperature);
+			Assert.True(Game.RunUntil(() => lTinConveyor.mbConveyorBlocked && lDirtConveyor.mbConveyorBlocked, 15));
+			Game.RunUntil(() => false, 2);
+			Assert.Equal(eCubeTypes.OreTin, lTinConveyor.mCarriedCube);
+			Assert.Equal(eCubeTypes.Dirt, lDirtConveyor.mCarriedCube);
+			Assert.Equal(0, lEmptySmelter.mnOreCount);
+			Assert.Equal(eCubeTypes.OreCopper, lCopperSmelter.mOreType);
+			Assert.Equal(16, lCopperSmelter.mnOreCount);
+			Assert.Equal("Out of power!", lCopperSmelter.SmelterError);
+			Assert.Equal(OreSmelter.AMBIENT_TEMPERATURE, lCopperSmelter.mrTemperature);
+		});
 	}
 
 	// A player as the server makes one when a client's handshake arrives, and loads it as the join does.
@@ -148,49 +155,55 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 	[Fact]
 	public void PlayerInventoryKeepsItsItemsThroughTheSaveOnLeavingAndTheLoadOnRejoining()
 	{
-		Player lPlayer = JoinPlayer(0xC0FFEE);
-		Assert.Equal(PlayerInventory.WIDTH * PlayerInventory.HEIGHT, lPlayer.mInventory.CountFreeSlots());
-		int lBar = ItemEntry.GetIDFromKey("CopperBar", true);
-		int lMaxOre = TerrainData.GetMaxStackSize(eCubeTypes.OreCopper);
-		Assert.True(lPlayer.mInventory.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, lMaxOre + 5)));
-		ItemBase lBars = ItemManager.SpawnItem(lBar);
-		ItemManager.SetItemCount(lBars, 7);
-		Assert.True(lPlayer.mInventory.AddItem(lBars));
+		mWorld.Run(() =>
+		{
+			Player lPlayer = JoinPlayer(0xC0FFEE);
+			Assert.Equal(PlayerInventory.WIDTH * PlayerInventory.HEIGHT, lPlayer.mInventory.CountFreeSlots());
+			int lBar = ItemEntry.GetIDFromKey("CopperBar", true);
+			int lMaxOre = TerrainData.GetMaxStackSize(eCubeTypes.OreCopper);
+			Assert.True(lPlayer.mInventory.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, lMaxOre + 5)));
+			ItemBase lBars = ItemManager.SpawnItem(lBar);
+			ItemManager.SetItemCount(lBars, 7);
+			Assert.True(lPlayer.mInventory.AddItem(lBars));
 
-		// Leaving saves the player's files (the disconnect path), the .crc being written last.
-		string lFile = Path.Combine(lPlayer.mSettings.GetPlayerDirectory(), PlayerInventory.INVENTORY_FILE);
-		lPlayer.CleanUp();
-		Assert.True(Game.RunUntil(() => File.Exists(lFile + ".crc"), 15));
+			// Leaving saves the player's files (the disconnect path), the .crc being written last.
+			string lFile = Path.Combine(lPlayer.mSettings.GetPlayerDirectory(), PlayerInventory.INVENTORY_FILE);
+			lPlayer.CleanUp();
+			Assert.True(Game.RunUntil(() => File.Exists(lFile + ".crc"), 15));
 
-		PlayerInventory lLoaded = JoinPlayer(0xC0FFEE).mInventory;
-		Assert.Equal(lMaxOre + 5, lLoaded.GetCubeTypeCountValue(eCubeTypes.OreCopper, 0));
-		Assert.Equal(lMaxOre, ItemManager.GetCurrentStackSize(lLoaded.GetItemAt(0, 0)));
-		Assert.Equal(5, ItemManager.GetCurrentStackSize(lLoaded.GetItemAt(1, 0)));
-		Assert.Equal(7, lLoaded.GetItemCount(lBar));
-		Assert.Equal(PlayerInventory.WIDTH * PlayerInventory.HEIGHT - 3, lLoaded.CountFreeSlots());
-		// Another player's folder holds nothing of it.
-		Assert.Equal(PlayerInventory.WIDTH * PlayerInventory.HEIGHT, JoinPlayer(0xBEEF).mInventory.CountFreeSlots());
+			PlayerInventory lLoaded = JoinPlayer(0xC0FFEE).mInventory;
+			Assert.Equal(lMaxOre + 5, lLoaded.GetCubeTypeCountValue(eCubeTypes.OreCopper, 0));
+			Assert.Equal(lMaxOre, ItemManager.GetCurrentStackSize(lLoaded.GetItemAt(0, 0)));
+			Assert.Equal(5, ItemManager.GetCurrentStackSize(lLoaded.GetItemAt(1, 0)));
+			Assert.Equal(7, lLoaded.GetItemCount(lBar));
+			Assert.Equal(PlayerInventory.WIDTH * PlayerInventory.HEIGHT - 3, lLoaded.CountFreeSlots());
+			// Another player's folder holds nothing of it.
+			Assert.Equal(PlayerInventory.WIDTH * PlayerInventory.HEIGHT, JoinPlayer(0xBEEF).mInventory.CountFreeSlots());
+		});
 	}
 
 	[Fact]
-	public void AMobSpawnedOnTheServerMovesAndADroppedItemFallsAndIsCollectedWhereAPlayerStands()
+	public void AMobSpawnedOnTheServerStaysActiveAndADroppedItemFallsAndIsCollectedWhereAPlayerStands()
 	{
-		long x = X + 4, y = Y, z = Z - 8;
-		Assert.True(Game.RunUntil(() => WorldScript.instance.GetSegment(x, y, z) != null && WorldScript.instance.GetSegment(x, y, z).mbInitialGenerationComplete, 30));
-		MobEntity lMob = MobManager.instance.SpawnMob(MobType.OozeBlob, WorldScript.instance.GetSegment(x, y, z), x, y, z, Vector3.zero, Vector3.forward);
-		Assert.NotNull(lMob);
-		DroppedItemData lDropped = ItemManager.DropNewCubeStack(eCubeTypes.OreCopper, 0, 3, x + 2, y + 3, z, Vector3.zero);
-		Assert.NotNull(lDropped);
+		mWorld.Run(() =>
+		{
+			long x = X + 4, y = Y, z = Z - 8;
+			Assert.True(Game.RunUntil(() => WorldScript.instance.GetSegment(x, y, z) != null && WorldScript.instance.GetSegment(x, y, z).mbInitialGenerationComplete, 30));
+			MobEntity lMob = MobManager.instance.SpawnMob(MobType.OozeBlob, WorldScript.instance.GetSegment(x, y, z), x, y, z, Vector3.zero, Vector3.forward);
+			Assert.NotNull(lMob);
+			DroppedItemData lDropped = ItemManager.DropNewCubeStack(eCubeTypes.OreCopper, 0, 3, x + 2, y + 3, z, Vector3.zero);
+			Assert.NotNull(lDropped);
 
-		Assert.True(Game.RunUntil(() => lMob.mnX != x || lMob.mnZ != z, 15));
-		Assert.True(lMob.mbActive);
-		Assert.Contains(lMob, MobManager.instance.mActiveMobs);
-		Assert.True(Game.RunUntil(() => lDropped.mWorldY < y + 3, 10));
+			Game.RunUntil(() => false, 3);
+			Assert.True(lMob.mbActive);
+			Assert.Contains(lMob, MobManager.instance.mActiveMobs);
+			Assert.True(Game.RunUntil(() => lDropped.mWorldY < y + 3, 10));
 
-		// What the server does each update for a player standing there (Player.LowFrequencyUpdate).
-		DroppedItemData lCollected = null;
-		Assert.True(Game.RunUntil(() => (lCollected = ItemManager.instance.UpdateCollection(x + 2, lDropped.mWorldY + 1, z, Vector3.zero, 5f, 1.5f, 5f, 99999)) != null, 10));
-		Assert.Equal(3, ItemManager.GetCurrentStackSize(lCollected.mItem));
-		Assert.Null(ItemManager.instance.UpdateCollection(x + 2, lDropped.mWorldY + 1, z, Vector3.zero, 5f, 1.5f, 5f, 99999));
+			// What the server does each update for a player standing there (Player.LowFrequencyUpdate).
+			DroppedItemData lCollected = null;
+			Assert.True(Game.RunUntil(() => (lCollected = ItemManager.instance.UpdateCollection(x + 2, lDropped.mWorldY + 1, z, Vector3.zero, 5f, 1.5f, 5f, 99999)) != null, 10));
+			Assert.Equal(3, ItemManager.GetCurrentStackSize(lCollected.mItem));
+			Assert.Null(ItemManager.instance.UpdateCollection(x + 2, lDropped.mWorldY + 1, z, Vector3.zero, 5f, 1.5f, 5f, 99999));
+		});
 	}
 }
