@@ -33,8 +33,26 @@ public static class Game
 	public class Domain : IDisposable
 	{
 		readonly AppDomain mDomain = AppDomain.CreateDomain("test", null, AppDomain.CurrentDomain.SetupInformation);
+		Runner mRunner;
 
-		public void Run(Action body) { mDomain.DoCallBack(new CrossAppDomainDelegate(body.Invoke)); }
+		// Runs the body in the domain; a failure there comes back as its text.
+		public void Run(Action body)
+		{
+			if (mRunner == null) mRunner = (Runner)mDomain.CreateInstanceAndUnwrap(typeof(Runner).Assembly.FullName, typeof(Runner).FullName);
+			string lFailure = mRunner.Run(body);
+			if (lFailure != null) throw new Xunit.Sdk.XunitException(lFailure);
+		}
+
+		class Runner : MarshalByRefObject
+		{
+			public string Run(Action body)
+			{
+				try { body(); return null; }
+				catch (Exception e) { return e.ToString(); }
+			}
+
+			public override object InitializeLifetimeService() { return null; }
+		}
 
 		public virtual void Dispose() { try { AppDomain.Unload(mDomain); } catch (CannotUnloadAppDomainException) { } }
 	}

@@ -64,9 +64,9 @@ public class JoinTests
 				try
 				{
 					StartClient();
-					Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 60));
+					Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 60), "playing " + WorldLoadState.State);
 					lServer.Type("chat hello");
-					Assert.True(Game.RunUntil(() => ChatShown("[SERVER]hello"), 10));
+					Assert.True(Game.RunUntil(() => ChatShown("[SERVER]hello"), 10), "chat " + lServer.Output);
 
 					ChatLine lLine = new ChatLine();
 					lLine.mType = ChatLine.Type.Normal;
