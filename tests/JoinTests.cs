@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -25,7 +24,6 @@ public class JoinTests
 	// The game as started with "+connect <address>": Boot stores the command line, the menu joins.
 	static void StartClient()
 	{
-		typeof(MainMenuCamScript).GetField("mbCommandLineProcessed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
 		Game.Start("Boot");
 		PlayerLoop.Step();
 		BootStrap.CommandLineArgs = new string[] { "Player.exe", "+connect", ADDRESS };

@@ -42,7 +42,6 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 		{
 			GameManager.instance.LeaveWorld(true);
 			Game.RunUntil(() => false, 30);
-			PersistentSettings.mbHeadlessServer = false;
 			File.Delete(Path.Combine(Application.persistentDataPath, "settings.ini"));
 		}
 	}

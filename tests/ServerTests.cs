@@ -42,8 +42,8 @@ public class ServerTests
 			.GroupBy(l => Regex.Replace(l, @" in <\w+>.*", "")).Where(g => g.Count() > 20).Select(g => g.Count() + " x " + g.Key).ToArray();
 	}
 
-	// The dedicated server in this process (the program loads one world per process: the first world test of the
-	// test process), on its own worlds folder, until its local player is in the world.
+	// The dedicated server in this test's application domain, on its own worlds folder, until its local player is in
+	// the world.
 	static void StartInProcess(string worlds)
 	{
 		SetWorldsFolder(worlds);
@@ -96,8 +96,6 @@ public class ServerTests
 			lHopper = lLoaded.FetchEntity(eSegmentEntity.StorageHopper, x, y, z) as StorageHopper;
 			Assert.NotNull(lHopper);
 			Assert.Equal(5, lHopper.mnStorageUsed);
-			WorldScript.mbIsServer = WorldScript.mbHasPlayer = true;
-			SetWorldsFolder(null);
 		});
 	}
 
