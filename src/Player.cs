@@ -381,7 +381,7 @@ public class Player
             // The skin name is looked up by index on the network player prefab, and the local
             // player's pet and spider are given the same skin name.
             String name = GameManager.instance.networkPlayerPrefab.GetComponent<NetworkPlayerSkin>().SkinNames[mnCurrentSkin];
-            ARTHERPetSurvival.instance.GetComponent<ARTHERSkin>().AssignSkinByName(name);
+            WorldScript.instance.mPlayerPet.GetComponent<ARTHERSkin>().AssignSkinByName(name);
             SpiderSkin.instance.AssignSkinByName(name);
         }
 
