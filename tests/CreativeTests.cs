@@ -25,9 +25,21 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			PlayerLoop.Step();
 			GameObject.Find("World").SendMessage("OnClick");
 			PlayerLoop.Step();
-			Press("World_Mode_Right_Arrow");
-			Press("Create_World_Button");
+			Click("World_Mode_Right_Arrow");
+			Click("Create_World_Button");
 			Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 90));
+			// The ground around the player, where the tests build, is generated.
+			Assert.True(Game.RunUntil(() => AroundThePlayer(32, (x, y, z) => WorldScript.instance.GetSegment(x, y, z) != null && WorldScript.instance.GetSegment(x, y, z).mbInitialGenerationComplete), 60));
+		}
+
+		static bool AroundThePlayer(int reach, Func<long, long, long, bool> test)
+		{
+			Player lPlayer = WorldScript.mLocalPlayer;
+			for (int x = -reach; x <= reach; x += 16)
+				for (int y = -reach; y <= reach; y += 16)
+					for (int z = -reach; z <= reach; z += 16)
+						if (!test(lPlayer.mnWorldX + x, lPlayer.mnWorldY + y, lPlayer.mnWorldZ + z)) return false;
+			return true;
 		}
 
 		public override void Dispose()
@@ -45,7 +57,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 	}
 
 	// A frame passes (a shown panel's buttons start), then the button is released, as NGUI sends it.
-	static void Press(string button)
+	static void Click(string button)
 	{
 		PlayerLoop.Step();
 		GameObject.Find(button).SendMessage("OnPress", false);
@@ -66,26 +78,48 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 		});
 	}
 
-	// A private handler of a script, as its key reaches it (the engine's Input has no device here).
-	static object Key(object script, string method, params object[] args)
+	// One frame with the keys (KeyCode names) or buttons held down, as a user presses them.
+	static void Press(params string[] keys)
 	{
-		return script.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(script, args);
+		Input.mHeld.UnionWith(keys);
+		PlayerLoop.Step();
+		Input.mHeld.Clear();
+	}
+
+	// One frame in which the button is let go.
+	static void Release(string button)
+	{
+		Input.mReleased.Add(button);
+		PlayerLoop.Step();
+		Input.mReleased.Clear();
 	}
 
 	static PlayerBlockPicker Picker { get { return WorldScript.instance.localPlayerInstance.mPlayerBlockPicker; } }
 
-	static ushort Cube(long x, long y, long z) { return WorldScript.instance.GetSegment(x, y, z).GetCube(x, y, z); }
+	static ushort Cube(long x, long y, long z)
+	{
+		Segment lSegment = WorldScript.instance.GetSegment(x, y, z);
+		Assert.True(lSegment != null, "no segment at " + (x - WorldScript.mLocalPlayer.mnWorldX) + "," + (y - WorldScript.mLocalPlayer.mnWorldY) + "," + (z - WorldScript.mLocalPlayer.mnWorldZ) + " from the player");
+		return lSegment.GetCube(x, y, z);
+	}
 
 	static string Label(string name) { return GameObject.Find(name).GetComponent<UILabel>().text; }
 
-	// The player turns to the given heading and looks at the ground some blocks ahead, as the mouse turns the camera.
-	static void Look(float heading, float pitch = -12)
+	// The player turns until the face the picker selects lies 4 to 10 blocks away, as the mouse turns the camera.
+	static void Look()
 	{
 		LocalPlayerScript lPlayer = WorldScript.instance.localPlayerInstance;
-		lPlayer.rotationY = pitch;
-		lPlayer.PlayerCamHolder.transform.localEulerAngles = new Vector3(-pitch, heading, 0);
-		PlayerLoop.Step();
-		Assert.True(Game.RunUntil(() => Picker.selectBlockSegment != null, 10));
+		for (float lPitch = -15; lPitch > -45; lPitch -= 10)
+			for (float lHeading = 0; lHeading < 360; lHeading += 45)
+			{
+				lPlayer.rotationY = lPitch;
+				lPlayer.PlayerCamHolder.transform.localEulerAngles = new Vector3(-lPitch, lHeading, 0);
+				PlayerLoop.Step();
+				PlayerLoop.Step();
+				float lDistance = new Vector2(Picker.selectFaceX - WorldScript.mLocalPlayer.mnWorldX, Picker.selectFaceZ - WorldScript.mLocalPlayer.mnWorldZ).magnitude;
+				if (Picker.selectFaceSegment != null && lDistance >= 4 && lDistance <= 10) return;
+			}
+		Assert.True(false, "no ground 4 to 10 blocks away");
 	}
 
 	[Fact]
@@ -96,51 +130,55 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			CreativeManager lCreative = CreativeManager.instance;
 			// F8 with the laser drill held: the tool and its panel.
 			Assert.Equal(eWeaponType.eLaserDrill, WeaponSelectScript.meActiveWeapon);
-			lCreative.mbEnabled = true;
-			UIManager.instance.OpenSuperBuildPanel();
+			Press("F8");
+			Assert.True(lCreative.mbEnabled);
+			Assert.NotNull(GameObject.Find("SuperBuild_Panel"));
 			ushort lType = WorldScript.mLocalPlayer.mBuildType;
 			Assert.True(CreativeManager.VerifyAllowedBlock(lType));
 
 			// F9 picks the shape, Insert builds it on the face the player points at, its base on that face.
-			Look(0);
-			lCreative.meMode = CreativeManager.eMode.ePreviewCube;
+			Look();
+			Press("F9");
+			Assert.Equal(CreativeManager.eMode.ePreviewCube, lCreative.meMode);
 			PlayerLoop.Step();
 			long x = Picker.selectFaceX, y = Picker.selectFaceY, z = Picker.selectFaceZ;
 			ushort lAbove = Cube(x, y + 5, z), lBeside = Cube(x + 3, y + 4, z);
-			Key(lCreative, "BuildBox", false);
+			Press("Insert");
 			Assert.True(Game.RunUntil(() => Cube(x + 2, y + 4, z + 2) == lType && Label("SuperBuild_Progress_Label") == "Idle", 10));
 			Assert.Equal("125m3", Label("SuperBuild_Volume_Label"));
 			Assert.Equal(lType, Cube(x - 2, y + 4, z - 2));
 			Assert.Equal(lAbove, Cube(x, y + 5, z));
 			Assert.Equal(lBeside, Cube(x + 3, y + 4, z));
 
-			// A sphere of radius 2 (the X key's size) to the right.
-			lCreative.mnSize = 2;
-			Look(90);
-			lCreative.meMode = CreativeManager.eMode.ePreviewSphere;
+			// A sphere of radius 2 (shift X three times).
+			for (int i = 0; i < 3; i++) Press("LeftShift", "X");
+			Assert.Equal(2, lCreative.mnSize);
+			Look();
+			Press("F9");
 			PlayerLoop.Step();
 			x = Picker.selectFaceX; y = Picker.selectFaceY; z = Picker.selectFaceZ;
 			lAbove = Cube(x, y + 5, z); lBeside = Cube(x + 2, y + 4, z + 2);
-			Key(lCreative, "BuildSphere", false);
+			Press("Insert");
 			Assert.True(Game.RunUntil(() => Cube(x, y + 4, z) == lType, 10));
 			Assert.Equal(lType, Cube(x + 1, y + 3, z + 1));
 			Assert.Equal(lType, Cube(x - 2, y + 2, z));
 			Assert.Equal(lAbove, Cube(x, y + 5, z));
 			Assert.Equal(lBeside, Cube(x + 2, y + 4, z + 2));
 
-			// A cylinder of radius 2 and height 5 behind.
-			Look(180);
-			lCreative.meMode = CreativeManager.eMode.ePreviewCylinder;
+			// A cylinder of radius 2 and height 5.
+			Look();
+			Press("F9");
 			PlayerLoop.Step();
 			x = Picker.selectFaceX; y = Picker.selectFaceY; z = Picker.selectFaceZ;
 			lAbove = Cube(x, y + 5, z); lBeside = Cube(x + 3, y + 4, z);
-			Key(lCreative, "BuildCylinder", false);
+			Press("Insert");
 			Assert.True(Game.RunUntil(() => Cube(x + 2, y + 4, z) == lType, 10));
 			Assert.Equal(lType, Cube(x - 1, y + 4, z + 1));
 			Assert.Equal(lType, Cube(x + 2, y + 4, z + 2));
 			Assert.Equal(lAbove, Cube(x, y + 5, z));
 			Assert.Equal(lBeside, Cube(x + 3, y + 4, z));
-			lCreative.Hide();
+			Press("F8");
+			Assert.Null(GameObject.Find("SuperBuild_Panel"));
 		});
 	}
 }

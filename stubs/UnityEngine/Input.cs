@@ -1,15 +1,20 @@
-// Stand-in for the engine's part: UnityEngine.Input with no input device attached: nothing is pressed,
-// every axis reads 0, no text is typed and the mouse rests at the origin.
+// Stand-in for the engine's part: UnityEngine.Input with no input device attached: every axis reads 0, no text
+// is typed and the mouse rests at the origin. Nothing is pressed unless a test stands in for the device: the keys
+// (by KeyCode name) and buttons it holds read as held and pressed, and those it lets go read as released.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
 	public static class Input
 	{
-		public static bool GetKey(KeyCode key) { return false; }
-		public static bool GetKeyDown(KeyCode key) { return false; }
-		public static bool GetKeyUp(KeyCode key) { return false; }
-		public static bool GetButton(string buttonName) { return false; }
-		public static bool GetButtonDown(string buttonName) { return false; }
-		public static bool GetButtonUp(string buttonName) { return false; }
+		public static readonly HashSet<string> mHeld = new HashSet<string>(), mReleased = new HashSet<string>();
+
+		public static bool GetKey(KeyCode key) { return mHeld.Contains(key.ToString()); }
+		public static bool GetKeyDown(KeyCode key) { return mHeld.Contains(key.ToString()); }
+		public static bool GetKeyUp(KeyCode key) { return mReleased.Contains(key.ToString()); }
+		public static bool GetButton(string buttonName) { return mHeld.Contains(buttonName); }
+		public static bool GetButtonDown(string buttonName) { return mHeld.Contains(buttonName); }
+		public static bool GetButtonUp(string buttonName) { return mReleased.Contains(buttonName); }
 		public static bool GetMouseButtonDown(int button) { return false; }
 		public static bool GetMouseButtonUp(int button) { return false; }
 		public static float GetAxis(string axisName) { return 0f; }
