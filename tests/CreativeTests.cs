@@ -133,7 +133,8 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Press("F8");
 			Assert.True(lCreative.mbEnabled);
 			Assert.NotNull(GameObject.Find("SuperBuild_Panel"));
-			ushort lType = WorldScript.mLocalPlayer.mBuildType;
+			// Brick in the hand (a hot bar slot).
+			ushort lType = WorldScript.mLocalPlayer.mBuildType = eCubeTypes.Brick;
 			Assert.True(CreativeManager.VerifyAllowedBlock(lType));
 
 			// F9 picks the shape, Insert builds it on the face the player points at, its base on that face.
@@ -179,6 +180,57 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Assert.Equal(lBeside, Cube(x + 3, y + 4, z));
 			Press("F8");
 			Assert.Null(GameObject.Find("SuperBuild_Panel"));
+		});
+	}
+
+	// The block held in the hand (the hot bar's slot) is built where the player points, and the picker then selects it.
+	static T BuildAndSelect<T>(ushort type) where T : SegmentEntity
+	{
+		WorldScript.mLocalPlayer.mBuildType = type;
+		WorldScript.mLocalPlayer.mBuildValue = 0;
+		Look();
+		long x = Picker.selectFaceX, y = Picker.selectFaceY, z = Picker.selectFaceZ;
+		Press("Fire1");
+		Assert.True(Game.RunUntil(() => Picker.selectBlockType == type && Picker.selectBlockX == x && Picker.selectBlockY == y && Picker.selectBlockZ == z && Picker.selectedEntity is T, 10));
+		return (T)Picker.selectedEntity;
+	}
+
+	[Fact]
+	public void ASignsTextIsSetThroughItsEditPanel()
+	{
+		mWorld.Run(() =>
+		{
+			Sign lSign = BuildAndSelect<Sign>(eCubeTypes.Sign);
+			Assert.True(Game.RunUntil(() => GameObject.Find("Sign_Edit_Popup_Panel") != null, 5));
+			Release("Interact");
+			Assert.NotNull(GameObject.Find("Sign_Edit_Panel"));
+			Assert.False(UIManager.AllowMovement);
+			PlayerLoop.Step();
+			GameObject.Find("Sign_Input_Text_Label").GetComponent<UIInput>().text = "Base camp";
+			Click("Sign_Accept_Button");
+			Assert.Equal("Base camp", lSign.mText);
+			Assert.Null(GameObject.Find("Sign_Edit_Panel"));
+			Assert.True(Game.RunUntil(() => UIManager.AllowMovement && lSign.mWrapper.mbHasGameObject && lSign.mWrapper.mGameObjectList[0].GetComponentInChildren<TextMesh>().text == "Base camp", 5));
+		});
+	}
+
+	[Fact]
+	public void ALightsColourIsSetThroughItsEditPanel()
+	{
+		mWorld.Run(() =>
+		{
+			ConfigurableLight lLight = BuildAndSelect<ConfigurableLight>(eCubeTypes.ConfigurableLight);
+			Assert.True(Game.RunUntil(() => GameObject.Find("Light_Edit_Popup_Panel") != null, 5));
+			Release("Interact");
+			Assert.NotNull(GameObject.Find("Light_Edit_Panel"));
+			Game.RunUntil(() => false, 1);
+			GameObject.Find("Red_Slider").GetComponent<UISlider>().sliderValue = 0.5f;
+			GameObject.Find("Blue_Slider").GetComponent<UISlider>().sliderValue = 0f;
+			Assert.True(Game.RunUntil(() => lLight.mrRed > 0.49f && lLight.mrRed < 0.51f && lLight.mrBlue == 0f && lLight.mrGreen == 1f, 5));
+			Assert.True(Game.RunUntil(() => lLight.mWrapper.mbHasGameObject && lLight.mWrapper.mGameObjectList[0].GetComponent<Light>().color == new Color(lLight.mrRed, 1f, 0f), 5));
+			Release("Interact");
+			Assert.Null(GameObject.Find("Light_Edit_Panel"));
+			Assert.True(Game.RunUntil(() => UIManager.AllowMovement, 5));
 		});
 	}
 }
