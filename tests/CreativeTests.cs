@@ -105,19 +105,21 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 
 	static string Label(string name) { return GameObject.Find(name).GetComponent<UILabel>().text; }
 
-	// The player turns until the face the picker selects lies 4 to 10 blocks away, as the mouse turns the camera.
-	static void Look()
+	// The player turns, from the given heading on, until the picker selects a plain block whose face lies 4 to 10 blocks away, as
+	// the mouse turns the camera. Each test starts from a heading of its own, so that their blocks stand apart.
+	static void Look(float heading)
 	{
 		LocalPlayerScript lPlayer = WorldScript.instance.localPlayerInstance;
-		for (float lPitch = -15; lPitch > -45; lPitch -= 10)
-			for (float lHeading = 0; lHeading < 360; lHeading += 45)
+		for (float lHeading = heading; lHeading < heading + 360; lHeading += 10)
+			for (float lPitch = -15; lPitch > -45; lPitch -= 10)
 			{
 				lPlayer.rotationY = lPitch;
 				lPlayer.PlayerCamHolder.transform.localEulerAngles = new Vector3(-lPitch, lHeading, 0);
 				PlayerLoop.Step();
 				PlayerLoop.Step();
 				float lDistance = new Vector2(Picker.selectFaceX - WorldScript.mLocalPlayer.mnWorldX, Picker.selectFaceZ - WorldScript.mLocalPlayer.mnWorldZ).magnitude;
-				if (Picker.selectFaceSegment != null && lDistance >= 4 && lDistance <= 10) return;
+				// Building waits out the half second that closing a panel blocks it for.
+				if (Picker.selectFaceSegment != null && !CubeHelper.HasObject(Picker.selectBlockType) && lDistance >= 4 && lDistance <= 10 && Game.RunUntil(() => UIManager.DisallowBuildingTimer < 0, 2) && PlayerLoop.Step()) return;
 			}
 		Assert.True(false, "no ground 4 to 10 blocks away");
 	}
@@ -129,7 +131,8 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 		{
 			CreativeManager lCreative = CreativeManager.instance;
 			// F8 with the laser drill held: the tool and its panel.
-			Assert.Equal(eWeaponType.eLaserDrill, WeaponSelectScript.meActiveWeapon);
+			Press("Build Gun");
+			Assert.True(Game.RunUntil(() => WeaponSelectScript.meActiveWeapon == eWeaponType.eLaserDrill, 5));
 			Press("F8");
 			Assert.True(lCreative.mbEnabled);
 			Assert.NotNull(GameObject.Find("SuperBuild_Panel"));
@@ -138,7 +141,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Assert.True(CreativeManager.VerifyAllowedBlock(lType));
 
 			// F9 picks the shape, Insert builds it on the face the player points at, its base on that face.
-			Look();
+			Look(0);
 			Press("F9");
 			Assert.Equal(CreativeManager.eMode.ePreviewCube, lCreative.meMode);
 			PlayerLoop.Step();
@@ -154,7 +157,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			// A sphere of radius 2 (shift X three times).
 			for (int i = 0; i < 3; i++) Press("LeftShift", "X");
 			Assert.Equal(2, lCreative.mnSize);
-			Look();
+			Look(60);
 			Press("F9");
 			PlayerLoop.Step();
 			x = Picker.selectFaceX; y = Picker.selectFaceY; z = Picker.selectFaceZ;
@@ -167,7 +170,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Assert.Equal(lBeside, Cube(x + 2, y + 4, z + 2));
 
 			// A cylinder of radius 2 and height 5.
-			Look();
+			Look(120);
 			Press("F9");
 			PlayerLoop.Step();
 			x = Picker.selectFaceX; y = Picker.selectFaceY; z = Picker.selectFaceZ;
@@ -184,14 +187,20 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 	}
 
 	// The block held in the hand (the hot bar's slot) is built where the player points, and the picker then selects it.
-	static T BuildAndSelect<T>(ushort type) where T : SegmentEntity
+	static void BuildAndSelect(ushort type, float heading)
 	{
 		WorldScript.mLocalPlayer.mBuildType = type;
 		WorldScript.mLocalPlayer.mBuildValue = 0;
-		Look();
+		Look(heading);
 		long x = Picker.selectFaceX, y = Picker.selectFaceY, z = Picker.selectFaceZ;
 		Press("Fire1");
-		Assert.True(Game.RunUntil(() => Picker.selectBlockType == type && Picker.selectBlockX == x && Picker.selectBlockY == y && Picker.selectBlockZ == z && Picker.selectedEntity is T, 10));
+		Assert.True(Game.RunUntil(() => Picker.selectBlockType == type && Picker.selectBlockX == x && Picker.selectBlockY == y && Picker.selectBlockZ == z, 10));
+	}
+
+	static T BuildAndSelect<T>(ushort type, float heading) where T : SegmentEntity
+	{
+		BuildAndSelect(type, heading);
+		Assert.True(Game.RunUntil(() => Picker.selectedEntity is T, 10));
 		return (T)Picker.selectedEntity;
 	}
 
@@ -200,7 +209,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 	{
 		mWorld.Run(() =>
 		{
-			Sign lSign = BuildAndSelect<Sign>(eCubeTypes.Sign);
+			Sign lSign = BuildAndSelect<Sign>(eCubeTypes.Sign, 180);
 			Assert.True(Game.RunUntil(() => GameObject.Find("Sign_Edit_Popup_Panel") != null, 5));
 			Release("Interact");
 			Assert.NotNull(GameObject.Find("Sign_Edit_Panel"));
@@ -219,7 +228,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 	{
 		mWorld.Run(() =>
 		{
-			ConfigurableLight lLight = BuildAndSelect<ConfigurableLight>(eCubeTypes.ConfigurableLight);
+			ConfigurableLight lLight = BuildAndSelect<ConfigurableLight>(eCubeTypes.ConfigurableLight, 220);
 			Assert.True(Game.RunUntil(() => GameObject.Find("Light_Edit_Popup_Panel") != null, 5));
 			Release("Interact");
 			Assert.NotNull(GameObject.Find("Light_Edit_Panel"));
@@ -231,6 +240,47 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Release("Interact");
 			Assert.Null(GameObject.Find("Light_Edit_Panel"));
 			Assert.True(Game.RunUntil(() => UIManager.AllowMovement, 5));
+		});
+	}
+
+	[Fact]
+	public void APaintableBlockIsPaintedInTheColourSetOnThePaintPanel()
+	{
+		mWorld.Run(() =>
+		{
+			BuildAndSelect(eCubeTypes.Brick, 260);
+			long x = Picker.selectBlockX, y = Picker.selectBlockY, z = Picker.selectBlockZ;
+			Press("Paint Gun");
+			Assert.True(Game.RunUntil(() => WeaponSelectScript.meActiveWeapon == eWeaponType.ePaintGun, 5));
+			// Fire2 opens the panel; the sliders set orange, and the close button takes it as the latest colour.
+			Press("Fire2");
+			Assert.NotNull(GameObject.Find("Paint_Gun_Panel"));
+			PlayerLoop.Step();
+			GameObject.Find("Paint_Red_Slider").GetComponent<UISlider>().sliderValue = 1f;
+			GameObject.Find("Paint_Green_Slider").GetComponent<UISlider>().sliderValue = 0.5f;
+			GameObject.Find("Paint_Blue_Slider").GetComponent<UISlider>().sliderValue = 0f;
+			PlayerPainter lPainter = WorldScript.instance.localPlayerInstance.mPainter;
+			Assert.Equal(0xF70, lPainter.mPaintValue);
+			Click("Paint_Close_Button");
+			Assert.Null(GameObject.Find("Paint_Gun_Panel"));
+			Assert.True(Game.RunUntil(() => UIManager.AllowBuilding, 5));
+
+			// Fire1 paints the brick the player points at.
+			Assert.True(CubeHelper.IsPaintable(Picker.selectBlockType));
+			Press("Fire1");
+			Assert.True(Game.RunUntil(() => WorldScript.instance.GetSegment(x, y, z).GetCubeData(x, y, z).mValue == 0xF70, 5));
+			Assert.Equal(eCubeTypes.Brick, Cube(x, y, z));
+
+			// Opened again, the panel takes the held block's colour (none, black); the swatch after it brings orange back.
+			Press("Fire2");
+			PlayerLoop.Step();
+			Assert.Equal(0, lPainter.mPaintValue);
+			Assert.Equal(PlayerPainter.FromValue(0xF70), GameObject.Find("Paint_Previous_Hue #2").GetComponent<UISprite>().color);
+			Click("Paint_Previous_Hue #2");
+			Assert.Equal(0xF70, lPainter.mPaintValue);
+			Click("Paint_Close_Button");
+			Press("Build Gun");
+			Assert.True(Game.RunUntil(() => WeaponSelectScript.meActiveWeapon == eWeaponType.eLaserDrill, 5));
 		});
 	}
 }
