@@ -146,6 +146,7 @@ public class CopyPasteEntry
                     if(maData[x, y, z] != 1)
                         mnMass++;
                 }
+        reader.Close();
     }
 
   

@@ -283,4 +283,51 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Assert.True(Game.RunUntil(() => WeaponSelectScript.meActiveWeapon == eWeaponType.eLaserDrill, 5));
 		});
 	}
+
+	[Fact]
+	public void ACopiedRegionIsSavedListedAndPastedWhereThePlayerPoints()
+	{
+		mWorld.Run(() =>
+		{
+			Press("Build Gun");
+			Assert.True(Game.RunUntil(() => WeaponSelectScript.meActiveWeapon == eWeaponType.eLaserDrill && GameObject.Find("CopyPaste_Open_Button") != null, 5));
+			Click("CopyPaste_Open_Button");
+			Assert.True(CopyPasteManager.instance.mbEnabled);
+			Assert.NotNull(GameObject.Find("CopyPaste_Panel"));
+
+			// Two bricks, the second on a face of the first; Home marks each as a corner, End copies between them.
+			BuildAndSelect(eCubeTypes.Brick, 300);
+			long x = Picker.selectBlockX, y = Picker.selectBlockY, z = Picker.selectBlockZ;
+			Press("Home");
+			BuildAndSelect(eCubeTypes.Brick, 300);
+			long x2 = Picker.selectBlockX, y2 = Picker.selectBlockY, z2 = Picker.selectBlockZ;
+			Assert.Equal(1, System.Math.Abs(x2 - x) + System.Math.Abs(y2 - y) + System.Math.Abs(z2 - z));
+			Press("Home");
+			Press("End");
+			string lFile = Path.Combine(CopyPasteManager.SchematicsPath, "Schematic 1" + CopyPasteManager.COPY_PASTE_EXT);
+			Assert.True(File.Exists(lFile));
+			Assert.Contains("> Schematic 1", Label("CopyPaste_Info_Label"));
+
+			// The saved entry, as the library reads it back.
+			SchematicLibraryFolder lLibrary = new SchematicLibraryFolder();
+			lLibrary.Load(CopyPasteManager.SchematicsPath, "Schematics");
+			CopyPasteEntry lEntry = lLibrary.maSchematics.Find(e => e.mName == "Schematic 1");
+			Assert.Equal(System.Math.Abs(x2 - x) + 1, lEntry.mnX);
+			Assert.Equal(System.Math.Abs(y2 - y) + 1, lEntry.mnY);
+			Assert.Equal(System.Math.Abs(z2 - z) + 1, lEntry.mnZ);
+			Assert.Equal(eCubeTypes.Brick, lEntry.maData[x < x2 ? 0 : lEntry.mnX - 1, y < y2 ? 0 : lEntry.mnY - 1, z < z2 ? 0 : lEntry.mnZ - 1]);
+			Assert.Equal(eCubeTypes.Brick, lEntry.maData[x2 < x ? 0 : lEntry.mnX - 1, y2 < y ? 0 : lEntry.mnY - 1, z2 < z ? 0 : lEntry.mnZ - 1]);
+
+			// Insert pastes it elsewhere, its lowest corner on the face the player points at.
+			Look(20);
+			long fx = Picker.selectFaceX, fy = Picker.selectFaceY, fz = Picker.selectFaceZ;
+			Press("Insert");
+			Assert.True(Game.RunUntil(() => Cube(fx + (x < x2 ? 0 : lEntry.mnX - 1), fy + (y < y2 ? 0 : lEntry.mnY - 1), fz + (z < z2 ? 0 : lEntry.mnZ - 1)) == eCubeTypes.Brick, 5));
+			Assert.Equal(eCubeTypes.Brick, Cube(fx + (x2 < x ? 0 : lEntry.mnX - 1), fy + (y2 < y ? 0 : lEntry.mnY - 1), fz + (z2 < z ? 0 : lEntry.mnZ - 1)));
+
+			Click("CopyPaste_Open_Button");
+			Assert.False(CopyPasteManager.instance.mbEnabled);
+			Assert.Null(GameObject.Find("CopyPaste_Panel"));
+		});
+	}
 }
