@@ -26,8 +26,6 @@ public class WorkshopConsole
             return;
         }
 
-        // There is no case for clearbehaviour, even though the usage text lists it, so it goes to
-        // the default branch.
         switch (commands[0].ToLower())
         {
             case "setname":
@@ -36,6 +34,10 @@ public class WorkshopConsole
 
             case "setbehaviour":
                 SetBehaviour(workshop, commands);
+                break;
+
+            case "clearbehaviour":
+                ClearBehaviour(workshop, commands);
                 break;
 
             case "import":

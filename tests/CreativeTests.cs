@@ -299,9 +299,9 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			BuildAndSelect(eCubeTypes.Brick, 300);
 			long x = Picker.selectBlockX, y = Picker.selectBlockY, z = Picker.selectBlockZ;
 			Press("Home");
-			BuildAndSelect(eCubeTypes.Brick, 300);
-			long x2 = Picker.selectBlockX, y2 = Picker.selectBlockY, z2 = Picker.selectBlockZ;
-			Assert.Equal(1, System.Math.Abs(x2 - x) + System.Math.Abs(y2 - y) + System.Math.Abs(z2 - z));
+			long x2 = Picker.selectFaceX, y2 = Picker.selectFaceY, z2 = Picker.selectFaceZ;
+			Press("Fire1");
+			Assert.True(Game.RunUntil(() => Picker.selectBlockX == x2 && Picker.selectBlockY == y2 && Picker.selectBlockZ == z2, 5));
 			Press("Home");
 			Press("End");
 			string lFile = Path.Combine(CopyPasteManager.SchematicsPath, "Schematic 1" + CopyPasteManager.COPY_PASTE_EXT);
@@ -328,6 +328,37 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Click("CopyPaste_Open_Button");
 			Assert.False(CopyPasteManager.instance.mbEnabled);
 			Assert.Null(GameObject.Find("CopyPaste_Panel"));
+		});
+	}
+
+	[Fact]
+	public void TheBlockSelectPanelFiltersByTagPagesAndPutsTheClickedBlockInTheHand()
+	{
+		mWorld.Run(() =>
+		{
+			Press("Build Gun");
+			Assert.True(Game.RunUntil(() => WeaponSelectScript.meActiveWeapon == eWeaponType.eLaserDrill, 5));
+			Press("Block Select");
+			Assert.NotNull(GameObject.Find("BlockSelect_Panel"));
+			Game.RunUntil(() => false, 1);
+			// NGUI sends the press to a slot or page button as it goes down.
+			GameObject.Find("Selector_Slot1_Block").SendMessage("OnPress", true);
+			Assert.True(Game.RunUntil(() => WorldScript.mLocalPlayer.mBuildType != 0, 5));
+			ushort lFirst = WorldScript.mLocalPlayer.mBuildType;
+			GameObject.Find("BlockSelect_Next_Button_On").SendMessage("OnPress", true);
+			Game.RunUntil(() => false, 1);
+			GameObject.Find("Selector_Slot1_Block").SendMessage("OnPress", true);
+			Assert.True(Game.RunUntil(() => WorldScript.mLocalPlayer.mBuildType != lFirst, 5));
+
+			// Ticking the Paintable box leaves the paintable blocks: brick.
+			GameObject.Find("Tag_Paintable_Checkbox").GetComponent<UICheckbox>().isChecked = true;
+			Game.RunUntil(() => false, 1);
+			GameObject.Find("Selector_Slot1_Block").SendMessage("OnPress", true);
+			Assert.True(Game.RunUntil(() => WorldScript.mLocalPlayer.mBuildType == eCubeTypes.Brick, 5));
+			Assert.Equal("Paintable", Label("Tag_Paintable_Choice_Label"));
+			GameObject.Find("Tag_Paintable_Checkbox").GetComponent<UICheckbox>().isChecked = false;
+			Press("Block Select");
+			Assert.Null(GameObject.Find("BlockSelect_Panel"));
 		});
 	}
 }
