@@ -110,6 +110,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 	static void Look(float heading)
 	{
 		LocalPlayerScript lPlayer = WorldScript.instance.localPlayerInstance;
+		Assert.True(Game.RunUntil(() => lPlayer.mbGrounded && lPlayer.mVelocity.magnitude < 0.01f, 10));
 		for (float lHeading = heading; lHeading < heading + 360; lHeading += 10)
 			for (float lPitch = -15; lPitch > -45; lPitch -= 10)
 			{
@@ -266,7 +267,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Assert.True(Game.RunUntil(() => UIManager.AllowBuilding, 5));
 
 			// Fire1 paints the brick the player points at.
-			Assert.True(CubeHelper.IsPaintable(Picker.selectBlockType));
+			Assert.True(Picker.selectBlockX == x && Picker.selectBlockY == y && Picker.selectBlockZ == z && CubeHelper.IsPaintable(Picker.selectBlockType));
 			Press("Fire1");
 			Assert.True(Game.RunUntil(() => WorldScript.instance.GetSegment(x, y, z).GetCubeData(x, y, z).mValue == 0xF70, 5));
 			Assert.Equal(eCubeTypes.Brick, Cube(x, y, z));
@@ -359,6 +360,49 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			GameObject.Find("Tag_Paintable_Checkbox").GetComponent<UICheckbox>().isChecked = false;
 			Press("Block Select");
 			Assert.Null(GameObject.Find("BlockSelect_Panel"));
+		});
+	}
+
+	[Fact]
+	public void AWorkshopDesignIsMadeInsideAWorkshopAndBuiltAsABlock()
+	{
+		mWorld.Run(() =>
+		{
+			Press("Build Gun");
+			Player lPlayer = WorldScript.mLocalPlayer;
+			long px = lPlayer.mnWorldX, py = lPlayer.mnWorldY, pz = lPlayer.mnWorldZ;
+			// Two workshop blocks three apart on a diagonal, in the air off to the side: the second one's build
+			// makes a workshop of side 4 between them, as the builder reports each block it places.
+			long x = px + 20, y = py + 8, z = pz;
+			WorldFrustrum lFrustrum = WorldScript.instance.localPlayerInstance.mPlayerFrustrum;
+			Assert.True(lFrustrum.Build(x, y, z, eCubeTypes.WorkshopBlock));
+			Assert.True(lFrustrum.Build(x + 3, y, z + 3, eCubeTypes.WorkshopBlock));
+			Assert.True(Game.RunUntil(() => Cube(x + 3, y, z + 3) == eCubeTypes.WorkshopBlock, 5));
+			StructureDetectionScript.instance.VoxelBuilt(lFrustrum, x + 3, y, z + 3, eCubeTypes.WorkshopBlock, 0);
+			Assert.True(Game.RunUntil(() => Cube(x, y - 1, z) == eCubeTypes.StructuralTech && Cube(x + 3, y, z + 3) == eCubeTypes.Air, 10));
+
+			// Inside, the workshop's panel shows it; a brick laid on its floor (looking straight down) is the design.
+			WorldScript.instance.TeleportPlayer(x + 1, y, z + 1, Vector3.forward);
+			Assert.True(Game.RunUntil(() => lPlayer.mWorkshop != null && GameObject.Find("Workshop_Panel") != null, 15));
+			Workshop lWorkshop = lPlayer.mWorkshop;
+			Assert.True(Game.RunUntil(() => Label("Workshop_Size_Label") == "4x", 5));
+			lPlayer.mBuildType = eCubeTypes.Brick;
+			WorldScript.instance.localPlayerInstance.rotationY = -89;
+			Assert.True(Game.RunUntil(() => Picker.selectFaceSegment != null && Picker.selectFaceY == y && UIManager.DisallowBuildingTimer < 0, 10));
+			PlayerLoop.Step();
+			long bx = Picker.selectFaceX, bz = Picker.selectFaceZ;
+			Press("Fire1");
+			Assert.True(Game.RunUntil(() => Cube(bx, y, bz) == eCubeTypes.Brick, 5));
+
+			// Leaving saves the design in the workshop's slot, a custom block that is then built outside.
+			WorldScript.instance.TeleportPlayer(px, py, pz, Vector3.forward);
+			Assert.True(Game.RunUntil(() => lPlayer.mWorkshop == null && lWorkshop.mnDesignID != -1 && CustomObjectManager.instance.GetDesignFromCube(lWorkshop.mSlotID) != null, 15));
+			ushort lSlot = lWorkshop.mSlotID;
+			Assert.True(CubeHelper.IsCustom(lSlot));
+			// Chosen for the hot bar's slot, as the block select panel's click does.
+			HotBarManager.instance.SetCurrentSlot(lSlot, 0);
+			Assert.True(Game.RunUntil(() => lPlayer.mBuildType == lSlot, 5));
+			BuildAndSelect(lSlot, 340);
 		});
 	}
 }
