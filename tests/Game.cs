@@ -24,7 +24,6 @@ public static class Game
 
 	public static void Start(string level)
 	{
-		PlayerLoop.Reset();
 		PlayerLoop.LoadFirstLevel(level);
 	}
 

@@ -29,8 +29,14 @@ public class IrcTests
 		stream.Write(la, 0, la.Length);
 	}
 
+	// In an application domain of its own: a menu left by another test of this process may still have a level load queued.
 	[Fact]
 	public void MainMenuChatJoinsShowsChannelLinesKeepsPrivateWindowsAndSends()
+	{
+		Game.Isolated(JoinShowAndSend);
+	}
+
+	static void JoinShowAndSend()
 	{
 		TcpListener lListener = new TcpListener(IPAddress.Loopback, 0);
 		lListener.Start();
@@ -70,7 +76,6 @@ public class IrcTests
 		}
 		finally
 		{
-			PlayerLoop.Reset();
 			lListener.Stop();
 		}
 	}

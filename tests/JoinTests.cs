@@ -79,7 +79,6 @@ public class JoinTests
 				{
 					Application.Quit();
 					PlayerLoop.Step();
-					PlayerLoop.Reset();
 				}
 			}
 		});

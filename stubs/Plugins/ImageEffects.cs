@@ -2,7 +2,7 @@
 // Nothing is rendered: each effect keeps the settings the scripts set and read.
 using UnityEngine;
 
-public enum DofResolution { High, Medium, Low }
+public enum DofResolution { High, Medium }
 
 public class SunShafts : MonoBehaviour
 {

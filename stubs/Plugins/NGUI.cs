@@ -8,7 +8,7 @@ using UnityEngine;
 
 public class UIWidget : MonoBehaviour
 {
-	public enum Pivot { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight }
+	public enum Pivot { Left = 3, Center = 4, Right = 5 }
 
 	public Color color = Color.white;
 	public int depth;
@@ -74,7 +74,7 @@ public class UILabel : UIWidget
 
 public class UISprite : UIWidget
 {
-	public enum Type { Simple, Sliced, Tiled, Filled }
+	public enum Type { Filled }
 
 	public UIAtlas atlas;
 	public string spriteName;
@@ -110,7 +110,7 @@ public class UIAtlas : MonoBehaviour
 
 public class UIFont : MonoBehaviour
 {
-	public enum SymbolStyle { None, Uncolored, Colored }
+	public enum SymbolStyle { None, Colored }
 
 	static readonly Regex mColorCode = new Regex(@"\[([0-9a-fA-F]{6}|-)\]");
 
@@ -157,7 +157,7 @@ public class UIFont : MonoBehaviour
 
 public class UIPanel : MonoBehaviour
 {
-	public enum ClipStyle { None, HardClip, AlphaClip, SoftClip }
+	public enum ClipStyle { None }
 
 	public ClipStyle clipping;
 	// Centre (x, y) and size (z, w) of the clipped area.

@@ -56,8 +56,6 @@ namespace UnityEngine
 
 		public static void Quit() { PlayerLoop.mbQuitRequested = true; }
 
-		public static void LoadLevel(string name) { LevelLoader.Load(name); }
-
 		public static AsyncOperation LoadLevelAsync(string name) { return PlayerLoop.QueueLevel(name); }
 	}
 }

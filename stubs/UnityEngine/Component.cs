@@ -1,6 +1,4 @@
 // Stands in for the engine's Component: a part attached to a GameObject, forwarding to its object.
-using System;
-
 namespace UnityEngine
 {
 	public class Component : Object
@@ -17,8 +15,6 @@ namespace UnityEngine
 		public bool CompareTag(string tag) { return mGameObject.CompareTag(tag); }
 
 		public T GetComponent<T>() { return mGameObject.GetComponent<T>(); }
-		public Component GetComponent(Type type) { return mGameObject.GetComponent(type); }
-		public Component GetComponent(string type) { return mGameObject.GetComponent(type); }
 		public T[] GetComponents<T>() { return mGameObject.GetComponents<T>(); }
 		public T GetComponentInChildren<T>() { return mGameObject.GetComponentInChildren<T>(); }
 		public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return mGameObject.GetComponentsInChildren<T>(includeInactive); }
@@ -27,8 +23,6 @@ namespace UnityEngine
 		{
 			mGameObject.SendMessage(methodName, value, options);
 		}
-
-		public void SendMessage(string methodName, SendMessageOptions options) { mGameObject.SendMessage(methodName, null, options); }
 
 		internal void DestroyComponent()
 		{

@@ -1,5 +1,5 @@
 // Stand-in for the engine's part: the engine enumerations the scripts name (the values they use, plus
-// LogType.Log and RuntimePlatform.LinuxPlayer, which the stand-in itself reports).
+// RuntimePlatform.LinuxPlayer, which the stand-in itself reports).
 namespace UnityEngine
 {
 	public enum KeyCode
@@ -12,7 +12,7 @@ namespace UnityEngine
 		RightShift = 303, LeftShift, RightControl, LeftControl, LeftAlt = 308
 	}
 
-	public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
+	public enum LogType { Error = 0, Warning = 2, Exception = 4 }
 
 	public enum RuntimePlatform { LinuxPlayer = 13, WindowsEditor = 7, WindowsPlayer = 2 }
 
@@ -34,7 +34,7 @@ namespace UnityEngine
 
 	public enum AnisotropicFiltering { Disable = 0, Enable = 1, ForceEnable = 2 }
 
-	public enum ShadowProjection { CloseFit = 0, StableFit = 1 }
+	public enum ShadowProjection { StableFit = 1 }
 
 	public enum RenderTextureFormat { Default = 7 }
 

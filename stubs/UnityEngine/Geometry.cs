@@ -15,8 +15,6 @@ namespace UnityEngine
 		public float yMin { get { return y; } set { float m = yMax; y = value; height = m - y; } }
 		public float xMax { get { return x + width; } set { width = value - x; } }
 		public float yMax { get { return y + height; } set { height = value - y; } }
-
-		public override string ToString() { return string.Format("(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height); }
 	}
 
 	public struct Bounds
@@ -37,13 +35,8 @@ namespace UnityEngine
 
 	public struct Matrix4x4
 	{
-		// Row-major: m[row * 4 + col]; a default matrix (m null) reads as the identity.
+		// Row-major: m[row * 4 + col].
 		float[] m;
-
-		public float this[int row, int col]
-		{
-			get { return m == null ? (row == col ? 1f : 0f) : m[row * 4 + col]; }
-		}
 
 		// Translation * Rotation * Scale.
 		public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)

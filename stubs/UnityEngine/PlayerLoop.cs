@@ -77,16 +77,6 @@ namespace UnityEngine
 			return 0;
 		}
 
-		public static void Reset()
-		{
-			DestroyAll();
-			msBehaviours.Clear(); msUnstarted.Clear(); msInvoking.Clear();
-			lock (msPendingDestroy) msPendingDestroy.Clear();
-			msPendingLevel = null; msPendingLevelOp = null;
-			mbQuitRequested = false; mbQuitDone = false;
-			Time.Restart();
-		}
-
 		static void DestroyAll()
 		{
 			foreach (GameObject go in new List<GameObject>(GameObject.msAll))
