@@ -199,6 +199,7 @@ public class MenuTests : IClassFixture<MenuTests.DedicatedServer>
 			Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", lDir);
 			try
 			{
+				if (Directory.Exists(lDir)) Directory.Delete(lDir, true);
 				Directory.CreateDirectory(Path.Combine(lDir, "Mods/Tester.MenuMod/1"));
 				File.WriteAllText(Path.Combine(lDir, "settings.ini"), "[multiplayer]\nPort=27132\n");
 				File.WriteAllText(Path.Combine(lDir, "Mods/Tester.MenuMod/1/mod.config"), "<ModConfiguration><Name>Menu Mod</Name><Version>1</Version></ModConfiguration>");
