@@ -138,7 +138,6 @@ public class MenuTests : IClassFixture<MenuTests.DedicatedServer>
 			{
 				Application.Quit();
 				PlayerLoop.Step();
-				PlayerLoop.Reset();
 			}
 		});
 	}
@@ -224,7 +223,6 @@ public class MenuTests : IClassFixture<MenuTests.DedicatedServer>
 				Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", lShared);
 				Application.Quit();
 				PlayerLoop.Step();
-				PlayerLoop.Reset();
 			}
 		});
 	}
