@@ -988,8 +988,10 @@ public class ItemManager
 
                 // The slot is nulled instead of removed, so the loop index stays correct.
                 RemoveItemFromSegment(segment, i);
-
-                lData.mSegment = null;
+                // The expired item also leaves the global list, so it is no longer pushed to clients;
+                // it keeps its segment, which the queued deletion is sent by.
+                int lnSlot = mDroppedItems.IndexOf(lData);
+                if (lnSlot >= 0) mDroppedItems[lnSlot] = null;
 				
 			}
 		}
