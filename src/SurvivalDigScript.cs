@@ -151,17 +151,6 @@ public partial class SurvivalDigScript : MonoBehaviour
 				force += mOwner.mRight * UnityEngine.Random.Range(-0.9f, 0.9f);
 				DroppedItemData lNetworkDroppedItemData = ItemManager.DropNewCubeStack(lDigTarget, 0, 1, lnX, lnY, lnZ, force);
 				lNetworkDroppedItemData.mBlockInternalOffset = loInternalOffset;
-				if(WorldScript.mbIsServer)
-				{
-					if(NetworkManager.mbHostingServer)
-					{
-						NetworkManager.instance.mServerThread.mDroppedItemCreations.Enqueue(lNetworkDroppedItemData);
-					}
-				}
-				else
-				{
-					NetworkManager.instance.mClientThread.mDroppedItemCommands.Enqueue(lNetworkDroppedItemData);
-				}
 			}
 			Debug.Log("Dropping " + mnAccumulatedOre + " accumulated ore");
 			Vector3 loTemp = new Vector3(0.5f, 0.5f, 0.5f);
@@ -421,29 +410,6 @@ public partial class SurvivalDigScript : MonoBehaviour
 						{
 							FloatingCombatTextManager.instance.QueueText(vector4, 1.05f, "Rubble!", Color.red, 1f);
 						}
-					}
-					if(WorldScript.mbIsServer)
-					{
-						if(NetworkManager.mbHostingServer)
-						{
-							NetworkManager.instance.mServerThread.mDroppedItemCreations.Enqueue(lNetworkDroppedItemData);
-						}
-					}
-					else
-					{
-						if(NetworkManager.instance == null)
-						{
-							Debug.LogError("Error NetworkManager.instance was null in Dig()");
-						}
-						if(NetworkManager.instance.mClientThread == null)
-						{
-							Debug.LogError("Error NetworkManager.instance.mClientThread was null in Dig()");
-						}
-						if(NetworkManager.instance.mClientThread.mDroppedItemCommands == null)
-						{
-							Debug.LogError("Error NetworkManager.instance.mClientThread.mDroppedItemCommands was null in Dig()");
-						}
-						NetworkManager.instance.mClientThread.mDroppedItemCommands.Enqueue(lNetworkDroppedItemData);
 					}
 					ARTHERPetSurvival.mbRubbleSpawned = true;
 					AudioHUDManager.instance.HUDFailAlt();
