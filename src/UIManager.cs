@@ -4387,6 +4387,10 @@ public class UIManager : MonoBehaviour {
         NetworkCommandFunctions.Add("QuarryWindow", QuarryWindow.HandleNetworkCommand);
         NetworkCommandFunctions.Add("MobCollision", GenericMobCollisionDetection.HandleNetworkCommand);
         NetworkCommandFunctions.Add("PlayerBuilder", PlayerBuilder.HandleNetworkCommand);
+        NetworkCommandFunctions.Add(CargoLiftControllerWindow.InterfaceName, CargoLiftControllerWindow.HandleNetworkCommand);
+        NetworkCommandFunctions.Add(MassStorageOutputPortWindow.InterfaceName, MassStorageOutputPortWindow.HandleNetworkCommand);
+        NetworkCommandFunctions.Add(MBExtractorMachineWindow.InterfaceName, MBExtractorMachineWindow.HandleNetworkCommand);
+        NetworkCommandFunctions.Add(TeleporterWindow.InterfaceName, TeleporterWindow.HandleNetworkCommand);
 
         Debug.Log("Registered " + NetworkCommandFunctions.Count + " Network Command Functions");
     }
