@@ -114,7 +114,7 @@ public class GenericAutoCrafterNew : MachineEntity, PowerConsumerInterface  {
 		//mods
 		foreach (ModConfiguration mod in ModManager.mModConfigurations.Mods)
 		{
-			string lsModGACPath = Path.Combine(mod.Path, "Xml\\GenericAutoCrafter");
+			string lsModGACPath = Path.Combine(Path.Combine(mod.Path, "Xml"), "GenericAutoCrafter");
 			if (Directory.Exists(lsModGACPath))
 			{
 				string[] laiDefinitionFiles = Directory.GetFiles(lsModGACPath, "*.xml");
@@ -166,6 +166,7 @@ public class GenericAutoCrafterNew : MachineEntity, PowerConsumerInterface  {
 							GenericAutoCrafterDataEntry lNewEntry = lEntry.ToStandardFormat();
 							mMachines.Add(lNewEntry);
 							mMachinesByKey.Add(lsKey, lNewEntry);
+							Debug.Log("Loaded definition for GAC instance: " + lNewEntry.FriendlyName);
 						}
 					}
 					catch (Exception e)
@@ -210,7 +211,7 @@ public class GenericAutoCrafterNew : MachineEntity, PowerConsumerInterface  {
 			}
 		}
 
-		Debug.Log ("Loaded " + laFiles.Length + " Generic Auto Crafter machine definitions");
+		Debug.Log ("Loaded " + mMachines.Count + " Generic Auto Crafter machine definitions");
 	}
 
 	static GenericAutoCrafterDataEntry ReadEntry( string path )
