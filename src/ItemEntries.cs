@@ -130,8 +130,7 @@ public abstract class ItemEntries
         LithiumPipe = ItemEntry.GetIDFromKey("LithiumPipe", true);
         TitaniumPipe = ItemEntry.GetIDFromKey("TitaniumPipe", true);
         NickelPipe = ItemEntry.GetIDFromKey("NickelPipe", true);
-        // GoldPipe is looked up with the "GoldBar" key, so it holds the same ID as GoldBar.
-        GoldPipe = ItemEntry.GetIDFromKey("GoldBar", true);
+        GoldPipe = ItemEntry.GetIDFromKey("GoldPipe", true);
 
         BasicExperiment = ItemEntry.GetIDFromKey("BasicExperimentalPod", true);
         SimplifiedExperiment = ItemEntry.GetIDFromKey("SimplifiedExperimentalPod", true);
