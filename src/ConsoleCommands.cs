@@ -27,6 +27,8 @@ public class ConsoleCommands : MonoBehaviour
 		CreateCommand("whitelist", "Change whitelist settings", CmdParameterType.String, "Whitelist");
 		CreateCommand("spawn", "Change spawn location", CmdParameterType.String, "Spawn");
 		CreateCommand("waypoint", "manage waypoints", CmdParameterType.String, "Waypoint");
+		CreateCommand("give", "Give items or research. usage: give <command>", CmdParameterType.String, "Give");
+		CreateCommand("spawnmob", "Spawn a mob next to the player. usage: spawnmob <type>", CmdParameterType.String, "SpawnMob");
 		CreateCommand("uirules", "Show UI rules in effect", CmdParameterType.String, "UIRules");
 		CreateCommand("coords", "Lost? Tell your friends!", CmdParameterType.String, "Coords");
 		CreateCommand("skin", "Select a Body Skin by ID", CmdParameterType.String, "Skin");
@@ -242,9 +244,6 @@ public class ConsoleCommands : MonoBehaviour
 		WaypointManager.ConsoleCommand(parameters);
 	}
 
-	/// <summary>
-	/// Give and SpawnMob are not registered in Start.
-	/// </summary>
 	private void Give(string parameters)
 	{
 		if (!string.IsNullOrEmpty(parameters))

@@ -12,10 +12,14 @@ public class ErrorReporter : MonoBehaviour
 
 	public static ErrorReporter instance;
 
-	public int mnReports;
-
+	// Lives on the object kept across levels; the copy that a later load of the menu brings goes again.
 	void Awake()
 	{
+		if (instance != null)
+		{
+			Destroy(this);
+			return;
+		}
 		instance = this;
 	}
 
@@ -23,7 +27,6 @@ public class ErrorReporter : MonoBehaviour
 	{
 		if (type != LogType.Error && type != LogType.Exception)
 			return;
-		mnReports++;
 		string lReport = "[" + DateTime.Now.ToString("u") + "] [" + HUDManager.Version + "] " + type + ": " + message + "\n" + stackTrace + "\n";
 		File.AppendAllText(Application.persistentDataPath + Path.DirectorySeparatorChar + REPORT_FILE, lReport);
 	}
