@@ -328,7 +328,7 @@ public class ItemManager
 			GameObjectWrapper lWrapper;
 			if (item.mType == ItemType.ItemCubeStack)
 			{
-				lWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.Item, SpawnableObjectEnum.ItemCube, x, y, z, 65, null);
+				lWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.Item, SpawnableObjectEnum.ItemCube, x, y, z, 65, returnVal);
 			}
 			else
 			{
@@ -337,7 +337,7 @@ public class ItemManager
 				{
 					throw new AssertException("Item with id "+item.mnItemID+" doesn't exist!");
 				}
-				lWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.Item, lItem.Object, x, y, z, 65, null);
+				lWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.Item, lItem.Object, x, y, z, 65, returnVal);
 			}
 
 			returnVal.mWrapper = lWrapper;
@@ -511,7 +511,7 @@ public class ItemManager
 			GameObjectWrapper lWrapper;
 			if (droppedItem.mItem.mType == ItemType.ItemCubeStack)
 			{
-				lWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.Item, SpawnableObjectEnum.ItemCube, droppedItem.mWorldX, droppedItem.mWorldY, droppedItem.mWorldZ, 65, null);
+				lWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.Item, SpawnableObjectEnum.ItemCube, droppedItem.mWorldX, droppedItem.mWorldY, droppedItem.mWorldZ, 65, droppedItem);
 			}
 			else
 			{
@@ -520,7 +520,7 @@ public class ItemManager
 				{
 					throw new AssertException("Item with id "+droppedItem.mItem.mnItemID+" doesn't exist!");
 				}
-				lWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.Item, lItem.Object, droppedItem.mWorldX, droppedItem.mWorldY, droppedItem.mWorldZ, 65, null);
+				lWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.Item, lItem.Object, droppedItem.mWorldX, droppedItem.mWorldY, droppedItem.mWorldZ, 65, droppedItem);
 			}
 
 			droppedItem.mWrapper = lWrapper;
@@ -1270,7 +1270,7 @@ public class ItemManager
 					GameObjectWrapper itemWrapper;
 					if (itemData.mItem.mType == ItemType.ItemCubeStack)
 					{
-						itemWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.Item, SpawnableObjectEnum.ItemCube, lWorldX, lWorldY, lWorldZ, 65, null);
+						itemWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.Item, SpawnableObjectEnum.ItemCube, lWorldX, lWorldY, lWorldZ, 65, itemData);
 					}
 					else
 					{
@@ -1279,7 +1279,7 @@ public class ItemManager
 						{
 							throw new AssertException("Item with id "+itemData.mItem.mnItemID+" doesn't exist!");
 						}
-						itemWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.Item, lItem.Object, lWorldX, lWorldY, lWorldZ, 65, null);
+						itemWrapper = SpawnableObjectManagerScript.instance.SpawnObject(eGameObjectWrapperType.Item, lItem.Object, lWorldX, lWorldY, lWorldZ, 65, itemData);
 					}
 
 					itemData.mWrapper = itemWrapper;

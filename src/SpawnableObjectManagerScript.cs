@@ -193,6 +193,8 @@ public class SpawnableObjectManagerScript : MonoBehaviour
 		wrapper.mnZ = z;
 		wrapper.mFlags = flags;
 		wrapper.mPayload = payload;
+		// An item's data is in place before the queue can hand the wrapper to the main thread.
+		wrapper.mItemData = payload as DroppedItemData;
 
 		GameObjectSpawnOrder order = new GameObjectSpawnOrder ();
 		order.mnSpawnTypeID = (int)modelType;
