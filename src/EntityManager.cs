@@ -111,8 +111,6 @@ public class EntityManager
 			case eCubeTypes.LaserMirror: return eSegmentEntity.LaserMirror;
 			case eCubeTypes.LaserReceptor: return eSegmentEntity.LaserReceptor;
 			case eCubeTypes.T1_Lift: return eSegmentEntity.T1_Lift;
-			case eCubeTypes.T2_Lift: return eSegmentEntity.T2_Lift;
-			case eCubeTypes.T3_Lift: return eSegmentEntity.T3_Lift;
 			case eCubeTypes.Lift_Compressor: return eSegmentEntity.Lift_Compressor;
 			case eCubeTypes.Lift_ManualControl: return eSegmentEntity.Lift_ManualControl;
 			case eCubeTypes.MK1RobotArm: return eSegmentEntity.MK1RobotArm;
