@@ -222,17 +222,19 @@ public class CargoLiftMob : MobEntity
         // A next order of 0 parks the lift in Stuck, which does nothing. A height equal to the
         // current one changes no state, so clean-up runs again on the next low-frequency update.
         long newHeight = mController.GetNextOrder(targetHeight);
+        // The lift stands mRenderOffset above its 16-aligned row mnY.
+        long height = mnY + Mathf.RoundToInt(mRenderOffset);
         if(newHeight == 0)
         {
             mOperatingState = OperatingState.Stuck;
         }
-        else if (newHeight > mnY)
+        else if (newHeight > height)
         {
             mCurrentLoadOrder = mController.GetTopOrder();
             mOperatingState = OperatingState.TravellingUp;
             targetHeight = newHeight;
         }
-        else if (newHeight < mnY)
+        else if (newHeight < height)
         {
             mCurrentLoadOrder = mController.GetBottomOrder();
             mOperatingState = OperatingState.TravellingDown;
@@ -599,7 +601,7 @@ public class CargoLiftMob : MobEntity
         }
 
         long checkX = dx + mnX;
-        long checkY = dy + mnY;
+        long checkY = dy + mnY + Mathf.RoundToInt(mRenderOffset);
         long checkZ = dz + mnZ;
 
         // If the segment is not ready, this cell is skipped. The round-robin index has already

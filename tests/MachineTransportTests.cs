@@ -255,7 +255,7 @@ public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerW
 	}
 
 	[Fact]
-	public void CargoLiftFittedAndPoweredLoadsTheHopperAtItsBottomStopAndCarriesTheLoadUpItsShaft()
+	public void CargoLiftFittedAndPoweredCarriesTheLoadOfTheHopperAtItsBottomStopToTheHopperAtItsTopStop()
 	{
 		mWorld.Run(() =>
 		{
@@ -264,10 +264,14 @@ public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerW
 			for (long y = lBottom; y <= lTop + 1; y++) Build(x, y, z, eCubeTypes.Air);
 			Build(x, lTop + 2, z, eCubeTypes.Rock);
 			Build(x + 2, lBottom, z, eCubeTypes.StorageHopper);
+			Build(x + 2, lTop, z, eCubeTypes.StorageHopper);
 			Place(Kinds.First(k => (ushort)k[0] == eCubeTypes.CargoLiftController), x, lBottom - 3, z);
 			CargoLiftController lController = Fetch<CargoLiftController>(eSegmentEntity.CargoLiftController, x, lBottom - 3, z);
 			StorageHopper lFrom = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x + 2, lBottom, z);
+			StorageHopper lTo = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x + 2, lTop, z);
 			Assert.True(lFrom.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 5)));
+			// A hopper takes a lift's cargo onto the stacks it holds.
+			Assert.True(lTo.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 1)));
 			Assert.False(lController.IsValidLift(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 1)));
 			ItemBase lLift = ItemManager.SpawnItem(ItemEntry.GetIDFromKey(CargoLiftController.LIFT_ITEM_KEY, true));
 			Assert.True(lController.IsValidLift(lLift));
@@ -278,11 +282,12 @@ public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerW
 			Assert.Null(lCar());
 			lController.SwapLift(lLift);
 			Power(new SegmentEntity[] { lController });
-			// The car comes at the bottom stop, takes the hopper's ore and, paid for the trip, rises towards the top stop.
-			Assert.True(Game.RunUntil(() => lCar() != null && lCar().mRenderOffset > 5f, 60), lController.mOperatingState.ToString());
-			Assert.Equal(5, lCar().mnUsedStorage);
-			Assert.Equal(CargoLiftMob.OperatingState.TravellingUp, lCar().mOperatingState);
-			Assert.Equal(lController.mrMaxPower - CargoLiftController.POWER_PER_TRIP, lController.mrCurrentPower);
+			// The car comes at the bottom stop, takes the hopper's ore up, leaves it at the top and, each trip paid for,
+			// goes back down.
+			Assert.True(Game.RunUntil(() => lTo.CountHowManyOfType(eCubeTypes.OreCopper, 0) == 6, 60), lController.mOperatingState.ToString());
+			Assert.Equal(0, lFrom.CountHowManyOfType(eCubeTypes.OreCopper, 0));
+			Assert.True(Game.RunUntil(() => lCar().mOperatingState == CargoLiftMob.OperatingState.TravellingDown, 10));
+			Assert.Equal(lController.mrMaxPower - 2 * CargoLiftController.POWER_PER_TRIP, lController.mrCurrentPower);
 		});
 	}
 
