@@ -149,9 +149,9 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			long x = Picker.selectFaceX, y = Picker.selectFaceY, z = Picker.selectFaceZ;
 			ushort lAbove = Cube(x, y + 5, z), lBeside = Cube(x + 3, y + 4, z);
 			Press("Insert");
-			Assert.True(Game.RunUntil(() => Cube(x + 2, y + 4, z + 2) == lType && Label("SuperBuild_Progress_Label") == "Idle", 10));
+			// The build orders reach each segment's cubes in turn.
+			Assert.True(Game.RunUntil(() => Cube(x + 2, y + 4, z + 2) == lType && Cube(x - 2, y + 4, z - 2) == lType && Label("SuperBuild_Progress_Label") == "Idle", 10));
 			Assert.Equal("125m3", Label("SuperBuild_Volume_Label"));
-			Assert.Equal(lType, Cube(x - 2, y + 4, z - 2));
 			Assert.Equal(lAbove, Cube(x, y + 5, z));
 			Assert.Equal(lBeside, Cube(x + 3, y + 4, z));
 
@@ -164,9 +164,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			x = Picker.selectFaceX; y = Picker.selectFaceY; z = Picker.selectFaceZ;
 			lAbove = Cube(x, y + 5, z); lBeside = Cube(x + 2, y + 4, z + 2);
 			Press("Insert");
-			Assert.True(Game.RunUntil(() => Cube(x, y + 4, z) == lType, 10));
-			Assert.Equal(lType, Cube(x + 1, y + 3, z + 1));
-			Assert.Equal(lType, Cube(x - 2, y + 2, z));
+			Assert.True(Game.RunUntil(() => Cube(x, y + 4, z) == lType && Cube(x + 1, y + 3, z + 1) == lType && Cube(x - 2, y + 2, z) == lType, 10));
 			Assert.Equal(lAbove, Cube(x, y + 5, z));
 			Assert.Equal(lBeside, Cube(x + 2, y + 4, z + 2));
 
@@ -177,9 +175,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			x = Picker.selectFaceX; y = Picker.selectFaceY; z = Picker.selectFaceZ;
 			lAbove = Cube(x, y + 5, z); lBeside = Cube(x + 3, y + 4, z);
 			Press("Insert");
-			Assert.True(Game.RunUntil(() => Cube(x + 2, y + 4, z) == lType, 10));
-			Assert.Equal(lType, Cube(x - 1, y + 4, z + 1));
-			Assert.Equal(lType, Cube(x + 2, y + 4, z + 2));
+			Assert.True(Game.RunUntil(() => Cube(x + 2, y + 4, z) == lType && Cube(x - 1, y + 4, z + 1) == lType && Cube(x + 2, y + 4, z + 2) == lType, 10));
 			Assert.Equal(lAbove, Cube(x, y + 5, z));
 			Assert.Equal(lBeside, Cube(x + 3, y + 4, z));
 			Press("F8");
@@ -237,7 +233,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			GameObject.Find("Red_Slider").GetComponent<UISlider>().sliderValue = 0.5f;
 			GameObject.Find("Blue_Slider").GetComponent<UISlider>().sliderValue = 0f;
 			Assert.True(Game.RunUntil(() => lLight.mrRed > 0.49f && lLight.mrRed < 0.51f && lLight.mrBlue == 0f && lLight.mrGreen == 1f, 5));
-			Assert.True(Game.RunUntil(() => lLight.mWrapper.mbHasGameObject && lLight.mWrapper.mGameObjectList[0].GetComponent<Light>().color == new Color(lLight.mrRed, 1f, 0f), 5));
+			Assert.True(Game.RunUntil(() => lLight.mWrapper.mbHasGameObject && lLight.mWrapper.mGameObjectList[0].GetComponent<Light>().color.Equals(new Color(lLight.mrRed, 1f, 0f)), 5));
 			Release("Interact");
 			Assert.Null(GameObject.Find("Light_Edit_Panel"));
 			Assert.True(Game.RunUntil(() => UIManager.AllowMovement, 5));
@@ -323,8 +319,8 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Look(20);
 			long fx = Picker.selectFaceX, fy = Picker.selectFaceY, fz = Picker.selectFaceZ;
 			Press("Insert");
-			Assert.True(Game.RunUntil(() => Cube(fx + (x < x2 ? 0 : lEntry.mnX - 1), fy + (y < y2 ? 0 : lEntry.mnY - 1), fz + (z < z2 ? 0 : lEntry.mnZ - 1)) == eCubeTypes.Brick, 5));
-			Assert.Equal(eCubeTypes.Brick, Cube(fx + (x2 < x ? 0 : lEntry.mnX - 1), fy + (y2 < y ? 0 : lEntry.mnY - 1), fz + (z2 < z ? 0 : lEntry.mnZ - 1)));
+			Assert.True(Game.RunUntil(() => Cube(fx + (x < x2 ? 0 : lEntry.mnX - 1), fy + (y < y2 ? 0 : lEntry.mnY - 1), fz + (z < z2 ? 0 : lEntry.mnZ - 1)) == eCubeTypes.Brick
+				&& Cube(fx + (x2 < x ? 0 : lEntry.mnX - 1), fy + (y2 < y ? 0 : lEntry.mnY - 1), fz + (z2 < z ? 0 : lEntry.mnZ - 1)) == eCubeTypes.Brick, 5));
 
 			Click("CopyPaste_Open_Button");
 			Assert.False(CopyPasteManager.instance.mbEnabled);
