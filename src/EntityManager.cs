@@ -83,7 +83,6 @@ public class EntityManager
 			case eCubeTypes.MassStorageCrate: return eSegmentEntity.MassStorageCrate;
 			case eCubeTypes.MassStorageInputPort: return eSegmentEntity.MassStorageInputPort;
 			case eCubeTypes.MassStorageOutputPort: return eSegmentEntity.MassStorageOutputPort;
-			case eCubeTypes.MassStorageController: return eSegmentEntity.MassStorageController;
 			case eCubeTypes.Macerator: return eSegmentEntity.Macerator;
 			case eCubeTypes.ARTHERRechargeStation: return eSegmentEntity.ARTHERRechargeStation;
 			case eCubeTypes.AutoBuilder: return eSegmentEntity.AutoBuilder;
