@@ -127,8 +127,9 @@ public class OreExtractor : MachineEntity, PowerConsumerInterface
 			return;
 		if (segment.GetCube(mnOreX, mnOreY, mnOreZ) != mnOreType)
 		{
-			// The ore was dug away by someone else.
-			mnOreType = 0;
+			// The ore was used up or dug away; its type stays while stored ore of it waits to leave.
+			if (mnStoredOre == 0)
+				mnOreType = 0;
 			return;
 		}
 		if (TerrainData.GetHardness(mnOreType, 0) > CUTTER_HARDNESS || mnCutterDurability <= 0)
@@ -171,9 +172,8 @@ public class OreExtractor : MachineEntity, PowerConsumerInterface
 		}
 		else
 		{
-			// The last unit: the cube is gone and the extractor looks for more.
+			// The last unit: the cube is gone and the extractor looks for more once its ore has left.
 			WorldScript.instance.BuildFromEntity(segment, mnOreX, mnOreY, mnOreZ, eCubeTypes.Air, 0);
-			mnOreType = 0;
 		}
 		MarkDirtyDelayed();
 		RequestImmediateNetworkUpdate();
