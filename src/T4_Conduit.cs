@@ -463,8 +463,7 @@ public class T4_Conduit : MachineEntity
 		Debug.LogWarning("T4_COND is detecting test span of " + nXSpan + ":" + nYSpan + ":" + nZSpan );
 
 		
-		// With MB_Z equal to 1, a 3x1x3 or 1x3x3 shape scores 2 through its 3-long axis plus the
-		// 1-thick Z test failing. A 3x3x1 shape scores 3 and is rejected here.
+		// A panel one block thick along any axis scores 2: its two other axes are 3 long.
 		if( nXSpan == 1 || nYSpan == 1 || nZSpan == 1 )
 		{
 			int nSpan = 0;
@@ -473,7 +472,7 @@ public class T4_Conduit : MachineEntity
 				nSpan++;
 			if( nYSpan == MB_Y )
 				nSpan++;
-			if( nZSpan == MB_Z )
+			if( nZSpan == MB_X )
 				nSpan++;
 
 			if( nSpan != 2 )
