@@ -132,8 +132,8 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 		});
 	}
 
-	// Face flag 1 (top) with orientation 0 points a machine along +z.
-	const byte ALONG_Z = 1;
+	// Face flag 1 (top) with orientation 0 points a machine along +z; orientation 2 turns it round.
+	const byte ALONG_Z = 1, ALONG_MINUS_Z = 129;
 
 	[Fact]
 	public void LaserPowerTransmitterBeamsItsPowerToTheBatteryItPointsAt()
@@ -202,7 +202,7 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 	}
 
 	// Every machine kind of the list: its block, the value it is placed with, the class it is made as and the
-	// machine it works on, placed below it. A large machine is placed as its centre block, except the conduit, which
+	// block it works on, placed below it. A large machine is placed as its centre block, except the conduit, which
 	// is only kept whole: it is built as a player builds it, from placement blocks.
 	static readonly object[][] Kinds =
 	{
@@ -244,7 +244,7 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 		new object[] { eCubeTypes.CargoLiftController, 1, "CargoLiftController" }, new object[] { eCubeTypes.OrbitalStrikeController, 0, "OrbitalStrikeController" },
 		new object[] { eCubeTypes.FALCOR, 0, "FALCOR" }, new object[] { eCubeTypes.FALCOR_Beacon, 0, "FALCOR_Beacon" },
 		new object[] { eCubeTypes.SpiderBotBase, 1, "SpiderBotBase" }, new object[] { eCubeTypes.T4_Conduit, 1, "T4_Conduit" },
-		new object[] { eCubeTypes.WarningLight, 0, "WarningLightEntity" }, new object[] { eCubeTypes.ElectricLight, 0, "ElectricLightEntity" },
+		new object[] { eCubeTypes.WarningLight, 0, "WarningLightEntity", eCubeTypes.StorageHopper }, new object[] { eCubeTypes.ElectricLight, 0, "ElectricLightEntity" },
 	};
 
 	static void Place(object[] kind, long x, long y, long z)
@@ -252,7 +252,8 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 		if (kind.Length > 3) Build(x, y - 1, z, (ushort)kind[3]);
 		if ((ushort)kind[0] != eCubeTypes.T4_Conduit)
 		{
-			Build(x, y, z, (ushort)kind[0], (ushort)(int)kind[1]);
+			// The bore cuts a tunnel along its facing: it faces away from the others (its row is the first).
+			Build(x, y, z, (ushort)kind[0], (ushort)(int)kind[1], (ushort)kind[0] == eCubeTypes.BFL9000 ? ALONG_MINUS_Z : (byte)0);
 			return;
 		}
 		// The conduit faces a large battery, which it needs, and both are built whole.
