@@ -12,8 +12,12 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 	{
 		public CreativeWorld() { Run(Start); }
 
+		// Where this world's part of the log begins.
+		public static long mnLogStart;
+
 		static void Start()
 		{
+			mnLogStart = LogText(0).Length;
 			string lWorlds = Path.Combine(Game.DataFolder, "creative");
 			if (Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
 			Directory.CreateDirectory(lWorlds);
@@ -63,6 +67,14 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 		GameObject.Find(button).SendMessage("OnPress", false);
 	}
 
+	static string LogText(long from)
+	{
+		string lFile = Path.Combine(Application.dataPath, "output_log.txt");
+		if (!File.Exists(lFile)) return "";
+		using (StreamReader lReader = new StreamReader(new FileStream(lFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+			return lReader.ReadToEnd().Substring((int)from);
+	}
+
 	readonly CreativeWorld mWorld;
 
 	public CreativeTests(CreativeWorld world) { mWorld = world; }
@@ -75,6 +87,13 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Assert.Equal(eGameMode.eCreative, WorldScript.meGameMode);
 			Game.RunUntil(() => false, 3);
 			Assert.Single(UnityEngine.Object.FindObjectsOfType(typeof(LocalPlayerScript)));
+			// No script's frame call has thrown the same exception twice, nor the skin given to the pet.
+			string[] laLines = LogText(CreativeWorld.mnLogStart).Split('\n');
+			System.Collections.Generic.HashSet<string> lThrown = new System.Collections.Generic.HashSet<string>();
+			for (int i = 1; i < laLines.Length; i++)
+				if (laLines[i].Contains("at UnityEngine.PlayerLoop.Call") && laLines[i - 1].StartsWith("  at ") && !laLines[i - 1].Contains("OnApplicationQuit"))
+					Assert.True(lThrown.Add(laLines[i - 1].Split('(')[0]), "repeated: " + laLines[i - 1]);
+			Assert.DoesNotContain("at Player.SetSkin", string.Join("\n", laLines));
 		});
 	}
 
@@ -263,7 +282,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Assert.True(Game.RunUntil(() => UIManager.AllowBuilding, 5));
 
 			// Fire1 paints the brick the player points at.
-			Assert.True(Picker.selectBlockX == x && Picker.selectBlockY == y && Picker.selectBlockZ == z && CubeHelper.IsPaintable(Picker.selectBlockType));
+			Assert.True(Picker.selectBlockX == x && Picker.selectBlockY == y && Picker.selectBlockZ == z && CubeHelper.IsPaintable(Picker.selectBlockType), "picked " + Picker.selectBlockType + " at " + (Picker.selectBlockX - x) + "," + (Picker.selectBlockY - y) + "," + (Picker.selectBlockZ - z) + " " + WorldScript.instance.localPlayerInstance.mVelocity + WorldScript.instance.localPlayerInstance.rotationY);
 			Press("Fire1");
 			Assert.True(Game.RunUntil(() => WorldScript.instance.GetSegment(x, y, z).GetCubeData(x, y, z).mValue == 0xF70, 5));
 			Assert.Equal(eCubeTypes.Brick, Cube(x, y, z));
