@@ -124,14 +124,14 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 
 	static string Label(string name) { return GameObject.Find(name).GetComponent<UILabel>().text; }
 
-	// The player turns, from the given heading on, until the picker selects a plain block whose face lies 4 to 10 blocks away, as
+	// The player turns, from the given heading on, until the picker selects a plain block whose face lies 4 to 14 blocks away, as
 	// the mouse turns the camera. Each test starts from a heading of its own, so that their blocks stand apart.
 	static void Look(float heading)
 	{
 		LocalPlayerScript lPlayer = WorldScript.instance.localPlayerInstance;
 		Assert.True(Game.RunUntil(() => lPlayer.mbGrounded && lPlayer.mVelocity.magnitude < 0.01f, 10));
 		for (float lHeading = heading; lHeading < heading + 360; lHeading += 10)
-			for (float lPitch = -15; lPitch > -45; lPitch -= 10)
+			for (float lPitch = -5; lPitch > -65; lPitch -= 10)
 			{
 				lPlayer.rotationY = lPitch;
 				lPlayer.PlayerCamHolder.transform.localEulerAngles = new Vector3(-lPitch, lHeading, 0);
@@ -139,9 +139,9 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 				PlayerLoop.Step();
 				float lDistance = new Vector2(Picker.selectFaceX - WorldScript.mLocalPlayer.mnWorldX, Picker.selectFaceZ - WorldScript.mLocalPlayer.mnWorldZ).magnitude;
 				// Building waits out the half second that closing a panel blocks it for.
-				if (Picker.selectFaceSegment != null && !CubeHelper.HasObject(Picker.selectBlockType) && lDistance >= 4 && lDistance <= 10 && Game.RunUntil(() => UIManager.DisallowBuildingTimer < 0, 2) && PlayerLoop.Step()) return;
+				if (Picker.selectFaceSegment != null && !CubeHelper.HasObject(Picker.selectBlockType) && lDistance >= 4 && lDistance <= 14 && Game.RunUntil(() => UIManager.DisallowBuildingTimer < 0, 2) && PlayerLoop.Step()) return;
 			}
-		Assert.True(false, "no ground 4 to 10 blocks away");
+		Assert.True(false, "no ground 4 to 14 blocks away");
 	}
 
 	[Fact]
@@ -210,7 +210,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 		Look(heading);
 		long x = Picker.selectFaceX, y = Picker.selectFaceY, z = Picker.selectFaceZ;
 		Press("Fire1");
-		Assert.True(Game.RunUntil(() => Picker.selectBlockType == type && Picker.selectBlockX == x && Picker.selectBlockY == y && Picker.selectBlockZ == z, 10));
+		Assert.True(Game.RunUntil(() => Picker.selectBlockType == type && Picker.selectBlockX == x && Picker.selectBlockY == y && Picker.selectBlockZ == z, 10), "picked " + Picker.selectBlockType + " at " + (Picker.selectBlockX - x) + "," + (Picker.selectBlockY - y) + "," + (Picker.selectBlockZ - z) + ", " + Cube(x, y, z) + " at the face " + WeaponSelectScript.meActiveWeapon + UIManager.DisallowBuildingTimer + typeof(PlayerBuilder).GetField("mbBuilding", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(WorldScript.instance.localPlayerInstance.mBuilder));
 	}
 
 	static T BuildAndSelect<T>(ushort type, float heading) where T : SegmentEntity
