@@ -417,7 +417,10 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			// Chosen for the hot bar's slot, as the block select panel's click does.
 			HotBarManager.instance.SetCurrentSlot(lSlot, 0);
 			Assert.True(Game.RunUntil(() => lPlayer.mBuildType == lSlot, 5));
-			BuildAndSelect(lSlot, 340);
+			Look(340);
+			long fx = Picker.selectFaceX, fy = Picker.selectFaceY, fz = Picker.selectFaceZ;
+			Press("Fire1");
+			Assert.True(Game.RunUntil(() => Cube(fx, fy, fz) == lSlot, 10));
 		});
 	}
 }
