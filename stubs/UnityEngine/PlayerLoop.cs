@@ -1,5 +1,5 @@
 // Stands in for the engine's player loop: runs the frames (Start, FixedUpdate, Update, Invoke, LateUpdate,
-// end-of-frame Destroy, pending level loads, OnApplicationQuit); a script callback that throws is logged and
+// OnGUI, end-of-frame Destroy, pending level loads, OnApplicationQuit); a script callback that throws is logged and
 // the frame goes on. The host (Player.exe) and the tests drive it through this class.
 using System;
 using System.Collections.Generic;
@@ -40,6 +40,7 @@ namespace UnityEngine
 			foreach (MonoBehaviour mb in msBehaviours.ToArray()) if (Runs(mb)) Call(mb, MonoBehaviour.Messages(mb).mUpdate);
 			RunInvokes();
 			foreach (MonoBehaviour mb in msBehaviours.ToArray()) if (Runs(mb)) Call(mb, MonoBehaviour.Messages(mb).mLateUpdate);
+			foreach (MonoBehaviour mb in msBehaviours.ToArray()) if (Runs(mb)) Call(mb, MonoBehaviour.Messages(mb).mOnGUI);
 			RunDestroys();
 			if (msPendingLevel != null)
 			{
@@ -181,7 +182,7 @@ namespace UnityEngine
 
 		internal class Messages
 		{
-			public Action mAwake, mOnEnable, mStart, mUpdate, mLateUpdate, mFixedUpdate, mOnDisable, mOnDestroy, mOnApplicationQuit;
+			public Action mAwake, mOnEnable, mStart, mUpdate, mLateUpdate, mFixedUpdate, mOnDisable, mOnDestroy, mOnApplicationQuit, mOnGUI;
 
 			static Dictionary<Type, Dictionary<string, MethodInfo>> msCache = new Dictionary<Type, Dictionary<string, MethodInfo>>();
 
@@ -195,6 +196,7 @@ namespace UnityEngine
 					mLateUpdate = Bind(mb, Find(t, "LateUpdate", false)), mFixedUpdate = Bind(mb, Find(t, "FixedUpdate", false)),
 					mOnDisable = Bind(mb, Find(t, "OnDisable", false)), mOnDestroy = Bind(mb, Find(t, "OnDestroy", false)),
 					mOnApplicationQuit = Bind(mb, Find(t, "OnApplicationQuit", false)),
+					mOnGUI = Bind(mb, Find(t, "OnGUI", false)),
 				};
 			}
 
