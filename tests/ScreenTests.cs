@@ -1,0 +1,431 @@
+using System;
+using System.IO;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+// The in-game screens of a new survival world entered through the world select panel, as a user enters it.
+// The input stand-in presses no key, so a key's screen is reached through the call its key branch in
+// UIManager makes, and the test checks the state that branch tests; NGUI buttons get the messages NGUI
+// sends them on a click. Looking at a machine is the block picker's selection, set before each frame.
+public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
+{
+	public class SurvivalWorld : Game.Domain
+	{
+		public SurvivalWorld() { Run(Start); }
+
+		static void Start()
+		{
+			// Its own worlds folder and port.
+			string lWorlds = Path.Combine(Game.DataFolder, "screens");
+			if (Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
+			Directory.CreateDirectory(lWorlds);
+			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, lWorlds);
+			File.WriteAllText(Path.Combine(Application.persistentDataPath, "settings.ini"), "[multiplayer]\nPort=27150\n");
+			MainMenuCamScript.mnCurrentlySelectedWorld = 0;
+			WorldLoadState.State = WorldLoadStateEnum.Menu;
+			PersistentSettings.mbHeadlessServer = false;
+			Game.Start("Boot");
+			PersistentSettings.PersistentInit();
+			Assert.True(Game.RunUntil(() => GameObject.Find("World") != null, 10));
+			PlayerLoop.Step();
+			GameObject.Find("World").SendMessage("OnClick");
+			PlayerLoop.Step();
+			PlayerLoop.Step();
+			GameObject.Find("Create_World_Button").SendMessage("OnPress", false);
+			// The view leaves the weather's day length at 0, which makes the time of day and so the suit's solar gain
+			// NaN; another change gives the view its value. Until then it is set here, before the weather starts.
+			Assert.True(Game.RunUntil(() => WorldScript.instance != null, 90));
+			if (UniStormWeatherSystem_C.instance.dayLength <= 0f) UniStormWeatherSystem_C.instance.dayLength = 60f;
+			Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 90));
+			// The survival start: the drop ship lands after half a minute and the base is built.
+			Assert.True(Game.RunUntil(() => GameState.PlayerSpawned && GameManager.instance.mIntroManager != null, 30));
+			IntroManager lIntro = GameManager.instance.mIntroManager;
+			Assert.True(Game.RunUntil(() => GameManager.instance.mIntroManager == null, 120));
+			BaseX = lIntro.mBaseX; BaseY = lIntro.mBaseY; BaseZ = lIntro.mBaseZ;
+			Game.RunUntil(() => false, 2);
+		}
+
+		// The pause menu's Quit button leaves the world for the menu.
+		public override void Dispose()
+		{
+			Run(() =>
+			{
+				Escape();
+				Press("Pause_Quit_Button", false);
+				Assert.True(Game.RunUntil(() => GameObject.Find("World") != null, 60));
+				File.Delete(Path.Combine(Application.persistentDataPath, "settings.ini"));
+			});
+			base.Dispose();
+		}
+	}
+
+	readonly SurvivalWorld mWorld;
+
+	public ScreenTests(SurvivalWorld world) { mWorld = world; }
+
+	static UIManager UI { get { return UIManager.instance; } }
+
+	static string LogFile { get { return Path.Combine(Application.dataPath, "output_log.txt"); } }
+
+	// Runs the body in the world's domain and fails on an exception that the log got meanwhile.
+	void Run(Action body) { mWorld.Run(new Checked { mBody = body }.Run); }
+
+	[Serializable]
+	class Checked
+	{
+		public Action mBody;
+
+		public void Run()
+		{
+			long lStart = new FileInfo(LogFile).Length;
+			mBody();
+			AssertNoExceptionSince(lStart);
+		}
+	}
+
+	static void AssertNoExceptionSince(long lStart)
+	{
+		string lLog;
+		using (FileStream lStream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+		{
+			lStream.Seek(lStart, SeekOrigin.Begin);
+			lLog = new StreamReader(lStream).ReadToEnd();
+		}
+		Assert.DoesNotContain("Exception", lLog);
+	}
+
+	static void Frames(int count, SegmentEntity lookedAt = null, ushort cube = 0)
+	{
+		for (int i = 0; i < count; i++)
+		{
+			if (lookedAt != null)
+			{
+				PlayerBlockPicker lPicker = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker;
+				lPicker.selectedEntity = lookedAt;
+				lPicker.selectBlockType = cube;
+			}
+			Assert.True(PlayerLoop.Step(), "the game runs");
+			System.Threading.Thread.Sleep(5);
+		}
+	}
+
+	// A frame passes (a shown panel's buttons start), then the button gets NGUI's press or release.
+	static void Press(string button, bool down)
+	{
+		Frames(1);
+		GameObject.Find(button).SendMessage("OnPress", down);
+	}
+
+	static void Click(string button)
+	{
+		Frames(1);
+		GameObject.Find(button).SendMessage("OnClick");
+	}
+
+	// What UIManager does on Escape.
+	static void Escape()
+	{
+		if (UIManager.GamePaused) UI.UnpauseGame(); else UI.PauseGame(false);
+	}
+
+	// What UIManager does on the Help key.
+	static void Help()
+	{
+		if (!UI.mHelpPanel.gameObject.activeSelf) { UI.mHelpPanel.Show(); UI.HideNonHelpWindows(); }
+		else { UI.mHelpPanel.Hide(); UI.ReshowWindowsHiddenByHelp(); }
+	}
+
+	// The context entries the handbook gathers from the screens.
+	static System.Collections.Generic.List<HandbookContextEntry> Context()
+	{
+		HandbookManager lManager = new HandbookManager(UI.mHelpPanel);
+		lManager.RefreshContextualHelp();
+		return lManager.mHandbookContextEntries;
+	}
+
+	static bool Shown(string name) { return GameObject.Find(name) != null; }
+
+	static T Fetch<T>(eSegmentEntity type, long x, long y, long z) where T : SegmentEntity
+	{
+		T lEntity = null;
+		Assert.True(Game.RunUntil(() => WorldScript.instance.GetSegment(x, y, z) != null && (lEntity = WorldScript.instance.GetSegment(x, y, z).FetchEntity(type, x, y, z) as T) != null, 10));
+		return lEntity;
+	}
+
+	// Where the survival start built its base.
+	static long BaseX, BaseY, BaseZ;
+
+	[Fact]
+	public void InventorySelfCraftingResearchAndHandbookOpenAndCloseAndEscapeClosesThemBeforePausing()
+	{
+		Run(() =>
+		{
+			// The Inventory key opens the panel when it is hidden and hides it when it is shown.
+			Assert.False(UIManager.IsInventoryShown());
+			UI.ShowInventoryPanel();
+			Assert.True(UIManager.IsInventoryShown());
+			Assert.True(Shown("Inventory_Slot80_Collider"));
+			Frames(3);
+			UI.mInventoryPanel.Hide();
+			Assert.False(UIManager.IsInventoryShown());
+
+			// Self Crafting shows its panel and hides the inventory; the key closes a shown panel.
+			Assert.False(UI.mCraftingPanel.gameObject.activeSelf);
+			UI.mCraftingPanel.ShowSelfCrafting();
+			UI.mInventoryPanel.Hide();
+			Assert.True(UI.mCraftingPanel.gameObject.activeSelf);
+			Assert.True(Shown("Crafting_Label_Panel"));
+			Frames(3);
+			Assert.True(UI.mCraftingPanel.gameObject.activeSelf);
+			UI.mCraftingPanel.Hide();
+			Assert.False(Shown("Crafting_Label_Panel"));
+
+			// The Help key shows the handbook and closes it.
+			Help();
+			Assert.True(UI.mHelpPanel.gameObject.activeSelf);
+			Frames(3);
+			Help();
+			Assert.False(UI.mHelpPanel.gameObject.activeSelf);
+
+			// The handbook's context lists the research station only while the research panel is open.
+			Assert.DoesNotContain(Context(), e => e.CubeType == eCubeTypes.ResearchStation);
+			UI.mResearchPanel.Show(null);
+			Assert.True(Shown("Research_Label_Panel"));
+			Assert.Contains(Context(), e => e.CubeType == eCubeTypes.ResearchStation);
+
+			// Escape closes the open window and does not pause; the next Escape pauses.
+			Escape();
+			Assert.False(UI.mResearchPanel.mbActive);
+			Assert.False(Shown("Research_Label_Panel"));
+			Assert.False(UIManager.GamePaused);
+			UI.ShowInventoryPanel();
+			Escape();
+			Assert.False(UIManager.IsInventoryShown());
+			Assert.False(UIManager.GamePaused);
+			Escape();
+			Assert.True(UIManager.GamePaused);
+			Assert.True(Shown("Pause_Panel"));
+
+			// The pause menu's handbook button shows the handbook; Escape while paused closes it and resumes.
+			Press("Pause_Handbook_Button", false);
+			Assert.True(UI.mHelpPanel.gameObject.activeSelf);
+			Assert.False(Shown("Pause_Panel"));
+			Frames(3);
+			Escape();
+			Assert.False(UI.mHelpPanel.gameObject.activeSelf);
+			Assert.False(UIManager.GamePaused);
+			Frames(3);
+		});
+	}
+
+	[Fact]
+	public void PauseMenuOpensSettingsAndSkinSelectWhoseControlsWorkAndResumes()
+	{
+		Run(() =>
+		{
+			Escape();
+			Assert.True(UIManager.GamePaused);
+
+			// Settings replaces the pause menu; a moved slider sets what its label shows; closing brings the menu back.
+			Press("Pause_Settings_Button", true);
+			Assert.True(Shown("Settings_Panel"));
+			Assert.False(Shown("Pause_Panel"));
+			Frames(3);
+			GameObject.Find("FOV_Slider").GetComponent<UISlider>().sliderValue = 1f;
+			Assert.Equal(130, PersistentSettings.DefaultFOV);
+			Assert.Equal("130°", GameObject.Find("Label_FOV_#").GetComponent<UILabel>().text);
+			Press("Settings_Close_Button", false);
+			Assert.False(Shown("Settings_Panel"));
+			Assert.True(Shown("Pause_Panel"));
+
+			// Skin select lists the skins; a chosen slot is previewed and Accept gives it to the player.
+			Press("Pause_Skin_Button", true);
+			Assert.True(Shown("Skin_Select_Graphics_Panel"));
+			Frames(3);
+			Assert.Equal("Skin 20", GameObject.Find("Skin_Name_Slot_20").GetComponent<UILabel>().text);
+			Click("Skin_Slot_2");
+			Frames(2);
+			Assert.Equal("Skin 2", GameObject.Find("Skin_Selected_Name_Label").GetComponent<UILabel>().text);
+			Click("Accept_Button_Off");
+			Assert.Equal(1, WorldScript.mLocalPlayer.mnNextSkin);
+			Assert.False(Shown("Skin_Select_Graphics_Panel"));
+			Assert.True(Shown("Pause_Panel"));
+			Press("Pause_Skin_Button", true);
+			Frames(2);
+			Click("Cancel_Button");
+			Assert.False(Shown("Skin_Select_Label_Panel"));
+
+			Press("Pause_Resume_Button", true);
+			Assert.False(UIManager.GamePaused);
+			Assert.False(Shown("Pause_Panel"));
+			Frames(3);
+		});
+	}
+
+	[Fact]
+	public void MultiplayerButtonOffersHostingWhichWaitsForTheTutorialThenHostsAndShowsTheHostPanel()
+	{
+		Run(() =>
+		{
+			Escape();
+			Press("Pause_Multiplayer_Button", true);
+			Assert.True(UI.mMultiplayerNonHostPanel.gameObject.activeSelf);
+			Frames(3);
+			Press("NonHost_Close_Button", false);
+			Assert.False(UI.mMultiplayerNonHostPanel.gameObject.activeSelf);
+			Assert.True(Shown("Pause_Panel"));
+
+			Press("Pause_Multiplayer_Button", true);
+			Click("NonHost_Host_Button");
+			Assert.Equal("Tutorial not complete!", GameObject.Find("Confirmation_Title_Label").GetComponent<UILabel>().text);
+			Assert.False(UI.mMultiplayerNonHostPanel.gameObject.activeSelf);
+			Press("Confirmation_Left_Button", false);
+			Assert.False(Shown("ConfirmationPanel"));
+			// The game stays paused with no menu; Escape resumes and pauses again.
+			Escape();
+			Assert.False(UIManager.GamePaused, "resumed");
+			Escape();
+
+			SurvivalPlayerScript.meTutorialState = SurvivalPlayerScript.eTutorialState.TutorialComplete;
+			Press("Pause_Multiplayer_Button", true);
+			GameObject.Find("NonHost_MaxPlayers_Label").GetComponent<UIInput>().text = "4";
+			Click("NonHost_Host_Button");
+			Assert.True(Game.RunUntil(() => NetworkManager.mbHostingServer, 10));
+			Assert.True(UI.mMultiplayerHostPanel.gameObject.activeSelf);
+			Frames(3);
+			Assert.Equal("27150", GameObject.Find("Hosting_Settings_Port_Label").GetComponent<UILabel>().text);
+			Press("Hosting_Close_Button", false);
+			Assert.False(UI.mMultiplayerHostPanel.gameObject.activeSelf);
+			Escape();
+			Assert.False(UIManager.GamePaused);
+		});
+	}
+
+	[Fact]
+	public void ChatOpensShowsALineAndClosesOnEscape()
+	{
+		Run(() =>
+		{
+			// Return opens the chat.
+			Assert.True(UI.mChatPanel.ShouldShow());
+			UI.mChatPanel.ShowUI();
+			Frames(3);
+			Assert.Equal("|", GameObject.Find("Chat_Message_Input_Label").GetComponent<UILabel>().text.Trim());
+			ChatPanelScript.AddNormalMessage(WorldScript.mLocalPlayer, "Hello there");
+			Frames(2);
+			string lShown = WorldScript.mLocalPlayer.mUserName;
+			Assert.Contains(GameObject.Find("DisplayLabelHolder").GetComponentsInChildren<UILabel>(), l => l.text == "[" + lShown + "] Hello there");
+			// Escape stops the edit; the panel hides once Return is up.
+			UI.mChatPanel.StopEdit();
+			Frames(2);
+			Assert.False(Shown("Chat_Message_Input_Label"));
+			Assert.True(UI.mChatPanel.ShouldShow());
+		});
+	}
+
+	[Fact]
+	public void ItemSplitTakesTheTypedAmountIntoTheTargetSlot()
+	{
+		Run(() =>
+		{
+			PlayerInventory lInventory = WorldScript.mLocalPlayer.mInventory;
+			ItemBase lStack = ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 10);
+			lInventory.AddItemAt(8, 7, lStack);
+			UI.ShowInventoryPanel();
+			// A shift-drop onto an empty slot opens the split panel with the typed amount selected.
+			UI.mSplitPanel.Show(lStack, 8, 7, null, 9, 7);
+			Assert.True(UI.mSplitPanel.gameObject.activeSelf);
+			GameObject.Find("Item_Split_Right_Label").GetComponent<UIInput>().text = "4";
+			Frames(2);
+			Assert.Equal("6", GameObject.Find("Item_Split_Left_Label").GetComponent<UILabel>().text);
+			Click("Item_Split_Accept");
+			Assert.False(UI.mSplitPanel.gameObject.activeSelf);
+			Assert.Equal(6, ItemManager.GetCurrentStackSize(lInventory.GetItemAt(8, 7)));
+			Assert.Equal(4, ItemManager.GetCurrentStackSize(lInventory.GetItemAt(9, 7)));
+			Escape();
+			Assert.False(UIManager.IsInventoryShown());
+			lInventory.RemoveItemAt(8, 7);
+			lInventory.RemoveItemAt(9, 7);
+		});
+	}
+
+	[Fact]
+	public void TheSurvivalStartsMachinesShowTheirWindowsWhileLookedAt()
+	{
+		Run(() =>
+		{
+			// After the other screens the player stands in the loaded world and no message is up.
+			Assert.True(Game.RunUntil(() => WorldScript.instance.localPlayerInstance.AbandonCounter == 0 && UI.mrSIPTime <= 0f, 30));
+			UILabel lInfo = UI.Survival_Info_Panel_Label;
+			OreSmelter lSmelter = Fetch<OreSmelter>(eSegmentEntity.OreSmelter, BaseX, BaseY, BaseZ - 1);
+			Frames(3, lSmelter, eCubeTypes.OreSmelter);
+			Assert.StartsWith("Ore Smelter", lInfo.text);
+			// Interact opens the machine window, which stays while looked at; Escape closes it.
+			Assert.True(UI.mGenericMachinePanel.TryShow(lSmelter));
+			Frames(3, lSmelter, eCubeTypes.OreSmelter);
+			Assert.True(UI.mGenericMachinePanel.gameObject.activeSelf);
+			Escape();
+			Assert.False(UI.mGenericMachinePanel.gameObject.activeSelf);
+			Assert.False(UIManager.GamePaused);
+
+			PowerStorageBlock lBattery = Fetch<PowerStorageBlock>(eSegmentEntity.PowerStorageBlock, BaseX + 2, BaseY, BaseZ + 2);
+			Frames(3, lBattery, eCubeTypes.PowerStorageBlock);
+			Assert.StartsWith("Power Storage", lInfo.text);
+			// Holding Interact with an empty suit stores nothing and the suit complains.
+			SurvivalPowerPanel.mrSuitPower = 0f;
+			float lrStored = lBattery.mrCurrentPower;
+			PowerStorageBlockWindow.HoldInteract(lBattery);
+			Assert.Equal(lrStored, lBattery.mrCurrentPower);
+
+			CentralPowerHub lHub = Fetch<CentralPowerHub>(eSegmentEntity.CentralPowerHub, BaseX, BaseY + 1, BaseZ + 1);
+			Frames(3, lHub, eCubeTypes.CentralPowerHub);
+			Assert.True(Shown("Power_Hub_Popup_Panel"));
+			Assert.StartsWith("Central Power Hub", lInfo.text);
+
+			long x = BaseX - 4, y = BaseY, z = BaseZ - 4;
+			Assert.True(WorldScript.instance.BuildOrientationFromEntity(WorldScript.instance.GetSegment(x, y, z), x, y, z, eCubeTypes.StorageHopper, 0, 1));
+			StorageHopper lHopper = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x, y, z);
+			Frames(3, lHopper, eCubeTypes.StorageHopper);
+			Assert.StartsWith("Storage Hopper", lInfo.text);
+			// Interact changes what the hopper allows, and the suit says so.
+			StorageHopper.ePermissions lBefore = lHopper.mPermissions;
+			Assert.True(StorageHopperWindow.TogglePermissions(WorldScript.mLocalPlayer, lHopper));
+			AudioSpeechManager.instance.UpdateStorageHopper(lHopper.mPermissions);
+			Assert.NotEqual(lBefore, lHopper.mPermissions);
+			Frames(3);
+		});
+	}
+
+	[Fact]
+	public void DeathShowsItsPanelAndTheRespawnButtonBringsThePlayerBackWithFreshPowerAndHealth()
+	{
+		Run(() =>
+		{
+			SurvivalPowerPanel.HurtWithReason(1000f, false, "Fell into the test");
+			Assert.Equal(PlayState.Dead, WorldScript.mLocalPlayer.meState);
+			Assert.True(UI.mDeathPanel.gameObject.activeSelf);
+			Assert.Equal("Fell into the test", GameObject.Find("Death_Reason_Label").GetComponent<UILabel>().text);
+			Frames(3);
+			Click("Death_Respawn_Button");
+			Assert.False(UI.mDeathPanel.gameObject.activeSelf);
+			Assert.Equal(PlayState.Normal, WorldScript.mLocalPlayer.meState);
+			Assert.True(SurvivalPowerPanel.CurrentHealth >= 5f);
+			Assert.Equal(SurvivalPowerPanel.mrMaxSuitPower * 0.25f, SurvivalPowerPanel.mrSuitPower);
+			Frames(3);
+		});
+	}
+
+	[Fact]
+	public void TheHudsPowerAndHazardPanelsShowTheSuitsPowerAndTemperatures()
+	{
+		Run(() =>
+		{
+			SurvivalPowerPanel.mrSuitPower = 100f;
+			Frames(3);
+			Assert.Equal("100/" + SurvivalPowerPanel.mrMaxSuitPower.ToString("F0"), GameObject.Find("Battery1_Label").GetComponent<UILabel>().text);
+			Assert.NotEqual(string.Empty, GameObject.Find("Internal_Label").GetComponent<UILabel>().text);
+			Assert.NotEqual(string.Empty, GameObject.Find("External_Label").GetComponent<UILabel>().text);
+		});
+	}
+}
