@@ -110,6 +110,16 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 		}
 	}
 
+	// The text that looking at the machine puts in the info panel, in the first frame after the panel is
+	// cleared, with the player standing in the loaded world (else the panel tells of that).
+	static string Popup(SegmentEntity machine, ushort cube)
+	{
+		Assert.True(Game.RunUntil(() => WorldScript.instance.localPlayerInstance.AbandonCounter == 0, 60));
+		UI.mrSIPTime = 0f;
+		Frames(1, machine, cube);
+		return UI.Survival_Info_Panel_Label.text;
+	}
+
 	// A frame passes (a shown panel's buttons start), then the button gets NGUI's press or release.
 	static void Press(string button, bool down)
 	{
@@ -355,12 +365,8 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 	{
 		Run(() =>
 		{
-			// After the other screens the player stands in the loaded world and no message is up.
-			Assert.True(Game.RunUntil(() => WorldScript.instance.localPlayerInstance.AbandonCounter == 0 && UI.mrSIPTime <= 0f, 30));
-			UILabel lInfo = UI.Survival_Info_Panel_Label;
 			OreSmelter lSmelter = Fetch<OreSmelter>(eSegmentEntity.OreSmelter, BaseX, BaseY, BaseZ - 1);
-			Frames(3, lSmelter, eCubeTypes.OreSmelter);
-			Assert.StartsWith("Ore Smelter", lInfo.text);
+			Assert.StartsWith("Ore Smelter", Popup(lSmelter, eCubeTypes.OreSmelter));
 			// Interact opens the machine window, which stays while looked at; Escape closes it.
 			Assert.True(UI.mGenericMachinePanel.TryShow(lSmelter));
 			Frames(3, lSmelter, eCubeTypes.OreSmelter);
@@ -370,8 +376,7 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			Assert.False(UIManager.GamePaused);
 
 			PowerStorageBlock lBattery = Fetch<PowerStorageBlock>(eSegmentEntity.PowerStorageBlock, BaseX + 2, BaseY, BaseZ + 2);
-			Frames(3, lBattery, eCubeTypes.PowerStorageBlock);
-			Assert.StartsWith("Power Storage", lInfo.text);
+			Assert.StartsWith("Power Storage", Popup(lBattery, eCubeTypes.PowerStorageBlock));
 			// Holding Interact with an empty suit stores nothing and the suit complains.
 			SurvivalPowerPanel.mrSuitPower = 0f;
 			float lrStored = lBattery.mrCurrentPower;
@@ -379,20 +384,21 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			Assert.Equal(lrStored, lBattery.mrCurrentPower);
 
 			CentralPowerHub lHub = Fetch<CentralPowerHub>(eSegmentEntity.CentralPowerHub, BaseX, BaseY + 1, BaseZ + 1);
-			Frames(3, lHub, eCubeTypes.CentralPowerHub);
+			Assert.StartsWith("Central Power Hub", Popup(lHub, eCubeTypes.CentralPowerHub));
 			Assert.True(Shown("Power_Hub_Popup_Panel"));
-			Assert.StartsWith("Central Power Hub", lInfo.text);
 
 			long x = BaseX - 4, y = BaseY, z = BaseZ - 4;
 			Assert.True(WorldScript.instance.BuildOrientationFromEntity(WorldScript.instance.GetSegment(x, y, z), x, y, z, eCubeTypes.StorageHopper, 0, 1));
 			StorageHopper lHopper = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x, y, z);
-			Frames(3, lHopper, eCubeTypes.StorageHopper);
-			Assert.StartsWith("Storage Hopper", lInfo.text);
+			Assert.StartsWith("Storage Hopper", Popup(lHopper, eCubeTypes.StorageHopper));
 			// Interact changes what the hopper allows, and the suit says so.
 			StorageHopper.ePermissions lBefore = lHopper.mPermissions;
 			Assert.True(StorageHopperWindow.TogglePermissions(WorldScript.mLocalPlayer, lHopper));
 			AudioSpeechManager.instance.UpdateStorageHopper(lHopper.mPermissions);
 			Assert.NotEqual(lBefore, lHopper.mPermissions);
+			// The hopper floats its new setting as text.
+			Frames(1);
+			Assert.NotEmpty(FloatingCombatTextManager.instance.mSCTs);
 			Frames(3);
 		});
 	}
