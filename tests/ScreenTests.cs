@@ -46,15 +46,17 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			Game.RunUntil(() => false, 2);
 		}
 
-		// The pause menu's Quit button leaves the world for the menu.
+		// The pause menu's Quit button leaves the world and quits the game.
 		public override void Dispose()
 		{
 			Run(() =>
 			{
+				File.Delete(Path.Combine(Application.persistentDataPath, "settings.ini"));
 				Escape();
 				Press("Pause_Quit_Button", false);
-				Assert.True(Game.RunUntil(() => GameObject.Find("World") != null, 60));
-				File.Delete(Path.Combine(Application.persistentDataPath, "settings.ini"));
+				Game.RunUntil(() => false, 60);
+				Assert.False(PlayerLoop.Step());
+				Assert.True(File.Exists(Path.Combine(DiskWorld.GetWorldsDir(), "World/world.dat.crc")));
 			});
 			base.Dispose();
 		}
@@ -294,7 +296,7 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			Assert.False(Shown("ConfirmationPanel"));
 			// The game stays paused with no menu; Escape resumes and pauses again.
 			Escape();
-			Assert.False(UIManager.GamePaused, "resumed");
+			Assert.False(UIManager.GamePaused);
 			Escape();
 
 			SurvivalPlayerScript.meTutorialState = SurvivalPlayerScript.eTutorialState.TutorialComplete;
@@ -404,7 +406,7 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 	}
 
 	[Fact]
-	public void DeathShowsItsPanelAndTheRespawnButtonBringsThePlayerBackWithFreshPowerAndHealth()
+	public void DeathShowsItsPanelAndTheRespawnButtonBringsThePlayerBack()
 	{
 		Run(() =>
 		{
