@@ -33,10 +33,6 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			PlayerLoop.Step();
 			PlayerLoop.Step();
 			GameObject.Find("Create_World_Button").SendMessage("OnPress", false);
-			// The view leaves the weather's day length at 0, which makes the time of day and so the suit's solar gain
-			// NaN; another change gives the view its value. Until then it is set here, before the weather starts.
-			Assert.True(Game.RunUntil(() => WorldScript.instance != null, 90));
-			if (UniStormWeatherSystem_C.instance.dayLength <= 0f) UniStormWeatherSystem_C.instance.dayLength = 60f;
 			Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 90));
 			// The survival start: the drop ship lands after half a minute and the base is built.
 			Assert.True(Game.RunUntil(() => GameState.PlayerSpawned && GameManager.instance.mIntroManager != null, 30));
