@@ -17,8 +17,8 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 
 		static void Start()
 		{
-			mnLogStart = LogText(0).Length;
 			string lWorlds = Path.Combine(Game.DataFolder, "creative");
+			mnLogStart = LogText(0).Length;
 			if (Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
 			Directory.CreateDirectory(lWorlds);
 			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, lWorlds);
