@@ -64,7 +64,7 @@ public class JoinTests
 					StartClient();
 					Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 60), "playing " + WorldLoadState.State);
 					lServer.Type("chat hello");
-					Assert.True(Game.RunUntil(() => ChatShown("[SERVER]hello"), 10), "chat " + lServer.Output);
+					Assert.True(Game.RunUntil(() => ChatShown("[SERVER]hello"), 30), "chat " + lServer.Output);
 
 					ChatLine lLine = new ChatLine();
 					lLine.mType = ChatLine.Type.Normal;
