@@ -230,8 +230,12 @@ public class MenuTests : IClassFixture<MenuTests.DedicatedServer>
 	[Fact]
 	public void ExitQuits()
 	{
-		StartMenu();
-		Click("Exit");
-		Assert.False(PlayerLoop.Step());
+		// In a domain of its own: the game it quits stays quit.
+		Game.Isolated(() =>
+		{
+			StartMenu();
+			Click("Exit");
+			Assert.False(PlayerLoop.Step());
+		});
 	}
 }
