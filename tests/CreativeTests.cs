@@ -264,8 +264,6 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 	{
 		mWorld.Run(() =>
 		{
-			BuildAndSelect(eCubeTypes.Brick, 260);
-			long x = Picker.selectBlockX, y = Picker.selectBlockY, z = Picker.selectBlockZ;
 			Press("Paint Gun");
 			Assert.True(Game.RunUntil(() => WeaponSelectScript.meActiveWeapon == eWeaponType.ePaintGun, 5));
 			// Fire2 opens the panel; the sliders set orange, and the close button takes it as the latest colour.
@@ -281,7 +279,13 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Assert.Null(GameObject.Find("Paint_Gun_Panel"));
 			Assert.True(Game.RunUntil(() => UIManager.AllowBuilding, 5));
 
-			// Fire1 paints the brick the player points at.
+			// A brick is built with the build gun; back on the paint gun, Fire1 paints the brick the player points at.
+			Press("Build Gun");
+			Assert.True(Game.RunUntil(() => WeaponSelectScript.meActiveWeapon == eWeaponType.eLaserDrill, 5));
+			BuildAndSelect(eCubeTypes.Brick, 260);
+			long x = Picker.selectBlockX, y = Picker.selectBlockY, z = Picker.selectBlockZ;
+			Press("Paint Gun");
+			Assert.True(Game.RunUntil(() => WeaponSelectScript.meActiveWeapon == eWeaponType.ePaintGun, 5));
 			Assert.True(Picker.selectBlockX == x && Picker.selectBlockY == y && Picker.selectBlockZ == z && CubeHelper.IsPaintable(Picker.selectBlockType), "picked " + Picker.selectBlockType + " at " + (Picker.selectBlockX - x) + "," + (Picker.selectBlockY - y) + "," + (Picker.selectBlockZ - z) + " " + WorldScript.instance.localPlayerInstance.mVelocity + WorldScript.instance.localPlayerInstance.rotationY);
 			Press("Fire1");
 			Assert.True(Game.RunUntil(() => WorldScript.instance.GetSegment(x, y, z).GetCubeData(x, y, z).mValue == 0xF70, 5));
