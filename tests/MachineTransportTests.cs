@@ -250,7 +250,8 @@ public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerW
 
 			lSpawner.mbRequestSpawn = true;
 			Assert.True(Game.RunUntil(() => lSpawned() != null, 15));
-			Assert.False(lSpawner.mbRequestSpawn);
+			// The machine thread clears the request just after the spawn.
+			Assert.True(Game.RunUntil(() => !lSpawner.mbRequestSpawn, 5));
 		});
 	}
 
