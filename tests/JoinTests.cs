@@ -63,8 +63,13 @@ public class JoinTests
 				{
 					StartClient();
 					Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 60), "playing " + WorldLoadState.State);
-					lServer.Type("chat hello");
-					Assert.True(Game.RunUntil(() => ChatShown("[SERVER]hello"), 30), "chat " + lServer.Output);
+					// The server sends chat only to connections that have sent a player update since they loaded.
+					for (int i = 0; i < 6 && !ChatShown("[SERVER]hello"); i++)
+					{
+						lServer.Type("chat hello");
+						Game.RunUntil(() => ChatShown("[SERVER]hello"), 5);
+					}
+					Assert.True(ChatShown("[SERVER]hello"), "chat " + lServer.Output);
 
 					ChatLine lLine = new ChatLine();
 					lLine.mType = ChatLine.Type.Normal;
