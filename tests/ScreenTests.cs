@@ -5,9 +5,8 @@ using UnityEngine;
 using Xunit;
 
 // The in-game screens of a new survival world entered through the world select panel, as a user enters it.
-// The input stand-in presses no key, so a key's screen is reached through the call its key branch in
-// UIManager makes, and the test checks the state that branch tests; NGUI buttons get the messages NGUI
-// sends them on a click. Looking at a machine is the block picker's selection, set before each frame.
+// Keys and buttons are held, let go or typed through the input stand-in for a frame; NGUI buttons get the
+// messages NGUI sends them on a click. Looking at a machine is the block picker's selection, set before each frame.
 public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 {
 	public class SurvivalWorld : Game.Domain
@@ -39,6 +38,10 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			IntroManager lIntro = GameManager.instance.mIntroManager;
 			Assert.True(Game.RunUntil(() => GameManager.instance.mIntroManager == null, 120));
 			BaseX = lIntro.mBaseX; BaseY = lIntro.mBaseY; BaseZ = lIntro.mBaseZ;
+			// The tutorial's welcome, closed by its OK button.
+			Assert.True(Game.RunUntil(() => Shown("Confirmation_Message_Label"), 30));
+			Press("Confirmation_Left_Button", false);
+			Assert.False(Shown("Confirmation_Message_Label"));
 			Game.RunUntil(() => false, 2);
 		}
 
@@ -125,24 +128,48 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 		GameObject.Find(button).SendMessage("OnPress", down);
 	}
 
+	// A click: the pressed object becomes NGUI's selected one (a text field loses its focus), then gets OnClick.
 	static void Click(string button)
 	{
 		Frames(1);
-		GameObject.Find(button).SendMessage("OnClick");
+		UICamera.selectedObject = GameObject.Find(button);
+		UICamera.selectedObject.SendMessage("OnClick");
 	}
 
-	// What UIManager does on Escape.
-	static void Escape()
+	// One frame with the key (a KeyCode name) or button held down, as a user presses it.
+	static void Key(string key, SegmentEntity lookedAt = null, ushort cube = 0)
 	{
-		if (UIManager.GamePaused) UI.UnpauseGame(); else UI.PauseGame(false);
+		Input.mHeld.Add(key);
+		Frames(1, lookedAt, cube);
+		Input.mHeld.Clear();
 	}
 
-	// What UIManager does on the Help key.
-	static void Help()
+	// One frame in which the button is let go.
+	static void KeyUp(string button, SegmentEntity lookedAt = null, ushort cube = 0)
 	{
-		if (!UI.mHelpPanel.gameObject.activeSelf) { UI.mHelpPanel.Show(); UI.HideNonHelpWindows(); }
-		else { UI.mHelpPanel.Hide(); UI.ReshowWindowsHiddenByHelp(); }
+		Input.mReleased.Add(button);
+		Frames(1, lookedAt, cube);
+		Input.mReleased.Clear();
 	}
+
+	// One frame in which the text is typed.
+	static void Type(string text)
+	{
+		Input.mTyped = text;
+		Frames(1);
+		Input.mTyped = "";
+	}
+
+	// Ten frames with the button held.
+	static void Hold(string button, SegmentEntity lookedAt, ushort cube)
+	{
+		Input.mHeld.Add(button);
+		Frames(10, lookedAt, cube);
+		Input.mHeld.Clear();
+	}
+
+	static void Escape() { Key("Escape"); }
+
 
 	// The context entries the handbook gathers from the screens.
 	static System.Collections.Generic.List<HandbookContextEntry> Context()
@@ -171,34 +198,37 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 		{
 			// The Inventory key opens the panel when it is hidden and hides it when it is shown.
 			Assert.False(UIManager.IsInventoryShown());
-			UI.ShowInventoryPanel();
+			Key("Inventory");
 			Assert.True(UIManager.IsInventoryShown());
 			Assert.True(Shown("Inventory_Slot80_Collider"));
 			Frames(3);
-			UI.mInventoryPanel.Hide();
+			Key("Inventory");
 			Assert.False(UIManager.IsInventoryShown());
 
-			// Self Crafting shows its panel and hides the inventory; the key closes a shown panel.
+			// Self Crafting shows its panel; the key closes a shown panel.
 			Assert.False(UI.mCraftingPanel.gameObject.activeSelf);
-			UI.mCraftingPanel.ShowSelfCrafting();
-			UI.mInventoryPanel.Hide();
+			KeyUp("Self Crafting");
+			Assert.False(UIManager.IsInventoryShown());
 			Assert.True(UI.mCraftingPanel.gameObject.activeSelf);
 			Assert.True(Shown("Crafting_Label_Panel"));
 			Frames(3);
 			Assert.True(UI.mCraftingPanel.gameObject.activeSelf);
-			UI.mCraftingPanel.Hide();
+			KeyUp("Self Crafting");
 			Assert.False(Shown("Crafting_Label_Panel"));
 
 			// The Help key shows the handbook and closes it.
-			Help();
+			Key("Help");
 			Assert.True(UI.mHelpPanel.gameObject.activeSelf);
 			Frames(3);
-			Help();
+			Key("Help");
 			Assert.False(UI.mHelpPanel.gameObject.activeSelf);
 
-			// The handbook's context lists the research station only while the research panel is open.
+			// Interact on the base's research station opens its panel; the handbook's context lists the research
+			// station only while it is open.
 			Assert.DoesNotContain(Context(), e => e.CubeType == eCubeTypes.ResearchStation);
-			UI.mResearchPanel.Show(null);
+			ResearchStation lStation = Fetch<ResearchStation>(eSegmentEntity.ResearchStation, BaseX, BaseY, BaseZ + 3);
+			Assert.True(Game.RunUntil(() => WorldScript.instance.localPlayerInstance.AbandonCounter == 0, 60));
+			KeyUp("Interact", lStation, eCubeTypes.ResearchStation);
 			Assert.True(Shown("Research_Label_Panel"));
 			Assert.Contains(Context(), e => e.CubeType == eCubeTypes.ResearchStation);
 
@@ -207,7 +237,7 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			Assert.False(UI.mResearchPanel.mbActive);
 			Assert.False(Shown("Research_Label_Panel"));
 			Assert.False(UIManager.GamePaused);
-			UI.ShowInventoryPanel();
+			Key("Inventory");
 			Escape();
 			Assert.False(UIManager.IsInventoryShown());
 			Assert.False(UIManager.GamePaused);
@@ -311,23 +341,22 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 	}
 
 	[Fact]
-	public void ChatOpensShowsALineAndClosesOnEscape()
+	public void ChatOpensShowsASentLineAndClosesOnEscape()
 	{
 		Run(() =>
 		{
-			// Return opens the chat.
-			Assert.True(UI.mChatPanel.ShouldShow());
-			UI.mChatPanel.ShowUI();
-			Frames(3);
-			Assert.Equal("|", GameObject.Find("Chat_Message_Input_Label").GetComponent<UILabel>().text.Trim());
-			ChatPanelScript.AddNormalMessage(WorldScript.mLocalPlayer, "Hello there");
+			// Return, let go, opens the chat; a typed line and Enter send it, and it is shown.
+			KeyUp("Return");
+			Assert.True(Shown("Chat_Message_Input_Label"));
+			Type("Hello there\r");
 			Frames(2);
 			string lShown = WorldScript.mLocalPlayer.mUserName;
 			Assert.Contains(GameObject.Find("DisplayLabelHolder").GetComponentsInChildren<UILabel>(), l => l.text == "[" + lShown + "] Hello there");
-			// Escape stops the edit; the panel hides once Return is up.
-			UI.mChatPanel.StopEdit();
+			// Escape stops the edit; the panel hides once Return is up, and the game is not paused.
+			Escape();
 			Frames(2);
 			Assert.False(Shown("Chat_Message_Input_Label"));
+			Assert.False(UIManager.GamePaused);
 			Assert.True(UI.mChatPanel.ShouldShow());
 		});
 	}
@@ -340,9 +369,19 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			PlayerInventory lInventory = WorldScript.mLocalPlayer.mInventory;
 			ItemBase lStack = ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 10);
 			lInventory.AddItemAt(8, 7, lStack);
-			UI.ShowInventoryPanel();
-			// A shift-drop onto an empty slot opens the split panel with the typed amount selected.
-			UI.mSplitPanel.Show(lStack, 8, 7, null, 9, 7);
+			Key("Inventory");
+			Frames(1);
+			// The stack is dragged from its slot and dropped with Shift held on the empty slot beside it (slot n is
+			// column n-1 of ten).
+			GameObject lFrom = GameObject.Find("Inventory_Slot79_Collider"), lTo = GameObject.Find("Inventory_Slot80_Collider");
+			lFrom.SendMessage("OnHover", true);
+			lFrom.SendMessage("OnPress", true);
+			Frames(1);
+			lFrom.SendMessage("OnHover", false);
+			lTo.SendMessage("OnHover", true);
+			Input.mHeld.Add("LeftShift");
+			lTo.SendMessage("OnPress", false);
+			Input.mHeld.Clear();
 			Assert.True(UI.mSplitPanel.gameObject.activeSelf);
 			GameObject.Find("Item_Split_Right_Label").GetComponent<UIInput>().text = "4";
 			Frames(2);
@@ -351,11 +390,26 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			Assert.False(UI.mSplitPanel.gameObject.activeSelf);
 			Assert.Equal(6, ItemManager.GetCurrentStackSize(lInventory.GetItemAt(8, 7)));
 			Assert.Equal(4, ItemManager.GetCurrentStackSize(lInventory.GetItemAt(9, 7)));
+			lTo.SendMessage("OnHover", false);
+			// The text field's focus is seen as left in the next frame.
+			Frames(1);
 			Escape();
 			Assert.False(UIManager.IsInventoryShown());
+			Assert.False(UIManager.GamePaused);
 			lInventory.RemoveItemAt(8, 7);
 			lInventory.RemoveItemAt(9, 7);
 		});
+	}
+
+	static void OpensItsWindow(SegmentEntity machine, ushort cube)
+	{
+		Key("Interact", machine, cube);
+		Frames(3, machine, cube);
+		Assert.True(UI.mGenericMachinePanel.gameObject.activeSelf);
+		Assert.Same(machine, UI.mGenericMachinePanel.targetEntity);
+		Escape();
+		Assert.False(UI.mGenericMachinePanel.gameObject.activeSelf);
+		Assert.False(UIManager.GamePaused);
 	}
 
 	[Fact]
@@ -365,25 +419,37 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 		{
 			OreSmelter lSmelter = Fetch<OreSmelter>(eSegmentEntity.OreSmelter, BaseX, BaseY, BaseZ - 1);
 			Assert.StartsWith("Ore Smelter", Popup(lSmelter, eCubeTypes.OreSmelter));
-			// Interact opens the machine window, which stays while looked at; Escape closes it.
-			Assert.True(UI.mGenericMachinePanel.TryShow(lSmelter));
-			Frames(3, lSmelter, eCubeTypes.OreSmelter);
-			Assert.True(UI.mGenericMachinePanel.gameObject.activeSelf);
+			// Interact opens the machine's window, which stays while looked at; Escape closes it.
+			OpensItsWindow(lSmelter, eCubeTypes.OreSmelter);
+			OpensItsWindow(Fetch<OreExtractor>(eSegmentEntity.OreExtractor, BaseX + 6, BaseY, BaseZ + 2), eCubeTypes.OreExtractor);
+			// The manufacturing plant's Interact, let go, shows its recipes in the crafting panel.
+			ManufacturingPlant lPlant = Fetch<ManufacturingPlant>(eSegmentEntity.ManufacturingPlant, BaseX - 2, BaseY, BaseZ + 1);
+			KeyUp("Interact", lPlant, eCubeTypes.ManufacturingPlant);
+			Assert.True(Shown("Crafting_Label_Panel"));
 			Escape();
-			Assert.False(UI.mGenericMachinePanel.gameObject.activeSelf);
+			Assert.False(Shown("Crafting_Label_Panel"));
 			Assert.False(UIManager.GamePaused);
 
 			PowerStorageBlock lBattery = Fetch<PowerStorageBlock>(eSegmentEntity.PowerStorageBlock, BaseX + 2, BaseY, BaseZ + 2);
 			Assert.StartsWith("Power Storage", Popup(lBattery, eCubeTypes.PowerStorageBlock));
-			// Holding Interact with an empty suit stores nothing and the suit complains.
+			// Holding Extract draws the block's power into an empty suit; holding Interact gives it back.
 			SurvivalPowerPanel.mrSuitPower = 0f;
-			float lrStored = lBattery.mrCurrentPower;
-			PowerStorageBlockWindow.HoldInteract(lBattery);
-			Assert.Equal(lrStored, lBattery.mrCurrentPower);
+			Hold("Extract", lBattery, eCubeTypes.PowerStorageBlock);
+			float lrDrawn = SurvivalPowerPanel.mrSuitPower;
+			Assert.True(lrDrawn > 1f);
+			Hold("Interact", lBattery, eCubeTypes.PowerStorageBlock);
+			Assert.True(SurvivalPowerPanel.mrSuitPower < lrDrawn);
 
 			CentralPowerHub lHub = Fetch<CentralPowerHub>(eSegmentEntity.CentralPowerHub, BaseX, BaseY + 1, BaseZ + 1);
 			Assert.StartsWith("Central Power Hub", Popup(lHub, eCubeTypes.CentralPowerHub));
 			Assert.True(Shown("Power_Hub_Popup_Panel"));
+			// Interact, let go, opens the hub's panel; Escape closes it.
+			KeyUp("Interact", lHub, eCubeTypes.CentralPowerHub);
+			Assert.True(Shown("Central_Power_Hub_Panel"));
+			Frames(3, lHub, eCubeTypes.CentralPowerHub);
+			Escape();
+			Assert.False(Shown("Central_Power_Hub_Panel"));
+			Assert.False(UIManager.GamePaused);
 
 			long x = BaseX - 4, y = BaseY, z = BaseZ - 4;
 			Assert.True(WorldScript.instance.BuildOrientationFromEntity(WorldScript.instance.GetSegment(x, y, z), x, y, z, eCubeTypes.StorageHopper, 0, 1));
@@ -391,11 +457,10 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			Assert.StartsWith("Storage Hopper", Popup(lHopper, eCubeTypes.StorageHopper));
 			// Interact changes what the hopper allows, and the suit says so.
 			StorageHopper.ePermissions lBefore = lHopper.mPermissions;
-			Assert.True(StorageHopperWindow.TogglePermissions(WorldScript.mLocalPlayer, lHopper));
-			AudioSpeechManager.instance.UpdateStorageHopper(lHopper.mPermissions);
+			Key("Interact", lHopper, eCubeTypes.StorageHopper);
 			Assert.NotEqual(lBefore, lHopper.mPermissions);
 			// The hopper floats its new setting as text.
-			Frames(1);
+			Frames(1, lHopper, eCubeTypes.StorageHopper);
 			Assert.NotEmpty(FloatingCombatTextManager.instance.mSCTs);
 			Frames(3);
 		});
