@@ -2,8 +2,10 @@
 // settings, and the player loop run frame by frame. The engine is one per process, so tests run one at a time.
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using UnityEngine;
+using Xunit;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -54,6 +56,61 @@ public static class Game
 		}
 
 		public virtual void Dispose() { try { AppDomain.Unload(mDomain); } catch (CannotUnloadAppDomainException) { } }
+	}
+
+	// The dedicated server in this process, on its own worlds folder (a world there is loaded, else one is made) and
+	// port, until its player is in the world. Serializable, so that its Start runs in another domain.
+	[Serializable]
+	public class Server
+	{
+		readonly string mWorlds;
+		readonly int mPort;
+
+		public Server(string worlds, int port) { mWorlds = worlds; mPort = port; }
+
+		// A new world: the worlds folder is emptied first.
+		public void StartNew()
+		{
+			string lWorlds = Path.Combine(DataFolder, mWorlds);
+			if (Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
+			Start();
+		}
+
+		public void Start()
+		{
+			string lWorlds = Path.Combine(DataFolder, mWorlds);
+			Directory.CreateDirectory(lWorlds);
+			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, lWorlds);
+			File.WriteAllText(Path.Combine(Application.persistentDataPath, "settings.ini"), "[multiplayer]\nPort=" + mPort + "\n");
+			// PersistentSettings.Awake does both on seeing -batchmode on the command line.
+			PersistentSettings.mbHeadlessServer = true;
+			Game.Start("Boot");
+			Assert.True(RunUntil(() => PersistentSettings.instance != null, 10));
+			if (ServerConsole.instance == null) PersistentSettings.instance.gameObject.AddComponent<ServerConsole>();
+			// Hosting starts once the world has loaded; the server's own player spawns and its frustrum settles after it.
+			Assert.True(RunUntil(() => NetworkManager.instance != null && NetworkManager.instance.mServerThread != null && GameState.PlayerSpawned, 90));
+			RunUntil(() => false, 3);
+		}
+
+		// Leaves the world, which saves it, and drops the settings for the next domain.
+		public static void Leave()
+		{
+			GameManager.instance.LeaveWorld(true);
+			RunUntil(() => false, 30);
+			File.Delete(Path.Combine(Application.persistentDataPath, "settings.ini"));
+		}
+	}
+
+	// A class's tests on one new server world, in a domain of its own; the world is left at the end.
+	public class ServerDomain : Domain
+	{
+		public ServerDomain(string worlds, int port) { Run(new Server(worlds, port).StartNew); }
+
+		public override void Dispose()
+		{
+			Run(Server.Leave);
+			base.Dispose();
+		}
 	}
 
 	public static void Isolated(Action body)

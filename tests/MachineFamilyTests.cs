@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -10,42 +9,19 @@ using Xunit;
 // Machines are placed through the world's build call, as in MachineTests.
 public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 {
-	public class ServerWorld : Game.Domain
+	public class ServerWorld : Game.ServerDomain
 	{
-		public ServerWorld() { Run(() => Start("machine-families", 27171)); }
-
-		public override void Dispose()
-		{
-			Run(Leave);
-			base.Dispose();
-		}
+		public ServerWorld() : base("machine-families", 27171) { Run(WaitForSurvivalStart); }
 	}
 
 	readonly ServerWorld mWorld;
 
 	public MachineFamilyTests(ServerWorld world) { mWorld = world; }
 
-	// A headless server on its own worlds folder and port, until its player is in the world and the survival start is done.
-	static void Start(string worlds, int port)
+	// Once the server's player is in the world: until the survival start has built its base and ended.
+	static void WaitForSurvivalStart()
 	{
-		string lWorlds = Path.Combine(Game.DataFolder, worlds);
-		if (Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
-		Directory.CreateDirectory(lWorlds);
-		typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, lWorlds);
-		File.WriteAllText(Path.Combine(Application.persistentDataPath, "settings.ini"), "[multiplayer]\nPort=" + port + "\n");
-		PersistentSettings.mbHeadlessServer = true;
-		Game.Start("Boot");
-		Assert.True(Game.RunUntil(() => PersistentSettings.instance != null, 10));
-		if (ServerConsole.instance == null) PersistentSettings.instance.gameObject.AddComponent<ServerConsole>();
-		Assert.True(Game.RunUntil(() => NetworkManager.instance != null && NetworkManager.instance.mServerThread != null && GameState.PlayerSpawned, 90));
 		Assert.True(Game.RunUntil(() => WorldScript.instance.mWorldData.mbIntroCompleted && GameManager.instance.mIntroManager == null, 120), "the survival start ended");
-	}
-
-	static void Leave()
-	{
-		GameManager.instance.LeaveWorld(true);
-		Game.RunUntil(() => false, 30);
-		File.Delete(Path.Combine(Application.persistentDataPath, "settings.ini"));
 	}
 
 	static long X { get { return WorldScript.instance.mWorldData.mSpawnX; } }
@@ -300,7 +276,8 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 		{
 			Game.Isolated(() =>
 			{
-				Start("every-machine", 27172);
+				new Game.Server("every-machine", 27172).StartNew();
+				WaitForSurvivalStart();
 				string lLog = Path.Combine(Application.dataPath, "output_log.txt");
 				long lFrom = new FileInfo(lLog).Length;
 				WorldData lData = WorldScript.instance.mWorldData;
@@ -318,7 +295,7 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 					if (lConsumer.GetRemainingPowerCapacity() > 0) lConsumer.DeliverPower(lConsumer.GetRemainingPowerCapacity());
 				Game.RunUntil(() => false, 60);
 				None(NewExceptions(lLog, lFrom));
-				Leave();
+				Game.Server.Leave();
 
 				// Each segment as the next start reads it, through the world's own disk code (as ServerTests does).
 				WorldScript.mbIsServer = WorldScript.mbHasPlayer = false;

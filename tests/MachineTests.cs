@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -9,41 +8,9 @@ using Xunit;
 public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 {
 	// The world of this class's tests, in an application domain of its own.
-	public class ServerWorld : Game.Domain
+	public class ServerWorld : Game.ServerDomain
 	{
-		public ServerWorld() { Run(Start); }
-
-		static void Start()
-		{
-			// Its own worlds folder.
-			string lWorlds = Path.Combine(Game.DataFolder, "machines");
-			if (Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
-			Directory.CreateDirectory(lWorlds);
-			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, lWorlds);
-			string lSettings = Path.Combine(Application.persistentDataPath, "settings.ini");
-			File.WriteAllText(lSettings, "[multiplayer]\nPort=27104\n");
-			// PersistentSettings.Awake does both on seeing -batchmode on the command line.
-			PersistentSettings.mbHeadlessServer = true;
-			Game.Start("Boot");
-			Assert.True(Game.RunUntil(() => PersistentSettings.instance != null, 10));
-			if (ServerConsole.instance == null) PersistentSettings.instance.gameObject.AddComponent<ServerConsole>();
-			// Hosting starts once the world has loaded; the server's own player spawns and its frustrum settles after it.
-			Assert.True(Game.RunUntil(() => NetworkManager.instance != null && NetworkManager.instance.mServerThread != null && GameState.PlayerSpawned, 90));
-			Game.RunUntil(() => false, 3);
-		}
-
-		public override void Dispose()
-		{
-			Run(Leave);
-			base.Dispose();
-		}
-
-		static void Leave()
-		{
-			GameManager.instance.LeaveWorld(true);
-			Game.RunUntil(() => false, 30);
-			File.Delete(Path.Combine(Application.persistentDataPath, "settings.ini"));
-		}
+		public ServerWorld() : base("machines", 27104) { }
 	}
 
 	readonly ServerWorld mWorld;

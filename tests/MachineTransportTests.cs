@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -10,38 +9,15 @@ using Xunit;
 // MachineTests runs its own: one world for the class, machines placed through the world's build call.
 public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerWorld>
 {
-	public class ServerWorld : Game.Domain
+	public class ServerWorld : Game.ServerDomain
 	{
-		public ServerWorld() { Run(() => Start("transport", 27180)); }
+		public ServerWorld() : base("transport", 27180) { Run(WaitForLanding); }
 
-		// A dedicated server in this domain on the given worlds folder (a world there is loaded, else one is made).
-		public static void Start(string worlds, int port)
+		// A new world's landing blows a crater where the machines would stand: they are placed once it is done.
+		public static void WaitForLanding()
 		{
-			string lWorlds = Path.Combine(Game.DataFolder, worlds);
-			Directory.CreateDirectory(lWorlds);
-			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, lWorlds);
-			File.WriteAllText(Path.Combine(Application.persistentDataPath, "settings.ini"), "[multiplayer]\nPort=" + port + "\n");
-			PersistentSettings.mbHeadlessServer = true;
-			Game.Start("Boot");
-			Assert.True(Game.RunUntil(() => PersistentSettings.instance != null, 10));
-			if (ServerConsole.instance == null) PersistentSettings.instance.gameObject.AddComponent<ServerConsole>();
-			Assert.True(Game.RunUntil(() => NetworkManager.instance != null && NetworkManager.instance.mServerThread != null && GameState.PlayerSpawned, 90));
-			// A new world's landing blows a crater where the machines would stand: they are placed once it is done.
 			Assert.True(Game.RunUntil(() => WorldScript.instance.mWorldData.mbIntroCompleted, 90));
 			Game.RunUntil(() => false, 3);
-		}
-
-		public override void Dispose()
-		{
-			Run(Leave);
-			base.Dispose();
-		}
-
-		public static void Leave()
-		{
-			GameManager.instance.LeaveWorld(true);
-			Game.RunUntil(() => false, 30);
-			File.Delete(Path.Combine(Application.persistentDataPath, "settings.ini"));
 		}
 	}
 
@@ -310,7 +286,8 @@ public class MachineTransportKindsTests
 	{
 		Game.Isolated(() =>
 		{
-			MachineTransportTests.ServerWorld.Start("transport-kinds", 27181);
+			new Game.Server("transport-kinds", 27181).Start();
+			MachineTransportTests.ServerWorld.WaitForLanding();
 			long lLogStart = MachineTransportTests.LogLength;
 			List<SegmentEntity> lMachines = new List<SegmentEntity>();
 			for (int i = 0; i < MachineTransportTests.Kinds.Length; i++)
@@ -331,12 +308,13 @@ public class MachineTransportKindsTests
 			for (int i = 0; i < lMachines.Count; i++)
 				Assert.False(lMachines[i].mbDelete, MachineTransportTests.Kinds[i][2] + " was deleted");
 			Assert.Empty(MachineTransportTests.Exceptions(MachineTransportTests.LogSince(lLogStart)));
-			MachineTransportTests.ServerWorld.Leave();
+			Game.Server.Leave();
 		});
 		Game.Isolated(() =>
 		{
 			long lLogStart = MachineTransportTests.LogLength;
-			MachineTransportTests.ServerWorld.Start("transport-kinds", 27182);
+			new Game.Server("transport-kinds", 27182).Start();
+			MachineTransportTests.ServerWorld.WaitForLanding();
 			for (int i = 0; i < MachineTransportTests.Kinds.Length; i++)
 			{
 				long x, y, z;
@@ -347,7 +325,7 @@ public class MachineTransportKindsTests
 			// From the world's data on: the start before it tries the chat server, which tests do not run.
 			string lLog = MachineTransportTests.LogSince(lLogStart);
 			Assert.Empty(MachineTransportTests.Exceptions(lLog.Substring(lLog.IndexOf("Loading Terrain data entries"))));
-			MachineTransportTests.ServerWorld.Leave();
+			Game.Server.Leave();
 		});
 	}
 }

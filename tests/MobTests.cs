@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -9,37 +8,9 @@ using Xunit;
 // starts one; the server's typed general commands go through the console's list as ServerConsole hands them on.
 public class MobTests : IClassFixture<MobTests.ServerWorld>
 {
-	public class ServerWorld : Game.Domain
+	public class ServerWorld : Game.ServerDomain
 	{
-		public ServerWorld() { Run(Start); }
-
-		static void Start()
-		{
-			string lWorlds = Path.Combine(Game.DataFolder, "mobs");
-			if (Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
-			Directory.CreateDirectory(lWorlds);
-			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, lWorlds);
-			File.WriteAllText(Path.Combine(Application.persistentDataPath, "settings.ini"), "[multiplayer]\nPort=27141\n");
-			PersistentSettings.mbHeadlessServer = true;
-			Game.Start("Boot");
-			Assert.True(Game.RunUntil(() => PersistentSettings.instance != null, 10));
-			if (ServerConsole.instance == null) PersistentSettings.instance.gameObject.AddComponent<ServerConsole>();
-			Assert.True(Game.RunUntil(() => NetworkManager.instance != null && NetworkManager.instance.mServerThread != null && GameState.PlayerSpawned, 90));
-			Game.RunUntil(() => false, 3);
-		}
-
-		public override void Dispose()
-		{
-			Run(Leave);
-			base.Dispose();
-		}
-
-		static void Leave()
-		{
-			GameManager.instance.LeaveWorld(true);
-			Game.RunUntil(() => false, 30);
-			File.Delete(Path.Combine(Application.persistentDataPath, "settings.ini"));
-		}
+		public ServerWorld() : base("mobs", 27141) { }
 	}
 
 	readonly ServerWorld mWorld;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -10,29 +9,14 @@ public class NetworkFaultTests : IClassFixture<NetworkFaultTests.ServerWithClien
 {
 	const int PORT = 27110;
 
-	public class ServerWithClient : Game.Domain
+	public class ServerWithClient : Game.ServerDomain
 	{
 		readonly PlayerProcess mClient;
 
-		public ServerWithClient()
+		public ServerWithClient() : base("netfaults", PORT)
 		{
-			Run(Start);
 			mClient = new PlayerProcess(Path.Combine(Game.DataFolder, "netfaults-client"), "+connect", "127.0.0.1:" + PORT);
 			Run(WaitForClient);
-		}
-
-		static void Start()
-		{
-			string lWorlds = Path.Combine(Game.DataFolder, "netfaults");
-			if (Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
-			Directory.CreateDirectory(lWorlds);
-			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, lWorlds);
-			File.WriteAllText(Path.Combine(Application.persistentDataPath, "settings.ini"), "[multiplayer]\nPort=" + PORT + "\n");
-			PersistentSettings.mbHeadlessServer = true;
-			Game.Start("Boot");
-			Assert.True(Game.RunUntil(() => PersistentSettings.instance != null, 10));
-			if (ServerConsole.instance == null) PersistentSettings.instance.gameObject.AddComponent<ServerConsole>();
-			Assert.True(Game.RunUntil(() => NetworkManager.instance != null && NetworkManager.instance.mServerThread != null && GameState.PlayerSpawned, 90));
 		}
 
 		static void WaitForClient()
@@ -43,15 +27,7 @@ public class NetworkFaultTests : IClassFixture<NetworkFaultTests.ServerWithClien
 		public override void Dispose()
 		{
 			mClient.Dispose();
-			Run(Leave);
 			base.Dispose();
-		}
-
-		static void Leave()
-		{
-			GameManager.instance.LeaveWorld(true);
-			Game.RunUntil(() => false, 30);
-			File.Delete(Path.Combine(Application.persistentDataPath, "settings.ini"));
 		}
 	}
 
