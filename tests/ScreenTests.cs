@@ -136,11 +136,11 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 		UICamera.selectedObject.SendMessage("OnClick");
 	}
 
-	// One frame with the key (a KeyCode name) or button held down, as a user presses it.
-	static void Key(string key, SegmentEntity lookedAt = null, ushort cube = 0)
+	// Frames (one unless told) with the key (a KeyCode name) or button held down, as a user presses it.
+	static void Key(string key, SegmentEntity lookedAt = null, ushort cube = 0, int frames = 1)
 	{
 		Input.mHeld.Add(key);
-		Frames(1, lookedAt, cube);
+		Frames(frames, lookedAt, cube);
 		Input.mHeld.Clear();
 	}
 
@@ -160,16 +160,7 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 		Input.mTyped = "";
 	}
 
-	// Ten frames with the button held.
-	static void Hold(string button, SegmentEntity lookedAt, ushort cube)
-	{
-		Input.mHeld.Add(button);
-		Frames(10, lookedAt, cube);
-		Input.mHeld.Clear();
-	}
-
 	static void Escape() { Key("Escape"); }
-
 
 	// The context entries the handbook gathers from the screens.
 	static System.Collections.Generic.List<HandbookContextEntry> Context()
@@ -434,10 +425,10 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			Assert.StartsWith("Power Storage", Popup(lBattery, eCubeTypes.PowerStorageBlock));
 			// Holding Extract draws the block's power into an empty suit; holding Interact gives it back.
 			SurvivalPowerPanel.mrSuitPower = 0f;
-			Hold("Extract", lBattery, eCubeTypes.PowerStorageBlock);
+			Key("Extract", lBattery, eCubeTypes.PowerStorageBlock, 10);
 			float lrDrawn = SurvivalPowerPanel.mrSuitPower;
 			Assert.True(lrDrawn > 1f);
-			Hold("Interact", lBattery, eCubeTypes.PowerStorageBlock);
+			Key("Interact", lBattery, eCubeTypes.PowerStorageBlock, 10);
 			Assert.True(SurvivalPowerPanel.mrSuitPower < lrDrawn);
 
 			CentralPowerHub lHub = Fetch<CentralPowerHub>(eSegmentEntity.CentralPowerHub, BaseX, BaseY + 1, BaseZ + 1);
