@@ -112,13 +112,17 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 	}
 
 	// The text that looking at the machine puts in the info panel, in the first frame after the panel is
-	// cleared, with the player standing in the loaded world (else the panel tells of that).
+	// cleared, with the player standing in the loaded world (else the panel tells of that). Once the tutorial
+	// has come to scanning, every 40th frame's hint about an unscanned block may take that frame's panel.
 	static string Popup(SegmentEntity machine, ushort cube)
 	{
 		Assert.True(Game.RunUntil(() => WorldScript.instance.localPlayerInstance.AbandonCounter == 0, 60));
-		UI.mrSIPTime = 0f;
-		Frames(1, machine, cube);
-		return UI.Survival_Info_Panel_Label.text;
+		for (int i = 0; ; i++)
+		{
+			UI.mrSIPTime = 0f;
+			Frames(1, machine, cube);
+			if (i == 2 || !UI.Survival_Info_Panel_Label.text.StartsWith("Unknown block detected")) return UI.Survival_Info_Panel_Label.text;
+		}
 	}
 
 	// A frame passes (a shown panel's buttons start), then the button gets NGUI's press or release.
