@@ -17,12 +17,8 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 
 		static void Start()
 		{
-			string lWorlds = Path.Combine(Game.DataFolder, "creative");
-			mnLogStart = LogText(0).Length;
-			if (Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
-			Directory.CreateDirectory(lWorlds);
-			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, lWorlds);
-			File.WriteAllText(Path.Combine(Application.persistentDataPath, "settings.ini"), "[multiplayer]\nPort=27160\n");
+			mnLogStart = Game.LogLength;
+			Game.OwnWorldsAndPort("creative", 27160, true);
 			PersistentSettings.mbHeadlessServer = false;
 			Game.Start("Boot");
 			Assert.True(Game.RunUntil(() => GameObject.Find("World") != null, 10));
@@ -67,14 +63,6 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 		GameObject.Find(button).SendMessage("OnPress", false);
 	}
 
-	static string LogText(long from)
-	{
-		string lFile = Path.Combine(Application.dataPath, "output_log.txt");
-		if (!File.Exists(lFile)) return "";
-		using (StreamReader lReader = new StreamReader(new FileStream(lFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
-			return lReader.ReadToEnd().Substring((int)from);
-	}
-
 	readonly CreativeWorld mWorld;
 
 	public CreativeTests(CreativeWorld world) { mWorld = world; }
@@ -88,7 +76,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Game.RunUntil(() => false, 3);
 			Assert.Single(UnityEngine.Object.FindObjectsOfType(typeof(LocalPlayerScript)));
 			// No script's frame call has thrown the same exception twice, nor the skin given to the pet.
-			string[] laLines = LogText(CreativeWorld.mnLogStart).Split('\n');
+			string[] laLines = Game.LogSince(CreativeWorld.mnLogStart).Split('\n');
 			System.Collections.Generic.HashSet<string> lThrown = new System.Collections.Generic.HashSet<string>();
 			for (int i = 1; i < laLines.Length; i++)
 				if (laLines[i].Contains("at UnityEngine.PlayerLoop.Call") && laLines[i - 1].StartsWith("  at ") && !laLines[i - 1].Contains("OnApplicationQuit"))

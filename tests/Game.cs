@@ -69,19 +69,13 @@ public static class Game
 		public Server(string worlds, int port) { mWorlds = worlds; mPort = port; }
 
 		// A new world: the worlds folder is emptied first.
-		public void StartNew()
-		{
-			string lWorlds = Path.Combine(DataFolder, mWorlds);
-			if (Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
-			Start();
-		}
+		public void StartNew() { Start(true); }
 
-		public void Start()
+		public void Start() { Start(false); }
+
+		void Start(bool empty)
 		{
-			string lWorlds = Path.Combine(DataFolder, mWorlds);
-			Directory.CreateDirectory(lWorlds);
-			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, lWorlds);
-			File.WriteAllText(Path.Combine(Application.persistentDataPath, "settings.ini"), "[multiplayer]\nPort=" + mPort + "\n");
+			OwnWorldsAndPort(mWorlds, mPort, empty);
 			// PersistentSettings.Awake does both on seeing -batchmode on the command line.
 			PersistentSettings.mbHeadlessServer = true;
 			Game.Start("Boot");
@@ -110,6 +104,32 @@ public static class Game
 		{
 			Run(Server.Leave);
 			base.Dispose();
+		}
+	}
+
+	// The worlds folder (under the data folder, emptied first when asked) and the port in settings.ini of this test's
+	// game, which it reads when it starts.
+	public static void OwnWorldsAndPort(string worlds, int port, bool empty)
+	{
+		string lWorlds = Path.Combine(DataFolder, worlds);
+		if (empty && Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
+		Directory.CreateDirectory(lWorlds);
+		typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, lWorlds);
+		File.WriteAllText(Path.Combine(Application.persistentDataPath, "settings.ini"), "[multiplayer]\nPort=" + port + "\n");
+	}
+
+	static string LogFile { get { return Path.Combine(Application.dataPath, "output_log.txt"); } }
+
+	// The length of the game's log (output_log.txt in its data folder) now, and what it has got since such a length.
+	public static long LogLength { get { FileInfo lLog = new FileInfo(LogFile); return lLog.Exists ? lLog.Length : 0; } }
+
+	public static string LogSince(long start)
+	{
+		if (!File.Exists(LogFile)) return "";
+		using (FileStream lStream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+		{
+			lStream.Seek(start, SeekOrigin.Begin);
+			return new StreamReader(lStream).ReadToEnd();
 		}
 	}
 

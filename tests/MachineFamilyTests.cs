@@ -253,9 +253,9 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 
 	// The exceptions and missing objects logged since the given length that came from a machine: their stack passes
 	// through an entity's code or the spawning of its object (dropped items' objects aside).
-	static string NewExceptions(string log, long from)
+	static string NewExceptions(long from)
 	{
-		string[] lLines = File.ReadAllText(log).Substring((int)from).Split('\n');
+		string[] lLines = Game.LogSince(from).Split('\n');
 		List<string> lFound = new List<string>();
 		for (int i = 0; i < lLines.Length; i++)
 		{
@@ -278,8 +278,7 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 			{
 				new Game.Server("every-machine", 27172).StartNew();
 				WaitForSurvivalStart();
-				string lLog = Path.Combine(Application.dataPath, "output_log.txt");
-				long lFrom = new FileInfo(lLog).Length;
+				long lFrom = Game.LogLength;
 				WorldData lData = WorldScript.instance.mWorldData;
 				long[][] lAt = new long[Kinds.Length][];
 				for (int i = 0; i < Kinds.Length; i++)
@@ -294,7 +293,7 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 				foreach (PowerConsumerInterface lConsumer in lMade.OfType<PowerConsumerInterface>())
 					if (lConsumer.GetRemainingPowerCapacity() > 0) lConsumer.DeliverPower(lConsumer.GetRemainingPowerCapacity());
 				Game.RunUntil(() => false, 60);
-				None(NewExceptions(lLog, lFrom));
+				None(NewExceptions(lFrom));
 				Game.Server.Leave();
 
 				// Each segment as the next start reads it, through the world's own disk code (as ServerTests does).
@@ -325,7 +324,7 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 					lLoadedAs[i] = lLoaded.GetCube(x, y, z) + " " + (lEntity == null ? "none" : lEntity.GetType().Name);
 				}
 				None(string.Join(", ", Enumerable.Range(0, Kinds.Length).Where(i => lLoadedAs[i] != Kinds[i][0] + " " + Kinds[i][2]).Select(i => Kinds[i][2] + " loaded as " + lLoadedAs[i]).ToArray()));
-				None(NewExceptions(lLog, lFrom));
+				None(NewExceptions(lFrom));
 			});
 		}
 	}

@@ -145,15 +145,6 @@ public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerW
 		z = Z + 50;
 	}
 
-	internal static string LogSince(long start)
-	{
-		using (FileStream lStream = new FileStream(Path.Combine(Application.dataPath, "output_log.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-		{
-			lStream.Seek(start, SeekOrigin.Begin);
-			return new StreamReader(lStream).ReadToEnd();
-		}
-	}
-
 	// Face flag 1 (top) with orientation 0 points a machine along +z.
 	const byte ALONG_Z = 1;
 
@@ -274,7 +265,6 @@ public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerW
 		return System.Text.RegularExpressions.Regex.Matches(log, @"^[\w.]+Exception\b.*$", System.Text.RegularExpressions.RegexOptions.Multiline).Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).ToArray();
 	}
 
-	internal static long LogLength { get { FileInfo lLog = new FileInfo(Path.Combine(Application.dataPath, "output_log.txt")); return lLog.Exists ? lLog.Length : 0; } }
 }
 
 // Every kind of this helper's families on a server world of its own: placed, powered and run for a minute, then saved
@@ -288,7 +278,7 @@ public class MachineTransportKindsTests
 		{
 			new Game.Server("transport-kinds", 27181).Start();
 			MachineTransportTests.ServerWorld.WaitForLanding();
-			long lLogStart = MachineTransportTests.LogLength;
+			long lLogStart = Game.LogLength;
 			List<SegmentEntity> lMachines = new List<SegmentEntity>();
 			for (int i = 0; i < MachineTransportTests.Kinds.Length; i++)
 			{
@@ -307,12 +297,12 @@ public class MachineTransportKindsTests
 			}
 			for (int i = 0; i < lMachines.Count; i++)
 				Assert.False(lMachines[i].mbDelete, MachineTransportTests.Kinds[i][2] + " was deleted");
-			Assert.Empty(MachineTransportTests.Exceptions(MachineTransportTests.LogSince(lLogStart)));
+			Assert.Empty(MachineTransportTests.Exceptions(Game.LogSince(lLogStart)));
 			Game.Server.Leave();
 		});
 		Game.Isolated(() =>
 		{
-			long lLogStart = MachineTransportTests.LogLength;
+			long lLogStart = Game.LogLength;
 			new Game.Server("transport-kinds", 27182).Start();
 			MachineTransportTests.ServerWorld.WaitForLanding();
 			for (int i = 0; i < MachineTransportTests.Kinds.Length; i++)
@@ -323,7 +313,7 @@ public class MachineTransportKindsTests
 				Assert.IsType((Type)MachineTransportTests.Kinds[i][2], lEntity);
 			}
 			// From the world's data on: the start before it tries the chat server, which tests do not run.
-			string lLog = MachineTransportTests.LogSince(lLogStart);
+			string lLog = Game.LogSince(lLogStart);
 			Assert.Empty(MachineTransportTests.Exceptions(lLog.Substring(lLog.IndexOf("Loading Terrain data entries"))));
 			Game.Server.Leave();
 		});

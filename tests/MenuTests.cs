@@ -155,8 +155,7 @@ public class MenuTests : IClassFixture<MenuTests.DedicatedServer>
 		{
 			Game.Isolated(() =>
 			{
-				string lLog = Path.Combine(Application.dataPath, "output_log.txt");
-				long lLogStart = File.Exists(lLog) ? new FileInfo(lLog).Length : 0;
+				long lLogStart = Game.LogLength;
 				StartMultiplayer(ADDRESS);
 				JoinFirstServer();
 				Assert.True(Game.RunUntil(() => Label("Network_Panel/InfoLabel") == "Reason: Not whitelisted", 30), NetworkManager.ConnectionInfoMessage);
@@ -168,15 +167,8 @@ public class MenuTests : IClassFixture<MenuTests.DedicatedServer>
 				Click("Multiplayer");
 				Assert.NotNull(GameObject.Find("ServerManagementPanel"));
 
-				string lLogged;
-				using (FileStream lStream = new FileStream(lLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-				using (StreamReader lReader = new StreamReader(lStream))
-				{
-					lStream.Seek(lLogStart, SeekOrigin.Begin);
-					lLogged = lReader.ReadToEnd();
-				}
 				// The menu's IRC client finds no IRC server here; that is logged and is no fault of the menu.
-				Assert.DoesNotMatch(new Regex(@"(?<!Socket)Exception\b"), lLogged);
+				Assert.DoesNotMatch(new Regex(@"(?<!Socket)Exception\b"), Game.LogSince(lLogStart));
 			});
 		}
 		finally

@@ -25,20 +25,12 @@ public class MobTests : IClassFixture<MobTests.ServerWorld>
 		return lAnswer;
 	}
 
-	static string LogFile { get { return Path.Combine(Application.dataPath, "output_log.txt"); } }
-
-	static long LogLength { get { return new FileInfo(LogFile).Length; } }
-
 	// The exceptions logged since the given length of the log.
 	static string ExceptionsSince(long from)
 	{
-		using (FileStream lStream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-		{
-			lStream.Seek(from, SeekOrigin.Begin);
-			string lLog = new StreamReader(lStream).ReadToEnd();
-			int lAt = lLog.IndexOf("Exception", StringComparison.Ordinal);
-			return lAt < 0 ? string.Empty : lLog.Substring(Math.Max(0, lAt - 200), Math.Min(1500, lLog.Length - Math.Max(0, lAt - 200)));
-		}
+		string lLog = Game.LogSince(from);
+		int lAt = lLog.IndexOf("Exception", StringComparison.Ordinal);
+		return lAt < 0 ? string.Empty : lLog.Substring(Math.Max(0, lAt - 200), Math.Min(1500, lLog.Length - Math.Max(0, lAt - 200)));
 	}
 
 	static List<MobEntity> Mobs()
@@ -60,7 +52,7 @@ public class MobTests : IClassFixture<MobTests.ServerWorld>
 	{
 		mWorld.Run(() =>
 		{
-			long lFrom = LogLength;
+			long lFrom = Game.LogLength;
 			Player lPlayer = WorldScript.mLocalPlayer;
 			Assert.Contains("usage: spawnmob <type>", Type("spawnmob"));
 			Assert.Contains("Unknown mob type: dragon", Type("spawnmob dragon"));
@@ -123,7 +115,7 @@ public class MobTests : IClassFixture<MobTests.ServerWorld>
 	{
 		mWorld.Run(() =>
 		{
-			long lFrom = LogLength;
+			long lFrom = Game.LogLength;
 			Player lPlayer = WorldScript.mLocalPlayer;
 			DroppedItemData lOre = ItemManager.DropNewCubeStack(eCubeTypes.OreCopper, 0, 2, lPlayer.mnWorldX + 1, lPlayer.mnWorldY + 1, lPlayer.mnWorldZ, Vector3.zero);
 			Assert.True(Game.RunUntil(() => lOre.mWrapper != null && lOre.mWrapper.mbHasGameObject, 5), "ore shown");

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -16,11 +15,7 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 		static void Start()
 		{
 			// Its own worlds folder and port.
-			string lWorlds = Path.Combine(Game.DataFolder, "screens");
-			if (Directory.Exists(lWorlds)) Directory.Delete(lWorlds, true);
-			Directory.CreateDirectory(lWorlds);
-			typeof(DiskWorld).GetField("WorldsDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, lWorlds);
-			File.WriteAllText(Path.Combine(Application.persistentDataPath, "settings.ini"), "[multiplayer]\nPort=27150\n");
+			Game.OwnWorldsAndPort("screens", 27150, true);
 			MainMenuCamScript.mnCurrentlySelectedWorld = 0;
 			WorldLoadState.State = WorldLoadStateEnum.Menu;
 			PersistentSettings.mbHeadlessServer = false;
@@ -67,8 +62,6 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 
 	static UIManager UI { get { return UIManager.instance; } }
 
-	static string LogFile { get { return Path.Combine(Application.dataPath, "output_log.txt"); } }
-
 	// Runs the body in the world's domain and fails on an exception that the log got meanwhile.
 	void Run(Action body) { mWorld.Run(new Checked { mBody = body }.Run); }
 
@@ -79,21 +72,10 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 
 		public void Run()
 		{
-			long lStart = new FileInfo(LogFile).Length;
+			long lStart = Game.LogLength;
 			mBody();
-			AssertNoExceptionSince(lStart);
+			Assert.DoesNotContain("Exception", Game.LogSince(lStart));
 		}
-	}
-
-	static void AssertNoExceptionSince(long lStart)
-	{
-		string lLog;
-		using (FileStream lStream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-		{
-			lStream.Seek(lStart, SeekOrigin.Begin);
-			lLog = new StreamReader(lStream).ReadToEnd();
-		}
-		Assert.DoesNotContain("Exception", lLog);
 	}
 
 	static void Frames(int count, SegmentEntity lookedAt = null, ushort cube = 0)
