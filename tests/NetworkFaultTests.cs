@@ -35,10 +35,10 @@ public class NetworkFaultTests : IClassFixture<NetworkFaultTests.ServerWithClien
 
 	public NetworkFaultTests(ServerWithClient world) { mWorld = world; }
 
-	// The joined client's connection, once it plays.
+	// The joined client's connection, once it plays, from the copy of the list that the server thread hands other threads.
 	static NetworkServerConnection Client
 	{
-		get { return NetworkManager.instance.mServerThread.connections.Find(c => c.mPlayer != null && c.mState == eNetworkConnectionState.Playing); }
+		get { return NetworkManager.instance.mServerThread.GetConnections().Find(c => c.mPlayer != null && c.mState == eNetworkConnectionState.Playing); }
 	}
 
 	static Segment ReadySegment(long x, long y, long z)
