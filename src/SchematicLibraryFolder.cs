@@ -28,7 +28,6 @@ public class SchematicLibraryFolder
         maSchematics = new List<CopyPasteEntry>();
 
         DirectoryInfo info = new DirectoryInfo(cpPath);
-        FileInfo[] allFiles = info.GetFiles("*" + CopyPasteManager.COPY_PASTE_EXT);
         FileInfo[] allFiles2 = info.GetFiles("*.custom");
 
         // Rename any .custom files in schematics folder
@@ -44,16 +43,17 @@ public class SchematicLibraryFolder
             NewFilename = NewFilename.Remove(length - 7, 7);
             NewFilename += CopyPasteManager.COPY_PASTE_EXT;
 
+            // A current schematic of the same name is kept, not replaced by the old one.
+            if (File.Exists(NewFilename))
+                continue;
+
             Debug.Log("Copying [" + allFiles2[i].FullName + "] to [" + NewFilename + "]");
-            // Copy with overwrite then delete, so an existing file of the new name is replaced by
-            // the old one.
             File.Copy(allFiles2[i].FullName, NewFilename, true);
 
             File.Delete(allFiles2[i].FullName);
         }
 
-        // The file list was gathered before renaming, so renamed legacy files are picked up only
-        // on the next load.
+        FileInfo[] allFiles = info.GetFiles("*" + CopyPasteManager.COPY_PASTE_EXT);
         for(int i = 0; i < allFiles.Length; ++i)
         {
             CopyPasteEntry entry = new CopyPasteEntry();

@@ -1634,21 +1634,20 @@ public class Segment
 		{
 			Debug.LogError("Error, GetIndex had illegal Z of " + num3);
 		}
-		if (num > 16)
+		if (num > 15)
 		{
 			Debug.LogError("Error, GetIndex had illegal X of " + num);
 		}
-		if (num2 > 16)
+		if (num2 > 15)
 		{
 			Debug.LogError("Error, GetIndex had illegal Y of " + num2);
 		}
-		if (num3 > 16)
+		if (num3 > 15)
 		{
 			Debug.LogError("Error, GetIndex had illegal Z of " + num3);
 		}
-		// Same y, z, x layout as GetIndexLocal, using offsets from the segment base. The range
-		// checks accept an offset of 16, which lands in the next row or layer. The long to int
-		// casts assume the coordinate lies in or near this segment.
+		// Same y, z, x layout as GetIndexLocal, using offsets from the segment base. The long to
+		// int casts assume the coordinate lies in or near this segment.
 		return (num2 << 8) + (num3 << 4) + num;
 	}
 
@@ -1875,8 +1874,9 @@ public class Segment
 		{
 			childObjects = new List<SegmentObjectScript>();
 		}
-		// The child is created at the parent's position, then localPosition is set to zero.
+		// The child is parented to the segment's object and sits at its position.
 		GameObject gameObject = Object.Instantiate(WorldScript.SegmentPrefab, this.gameObject.transform.position, Quaternion.identity) as GameObject;
+		gameObject.transform.parent = this.gameObject.transform;
 		gameObject.transform.localPosition = Vector3.zero;
 		SegmentObjectScript component = gameObject.GetComponent<SegmentObjectScript>();
 		component.layerType = layerType;

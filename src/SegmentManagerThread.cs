@@ -596,9 +596,7 @@ public class SegmentManagerThread
 						archive.CheckCache();
 						if(!archive.mbHasCache){
 							UnityEngine.Debug.LogWarning("Found a cachedir but no zip? zipname: " + dirZipName + " file: " + d);
-							// This return ends the whole flush, so any later cache directories
-							// stay unqueued.
-							return;
+							continue;
 						}
 						bool getsCompressed = false;
 						foreach(ZipArchive carchive in archivesBeingSaved){

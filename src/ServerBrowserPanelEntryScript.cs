@@ -70,9 +70,6 @@ public class ServerBrowserPanelEntryScript : MonoBehaviour
 	public void SetHighlight(bool highlight)
 	{
 		Highlight.SetActive(highlight);
-		// The secure icon follows the highlight state here, so it overrides the visibility that
-		// UpdateContent set from mbSecure.
-		Secure.gameObject.SetActive(highlight);
 	}
 
 	public void Show(bool show)

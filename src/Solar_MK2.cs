@@ -33,6 +33,7 @@ public class Solar_MK2 : MachineEntity
 	public float mrCurrentPPS;
 	private int mnUpdates;
 	public bool mbPlacedIllegally = false;
+	private bool mbSweepIllegal;
 	public string FriendlyState = "Unknown state!";
 	public float mrMaxPower = 1500f;
 	public float mrMaxTransferRate = 100000f;
@@ -224,9 +225,8 @@ public class Solar_MK2 : MachineEntity
 
 		mMBMState = MachineEntity.MBMState.Linked;
 
-		// Only X is compared to detect a new centre. Saving and redrawing happen only when it
-		// differs.
-		if (mLinkX != centerBlock.mnX) {
+		// Saving and redrawing happen only when the centre differs.
+		if (mLinkX != centerBlock.mnX || mLinkY != centerBlock.mnY || mLinkZ != centerBlock.mnZ) {
 			MarkDirtyDelayed ();
 			mSegment.RequestRegenerateGraphics ();
 		}
@@ -575,14 +575,12 @@ public class Solar_MK2 : MachineEntity
 			
 			mnUpdates++;
 			// While blocked, the sky check is reset every 10th update so it can be rescanned.
-			// Returning early also skips delivery to consumers.
 			if (mbSolarBlocked) {
 				if (mnUpdates % 10 == 0) {
 					mbSolarBlocked = false;
 					mbCheckedSolar = false;
 					mnSolarCheckLength = 0;
 				}
-				return;
 			} else {
 				if (!mbSolarBlocked && mbCheckedSolar && !mbPlacedIllegally) {
 					// We're not blocked, we're operational!
@@ -667,9 +665,12 @@ public class Solar_MK2 : MachineEntity
 			Debug.LogError ("Errror, non centre MK2 Solar had LFU!");
 		}
 		
-		// This is reset each update. LookForPCI inspects one cell per call, so the flag reflects
-		// only the cell checked this time.
-		mbPlacedIllegally = false;
+		// LookForPCI inspects one of the nine cells below per call; the flag takes what a full
+		// sweep of them found.
+		if (mnCurrentSideIndex % 9 == 0) {
+			mbPlacedIllegally = mbSweepIllegal;
+			mbSweepIllegal = false;
+		}
 
 		LookForPCI ();
 		
@@ -756,7 +757,7 @@ public class Solar_MK2 : MachineEntity
 		ushort type = s.GetCube (checkPosX, checkPosY, checkPosZ);
 		
 		if (!AllowableConnectionEntity (type)) {
-			mbPlacedIllegally = true;
+			mbSweepIllegal = true;
 			return;
 		}
 		

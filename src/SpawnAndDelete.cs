@@ -17,9 +17,8 @@ public class SpawnAndDelete : MonoBehaviour
 	void Update () 
 	{
 		mnUpdates++;
-		// Rate must not be zero, or the modulo throws. Total is checked before decrementing, so
-		// Total + 1 objects spawn.
-		if(Total >= 0 && mnUpdates % Rate == 0)
+		// Rate must not be zero, or the modulo throws.
+		if(Total > 0 && mnUpdates % Rate == 0)
 		{
 			Total--;
 			

@@ -310,10 +310,11 @@ public class SpawnableObjectManagerScript : MonoBehaviour
 
 	public void ClearObject (GameObjectWrapper obj)
 	{
-		// Wrappers not yet spawned are ignored, so a clear issued before spawning leaves the model
-		// to appear later.
+		// A wrapper not yet spawned has its spawn order cancelled, so its model never appears.
 		if (obj != null && obj.mbHasGameObject)
 			this.mDeleteQueue.Enqueue (obj);
+		else if (obj != null)
+			obj.mSpawnOrder = null;
 	}
 
 	public void RotateObject (GameObjectWrapper obj, byte newFlags)

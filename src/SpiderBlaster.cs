@@ -393,10 +393,9 @@ public class SpiderBlaster : MonoBehaviour
 						continue;
 					}
 
+					lTargetForwards.Normalize();
 					if(mbOnlyAllowTargettingInFront == true)
 					{
-						// lTargetForwards is not normalized here, so the -0.5 limit scales with
-						// distance rather than being an angle test.
 						float lTargetAlignment = Vector3.Dot(transform.forward, lTargetForwards);
 						if((lTargetAlignment < -0.5f))
 						{
@@ -404,7 +403,6 @@ public class SpiderBlaster : MonoBehaviour
 						}
 					}
 
-					lTargetForwards.Normalize();
 					if((lTargetForwards.y < -mrMaxAngle) || (lTargetForwards.y > mrMaxAngle))
 					{
 						continue;

@@ -241,6 +241,7 @@ public class SpiderBody : MonoBehaviour
 			{
 				Debug.LogWarning ("SpiderBot at " + mrCurrentPower.ToString ("F2") + " and leaving due to attack!");
 				LeaveDock ();
+				return;
 			}
 			else
 			{

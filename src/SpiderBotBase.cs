@@ -223,9 +223,8 @@ public class SpiderBotBase : MachineEntity, PowerConsumerInterface
         }
 
         mMBMState = MBMState.Linked;
-        // Only X is compared to decide whether the link changed. A link that is already correct is
-        // not marked dirty and does not force a graphics rebuild.
-        if ( mLinkX != centerBlock.mnX )
+        // A link that is already correct is not marked dirty and does not force a graphics rebuild.
+        if ( mLinkX != centerBlock.mnX || mLinkY != centerBlock.mnY || mLinkZ != centerBlock.mnZ )
         {
             MarkDirtyDelayed(); // Don't mark correct links as dirty since that will just cause an unneeded save/network update
             mSegment.RequestRegenerateGraphics();

@@ -220,13 +220,12 @@ public class SpiderFoot : MonoBehaviour
 						b.y -= 1f;
 					}
 				}
-				// Runs even after the hub branch already adjusted b.y, so with a hub set the
-				// vertical nudge is applied twice.
-				if (num3 < -16)
+				// Without a hub the vertical nudge is taken against the player.
+				else if (num3 < -16)
 				{
 					b.y += 1f;
 				}
-				if (num3 > 16)
+				else if (num3 > 16)
 				{
 					b.y -= 1f;
 				}

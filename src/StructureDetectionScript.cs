@@ -55,9 +55,6 @@ public class StructureDetectionScript
                         throw new Exception("impossible workshop created: size " + side);
 
                     UnityEngine.Debug.Log("Creating workshop of size " + side);
-                    // The achievement fires before the overlap check, so it still fires when an
-                    // overlap cancels the build.
-                    Achievements.instance.BuiltWorkShop(side);
 
                     // build starting and corner block
                     long workshopX = lnX;
@@ -72,6 +69,7 @@ public class StructureDetectionScript
 
                     if (CustomObjectManager.instance.mWorkshopManager.CheckOverlap(workshopX, lnY, workshopZ, side))
                         continue;
+                    Achievements.instance.BuiltWorkShop(side);
 
                     // Both corner blocks are cleared only after the overlap check passes.
                     frustrum.Build(lnX, lnY, lnZ, eCubeTypes.Nothing);

@@ -291,9 +291,7 @@ public class SurvivalHazardPanel : MonoBehaviour {
 		}
 		else
 		{
-            // The low-energy warning plays only when the state reads Dead while health is above
-            // zero.
-            if (WorldScript.mLocalPlayer.meState == PlayState.Dead)
+            if (WorldScript.mLocalPlayer.meState != PlayState.Dead)
             {
                 if (SurvivalPowerPanel.CurrentHealth > 0f)
                 {

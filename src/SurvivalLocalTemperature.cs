@@ -28,8 +28,6 @@ public class SurvivalLocalTemperature : MonoBehaviour {
 
 	void FixedUpdate () {
 
-        lbInColdCavern = false;
-		
 		// The torch list is rebuilt every 600 ticks, or straight away once a torch is built.
 		if(mnUpdates  % 600 == 0 || mbJustBuiltTorch)
 		{
@@ -45,10 +43,10 @@ public class SurvivalLocalTemperature : MonoBehaviour {
             }
 		}
 		
-		// The temperature is recomputed every third tick; between those ticks lbInColdCavern stays
-		// false because it was reset above.
+		// The temperature is recomputed every third tick; lbInColdCavern holds between those ticks.
 		if(mnUpdates % 3 == 0)
 		{
+            lbInColdCavern = false;
             if (SurvivalFogManager.GlobalDepth < -200 && SurvivalFogManager.GlobalDepth > -280)
             {
                 lbInColdCavern = true;

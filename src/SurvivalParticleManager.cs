@@ -72,7 +72,7 @@ public class SurvivalParticleManager : MonoBehaviour
 
     public static bool mbInToxicCavern;
 
-    public static long mDelayedSandDropX;
+    public static long mDelayedSandDropX = -1;
 
     public static long mDelayedSandDropY;
 
@@ -235,8 +235,6 @@ public class SurvivalParticleManager : MonoBehaviour
     {
         UpdateOrbitalBombardment();
 
-        // mDelayedSandDropX starts at 0, not -1, so unless another caller sets it to -1 first, the
-        // first Update emits a sand drop at coordinate 0,0,0.
         if (mDelayedSandDropX != -1)
         {
             Vector3 lgoPos = WorldScript.instance.mPlayerFrustrum.GetCoordsToUnity(mDelayedSandDropX,

@@ -237,7 +237,6 @@ public class SurvivalPlayerScript : MonoBehaviour
 		mFilterType = filter;//For ore ping only!
 		float lrRequiredPower = -1.0f;
 
-		// Air mode does not set mnMaxFind, so it keeps whatever limit the previous ping left.
 		maxRadius = 96;//Oh so you CAN ping stuff not on screen, eh?
 		if(mPingMode == ePingMode.Ore)
 		{
@@ -263,6 +262,7 @@ public class SurvivalPlayerScript : MonoBehaviour
 		{
 			mnRad = 24;
 			mnRadGrowRate = 16;
+			mnMaxFind = 256;
 		}
 		//If I can ping stuff that isn't rendered then go ahead and change this
 		int lMData = (WorldScript.instance.mnLoadDistance +2)*16;
@@ -1055,9 +1055,7 @@ public class SurvivalPlayerScript : MonoBehaviour
 					SetColorFromOre(lCube,lfxObj);
 					AudioHUDManager.instance.PlayerOreFound();
 					mnFound++;
-					// The check comes after the increment, so up to mnMaxFind+1 markers appear
-					// before the sweep stops.
-					if(mnFound > mnMaxFind)
+					if(mnFound >= mnMaxFind)
 					{
 						UnityEngine.Debug.LogWarning("Stopping Ping due to MaxFind");
 						mbDoingPing = false;
@@ -1134,7 +1132,7 @@ public class SurvivalPlayerScript : MonoBehaviour
 						SetColorFromOre(lCube,lfxObj);
 						AudioHUDManager.instance.PlayerOreFound();
 						mnFound++;
-						if(mnFound > mnMaxFind)
+						if(mnFound >= mnMaxFind)
 						{
 							UnityEngine.Debug.LogWarning("Stopping Ping due to MaxFind");
 							mbDoingPing = false;

@@ -302,22 +302,22 @@ public class SurvivalPowerPanel : MonoBehaviour
 		mHeadlight.spotAngle = 80f + (mrLightDistance / 5);
 		
 		// Each press cycles 0, 15, 50, 150 and back to 0; a target that was decremented by the
-		// drain below matches none of these and stays put until it reaches 0.
+		// drain below goes to the next step above it.
 		if(Input.GetButtonDown("Headlight") && UIManager.AllowInteracting && !UIManager.mbEditingTextField)
 		{
-			if(mrTargLightDist == 0f)
+			if(mrTargLightDist < 15f)
 			{
 				mrTargLightDist = 15f;
 			}
-			else if(mrTargLightDist == 15f)
+			else if(mrTargLightDist < 50f)
 			{
 				mrTargLightDist = 50f;
 			}
-			else if(mrTargLightDist == 50f)
+			else if(mrTargLightDist < 150f)
 			{
 				mrTargLightDist = 150f;
 			}
-			else if(mrTargLightDist == 150f)
+			else
 			{
 				mrTargLightDist = 0f;
 			}
