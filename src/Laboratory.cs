@@ -289,9 +289,7 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 	private void SetSide(Laboratory centerlab)
 	{
 		this.mLabState = Laboratory.LabState.Linked;
-		// Only the X coordinate is compared, so a centre at the same X as the stored link skips
-		// the save and graphics refresh.
-		if (this.mLinkX != centerlab.mnX)
+		if (this.mLinkX != centerlab.mnX || this.mLinkY != centerlab.mnY || this.mLinkZ != centerlab.mnZ)
 		{
 			this.MarkDirtyDelayed();
 			this.mSegment.RequestRegenerateGraphics();
@@ -791,7 +789,7 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 	}
 
 	/// <summary>
-	/// Resets to Idle unconditionally; the checks above only log.
+	/// Resets to Idle once Finished; in any other state nothing is retrieved.
 	/// </summary>
 	public bool RetrieveRP()
 	{
@@ -803,6 +801,7 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 		if (this.mState != Laboratory.OperationalState.Finished)
 		{
 			Debug.LogWarning("Attempted to retrieve RP but we are in state " + this.mState + " -button should have been disabled!");
+			return false;
 		}
 		if (this.mrProgress < 1f)
 		{
@@ -1274,7 +1273,8 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 			this.mLabState = Laboratory.LabState.ReacquiringLink;
 			this.RequestLowFrequencyUpdates();
 			// The total comes from the project's full requirement list, not the remaining one, so
-			// saved progress keeps the same step; it is added to the current field value.
+			// saved progress keeps the same step.
+			this.mnTotalProjectItemCount = 0;
 			if (this.mCurrentProject != null && this.mCurrentProject.ProjectItemRequirements != null)
 			{
 				foreach (ProjectItemRequirement projectItemRequirement2 in this.mCurrentProject.ProjectItemRequirements)

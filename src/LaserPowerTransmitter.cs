@@ -42,7 +42,7 @@ public class LaserPowerTransmitter : MachineEntity, PowerConsumerInterface
 	public int mnBeamMax = 64;
 	public string mConnectedEntityName = "DISCONNECTED";
 
-	public ulong TotalPowerTransmitted = 0;
+	public float TotalPowerTransmitted = 0;
 	public float AveragePowerTransmitted = 0;
 	public float PowerTransmissionSnapshotTime = 0;
 
@@ -448,9 +448,7 @@ public class LaserPowerTransmitter : MachineEntity, PowerConsumerInterface
 										mrCurrentPower -= zapPower;
 
 										mrTimeSincePowerTransmission = 0;
-										// The cast truncates, so fractional packets (such as
-										// TIER0's 1.75) undercount the total.
-										TotalPowerTransmitted += (ulong)zapPower;
+										TotalPowerTransmitted += zapPower;
 
 										// Beam surge
 										mrBeamWidth = 1f;
@@ -850,10 +848,6 @@ public class LaserPowerTransmitter : MachineEntity, PowerConsumerInterface
 					maxTierInInventory = i;
 					bestTierPower = GetMultiplier(itemIndex - LENS_ITEM_START);
 				}
-				// The loop breaks on the first, highest-numbered lens found in the inventory.
-				// Because the bonus is not monotonic, a held tier 7 lens is picked over a held
-				// tier 6 lens even though tier 6 is stronger.
-				break;
 			}
 		}
 
@@ -882,16 +876,14 @@ public class LaserPowerTransmitter : MachineEntity, PowerConsumerInterface
 
 	public void NetworkUpgradeLens( int lensID )
     {
-		// A lensID of 0 or less means no lens. This only sets the tier and does not call
-		// SetLensTier, so packet size and max power keep their previous values.
+		// A lensID of 0 or less means no lens.
 		int newTier = 0;
 		if (lensID > 0)
 		{
 			newTier = lensID - LENS_ITEM_START;
 		}
 
-		mnLensTier = newTier;
-		MarkDirtyDelayed();
+		SetLensTier(newTier);
 	}
 
 	public void SwapLens(ItemBase newLensItem)

@@ -157,13 +157,13 @@ public class LaunchPad : MachineEntity, PowerConsumerInterface
                         if (SpawnType == SpawnableObjectEnum.XXX)
                         {
                             Debug.LogError("Error, rocket component not found?");
+                            continue;
                         }
-                        // If the type was XXX or has no component, the errors are logged but
-                        // execution continues and reaches Component.Mass below.
                         RocketComponent Component = RocketManager.instance.maComponents[((int)SpawnType - SpawnableIndex)];
                         if (Component == null)
                         {
                             Debug.LogError("Error, " + SpawnType + " has no rocketcomponent?");
+                            continue;
                         }
 
                         mrMass += Component.Mass;
@@ -205,18 +205,16 @@ public class LaunchPad : MachineEntity, PowerConsumerInterface
             }
         }
 
-        // With no liquid engines delta-v is forced to 0 and the mass statics keep values from an
-        // earlier scan.
+        // With no liquid engines delta-v is forced to 0.
+        RocketManager.CargoMass = lrCargoMass;
+        RocketManager.DryMass = lrDryMass;
+        RocketManager.FuelMass = lrFuelMass;
         if (lnNumEngines == 0)
         {
             RocketManager.DeltaV = 0;
         }
         else
         {
-            RocketManager.CargoMass = lrCargoMass;
-            RocketManager.DryMass = lrDryMass;
-            RocketManager.FuelMass = lrFuelMass;
-
             // d is the wet-to-dry mass ratio, e.g. (1500 + 10) / 10 = 151.
             float n = (lrFuelMass + lrDryMass);
             float d = n / (lrDryMass);

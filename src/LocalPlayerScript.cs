@@ -1745,8 +1745,7 @@ public class LocalPlayerScript : MonoBehaviour
     }
 
     /// <summary>
-    /// Toggling is ignored while in a workshop or editing text, but the branch below still
-    /// re-applies the current state. Leaving orbit drops the player 5 blocks up and across from the
+    /// Toggling is ignored while in a workshop or editing text. Leaving orbit drops the player 5 blocks up and across from the
     /// orbit centre, clears the AFK flag with a 5 s death debounce, and reselects the drill.
     /// </summary>
     public void ToggleOrbit(MovementResolutionData data)
@@ -1756,6 +1755,10 @@ public class LocalPlayerScript : MonoBehaviour
             data.mbOrbiting = !data.mbOrbiting;
             data.mbGravity = !data.mbOrbiting;
 
+        }
+        else
+        {
+            return;
         }
         if ( data.mbOrbiting )
         {

@@ -156,9 +156,9 @@ public class MBExtractorMachineWindow : BaseMachineWindow
         int opm = (int)(rate * 2f);
         manager.UpdateLabel ("opm", string.Format ("{0} ore per minute", opm), UnityEngine.Color.white);
 
-        // Displayed power use is scaled by the difficulty resources factor, so it matches what the
-        // motor actually draws on this setting.
-        float mrPower = motor.mrPowerUsePerSecond * DifficultySettings.mrResourcesFactor;
+        // Displayed power use is halved by easy power, so it matches what the motor actually draws
+        // on this setting.
+        float mrPower = motor.mrPowerUsePerSecond * (DifficultySettings.mbEasyPower ? 0.5f : 1f);
         manager.UpdateLabel ("power_usage", string.Format ("{0} power per second", mrPower.ToString ("N2")), UnityEngine.Color.white);
 
         string icon = "empty";

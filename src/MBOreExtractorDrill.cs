@@ -377,9 +377,7 @@ public class MBOreExtractorDrill : MachineEntity
 
         // Set linking data
         this.mMBMState = MBMState.Linked;
-        // A comparison on X alone decides whether to save and redraw. A change only in Y or Z does
-        // not trigger those.
-        if (this.mLinkX != centerBlock.mnX)
+        if (this.mLinkX != centerBlock.mnX || this.mLinkY != centerBlock.mnY || this.mLinkZ != centerBlock.mnZ)
         {
             MarkDirtyDelayed();
             this.mSegment.RequestRegenerateGraphics();

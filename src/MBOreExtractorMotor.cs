@@ -259,9 +259,7 @@ public class MBOreExtractorMotor : MachineEntity, PowerConsumerInterface
         }
 
         mMBMState = MachineEntity.MBMState.Linked;
-        // Only X is compared, so a relink that changes only Y or Z skips the dirty mark and the
-        // graphics refresh.
-        if (mLinkX != centerBlock.mnX)  // then the links are changing
+        if (mLinkX != centerBlock.mnX || mLinkY != centerBlock.mnY || mLinkZ != centerBlock.mnZ)  // then the links are changing
         {
             MarkDirtyDelayed();
             mSegment.RequestRegenerateGraphics();
@@ -622,9 +620,9 @@ public class MBOreExtractorMotor : MachineEntity, PowerConsumerInterface
 
             LookForMachines();
             UpdatePower();
-            // Drop-off runs once per 10 stored ore, so a full 100 ore makes 10 passes this tick.
-            // With fewer than 10 stored, nothing is delivered until more ore arrives.
-            for (int i = 0; i < this.mnOreCount / 10; i++)
+            // Drop-off runs once per 10 stored ore, rounded up, so a full 100 ore makes 10 passes
+            // this tick and fewer than 10 stored make one.
+            for (int i = 0; i < (this.mnOreCount + 9) / 10; i++)
                 DropOffResources();
         }
     }
@@ -695,11 +693,10 @@ public class MBOreExtractorMotor : MachineEntity, PowerConsumerInterface
             }
             else
             {
-                // The crate position is never advanced, so every pass offers ore to the same crate
-                // until that crate is removed.
                 int AmountUsed = crateregistry.StoreInNetwork(GetOutputItem());
                 mnOreCount = mnOreCount - AmountUsed;
             }
+            mnMassStorageRoundRobinPosition++;
         }
     }
 
@@ -901,9 +898,8 @@ public class MBOreExtractorMotor : MachineEntity, PowerConsumerInterface
 
     public bool HasPower()
     {
-        // This is one tick of drain, 250 under the same numbers. It uses the resource factor,
-        // which the drain itself does not apply.
-        return mrCurrentPower >= mrPowerUsePerSecond * DifficultySettings.mrResourcesFactor * LowFrequencyThread.mrPreviousUpdateTimeStep;
+        // This is one tick of drain, 250 under the same numbers, halved by easy power as the drain is.
+        return mrCurrentPower >= mrPowerUsePerSecond * (DifficultySettings.mbEasyPower ? 0.5f : 1f) * LowFrequencyThread.mrPreviousUpdateTimeStep;
     }
 
     public bool CanFitOre()

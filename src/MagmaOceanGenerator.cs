@@ -36,9 +36,9 @@ public class MagmaOceanGenerator : LayerGenerator
 								for(int k=0;k<20;k++) 
 								{
 										laCubes[i,j,k] = 42;
-										// Sin gives -1..1, so the blend factor ranges from -0.25
-										// to 0.75, banding colour diagonally.
-										float perlin = ((Mathf.Sin ((float)(i+j+k)) + 0.5f)/2.0f);
+										// Sin gives -1..1, so the blend factor ranges from 0
+										// to 1, banding colour diagonally.
+										float perlin = ((Mathf.Sin ((float)(i+j+k)) + 1.0f)/2.0f);
 										laCubeValue[i,j,k] =  PlayerPainter.LerpColor(BASE_COLOR, DARK_COLOR, perlin);
 								}
 						}

@@ -114,12 +114,12 @@ public class MainMenuNetworkThread {
 			{
 				case NetIncomingMessageType.StatusChanged:
 					var status = (NetConnectionStatus)im.ReadByte();
-					// On any status other than Connected, the string following the status byte is
-					// taken as the fail reason, including intermediate statuses.
-					if (status != NetConnectionStatus.Connected) {
+					// On Disconnected, the string following the status byte is taken as the fail
+					// reason; intermediate statuses are passed over.
+					if (status == NetConnectionStatus.Disconnected) {
 						entry.mFailReason = im.ReadString();
 						success = true;
-					} else {
+					} else if (status == NetConnectionStatus.Connected) {
 						var queryMessage = c.CreateMessage();
 						queryMessage.Write((int)NetworkClientPacketType.QueryServerInfo);
 						queryMessage.Write(HUDManager.Version);

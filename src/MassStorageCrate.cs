@@ -202,8 +202,7 @@ public class MassStorageCrate : MachineEntity
     }
 
     /// <summary>
-    /// Only the four horizontal neighbours are examined here, unlike the six-direction search used
-    /// when splitting. Any neighbour that cannot be resolved yet aborts the whole attempt, and it
+    /// The six face neighbours are examined here, as in the search used when splitting. Any neighbour that cannot be resolved yet aborts the whole attempt, and it
     /// is retried on a later update while the state is still LookingForCenter.
     /// </summary>
     private void UpdateLookingForCenter()
@@ -219,6 +218,10 @@ public class MassStorageCrate : MachineEntity
         if (!LookForCenter(mnX + 1, mnY, mnZ, lFoundCenters))
             return;
         if (!LookForCenter(mnX - 1, mnY, mnZ, lFoundCenters))
+            return;
+        if (!LookForCenter(mnX, mnY + 1, mnZ, lFoundCenters))
+            return;
+        if (!LookForCenter(mnX, mnY - 1, mnZ, lFoundCenters))
             return;
         if (!LookForCenter(mnX, mnY, mnZ + 1, lFoundCenters))
             return;

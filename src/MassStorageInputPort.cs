@@ -12,7 +12,7 @@ public class MassStorageInputPort : MachineEntity
 		this.mForwards = SegmentCustomRenderer.GetRotationQuaternion(flags) * Vector3.forward;
 		this.mForwards.Normalize();
 		// This overrides the field initializer of 10, so a search starts at 1. The limit grows by
-		// 1 after each pass that finds no free crate.
+		// 1 after each pass that finds no close or free crate.
 		this.mrMaxSearchDistance = 1f;
 	}
 
@@ -84,6 +84,7 @@ public class MassStorageInputPort : MachineEntity
 							{
 								if (!this.IsCrateCloseEnough(massStorageCrate))
 								{
+									this.mrMaxSearchDistance += 1f;
 									return;
 								}
 								if (massStorageCrate.mItems[j].mType == this.mCarriedItem.mType)
@@ -106,6 +107,7 @@ public class MassStorageInputPort : MachineEntity
 			// order. The first one with free space and no lock wins.
 			if (!this.IsCrateCloseEnough(this.mAttachedCrate))
 			{
+				this.mrMaxSearchDistance += 1f;
 				return;
 			}
 			if (this.AssignTargetCrateIfFree(this.mAttachedCrate.GetCenter()))

@@ -121,9 +121,8 @@ public class MinecartFactory : MachineEntity, PowerConsumerInterface
 			Achievements.UnlockAchievementDelayed( Achievements.eAchievements.eNotaRollercoaster );
 			mrSpawnDelay = 15f;
 			
-			// The cart spawns one block above the factory height plus the rounded-down Y of the
-			// facing, not offset along X or Z as in creative mode.
-			MobEntity Minecart = MobManager.instance.SpawnMob(lMobType, mSegment, mnX, mnY + ((int)mForwards.y) + 1, mnZ, new Vector3(0, 0, 0), mForwards);
+			// The cart spawns one block in front of the factory and one above, as in creative mode.
+			MobEntity Minecart = MobManager.instance.SpawnMob(lMobType, mSegment, mnX + (int)mForwards.x, mnY + ((int)mForwards.y) + 1, mnZ + (int)mForwards.z, new Vector3(0, 0, 0), mForwards);
 			
 			if (FloatingCombatTextManager.Initialised)
 			{

@@ -178,6 +178,7 @@ public class MinionBrainScript {
         Vector3 lSquare;
         float lrMinDist = 9999999f;
         Vector3 lTempDest = mPos;
+        float lrStartY = mPos.y;
         Vector3 lCurrent = mNextTarget;
         lCurrent.x = (int)lCurrent.x;
         lCurrent.y = (int)lCurrent.y;
@@ -216,10 +217,9 @@ public class MinionBrainScript {
                     }
                     else
                     {//if it's not passable, say that we have reached the object or something
-                        // Every blocked neighbour lifts mPos by one and makes the current position
-                        // the fallback. Several blocked neighbours can raise it several units in
-                        // one call.
-                        mPos.y++;
+                        // A blocked neighbour lifts mPos by one, at most once per call, and makes the
+                        // current position the fallback.
+                        mPos.y = lrStartY + 1f;
                         lTempDest = mPos;
                     }
                 }
@@ -359,7 +359,7 @@ public class MinionBrainScript {
     }
 
     /// <summary>
-    /// Speed 3 is set before SetNewGoal, but SetNewJob inside it resets mrSpeed to 1.
+    /// Speed 3 is set after SetNewGoal, whose SetNewJob resets mrSpeed to 1.
     /// </summary>
     public void Build(ref Vector3 vector3, byte p)
     {
@@ -367,11 +367,11 @@ public class MinionBrainScript {
         mnOrderData = p;
         mnOrderData++;
         mnOrderData--;
-        mrSpeed = 3f;//do it quicker
         mrBuildTimer = 0f;
 
  
         SetNewGoal(eGoal.eBuild);
+        mrSpeed = 3f;//do it quicker
     }
 
     public enum eGoal

@@ -410,9 +410,6 @@ public class MissileTurretEntity : MachineEntity, PowerConsumerInterface
 
                     MissileGFX[lnSlot].SetActive(false);
 
-                    // Slot 0 is cleared no matter which slot LowFrequencyUpdate fired from, and
-                    // only this cosmetic fire path clears it.
-                    maStoredMissiles[0] = 0;
                     mbNoMissilesLoaded = true;
                     mnLoadedMissileID = -1;
                 }
@@ -655,12 +652,13 @@ public class MissileTurretEntity : MachineEntity, PowerConsumerInterface
 
 
         CountLoadedMissiles();
-        // Reloading takes priority over targeting. The turret does not look for targets until
-        // every slot is filled.
+        // A reload is tried while a slot is empty; targeting goes on once a missile is loaded or
+        // a hit is pending.
         if (mnLoadedMissileCount < mnMaxMissiles)
         {
             LoadMissile();
-            return;
+            if (mbNoMissilesLoaded && DamageDelay <= 0)
+                return;
         }
 
         if (mbNoMissilesLoaded == true)
@@ -901,9 +899,8 @@ public class MissileTurretEntity : MachineEntity, PowerConsumerInterface
                         mShootTargetX = Target.mnX;
                         mShootTargetY = Target.mnY;
                         mShootTargetZ = Target.mnZ;
-                        // Sends the loaded ID and not the slot's own ID, so the client shows the
-                        // model of the last missile loaded.
-                        mnClientPreviousMissileID = mnLoadedMissileID;
+                        // Sends the slot's own ID, so the client shows the model of the missile fired.
+                        mnClientPreviousMissileID = maStoredMissiles[i];
                         RequestImmediateNetworkUpdate();
                         // Hands the visual launch to UnityUpdate on the main thread. Damage is
                         // applied here after DamageDelay.

@@ -220,8 +220,7 @@ public class MobManager
             if(mob == null || !mob.mbActive)
                 continue;
 
-            // Wasps share one MobType value, so their per-kind count is taken from mWaspType. A
-            // wasp kind not listed here (Robot) is not counted.
+            // Wasps share one MobType value, so their per-kind count is taken from mWaspType.
             if(mob.mType == MobType.TD_Wasp)
             {
                 TD_WaspMob.eWaspType waspType = (mob as TD_WaspMob).mWaspType;
@@ -233,6 +232,8 @@ public class MobManager
                     maActiveMobCount[(int)MobType.TD_Wasp_Boss]++;
                 if(waspType == TD_WaspMob.eWaspType.Heavy)
                     maActiveMobCount[(int)MobType.TD_Wasp_Heavy]++;
+                if(waspType == TD_WaspMob.eWaspType.Robot)
+                    maActiveMobCount[(int)MobType.TD_RobotWasp]++;
             }
             else
             {

@@ -300,13 +300,13 @@ public class MobSpawnManager
 		{
 			return;
 		}
-		// The quadrant is marked destroyed on the first update of a bombardment and saved at once,
-		// before any explosion has happened.
+		// The quadrant is marked destroyed on the first update of a bombardment and a save is
+		// requested at once, before any explosion has happened.
 		if (!SurfaceQuadrantDestroyed[mnForceBombardment])
 		{
 			SurfaceQuadrantDestroyed[mnForceBombardment] = true;
 			GameManager.DoLocalChat("Quadrant " + mnForceBombardment + " has been cleared!");
-			Save();
+			RequestSave();
 			bool flag = false;
 			for (int i = 0; i < 4; i++)
 			{
@@ -386,11 +386,9 @@ public class MobSpawnManager
 			MobEntity mobEntity = MobManager.instance.mActiveMobs[i];
 			if (mobEntity != null && mobEntity.mType == lType)
 			{
-				// The sign here is origin minus mob position, which is reversed compared with the
-				// caller's position minus origin. The comparison uses the signs exactly as
-				// written.
-				int num2 = (int)(4611686017890516992L - mobEntity.mnX);
-				int num3 = (int)(4611686017890516992L - mobEntity.mnZ);
+				// Mob position minus origin, as the caller's position minus origin.
+				int num2 = (int)(mobEntity.mnX - 4611686017890516992L);
+				int num3 = (int)(mobEntity.mnZ - 4611686017890516992L);
 				bool flag = num2 < 0 == lnX < 0;
 				bool flag2 = num3 < 0 == lnZ < 0;
 				if (flag && flag2)
@@ -499,16 +497,16 @@ public class MobSpawnManager
 
 	public void Update()
 	{
-		// Bombardment and quadrant upkeep run before the creative and tutorial checks, so they run
-		// in every game mode.
-		UpdateBombardment();
-		UpdateQuadrants();
 		mrTimeSinceKill += MobUpdateThread.mrPreviousUpdateTimeStep;
 		MynockSpawnDebounce -= MobUpdateThread.mrPreviousUpdateTimeStep;
 		if (WorldScript.meGameMode == eGameMode.eCreative)
 		{
 			return;
 		}
+		// Bombardment and quadrant upkeep run after the creative check and before the tutorial
+		// check, so they run in every mode but creative.
+		UpdateBombardment();
+		UpdateQuadrants();
 		if (!PersistentSettings.mbHeadlessServer && SurvivalPlayerScript.meTutorialState != SurvivalPlayerScript.eTutorialState.NowFuckOff)
 		{
 			return;
@@ -761,12 +759,12 @@ public class MobSpawnManager
 
 	private void SpawnMobAndDecrementCount()
 	{
-		// Starts at a random type index and takes the first type with spawns remaining. Because
-		// the search does not wrap, a start index past every remaining type spawns nothing that
-		// update.
+		// Starts at a random type index and takes the first type with spawns remaining, wrapping
+		// round to the start of the array.
 		int num = mRand.Next(maMobsToSpawnThisSubWave.Length);
-		for (int i = num; i < maMobsToSpawnThisSubWave.Length; i++)
+		for (int j = num; j < num + maMobsToSpawnThisSubWave.Length; j++)
 		{
+			int i = j % maMobsToSpawnThisSubWave.Length;
 			if (maMobsToSpawnThisSubWave[i] > 0)
 			{
 				SpawnTowerDefenceMob((MobType)i);
@@ -932,11 +930,10 @@ public class MobSpawnManager
 
 	public static float GetBaseThreat()
 	{
-		// These are integer divisions, so fewer than 20 bars in a minute contributes nothing.
-		float num = GameManager.mnBarsLastMin / 20;
+		float num = GameManager.mnBarsLastMin / 20f;
 		if (num == 0f)
 		{
-			num = GameManager.mnBarsThisMin / 20;
+			num = GameManager.mnBarsThisMin / 20f;
 		}
 		float num2 = GameManager.mrPowerLastMin / 1875f;
 		if (num2 == 0f)

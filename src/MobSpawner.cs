@@ -78,9 +78,8 @@ public class MobSpawner : MachineEntity, PowerConsumerInterface
 			// treats as nothing left.
 			mnSpawnAmount --;
 
-			// Next(-4,4) gives -4 to 3, so mobs land in an 8 by 8 area that is not centred on the
-			// spawner.
-			MobEntity robit = MobManager.instance.SpawnMob(mType, mSegment, mnX + mRand.Next(-4,4), mnY + 1, mnZ + mRand.Next(-4,4),  new Vector3(0, -0.5f, 0), Vector3.forward);
+			// Next(-4,5) gives -4 to 4, so mobs land in a 9 by 9 area centred on the spawner.
+			MobEntity robit = MobManager.instance.SpawnMob(mType, mSegment, mnX + mRand.Next(-4,5), mnY + 1, mnZ + mRand.Next(-4,5),  new Vector3(0, -0.5f, 0), Vector3.forward);
 			mbRequestSpawn = false;
 		}
 

@@ -314,8 +314,7 @@ public class ModManagementPanelScript : MonoBehaviour
                 mActivatedModsById.Add(mod.Id,mod);
             }
         }
-        // Entries from an earlier Show are never cleared from mServerModsById, so server mods seen
-        // before still count here.
+        mServerModsById.Clear();
         if (mServerModSettings != null)
         {
             foreach (ServerMod serverMod in mServerModSettings.Mods)

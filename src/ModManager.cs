@@ -638,9 +638,8 @@ public class ModManager : MonoBehaviour {
             throw new Exception("An illegal call was made to " + typeof(ModManager).Name + "." + System.Reflection.MethodBase.GetCurrentMethod().Name + ".  MODDERS - DO NOT CALL THIS FUNCTION! It is called automatically based on the contents of your configuration files during world initialisation.");
         }
 
-        // An int can never be greater than Int32.MaxValue, so this test is never true. At
-        // Int32.MaxValue the increment below wraps.
-        if (mModMappings.NextFreeItemId > Int32.MaxValue)
+        // At Int32.MaxValue the increment below would wrap.
+        if (mModMappings.NextFreeItemId >= Int32.MaxValue)
         {
             throw new Exception("Ran out of free item ids for modding");
         }

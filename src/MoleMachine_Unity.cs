@@ -32,6 +32,7 @@ public class MoleMachine_Unity : MonoBehaviour
         }
 
         mob = wrap.mPayload as MoleMachineMob;
+        mbConfigured = true;
 
         // Placeholder health; any value of 0 or more lets the first negative mob health be caught
         // below.
@@ -48,7 +49,6 @@ public class MoleMachine_Unity : MonoBehaviour
             return;
         }
 
-        // mbConfigured is never set here, so only the health test below fires for this creature.
         if (mob.mnHealth <= 0 && mbConfigured)
         {
             mnDeadFrames++;

@@ -407,12 +407,11 @@ public class MultiplayerHostPanelScript : MonoBehaviour
 				if(connection.mPlayer != null)
 					++playerCount;
 			}
-			// Ceiling of players per page: 11 players gives 2 pages. The page index can reach
-			// pageCount itself, one past the last page.
+			// Ceiling of players per page: 11 players gives 2 pages.
 			var pageCount = playerCount /PLAYER_LINE_COUNT;
 			if(playerCount % PLAYER_LINE_COUNT > 0)
 				++pageCount;
-			if(currentPlayerPage < pageCount)
+			if(currentPlayerPage < pageCount - 1)
 				currentPlayerPage++;
 			SetPlayerHighlight(-1);
 		}

@@ -312,20 +312,20 @@ public class NetworkManager
 
     #region Queueing Functions
     /// <summary>
-    /// In the tutorial the shared static size is raised to 16 and stays there for all later
-    /// requests, including non-tutorial ones.
+    /// In the tutorial the size is raised to 16 for this request only.
     /// </summary>
     public void RequestNetworkFrustrum(NetworkServerConnection connection)
     {
+        int lnFrustrumSize = NETWORK_FRUSTRUM_SIZE;
         if (WorldScript.meGameMode == eGameMode.eTutorial)
-            NETWORK_FRUSTRUM_SIZE = 16;
+            lnFrustrumSize = 16;
 
-        // Origin sits NETWORK_FRUSTRUM_SIZE segments of 16 below the player, so the requested cube
+        // Origin sits lnFrustrumSize segments of 16 below the player, so the requested cube
         // of size*2+1 segments is centred on the player's segment. With size 8, the origin is 128
         // blocks below and the cube spans 17 segments per axis.
-        long playerX = connection.mPlayer.mnWorldX - (NETWORK_FRUSTRUM_SIZE * 16);
-        long playerY = connection.mPlayer.mnWorldY - (NETWORK_FRUSTRUM_SIZE * 16);
-        long playerZ = connection.mPlayer.mnWorldZ - (NETWORK_FRUSTRUM_SIZE * 16);
+        long playerX = connection.mPlayer.mnWorldX - (lnFrustrumSize * 16);
+        long playerY = connection.mPlayer.mnWorldY - (lnFrustrumSize * 16);
+        long playerZ = connection.mPlayer.mnWorldZ - (lnFrustrumSize * 16);
 
         // Snaps the origin to a multiple of 16. Because C# % keeps the sign of the dividend, a
         // negative value moves towards zero: -130 becomes -128, not -144.
@@ -333,7 +333,7 @@ public class NetworkManager
         playerY -= playerY % 16;
         playerZ -= playerZ % 16;
 
-        WorldFrustrum frustrum = SegmentManagerThread.instance.RequestWorldFrustrum(NETWORK_FRUSTRUM_SIZE*2+1, playerX, playerY, playerZ, true, false);
+        WorldFrustrum frustrum = SegmentManagerThread.instance.RequestWorldFrustrum(lnFrustrumSize*2+1, playerX, playerY, playerZ, true, false);
         connection.mPlayer.mFrustrum = frustrum;
         frustrum.mPlayer = connection.mPlayer;        
         frustrum.mbNeedsNetworkData = true;

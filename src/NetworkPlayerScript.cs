@@ -305,7 +305,7 @@ public class NetworkPlayerScript : MonoBehaviour
                 mAnim.CrossFade("idle fight", 0.3f);
             }
 
-            if (mrIdleTime > 10)
+            if (mrIdleTime > 10 || mPlayer.mbTyping)
                 OpenHelmet();
             else
                 CloseHelmet();
@@ -316,8 +316,8 @@ public class NetworkPlayerScript : MonoBehaviour
             mAnim.CrossFade("run", 0.1f);
         }
 
-        // Typing opens the helmet once on the rising edge. The idle logic above may close it again
-        // on the next frame unless the player has been idle over 10 s.
+        // Typing opens the helmet once on the rising edge; the idle logic above keeps it open while
+        // typing.
         if (mPlayer.mbTyping)
         {
             if (!TypingScreen.activeSelf)

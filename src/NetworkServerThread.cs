@@ -348,9 +348,10 @@ public class NetworkServerThread
             }
         }
         // The cap counts handshaking connections as well as players. A rejected connection gets no
-        // Tag.
+        // Tag and is disconnected.
         if (connections.Count >= (mnMaxPlayerCount))
         {
+            newConnection.Disconnect("Server full");
             return false;
         }
 

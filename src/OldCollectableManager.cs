@@ -82,12 +82,14 @@ public class OldCollectableManager : MonoBehaviour
 				Monitor.Exit(OldCollectableManager.SpawnQueueLock);
 			}
 		}
-		// Survival keeps only the 10 newest entries; the removed object is dropped from the list
-		// but not destroyed here.
+		// Survival keeps only the 10 newest entries; the oldest is destroyed and dropped from the
+		// list.
 		if (WorldScript.meGameMode == eGameMode.eSurvival)
 		{
 			if (this.maCollectables.Count > 10)
 			{
+				UnityEngine.Object.Destroy(this.maCollectables[0].GetComponent<MeshFilter>().mesh);
+				UnityEngine.Object.Destroy(this.maCollectables[0]);
 				this.maCollectables.RemoveAt(0);
 			}
 		}

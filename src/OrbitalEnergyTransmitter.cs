@@ -277,8 +277,7 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 		}
 		mMBMState = MachineEntity.MBMState.Linked;
 		// The graphics and save data are refreshed only when the stored link position changes.
-		// Comparing X alone catches a first link, because mLinkX starts at 0.
-		if (mLinkX != centerBlock.mnX)
+		if (mLinkX != centerBlock.mnX || mLinkY != centerBlock.mnY || mLinkZ != centerBlock.mnZ)
 		{
 			MarkDirtyDelayed();
 			mSegment.RequestRegenerateGraphics();

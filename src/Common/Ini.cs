@@ -437,9 +437,8 @@ namespace Common
 			string input;
 			// Any text after ']' on a section line is ignored.
 			Regex rxSection = new Regex(@"^\[([^\]]+)\]");
-			// Keys and values stop at ';' or '#', so inline comments are dropped, and a value
-			// containing those characters is truncated.
-			Regex rxKey = new Regex(@"^([^;#]+?)=([^;#]*)");
+			// Keys stop at ';' or '#'; a value takes the rest of the line.
+			Regex rxKey = new Regex(@"^([^;#]+?)=(.*)");
 			Regex rxKeySQ = new Regex(@"^([^;#]+?)=\\s+'([^']+)'");
 			Regex rxKeyDQ = new Regex("^([^;#]+?)=\\s+\"([^\"]+)\"");
 			while ((input = reader.ReadLine()) != null)
