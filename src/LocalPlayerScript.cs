@@ -1745,8 +1745,9 @@ public class LocalPlayerScript : MonoBehaviour
     }
 
     /// <summary>
-    /// Toggling is ignored while in a workshop or editing text. Leaving orbit drops the player 5 blocks up and across from the
-    /// orbit centre, clears the AFK flag with a 5 s death debounce, and reselects the drill.
+    /// Toggling is ignored while in a workshop or editing text. Leaving orbit drops the player 5
+    /// blocks up and across from the orbit centre, clears the AFK flag with a 5 s death debounce,
+    /// and reselects the drill.
     /// </summary>
     public void ToggleOrbit(MovementResolutionData data)
     {

@@ -898,7 +898,8 @@ public class MBOreExtractorMotor : MachineEntity, PowerConsumerInterface
 
     public bool HasPower()
     {
-        // This is one tick of drain, 250 under the same numbers, halved by easy power as the drain is.
+        // This is one tick of drain, 250 under the same numbers, halved by easy power as the drain
+        // is.
         return mrCurrentPower >= mrPowerUsePerSecond * (DifficultySettings.mbEasyPower ? 0.5f : 1f) * LowFrequencyThread.mrPreviousUpdateTimeStep;
     }
 

@@ -202,8 +202,9 @@ public class MassStorageCrate : MachineEntity
     }
 
     /// <summary>
-    /// The six face neighbours are examined here, as in the search used when splitting. Any neighbour that cannot be resolved yet aborts the whole attempt, and it
-    /// is retried on a later update while the state is still LookingForCenter.
+    /// The six face neighbours are examined here, as in the search used when splitting. Any
+    /// neighbour that cannot be resolved yet aborts the whole attempt, and it is retried on a later
+    /// update while the state is still LookingForCenter.
     /// </summary>
     private void UpdateLookingForCenter()
     {

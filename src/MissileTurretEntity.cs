@@ -661,7 +661,7 @@ public class MissileTurretEntity : MachineEntity, PowerConsumerInterface
                 return;
         }
 
-        if (mbNoMissilesLoaded == true)
+        if (mbNoMissilesLoaded == true && DamageDelay <= 0)
         {
             PotentialTarget = null;
             Target = null;
