@@ -112,6 +112,8 @@ public class Player
 
     int mnUpdates;
 
+    bool mbDisconnectedShown;
+
     public Player()
     {
         mnID = NextPlayerID++;
@@ -329,18 +331,21 @@ public class Player
         if (mnUpdates == 1 && !mbIsLocalPlayer)
             Achievements.instance.NetworkPlayerJoined();
 
-        if (!WorldScript.mbIsServer)
+        if (!WorldScript.mbIsServer && !mbDisconnectedShown)
         {
-            // This check runs every update, so while the client thread is missing or closing, the
-            // panel is shown again each frame.
+            // The panel is shown once, so closing it leaves it closed.
             if (NetworkManager.instance.mClientThread == null)
+            {
                 UIManager.instance.ShowConfirmationPanel("Disconnected!", "It looks like you've been disconnected!\nMore information will be added soon!\n", "Sorry", null, DisconnectedPanelClosed);
+                mbDisconnectedShown = true;
+            }
             else
             {
-                if (NetworkManager.instance.mClientThread.mConnectionState == eNetworkConnectionState.Closing)
+                if (NetworkManager.instance.mClientThread.mConnectionState == eNetworkConnectionState.Closing || NetworkManager.instance.mClientThread.mConnectionState == eNetworkConnectionState.NotConnected)
+                {
                     UIManager.instance.ShowConfirmationPanel("Disconnected!", "It looks like you've been disconnected!\nMore information will be added soon!\n" + NetworkManager.instance.mClientThread.mConnectionState.ToString(), "Sorry", null, DisconnectedPanelClosed);
-                if (NetworkManager.instance.mClientThread.mConnectionState == eNetworkConnectionState.NotConnected)
-                    UIManager.instance.ShowConfirmationPanel("Disconnected!", "It looks like you've been disconnected!\nMore information will be added soon!\n" + NetworkManager.instance.mClientThread.mConnectionState.ToString(), "Sorry", null, DisconnectedPanelClosed);
+                    mbDisconnectedShown = true;
+                }
             }
         }
     }
@@ -363,10 +368,11 @@ public class Player
     {
         string lCannot = NetworkPlayerSkin.CheckSkinPermissions(lnSkin);
         if (lCannot != string.Empty)
+        {
             Debug.LogError("Failed to set skin " + lnSkin + ".[" + lCannot + "]");
+            return;
+        }
 
-        // The range checks run after the permission check, so a skin that lacks permission is
-        // logged but still applied if its index is in range.
         if (lnSkin < 0)
             return;
         if (lnSkin >= NetworkPlayerSkin.NUM_SKINS)
@@ -387,10 +393,7 @@ public class Player
 
         if (!WorldScript.mbIsServer)
             NetworkManager.instance.mClientThread.mbSendSelectionChange = true;
-        // This marks the local player's persistent state as dirty, not this player's state,
-        // whenever mbHasPlayer is set.
-        if (WorldScript.mbHasPlayer)
-            WorldScript.instance.localPlayerInstance.mPlayer.mPersistentState.MarkDirty();
+        mPersistentState.MarkDirty();
     }
 
     void SetGender(int lnGender)
@@ -407,8 +410,7 @@ public class Player
 
         if (!WorldScript.mbIsServer)
             NetworkManager.instance.mClientThread.mbSendSelectionChange = true;
-        if (WorldScript.mbHasPlayer)
-            WorldScript.instance.localPlayerInstance.mPlayer.mPersistentState.MarkDirty();
+        mPersistentState.MarkDirty();
     }
 
     public void SetHelmet(int lnHelmet)
@@ -422,9 +424,9 @@ public class Player
         mnNextHelmet = lnHelmet;
         Debug.Log("Player chose helmet " + lnHelmet);
 
-        // Unlike skin and gender, a helmet change does not mark any persistent state dirty.
         if (!WorldScript.mbIsServer)
             NetworkManager.instance.mClientThread.mbSendSelectionChange = true;
+        mPersistentState.MarkDirty();
     }
 
     public delegate bool CanPickupItem(ItemBase itemPayload);

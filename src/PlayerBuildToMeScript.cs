@@ -176,22 +176,21 @@ public class PlayerBuildToMeScript : MonoBehaviour {
                             ushort lType = lSegment.GetCube(lnSegmentX, lnSegmentY, lnSegmentZ);
                             ushort lnValue = TerrainData.GetDefaultValue(lType);
                             float lrHardness = TerrainData.GetHardness(lType, lnValue);
-                            // In survival, hitting a hard, machine or ore block ends the whole
-                            // update. Blocks already queued stay queued, but PlayerStats is not
-                            // told about them.
+                            // In survival, hitting a hard, machine or ore block ends the line;
+                            // the blocks queued before it are still counted.
                             if (lrHardness >= SurvivalDigScript.mnHardnessLimit)
                             {
-                                return;
+                                break;
                             }
 
                             if (CubeHelper.IsMachine(lType))
                             {
-                                return;
+                                break;
                             }
 
                             if (CubeHelper.IsOre(lType))
                             {
-                                return;
+                                break;
                             }
                         }
                         

@@ -542,8 +542,7 @@ public class PlayerCollision {
 			
 			Segment seg = player.mPlayerFrustrum.GetSegment(newPosX, newPosY, newPosZ);
 			
-			// This pass does not check mbDestroyed, unlike the 1.87 pass.
-			if(seg == null || !seg.mbInitialGenerationComplete){
+			if(seg == null || !seg.mbInitialGenerationComplete || seg.mbDestroyed){
 				continue;
 		  	}
 			
@@ -614,32 +613,17 @@ public class PlayerCollision {
 		float rawY = position.y + yOffset;
 		float rawZ = position.z + offset.z;
 		
-		// Casting to long truncates toward zero, so negatives are shifted down first to get floor
-		// behaviour. For example, -0.25 becomes -1.25, which casts to -1, and the offset -0.25
-		// then wraps to 0.75.
-		if(rawX < 0){
-			rawX -= 1;
-		}
-		
-		if(rawY < 0){
-			rawY -= 1;
-		}
-		
-		if(rawZ < 0){
-			rawZ -= 1;
-		}
-		
+		// The cube index is the floor; the offset is taken against the cast toward zero, so a
+		// negative one wraps into [0,1). For example, -0.25 is in cube -1 with an offset of 0.75.
 		// Adding the frustum origin turns Unity-local coordinates into absolute cube coordinates.
-		sourcePosX = (long)(rawX) + player.mPlayerFrustrum.mOriginX;
-		sourcePosY = (long)(rawY) + player.mPlayerFrustrum.mOriginY;
-		sourcePosZ = (long)(rawZ) + player.mPlayerFrustrum.mOriginZ;
+		sourcePosX = (long)Mathf.Floor(rawX) + player.mPlayerFrustrum.mOriginX;
+		sourcePosY = (long)Mathf.Floor(rawY) + player.mPlayerFrustrum.mOriginY;
+		sourcePosZ = (long)Mathf.Floor(rawZ) + player.mPlayerFrustrum.mOriginZ;
 		
 		sourceOffsetX = rawX - (long)(rawX);
 		sourceOffsetY = rawY - (long)(rawY);
 		sourceOffsetZ = rawZ - (long)(rawZ);
 		
-		// Restores the offset into [0,1) after the negative shift. An exact negative integer such
-		// as -2 floors to -3 with an offset of 1, not 0.
 		if(sourceOffsetX < 0){
 			sourceOffsetX = sourceOffsetX + 1;
 		}
@@ -657,21 +641,9 @@ public class PlayerCollision {
 		float newRawY = newPosition.y + yOffset;
 		float newRawZ = newPosition.z + offset.z;
 		
-		if(newRawX < 0){
-			newRawX -= 1;
-		}
-		
-		if(newRawY < 0){
-			newRawY -= 1;
-		}
-		
-		if(newRawZ < 0){
-			newRawZ -= 1;
-		}
-		
-		newPosX = (long)(newRawX) + player.mPlayerFrustrum.mOriginX;
-		newPosY = (long)(newRawY) + player.mPlayerFrustrum.mOriginY;
-		newPosZ = (long)(newRawZ) + player.mPlayerFrustrum.mOriginZ;
+		newPosX = (long)Mathf.Floor(newRawX) + player.mPlayerFrustrum.mOriginX;
+		newPosY = (long)Mathf.Floor(newRawY) + player.mPlayerFrustrum.mOriginY;
+		newPosZ = (long)Mathf.Floor(newRawZ) + player.mPlayerFrustrum.mOriginZ;
 		
 		newOffsetX = newRawX - (long)(newRawX);
 		newOffsetY = newRawY - (long)(newRawY);
@@ -705,21 +677,9 @@ public class PlayerCollision {
 		float rawY = position.y + yOffset;
 		float rawZ = position.z + offset.z;
 		
-		if(rawX < 0){
-			rawX -= 1;
-		}
-		
-		if(rawY < 0){
-			rawY -= 1;
-		}
-		
-		if(rawZ < 0){
-			rawZ -= 1;
-		}
-		
-		sourcePosX = (long)(rawX) + player.mPlayerFrustrum.mOriginX;
-		sourcePosY = (long)(rawY) + player.mPlayerFrustrum.mOriginY;
-		sourcePosZ = (long)(rawZ) + player.mPlayerFrustrum.mOriginZ;
+		sourcePosX = (long)Mathf.Floor(rawX) + player.mPlayerFrustrum.mOriginX;
+		sourcePosY = (long)Mathf.Floor(rawY) + player.mPlayerFrustrum.mOriginY;
+		sourcePosZ = (long)Mathf.Floor(rawZ) + player.mPlayerFrustrum.mOriginZ;
 		
 		sourceOffsetX = rawX - (long)(rawX);
 		sourceOffsetY = rawY - (long)(rawY);
@@ -1055,21 +1015,9 @@ public class PlayerCollision {
 		
 		// Same floor conversion as GetPositionsAtBoundaryPoint, taken at the player origin without
 		// any corner offset.
-		if(rawX < 0){
-			rawX -= 1;
-		}
-		
-		if(rawY < 0){
-			rawY -= 1;
-		}
-		
-		if(rawZ < 0){
-			rawZ -= 1;
-		}
-		
-		long sourcePosX = (long)(rawX) + player.mPlayerFrustrum.mOriginX;
-		long sourcePosY = (long)(rawY) + player.mPlayerFrustrum.mOriginY;
-		long sourcePosZ = (long)(rawZ) + player.mPlayerFrustrum.mOriginZ;
+		long sourcePosX = (long)Mathf.Floor(rawX) + player.mPlayerFrustrum.mOriginX;
+		long sourcePosY = (long)Mathf.Floor(rawY) + player.mPlayerFrustrum.mOriginY;
+		long sourcePosZ = (long)Mathf.Floor(rawZ) + player.mPlayerFrustrum.mOriginZ;
 		
 		long xSize = 5;
 		

@@ -28,7 +28,7 @@ public partial class PlayerConsumer
                 GainPower(itemOrBlockToUse);
                 break;
             case ItemActions.BuildBlock:
-                BuildBlock(itemOrBlockToUse);
+                if (!BuildBlock(itemOrBlockToUse)) return;
                 break;
             case ItemActions.OrePing:
                 OrePing(itemOrBlockToUse);
@@ -54,8 +54,9 @@ public partial class PlayerConsumer
                 throw new NotImplementedException("ItemAction: " + action + " missing implementation!");
         }
 
-        // Runs for every action that reaches this point; MarkLocation, None, and a Custom result
-        // that is null or declines consumption have already returned, so they never lose an item.
+        // Runs for every action that reaches this point; MarkLocation, None, a failed BuildBlock and
+        // a Custom result that is null or declines consumption have already returned, so they never
+        // lose an item.
         if (WorldScript.meGameMode != eGameMode.eCreative) //sandbox mode has unlimited items
         {
             if (itemOrBlockToUse.mType == ItemType.ItemStack) //item stack
@@ -93,7 +94,7 @@ public partial class PlayerConsumer
         OldCollectableManager.instance.ThrowGlowstick(position, this.mLocalPlayer.mForwards);
     }
 
-    public void BuildBlock(ItemBase itemToUse) 
+    public bool BuildBlock(ItemBase itemToUse) 
     {
         string actionData = ItemEntry.mEntries[itemToUse.mnItemID].ActionParameter;
         // The ActionParameter must name a cube type; a missing one is an item-data error, not a
@@ -109,24 +110,25 @@ public partial class PlayerConsumer
         long selectFaceY = this.mLocalPlayer.mPlayerBlockPicker.selectFaceY;
         long selectFaceZ = this.mLocalPlayer.mPlayerBlockPicker.selectFaceZ;
 
-        // Only a successful build leads to the item being applied; a failed build still consumes
-        // the item in PerformItemAction because this method returns nothing to the caller.
+        // Only a successful build applies the item; otherwise PerformItemAction keeps it.
         if (mLocalPlayer.mBuilder.BuildOrientation(selectFaceX, selectFaceY, selectFaceZ, typeToBuild, valueToBuild, 65))
         {
             Debug.Log("Building cube " + TerrainData.GetNameForValue(typeToBuild, valueToBuild) + " for item " + ItemManager.GetItemName(itemToUse) + " (parameter: " + actionData + ")");
 
             // The item is applied to the cube's entity, so cube types without an entity are logged
-            // as an error and the item is not applied, though it is still consumed.
+            // as an error and the item is neither applied nor consumed.
             if (!CubeHelper.HasEntity(typeToBuild))
             {
                 Debug.LogError("Build block cube " + TerrainData.GetNameForValue(typeToBuild, valueToBuild) + " does not have an entity to apply given item " + ItemManager.GetItemName(itemToUse.mnItemID) + "! why would you need an item to build this?");
-                return;
+                return false;
             }
 
             // The face coordinates are read again here rather than reusing the local copies, so
             // they are read after BuildOrientation has run.
             mLocalPlayer.mBuilder.QueueItemApplication(itemToUse, this.mLocalPlayer.mPlayerBlockPicker.selectFaceX, this.mLocalPlayer.mPlayerBlockPicker.selectFaceY, this.mLocalPlayer.mPlayerBlockPicker.selectFaceZ);
+            return true;
         }
+        return false;
     }
     public void OrePing(ItemBase itemToUse)
     {

@@ -207,9 +207,7 @@ public class PlayerPainter
                     if (v != mPaintValue)
                     {
                         Debug.Log("Pick paint color");
-                        // Only the packed value changes here; mR, mG, mB and mPaintColor keep the
-                        // old colour until SetColor is called again.
-                        mPaintValue = v;
+                        SetColor((byte)((v >> 8) & 0xF), (byte)((v >> 4) & 0xF), (byte)(v & 0xF));
 
                         //Update the UI
                         if (PaintPanel.instance != null)

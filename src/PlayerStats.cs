@@ -687,10 +687,10 @@ public class PlayerStats : MonoBehaviour
 
     public void AddPowerToStats(float lrPower)
     {
-        // Caps a single tick at 500000; the log text says 10,000, but the value used is 500000.
+        // Caps a single tick at 500000.
         if (lrPower > 500000f)
         {
-            Debug.LogError("Error, stupid playerstats PowerTick of " + lrPower + " - clamping to 10,000!");
+            Debug.LogError("Error, stupid playerstats PowerTick of " + lrPower + " - clamping to 500,000!");
             lrPower = 500000f;
         }
         SurvivalPowerGenerated += lrPower;

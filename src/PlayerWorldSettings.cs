@@ -207,7 +207,7 @@ public class PlayerWorldSettings
         // Any status other than NotLoaded, including FailedToLoad, counts as ready; mbDataLoaded
         // tells whether data actually arrived.
         mbReady = mFile.LoadStatus != FCFileLoadStatus.NotLoaded;
-        mbDataLoaded = mFile.LoadStatus == FCFileLoadStatus.Loaded;
+        mbDataLoaded = mFile.LoadStatus == FCFileLoadStatus.Loaded && !mbLoadFail;
         mbLoadFail = mFile.LoadStatus == FCFileLoadStatus.FailedToLoad;
 
         if (mbReady)
@@ -249,11 +249,6 @@ public class PlayerWorldSettings
 		mnLoadedX = reader.ReadInt64();
 		mnLoadedY = reader.ReadInt64();
 		mnLoadedZ = reader.ReadInt64();
-		// Coordinates are applied to the player before the zero check below, so a rejected
-		// position is still copied across.
-		mPlayer.mnWorldX = mnLoadedX;
-		mPlayer.mnWorldY = mnLoadedY;
-		mPlayer.mnWorldZ = mnLoadedZ;
         if (blockVersion >= 1)
         {
             Vector3 forward; forward.x = reader.ReadSingle(); forward.y = reader.ReadSingle(); forward.z = reader.ReadSingle();
@@ -266,20 +261,26 @@ public class PlayerWorldSettings
         
         if (blockVersion >= 2)
         {
-            // Read into the "next" skin and helmet fields, while the writer saves the current skin
-            // and gender into these slots.
+            // Read into the "next" skin and gender fields, from the current skin and gender the
+            // writer saved.
             mPlayer.mnNextSkin = reader.ReadInt32();
-            mPlayer.mnNextHelmet = reader.ReadInt32();
+            mPlayer.mnNextGender = reader.ReadInt32();
         
             UnityEngine.Debug.LogWarning("Player loading off of disk with Skin ID " +mPlayer.mnNextSkin);
         }
 		
-		// A zero on any axis is treated as an unset position. Only mbLoadFail is set; the method
-		// itself does not throw.
+		// A zero on any axis is treated as an unset position: it is not copied to the player, and
+		// mbLoadFail keeps CheckReady from reporting the data as loaded. The method does not throw.
 		if (mnLoadedX == 0 || mnLoadedY == 0 || mnLoadedZ == 0)
 		{
 			mbLoadFail = true;
 			UnityEngine.Debug.Log("Broken world position, failing load");
+		}
+		else
+		{
+			mPlayer.mnWorldX = mnLoadedX;
+			mPlayer.mnWorldY = mnLoadedY;
+			mPlayer.mnWorldZ = mnLoadedZ;
 		}
 	}
 

@@ -473,8 +473,8 @@ public class PopupTurretEntity : MachineEntity
                             Chance = 50;
 
                         // Next(0,100) returns 0 to 99, so a chance of 100 always passes. Example:
-                        // a chance of 5 passes for rolls 0 to 5, which is 6 in 100.
-                        if (mRand.Next(0, 100) > Chance)
+                        // a chance of 5 passes for rolls 0 to 4, which is 5 in 100.
+                        if (mRand.Next(0, 100) >= Chance)
                             bisReasonableHit = false;
                     }
 
@@ -541,6 +541,13 @@ public class PopupTurretEntity : MachineEntity
             TVecToMob.y = Target.mnY - mnY;
             TVecToMob.z = Target.mnZ - mnZ;
 
+            // The range is checked before the jitter below, so the random offset drops no target.
+            if (TVecToMob.magnitude > mrRange)
+            {
+                Target = null;
+                return;
+            }
+
             if (Target is WormBoss)
             {
                 // Shots at the worm boss are raised by a random 0 to 3 units, which spreads them
@@ -549,14 +556,6 @@ public class PopupTurretEntity : MachineEntity
             }
 
             mVectorToTarget = TVecToMob;
-
-            // The check comes after the jitter, so a worm boss near the edge of range can be
-            // dropped by the random offset.
-            if (TVecToMob.magnitude > mrRange)
-            {
-                Target = null;
-                return;
-            }
 
             if (SwingTimer < 0)
             {

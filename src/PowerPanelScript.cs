@@ -85,12 +85,10 @@ public class PowerPanelScript: MonoBehaviour
         {
             if ((WorldScript.mLocalPlayer.mWorkshop != null) || (UIManager.CrossHairShown == false))
             {
-                // Lowers alpha to -1 instead of 0, so after returning to view the panel stays
-                // invisible for about 20 more frames.
                 this.gameObject.GetComponent<UIPanel>().alpha -= 0.05f;
-                if (this.gameObject.GetComponent<UIPanel>().alpha < -1.0f)
+                if (this.gameObject.GetComponent<UIPanel>().alpha < 0.0f)
                 {
-                    this.gameObject.GetComponent<UIPanel>().alpha = -1.0f;
+                    this.gameObject.GetComponent<UIPanel>().alpha = 0.0f;
                 }
             }
         }

@@ -29,6 +29,9 @@ public abstract class PowerStorageBlockWindow
 			SendInteractRemainder ();
 		}
 
+		// The sync counts the hold time the suit actually paid for, which is less than the frame
+		// time when the suit runs low.
+		float lrSuitPower = SurvivalPowerPanel.mrSuitPower;
 		if (GivePower(WorldScript.mLocalPlayer, lSelectedPSB, Time.deltaTime))
 		{
 			AudioHUDManager.instance.RemovePower();
@@ -41,7 +44,7 @@ public abstract class PowerStorageBlockWindow
 			
 			if(!WorldScript.mbIsServer)
 			{
-				PSBGivePowerSync += Time.deltaTime;
+				PSBGivePowerSync += (lrSuitPower - SurvivalPowerPanel.mrSuitPower) / MANUAL_TRANSFER_RATE;
 				currentInteractPSB = lSelectedPSB;
 
 				// Subtracting rather than zeroing keeps the overflow; for example 1.02 s sends one
@@ -85,8 +88,7 @@ public abstract class PowerStorageBlockWindow
 			SendExtractRemainder ();
 		}
 
-		// Extraction runs at half the give rate, so the frame time is halved here, yet the sync
-		// below counts the full frame time and the server receives it unhalved.
+		// Extraction runs at half the give rate, so the frame time is halved here and in the sync.
 		if(TakePower(WorldScript.mLocalPlayer, lSelectedPSB, Time.deltaTime / 2.0f))
 		{
 			AudioHUDManager.instance.AddPower();
@@ -99,7 +101,7 @@ public abstract class PowerStorageBlockWindow
 
 			if(!WorldScript.mbIsServer)
 			{
-				PSBTakePowerSync += Time.deltaTime;
+				PSBTakePowerSync += Time.deltaTime / 2.0f;
 				currentExtractPSB = lSelectedPSB;
 
 				if(PSBTakePowerSync >= 1.0f)

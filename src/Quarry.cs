@@ -338,7 +338,8 @@ public class Quarry : MachineEntity, PowerConsumerInterface
 
 	private bool DoHealthAndSafetyCheck()
 	{
-		// Each pass tries to take one chevron from an accepting hopper before placing anything.
+		// A pass that still has a ring cell to place needs a hopper holding a chevron, and takes the
+		// chevron only once it is placed.
 		mbHealthAndSafetyChecksPassed = false;
 		mbMissingInputHopper = true;
 		UpdateAttachedHoppers(false);
@@ -347,30 +348,15 @@ public class Quarry : MachineEntity, PowerConsumerInterface
 			mbMissingInputHopper = true;
 			return false;
 		}
-		bool foundChevron = false;
+		StorageHopper chevronHopper = null;
 		for (int i = 0; i < mnNumAttachedHoppers; i++)
 		{
 			if (maAttachedHoppers[i].CountHowManyOfType(124, TerrainData.GetDefaultValue(124)) <= 0)
 			{
 				continue;
 			}
-			if (maAttachedHoppers[i].RemoveInventoryCube(124))
-			{
-				mbMissingChevrons = false;
-				foundChevron = true;
-			}
-			else
-			{
-				Debug.LogError("Error, storage hopper said it had chevrons, but it didn't seem to!");
-				return false;
-			}
+			chevronHopper = maAttachedHoppers[i];
 			break;
-		}
-		if (!foundChevron)
-		{
-			mbMissingInputHopper = false;
-			mbMissingChevrons = true;
-			return false;
 		}
 		mnBuildShuntX = (int)(mForwards.x * (mnHalfSize + 1));
 		mnBuildShuntZ = (int)(mForwards.z * (mnHalfSize + 1));
@@ -390,8 +376,19 @@ public class Quarry : MachineEntity, PowerConsumerInterface
 				}
 				if (edgeIndex == mnChevronsPlaced)
 				{
+					if (chevronHopper == null)
+					{
+						mbMissingInputHopper = false;
+						mbMissingChevrons = true;
+						return false;
+					}
+					mbMissingChevrons = false;
 					if (BuildChevron(checkX, checkY, checkZ, 124))
 					{
+						if (!chevronHopper.RemoveInventoryCube(124))
+						{
+							Debug.LogError("Error, storage hopper said it had chevrons, but it didn't seem to!");
+						}
 						// Cells in line with the machine's x or z get no block on top.
 						if (checkX != mnX && checkZ != mnZ)
 						{

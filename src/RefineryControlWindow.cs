@@ -17,15 +17,15 @@ public abstract class RefineryControlWindow
 	}
 	
 	/// <summary>
-	/// Only the local player receives the items here; the server empties the refinery but gives no
-	/// items to a remote player, and the response returns that player's inventory.
+	/// The player passed in receives the items; for a remote player the response returns that
+	/// player's inventory.
 	/// </summary>
 	public static bool ExtractItems(Player player, RefineryController controller)
 	{	
 		ItemBase allSpore = controller.GetWholeInventory();
 		// When GetWholeInventory returns null nothing is added, but the command is still
 		// forwarded.
-		if(allSpore!=null && player==WorldScript.mLocalPlayer)
+		if(allSpore!=null)
 			player.mInventory.AddItem(allSpore);
 
 		if(!WorldScript.mbIsServer)

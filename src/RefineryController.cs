@@ -406,8 +406,7 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 	}
 
 	/// <summary>
-	/// Recipes with no costs start at once. Their progress timer is not reset here, so the leftover
-	/// value from the previous run is used.
+	/// Recipes with no costs start at once.
 	/// </summary>
 	private void SearchForIngredients()
 	{
@@ -415,6 +414,7 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 		{
 			mCurrentRecipe = mSelectedRecipe;
 			mOperatingState = OperatingState.Processing;
+			mProgressTimer = 10f;
 			return;
 		}
 		// Required amounts are scaled by the difficulty resource factor and rounded up. Example:
@@ -563,7 +563,7 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 	}
 
 	/// <summary>
-	/// Unlike the check pass, this does not test hopper permissions.
+	/// Like the check pass, this skips locked and add-only hoppers.
 	/// </summary>
 	private void DeductNeighbourInventory(long x, long y, long z, int[] ingredientCounts)
 	{
@@ -591,6 +591,10 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 		{
 			StorageHopper storageHopper = segment.FetchEntity(eSegmentEntity.StorageHopper, x, y, z) as StorageHopper;
 			if (storageHopper == null)
+			{
+				return;
+			}
+			if (storageHopper.mPermissions == StorageHopper.ePermissions.Locked || storageHopper.mPermissions == StorageHopper.ePermissions.AddOnly)
 			{
 				return;
 			}

@@ -245,9 +245,7 @@ public class RefineryReactorVat : MachineEntity, PowerConsumerInterface
 	void SetSide(RefineryReactorVat centerVat)
 	{
 		mVatState = VatState.Linked;
-		// Only the X coordinate is compared to detect a changed link. Changes in Y or Z alone skip
-		// the save and regraphics here.
-		if (mLinkX != centerVat.mnX)
+		if (mLinkX != centerVat.mnX || mLinkY != centerVat.mnY || mLinkZ != centerVat.mnZ)
 		{
 			// We've changed links...
 			MarkDirtyDelayed();

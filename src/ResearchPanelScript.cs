@@ -1184,8 +1184,10 @@ public class ResearchPanelScript : MonoBehaviour
 			break;
 		}
 		case InterfaceProject:
-			// The project result is ignored, so no resync is requested on failure.
-			ResearchProjectAction(player, station, nic.payload);
+			if (!ResearchProjectAction(player, station, nic.payload))
+			{
+				response.updateResearch = true;
+			}
 			break;
 		}
 		

@@ -41,11 +41,11 @@ public class RocketFin : MonoBehaviour
         }
 
         Vector3 VelSqared = mRigidBody.velocity;
-        // Squaring per component loses sign, so the drag force points along negative axes whatever
-        // the direction of travel.
-        VelSqared.x *= VelSqared.x;
-        VelSqared.y *= VelSqared.y;
-        VelSqared.z *= VelSqared.z;
+        // Each component is squared keeping its sign, so the drag force opposes the direction of
+        // travel.
+        VelSqared.x *= Mathf.Abs(VelSqared.x);
+        VelSqared.y *= Mathf.Abs(VelSqared.y);
+        VelSqared.z *= Mathf.Abs(VelSqared.z);
 
         VelSqared *= DragFactor;
 

@@ -107,8 +107,8 @@ public class RocketSim : MonoBehaviour
         {
             lCurrentThrust += (maEngines[i].EnginePower);
         }
-        // Max thrust is scaled by RocketManager.EnginePowerScalar, but the lift check further down
-        // uses the unscaled sum.
+        // Max thrust is scaled by RocketManager.EnginePowerScalar; the lift check further down
+        // compares it with the weight.
         mrMaxThrust = lCurrentThrust* RocketManager.EnginePowerScalar;
         mrFuel = 0;
         maFuelTanks = GetComponentsInChildren<RocketFuelTank>();
@@ -135,7 +135,7 @@ public class RocketSim : MonoBehaviour
         mRB.centerOfMass = mCom - transform.position;
         Debug.Log(lCurrentThrust.ToString("F2") + " peak thrust available");
 
-        if (lCurrentThrust * 9.81f < mrMass)
+        if (mrMaxThrust < 9.81f * mrMass)
         {
             //Fail state! Ship cannot provide enough thrust to lift itself!
             Debug.LogError("Error, ship cannot lift the weight!");
@@ -218,9 +218,8 @@ public class RocketSim : MonoBehaviour
         {
             mrSolidFuel += maBoosters[i].GetMass();
             mrCurrentThrust += maBoosters[i].CurrentThrust;
-            // Tests the running total, so once any earlier booster has mass every later booster
-            // adds its power.
-            if (mrSolidFuel > 0)
+            // Only a booster with mass of its own left adds its power.
+            if (maBoosters[i].GetMass() > 0)
                 lCurrentPotentialThrust += maBoosters[i].EnginePower;
         }
 
