@@ -370,6 +370,7 @@ public class Player
         if (lCannot != string.Empty)
         {
             Debug.LogError("Failed to set skin " + lnSkin + ".[" + lCannot + "]");
+            mnNextSkin = mnCurrentSkin;
             return;
         }
 
