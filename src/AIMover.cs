@@ -261,9 +261,7 @@ public class AIMover : MachineEntity, PowerConsumerInterface
                 this.AIText.text += "\nCarrying " + TerrainData.mEntries [meHeldItemType].Name;
             }
 
-            // This replaces the AIText built above, so the AI text shows only the distance to the
-            // target.
-            this.AIText.text = mrAIApproxDistToTarget.ToString();
+            this.AIText.text += "\n" + mrAIApproxDistToTarget.ToString();
         }
 
 		this.UpdateAI ();
@@ -273,6 +271,7 @@ public class AIMover : MachineEntity, PowerConsumerInterface
     void SetAIState(eAIState lNewState)
     {
         this.meAIState = lNewState;
+        this.mrAIStateTimer = 0f;
     }
 
     /// <summary>
@@ -306,8 +305,8 @@ public class AIMover : MachineEntity, PowerConsumerInterface
             {
                 ControlledAI.transform.forward +=(delta-ControlledAI.transform.forward) * Time.deltaTime * 3.0f;
 
-                // The robot only moves forward after more than 3 seconds in the current path.
-                // Before that it only turns. The timer is never reset here.
+                // The robot only moves forward after more than 3 seconds in the current state.
+                // Before that it only turns.
                 if (mrAIStateTimer > 3.0f)
                 {
                     ControlledAI.transform.position += ControlledAI.transform.forward * Time.deltaTime * 2f; ;
@@ -343,7 +342,7 @@ public class AIMover : MachineEntity, PowerConsumerInterface
             {
                 if (this.mrAIApproxDistToTarget < 2.0f)
                 {
-                    ControlledAI.transform.forward += (ControlledAI.transform.forward - mWrapper.mGameObjectList[0].transform.forward) * Time.deltaTime;
+                    ControlledAI.transform.forward += (mWrapper.mGameObjectList[0].transform.forward - ControlledAI.transform.forward) * Time.deltaTime;
                     ControlledAI.transform.position += delta * Time.deltaTime * 1f;
                     this.mAIPos = ControlledAI.transform.position;
                 }

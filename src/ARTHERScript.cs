@@ -31,6 +31,12 @@ public class ARTHERScript : MonoBehaviour
 		this.mPower.Update(Time.deltaTime);
 		this.mBrain.Update(this.mPosition, Time.deltaTime);
 		this.mnUpdates++;
+		int num = Mathf.FloorToInt(this.mPosition.x);
+		int num2 = Mathf.FloorToInt(this.mPosition.z);
+		if (num != this.mnWorldX || num2 != this.mnWorldZ)
+		{
+			this.MoveToNewCube(num, num2);
+		}
 		Vector3 vector = base.transform.forward;
 		// The new heading is the average of the current facing and the brain's target vector.
 		// Example: forward (1,0,0) and target (0,0,1) give (0.5,0,0.5).

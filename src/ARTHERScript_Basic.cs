@@ -21,11 +21,8 @@ public class ARTHERScript_Basic : MonoBehaviour
 	{
 		this.mnUpdates++;
 		this.mPosition = base.transform.position;
-		// Casting to int truncates toward zero, not down. Near negative coordinates, the cell
-		// handed to MoveToNewCube can differ from the floored cell that MoveToNewCube itself looks
-		// up.
-		int num = (int)this.mPosition.x;
-		int num2 = (int)this.mPosition.z;
+		int num = Mathf.FloorToInt(this.mPosition.x);
+		int num2 = Mathf.FloorToInt(this.mPosition.z);
 		if (num != this.mnWorldX || num2 != this.mnWorldZ)
 		{
 			this.MoveToNewCube(num, num2);

@@ -112,12 +112,12 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
                 }
                 else
                 {
-                    // An inactive mob stops tracking but stays in mTargetMob, so the next update
-                    // sends a new raycast to the same mob instead of searching.
                     bool flag7 = !this.mTargetMob.mbActive;
                     if (flag7)
                     {
                         this.mbTrackingAndFiringAtTarget = false;
+                        this.mTargetMob = null;
+                        this.raycast = null;
                     }
                     else
                     {
@@ -293,8 +293,8 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
     }
 
     /// <summary>
-    /// Runs up to lnMaxSearches scans with a shrinking range and stops at the first hit. With 8
-    /// scans and range 64 the limits are 512, 256, 170.7, 128 and so on down to 64, never below 8.
+    /// Runs up to lnMaxSearches scans with a growing range and stops at the first hit. With 8
+    /// scans and range 64 the limits are 8, 16, 24 and so on up to 64, never below 8.
     /// </summary>
     private void SetPotentialTarget(int lnMaxSearches)
     {
@@ -307,7 +307,7 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
             {
                 break;
             }
-            float num2 = (float)lnMaxSearches * this.mrRange / (float)(i + 1);
+            float num2 = this.mrRange * (float)(i + 1) / (float)lnMaxSearches;
             bool flag2 = num2 < 8f;
             if (flag2)
             {

@@ -114,11 +114,11 @@ public class Achievements : MonoBehaviour
 	public void CheckAchievements(bool lbLoadTime)
 	{
 		bool flag = true;
-		// Only the first 86 entries are checked. That covers every entry before eForce, and
-		// ePerfectionist is itself one of them.
+		// Only the first 86 entries are checked. That covers every entry before eForce, except
+		// ePerfectionist itself.
 		for (int i = 0; i < 86; i++)
 		{
-			if (!Achievements.maAchievements[i].Achieved)
+			if (i != (int)Achievements.eAchievements.ePerfectionist && !Achievements.maAchievements[i].Achieved)
 			{
 				flag = false;
 			}

@@ -46,21 +46,18 @@ public class AudioMusicManager : MonoBehaviour
 
         if (Input.GetKey(KeyCode.LeftShift))
         {
-            // GetKey is true on every frame the keys are held, so holding Shift+M flips the
-            // setting each frame.
-            if (Input.GetKey(KeyCode.M))
+            if (Input.GetKeyDown(KeyCode.M))
             {
                 PersistentSettings.MusicEnabled = !PersistentSettings.MusicEnabled;
                 if (PersistentSettings.MusicEnabled == true)
                 {
                     mMusicSource.volume = 1F;
+                    mrMusicDebounce = 0F;
                     StartRandomMusic();
                 }
                 else
                 {
                     // A maximum debounce blocks StartRandomMusic until music is turned on again.
-                    // Turning it back on does not reset the debounce, so StartRandomMusic returns
-                    // straight away.
                     mrMusicDebounce = float.MaxValue;
                     mMusicSource.volume = 0F;
                 }

@@ -34,9 +34,7 @@ public class AudioSoundEffectManager : MonoBehaviour
     public void Play( AudioClip lClip, float lrVol, float lrPitch, Vector3 lPos )
     {
         mSource.transform.position = lPos;
-        // Volume is set on the source and also passed to PlayOneShot, so the two multiply: a
-        // volume of 0.5 plays at 0.25.
-        mSource.volume = lrVol;
+        mSource.volume = 1.0F;
         mSource.pitch = lrPitch;
         mSource.PlayOneShot( lClip, lrVol );
     }
@@ -44,7 +42,7 @@ public class AudioSoundEffectManager : MonoBehaviour
     public void Play( AudioClip lClip, float lrVol, Vector3 lPos )
     {
         mSource.transform.position = lPos;
-        mSource.volume = lrVol;
+        mSource.volume = 1.0F;
         mSource.pitch = 1.0F;
         mSource.PlayOneShot(lClip, lrVol);
     }
@@ -61,11 +59,9 @@ public class AudioSoundEffectManager : MonoBehaviour
             return;
         if ((Camera.main.transform.position - lPos).sqrMagnitude > lrDist * lrDist)
             return;
-        // This random pitch is overwritten by the Play overload, which sets pitch to 1.
-        mSource.pitch = UnityEngine.Random.Range(0.9F, 1.1F);
         // maxDistance stays at the value from the last call and also applies to later Play calls.
         mSource.maxDistance = lrDist;
-        Play(lClip, lrVol, lPos);
+        Play(lClip, lrVol, UnityEngine.Random.Range(0.9F, 1.1F), lPos);
     }
 
 }

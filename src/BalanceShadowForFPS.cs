@@ -17,6 +17,7 @@ public class BalanceShadowForFPS : MonoBehaviour {
 
 		// Set maximum shadow distance based on quality setting, with fallback
 		// Don't use WorldScript instance, is null at start!
+		MaxShadowDistance = 150;
 		if(QualitySettings.GetQualityLevel () == 2) {
 			MaxShadowDistance = 20;
 		}
@@ -33,7 +34,7 @@ public class BalanceShadowForFPS : MonoBehaviour {
         if (WorldScript.meGameMode == eGameMode.eSurvival)
         {
             // Survival quarters the cap, e.g. level 4 gives 120 / 4 = 30. Levels other than 2 to 5
-            // keep the current static value.
+            // quarter the default of 150.
             MaxShadowDistance /= 4;
         }
 	}

@@ -41,8 +41,6 @@ public class BeamUV : MonoBehaviour {
 	void Start () 
 	{
 		SetBeamIndex(lnBeam);
-		// Incremented after use, so the stretch below uses the next beam's index, not this one's.
-		lnBeam++;
 
 		Mesh cubeMesh = this.gameObject.transform.GetComponent<MeshFilter>().mesh;
 		
@@ -52,6 +50,7 @@ public class BeamUV : MonoBehaviour {
 		// longer.
 		vertices[1].z -= lnBeam * 7f;
 		vertices[3].z -= lnBeam * 7f;
+		lnBeam++;
 
 		cubeMesh.vertices = vertices;
 		

@@ -48,7 +48,6 @@ public class BlastFurnace : MachineEntity, PowerConsumerInterface
 	public float mrCurrentPower = 0.0f;
 	public float mrPowerUsePerSecond = 500.0f;
 
-	private int mnHopperRoundRobinPosition = 0;
 	private int mnMassStorageRoundRobinPosition = 0;
 
 	private int[] mRecipeCounts;
@@ -1010,20 +1009,19 @@ public class BlastFurnace : MachineEntity, PowerConsumerInterface
 
 	void UpdateWaitingForResources()
 	{
-		// Counters are reset on every call and only one hopper and one crate are scanned per call.
-		// A recipe must therefore be covered by what those two hold in the same tick.
+		// Counters are reset on every call; every hopper and one crate network are scanned, so a
+		// recipe must be covered by what they hold in the same tick.
 		InitCounters();
 
-		// Query the hoppers for items, round robin style.
-		if(mAttachedHoppers.Count > 0)
+		// Query the hoppers for items.
+		for (int hopperI = mAttachedHoppers.Count - 1; hopperI >= 0; hopperI--)
 		{
-			StorageHopper hopper = mAttachedHoppers[mnHopperRoundRobinPosition % mAttachedHoppers.Count];
+			StorageHopper hopper = mAttachedHoppers[hopperI];
 
-			// Stale hoppers are dropped here. The position still advances so the next slot is
-			// tried on the following tick.
+			// Stale hoppers are dropped here.
 			if (hopper == null || hopper.mbDelete)
 			{
-				mAttachedHoppers.RemoveAt(mnHopperRoundRobinPosition % mAttachedHoppers.Count);
+				mAttachedHoppers.RemoveAt(hopperI);
 			}
 			else
 			{
@@ -1033,11 +1031,10 @@ public class BlastFurnace : MachineEntity, PowerConsumerInterface
 					hopper.IterateContents(IterateHopperItem);
 				}
 			}
-		
-			mnHopperRoundRobinPosition ++;
 		}
 
-		// Query the mass storage unit for items, round robin style
+		// Query the mass storage unit for items, round robin style. Each crate reports its whole
+		// network, so summing every attached crate would count a shared network more than once.
 		if(mAttachedMassStorage.Count > 0)
 		{
 			MassStorageCrate crate = mAttachedMassStorage[mnMassStorageRoundRobinPosition % mAttachedMassStorage.Count];
@@ -1372,67 +1369,67 @@ public class BlastFurnace : MachineEntity, PowerConsumerInterface
 		bool advanced = false;
 		if (mnCurrentSide == 0)
 		{
-			// For example, index 7 gives y = 7/5 - 1 = 0 and v = 7%5 - 2 = 0.
-			y = mnCurrentSideIndex / 5 - 1;
-			u = -3;
-			v = mnCurrentSideIndex % 5 - 2;
+			// For example, index 7 gives y = 7/3 - 3 = -1 and v = 7%3 - 1 = 0.
+			y = mnCurrentSideIndex / 3 - 3;
+			u = -2;
+			v = mnCurrentSideIndex % 3 - 1;
 			mnCurrentSideIndex++;
-			if (mnCurrentSideIndex == BlastFurnace.MAX_BASIN_DISTANCE)
+			if (mnCurrentSideIndex == 21)
 			{
 				advanced = true;
 			}
 		}
 		else if (mnCurrentSide == 1)
 		{
-			y = mnCurrentSideIndex / 5 - 1;
-			u = 3;
-			v = mnCurrentSideIndex % 5 - 2;
+			y = mnCurrentSideIndex / 3 - 3;
+			u = 2;
+			v = mnCurrentSideIndex % 3 - 1;
 			mnCurrentSideIndex++;
-			if (mnCurrentSideIndex == BlastFurnace.MAX_BASIN_DISTANCE)
+			if (mnCurrentSideIndex == 21)
 			{
 				advanced = true;
 			}
 		}
 		else if (mnCurrentSide == 2)
 		{
-			y = -2;
-			u = mnCurrentSideIndex / 5 - 2;
-			v = mnCurrentSideIndex % 5 - 2;
+			y = -4;
+			u = mnCurrentSideIndex / 3 - 1;
+			v = mnCurrentSideIndex % 3 - 1;
 			mnCurrentSideIndex++;
-			if (mnCurrentSideIndex == 25)
+			if (mnCurrentSideIndex == 9)
 			{
 				advanced = true;
 			}
 		}
 		else if (mnCurrentSide == 3)
 		{
-			y = 2;
-			u = mnCurrentSideIndex / 5 - 2;
-			v = mnCurrentSideIndex % 5 - 2;
+			y = 4;
+			u = mnCurrentSideIndex / 3 - 1;
+			v = mnCurrentSideIndex % 3 - 1;
 			mnCurrentSideIndex++;
-			if (mnCurrentSideIndex == 25)
+			if (mnCurrentSideIndex == 9)
 			{
 				advanced = true;
 			}
 		}
 		else if (mnCurrentSide == 4)
 		{
-			y = mnCurrentSideIndex / 5 - 1;
-			u = mnCurrentSideIndex % 5 - 2;
-			v = -3;
+			y = mnCurrentSideIndex / 3 - 3;
+			u = mnCurrentSideIndex % 3 - 1;
+			v = -2;
 			mnCurrentSideIndex++;
-			if (mnCurrentSideIndex == BlastFurnace.MAX_BASIN_DISTANCE)
+			if (mnCurrentSideIndex == 21)
 			{
 				advanced = true;
 			}
 		}
 		else
 		{
-			y = mnCurrentSideIndex / 5 - 1;
-			u = mnCurrentSideIndex % 5 - 2;
-			v = 3;
+			y = mnCurrentSideIndex / 3 - 3;
+			u = mnCurrentSideIndex % 3 - 1;
+			v = 2;
 			mnCurrentSideIndex++;
-			if (mnCurrentSideIndex == BlastFurnace.MAX_BASIN_DISTANCE)
+			if (mnCurrentSideIndex == 21)
 			{
 				advanced = true;
 			}

@@ -363,9 +363,7 @@ public class BlobMob : MobEntity
 	private void UpdateMove ()
 	{
 		mBlockOffset.y = 0; // NO CHEATING!
-		// Speed uses MOVE_SPEED rather than CurrentMoveSpeed. The faster angry speed only shortens
-		// mMoveTime.
-		float moveDelta = MOVE_SPEED * MobUpdateThread.mrPreviousUpdateTimeStep;
+		float moveDelta = CurrentMoveSpeed * MobUpdateThread.mrPreviousUpdateTimeStep;
 		mMoveTime -= MobUpdateThread.mrPreviousUpdateTimeStep;
 
 		UnityEngine.Vector3 position = mBlockOffset + (mMoveDelta * moveDelta);

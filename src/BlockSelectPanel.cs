@@ -109,9 +109,7 @@ public class BlockSelectPanel : UnityEngine.MonoBehaviour
             }
 
             this.maBlockSprites[slot] = blockObject.GetComponent<UISprite>();
-            // Both arrays get the same Block sprite; the Highlight object found above is only
-            // checked for existence.
-            this.maBlockHighlights[slot] = blockObject.GetComponent<UISprite>();
+            this.maBlockHighlights[slot] = highlightObject.GetComponent<UISprite>();
             this.maBlockSprites[slot].depth = 16;
             this.maBlockHighlights[slot].depth = 17;
             this.maBlockNames[slot] = "Empty slot " + slot;
@@ -809,10 +807,9 @@ public class BlockSelectPanel : UnityEngine.MonoBehaviour
                         }
                     }
 
-                    // Only the cube ID is stored for custom slots; the value array keeps whatever
-                    // was there before.
                     this.maBlockPreviews[filled] = preview;
                     this.maBlockCubeIDs[filled] = cube;
+                    this.maBlockCubeValues[filled] = 0;
                     this.maBlockSprites[filled].color = UnityEngine.Color.white;
                     // Setting this hands the mesh swap-in to UpdatePendingPreviews on later
                     // frames.
@@ -1034,11 +1031,9 @@ public class BlockSelectPanel : UnityEngine.MonoBehaviour
             this.mnMaxPages = this.mnMaxPages + 1;
         }
 
-        // The clamp allows mnCurrentPage to equal mnMaxPages, which is one past the last page;
-        // such a page lists no blocks.
-        if (this.mnCurrentPage > this.mnMaxPages)
+        if (this.mnCurrentPage > this.mnMaxPages - 1)
         {
-            this.mnCurrentPage = this.mnMaxPages;
+            this.mnCurrentPage = UnityEngine.Mathf.Max(0, this.mnMaxPages - 1);
         }
 
         UnityEngine.Debug.Log("Search resulted in " + total + " blocks on " + this.mnMaxPages + " pages");

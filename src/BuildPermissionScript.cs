@@ -109,8 +109,7 @@ public class BuildPermissionScript
 
             if (CraftingManager.IsCraftable(lCube))
             {
-                // The recipe lookup uses the requested lValue, not the fallback key.
-                CraftData nData = CraftData.GetCraftDataForType(lCube, lValue);
+                CraftData nData = CraftData.GetCraftDataForType(lCube, lKeyValue);
                 if (nData != null)
                 {
                     // Recipes that need a base station are refused here instead of being crafted

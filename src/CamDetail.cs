@@ -77,8 +77,8 @@ public class CamDetail : MonoBehaviour
     }
 
     /// <summary>
-    /// Seconds spent at or below half the target accumulate here. The value is not reset when FPS
-    /// recovers, so separate dips add up.
+    /// Seconds spent at or below half the target accumulate here, and are cleared when FPS
+    /// recovers.
     /// </summary>
     public float mrFrameRateCriticalTime = 0.0f;
 
@@ -264,6 +264,10 @@ public class CamDetail : MonoBehaviour
                         PersistentSettings.TargetFrameRate--;	// reduce and try again
                     }
                 }
+            }
+            else
+            {
+                mrFrameRateCriticalTime = 0.0f;
             }
 
             // Grows 0.1 per fixed step, about 5 units/s at 0.02 s. Between target - 5 and target

@@ -22,10 +22,8 @@ public class CamScript : MonoBehaviour
         mbManual = true;
     }
 
-    private void FixedUpdate()
+    private void Update()
     {
-        // GetKeyDown in FixedUpdate can miss presses, or see one twice, when the physics rate
-        // differs from the frame rate.
         if ( Input.GetKeyDown( KeyCode.F2 ) )
             mbManual = !mbManual;
 
@@ -34,7 +32,10 @@ public class CamScript : MonoBehaviour
             transform.position = mStartPos;
             transform.rotation = mStartRot;
         }
+    }
 
+    private void FixedUpdate()
+    {
         if (mbManual == true)
         {
             float lrMove = 20;

@@ -59,9 +59,7 @@ public class CamoBotMob : MobEntity
 	{
 		base.TakeDamage (lnDamage);
 
-		// This uses < 0 rather than <= 0, so at exactly 0 health the drop roll and anger still
-		// run.
-		if (mnHealth < 0)
+		if (mnHealth <= 0)
 		{
 			return mnHealth;
 		}
@@ -126,9 +124,7 @@ public class CamoBotMob : MobEntity
 		}
 		else
 		{
-			// The anger countdown uses LowFrequencyThread's step, while moving and idling use
-			// MobUpdateThread's.
-			AngerTime -= LowFrequencyThread.mrPreviousUpdateTimeStep;
+			AngerTime -= MobUpdateThread.mrPreviousUpdateTimeStep;
 			if (AngerTime < 0)
 			{
 				mbRequestAttackOnPlayer = false;
@@ -142,8 +138,7 @@ public class CamoBotMob : MobEntity
 			return;
 		}
 
-		// The bot dies only below zero, so at exactly 0 health it keeps healing.
-		if (mnHealth < 0)
+		if (mnHealth <= 0)
 		{
 			UnityEngine.Debug.LogWarning ("Mob died - asking for removal");
 			MobManager.instance.DestroyMob (this);
@@ -212,7 +207,7 @@ public class CamoBotMob : MobEntity
 
 	private void UpdateHiding () // Updates the hiding cooldowns
 	{
-		idleTime -= LowFrequencyThread.mrPreviousUpdateTimeStep;
+		idleTime -= MobUpdateThread.mrPreviousUpdateTimeStep;
 		CheckFalling ();
 		if (mState == State.SuckingPower)
 		{

@@ -329,8 +329,8 @@ public class CargoLiftMob : MobEntity
 
         }
 
-        // Only the first stack is read to start. Stacks that are placed in full are set to null in
-        // mCargo rather than removed, so the list keeps its length.
+        // Only the first stack is read to start. Stacks that are placed in full are removed from
+        // mCargo.
         int cargoIndex = 0;
         ItemBase item = mCargo[cargoIndex];
         int remainingStack = ItemManager.GetCurrentStackSize(item);
@@ -351,11 +351,11 @@ public class CargoLiftMob : MobEntity
 
             int added = hopper.StoreItem(item);
             remainingStack -= added;
+            mnUsedStorage -= added;
 
             if(remainingStack == 0)
             {
-                mCargo[cargoIndex] = null;
-                cargoIndex++;
+                mCargo.RemoveAt(cargoIndex);
                 if(cargoIndex >= mCargo.Count)
                 {
                     break;
@@ -516,8 +516,8 @@ public class CargoLiftMob : MobEntity
     /// <summary>
     /// Yields one cell per call from the four 3x3 faces just outside the -1..1 box, in the order
     /// -X, +X, -Z, +Z, nine cells each. The index runs y-major: 0..8 maps to y = index / 3 - 1 and
-    /// the other axis = index % 3 - 1. Returns true once the face counter reaches 4. The out values
-    /// from that final call are not scanned.
+    /// the other axis = index % 3 - 1. Returns true on the call after the last cell, once the face
+    /// counter has reached 4; the out values from that call are not scanned.
     /// </summary>
     private bool RoundRobinSide(out int y, out int x, out int z)
     {
@@ -575,15 +575,15 @@ public class CargoLiftMob : MobEntity
             x = y = z = 0;
         }
 
+        if(mnCurrentSide >= 4)
+        {
+            return true;
+        }
+
         if(endOfSide)
         {
             mnCurrentSideIndex = 0;
             mnCurrentSide++;
-        }
-
-        if(mnCurrentSide >= 4)
-        {
-            return true;
         }
 
         return false;

@@ -183,10 +183,6 @@ public class CentralPowerHub : MachineEntity
 			mbNeedsLowFrequencyUpdate = true;
             mbNeedsUnityUpdate = true;
 
-			// Current power is filled from the field initialiser's maximum before the difficulty
-			// branches below can raise the maximum, so a boosted hub starts at 1000 of 2000.
-			mrCurrentPower = mrMaxPower;
-
 			mrMaxPower = 1000.0f;
 
 			mrTransferRate = 32.0f;
@@ -207,6 +203,8 @@ public class CentralPowerHub : MachineEntity
 				mrPowerScalar *= 5f;
 				mrMaxPower = 2000f;
 			}
+
+			mrCurrentPower = mrMaxPower;
 
 			mnCPH_X = x;
 			mnCPH_Y = y;
@@ -1384,11 +1382,6 @@ public class CentralPowerHub : MachineEntity
 
 		mrIsotopeRateScalar = reader.ReadSingle();
 		mrSolarRateScalar = reader.ReadSingle();
-
-		// Nullify difficulty for debugging
-		mrIsotopeRateScalar = 1;
-		mrSolarRateScalar = 1;
-
 
 		Health = reader.ReadSingle();
 		Debug.LogWarning( "CPH loaded with health of " + Health );

@@ -361,9 +361,7 @@ public class ChatPanelScript : MonoBehaviour {
 					if(timeDiff < CHAT_DISPLAY_TIME) {
 						float alpha = 1.0f;
 						if(timeDiff > CHAT_FADE_START) {
-							// This gives 0 at 8 s and 1 at 10 s, the reverse of the fade in the
-							// loop below, which recalculates alpha every frame and corrects it.
-							alpha = (timeDiff - CHAT_FADE_START) / (CHAT_DISPLAY_TIME - CHAT_FADE_START);
+							alpha = 1.0f - (timeDiff - CHAT_FADE_START) / (CHAT_DISPLAY_TIME - CHAT_FADE_START);
 						}
 						if(!SpawnChatMessage(line, alpha)) {
 							currentTopOffset = (mChatHistory.Count-1) - i;

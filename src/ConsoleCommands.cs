@@ -36,9 +36,6 @@ public class ConsoleCommands : MonoBehaviour
 		CreateCommand("kick", "kick a player when hosting", CmdParameterType.String, "KickPlayer");
 		CreateCommand("ban", "ban a player when hosting", CmdParameterType.String, "BanPlayer");
 		CreateCommand("unban", "unban a player when hosting", CmdParameterType.String, "UnbanPlayer");
-		// The name "whitelist" is registered twice, and its handler name differs in case from the
-		// WhitelistPlayer method below.
-		CreateCommand("whitelist", "whitelist a player when hosting", CmdParameterType.String, "WhiteListPlayer");
 	}
 
 	private void Skin(string parameters)

@@ -47,9 +47,10 @@ public class CopyPasteEntry
 
     public void Clear()
     {
-        // Only maData is dropped; maCubeData, mnVolume and mnMass keep their previous values.
         mnX = mnY = mnZ = -1;
         maData = null;
+        maCubeData = null;
+        mnVolume = mnMass = 0;
     }
 
     /// <summary>

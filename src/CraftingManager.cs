@@ -492,7 +492,7 @@ public class CraftingManager
     }
 
     /// <summary>
-    /// Cost keys are compared case-sensitively here, unlike the result and machine lookups.
+    /// Cost keys are compared ignoring case, like the result and machine lookups.
     /// </summary>
     public static List<CraftData> GetMatchingIngredientRecipes (Player player, string materialKey)
     {       
@@ -546,7 +546,7 @@ public class CraftingManager
                 foreach (CraftCost lCost in lData.Costs)
                 {
 
-                    if( String.Equals( lCost.Key, materialKey))
+                    if( String.Equals( lCost.Key, materialKey, StringComparison.InvariantCultureIgnoreCase))
                     {
                         lbMatching = true;
                         break;

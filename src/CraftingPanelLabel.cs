@@ -555,9 +555,8 @@ public class CraftingPanelLabel : MonoBehaviour
 		}
 		// Slot 0 is the base plant entry, shown as "no module" whenever the plant has any modules.
 		SetModuleGraphic(0, 520, 0);
-		// Resets a selection left from a plant with fewer modules; an index equal to Count + 1
-		// still passes and would read past the list on the next line.
-		if (mnSelectedModuleIndex > mSelectedPlant.modules.Count + 1)
+		// Resets a selection left from a plant with fewer modules.
+		if (mnSelectedModuleIndex > mSelectedPlant.modules.Count)
 		{
 			mnSelectedModuleIndex = 0;
 			mSelectedModule = eManufacturingPlantModule.None;

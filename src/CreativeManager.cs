@@ -458,15 +458,14 @@ public class CreativeManager : MonoBehaviour {
         mnSkip = 0;
 
         ushort toBuildType = WorldScript.mLocalPlayer.mBuildType;
-        if (!VerifyAllowedBlock(toBuildType))
+        if (!lbDelete && !VerifyAllowedBlock(toBuildType))
         {
             return;
         }
         ushort toBuildValue = WorldScript.mLocalPlayer.mBuildValue;
         if (lbDelete)
         {
-            // Type 1 is used to clear blocks; the check on the held block runs first, so a clear
-            // still needs an allowed block in hand.
+            // Type 1 is used to clear blocks; the held block is only checked for a build.
             toBuildType = 1; //set to deleted
             toBuildValue = 0;
             AudioHUDManager.instance.CreativeDelete();
@@ -542,7 +541,7 @@ public class CreativeManager : MonoBehaviour {
         }
         mnSkip = 0;
         ushort toBuildType = WorldScript.mLocalPlayer.mBuildType;
-        if (!VerifyAllowedBlock(toBuildType))
+        if (!lbDelete && !VerifyAllowedBlock(toBuildType))
         {
             return;
         }
@@ -610,7 +609,7 @@ public class CreativeManager : MonoBehaviour {
             return;
         }
         ushort toBuildType = WorldScript.mLocalPlayer.mBuildType;
-        if (!VerifyAllowedBlock(toBuildType))
+        if (!lbDelete && !VerifyAllowedBlock(toBuildType))
         {
             return;
         }

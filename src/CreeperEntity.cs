@@ -95,11 +95,11 @@ public class CreeperEntity : MachineEntity
                 mnTargetVectorZ = 1;
             }
 
-            // The absolute target is stored, but UpdateTendrilSearch compares it with the relative
-            // offsets mnSearchX and mnSearchZ.
-            mnTargetX = mnX + mnSearchX;
-            mnTargetY = mnY + mnSearchY;
-            mnTargetZ = mnZ + mnSearchZ;
+            // The target is kept relative, as UpdateTendrilSearch compares it with the offsets
+            // mnSearchX and mnSearchZ.
+            mnTargetX = mnSearchX;
+            mnTargetY = mnSearchY;
+            mnTargetZ = mnSearchZ;
 
             // A zero offset means no tendril head exists yet, so the first DoTendril call picks a
             // step at once.

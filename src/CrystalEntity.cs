@@ -58,8 +58,8 @@ public class CrystalEntity : SegmentEntity
             mWrapper.mGameObjectList[0].gameObject.GetComponent<AudioSource>().Stop();
         }
 
-        // In survival mode the audio is forced off every frame and the scanner is never fed.
-        if (WorldScript.meGameMode == eGameMode.eSurvival)
+        // Outside survival mode the audio is forced off every frame and the scanner is never fed.
+        if (WorldScript.meGameMode != eGameMode.eSurvival)
         {
             mWrapper.mGameObjectList[0].gameObject.GetComponent<AudioSource>().enabled = false;
             mWrapper.mGameObjectList[0].gameObject.GetComponent<AudioSource>().Stop();

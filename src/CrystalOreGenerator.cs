@@ -96,9 +96,8 @@ public class CrystalOreGenerator : RockGenerator
 						return;
 				if(lrDepth < lrMaxDepth)
 						return;
-				// The passed range is ignored: it is 450 at mid-depth and drops by 300 toward
-				// either layer edge, e.g. at a quarter of the depth it is 450 - 0.5*300 = 300.
-				lrOreRange = 450.0f;
+				// The passed range applies at mid-depth and drops by 300 toward either layer edge,
+				// e.g. with 500 at a quarter of the depth it is 500 - 0.5*300 = 350.
 				float depthNorm = (lrDepth - lrMaxDepth)/(lrMinDepth - lrMaxDepth);
 				depthNorm -= 0.5f;
 				depthNorm *= 2;

@@ -607,15 +607,14 @@ public abstract class CubeHelper
 	}
 
 	/// <summary>
-	/// Each face maps to the opposite of what its name suggests on the y-axis, e.g. TOP gives
-	/// (0,-1,0). Any unknown value gives Vector3.up.
+	/// TOP gives (0,1,0) and BOT (0,-1,0). Any unknown value gives Vector3.up.
 	/// </summary>
 	public static Vector3 GetDirectionVector (byte direction)
 	{
 		if(direction==TOP)
-			return new Vector3(0,-1,0);
-		if(direction==BOT)
 			return new Vector3(0,1,0);
+		if(direction==BOT)
+			return new Vector3(0,-1,0);
 		if(direction==EAST)
 			return new Vector3(1,0,0);
 		if(direction==WEST)

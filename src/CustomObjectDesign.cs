@@ -153,13 +153,11 @@ public class CustomObjectDesign
         SortBehaviour();
     }
 
-    /// <summary>
-    /// Does not reset mbHasAnyBehaviour.
-    /// </summary>
     internal void ClearBehaviour()
     {
         mBehaviours.Clear();
         mBehaviourDict.Clear();
+        mbHasAnyBehaviour = false;
     }
 
     internal void CopyBehaviour(CustomObjectDesign existingType)

@@ -435,8 +435,7 @@ public class CustomObjectManager
 	
 	public string GetFileNameForNonBuildableSlot(int slot)
 	{
-		// This subtracts 32512 even though non-buildable indices run 0 to 20 elsewhere.
-		return this.mFile.mNonBuildableSlotFile[slot - 32512];
+		return this.mFile.mNonBuildableSlotFile[slot];
 	}
 	
 	public void StoreFileName(CustomObjectDesign design, string oldName)
