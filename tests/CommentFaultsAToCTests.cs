@@ -1,0 +1,31 @@
+using UnityEngine;
+using Xunit;
+
+// Rules mended from faults the first commit's comments told of, called directly with no world started.
+public class CommentFaultsAToCTests
+{
+	[Fact]
+	public void TopAndBottomFacesPointUpAndDown()
+	{
+		Assert.Equal(new Vector3(0, 1, 0), CubeHelper.GetDirectionVector(CubeHelper.TOP));
+		Assert.Equal(new Vector3(0, -1, 0), CubeHelper.GetDirectionVector(CubeHelper.BOT));
+		Assert.Equal(new Vector3(1, 0, 0), CubeHelper.GetDirectionVector(CubeHelper.EAST));
+	}
+
+	[Fact]
+	public void ClearedCopyPasteEntryKeepsNoCubeDataVolumeOrMass()
+	{
+		CopyPasteEntry lEntry = new CopyPasteEntry();
+		lEntry.Prepare(2, 3, 4);
+		lEntry.mnMass = 5;
+		Assert.Equal(24, lEntry.mnVolume);
+
+		lEntry.Clear();
+
+		Assert.Null(lEntry.maData);
+		Assert.Null(lEntry.maCubeData);
+		Assert.Equal(0, lEntry.mnVolume);
+		Assert.Equal(0, lEntry.mnMass);
+		Assert.Equal(-1, lEntry.mnX);
+	}
+}
