@@ -474,4 +474,76 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			Assert.NotEqual(string.Empty, GameObject.Find("External_Label").GetComponent<UILabel>().text);
 		});
 	}
+
+	[Fact]
+	public void SelfCraftingListsTheHandRecipesAndCraftMakesTheClickedOneIntoTheInventoryOnlyWithItsMaterials()
+	{
+		Run(() =>
+		{
+			PlayerInventory lInventory = WorldScript.mLocalPlayer.mInventory;
+			lInventory.RemoveItem(ItemEntries.IronBar, lInventory.GetItemCount(ItemEntries.IronBar));
+			lInventory.AddItem(ItemManager.SpawnItem(ItemEntries.IronBar));
+			int lnBelts = lInventory.GetCubeTypeCount(eCubeTypes.Conveyor);
+			// The self crafting panel lists the recipes made by hand; a click on the first shows it.
+			KeyUp("Self Crafting");
+			Assert.True(Shown("Crafting_Label_Panel"));
+			Assert.True(Shown("Blueprint_Slot_Background1"));
+			Click("Blueprint_Slot_Background0");
+			Assert.StartsWith("Conveyor Belt", GameObject.Find("ItemInfo_Title_Label").GetComponent<UILabel>().text);
+			// Craft with Control held makes it from the iron bar into the inventory, and its 24 more are
+			// refused for want of iron; the button is then hidden.
+			Frames(1);
+			Input.mHeld.Add("LeftControl");
+			GameObject.Find("Craft_Button_On").SendMessage("OnPress", false);
+			Input.mHeld.Clear();
+			Assert.Equal(lnBelts + 4, lInventory.GetCubeTypeCount(eCubeTypes.Conveyor));
+			Assert.Equal(0, lInventory.GetItemCount(ItemEntries.IronBar));
+			Assert.False(Shown("Craft_Button_On"));
+			KeyUp("Self Crafting");
+			Assert.False(Shown("Crafting_Label_Panel"));
+			lInventory.RemoveValue(eCubeTypes.Conveyor, TerrainData.GetDefaultValue(eCubeTypes.Conveyor), 4);
+			Frames(3);
+		});
+	}
+
+	[Fact]
+	public void ResearchTabsSwitchByClickAndProcessResearchesTheClickedScan()
+	{
+		Run(() =>
+		{
+			PlayerResearch lResearch = WorldScript.mLocalPlayer.mResearch;
+			ushort lOre = eCubeTypes.OreTin;
+			foreach (ushort lType in new ushort[] { eCubeTypes.OreTin, eCubeTypes.OreIron, eCubeTypes.OreGold })
+				if (!lResearch.IsKnown(lType, TerrainData.GetDefaultValue(lType))) { lOre = lType; break; }
+			Assert.False(lResearch.IsKnown(lOre, TerrainData.GetDefaultValue(lOre)));
+			lResearch.Scan(lOre, TerrainData.GetDefaultValue(lOre));
+			int lnScan = 0;
+			while (lResearch.GetScanByIndex(lnScan).type != lOre) lnScan++;
+			ResearchStation lStation = Fetch<ResearchStation>(eSegmentEntity.ResearchStation, BaseX, BaseY, BaseZ + 3);
+			lStation.mrCurrentPower = lStation.mrMaxPower;
+			Assert.True(Game.RunUntil(() => WorldScript.instance.localPlayerInstance.AbandonCounter == 0, 60));
+			KeyUp("Interact", lStation, eCubeTypes.ResearchStation);
+			Assert.True(Shown("Scan_Tab_Full"));
+			// Each tab's label switches the panel to its list.
+			Click("Recipe_Tab_Label");
+			Assert.True(Shown("Recipe_Tab_Full"));
+			Assert.False(Shown("Scan_Tab_Full"));
+			Assert.Equal("RESEARCH", GameObject.Find("Process_Button_Label").GetComponent<UILabel>().text);
+			Click("Project_Tab_Label");
+			Assert.True(Shown("Project_Tab_Full"));
+			Assert.False(Shown("Recipe_Tab_Full"));
+			Click("Scan_Tab_Label");
+			Assert.True(Shown("Scan_Tab_Full"));
+			Assert.Equal("PROCESS", GameObject.Find("Process_Button_Label").GetComponent<UILabel>().text);
+			// The clicked scan is processed by Process, with the station's power.
+			Click("Research_Slot_Background" + lnScan);
+			Click("Process_Button_On");
+			Assert.True(lResearch.IsKnown(lOre, TerrainData.GetDefaultValue(lOre)));
+			Assert.True(lStation.mrCurrentPower < lStation.mrMaxPower);
+			Escape();
+			Assert.False(Shown("Research_Label_Panel"));
+			Assert.False(UIManager.GamePaused);
+			Frames(3);
+		});
+	}
 }
