@@ -235,6 +235,32 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 	}
 
 	[Fact]
+	public void HolobaseButtonShowsTheBaseAsAHologramAndHidesItAgain()
+	{
+		Run(() =>
+		{
+			// The Holobase button turns the holographic base on: its camera and panel show, and the base's
+			// machines are found and shown on it, the central power hub among them.
+			Assert.False(Holobase.mbBaseActive);
+			Assert.False(Shown("HoloBase_Panel"));
+			Key("Holobase");
+			Assert.True(Holobase.mbBaseActive);
+			Assert.True(Holobase.instance.HoloCamera.enabled);
+			Assert.True(Shown("HoloBase_Panel"));
+			Assert.True(Game.RunUntil(() => Shown("HoloBase CentralPowerHub"), 10));
+			Frames(3);
+
+			// The button again turns it off and takes the machines' holograms away.
+			Key("Holobase");
+			Assert.False(Holobase.mbBaseActive);
+			Assert.False(Holobase.instance.HoloCamera.enabled);
+			Assert.False(Shown("HoloBase_Panel"));
+			Frames(1);
+			Assert.False(Shown("HoloBase CentralPowerHub"));
+		});
+	}
+
+	[Fact]
 	public void PauseMenuOpensSettingsAndSkinSelectWhoseControlsWorkAndResumes()
 	{
 		Run(() =>
