@@ -82,15 +82,18 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 	{
 		for (int i = 0; i < count; i++)
 		{
-			if (lookedAt != null)
-			{
-				PlayerBlockPicker lPicker = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker;
-				lPicker.selectedEntity = lookedAt;
-				lPicker.selectBlockType = cube;
-			}
+			Look(lookedAt, cube);
 			Assert.True(PlayerLoop.Step(), "the game runs");
 			System.Threading.Thread.Sleep(5);
 		}
+	}
+
+	static void Look(SegmentEntity lookedAt, ushort cube)
+	{
+		if (lookedAt == null) return;
+		PlayerBlockPicker lPicker = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker;
+		lPicker.selectedEntity = lookedAt;
+		lPicker.selectBlockType = cube;
 	}
 
 	// The text that looking at the machine puts in the info panel, in the first frame after the panel is
@@ -115,10 +118,15 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 	}
 
 	// A click: the pressed object becomes NGUI's selected one (a text field loses its focus), then gets OnClick.
-	static void Click(string button)
+	// The machine whose window is open is looked at meanwhile, as its window closes when the player looks away;
+	// a list's rows are made by the panel's own update, a few frames after it opens.
+	static void Click(string button, SegmentEntity lookedAt = null, ushort cube = 0)
 	{
-		Frames(1);
+		Frames(1, lookedAt, cube);
+		for (int i = 0; i < 100 && GameObject.Find(button) == null; i++) Frames(1, lookedAt, cube);
 		UICamera.selectedObject = GameObject.Find(button);
+		Assert.True(UICamera.selectedObject != null, button);
+		Look(lookedAt, cube);
 		UICamera.selectedObject.SendMessage("OnClick");
 	}
 
@@ -551,19 +559,19 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			KeyUp("Interact", lStation, eCubeTypes.ResearchStation);
 			Assert.True(Shown("Scan_Tab_Full"));
 			// Each tab's label switches the panel to its list.
-			Click("Recipe_Tab_Label");
+			Click("Recipe_Tab_Label", lStation, eCubeTypes.ResearchStation);
 			Assert.True(Shown("Recipe_Tab_Full"));
 			Assert.False(Shown("Scan_Tab_Full"));
 			Assert.Equal("RESEARCH", GameObject.Find("Process_Button_Label").GetComponent<UILabel>().text);
-			Click("Project_Tab_Label");
+			Click("Project_Tab_Label", lStation, eCubeTypes.ResearchStation);
 			Assert.True(Shown("Project_Tab_Full"));
 			Assert.False(Shown("Recipe_Tab_Full"));
-			Click("Scan_Tab_Label");
+			Click("Scan_Tab_Label", lStation, eCubeTypes.ResearchStation);
 			Assert.True(Shown("Scan_Tab_Full"));
 			Assert.Equal("PROCESS", GameObject.Find("Process_Button_Label").GetComponent<UILabel>().text);
 			// The clicked scan is processed by Process, with the station's power.
-			Click("Research_Slot_Background" + lnScan);
-			Click("Process_Button_On");
+			Click("Research_Slot_Background" + lnScan, lStation, eCubeTypes.ResearchStation);
+			Click("Process_Button_On", lStation, eCubeTypes.ResearchStation);
 			Assert.True(lResearch.IsKnown(lOre, TerrainData.GetDefaultValue(lOre)));
 			Assert.True(lStation.mrCurrentPower < lStation.mrMaxPower);
 			Escape();
