@@ -137,11 +137,9 @@ public class DeorbitContainer : MonoBehaviour {
 		long newX = mnOffsetX;
 		long newY = mnOffsetY;
 		long newZ = mnOffsetZ;
-		// Casting truncates toward zero, unlike the Floor used for the hit test, so for negative
-		// coordinates the blast cube can differ from the cube that was hit.
-		newX += (long)(mUnityPosition.x);
-		newY += (long)(mUnityPosition.y);
-		newZ += (long)(mUnityPosition.z);
+		newX += (long)Mathf.Floor(mUnityPosition.x);
+		newY += (long)Mathf.Floor(mUnityPosition.y);
+		newZ += (long)Mathf.Floor(mUnityPosition.z);
 		
 		MeteorImpactDustParticles.transform.position = mUnityPosition;
 		MeteorImpactDustParticles.transform.localScale = new Vector3(mImpactScale, mImpactScale, mImpactScale);

@@ -84,9 +84,7 @@ public class DiskArchiver
 
     public void ClearDirectories(WorldData data)
     {
-        // The path is built on persistentDataPath, while CreateDirectories uses
-        // DiskWorld.GetWorldsDir().
-        string fullPath = (Application.persistentDataPath + Path.DirectorySeparatorChar + data.mPath);
+        string fullPath = DiskWorld.GetWorldsDir() + Path.DirectorySeparatorChar + data.mPath;
         if (Directory.Exists(fullPath))
         {
             Debug.Log("Disk thread: deleting save game @" + fullPath);
@@ -568,6 +566,8 @@ public class DiskArchiver
 
     public bool ConvertToCrcFormat(WorldData data)
     {
+        totalWork = 0;
+        processedWork = 0;
         conversionString = "Beginning CRC conversion...";
         ServerConsole.DoServerString(conversionString);
 
@@ -591,8 +591,6 @@ public class DiskArchiver
         foreach (var cacheDir in cacheDirs)
         {
             var cachedSegments = Directory.GetFiles(cacheDir, "*.dat");
-            // totalWork and processedWork are static and never reset here, so they keep adding up
-            // across runs.
             totalWork += cachedSegments.Length;
             cur++;
             foreach (var cachedSegment in cachedSegments)

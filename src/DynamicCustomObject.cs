@@ -206,10 +206,10 @@ public class DynamicCustomObject
 		{
 			return;
 		}
+		Quaternion rotation = mRotation;
 		for (int i = 0; i < design.mBehaviours.Count; i++)
 		{
 			CustomObjectBehaviour behaviour = design.mBehaviours[i];
-			Quaternion rotation = mRotation;
 			switch (behaviour.mBehaviour)
 			{
 				case eCustomObjectBehaviours.RotateCW:
@@ -229,9 +229,7 @@ public class DynamicCustomObject
 					break;
 				}
 			}
-			// With several behaviours, each one writes the transform in turn, so the last rotating
-			// one in the list decides the result.
-			objTransform.rotation = rotation;
 		}
+		objTransform.rotation = rotation;
 	}
 }

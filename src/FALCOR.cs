@@ -653,6 +653,7 @@ public class FALCOR : MachineEntity, PowerConsumerInterface
     void UpdateAttachedHoppers(bool lbInput)
     {
         int lAttachedHopperIndex = 0;
+        mnNumInvalidAttachedHoppers = 0;
 
         for (int attachedIndex = 0; attachedIndex < 6; attachedIndex++)
         {
@@ -673,7 +674,7 @@ public class FALCOR : MachineEntity, PowerConsumerInterface
             if (lType == 505)
             {
                 // This counter is raised for each hopper-type cube and lowered for each accepted
-                // one. It is never reset, so it carries over between calls.
+                // one.
                 mnNumInvalidAttachedHoppers++;
 
                 StorageHopper lHopper = lSegment.FetchEntity(eSegmentEntity.StorageHopper, lAttachedHopperX, lAttachedHopperY, lAttachedHopperZ) as StorageHopper;

@@ -189,8 +189,8 @@ public class FusionPowerCore : GeneratorEntity
     }
 
     /// <summary>
-    /// Returns false only when a segment along the column is not loaded, or when a pylon cube has
-    /// no entity yet. Cubes that are not pylons are skipped, so they still count as success.
+    /// Returns false when a segment along the column is not loaded, when a pylon cube has no entity
+    /// yet, or when any cube of the column is not a pylon.
     /// </summary>
     private bool LinkPylon(long x, long y, long z, int pylonSize)
     {
@@ -217,7 +217,7 @@ public class FusionPowerCore : GeneratorEntity
             }
         }
 
-        return true;
+        return linked == pylonSize;
     }
 
     private void UpdateOperatingState()

@@ -480,8 +480,7 @@ public class GameManager : MonoBehaviour
     
     
     /// <summary>
-    /// Players that never got an avatar are skipped; mbHasGameObject is left unchanged after the
-    /// object is destroyed.
+    /// Players that never got an avatar are skipped.
     /// </summary>
     private void DropPlayerObject( Player player )
     {
@@ -493,6 +492,7 @@ public class GameManager : MonoBehaviour
     		Debug.LogWarning( "Dropping player object for player" + player.mUserName );
 			DestroyImmediate( player.mGameObject );
     		player.mGameObject = null;
+    		player.mbHasGameObject = false;
     	}
     }
     

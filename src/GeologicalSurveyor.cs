@@ -24,6 +24,7 @@ public class GeologicalSurveyor : MachineEntity, PowerConsumerInterface
     public int mnTempNonOreCubes;
     public int mnTempTotalOreFound;
     public int mnTempCoalFound;
+    public int mnTempCrystalsFound;
 
     public int mnCrystalsFound;
 
@@ -90,6 +91,7 @@ public class GeologicalSurveyor : MachineEntity, PowerConsumerInterface
             mnTempNonOreCubes = 0;
             mnTempTotalOreFound = 0;
             mnTempCoalFound = 0;
+            mnTempCrystalsFound = 0;
 
             for (int i = 0; i < 10; i++)
             {
@@ -99,7 +101,7 @@ public class GeologicalSurveyor : MachineEntity, PowerConsumerInterface
                     long checkZ = mnZ + (j - 5);
                     long checkY = mnY - Depth;
                     // A missing segment stops the tick without advancing Depth, so the same layer
-                    // is rescanned next time; crystals counted in that partial layer stay counted.
+                    // is rescanned next time.
                     if (!GetCube(checkX, checkY, checkZ))
                         return;
                 }
@@ -110,6 +112,7 @@ public class GeologicalSurveyor : MachineEntity, PowerConsumerInterface
             mnNonOreCubes += mnTempNonOreCubes;
             mnTotalOreFound += mnTempTotalOreFound;
             mnTotalCoalFound += mnTempCoalFound;
+            mnCrystalsFound += mnTempCrystalsFound;
         }
     }
 
@@ -161,7 +164,7 @@ public class GeologicalSurveyor : MachineEntity, PowerConsumerInterface
         }
         else if(cube == eCubeTypes.Crystal)
         {
-            mnCrystalsFound++;
+            mnTempCrystalsFound++;
             return true;
         }
         else

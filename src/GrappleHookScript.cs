@@ -79,9 +79,9 @@ public class GrappleHookScript : MonoBehaviour
 			checkPos.z -= 1.0f;
 		WorldScript.instance.mPlayerFrustrum.GetCoordsFromUnity(checkPos, out mPosX, out mPosY, out mPosZ);
 		ushort cube = WorldScript.instance.GetCube(mPosX, mPosY, mPosZ);
-		if (cube == eCubeTypes.Air)
+		if (cube == eCubeTypes.NULL)
         {
-            // Hitting air ends the flight by moving the hook far out of view.
+            // Reaching unloaded terrain ends the flight by moving the hook far out of view.
             mPos += new Vector3(0, -99999, 0);
             mbImpacted = true;
         }

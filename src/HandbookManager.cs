@@ -752,8 +752,6 @@ public class HandbookManager
         ushort cubeValue = 0;
 
         ItemEntry itemEntry;
-        // A key that matches an item is treated as known right away. Only cube keys are checked
-        // against research.
         if (ItemEntry.mEntriesByKey.TryGetValue(materialKey, out itemEntry))
         {
             itemId = itemEntry.ItemID;
@@ -763,7 +761,7 @@ public class HandbookManager
             name = itemEntry.Name;
             desc = itemEntry.Description;
             hidden = itemEntry.Hidden;
-            known = true;
+            known = WorldScript.mLocalPlayer.mResearch.IsKnown(itemEntry.ItemID);
         }
         else 
         {

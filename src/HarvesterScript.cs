@@ -53,8 +53,8 @@ public class HarvesterScript : MonoBehaviour
 
 	private void DoSpin()
 	{
-		// Each frame takes 1 off the remaining turn, which is one degree of the same left rotation
-		// either way. A 90 turn therefore takes 90 frames.
+		// Each frame takes 1 off the remaining turn and turns one degree that way. A 90 turn
+		// therefore takes 90 frames.
 		float num = 1f;
 		if (this.mrSpinRemaining > 0f)
 		{
@@ -74,7 +74,6 @@ public class HarvesterScript : MonoBehaviour
 			}
 		}
 		this.mnSpins++;
-		num = -0.017453292f;
 		base.transform.Rotate(Vector3.up, num);
 	}
 

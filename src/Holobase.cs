@@ -378,12 +378,6 @@ public class Holobase : MonoBehaviour
                // ExamineBase only resets the scan. The segments are then worked through a batch at
                // a time on later frames by UpdateBaseExamination.
                ExamineBase();
-               // Depth markers are made here from the deepest depth known so far. While the scan
-               // is still running, that can be shallower than the true deepest machine.
-               if (maDepthMarkers.Count == 0)
-               {
-                   AddDepthMarkers();
-               }
             }
             
         }
@@ -751,6 +745,10 @@ public class Holobase : MonoBehaviour
         {
             Debug.LogWarning("Finished examining base!");
             mbBaseExamined = true;
+            if (maDepthMarkers.Count == 0)
+            {
+                AddDepthMarkers();
+            }
             return;
         }
         for (int n = 0; n < 256; n++)

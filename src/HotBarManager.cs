@@ -325,10 +325,9 @@ public class HotBarManager : MonoBehaviour
 
     void FillDefaultBlocks()
     {
-        // Scanning starts past value 1. Because blockValue is incremented at the top of the loop
-        // and again after a hit, it only looks at every other value: 2, 4, 6 and so on. Hidden or
-        // missing entries are skipped without using up a slot, so the loop runs until all 70 slots
-        // are filled.
+        // Scanning starts past value 1 and looks at each value in turn: 2, 3, 4 and so on. Hidden
+        // or missing entries are skipped without using up a slot, so the loop runs until all 70
+        // slots are filled.
         int blockValue = 1; // Value zero is null terrain
 
         // Fill every tab with terrain
@@ -346,8 +345,7 @@ public class HotBarManager : MonoBehaviour
                 maBlocks[tab, slot] = blockValue;
                 maBlockValues[tab, slot] = entry.DefaultValue;
 
-                // Increment, next block
-                blockValue++;
+                // Next slot
                 slot++;
             }
         }

@@ -41,6 +41,7 @@ public class InjectionFolder
             }
 
             list.Add(injData);
+            rarityCount += injData.rarityWeight;
         }
     }
 

@@ -153,11 +153,9 @@ public class InjectionManager2
                     {
                         loEntity.mSegment.RequestSave();
                     }
-                    // The slot is cleared before RemoveAt. If DeleteEntity already removed the
-                    // entity through RemoveEntity, this index now holds a different entry, and
-                    // that entry is the one dropped.
-                    maInjectionQueue[i] = null;
-                    maInjectionQueue.RemoveAt(i);
+                    // Removed by reference, so nothing else is dropped if DeleteEntity already
+                    // removed it through RemoveEntity.
+                    maInjectionQueue.Remove(loEntity);
                     i--;
 
                     HUDManager.mnInjectionsPerformed++;

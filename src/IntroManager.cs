@@ -556,8 +556,12 @@ public class IntroManager
 			}
 		}
 
-		// This runs on every tick where this method does not return early, including ticks where
-		// the timer has not yet expired, so the intro is marked complete and moves to CleanUp.
+		// While a retry is still waiting, the base is not finished yet.
+		if (mStateTimer > 0.0f)
+		{
+			return;
+		}
+
 		WorldScript.instance.mWorldData.mbIntroCompleted = true;
 		WorldScript.instance.SaveWorldSettings();
 
@@ -712,11 +716,10 @@ public class IntroManager
 
 	void UpdateDetachedCameraPosition()
 	{
-		// Free fall from gravity. The velocity is added to the offset every frame without being
-		// scaled by time.
+		// Free fall from gravity.
 		mDetachVelocity.y -= WorldScript.instance.mWorldData.mrGravity * UnityEngine.Time.deltaTime;
 
-		Vector3 totalOffset = mDetachOffset + mDetachVelocity;
+		Vector3 totalOffset = mDetachOffset + mDetachVelocity * UnityEngine.Time.deltaTime;
 
 		// The position is kept as a whole block plus an offset in [0,1). Floor is used so that
 		// negative offsets carry down correctly, for example -0.3 gives a shift of -1 and an

@@ -1863,8 +1863,7 @@ public class ItemManager
 			//spawn a new item
 			returnVal = SpawnItem(item.mnItemID);
             
-			// Only stack amounts and durability are copied. Any other item type comes back as
-			// freshly spawned.
+			// Stack amounts, durability, charge and location are copied.
 			if (item.mType == ItemType.ItemStack)
 			{
 				((ItemStack)returnVal).mnAmount = ((ItemStack)item).mnAmount;
@@ -1875,6 +1874,19 @@ public class ItemManager
                 ItemDurability lDurabilityTarget = returnVal as ItemDurability;
                 lDurabilityTarget.mnCurrentDurability = lDurabilitySource.mnCurrentDurability;
                 lDurabilityTarget.mnMaxDurability = lDurabilitySource.mnMaxDurability;
+            }
+            else if (item.mType == ItemType.ItemCharge)
+            {
+                ((ItemCharge)returnVal).mChargeLevel = ((ItemCharge)item).mChargeLevel;
+            }
+            else if (item.mType == ItemType.ItemLocation)
+            {
+                ItemLocation lLocationSource = item as ItemLocation;
+                ItemLocation lLocationTarget = returnVal as ItemLocation;
+                lLocationTarget.mLocX = lLocationSource.mLocX;
+                lLocationTarget.mLocY = lLocationSource.mLocY;
+                lLocationTarget.mLocZ = lLocationSource.mLocZ;
+                lLocationTarget.mLookVector = lLocationSource.mLookVector;
             }
 
 		}

@@ -284,16 +284,8 @@ public class T1_LiftEntity : MachineEntity
 			{
 				float speedFraction = Mathf.Abs(mrSpeed / mrMaxSpeed);
 				float targetPitch = 0.35f + speedFraction;
-				// Below 1% of max speed the loop stops, so the speedFraction == 0 branch below is
-				// never reached.
+				// Below 1% of max speed the loop fades out, then stops.
 				if (speedFraction < 0.01f)
-				{
-					if (AudioTravelLoop.isPlaying)
-					{
-						AudioTravelLoop.Stop();
-					}
-				}
-				else if (speedFraction == 0f)
 				{
 					if (AudioTravelLoop.pitch <= 0.35f)
 					{
@@ -567,11 +559,11 @@ public class T1_LiftEntity : MachineEntity
 			// allow, so a clamped destination opens up again once the shaft clears.
 			if (mrDesiredLiftDestination > mrLiftDestination)
 			{
-				mrLiftDestination = Mathf.Min(mnSafeMaxExtend, mrLiftDestination);
+				mrLiftDestination = Mathf.Min(mnSafeMaxExtend, mrDesiredLiftDestination);
 			}
 			else if (mrDesiredLiftDestination < mrLiftDestination)
 			{
-				mrLiftDestination = Mathf.Max(mnSafeMinExtend, mrLiftDestination);
+				mrLiftDestination = Mathf.Max(mnSafeMinExtend, mrDesiredLiftDestination);
 			}
 			if (meState == eLiftState.MovingToPlayer)
 			{

@@ -623,17 +623,16 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 		if (mDistanceToPlayer < 4f)
 		{
 			// Within 4 units the bar value follows the charge quickly, halving the gap each frame.
-			// Farther away it closes 1/16 of the gap each frame. The bar scales are only written
-			// on the far branch.
+			// Farther away it closes 1/16 of the gap each frame.
 			mrPowerBarLerp += (mrNormalisedPower - mrPowerBarLerp) / 2f;
 		}
 		else
 		{
 			mrPowerBarLerp += (mrNormalisedPower - mrPowerBarLerp) / 16f;
-			for (int j = 0; j < maPowerBars.Length; j++)
-			{
-				maPowerBars[j].transform.localScale = new Vector3(mrPowerBarLerp, 1f, 1f);
-			}
+		}
+		for (int j = 0; j < maPowerBars.Length; j++)
+		{
+			maPowerBars[j].transform.localScale = new Vector3(mrPowerBarLerp, 1f, 1f);
 		}
 		// The spin speed scales with charge, so at full charge the X axis turns at 15 × 0.075 =
 		// 1.125.

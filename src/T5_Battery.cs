@@ -710,12 +710,12 @@ public class T5_Battery : MachineEntity, PowerConsumerInterface
                 //First 20% of power, ramp up to full volume
                 if (normalisedPower < 0.2f)
                 {
-                    // Volume rises linearly to 2 at 20% charge and stays at 2 above that.
-                    powerSound.volume = normalisedPower * 10.0f;
+                    // Volume rises linearly to 1 at 20% charge and stays at 1 above that.
+                    powerSound.volume = normalisedPower * 5.0f;
                 }
                 else
                 {
-                    powerSound.volume = 2.0f;
+                    powerSound.volume = 1.0f;
                 }
 
             }

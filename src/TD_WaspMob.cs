@@ -84,8 +84,8 @@ public class TD_WaspMob : MobEntity {
 
 	/// <summary>
 	/// Sets health, swoop height and speed scale from the wasp type. Health is scaled by the spawn
-	/// manager's health scalar and cut to a fifteenth on Peaceful, but mnPreDamageHealth is
-	/// recorded before that cut.
+	/// manager's health scalar and cut to a fifteenth on Peaceful, and mnPreDamageHealth is
+	/// recorded after that cut.
 	/// </summary>
 	void InitHealth(){
 
@@ -139,13 +139,12 @@ public class TD_WaspMob : MobEntity {
 		mnHealth = (int)( mnHealth * MobSpawnManager.mrHealthScalar );
 
 
-		mnPreDamageHealth = mnHealth;
-		
 		if ( DifficultySettings.MobDifficulty == MobDifficultyEnum.Peaceful )
 		{
 			mnHealth /= 15;
 		}
 
+		mnPreDamageHealth = mnHealth;
 
 	}
 

@@ -77,15 +77,13 @@ public class ThreatScanner : MachineEntity, PowerConsumerInterface
 		{
 			if (!mbAttackIndicatorActive)
 			{
-				Debug.LogWarning("AttackActive! Starting siren!");
-				// The indicator is only shown after more than 2 seconds of linked time, so an
-				// attack already underway when the model appears marks the siren as on without
-				// showing it.
+				// The indicator is only shown after more than 2 seconds of linked time.
 				if (mrUnityActiveTime > 2f)
 				{
+					Debug.LogWarning("AttackActive! Starting siren!");
 					AttackIndicator.SetActive(true);
+					mbAttackIndicatorActive = true;
 				}
-				mbAttackIndicatorActive = true;
 			}
 		}
 		else if (mbAttackIndicatorActive)

@@ -625,9 +625,8 @@ public class TrackGate : MachineEntity, TrackNode
 
             }
             mnCheckDistance++;
-            // Distance is counted in steps, so a diagonal reach is longer in straight-line length,
-            // about 22.6 blocks at 16 steps.
-            if(mnCheckDistance > MAX_CONNECT_LENGTH)
+            // Distance is counted in steps, so a turned gate stops at the shorter diagonal count.
+            if(mnCheckDistance > (mbTurned45Degrees ? MAX_CONNECT_DIAGONAL : MAX_CONNECT_LENGTH))
             {
                 mState = State.Idle; //wait some time before trying again
                 mrIdleTimer = UNCONNECTED_SEARCH_INTERVAL;
@@ -648,14 +647,14 @@ public class TrackGate : MachineEntity, TrackNode
         mForwardConnection = null;
         mForwardSection = null;
         mForwardState = TrackBeamState.Unconnected;
+        // The far end is whichever node is not this gate; it clears its own record of the
+        // section.
+        if (oldSection.mStart == this)
+            oldSection.mEnd.RemoveConnection(oldSection);
+        else
+            oldSection.mStart.RemoveConnection(oldSection);
         if (mTrackNetwork != null)
         {
-            // The far end is whichever node is not this gate; it clears its own record of the
-            // section.
-            if (oldSection.mStart == this)
-                oldSection.mEnd.RemoveConnection(oldSection);
-            else
-                oldSection.mStart.RemoveConnection(oldSection);
             mTrackNetwork.RemoveSection(oldSection);
         }
         mbGameObjectDirty = true;
@@ -780,8 +779,7 @@ public class TrackGate : MachineEntity, TrackNode
                 else if (tracksAdded)//if the segment backwards hasn't connected yet, but ahead has, our network has changed and we should check for trains etc
                     //also when we're trying to connect 2 positions that already connect, don't go in an infinite loop of search->find->search...
                 {
-                    // Unlike the forward scan, both outcomes here idle for the long interval.
-                    mrIdleTimer = CONNECTED_SEARCH_INTERVAL;
+                    mrIdleTimer = UNCONNECTED_SEARCH_INTERVAL;
                     mState = State.Idle;
                 }
                 else
@@ -804,7 +802,7 @@ public class TrackGate : MachineEntity, TrackNode
             }
 
             mnCheckDistance++;
-            if(mnCheckDistance > MAX_CONNECT_LENGTH)
+            if(mnCheckDistance > (mbTurned45Degrees ? MAX_CONNECT_DIAGONAL : MAX_CONNECT_LENGTH))
             {
                 mState = State.Idle; //wait some time before trying again
                 mrIdleTimer = UNCONNECTED_SEARCH_INTERVAL;
@@ -825,7 +823,7 @@ public class TrackGate : MachineEntity, TrackNode
         mBackwardSection = null;
         mBackwardState = TrackBeamState.Unconnected;
 
-        // Unlike the forward cancel, the far end is told even without a network.
+        // The far end is told even without a network.
         if (oldSection.mStart == this)
             oldSection.mEnd.RemoveConnection(oldSection);
         else

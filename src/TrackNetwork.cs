@@ -27,8 +27,7 @@ public class TrackNetwork
     }
 
     /// <summary>
-    /// Only the nodes are pointed at this network; the other network's sections are cleared, not
-    /// moved across.
+    /// The other network's nodes are pointed at this network and its sections moved across.
     /// </summary>
     public void MergeNetwork(TrackNetwork otherNetwork)
     {
@@ -38,6 +37,7 @@ public class TrackNetwork
             section.mStart.SetNetwork(this);
             section.mEnd.SetNetwork(this);
         }
+        mSections.AddRange(otherNetwork.mSections);
         otherNetwork.mSections.Clear();
         otherNetwork.mMasterTerminus = null;
     }

@@ -89,9 +89,7 @@ public class TrackScript
 			}
 			if (this.Owner != null)
 			{
-				// Rotate takes degrees, so converting to radians turns the piece by a very small
-				// amount.
-				this.Owner.transform.Rotate(Vector3.up, num * ((float)Math.PI / 180f));
+				this.Owner.transform.Rotate(Vector3.up, num);
 			}
 		}
 		if (this.meType == eType.eSlope45Up)
@@ -118,7 +116,7 @@ public class TrackScript
 			}
 			if (this.Owner != null)
 			{
-				this.Owner.transform.Rotate(Vector3.up, num * ((float)Math.PI / 180f));
+				this.Owner.transform.Rotate(Vector3.up, num);
 			}
 			// Unlike the straight case, this runs without a null check on Owner.
 			this.Owner.GetComponent<TrackInfoRenderer>().Info = "Slope :" + num.ToString("F2");
@@ -202,16 +200,15 @@ public class TrackScript
 					num = 180f;
 				}
 			}
-			// These messages repeat the South wording, though this branch handles North.
 			if (this.meDirection == eDirection.eNorth)
 			{
 				if (this.PreviousTrackPiece.meDirection == eDirection.eNorth)
 				{
-					Debug.LogError("Track can't curve South if previous piece was north!");
+					Debug.LogError("Track can't curve North if previous piece was north!");
 				}
 				if (this.PreviousTrackPiece.meDirection == eDirection.eSouth)
 				{
-					Debug.LogError("Track can't curve South if previous piece was south!");
+					Debug.LogError("Track can't curve North if previous piece was south!");
 				}
 				if (this.PreviousTrackPiece.meDirection == eDirection.eWest)
 				{
@@ -226,7 +223,7 @@ public class TrackScript
 			this.Owner.GetComponent<TrackInfoRenderer>().Info = this.meDirection.ToString() + " from " + this.PreviousTrackPiece.meDirection.ToString() + " angle " + num.ToString("F0");
 			if (this.Owner != null)
 			{
-				this.Owner.transform.Rotate(Vector3.up, num * ((float)Math.PI / 180f));
+				this.Owner.transform.Rotate(Vector3.up, num);
 			}
 		}
 	}

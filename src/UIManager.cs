@@ -982,10 +982,9 @@ public class UIManager : MonoBehaviour {
             return;
         }
         int lnUpdateRate = UI_UpdateRate;
-        // With frame-rate balancing on and the frame rate not low, the divisor becomes 5, even
-        // while a UI rule asks for per-frame updates.
+        // With frame-rate balancing on and the frame rate not low, the divisor is at most 5.
         if (PersistentSettings.AutoBalanceFrameRate && !CamDetail.mbFrameRateLow) {
-            lnUpdateRate = 5;
+            lnUpdateRate = Mathf.Min(UI_UpdateRate, 5);
         }
         if ((mnUpdates % lnUpdateRate) == 0) {
             PanelsAllowedToUpdate = true;
@@ -1971,13 +1970,13 @@ public class UIManager : MonoBehaviour {
                     if (!station.mbHasHopper) {
                         lstrText += "\nLooking for valid attached Storage Hopper!";
                     } else if ((station.meCarriedObject == AutoBuilder.eCarriedObject.eNone) && (station.mnTimeSinceBuild > 6)) {
-                        // Cycles through the four "Looking for" messages by frame count. The
-                        // modulo tests overlap, so the shares are not equal.
+                        // Cycles through the four "Looking for" messages by frame count, 60
+                        // frames each.
                         if (mnUpdates % 240 < 60) {
                             lstrText += "\nLooking for Basic Conveyors...";
-                        } else if (mnUpdates % 180 < 60) {
+                        } else if (mnUpdates % 240 < 120) {
                             lstrText += "\nLooking for Conveyors...";
-                        } else if (mnUpdates % 120 < 60) {
+                        } else if (mnUpdates % 240 < 180) {
                             lstrText += "\nLooking for Transport Pipes...";
                         } else {
                             lstrText += "\nLooking for Minecart Tracks...";
@@ -3783,28 +3782,27 @@ public class UIManager : MonoBehaviour {
                 }
 
                 text += "\nCombines 6xPlates and 2xPCBs into Research Pods";
-                // Cycles the pod hints every 600 frames through seven entries. Frames exactly on a
-                // multiple of 600 show no hint.
+                // Cycles the pod hints every 600 frames through seven entries.
                 int lnIndex = mnUpdates % (7 * 600);
-                if((lnIndex > 0) && (lnIndex < 600)){
+                if((lnIndex >= 0) && (lnIndex < 600)){
                     text += "\nBasic Pods need Copper Plates and Basic PCBs";
                 }
-                if ((lnIndex > 600) && (lnIndex < 600*2)) {
+                if ((lnIndex >= 600) && (lnIndex < 600*2)) {
                     text += "\nSimplified Pods need Tin Plates and Primary PCBs";
                 }
-                if ((lnIndex > 600*2) && (lnIndex < 600*3)) {
+                if ((lnIndex >= 600*2) && (lnIndex < 600*3)) {
                     text += "\nIntermediate Pods need Iron Plates and Hardened PCBs";
                 }
-                if ((lnIndex > 600*3) && (lnIndex < 600*4)) {
+                if ((lnIndex >= 600*3) && (lnIndex < 600*4)) {
                     text += "\nComplex Pods need Lithium Plates and Charged PCBs";
                 }
-                if ((lnIndex > 600*4) && (lnIndex < 600*5)) {
+                if ((lnIndex >= 600*4) && (lnIndex < 600*5)) {
                     text += "\nAdvanced Pods need Gold Plates and Conductive PCBs";
                 }
-                if ((lnIndex > 600*5) && (lnIndex < 600*6)) {
+                if ((lnIndex >= 600*5) && (lnIndex < 600*6)) {
                     text += "\nXL Pods need Nickel Plates and Fortified PCBs";
                 }
-                if ((lnIndex > 600*6) && (lnIndex < 600*7)) {
+                if ((lnIndex >= 600*6) && (lnIndex < 600*7)) {
                     text += "\nUltimate Pods need Titanium Plates and Lightweight PCBs";
                 }
 

@@ -302,10 +302,10 @@ public class UniStormWeatherSystem_C : MonoBehaviour
 				starSphere.GetComponent<Renderer> ().enabled = true;
 			}
 		}
-		// Two fresh rolls every frame. The random weather change further down fires only when both
-		// floats are exactly equal.
-		random = UnityEngine.Random.Range (0f, weatherOdds);
-		random2 = UnityEngine.Random.Range (1f, weatherOdds);
+		// Two fresh whole-number rolls every frame. The random weather change further down fires
+		// only when both are equal.
+		random = UnityEngine.Random.Range (0, (int)weatherOdds);
+		random2 = UnityEngine.Random.Range (1, (int)weatherOdds);
 		if (!horizonToggle) {
 			horizonObject.GetComponent<Renderer> ().enabled = false;
 		}
@@ -837,8 +837,8 @@ public class UniStormWeatherSystem_C : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Once a light's brightness drops below 0.015, it is switched off. Otherwise it is given
-	/// sunCloudy's colour moved 1.5% toward black, whatever its own colour is.
+	/// Once a light's brightness drops below 0.015, it is switched off. Otherwise its colour is
+	/// moved 1.5% toward black.
 	/// </summary>
 	void FadeAndDisableLight(Light lLight)
 	{
@@ -848,7 +848,7 @@ public class UniStormWeatherSystem_C : MonoBehaviour
 		}
 		else
 		{
-			lLight.color = Color.Lerp(sunCloudy.color, Color.black, 0.015f);
+			lLight.color = Color.Lerp(lLight.color, Color.black, 0.015f);
 		}
 	}
 
@@ -2360,7 +2360,8 @@ void WeatherForecaster() {
 				if (windyLeavesFade <= 0) {
 					windyLeavesFade = 0;
 				}
-				// This branch never writes the snow mist emitter, which keeps its last value.
+				snowMistFog.GetComponent <ParticleEmitter> ().minEmission = minSnowFogIntensity;
+				snowMistFog.GetComponent <ParticleEmitter> ().maxEmission = minSnowFogIntensity;
 				rain.GetComponent <ParticleEmitter> ().minEmission = minRainIntensity;
 				rain.GetComponent <ParticleEmitter> ().maxEmission = minRainIntensity;
 				mistFog.GetComponent <ParticleEmitter> ().minEmission = minFogIntensity;

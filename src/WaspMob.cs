@@ -51,9 +51,7 @@ public class WaspMob : MobEntity {
 	
 	public override void MobUpdate ()
 	{
-		// This timer uses the low-frequency thread's timestep, while movement and routing use the
-		// mob update thread's.
-		mrStateTimer += LowFrequencyThread.mrPreviousUpdateTimeStep;
+		mrStateTimer += MobUpdateThread.mrPreviousUpdateTimeStep;
 
 		if ( mState != State.Dead && mnHealth <= 0 )
 		{
@@ -121,7 +119,8 @@ public class WaspMob : MobEntity {
 		int lnItemID = rand.Next(0, 3);
 
 		// The ID base is 0, 2 or 4. Heavily armoured wasps turn 0 into -2, and 2 becomes 4. After
-		// adding 4002 and the almost certain minus one, the IDs are 3999, 4005 or 4003.
+		// adding 4002 and the minus one that comes 91 times in 100, the IDs are mostly 4001 (3999
+		// when heavily armoured) or 4005.
 		lnItemID *= 2;
 
 		if ( lnItemID == 0 && mbHeavilyArmoured )
@@ -134,8 +133,7 @@ public class WaspMob : MobEntity {
 
 		lnItemID += 4002;
 
-		// Next(0,100) is always 99 or less, so this decrement always happens.
-		if ( rand.Next(0,100) <= 99 )
+		if ( rand.Next(0,100) <= 90 )
 			lnItemID --;
 
 		ItemBase lItem = ItemManager.SpawnItem(lnItemID );

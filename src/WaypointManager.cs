@@ -431,9 +431,8 @@ public class WaypointManager
 				return;
 			}
 
-                // Always uses the main camera, unlike the location marker, which switches to the
-                // holo camera.
-                Vector3 screenPosition = Camera.main.WorldToViewportPoint(unityPosition);
+                // Uses the holo camera while the Holobase is open, as the location marker does.
+                Vector3 screenPosition = (Holobase.mbBaseActive ? Holobase.instance.HoloCamera : Camera.main).WorldToViewportPoint(unityPosition);
 
                 if (screenPosition.z < 0)
 			{

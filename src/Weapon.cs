@@ -348,9 +348,9 @@ public class Weapon
 
 	private eQuality GetQuality()
 	{
-		// Next(1000) yields 0..999, so the final "> 999" check for Unique can never be reached.
+		// Next(1001) yields 0..1000, so only a roll of 1000 is Unique.
 		// Roughly 65% of rolls are Normal, 20% Uncommon, 10% Rare, 4.5% Epic and 0.4% Legendary.
-		int lnWeight = mRand.Next (1000);
+		int lnWeight = mRand.Next (1001);
 
 		eQuality leQuality = eQuality.Normal;
 
@@ -538,9 +538,8 @@ public class Weapon
 		//Next, work out the /effective/ DPS. Effective dps takes into account the clip size
 		//and the reload time, and measures over a full minute.
 		float lrShotsPerClip = mClip.mnAmmoPerClip * mFiringMech.mrFiringRate / mnNumBullets;
-		// lrSecondsPerClip is computed here but not used in mrDPM.
 		float lrSecondsPerClip = (lrShotsPerClip + mClip.mrChargeRate);
-		float lrShotsPerMinute = 60 / lrShotsPerClip;
+		float lrShotsPerMinute = 60 / lrSecondsPerClip;
 		float lrDamagePerClip = lrAverageDamage * mClip.mnAmmoPerClip;
 		mrDPM = lrDamagePerClip * lrShotsPerMinute;
 
@@ -765,9 +764,8 @@ public class Weapon
 	//Returns the damage of one shot, randomly between the min and max
 	public int GetDamage()
 	{
-		// The upper bound is exclusive, so mrTotalMaxDamage itself is never rolled. With a max of
-		// 2 and a min of 1, the damage is always 1.
-		int lnDamage = mRand.Next ((int)mrTotalMinDamage,(int)mrTotalMaxDamage);
+		// The upper bound is exclusive, so one is added to it to let mrTotalMaxDamage be rolled.
+		int lnDamage = mRand.Next ((int)mrTotalMinDamage,(int)mrTotalMaxDamage + 1);
 		return (lnDamage);
 
 	}

@@ -58,7 +58,7 @@ public class Workshop : SegmentEntity
 
     void CalculateBounds()
     {
-        // Fills the 8 corner coordinates of the cube, one past the far edge on each axis. Index
+        // Fills the 8 corner coordinates of the cube, on its last cube on each axis. Index
         // order is x fastest, then z, then y, so index 0 is the origin corner and index 7 is the
         // far corner.
         int count = 0;
@@ -68,12 +68,11 @@ public class Workshop : SegmentEntity
             {
                 for (int x = 0; x < 2; x++)
                 {
-                    // Corners sit mnDim cubes out, not mnDim - 1. With mnX = 30 and mnDim = 4 the
-                    // corner x values are 30 and 34, so the span covers the cube just past the
-                    // workshop's last column.
-                    long cx = mnX + x * mnDim;
-                    long cy = mnY + y * mnDim;
-                    long cz = mnZ + z * mnDim;
+                    // Corners sit mnDim - 1 cubes out. With mnX = 30 and mnDim = 4 the corner x
+                    // values are 30 and 33, the workshop's first and last columns.
+                    long cx = mnX + x * (mnDim - 1);
+                    long cy = mnY + y * (mnDim - 1);
+                    long cz = mnZ + z * (mnDim - 1);
 
                     maBoundsX[count] = cx;
                     maBoundsY[count] = cy;

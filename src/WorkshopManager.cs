@@ -575,9 +575,7 @@ public class WorkshopManager
                 {
                     Debug.LogWarning("Design still not loaded after loading pass?");
                     workshop.RequestDesignLoad(workshop.mCurrentDesign);
-                    // An unloaded design returns here, so later workshops in the list wait for the
-                    // next load pass.
-                    return;
+                    continue;
                 }
                 workshop.mbDoUpdate = true;
                 Debug.Log("Design loaded");
@@ -601,10 +599,10 @@ public class WorkshopManager
 
             CustomObjectDesign design = CustomObjectManager.instance.GetDesign(workshop.mnDesignID);
             if (design != null)
+            {
                 workshop.mCurrentDesign = design;
-            // On clients, received designs clear the wait flag immediately, even when the design
-            // id is still unknown.
-            workshop.mbWaitingOnDesignLoad = false;
+                workshop.mbWaitingOnDesignLoad = false;
+            }
         }
     }
 

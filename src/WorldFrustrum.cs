@@ -954,10 +954,8 @@ public class WorldFrustrum : FrustrumBase
         y -= mArrayOffsetY;
         z -= mArrayOffsetZ;
 
-        // Uses <= on the far edge, so a point exactly mnLoadDim*16 past the offset, one past the
-        // last cube, still counts as inside.
         return x >= 0 && y >= 0 && z >= 0 &&
-            x <= mnLoadDim * 16 && y <= mnLoadDim * 16 && z <= mnLoadDim * 16;
+            x < mnLoadDim * 16 && y < mnLoadDim * 16 && z < mnLoadDim * 16;
     }
 
     public bool ContainsNetworkOrder(NetworkBuildOrder order)

@@ -98,13 +98,9 @@ public class WorldScript : MonoBehaviour
     int mnAllowedMS = 60;
     public static eGameMode meGameMode = eGameMode.eSurvival;
     
-    /// <summary>
-    /// Any "64" anywhere in the process command line counts as 64-bit, not only a flag.
-    /// </summary>
     public static bool is64Bit()
     {
-        string commandLine = Environment.CommandLine;
-        if(commandLine.Contains("64"))
+        if(IntPtr.Size == 8)
         {
             return true;
         }
@@ -1670,13 +1666,13 @@ public class WorldScript : MonoBehaviour
     }
 
     /// <summary>
-    /// Unlike GetCube, an empty segment gives 0 here, and destroyed segments are not filtered out.
+    /// Unlike GetCube, an empty segment gives 0 here.
     /// </summary>
     public ushort GetCubeValue(long lnWorldX, long lnWorldY, long lnWorldZ)
     {
         Segment segment = GetSegment(lnWorldX, lnWorldY, lnWorldZ);
 
-        if (segment == null || !segment.mbInitialGenerationComplete)
+        if (segment == null || !segment.mbInitialGenerationComplete || segment.mbDestroyed)
         {
             return 0;
         }
