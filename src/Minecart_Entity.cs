@@ -453,6 +453,7 @@ public class Minecart_Entity : MobEntity
             if (maStoredItems[i] == null)
             {
                 maStoredItems[i] = lItem;
+                mnUsedStorage++;
                 Debug.Log("Minecart stored a " + ItemManager.GetItemName(lItem) + " and has now used " + mnUsedStorage + " storage!");
                 return true;
             }

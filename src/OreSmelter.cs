@@ -412,8 +412,10 @@ public class OreSmelter : MachineEntity, PowerConsumerInterface
 
 		if (canAdd && mOutputHopper != null && ItemManager.GetCurrentStackSize(mOutputHopper) > 0)
 		{
-			int stored = hopper.StoreItem(mOutputHopper);
-			if (stored > 0)
+			int stored = Mathf.Min(ItemManager.GetCurrentStackSize(mOutputHopper), hopper.mnStorageFree);
+			ItemBase bars = ItemManager.CloneItem(mOutputHopper);
+			ItemManager.SetItemCount(bars, stored);
+			if (stored > 0 && hopper.AddItem(bars))
 			{
 				int left = ItemManager.GetCurrentStackSize(mOutputHopper) - stored;
 				if (left <= 0)

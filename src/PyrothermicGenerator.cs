@@ -125,16 +125,16 @@ public class PyrothermicGenerator : GeneratorEntity {
             // depth scalar is applied.
             float powerAdded = mrCaloriesPerSec * LowFrequencyThread.mrPreviousUpdateTimeStep;
 
-            // When storage cannot take the whole tick's output, no power is added. Calories below
-            // still drain, so that fuel is lost.
-            if (mrSparePowerCapacity > powerAdded)
+            // Storage takes what fits of the tick's scaled output. Calories below still drain, so
+            // the rest of that fuel is lost.
+            if (mrSparePowerCapacity > 0.0f)
             {
                 if (PlayerStats.mbCreated)
                 {
                     PlayerStats.instance.AddPowerToStats(powerAdded);
                 }
 
-                powerAdded *= mrPowerGenerationScalar;
+                powerAdded = Mathf.Min(powerAdded * mrPowerGenerationScalar, mrSparePowerCapacity);
                 mrCurrentPower += powerAdded;
                 mrCurrentPPS = powerAdded/LowFrequencyThread.mrPreviousUpdateTimeStep;
 
@@ -148,6 +148,7 @@ public class PyrothermicGenerator : GeneratorEntity {
             if (mrCaloriesLeftToConsume < 0.0f) {
                 mrCaloriesLeftToConsume = 0.0f;
             }
+            MarkDirtyDelayed();
         }
         else {
             mrIdleTime += LowFrequencyThread.mrPreviousUpdateTimeStep;
@@ -418,6 +419,7 @@ public class PyrothermicGenerator : GeneratorEntity {
         mbReadyForResource = false;
         mBurnType = lType;
 
+        MarkDirtyDelayed();
         RequestImmediateNetworkUpdate();
     }
 

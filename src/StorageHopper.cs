@@ -1611,9 +1611,8 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
     }
 
     /// <summary>
-    /// Adds one cube. The scan stops at the first empty slot, so only stacks before that gap can
-    /// absorb the cube. If none matches type and value, a new one-cube stack goes into that gap.
-    /// When the hopper reports no free space, nothing is added.
+    /// Adds one cube to a stack of the same type and value. If none matches, a new one-cube stack
+    /// goes into the first empty slot. When the hopper reports no free space, nothing is added.
     /// </summary>
     public void AddCube(ushort lType, ushort lValue)
     {
@@ -1651,7 +1650,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
                     mLastItemAdded = "Unknown Material";
                 }
 
-                break;
+                continue;
 
             }
             if (lItem.mType == ItemType.ItemCubeStack)
@@ -2919,8 +2918,34 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
     }
 
     /// <summary>
-    /// Only eAny ever yields an item here. Every other request type passes the filters above and
-    /// then returns null.
+    /// The item filters of the RoundRobin variant: eOrganic takes ItemStacks with IDs 4000 to 4101,
+    /// eBarsOnly the listed bar IDs, eAnyCraftedItem ItemStacks and resource, durability and charge
+    /// items.
+    /// </summary>
+    bool IsRequestedItem(ItemBase lItem, eRequestType lType)
+    {
+        int itemId = lItem.mnItemID;
+
+        if (lType == eRequestType.eOrganic)
+        {
+            return lItem.mType == ItemType.ItemStack && itemId >= 4000 && itemId <= 4101;
+        }
+
+        if (lType == eRequestType.eBarsOnly)
+        {
+            return lItem.mType == ItemType.ItemStack && (itemId == ItemEntries.CopperBar || itemId == ItemEntries.TinBar || itemId == ItemEntries.IronBar || itemId == ItemEntries.LithiumBar || itemId == ItemEntries.GoldBar || itemId == ItemEntries.NickelBar || itemId == ItemEntries.TitaniumBar);
+        }
+
+        if (lType == eRequestType.eAnyCraftedItem)
+        {
+            return lItem.mType == ItemType.ItemStack || lItem.mType == ItemType.ItemSingle || lItem.mType == ItemType.ItemDurability || lItem.mType == ItemType.ItemCharge;
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// Takes one unit from the first slot that eAny or the item filters above accept.
     /// </summary>
     public ItemBase RemoveSingleSpecificItemOrCube(eRequestType lType)
     {
@@ -2955,7 +2980,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
                 continue;
             }
 
-            if (lType == eRequestType.eAny)
+            if (lType == eRequestType.eAny || IsRequestedItem(maItemInventory[j], lType))
             {
                 lNewItem = DecrementInventorySlot(j);
                 if (lNewItem != null)
@@ -3016,7 +3041,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
                 continue;
             }
 
-            if (lType == eRequestType.eAny)
+            if (lType == eRequestType.eAny || IsRequestedItem(maItemInventory[j], lType))
             {
                 lNewItem = DecrementInventorySlot(j);
                 if (lNewItem != null)
@@ -3304,6 +3329,8 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
 
                     ItemManager.FitCargo(cargoList, newItem);
 
+                    CountFreeSlots();
+                    MarkDirtyDelayed();
                     return amountToExtract;
                 }
                 else
@@ -3316,6 +3343,8 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
             }
         }
 
+        CountFreeSlots();
+        MarkDirtyDelayed();
         return amountToExtract - amountRemaining;
     }
 

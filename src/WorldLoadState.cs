@@ -151,6 +151,9 @@ public abstract class WorldLoadState
 	public static void NotifyPlayerSpawned()
 	{
 		GameState.PlayerSpawned = true;
+		// The render thread draws nothing before the player spawns, so it is woken for the segments
+		// (and their entities' models) that were made dirty while the world loaded.
+		SegmentMeshCreator.instance.mMeshRenderer.KickRenderThread();
 		State = WorldLoadStateEnum.Playing;
 	}
 	

@@ -415,4 +415,77 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Assert.True(Game.RunUntil(() => Cube(fx, fy, fz) == lSlot, 10));
 		});
 	}
+
+
+	// A creative world of its own, entered again in a second start: the program runs one world per process at a time.
+	public class EnteredAgain
+	{
+		// Through the world select panel, as the fixture does: a new world is made, or the saved one entered.
+		static void Enter(bool create)
+		{
+			Game.OwnWorldsAndPort("creative-again", 27162, create);
+			PersistentSettings.mbHeadlessServer = false;
+			Game.Start("Boot");
+			Assert.True(Game.RunUntil(() => GameObject.Find("World") != null, 10));
+			PlayerLoop.Step();
+			GameObject.Find("World").SendMessage("OnClick");
+			PlayerLoop.Step();
+			if (create) Click("World_Mode_Right_Arrow");
+			Click(create ? "Create_World_Button" : "Enter_World_Button");
+			Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 90));
+			Assert.Equal(eGameMode.eCreative, WorldScript.meGameMode);
+		}
+
+		static string Where { get { return Path.Combine(Game.DataFolder, "creative-again.txt"); } }
+
+		static T Entity<T>(long x, long y, long z) where T : SegmentEntity
+		{
+			Segment lSegment = WorldScript.instance.GetSegment(x, y, z);
+			return lSegment == null ? null : lSegment.SearchEntity(x, y, z) as T;
+		}
+
+		static bool Shown(SegmentEntity entity) { return entity.mWrapper != null && entity.mWrapper.mbHasGameObject; }
+
+		[Fact]
+		public void ASignsTextAndALightAreShownAfterTheWorldIsEnteredAgain()
+		{
+			Game.Isolated(() =>
+			{
+				Enter(true);
+				Player lPlayer = WorldScript.mLocalPlayer;
+				long x = lPlayer.mnWorldX - 6, y = lPlayer.mnWorldY + 4, z = lPlayer.mnWorldZ;
+				WorldFrustrum lFrustrum = WorldScript.instance.localPlayerInstance.mPlayerFrustrum;
+				Assert.True(Game.RunUntil(() => lFrustrum.GetSegment(x, y, z) != null && lFrustrum.GetSegment(x, y, z).mbInitialGenerationComplete && lFrustrum.GetSegment(x, y, z + 2) != null && lFrustrum.GetSegment(x, y, z + 2).mbInitialGenerationComplete, 30));
+				Assert.True(lFrustrum.Build(x, y, z, eCubeTypes.Sign));
+				Assert.True(lFrustrum.Build(x, y, z + 2, eCubeTypes.ConfigurableLight));
+				Assert.True(Game.RunUntil(() => Entity<Sign>(x, y, z) != null && Entity<ConfigurableLight>(x, y, z + 2) != null, 10));
+				Entity<Sign>(x, y, z).SetText("Base camp");
+				Entity<ConfigurableLight>(x, y, z + 2).SetColor(0.5f, 1f, 0f);
+				Assert.True(Game.RunUntil(() => Shown(Entity<Sign>(x, y, z)) && Shown(Entity<ConfigurableLight>(x, y, z + 2)), 10));
+				// Left once both are saved and the world has settled (the render thread has had nothing to draw for
+				// five seconds), so that the next start has nothing left to light or draw after its player spawns.
+				Segment lSign = WorldScript.instance.GetSegment(x, y, z), lLight = WorldScript.instance.GetSegment(x, y, z + 2);
+				Assert.True(Game.RunUntil(() => lSign.mrSaveDelay <= 0f && !lSign.mbSaveRequested && lLight.mrSaveDelay <= 0f && !lLight.mbSaveRequested && SegmentMeshRenderer.WatchDogTimer > 5, 60));
+				File.WriteAllText(Where, x + " " + y + " " + z);
+				GameManager.instance.LeaveWorld(true);
+				Game.RunUntil(() => false, 20);
+			});
+			Game.Isolated(() =>
+			{
+				Enter(false);
+				long[] laAt = Array.ConvertAll(File.ReadAllText(Where).Split(' '), long.Parse);
+				long x = laAt[0], y = laAt[1], z = laAt[2];
+				Assert.True(Game.RunUntil(() => Entity<Sign>(x, y, z) != null && Entity<ConfigurableLight>(x, y, z + 2) != null, 30));
+				Sign lSign = Entity<Sign>(x, y, z);
+				ConfigurableLight lLight = Entity<ConfigurableLight>(x, y, z + 2);
+				Assert.Equal("Base camp", lSign.mText);
+				Assert.Equal(0.5f, lLight.mrRed);
+				Assert.True(Game.RunUntil(() => Shown(lSign) && lSign.mWrapper.mGameObjectList[0].GetComponentInChildren<TextMesh>().text == "Base camp", 15), "the sign's model");
+				Assert.True(Game.RunUntil(() => Shown(lLight) && lLight.mWrapper.mGameObjectList[0].GetComponent<Light>().color.Equals(new Color(0.5f, 1f, 0f)), 15), "the light's model");
+				GameManager.instance.LeaveWorld(true);
+				Game.RunUntil(() => false, 20);
+				File.Delete(Path.Combine(Application.persistentDataPath, "settings.ini"));
+			});
+		}
+	}
 }

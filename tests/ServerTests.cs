@@ -131,4 +131,33 @@ public class ServerTests
 		Assert.True(new FileInfo(Path.Combine(lWorld, "world.dat")).Length > 3);
 		Assert.Equal(DiskUtils.CalculateCrc32(Path.Combine(lWorld, "world.dat")), File.ReadAllText(Path.Combine(lWorld, "world.dat.crc")));
 	}
+
+	// A headless server keeps no music: the music manager, which calls the survival pet at dawn and dusk, is gone. The
+	// weather's clock is set just before each hour: two dawns and the dusk between them.
+	[Fact]
+	public void TheServerRunsThroughTwoInGameDawnsAndADuskWithNoException()
+	{
+		Game.Isolated(() =>
+		{
+			string lWorlds = Path.Combine(Game.DataFolder, "server-dawn");
+			Directory.CreateDirectory(lWorlds);
+			StartInProcess(lWorlds);
+			Assert.Equal(eGameMode.eSurvival, WorldScript.meGameMode);
+			// The clock stands still until the survival start's intro has played.
+			Assert.True(Game.RunUntil(() => GameManager.instance.mIntroManager == null, 120), "the survival start ended");
+			long lFrom = Game.LogLength;
+			UniStormWeatherSystem_C lWeather = UniStormWeatherSystem_C.instance;
+			foreach (int lHour in new[] { 5, 17, 5 })
+			{
+				lWeather.currentTimeOfDay = (lHour - 0.02f) / 24f;
+				Assert.True(Game.RunUntil(() => (int)lWeather.hourCounter == lHour, 10), "hour " + lWeather.hourCounter);
+				Game.RunUntil(() => false, 1);
+			}
+			string lLog = Game.LogSince(lFrom);
+			Assert.DoesNotContain("at AudioMusicManager", lLog);
+			Assert.DoesNotContain("Exception", lLog);
+			Assert.Null(UnityEngine.GameObject.Find("AudioMusicManager"));
+			QuitInProcess();
+		});
+	}
 }
