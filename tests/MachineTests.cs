@@ -172,4 +172,33 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 			Assert.Null(ItemManager.instance.UpdateCollection(x + 2, lDropped.mWorldY + 1, z, Vector3.zero, 5f, 1.5f, 5f, 99999));
 		});
 	}
+
+	// The bars a smelter has made go into an empty hopper beside it as a new stack, as into one that already holds them.
+	[Fact]
+	public void ASmeltersBarsGoIntoAnEmptyHopperBesideIt()
+	{
+		mWorld.Run(() =>
+		{
+			long x = X - 6, y = Y, z = Z + 6;
+			Build(x, y, z, eCubeTypes.OreSmelter);
+			Build(x + 1, y, z, eCubeTypes.StorageHopper);
+			OreSmelter lSmelter = Fetch<OreSmelter>(eSegmentEntity.OreSmelter, x, y, z);
+			StorageHopper lHopper = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x + 1, y, z);
+			Assert.Equal(0, lHopper.mnStorageUsed);
+			int lBar = ItemEntry.GetIDFromKey("CopperBar", true);
+			ItemBase lBars = ItemManager.SpawnItem(lBar);
+			ItemManager.SetItemCount(lBars, 3);
+			lSmelter.mOutputHopper = lBars;
+			Assert.True(Game.RunUntil(() => lSmelter.mOutputHopper == null, 10), "the smelter kept its bars");
+			Assert.Equal(3, lHopper.CountHowManyOfItem(lBar));
+			Assert.Equal(3, lHopper.mnStorageUsed);
+
+			lBars = ItemManager.SpawnItem(lBar);
+			ItemManager.SetItemCount(lBars, 2);
+			lSmelter.mOutputHopper = lBars;
+			Assert.True(Game.RunUntil(() => lSmelter.mOutputHopper == null, 10));
+			Assert.Equal(5, lHopper.CountHowManyOfItem(lBar));
+			Assert.Equal(5, lHopper.mnStorageUsed);
+		});
+	}
 }
