@@ -28,6 +28,8 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Click("World_Mode_Right_Arrow");
 			Click("Create_World_Button");
 			Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 90));
+			// The drop pod holds the camera for about three seconds after the player spawns, then hands over the laser drill and goes.
+			Assert.True(Game.RunUntil(() => GameObject.Find("DropPod") == null, 30));
 			// The ground around the player, where the tests build, is generated.
 			Assert.True(Game.RunUntil(() => AroundThePlayer(32, (x, y, z) => WorldScript.instance.GetSegment(x, y, z) != null && WorldScript.instance.GetSegment(x, y, z).mbInitialGenerationComplete), 60));
 		}
