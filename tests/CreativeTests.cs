@@ -18,16 +18,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 		static void Start()
 		{
 			mnLogStart = Game.LogLength;
-			Game.OwnWorldsAndPort("creative", 27160, true);
-			PersistentSettings.mbHeadlessServer = false;
-			Game.Start("Boot");
-			Assert.True(Game.RunUntil(() => GameObject.Find("World") != null, 10));
-			PlayerLoop.Step();
-			GameObject.Find("World").SendMessage("OnClick");
-			PlayerLoop.Step();
-			Click("World_Mode_Right_Arrow");
-			Click("Create_World_Button");
-			Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 90));
+			Enter("creative", 27160, true);
 			// The drop pod holds the camera for about three seconds after the player spawns, then hands over the laser drill and goes.
 			Assert.True(Game.RunUntil(() => GameObject.Find("DropPod") == null, 30));
 			// The ground around the player, where the tests build, is generated.
@@ -56,6 +47,23 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Game.RunUntil(() => false, 20);
 			File.Delete(Path.Combine(Application.persistentDataPath, "settings.ini"));
 		}
+	}
+
+	// Through the world select panel, with its own worlds folder and port: a new creative world is made (the folder
+	// emptied first), or the saved one entered.
+	static void Enter(string worlds, int port, bool create)
+	{
+		Game.OwnWorldsAndPort(worlds, port, create);
+		PersistentSettings.mbHeadlessServer = false;
+		Game.Start("Boot");
+		Assert.True(Game.RunUntil(() => GameObject.Find("World") != null, 10));
+		PlayerLoop.Step();
+		GameObject.Find("World").SendMessage("OnClick");
+		PlayerLoop.Step();
+		if (create) Click("World_Mode_Right_Arrow");
+		Click(create ? "Create_World_Button" : "Enter_World_Button");
+		Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 90));
+		Assert.Equal(eGameMode.eCreative, WorldScript.meGameMode);
 	}
 
 	// A frame passes (a shown panel's buttons start), then the button is released, as NGUI sends it.
@@ -422,21 +430,6 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 	// A creative world of its own, entered again in a second start: the program runs one world per process at a time.
 	public class EnteredAgain
 	{
-		// Through the world select panel, as the fixture does: a new world is made, or the saved one entered.
-		static void Enter(bool create)
-		{
-			Game.OwnWorldsAndPort("creative-again", 27162, create);
-			PersistentSettings.mbHeadlessServer = false;
-			Game.Start("Boot");
-			Assert.True(Game.RunUntil(() => GameObject.Find("World") != null, 10));
-			PlayerLoop.Step();
-			GameObject.Find("World").SendMessage("OnClick");
-			PlayerLoop.Step();
-			if (create) Click("World_Mode_Right_Arrow");
-			Click(create ? "Create_World_Button" : "Enter_World_Button");
-			Assert.True(Game.RunUntil(() => WorldLoadState.State == WorldLoadStateEnum.Playing, 90));
-			Assert.Equal(eGameMode.eCreative, WorldScript.meGameMode);
-		}
 
 		static string Where { get { return Path.Combine(Game.DataFolder, "creative-again.txt"); } }
 
@@ -453,7 +446,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 		{
 			Game.Isolated(() =>
 			{
-				Enter(true);
+				Enter("creative-again", 27162, true);
 				Player lPlayer = WorldScript.mLocalPlayer;
 				long x = lPlayer.mnWorldX - 6, y = lPlayer.mnWorldY + 4, z = lPlayer.mnWorldZ;
 				WorldFrustrum lFrustrum = WorldScript.instance.localPlayerInstance.mPlayerFrustrum;
@@ -474,7 +467,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			});
 			Game.Isolated(() =>
 			{
-				Enter(false);
+				Enter("creative-again", 27162, false);
 				long[] laAt = Array.ConvertAll(File.ReadAllText(Where).Split(' '), long.Parse);
 				long x = laAt[0], y = laAt[1], z = laAt[2];
 				Assert.True(Game.RunUntil(() => Entity<Sign>(x, y, z) != null && Entity<ConfigurableLight>(x, y, z + 2) != null, 30));
