@@ -2775,7 +2775,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
                     continue;
                 }
 
-                if (lType == eRequestType.eAny)
+                if (lType == eRequestType.eAny || IsRequestedItem(maItemInventory[j], lType))
                 {
                     lNewItem = DecrementInventorySlot(j);
                     if (lNewItem != null)
@@ -2785,132 +2785,6 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
 
                         return lNewItem;
                     }
-
-                    continue;
-                }
-
-                if (maItemInventory[j].mType == ItemType.ItemStack)
-                {
-                    int itemId = maItemInventory[j].mnItemID;
-
-                    if (lType == eRequestType.eOrganic)
-                    {
-                        // must be organic food item
-                        if (itemId >= 4000 && itemId <= 4101)
-                        {
-                            lNewItem = DecrementInventorySlot(j);
-                            if (lNewItem != null)
-                            {
-                                CountFreeSlots();
-                                MarkDirtyDelayed();
-
-                                return lNewItem;
-                            }
-                        }
-                    }
-
-                    if (lType == eRequestType.eBarsOnly)
-                    {
-                        bool lbIsValid = false;
-
-                        if (itemId == ItemEntries.CopperBar)
-                        {
-                            lbIsValid = true;
-                        }
-
-                        if (itemId == ItemEntries.TinBar)
-                        {
-                            lbIsValid = true;
-                        }
-
-                        if (itemId == ItemEntries.IronBar)
-                        {
-                            lbIsValid = true;
-                        }
-
-                        if (itemId == ItemEntries.LithiumBar)
-                        {
-                            lbIsValid = true;
-                        }
-
-                        if (itemId == ItemEntries.GoldBar)
-                        {
-                            lbIsValid = true;
-                        }
-
-                        if (itemId == ItemEntries.NickelBar)
-                        {
-                            lbIsValid = true;
-                        }
-
-                        if (itemId == ItemEntries.TitaniumBar)
-                        {
-                            lbIsValid = true;
-                        }
-
-                        if (lbIsValid)
-                        {
-                            lNewItem = DecrementInventorySlot(j);
-                            if (lNewItem != null)
-                            {
-                                CountFreeSlots();
-                                MarkDirtyDelayed();
-
-                                return lNewItem;
-                            }
-                        }
-                    }
-
-                    if (lType == eRequestType.eAnyCraftedItem)
-                    {
-                        lNewItem = DecrementInventorySlot(j);
-                        if (lNewItem != null)
-                        {
-                            CountFreeSlots();
-                            MarkDirtyDelayed();
-
-                            return lNewItem;
-                        }
-                    }
-                }
-
-                if (lType == eRequestType.eAnyCraftedItem)
-                {
-                    if (maItemInventory[j].mType == ItemType.ItemSingle)
-                    {
-                        lNewItem = DecrementInventorySlot(j);
-                        if (lNewItem != null)
-                        {
-                            CountFreeSlots();
-                            MarkDirtyDelayed();
-
-                            return lNewItem;
-                        }
-                    }
-
-                    if (maItemInventory[j].mType == ItemType.ItemDurability)
-                    {
-                        lNewItem = DecrementInventorySlot(j);
-                        if (lNewItem != null)
-                        {
-                            CountFreeSlots();
-                            MarkDirtyDelayed();
-
-                            return lNewItem;
-                        }
-                    }
-
-                    if (maItemInventory[j].mType == ItemType.ItemCharge)
-                    {
-                        lNewItem = DecrementInventorySlot(j);
-                        if (lNewItem != null)
-                        {
-                            CountFreeSlots();
-                            MarkDirtyDelayed();
-
-                            return lNewItem;
-                        }
-                    }
                 }
             }
         }
@@ -2918,7 +2792,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
     }
 
     /// <summary>
-    /// The item filters of the RoundRobin variant: eOrganic takes ItemStacks with IDs 4000 to 4101,
+    /// The item filters of both removals: eOrganic takes ItemStacks with IDs 4000 to 4101,
     /// eBarsOnly the listed bar IDs, eAnyCraftedItem ItemStacks and resource, durability and charge
     /// items.
     /// </summary>
@@ -2945,7 +2819,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
     }
 
     /// <summary>
-    /// Takes one unit from the first slot that eAny or the item filters above accept.
+    /// Takes one unit from the first slot that eAny or the item filters accept.
     /// </summary>
     public ItemBase RemoveSingleSpecificItemOrCube(eRequestType lType)
     {
