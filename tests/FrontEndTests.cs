@@ -30,6 +30,18 @@ public class FrontEndTests
 		GameObject.Find(button).SendMessage("OnPress", false);
 	}
 
+	// A survival option's arrow is found under its holder: a name like "Day/Night_Left_Arrow" is no path.
+	static void PressOption(string arrow)
+	{
+		PlayerLoop.Step();
+		GameObject.Find("Survival_Options_Holder").FindChild(arrow).SendMessage("OnPress", false);
+	}
+
+	static string OptionShown(string label)
+	{
+		return GameObject.Find("Survival_Options_Holder").FindChild(label).GetComponent<UILabel>().text;
+	}
+
 	static string ShownName()
 	{
 		return GameObject.Find("WorldSelectPanel/World_Name_Label").GetComponent<UILabel>().text;
@@ -59,6 +71,29 @@ public class FrontEndTests
 			Assert.NotNull(UIManager.instance);
 			Assert.NotNull(WorldScript.mLocalPlayer);
 			Assert.Equal("Not Attached to Steam", PersistentSettings.UserName);
+		});
+	}
+
+	// In a domain of its own: the chosen options are kept in static fields.
+	[Fact]
+	public void TheSurvivalOptionsChosenByTheArrowsAreTheNewWorldsSettings()
+	{
+		Game.Isolated(() =>
+		{
+			StartMenu();
+			Assert.Equal("Normal", OptionShown("Day/Night_Options_Label"));
+			PressOption("Day/Night_Left_Arrow");
+			Assert.Equal("Eternal Day", OptionShown("Day/Night_Options_Label"));
+			PressOption("Mob_Right_Arrow");
+			Assert.Equal("Hard Mobs", OptionShown("Mob_Options_Label"));
+			PressOption("RushMode_Right_Arrow");
+			Assert.Equal("Locked", OptionShown("RushMode_Options_Label"));
+			Press("Create_World_Button");
+			AssertChosen("World");
+			WorldData lSaved = DiskWorld.ReadWorldData(Path.Combine(DiskWorld.GetWorldsDir(), "World", DiskArchiver.WORLD_SETTINGS_FILE));
+			Assert.Equal(0, lSaved.mnDayLevel);
+			Assert.Equal(2, lSaved.mnMobLevel);
+			Assert.False(lSaved.mbRushMode);
 		});
 	}
 
