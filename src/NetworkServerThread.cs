@@ -450,7 +450,8 @@ public class NetworkServerThread
         int num = 0;
 
         // The host's own player counts towards the total, alongside each connection that has a
-        // Player. Handshaking connections already have one, so they are counted too.
+        // Player and has said hello. One still in the Handshake state is not counted: the server
+        // list's query connection stays there until it closes, and is no player.
         if (WorldScript.mbHasPlayer)
         {
             num++;
@@ -459,7 +460,7 @@ public class NetworkServerThread
         for (int i = 0; i < connections.Count; i++)
         {
             Player p = connections[i].mPlayer;
-            if (p != null)
+            if (p != null && connections[i].mState != eNetworkConnectionState.Handshake)
             {
                 num++;
             }
