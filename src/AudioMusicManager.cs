@@ -75,13 +75,13 @@ public class AudioMusicManager : MonoBehaviour
             if (lnHour == 05)
             {
                 StartRandomMusic();
-                if (WorldScript.meGameMode == eGameMode.eSurvival)
+                if (WorldScript.meGameMode == eGameMode.eSurvival && ARTHERPetSurvival.instance != null)
                     ARTHERPetSurvival.instance.SunRise();
             }
             if (lnHour == 17)
             {
                 StartRandomMusic();
-                if (WorldScript.meGameMode == eGameMode.eSurvival)
+                if (WorldScript.meGameMode == eGameMode.eSurvival && ARTHERPetSurvival.instance != null)
                     ARTHERPetSurvival.instance.SunSet();
             }
         }

@@ -207,10 +207,13 @@ public class PlayerPersistentState
         mrArtherPower =  reader.ReadSingle() ;
         mrHealth = reader.ReadSingle() ;
         // Time of day lives in this file but goes to the weather system's static start time, not
-        // to this object.
+        // to this object, and only from the local player's file.
         float timeOfDay = reader.ReadSingle();
-        Debug.LogWarning("PlayerPersistentSettlings loaded TimeOfDay" + timeOfDay + " and has instructed UniStorm to override");
-        UniStormWeatherSystem_C.mrInitialTimeOfDay = timeOfDay;
+        if (mPlayer.mbIsLocalPlayer)
+        {
+            Debug.LogWarning("PlayerPersistentSettlings loaded TimeOfDay" + timeOfDay + " and has instructed UniStorm to override");
+            UniStormWeatherSystem_C.mrInitialTimeOfDay = timeOfDay;
+        }
         // Setting current to -1 makes it differ from the next value, so skin and helmet get
         // applied again.
         mPlayer.mnCurrentSkin = -1; // force reinitialize

@@ -40,8 +40,9 @@ public class PowerPanelScript: MonoBehaviour
         if (WorldScript.meGameMode == eGameMode.eSurvival)
         {
             gameObject.AddComponent<SurvivalPowerPanel>();
-            // Removing this component right after adding the replacement keeps the two panels from
-            // updating together.
+            // Disabling this component right after adding the replacement keeps the two panels from
+            // updating together; Destroy only takes effect at the end of the frame.
+            enabled = false;
             Destroy(this);
             return;
         }

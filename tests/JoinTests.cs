@@ -76,6 +76,9 @@ public class JoinTests
 					lLine.mText = "hi from the client";
 					NetworkManager.instance.QueueChatMessage(lLine);
 					Assert.True(lServer.WaitFor("[" + NAME + "]:hi from the client", 10));
+					// The joining player's saved time of day leaves the server's clock alone: the start's setting is the only one.
+					string lLog = File.ReadAllText(Path.Combine(Game.DataFolder, "join/data/output_log.txt"));
+					Assert.Equal(lLog.IndexOf("Time of day set externally"), lLog.LastIndexOf("Time of day set externally"));
 
 					lServer.Type("kick " + NAME);
 					Assert.True(Game.RunUntil(() => NetworkManager.ConnectionInfoMessage == "Reason: Server kick", 10));
