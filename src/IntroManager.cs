@@ -716,10 +716,11 @@ public class IntroManager
 
 	void UpdateDetachedCameraPosition()
 	{
-		// Free fall from gravity.
+		// Free fall from gravity. The velocity is per step, as the player's is: it is added whole
+		// each step, with gravity scaled by time.
 		mDetachVelocity.y -= WorldScript.instance.mWorldData.mrGravity * UnityEngine.Time.deltaTime;
 
-		Vector3 totalOffset = mDetachOffset + mDetachVelocity * UnityEngine.Time.deltaTime;
+		Vector3 totalOffset = mDetachOffset + mDetachVelocity;
 
 		// The position is kept as a whole block plus an offset in [0,1). Floor is used so that
 		// negative offsets carry down correctly, for example -0.3 gives a shift of -1 and an

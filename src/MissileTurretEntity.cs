@@ -644,7 +644,8 @@ public class MissileTurretEntity : MachineEntity, PowerConsumerInterface
         }
 
 
-        if (mrLoadTimer > 0)
+        // A hit in flight goes on to land while the reload runs; LoadMissile then counts the timer.
+        if (mrLoadTimer > 0 && (Target == null || DamageDelay <= 0))
         {
             mrLoadTimer -= LowFrequencyThread.mrPreviousUpdateTimeStep;
             return;
@@ -653,15 +654,15 @@ public class MissileTurretEntity : MachineEntity, PowerConsumerInterface
 
         CountLoadedMissiles();
         // A reload is tried while a slot is empty; targeting goes on once a missile is loaded or
-        // a hit is pending.
+        // a hit is pending on the target.
         if (mnLoadedMissileCount < mnMaxMissiles)
         {
             LoadMissile();
-            if (mbNoMissilesLoaded && DamageDelay <= 0)
+            if (mbNoMissilesLoaded && (Target == null || DamageDelay <= 0))
                 return;
         }
 
-        if (mbNoMissilesLoaded == true && DamageDelay <= 0)
+        if (mbNoMissilesLoaded == true && (Target == null || DamageDelay <= 0))
         {
             PotentialTarget = null;
             Target = null;

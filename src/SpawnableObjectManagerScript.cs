@@ -56,9 +56,11 @@ public class SpawnableObjectManagerScript : MonoBehaviour
 				if (!mSpawnQueue.TryDequeue (out nextItem))
 					break;
 
-				// Skips entries that were already spawned.
-				if (nextItem.mSpawnOrder != null)
-					this.InstantiateObject (nextItem);
+				// Skips entries that were already spawned. The order is read once, as ClearObject may
+				// cancel it from another thread.
+				GameObjectSpawnOrder order = nextItem.mSpawnOrder;
+				if (order != null)
+					this.InstantiateObject (nextItem, order);
 			}
 		}
 		// remove objects
@@ -85,10 +87,8 @@ public class SpawnableObjectManagerScript : MonoBehaviour
 		}
 	}
 
-	void InstantiateObject(GameObjectWrapper wrapper)
+	void InstantiateObject(GameObjectWrapper wrapper, GameObjectSpawnOrder order)
     {
-		GameObjectSpawnOrder order = wrapper.mSpawnOrder;
-
 		// get the proper rotation for our given flags
 		Quaternion rot = SegmentCustomRenderer.GetRotationQuaternion (wrapper.mFlags);
 
