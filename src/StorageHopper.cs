@@ -2188,8 +2188,8 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
     }
 
     /// <summary>
-    /// Moves as much of the item as fits into existing stacks of the same type and returns how many
-    /// units moved. It never opens a new slot, so the result can be 0 even when space is free.
+    /// Moves as much of the item as fits into existing stacks of the same type, and what joins no
+    /// stack into a free slot, and returns how many units moved.
     /// </summary>
     public int StoreItem(ItemBase itemToUnload)
     {
@@ -2216,6 +2216,17 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
                 {
                     break;
                 }
+            }
+        }
+
+        if (lAmountRemaining > 0)
+        {
+            ItemBase lNewItem = ItemManager.CloneItem(itemToUnload);
+            ItemManager.SetItemCount(lNewItem, lAmountRemaining);
+            if (AddItem(lNewItem))
+            {
+                ItemManager.SetItemCount(itemToUnload, ItemManager.GetCurrentStackSize(itemToUnload) - lAmountRemaining);
+                lAmountRemaining = 0;
             }
         }
 
@@ -2428,7 +2439,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
     /// <summary>
     /// Takes one cube that matches the request, loose cubes first, scanning from slot 0. Loose
     /// cubes come back with the default value for their type. It returns type 0 when the hopper is
-    /// empty, the request is eNone, bars or crafted items, or nothing matches.
+    /// empty, the request is eNone, bars, crafted items or organics, or nothing matches.
     /// </summary>
     public void GetSpecificCube(eRequestType lType, out ushort cubeType, out ushort cubeValue)
     {
@@ -2439,7 +2450,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
             return;
         }
 
-        if (mnStorageUsed == 0 || lType == eRequestType.eBarsOnly || lType == eRequestType.eAnyCraftedItem)
+        if (mnStorageUsed == 0 || lType == eRequestType.eBarsOnly || lType == eRequestType.eAnyCraftedItem || lType == eRequestType.eOrganic)
         {
             cubeType = 0;
             cubeValue = 0;

@@ -21,10 +21,10 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 	static long Y { get { return WorldScript.instance.mWorldData.mSpawnY; } }
 	static long Z { get { return WorldScript.instance.mWorldData.mSpawnZ; } }
 
-	static void Build(long x, long y, long z, ushort cube, byte flags = 0)
+	static void Build(long x, long y, long z, ushort cube, byte flags = 0, ushort value = 0)
 	{
 		Assert.True(Game.RunUntil(() => WorldScript.instance.GetSegment(x, y, z) != null && WorldScript.instance.GetSegment(x, y, z).mbInitialGenerationComplete, 30));
-		Assert.True(WorldScript.instance.BuildOrientationFromEntity(WorldScript.instance.GetSegment(x, y, z), x, y, z, cube, 0, flags));
+		Assert.True(WorldScript.instance.BuildOrientationFromEntity(WorldScript.instance.GetSegment(x, y, z), x, y, z, cube, value, flags));
 	}
 
 	static T Fetch<T>(eSegmentEntity type, long x, long y, long z) where T : SegmentEntity
@@ -74,7 +74,8 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 	{
 		mWorld.Run(() =>
 		{
-			// Tin onto a smelter that holds copper; dirt onto an empty smelter; copper enough for a bar with no power.
+			// Tin onto a smelter that holds copper; dirt onto an empty smelter; copper enough for a bar with no power; a
+			// filter conveyor set to organics, running into nothing, passes tin ore by.
 			long x = X + 8, y = Y, z = Z + 2;
 			Build(x, y, z, eCubeTypes.StorageHopper);
 			Build(x, y, z + 1, eCubeTypes.Conveyor, ALONG_Z);
@@ -82,12 +83,20 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 			Build(x + 3, y, z, eCubeTypes.StorageHopper);
 			Build(x + 3, y, z + 1, eCubeTypes.Conveyor, ALONG_Z);
 			Build(x + 3, y, z + 2, eCubeTypes.OreSmelter);
+			Build(x + 6, y, z, eCubeTypes.StorageHopper);
+			Build(x + 6, y, z + 1, eCubeTypes.Conveyor, ALONG_Z, ConveyorEntity.FILTER_CONVEYOR);
 			StorageHopper lTinHopper = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x, y, z);
 			ConveyorEntity lTinConveyor = Fetch<ConveyorEntity>(eSegmentEntity.Conveyor, x, y, z + 1);
 			OreSmelter lCopperSmelter = Fetch<OreSmelter>(eSegmentEntity.OreSmelter, x, y, z + 2);
 			StorageHopper lDirtHopper = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x + 3, y, z);
 			ConveyorEntity lDirtConveyor = Fetch<ConveyorEntity>(eSegmentEntity.Conveyor, x + 3, y, z + 1);
 			OreSmelter lEmptySmelter = Fetch<OreSmelter>(eSegmentEntity.OreSmelter, x + 3, y, z + 2);
+			StorageHopper lMixedHopper = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x + 6, y, z);
+			ConveyorEntity lFilter = Fetch<ConveyorEntity>(eSegmentEntity.Conveyor, x + 6, y, z + 1);
+			lFilter.meRequestType = StorageHopper.eRequestType.eOrganic;
+			int lHusk = ItemEntry.GetIDFromKey("DriedHusk", true);
+			Assert.True(lMixedHopper.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreTin, 0, 3)));
+			Assert.True(lMixedHopper.AddItem(ItemManager.SpawnItem(lHusk)));
 
 			Assert.True(lCopperSmelter.AcceptOre(eCubeTypes.OreCopper, 16));
 			Assert.True(lTinHopper.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreTin, 0, 1)));
@@ -97,6 +106,8 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 			Game.RunUntil(() => false, 2);
 			Assert.Equal(eCubeTypes.OreTin, lTinConveyor.mCarriedCube);
 			Assert.Equal(eCubeTypes.Dirt, lDirtConveyor.mCarriedCube);
+			Assert.Equal(0, lFilter.mCarriedCube);
+			Assert.Equal(lHusk, lFilter.mCarriedItem.mnItemID);
 			Assert.Equal(0, lEmptySmelter.mnOreCount);
 			Assert.Equal(eCubeTypes.OreCopper, lCopperSmelter.mOreType);
 			Assert.Equal(16, lCopperSmelter.mnOreCount);
@@ -153,6 +164,8 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 	{
 		mWorld.Run(() =>
 		{
+			// Until the survival start's intro has played, the spawn point can be the fallback high in the air.
+			Assert.True(Game.RunUntil(() => GameManager.instance.mIntroManager == null, 120), "the survival start ended");
 			long x = X + 4, y = Y, z = Z - 8;
 			Assert.True(Game.RunUntil(() => WorldScript.instance.GetSegment(x, y, z) != null && WorldScript.instance.GetSegment(x, y, z).mbInitialGenerationComplete, 30));
 			MobEntity lMob = MobManager.instance.SpawnMob(MobType.OozeBlob, WorldScript.instance.GetSegment(x, y, z), x, y, z, Vector3.zero, Vector3.forward);

@@ -238,7 +238,8 @@ public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerW
 			StorageHopper lFrom = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x + 2, lBottom, z);
 			StorageHopper lTo = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x + 2, lTop, z);
 			Assert.True(lFrom.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 5)));
-			// A hopper takes a lift's cargo onto the stacks it holds.
+			Assert.True(lFrom.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreIron, 0, 3)));
+			// A hopper takes a lift's cargo onto the stacks it holds, and a kind it holds none of into a free slot.
 			Assert.True(lTo.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 1)));
 			Assert.False(lController.IsValidLift(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 1)));
 			ItemBase lLift = ItemManager.SpawnItem(ItemEntry.GetIDFromKey(CargoLiftController.LIFT_ITEM_KEY, true));
@@ -252,8 +253,8 @@ public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerW
 			Power(new SegmentEntity[] { lController });
 			// The car comes at the bottom stop, takes the hopper's ore up, leaves it at the top and, each trip paid for,
 			// goes back down.
-			Assert.True(Game.RunUntil(() => lTo.CountHowManyOfType(eCubeTypes.OreCopper, 0) == 6, 60), lController.mOperatingState.ToString());
-			Assert.Equal(0, lFrom.CountHowManyOfType(eCubeTypes.OreCopper, 0));
+			Assert.True(Game.RunUntil(() => lTo.CountHowManyOfType(eCubeTypes.OreCopper, 0) == 6 && lTo.CountHowManyOfType(eCubeTypes.OreIron, 0) == 3, 60), lController.mOperatingState.ToString());
+			Assert.Equal(0, lFrom.mnStorageUsed);
 			Assert.True(Game.RunUntil(() => lCar().mOperatingState == CargoLiftMob.OperatingState.TravellingDown, 10));
 			Assert.Equal(lController.mrMaxPower - 2 * CargoLiftController.POWER_PER_TRIP, lController.mrCurrentPower);
 		});
