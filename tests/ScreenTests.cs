@@ -344,6 +344,16 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			Assert.True(UI.mMultiplayerHostPanel.gameObject.activeSelf);
 			Frames(3);
 			Assert.Equal("27150", GameObject.Find("Hosting_Settings_Port_Label").GetComponent<UILabel>().text);
+			// A client joins; the Players tab lists it under the host, and Kick on its row disconnects it.
+			string lClientLog = Path.Combine(Game.DataFolder, "screens-client/data/output_log.txt");
+			using (new PlayerProcess(Path.Combine(Game.DataFolder, "screens-client"), "+connect", "127.0.0.1:27150"))
+			{
+				Click("Multiplayer_Hosting_Players_Button_Off");
+				Assert.True(Game.RunUntil(() => !string.IsNullOrEmpty(GameObject.Find("Hosting_Players_Playername2").GetComponent<UILabel>().text), 60));
+				Click("Hosting_Players_Highlight2");
+				Click("Hosting_Kick_Button");
+				Assert.True(Game.RunUntil(() => File.ReadAllText(lClientLog).Contains("[Network] Disconnected: Kicked"), 10));
+			}
 			Press("Hosting_Close_Button", false);
 			Assert.False(UI.mMultiplayerHostPanel.gameObject.activeSelf);
 			Escape();
