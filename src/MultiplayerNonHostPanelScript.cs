@@ -27,7 +27,7 @@ public class MultiplayerNonHostPanelScript : MonoBehaviour
 	void Update()
 	{
 		{
-			NonHost_Port_Label.text = NetworkServerThread.GAME_PORT.ToString();
+			NonHost_Port_Label.text = NetworkServerThread.UserOverridePort.ToString();
 		}
 
 

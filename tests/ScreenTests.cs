@@ -321,6 +321,7 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			Press("Pause_Multiplayer_Button", true);
 			Assert.True(UI.mMultiplayerNonHostPanel.gameObject.activeSelf);
 			Frames(3);
+			Assert.Equal("27150", GameObject.Find("NonHost_Port_Label").GetComponent<UILabel>().text);
 			Press("NonHost_Close_Button", false);
 			Assert.False(UI.mMultiplayerNonHostPanel.gameObject.activeSelf);
 			Assert.True(Shown("Pause_Panel"));
