@@ -82,7 +82,7 @@ public class PowerPanelScript: MonoBehaviour
     // Update is called once per frame
     void Update()
     {
-        if ((WorldScript.instance != null) && (WorldScript.instance.localPlayerInstance != null))
+        if ((WorldScript.instance != null) && (WorldScript.mLocalPlayer != null))
         {
             if ((WorldScript.mLocalPlayer.mWorkshop != null) || (UIManager.CrossHairShown == false))
             {
