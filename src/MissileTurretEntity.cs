@@ -644,8 +644,10 @@ public class MissileTurretEntity : MachineEntity, PowerConsumerInterface
         }
 
 
+        // A hit is pending only while the turret holds its target.
+        bool lbHitPending = Target != null && DamageDelay > 0;
         // A hit in flight goes on to land while the reload runs; LoadMissile then counts the timer.
-        if (mrLoadTimer > 0 && (Target == null || DamageDelay <= 0))
+        if (mrLoadTimer > 0 && !lbHitPending)
         {
             mrLoadTimer -= LowFrequencyThread.mrPreviousUpdateTimeStep;
             return;
@@ -658,11 +660,11 @@ public class MissileTurretEntity : MachineEntity, PowerConsumerInterface
         if (mnLoadedMissileCount < mnMaxMissiles)
         {
             LoadMissile();
-            if (mbNoMissilesLoaded && (Target == null || DamageDelay <= 0))
+            if (mbNoMissilesLoaded && !lbHitPending)
                 return;
         }
 
-        if (mbNoMissilesLoaded == true && (Target == null || DamageDelay <= 0))
+        if (mbNoMissilesLoaded == true && !lbHitPending)
         {
             PotentialTarget = null;
             Target = null;
