@@ -1730,7 +1730,7 @@ public class ItemManager
 	/// </summary>
 	/// <param name="existingItem">Existing item</param>
 	/// <param name="itemToAdd">Item to add</param>
-	/// <param name="itemsToMove">< 0 means full stack, 0 means nothing</param>
+	/// <param name="itemsToMove">How many to move at most; 0 or less means the whole stack. Never more than the room left in the existing stack.</param>
 	/// <returns># of items moved</returns>
 	public static int StackPartialItems(ItemBase existingItem, ItemBase itemToAdd, int itemsToMove)
 	{
@@ -1746,22 +1746,12 @@ public class ItemManager
 				ItemStack lExisting = existingItem as ItemStack;
 				ItemStack lToAdd = itemToAdd as ItemStack;
 
-				// Only a positive itemsToMove checks the stack limit. Zero or a negative value
-				// moves the whole source amount.
-				if (itemsToMove > 0)
-				{
-					int lnMaxStack = GetMaxStackSize(lExisting);
-					if (lExisting.mnAmount + itemsToMove > lnMaxStack)
-					{
-						int lnTransferAmount = (lnMaxStack - itemsToMove);
-						lExisting.mnAmount = lnMaxStack;
-						lToAdd.mnAmount -= lnTransferAmount;
-						return lnTransferAmount;
-
-					}
-				}
-				lExisting.mnAmount += lToAdd.mnAmount;
-				return lToAdd.mnAmount;
+				// At most itemsToMove (the whole source amount when it is zero or negative), and at
+				// most the room left in the existing stack; the source stack loses what moved.
+				int lnTransferAmount = Math.Min(itemsToMove > 0 ? Math.Min(itemsToMove, lToAdd.mnAmount) : lToAdd.mnAmount, Math.Max(0, GetMaxStackSize(lExisting) - lExisting.mnAmount));
+				lExisting.mnAmount += lnTransferAmount;
+				lToAdd.mnAmount -= lnTransferAmount;
+				return lnTransferAmount;
 			}
 			else if (existingItem.mType == ItemType.ItemCubeStack)
 			{
@@ -1774,20 +1764,10 @@ public class ItemManager
 					return 0;
 				}
 
-				if (itemsToMove > 0)
-				{
-					int lnMaxStack = GetMaxStackSize(lExisting);
-					if (lExisting.mnAmount + lToAdd.mnAmount > lnMaxStack)
-					{
-						int lnTransferAmount = (lnMaxStack - lToAdd.mnAmount);
-						lExisting.mnAmount = lnMaxStack;
-						lToAdd.mnAmount -= lnTransferAmount;
-						return lnTransferAmount;
-						
-					}
-				}
-				lExisting.mnAmount += lToAdd.mnAmount;
-				return lToAdd.mnAmount;
+				int lnTransferAmount = Math.Min(itemsToMove > 0 ? Math.Min(itemsToMove, lToAdd.mnAmount) : lToAdd.mnAmount, Math.Max(0, GetMaxStackSize(lExisting) - lExisting.mnAmount));
+				lExisting.mnAmount += lnTransferAmount;
+				lToAdd.mnAmount -= lnTransferAmount;
+				return lnTransferAmount;
 
 			}
 

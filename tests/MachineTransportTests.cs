@@ -257,6 +257,14 @@ public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerW
 			Assert.Equal(0, lFrom.mnStorageUsed);
 			Assert.True(Game.RunUntil(() => lCar().mOperatingState == CargoLiftMob.OperatingState.TravellingDown, 10));
 			Assert.Equal(lController.mrMaxPower - 2 * CargoLiftController.POWER_PER_TRIP, lController.mrCurrentPower);
+			// With little free room it takes only what fits, and the incoming stack keeps the rest: bars onto a partial
+			// stack, then ore onto a stack near its maximum.
+			ItemStack lBars = new ItemStack(ItemEntry.GetIDFromKey("CopperBar", true), 20);
+			ItemCubeStack lOre = ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 20);
+			Assert.True(lTo.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 84)) && lTo.AddItem(new ItemStack(lBars.mnItemID, 3)));
+			Assert.Equal(new[] { 4, 100, 0, 16 }, new[] { lTo.StoreItem(lBars), lTo.mnStorageUsed, lTo.mnStorageFree, lBars.mnAmount });
+			Assert.Equal(3, lTo.RemoveInventoryCube(eCubeTypes.OreIron, 0, 3));
+			Assert.Equal(new[] { 3, 100, 0, 17 }, new[] { lTo.StoreItem(lOre), lTo.mnStorageUsed, lTo.mnStorageFree, lOre.mnAmount });
 		});
 	}
 
