@@ -297,7 +297,7 @@ public class MultiplayerHostPanelScript : MonoBehaviour
 	public void OnSubmitWhitelist(string text)
 	{
 		Debug.Log("whitelist submit: " + text);
-		MainMenuCamScript.mbEditingTextField = false;
+		UIManager.mbEditingTextField = false;
 		UICamera.selectedObject = null;
 		UIManager.RemoveUIRules("Text");
 
@@ -493,7 +493,7 @@ public class MultiplayerHostPanelScript : MonoBehaviour
 			var pageCount = count / BLACKLIST_LINE_COUNT;
 			if(count % BLACKLIST_LINE_COUNT > 0)
 				++pageCount;
-			if(currentBlacklistPage < pageCount)
+			if(currentBlacklistPage < pageCount - 1)
 				currentBlacklistPage++;
 			SetBlacklistHighlight(-1);
 		}
@@ -529,7 +529,7 @@ public class MultiplayerHostPanelScript : MonoBehaviour
 			var pageCount = count / WHITELIST_LINE_COUNT;
 			if(count % WHITELIST_LINE_COUNT > 0)
 				++pageCount;
-			if(currentWhitelistPage < pageCount)
+			if(currentWhitelistPage < pageCount - 1)
 				currentWhitelistPage++;
 			SetWhitelistHighlight(-1);
 		}

@@ -355,6 +355,13 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 				Click("Hosting_Kick_Button");
 				Assert.True(Game.RunUntil(() => File.ReadAllText(lClientLog).Contains("[Network] Disconnected: Kicked"), 10));
 			}
+			// A name submitted in the white list's add-name field is listed, and the text entry ends.
+			Click("Multiplayer_Hosting_Whitelist_Button_Off");
+			Click("Hosting_Whitelist_AddPlayerLabel");
+			UI.mMultiplayerHostPanel.OnSubmitWhitelist("friend");
+			Frames(1);
+			Assert.Equal("friend", GameObject.Find("Hosting_Whitelist_Playername1").GetComponent<UILabel>().text);
+			Assert.False(UIManager.mbEditingTextField);
 			Press("Hosting_Close_Button", false);
 			Assert.False(UI.mMultiplayerHostPanel.gameObject.activeSelf);
 			Escape();
