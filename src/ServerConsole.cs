@@ -638,7 +638,7 @@ public class ServerConsole : MonoBehaviour
 								t.Seconds);
 			string lString = string.Empty;
 
-			if (lCon.mPlayer == null)
+			if (lCon.mPlayer.mFrustrum == null)
 				lString = "NO FRUSTRUM!!";
 			else
 			{

@@ -553,6 +553,10 @@ public class WorldSelectPanelScript : MonoBehaviour {
             {
                 Survival_Info_Label.text = "Slow Day/Night cycle is 24 minutes. For the 12 minutes of darkness you will suffer from extreme temperature drops, increased mob aggression and reduced visibility";
             }
+            if (SurvivalDayNightOption == 2)
+            {
+                Survival_Info_Label.text = "Eternal Night means no respite from the freezing cold during the day, and no access to non-organic solar technology; including your CPH. This will prove to be a significant challenge.";
+            }
             SetSurvivalOptions();
         }
         else if (str.Equals("Day/Night_Right_Arrow"))
