@@ -1741,19 +1741,7 @@ public class ItemManager
 		}
 		else
 		{
-			if (existingItem.mType == ItemType.ItemStack)
-			{
-				ItemStack lExisting = existingItem as ItemStack;
-				ItemStack lToAdd = itemToAdd as ItemStack;
-
-				// At most itemsToMove (the whole source amount when it is zero or negative), and at
-				// most the room left in the existing stack; the source stack loses what moved.
-				int lnTransferAmount = Math.Min(itemsToMove > 0 ? Math.Min(itemsToMove, lToAdd.mnAmount) : lToAdd.mnAmount, Math.Max(0, GetMaxStackSize(lExisting) - lExisting.mnAmount));
-				lExisting.mnAmount += lnTransferAmount;
-				lToAdd.mnAmount -= lnTransferAmount;
-				return lnTransferAmount;
-			}
-			else if (existingItem.mType == ItemType.ItemCubeStack)
+			if (existingItem.mType == ItemType.ItemCubeStack)
 			{
 				ItemCubeStack lExisting = existingItem as ItemCubeStack;
 				ItemCubeStack lToAdd = itemToAdd as ItemCubeStack;
@@ -1763,16 +1751,21 @@ public class ItemManager
 				{
 					return 0;
 				}
-
-				int lnTransferAmount = Math.Min(itemsToMove > 0 ? Math.Min(itemsToMove, lToAdd.mnAmount) : lToAdd.mnAmount, Math.Max(0, GetMaxStackSize(lExisting) - lExisting.mnAmount));
-				lExisting.mnAmount += lnTransferAmount;
-				lToAdd.mnAmount -= lnTransferAmount;
-				return lnTransferAmount;
-
+			}
+			else if (existingItem.mType != ItemType.ItemStack)
+			{
+				return 0;
 			}
 
+			// At most itemsToMove (the whole source amount when it is zero or negative), and at
+			// most the room left in the existing stack; the source stack loses what moved.
+			int lnExisting = GetCurrentStackSize(existingItem);
+			int lnToAdd = GetCurrentStackSize(itemToAdd);
+			int lnTransferAmount = Math.Min(itemsToMove > 0 ? Math.Min(itemsToMove, lnToAdd) : lnToAdd, Math.Max(0, GetMaxStackSize(existingItem) - lnExisting));
+			SetItemCount(existingItem, lnExisting + lnTransferAmount);
+			SetItemCount(itemToAdd, lnToAdd - lnTransferAmount);
+			return lnTransferAmount;
 		}
-		return 0;
 	}
 
     /// <summary>
