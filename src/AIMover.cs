@@ -115,11 +115,11 @@ public class AIMover : MachineEntity, PowerConsumerInterface
 	}
 
     /// <summary>
-    /// Drops the scene references, but mbLinkedToGO is left as is. Only DropGameObject re-arms the
-    /// lookup.
+    /// Drops the scene references and clears mbLinkedToGO, so UnityUpdate looks them up again.
     /// </summary>
     public override void UnitySuspended()
     {
+        mbLinkedToGO = false;
         ControlledAI = null;
         HeldCube = null;
         ReadoutText = null;
@@ -288,9 +288,8 @@ public class AIMover : MachineEntity, PowerConsumerInterface
             var delta = (vWanted - ControlledAI.transform.position);
 
             float dist = delta.magnitude;
-            // dist is not checked for zero, so a robot exactly on its square gives a NaN direction
-            // here.
-            delta /= dist;
+            // A robot exactly on its square keeps a zero direction here.
+            if (dist > 0) delta /= dist;
 
 
 
@@ -785,9 +784,9 @@ public class AIMover : MachineEntity, PowerConsumerInterface
 
             this.mbAIRequestsNextSquare = false;
             //vBest is at even coords - make it on x.5
-            vBest.x = (int)(vBest.x);
-            vBest.y = (int)(vBest.y);
-            vBest.z = (int)(vBest.z);
+            vBest.x = Mathf.Floor(vBest.x);
+            vBest.y = Mathf.Floor(vBest.y);
+            vBest.z = Mathf.Floor(vBest.z);
             vBest.x += 0.5f;
             vBest.y += 0.5f;
             vBest.z += 0.5f;
@@ -1022,12 +1021,12 @@ public class AIMover : MachineEntity, PowerConsumerInterface
 			this.mnPingY++;
 			if( this.mnPingY > maxy )
 			{
-				this.mnPingY = -maxy;
 				mnPingX++;
 				if( mnPingX > maxx )
 				{
-					this.mnPingX = -maxx;
 					this.mnRad++;
+					maxx = (this.mnRad >= this.maxRadius) ? this.maxRadius : this.mnRad;
+					this.mnPingX = -maxx;
 					// After passing maxRadius (64), the scan wraps back to radius 0 and searches
 					// forever until a hopper is accepted.
 					if( this.mnRad > this.maxRadius )
@@ -1038,6 +1037,9 @@ public class AIMover : MachineEntity, PowerConsumerInterface
 					}
 
 				}
+				absj = Mathf.Abs(this.mnPingX);
+				maxy = ((this.mnRad - absj) >= this.maxRadius) ? this.maxRadius : (this.mnRad - absj);
+				this.mnPingY = -maxy;
 			}
 			return;
 	}
