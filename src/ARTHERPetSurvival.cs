@@ -1671,6 +1671,9 @@ public class ARTHERPetSurvival : MonoBehaviour {
         {
 			Vector3 lv3RecoverPos = WorldScript.instance.localPlayerInstance.transform.position - WorldScript.instance.localPlayerInstance.transform.forward * 15;
 			transform.position = lv3RecoverPos;
+			mPosition = lv3RecoverPos;
+			mVelocity = Vector3.zero;
+			mrNullTimer = 0.0f;
         }
 
         // Velocity is applied per frame, not per second, so every velocity value above is in units
