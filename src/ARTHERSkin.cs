@@ -44,6 +44,7 @@ public class ARTHERSkin : MonoBehaviour
             return;
         }
 
+        ConfigRend();
         mMPB.SetFloat( "_GlowMult", lrGlow );
         mRend.SetPropertyBlock( mMPB );
     }
