@@ -436,10 +436,11 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
 
     public override void UnitySuspended()
     {
-        // The cached objects are released, but mbLinkedToGO stays set, so UnityUpdate does not
-        // look them up again.
+        // The cached objects are released and mbLinkedToGO is cleared, so UnityUpdate looks them
+        // up again.
         this.Builder = null;
         this.WorkLight = null;
+        this.mbLinkedToGO = false;
     }
 
     public float GetRemainingPowerCapacity()
