@@ -269,12 +269,17 @@ public class BFL9000 : MachineEntity, PowerConsumerInterface
 		mFlags = newFlags;
 		Quaternion q = SegmentCustomRenderer.GetRotationQuaternion (mFlags);
 		mForwards = q * Vector3.forward;
+		mRight = q * Vector3.right;
+		mUp = q * Vector3.up;
 		mForwards.Normalize ();
+		mRight.Normalize ();
+		mUp.Normalize ();
 
 		mnBeamStrokeLength = 0;
 	}
 
 	public override void UnitySuspended (){
+		mbLinkedToGO = false;
 		mRotCont = null;
 		Beam = null;
 		BeamImpact = null;
