@@ -91,7 +91,7 @@ public class BehaviourPanel : MonoBehaviour
                 maHighlights[i].transform.localScale = new Vector3(18.0f, 18.0f, 1.0f);
             }
 
-            if (WorldScript.mLocalPlayer.mWorkshop != null)
+            if (WorldScript.mLocalPlayer.mWorkshop != null && WorldScript.instance.localPlayerInstance.workshopPreviewMeshes != null)
             {
                 for (int i = 0; i < WorldScript.instance.localPlayerInstance.workshopPreviewMeshes.Length; i++)
                 {
