@@ -46,8 +46,8 @@ public class BridgeBuildScript : MonoBehaviour
 		long num2 = 4611686017890516992L + (long)this.mnBridgeHeight;
 		long num3 = 4611686017890516992L + (long)this.mnBaseZ + (long)this.mnBridgeStroke;
 		PlayerBuilder mBuilder = WorldScript.instance.localPlayerInstance.mBuilder;
-		// The edge rows get four-block rails above the deck, and every cell clears 11 blocks of
-		// headroom above.
+		// The edge rows get four-block rails above the deck, and every cell clears the headroom
+		// up to 11 blocks above.
 		if (this.mnBridgeStroke == 0 || this.mnBridgeStroke == this.BridgeWidth - 1)
 		{
 			for (int i = 1; i < 5; i++)
@@ -56,7 +56,7 @@ public class BridgeBuildScript : MonoBehaviour
 			}
 		}
 		mBuilder.Build(num, num2, num3, 22, 0);
-		for (int j = 1; j < 12; j++)
+		for (int j = (this.mnBridgeStroke == 0 || this.mnBridgeStroke == this.BridgeWidth - 1) ? 5 : 1; j < 12; j++)
 		{
 			mBuilder.Build(num, num2 + (long)j, num3, 1, 0);
 		}
