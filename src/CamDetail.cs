@@ -12,6 +12,8 @@ public class CamDetail : MonoBehaviour
     public float mrFogDensity = 200.0f;	//rendering detail; less performance at higher number.
     UILabel DebugReadout;
     bool mbGreenScreen = false;
+    CameraClearFlags mePreGreenClearFlags;
+    Color mPreGreenBackground;
 
     public static bool mbDisableSunAndShafts = false;
     public static bool mbDisableShadows = false;
@@ -59,6 +61,8 @@ public class CamDetail : MonoBehaviour
                 {
                     UniStormWeatherSystem_C.mbDisableClouds = true;
                     UniStormWeatherSystem_C.mbForceNightSkyBox = true;
+                    mePreGreenClearFlags = GetComponent<Camera>().clearFlags;
+                    mPreGreenBackground = GetComponent<Camera>().backgroundColor;
                     GetComponent<Camera>().backgroundColor = Color.green;
                     GetComponent<Camera>().clearFlags = CameraClearFlags.SolidColor;
                     Console.LogTargetFunction("Green screen enabled", ConsoleMessageType.Log);
@@ -67,6 +71,8 @@ public class CamDetail : MonoBehaviour
                 {
                     UniStormWeatherSystem_C.mbDisableClouds = false;
                     UniStormWeatherSystem_C.mbForceNightSkyBox = false;
+                    GetComponent<Camera>().backgroundColor = mPreGreenBackground;
+                    GetComponent<Camera>().clearFlags = mePreGreenClearFlags;
                     Console.LogTargetFunction("Green screen disabled", ConsoleMessageType.Log);
                 }
                 break;
