@@ -229,7 +229,7 @@ public class CamoBotMob : MobEntity
 	private void UpdateMove ()
 	{
 		mBlockOffset.y = 0; // NO CHEATING!
-		float moveDelta = MOVE_SPEED * MobUpdateThread.mrPreviousUpdateTimeStep;
+		float moveDelta = CurrentMoveSpeed * MobUpdateThread.mrPreviousUpdateTimeStep;
 		mMoveTime -= MobUpdateThread.mrPreviousUpdateTimeStep;
 
 		UnityEngine.Vector3 position = mBlockOffset + (mMoveDelta * moveDelta);
