@@ -94,6 +94,7 @@ namespace Common
 		{
 			// Existing data is cleared before parsing, so a failed read leaves a partial table.
 			dict.Clear();
+			currentsection = null;
 			StreamReader reader;
             try
             {
@@ -453,6 +454,7 @@ namespace Common
 					GroupCollection groups = sections[0].Groups;
 					string section = groups[1].Value.Trim();
 					AddSection(section);
+					currentsection = section;
 				}
 				else
 				{
