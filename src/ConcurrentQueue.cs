@@ -78,6 +78,11 @@ public class ConcurrentQueue<T>
         //got lock, dequeue
         try
         {
+            if (this.mQueue.Count == 0)
+            {
+                obj = default(T);
+                return false;
+            }
             obj = this.mQueue.Dequeue();
             return true;
         }
