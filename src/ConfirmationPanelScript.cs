@@ -103,12 +103,13 @@ public class ConfirmationPanelScript : MonoBehaviour
 	{
 		bool yesClicked = name.Equals("Confirmation_Left_Button");
 		// Hide runs before the callback so the callback can open the panel again; the callback is
-		// then cleared, so clearing after a reopen also drops the new callback.
+		// cleared before it runs, so a reopen keeps the new callback.
 		Hide();
-		if (callback != null)
-		{
-			callback(yesClicked);
-		}
+		ConfirmationPanelScript.WindowClosed closed = callback;
 		this.callback = null;
+		if (closed != null)
+		{
+			closed(yesClicked);
+		}
 	}
 }
