@@ -1056,11 +1056,15 @@ public class ContinuousCastingBasin : MachineEntity
 
     public override string GetPopupText()
     {
-        // Side parts show the centre's text. Only the centre owns the item arrays, and a part with
-        // no linked centre reads them directly.
+        // Side parts show the centre's text. Only the centre owns the item arrays, so a part with
+        // no linked centre shows only the machine name.
         if (mLinkedCenter != null)
         {
             return mLinkedCenter.GetPopupText();
+        }
+        if (mItemsCooling == null || mItemsStored == null)
+        {
+            return "Continuous Casting Basin";
         }
 
         string message = "Continuous Casting Basin";
