@@ -91,6 +91,8 @@ public class CopyPasteEntry
     {
         string dest = cpPath + Path.DirectorySeparatorChar + mName + CopyPasteManager.COPY_PASTE_EXT;
         Stream stream = File.Open(dest, FileMode.Open);
+        try
+        {
         mCreationTime = File.GetCreationTime(dest);
         BinaryReader reader = new BinaryReader(stream);
 
@@ -147,7 +149,11 @@ public class CopyPasteEntry
                     if(maData[x, y, z] != 1)
                         mnMass++;
                 }
-        reader.Close();
+        }
+        finally
+        {
+            stream.Close();
+        }
     }
 
   
