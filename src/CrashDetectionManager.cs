@@ -23,6 +23,8 @@ public class CrashDetectionManager
 
     bool mbSentReport = false;
 
+    HashSet<System.Exception> handledExceptions = new HashSet<System.Exception>();
+
     private CrashDetectionManager()
     {
         Init();
@@ -107,7 +109,7 @@ public class CrashDetectionManager
             if (val != null)
             {
                 System.Exception exception = val as System.Exception;
-                if (exception != null)
+                if (exception != null && handledExceptions.Add(exception))
                     HandleCrash(threadClasses[i], exception);
             }
         }
