@@ -367,13 +367,15 @@ public class DiskArchiver
     }
 
     /// <summary>
-    /// Only memStream is rebuilt. memWriter and memReader keep the stream they were created with.
+    /// memStream is rebuilt, and memWriter and memReader are recreated over the new stream.
     /// </summary>
     public void ResizeDiskBuffer(int newSize)
     {
         Array.Resize(ref diskBuffer, newSize);
         memStream.Dispose();
         memStream = new MemoryStream(diskBuffer);
+        memWriter = new BinaryWriter(memStream);
+        memReader = new BinaryReader(memStream);
     }
 
     public void RecreateArchiveDEBUG(ref ZipFile archive, Segment segment)
@@ -776,7 +778,7 @@ public class DiskArchiver
 
             ZipFile backupZip = null;
 
-            string backupFileName = zipFileName + ".bak";
+            string backupFileName = zipFileName + "bak";
 
             // An unreadable .bak is silently ignored. The live zip is then converted without any
             // backup to restore from.
