@@ -521,7 +521,7 @@ public class DiskThread
 							// The data and its CRC are written to .temp files first, and the real
 							// files are replaced only after both succeed, so a crash mid-write
 							// leaves the old pair intact.
-							using (FileStream uncompressedfs = new FileStream(tempFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+							using (FileStream uncompressedfs = new FileStream(tempFileName, FileMode.Create, FileAccess.ReadWrite))
 							{
 								using (BinaryWriter writer = new BinaryWriter(uncompressedfs))
 								{
