@@ -164,7 +164,7 @@ public static class DiskUtils
 		    try
 		    {
 			    String hash = String.Empty;
-			    using (FileStream stream = File.Open(fileName, System.IO.FileMode.Open))
+			    using (FileStream stream = File.Open(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
 			    {
 				    foreach (byte b in crc32.ComputeHash(stream)) 
 				    { 
