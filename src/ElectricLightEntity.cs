@@ -174,7 +174,7 @@ public class ElectricLightEntity : SegmentEntity, PowerConsumerInterface
     /// </summary>
     public override void Write(System.IO.BinaryWriter writer)
     {
-        writer.Write((int)meLightMode);
+        writer.Write((int)meNewLightMode);
         writer.Write(mrCurrentPower);
         // debug placeholders
         float R4eader = 0.0f;
