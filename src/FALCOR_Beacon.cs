@@ -265,6 +265,8 @@ public class FALCOR_Beacon : MachineEntity, PowerConsumerInterface
                     mbCheckedSolar = true;
                     mbSolarBlocked = false;
                 }
+                if (mbCheckedSolar)
+                    break;
             }
 
         }
@@ -440,6 +442,8 @@ public class FALCOR_Beacon : MachineEntity, PowerConsumerInterface
                     }
                     if (!checkSegment.mbInitialGenerationComplete || checkSegment.mbDestroyed)
                     {
+                        if (checkSegment.mbDestroyed)
+                            HooverSegment[x + 1, y + 1, z + 1] = null;
                         return;
                     }
                     if (!checkSegment.HasDroppedItems())
