@@ -88,6 +88,17 @@ public class ForcedInduction : MachineEntity, PowerConsumerInterface
     public override void LowFrequencyUpdate()
     {
         mnLFUpdates++;
+        if (mbAttachedToSmelter)
+        {
+            // Drop the link if the smelter below has gone, so the add-on detaches and removes itself:
+            Segment lAttachedSegment = AttemptGetSegment(mnX, mnY - 1, mnZ);
+            if (lAttachedSegment != null && lAttachedSegment.FetchEntity(eSegmentEntity.OreSmelter, mnX, mnY - 1, mnZ) != AttachedSmelter)
+            {
+                AttachedSmelter = null;
+                mbAttachedToSmelter = false;
+                mnLFUpdates = 0;
+            }
+        }
         if (!mbAttachedToSmelter)
         {
             // After five updates with no attached smelter, the block removes itself. On the server
