@@ -189,6 +189,15 @@ public class FusionPowerMonitor : MachineEntity
                     }
                 }
             }
+            // A monitoring state that found no core at all falls back to the small build guide.
+            if (mOperatingState == OperatingState.Monitoring)
+            {
+                offset = 0;
+                mOperatingState = OperatingState.BuildGuideSmall;
+                this.mbGuideDirty = true;
+                MarkDirtyDelayed();
+                this.RequestImmediateNetworkUpdate();
+            }
         }
         // When the core is deleted, the monitor returns to the small build guide and the offset
         // resets.
