@@ -611,19 +611,19 @@ public class GenericAutoCrafterNew : MachineEntity, PowerConsumerInterface  {
 		mWorkingAnimation = null;
 		mUnloadingAnimation = null;
 
-		if( mAnimation[ mLoadingAnimation ] == null )
+		if( lsLoadingAnimation != null && mAnimation[ lsLoadingAnimation ] != null )
 		{
-			mLoadingAnimation = null;
+			mLoadingAnimation = lsLoadingAnimation;
 		}
 
-		if( mAnimation[ mWorkingAnimation ] == null )
+		if( lsWorkingAnimation != null && mAnimation[ lsWorkingAnimation ] != null )
 		{
-			mWorkingAnimation = null;
+			mWorkingAnimation = lsWorkingAnimation;
 		}
 
-		if( mAnimation[ mUnloadingAnimation ] == null )
+		if( lsUnloadingAnimation != null && mAnimation[ lsUnloadingAnimation ] != null )
 		{
-			mUnloadingAnimation = null;
+			mUnloadingAnimation = lsUnloadingAnimation;
 		}
 	}
 
