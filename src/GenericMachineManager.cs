@@ -323,6 +323,21 @@ public class GenericMachineManager
 
                 case GenericMachineEntry.OneLine_FullWidth_Label:              OneLine_FullWidth_Label_Manager.ReleaseObject(obj);            break;
                 case GenericMachineEntry.OneLine_FullWidth_Background:         OneLine_FullWidth_Background_Manager.ReleaseObject(obj);       break;
+                case GenericMachineEntry.OneLine_HalfWidth_Label:              OneLine_HalfWidth_Label_Manager.ReleaseObject(obj);            break;
+                case GenericMachineEntry.OneLine_HalfWidth_Background:         OneLine_HalfWidth_Background_Manager.ReleaseObject(obj);       break;
+                case GenericMachineEntry.TwoLine_FullWidth_Label:              TwoLine_FullWidth_Label_Manager.ReleaseObject(obj);            break;
+                case GenericMachineEntry.TwoLine_FullWidth_Background:         TwoLine_FullWidth_Background_Manager.ReleaseObject(obj);       break;
+                case GenericMachineEntry.TwoLine_HalfWidth_Label:              TwoLine_HalfWidth_Label_Manager.ReleaseObject(obj);            break;
+                case GenericMachineEntry.TwoLine_HalfWidth_Background:         TwoLine_HalfWidth_Background_Manager.ReleaseObject(obj);       break;
+                case GenericMachineEntry.ThreeLine_FullWidth_Label:            ThreeLine_FullWidth_Label_Manager.ReleaseObject(obj);          break;
+                case GenericMachineEntry.ThreeLine_FullWidth_Background:       ThreeLine_FullWidth_Background_Manager.ReleaseObject(obj);     break;
+                case GenericMachineEntry.ThreeLine_HalfWidth_Label:            ThreeLine_HalfWidth_Label_Manager.ReleaseObject(obj);          break;
+                case GenericMachineEntry.ThreeLine_HalfWidth_Background:       ThreeLine_HalfWidth_Background_Manager.ReleaseObject(obj);     break;
+
+                case GenericMachineEntry.Generic_Battery_Background:           Generic_Battery_Background_Manager.ReleaseObject(obj);           break;
+                case GenericMachineEntry.Generic_Battery_Indicator_Background: Generic_Battery_Indicator_Background_Manager.ReleaseObject(obj); break;
+                case GenericMachineEntry.Generic_Battery_Level:                Generic_Battery_Level_Manager.ReleaseObject(obj);                break;
+                case GenericMachineEntry.Generic_Battery_Level_Label:          Generic_Battery_Level_Label_Manager.ReleaseObject(obj);          break;
             }
 
         }
