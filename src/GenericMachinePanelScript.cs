@@ -141,6 +141,10 @@ public class GenericMachinePanelScript : MonoBehaviour
 		if (!manager.windows.TryGetValue(targetEntity.mType, out window)) {
 			return false;
 		}
+		if (currentWindow != null) {
+			currentWindow.OnClose(this.targetEntity);
+			manager.ClearWindow();
+		}
 		gameObject.SetActive(true);
 		Background_Panel.SetActive(true);
 		// Repositions before spawning so the new window appears in the right place for the current
