@@ -699,7 +699,7 @@ public class GeothermalGenerator : MachineEntity
 			float num3 = (num - 825f) / 325f;
 			num2 = 1f + Mathf.Clamp01(num3) * 9f;
 		}
-		mrCurrentPPS = 182.29167f * num2;
+		mrCurrentPPS = 182.29167f * num2 * mrPowerGenerationScalar;
 		// Scaled by the real time step so output does not depend on the update rate, and capped at
 		// mrMaxPower.
 		mrCurrentPower += mrCurrentPPS * LowFrequencyThread.mrPreviousUpdateTimeStep;
