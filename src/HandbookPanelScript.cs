@@ -768,9 +768,9 @@ public class HandbookPanelScript : MonoBehaviour
         }
         else if (mMode == HandbookPanelScript.ViewMode.ReferenceTOC)
         {
-            int totalMaterials = 11;
+            int totalMaterials = mManager.mCategoriesWithMaterials.Count;
             totalPagesForPage = totalMaterials / 10;
-            if ((totalPagesForPage % 10) > 0)
+            if ((totalMaterials % 10) > 0)
             {
                 totalPagesForPage++;
             }
