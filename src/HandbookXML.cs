@@ -308,7 +308,7 @@ public	class	HandbookXML
                 TerrainData.mXMLReadInProgress = xml;
 
                 Handbook.Chapter	chapter = LoadChapter( xml );
-                if (chapter != null)
+                if (chapter != null && chapter.Handle != null)
                 {
                     // In the base set a duplicate handle is logged and the first one read is kept.
                     if (chapterDictionary.ContainsKey( chapter.Handle ))
