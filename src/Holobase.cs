@@ -268,8 +268,8 @@ public class Holobase : MonoBehaviour
                     GameObject g = (GameObject)Instantiate(PlayerMarker, Vector3.zero, Quaternion.identity);
                     g.SetActive(true);
                     maNetworkPlayers.Add(g);
-                    maNetworkPlayers[i].transform.Search("Text").GetComponent<TextMesh>().text = c.mPlayer.mUserName;
                 }
+                maNetworkPlayers[i].transform.Search("Text").GetComponent<TextMesh>().text = c.mPlayer.mUserName;
                 Vector3 fwd = c.mPlayer.mForward;
                 // Each frame the marker moves by the gap times deltaTime, so it eases toward the
                 // target instead of snapping. At 60 fps it closes about 1/60 of the gap per frame.
@@ -283,6 +283,7 @@ public class Holobase : MonoBehaviour
             {
                 if (maNetworkPlayers.Count > 0)
                 {
+                    Destroy(maNetworkPlayers[0]);
                     maNetworkPlayers.RemoveAt(0);
                 }
             }
@@ -293,24 +294,24 @@ public class Holobase : MonoBehaviour
 
             foreach (var littlefella in NetworkManager.instance.mClientThread.mOtherPlayers.Values)
             {
+                if (littlefella == null)
+                {
+                    Debug.Log("Error, player " + i + " was null!");
+                    // A null player is skipped without raising i, so the players after it
+                    // shift down one marker slot.
+                    continue;
+                }
+
                 if (i >= maNetworkPlayers.Count)
                 {
                     Debug.Log("Holobase found a player " + i + " but we're only tracking " + maNetworkPlayers.Count + " players - attempting to add now!");
 
-                    if (littlefella == null)
-                    {
-                        Debug.Log("Error, player " + i + " was null!");
-                        // A null player is skipped without raising i, so the players after it
-                        // shift down one marker slot.
-                        continue;
-                    }
-
                     GameObject g = (GameObject)Instantiate(PlayerMarker, Vector3.zero, Quaternion.identity);
                     g.SetActive(true);
                     maNetworkPlayers.Add(g);
-                    string name = littlefella.mUserName;
-                    maNetworkPlayers[i].transform.Search("Text").GetComponent<TextMesh>().text = name;
                 }
+                string name = littlefella.mUserName;
+                maNetworkPlayers[i].transform.Search("Text").GetComponent<TextMesh>().text = name;
                 Vector3 fwd = littlefella.mForward;
                 maNetworkPlayers[i].transform.forward += (fwd - maNetworkPlayers[i].transform.forward) * Time.deltaTime;
                 Vector3 newpos = WorldScript.instance.mPlayerFrustrum.GetCoordsToUnity(littlefella.mnWorldX, littlefella.mnWorldY, littlefella.mnWorldZ);
@@ -323,6 +324,7 @@ public class Holobase : MonoBehaviour
             {
                 if (maNetworkPlayers.Count > 0)
                 {
+                    Destroy(maNetworkPlayers[0]);
                     maNetworkPlayers.RemoveAt(0);
                 }
             }
