@@ -61,8 +61,8 @@ public class InjectionManager
 
     /// <summary>
     /// The template is chosen from the world position, so the same position always gets the same
-    /// variant. A negative coordinate can make the sum negative, and the modulo below keeps that
-    /// sign.
+    /// variant. A negative coordinate can make the sum negative, so the index below is wrapped
+    /// back into range.
     /// </summary>
     void InjectEntity(Segment segment, long lnWorldX, long lnWorldY, long lnWorldZ, eInjectionType leType, int anchorOffsetY)
     {
@@ -81,7 +81,7 @@ public class InjectionManager
             return;
         }
 
-        int leIndex = leVariation % count;
+        int leIndex = ((leVariation % count) + count) % count;
         entity.mnCPEntryIndex = leIndex;
         entity.mCopyPasteEntry = maInjectionTemplates[(int)leType].maEntities[leIndex];
 
