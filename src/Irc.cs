@@ -158,8 +158,8 @@ public class  Irc : IDisposable
 					controller.OnConnected();
 					success = true;
 				}
-				// Only word characters of the token are captured and echoed in the PONG.
-				var m = Regex.Match(s, "PING \\:(\\w+)", RegexOptions.IgnoreCase);
+				// The whole token up to whitespace is captured and echoed in the PONG.
+				var m = Regex.Match(s, "PING \\:(\\S+)", RegexOptions.IgnoreCase);
 				if (m.Success)
 				{
 					Write("PONG :" + m.Groups[1]);
@@ -213,8 +213,12 @@ public class  Irc : IDisposable
 	public void Update()
 	{
 		// At most one queued action runs per call, so N private messages need N Update calls.
-		if(actions.Count>0)
-			actions.Dequeue()();
+		Action action = null;
+		lock(actions)
+			if(actions.Count>0)
+				action = actions.Dequeue();
+		if(action!=null)
+			action();
 	}
 	private void OnMessage(string m)
 	{
@@ -232,6 +236,7 @@ public class  Irc : IDisposable
 	}
 	void OnPmMessage(string u, string s)
 	{
+		lock(actions)
 		actions.Enqueue(()=>
 		{
 			if(controller!=null)
