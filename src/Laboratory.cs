@@ -698,11 +698,27 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 			return;
 		}
 		// The copy is made before one unit is removed from the hopper.
-		this.mCurrentProcessingItem = ItemManager.SpawnItem(itemBase.mnItemID);
+		if (itemBase.mnItemID >= 0)
+		{
+			this.mCurrentProcessingItem = ItemManager.SpawnItem(itemBase.mnItemID);
+		}
+		else
+		{
+			ItemCubeStack itemCubeStack2 = itemBase as ItemCubeStack;
+			this.mCurrentProcessingItem = ItemManager.SpawnCubeStack(itemCubeStack2.mCubeType, itemCubeStack2.mCubeValue, 1);
+		}
 		this.mrProgress = 0f;
 		this.mState = Laboratory.OperationalState.Processing;
 		this.MarkDirtyDelayed();
-		storageHopper.RemoveInventoryItem(itemBase.mnItemID, 1);
+		if (itemBase.mnItemID >= 0)
+		{
+			storageHopper.RemoveInventoryItem(itemBase.mnItemID, 1);
+		}
+		else
+		{
+			ItemCubeStack itemCubeStack3 = itemBase as ItemCubeStack;
+			storageHopper.RemoveInventoryCube(itemCubeStack3.mCubeType, itemCubeStack3.mCubeValue, 1);
+		}
 	}
 
 	private int GetDecomposeValue()
