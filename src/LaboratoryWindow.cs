@@ -317,7 +317,7 @@ public class LaboratoryWindow : BaseMachineWindow
             // If the number of remaining requirements changes, the requirement rows no longer
             // match the widgets and the window has to be rebuilt. If the count is unchanged,
             // changing amounts are updated in place.
-            if (lab.mRemainingItemRequirements.Count != requirementAmounts.Length)
+            if (requirementAmounts == null || lab.mRemainingItemRequirements.Count != requirementAmounts.Length)
             {
                 redraw = true;
             }
@@ -427,14 +427,14 @@ public class LaboratoryWindow : BaseMachineWindow
                 return true;
             }
             List<ResearchDataEntry> entries = WorldScript.mLocalPlayer.mResearch.GetEligibleLaboratoryProjects();
-            if (entries.Count == 0)
+            if (entries.Count == 0 || this.selectedProject >= entries.Count)
             {
                 this.selectedProject = -1;
                 manager.RedrawWindow();
                 return true;
             }
-            // The eligible list is read again here. If it has shrunk since the selection, this
-            // index can be out of range, because only AddProject clamps it.
+            // The eligible list is read again here. If it has shrunk since the selection, the
+            // selection is cleared above instead of indexing out of range.
             ResearchDataEntry existing = entries[this.selectedProject];
             if (LaboratoryWindow.SelectProject(WorldScript.mLocalPlayer, lab, existing.Key))
             {
