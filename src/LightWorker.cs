@@ -650,7 +650,7 @@ public class LightWorker
 					reducedLight = CubeHelper.GetReducedLightlevel (data2.mTorchLightLevel, cube1);
 					if (reducedLight > data1.mTorchLightLevel)
 					{
-						FloodFillTorchlight (targetSegment, x1, y1, z1, reducedLight, false,  0);
+						FloodFillTorchlight (targetSegment, x1 + 16, y1 + 16, z1 + 16, reducedLight, false,  0);
 					}
 				}
 				if (data2.mLavaLightLevel > 1)
@@ -658,7 +658,7 @@ public class LightWorker
 					reducedLight = CubeHelper.GetReducedLightlevel (data2.mLavaLightLevel, cube1);
 					if (reducedLight > data1.mLavaLightLevel)
 					{
-						FloodFillLavalight (targetSegment, x1, y1, z1, reducedLight, false,  0);
+						FloodFillLavalight (targetSegment, x1 + 16, y1 + 16, z1 + 16, reducedLight, false,  0);
 					}
 				}
 			}
@@ -1187,6 +1187,10 @@ public class LightWorker
 	// a new entry point to the whole lighting process. Should be more simple.
 	private void StartFloodSunlight(Segment segment, int x, int y, int z, int nx, int ny, int nz, byte brightness, bool lbLookIntoOtherNodes,  int recursionLevel)
 	{
+		int lnStartIndex = (y << 8) + (z << 4) + x;
+		CubeData lnThisData = segment.maCubeData[lnStartIndex];
+		lnThisData.mSunLightLevel = brightness;
+		segment.maCubeData[lnStartIndex] = lnThisData;
 		if (!lbLookIntoOtherNodes)
 		{
 			if (z == 0)
@@ -1341,6 +1345,8 @@ public class LightWorker
 		if (y == 16)
 		{
 			Segment lDown = parent.GetNeighbourSegment(1,2,1);
+			if (lDown == null)
+				return;
 			if (lDown.mbIsEmpty)
 			{
 				if (!lDown.mbSunLit)
@@ -1351,7 +1357,7 @@ public class LightWorker
 			else
 			{
 				int lnIndex = (z << 4) + x;
-				CubeData lData = targetSegment.maCubeData[lnIndex];
+				CubeData lData = lDown.maCubeData[lnIndex];
 				if (lData.mSunLightLevel < 15)
 				{
 					return;
