@@ -294,6 +294,7 @@ public class LocalPlayerScript : MonoBehaviour
         // generation completes.
         if ( mGroundSegment == null || mFootSegment == null || mHeadSegment == null )
         {
+            mrDeathDebounce = 30.0f;
             return;
         }
 
