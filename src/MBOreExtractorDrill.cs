@@ -1188,6 +1188,7 @@ public class MBOreExtractorDrill : MachineEntity
                     this.mrEntryPointTimer = 0f;
                     this.SetNewDigPhase(DigPhase.Scanning);
                     this.SetNewOperatingState(OperatingState.NoOreFound);
+                    this.mnFaceCount = 0;
                     Debug.Log("MBOreExtractor aborted digging.");
                     return;
                 }
