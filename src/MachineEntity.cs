@@ -71,8 +71,10 @@ public abstract class MachineEntity : SegmentEntity
 			{
 				Debug.LogError( "Errorr, SMT instance was null in OnDelete" );
 			}
-
-			SegmentManagerThread.instance.DropMachineFrustrum( mFrustrum );
+			else
+			{
+				SegmentManagerThread.instance.DropMachineFrustrum( mFrustrum );
+			}
 			mFrustrum = null;
 		}
 	}
