@@ -841,6 +841,12 @@ public class ManufacturingPlant : MachineEntity, PowerConsumerInterface
                 return;
             }
 
+            // Permissions can allow us to bypass some hoppers.
+            if (lHopper.mPermissions == StorageHopper.ePermissions.Locked || lHopper.mPermissions == StorageHopper.ePermissions.AddOnly)
+            {
+                return;
+            }
+
             // Remove the required amount of each ingredient.
             for (int i = 0; i < ingredientCounts.Length; i++)
             {
