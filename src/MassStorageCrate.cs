@@ -607,6 +607,7 @@ public class MassStorageCrate : MachineEntity
     public override void UnitySuspended()
     {
         //Simply manually drop the entity references, keeping the segment cleaner. It's not our responsibility!
+        mbLinkedToGO = false;
         StorageVisualisation = null;
         DockingCrate = null;
     }
@@ -751,7 +752,7 @@ public class MassStorageCrate : MachineEntity
                 mItems[jj] = lItem;
             }
 
-            if (lItem != null)
+            if (lItem != null && jj < mItems.Length)
             {
                 //Fix rubbish
                 if (lItem.mnItemID == -1 && lItem.mType != ItemType.ItemCubeStack)
@@ -949,6 +950,7 @@ public class MassStorageCrate : MachineEntity
     {
         MassStorageCrate lCenter = mConnectedCenter;
         int lnPrevUsedStorage = mnUsedStorage;
+        mnUsedStorage = 0;
         LocalFreeStorage = 0;
         for (int ii = 0; ii < STORAGE_CRATE_SIZE; ii++)
         {
@@ -962,7 +964,7 @@ public class MassStorageCrate : MachineEntity
             }
         }
 
-        if (mnUsedStorage != lnPrevUsedStorage)
+        if (mnUsedStorage < lnPrevUsedStorage)
         {
             if (!mbIsCenter && lCenter != null)
                 lCenter.mnTotalItemsRemoved++;
