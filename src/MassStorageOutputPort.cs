@@ -233,6 +233,7 @@ public class MassStorageOutputPort : MachineEntity
 			}
 			if (AttemptToOffloadCargo())
 			{
+				mbCarriedCubeNeedsConfiguring = true;
 				SetNewState(eState.Idling);
 				return;
 			}
@@ -288,6 +289,7 @@ public class MassStorageOutputPort : MachineEntity
 				mSourceCrate.mrOutputLockTimer = 0f;
 				mSourceCrate.mItems[itemSlot] = null;
 				mSourceCrate.CountUpFreeStorage(false);
+				mbCarriedCubeNeedsConfiguring = true;
 				SetNewState(eState.RetrievingDrone);
 				if (mbLinkedToGO)
 				{
@@ -388,10 +390,11 @@ public class MassStorageOutputPort : MachineEntity
 
 	/// <summary>
 	/// Destroys the spawned preview and carried-item objects and drops the prefab references.
-	/// mbLinkedToGO is cleared separately in DropGameObject.
+	/// mbLinkedToGO is cleared too, so the parts are looked up again on resume.
 	/// </summary>
 	public override void UnitySuspended()
 	{
+		mbLinkedToGO = false;
 		CarryDrone = null;
 		if (mCarriedObjectItem != null)
 		{
@@ -536,7 +539,7 @@ public class MassStorageOutputPort : MachineEntity
 			Vector3 vector = mUnityDroneRestPos - mUnityDronePos;
 			float magnitude = vector.magnitude;
 			// When the drone is already at the rest position, the magnitude is 0. The vector
-			// becomes NaN, which is why the forward update below is guarded by the zero check.
+			// becomes NaN, which is why the forward update below is guarded by the magnitude check.
 			vector /= magnitude;
 			// Once over the rest point, the drone descends. mrCarryTimer 0 lets the low-frequency
 			// side move on to DroppingOff.
@@ -572,7 +575,7 @@ public class MassStorageOutputPort : MachineEntity
 			CarryDrone.transform.position = mUnityDronePos + new Vector3(0f, mrDroneHeight, 0f);
 			Vector3 vector2 = vector - CarryDrone.transform.forward;
 			vector2.y = 0f;
-			if (vector2 != Vector3.zero)
+			if (magnitude > 0f && vector2 != Vector3.zero)
 			{
 				CarryDrone.transform.forward += vector2 * Time.deltaTime * 2.5f;
 			}
