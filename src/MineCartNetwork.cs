@@ -232,26 +232,26 @@ public class MineCartNetwork : MonoBehaviour
 				mTest = mStationStart;
 			}
 			
-			if (Camera.current == null){return;}
+			if (Camera.main == null){return;}
 			
 			if (mTest == null){return;}
 			
 			// Moves the camera a fraction deltaTime of the remaining gap each step toward an
 			// offset of (-6, 2, -6) from the piece, giving an eased follow. The look target is
 			// eased the same way.
-			Vector3 rPos = Camera.current.transform.position;
+			Vector3 rPos = Camera.main.transform.position;
 			Vector3 rToPos = mTest.Owner.transform.position 
 				+ new Vector3(-6f,2f,-6f);
 			Vector3 rDiff = rToPos - rPos;
 			rDiff *= Time.deltaTime;
 			rPos += rDiff;
-			Camera.current.transform.position = rPos;
+			Camera.main.transform.position = rPos;
 			
 			rToPos = mTest.Owner.transform.position;
-			rDiff = rToPos - rPos;
+			rDiff = rToPos - mTrackCamLookPos;
 			rDiff *= Time.deltaTime;
 			mTrackCamLookPos += rDiff;
-			Camera.current.transform.LookAt(mTrackCamLookPos);
+			Camera.main.transform.LookAt(mTrackCamLookPos);
 		}else{
 			if (Input.GetKeyDown(KeyCode.F1))
 			{
