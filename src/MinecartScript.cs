@@ -88,16 +88,18 @@ public class MinecartScript : MonoBehaviour
 		transform.forward += (mVecToNextPiece - transform.forward) * Time.deltaTime * 10f;
 		
 		// Overshoot past the next position is dropped, not carried into the next piece. When
-		// NextTrackPiece is null, SetVecToNext dereferences a null piece.
+		// NextTrackPiece is null, the cart stays on its current piece and halts.
 		if (mrDistanceUntilNextTrack < 0)
 		{
 			if (CurrentTrackPiece == null)
 			{Debug.Log("MC has no track?");}
 			
-			CurrentTrackPiece = CurrentTrackPiece.NextTrackPiece;
+			TrackScript rNextPiece = CurrentTrackPiece.NextTrackPiece;
 			
-			if (CurrentTrackPiece == null)
-			{Debug.Log("MC hit end of track?");}
+			if (rNextPiece == null)
+			{Debug.Log("MC hit end of track?"); mrSpeed = 0f; return;}
+			
+			CurrentTrackPiece = rNextPiece;
 			
 			SetVecToNext();
 		}
