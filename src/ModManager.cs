@@ -552,7 +552,7 @@ public class ModManager : MonoBehaviour {
                     result = valueType.ModEntityHandler.CreateSegmentEntity(modCreateSegmentEntityParameters);
                 }
 
-                if (cubeType.ModEntityHandler != null)
+                if (result == null && cubeType.ModEntityHandler != null)
                 {
                     ModCreateSegmentEntityParameters modCreateSegmentEntityParameters = new ModCreateSegmentEntityParameters(entityType, segment, x, y, z, cube, flags, lValue, loadFromDisk, fromNetwork);
 
