@@ -273,7 +273,7 @@ public class MultiplayerHostPanelScript : MonoBehaviour
 		// Single-access names follow the whitelist entries in one shared, paged sequence. Their
 		// position is whitelist count plus i.
 		var playerCount = NetworkManager.instance.mWhiteListManager.mWhiteList.Count;
-		for(int i = 0; i < NetworkManager.instance.mWhiteListManager.mSingleAccessList.Count; ++i)
+		for(int i = 0; i < NetworkManager.instance.mWhiteListManager.mSingleAccessList.Count && index < WHITELIST_LINE_COUNT; ++i)
 		{
 			var entry = NetworkManager.instance.mWhiteListManager.mSingleAccessList[(i)];
 			if(playerCount + i < startIndex)
