@@ -1007,6 +1007,11 @@ public class NetworkClientIO
                 {
                     ExtractPlayerUpdate(im, otherPlayer, updateTime);
                 }
+                else
+                {
+                    // unknown player, read their fields anyway to keep the stream aligned
+                    ExtractPlayerUpdate(im, new Player(), updateTime);
+                }
             }
         }
 
