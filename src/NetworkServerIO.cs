@@ -1131,13 +1131,18 @@ public class NetworkServerIO
 		}
 
 		int count = nsc.mMobUpdates.Count;
+		int countPos = om.PositionInBytes;
 		om.Write (count);
+		int actualCount = 0;
 
 		for (int i = 0; i < count; i++)
 		{
 			MobEntity mob = nsc.mMobUpdates[i];
-			if(mob == null)
+			if(mob == null) {
 				Debug.LogError("Uh oh, mob went null during update!");
+				continue;
+			}
+			actualCount++;
 
 			WriteMobUpdateHeader(om, mob);
 
@@ -1149,6 +1154,9 @@ public class NetworkServerIO
 			if (writeLen > 0) {
 				om.Write (diskBuffer, 0, writeLen);
 			}
+		}
+		if (actualCount != count) {
+			om.WriteAt (countPos, actualCount);
 		}
 		serverThread.mServer.SendMessage(om, nsc.mConnection, NetDeliveryMethod.ReliableOrdered, 2);
 
@@ -1609,6 +1617,9 @@ public class NetworkServerIO
 
 			if (inc.ReadBoolean ()) {
 				int payloadLen = inc.ReadInt32 ();
+				if (payloadLen < 0 || payloadLen > diskBuffer.Length) {
+					return;
+				}
 				memStream.SetLength (payloadLen);
 				memStream.Seek (0, SeekOrigin.Begin);
 				inc.ReadBytes (diskBuffer, 0, payloadLen);
@@ -1646,6 +1657,9 @@ public class NetworkServerIO
 			Vector3 velocity = new Vector3 (inc.ReadSingle (), inc.ReadSingle (), inc.ReadSingle ());
 
 			int payloadLen = inc.ReadInt32 ();
+			if (payloadLen < 0 || payloadLen > diskBuffer.Length) {
+				return;
+			}
 			memStream.SetLength (payloadLen);
 			memStream.Seek (0, SeekOrigin.Begin);
 			inc.ReadBytes (diskBuffer, 0, payloadLen);
@@ -1744,6 +1758,9 @@ public class NetworkServerIO
 	void ReadInventoryBackup(NetworkServerConnection connection, NetIncomingMessage inc)
 	{
 		int byteCount = inc.ReadInt32();
+		if (byteCount < 0 || byteCount > diskBuffer.Length) {
+			return;
+		}
 		memStream.SetLength(byteCount);
 		memStream.Seek(0, SeekOrigin.Begin);
 
