@@ -780,7 +780,7 @@ public class NetworkServerThread
                             int num8 = num2 + num6;
 
                             index = worldFrustrum.GetLocalIndex(x, j2, num8);
-                            if (worldFrustrum.maSegmentsSent == null || worldFrustrum.maSegmentsSent == null)
+                            if (worldFrustrum.maSegmentsSent == null || worldFrustrum.maSegments == null)
                             {
                                 segment = null;
                                 return false;
