@@ -126,6 +126,8 @@ public class OculusIntegration : MonoBehaviour
         // A fully transparent clear colour, so only the UI itself shows over the scene behind it.
         UICamera.backgroundColor = new Color(1, 1, 1, 0);
 
+        VirtualMouseCursor.SetActive(true);
+
         IntegrationActive = true;
     }
 }
