@@ -203,7 +203,7 @@ public class PlayerResearch
 
 
         // check if the file doesnt exist
-        if (mScansFile.LoadStatus == FCFileLoadStatus.DoesNotExist && !mbGivenStartingKnowledge)
+        if (mbReady && mScansFile.LoadStatus == FCFileLoadStatus.DoesNotExist && !mbGivenStartingKnowledge)
         {
             mbGivenStartingKnowledge = true;
             GiveStartingKnowledge();
