@@ -267,6 +267,7 @@ public class PowerStorageBlock : MachineEntity, PowerConsumerInterface
 
 	public override void UnitySuspended()
 	{
+		mbLinkedToGO = false;
 		maPowerBars = null;
 
 		mRotCont = null;
