@@ -117,7 +117,6 @@ public class RaycastManager
 	
 	void ExecuteRaycast(RaycastRequest request)
 	{
-		request.Executed = true;
 		// Rounds down to the 16-cube segment origin. The arithmetic shift also handles negatives,
 		// e.g. -1 gives -16.
 		long nnSegX = (request.mnStartX >> 4) << 4;
@@ -326,6 +325,8 @@ public class RaycastManager
             if (mRequests.TryDequeue(out work))
             {
                 ExecuteRaycast(work);
+                Thread.MemoryBarrier();
+                work.Executed = true;
                 mStopWatch.Stop();
             }
             else
