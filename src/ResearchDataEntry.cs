@@ -299,7 +299,7 @@ public class ResearchDataEntry
 		}
 		for (int i = 0; i < mEntries.Count; i++)
 		{
-			if (mEntries[i].Key.Equals(key,StringComparison.CurrentCultureIgnoreCase))
+			if (mEntries[i].Key != null && mEntries[i].Key.Equals(key,StringComparison.CurrentCultureIgnoreCase))
 			{
 				return mEntries[i];
 			}
