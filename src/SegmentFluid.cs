@@ -200,7 +200,7 @@ public class SegmentFluid
 			{
 				if (lnEquilibium < 0)//This really only works for downwards flow, or where the cube doesn't transfer fluid.
 				{
-					lnEquilibium = -(lDestDensity - lCurrentDensity)/lnFlowDivisor;
+					lnEquilibium = 0;
 				}
 			}
 			if (lnEquilibium != 0)
