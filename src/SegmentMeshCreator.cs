@@ -252,7 +252,7 @@ public class SegmentLayerGroup
 				currentLayer = primaryTerrainLayers[currentPrimaryLayer];
 			}
 		}
-		else if (	secondaryTerrainLayers.Count > 0 &&
+		if (	secondaryTerrainLayers.Count > 0 &&
 					secondaryTerrainLayers[currentSecondaryLayer].verts.Count > 0 )
 		{
 			secondaryTerrainLayers[currentSecondaryLayer].Export();
@@ -267,7 +267,7 @@ public class SegmentLayerGroup
 				currentLayer = secondaryTerrainLayers[currentSecondaryLayer];
 			}
 		}
-		else if (	transparentLayers.Count > 0 &&
+		if (	transparentLayers.Count > 0 &&
 					transparentLayers[currentTransparentLayer].verts.Count > 0 )
 		{
 			transparentLayers[currentTransparentLayer].Export();
@@ -282,7 +282,7 @@ public class SegmentLayerGroup
 				currentLayer = transparentLayers[currentTransparentLayer];
 			}
 		}
-		else if (	waterLayers.Count > 0 &&
+		if (	waterLayers.Count > 0 &&
 					waterLayers[currentWaterLayer].verts.Count > 0 )
 		{
 			waterLayers[currentWaterLayer].Export();
@@ -297,7 +297,7 @@ public class SegmentLayerGroup
 				currentLayer = waterLayers[currentWaterLayer];
 			}
 		}
-		else if (	lavaLayers.Count > 0 &&
+		if (	lavaLayers.Count > 0 &&
 					lavaLayers[currentLavaLayer].verts.Count > 0 )
 		{
 			lavaLayers[currentLavaLayer].Export();
@@ -321,22 +321,22 @@ public class SegmentLayerGroup
 		{
 			primaryTerrainLayers[currentPrimaryLayer].Export();
 		}
-		else if (	secondaryTerrainLayers.Count > 0 &&
+		if (	secondaryTerrainLayers.Count > 0 &&
 			secondaryTerrainLayers[currentSecondaryLayer].verts.Count > 0 )
 		{
 			secondaryTerrainLayers[currentSecondaryLayer].Export();
 		}
-		else if (	transparentLayers.Count > 0 &&
+		if (	transparentLayers.Count > 0 &&
 			transparentLayers[currentTransparentLayer].verts.Count > 0 )
 		{
 			transparentLayers[currentTransparentLayer].Export();
 		}
-		else if (	waterLayers.Count > 0 &&
+		if (	waterLayers.Count > 0 &&
 			waterLayers[currentWaterLayer].verts.Count > 0 )
 		{
 			waterLayers[currentWaterLayer].Export();
 		}
-		else if (	lavaLayers.Count > 0 &&
+		if (	lavaLayers.Count > 0 &&
 			lavaLayers[currentLavaLayer].verts.Count > 0 )
 		{
 			lavaLayers[currentLavaLayer].Export();
