@@ -545,6 +545,7 @@ public class SegmentMeshRenderer
                 // possible that mesh data gets cleared out from under the creator 
                 // because of frequently kicked threads.
                 ClearSegmentCache();
+                segment.mbGraphicsDirty = true;
                 targetLayerGroup.mbReadyForRender = true;
                 return;
             }
@@ -743,6 +744,8 @@ public class SegmentMeshRenderer
 
         mCustomMeshRenderer.AddCustom(customGroup, -.5f, -.5f, -.5f,
             cubeTypePreviewBuffer, cubeFlagsPreviewBuffer, cubeValuePreviewBuffer, 1, dim, doUnified);
+
+        customGroup.ExportCurrentLayers();
         int meshCount = 0;
         // This uses the same two-pass layer ordering as RenderCustomDesign, and the counting and
         // filling orders must stay identical.
