@@ -303,6 +303,7 @@ public class SegmentUpdater
 			}
 			numItems += numActiveItems;
 		}
+		itemUpdateList.RemoveAll (s => s == null);
 
 		LastItemMS = (float)ItemStopWatch.Elapsed.TotalMilliseconds;
 		if (LastItemMS > PeakItemMS)
