@@ -225,7 +225,7 @@ public class SettingsPanel : MonoBehaviour
 			{
 
 				QualitySettings.shadowDistance = lfNewShadowDist;
-				MaxShadowSlider.sliderValue = MinShadowSlider.sliderValue;
+				MinShadowSlider.sliderValue = MaxShadowSlider.sliderValue;
 				this.gameObject.transform.Search("Label_Min Shadows_#").GetComponent<UILabel>().text = lfNewShadowDist.ToString("F0");
 				this.gameObject.transform.Search("Label_Max Shadows_#").GetComponent<UILabel>().text = lfNewShadowDist.ToString("F0");
 			}
