@@ -87,10 +87,15 @@ public class Sign : SegmentEntity
 
 	public override void ReadNetworkUpdate (System.IO.BinaryReader reader)
 	{
-		// When the flag is false the text is left as it was rather than cleared.
+		// When the flag is false the text is cleared.
 		if( reader.ReadBoolean() == true )
 		{
 			Read( reader, GetVersion() );
+		}
+		else
+		{
+			mText = null;
+			stringDirty = true;
 		}
 	}
 
