@@ -14,6 +14,7 @@ public class SmelterMachineWindow : BaseMachineWindow
 	public const string InterfaceTakeBars = "TakeBars";
 
 	static bool dirty = false;
+	private static Player dragPlayer;
 	OreSmelter.eState lastState;
 	ushort lastInputType = 0;
 	int lastInputCount = 0;
@@ -272,10 +273,12 @@ public class SmelterMachineWindow : BaseMachineWindow
 			int stack = smelter.GetInputCount();
 			if(stack <= residual)
 				return false;
+			stack -= residual;
 
 			if(player == WorldScript.mLocalPlayer)
 			{
 				ItemCubeStack source = smelter.GetInputHopper();
+				source.mnAmount = stack;
 				int success = player.mInventory.FitItem(source);
 				if(success == 0)
 				{
@@ -302,7 +305,15 @@ public class SmelterMachineWindow : BaseMachineWindow
 
 	public static bool FeedOres(Player player, OreSmelter smelter, ItemBase sourceItem)
 	{		
-		HandleItemDragStatic("input_hopper", sourceItem, DummyDragDelegate, smelter);
+		dragPlayer = player;
+		try
+		{
+			HandleItemDragStatic("input_hopper", sourceItem, DummyDragDelegate, smelter);
+		}
+		finally
+		{
+			dragPlayer = null;
+		}
 		return true;
 	}
 
@@ -463,7 +474,8 @@ public class SmelterMachineWindow : BaseMachineWindow
 			if(!smelter.IsValidIngredient(draggedItem))
 				return;
 
-			if(!WorldScript.mLocalPlayer.mResearch.IsKnown(draggedStack.mCubeType, draggedStack.mCubeValue))
+			Player player = dragPlayer != null ? dragPlayer : WorldScript.mLocalPlayer;
+			if(!player.mResearch.IsKnown(draggedStack.mCubeType, draggedStack.mCubeValue))
 				return;
 			
 			ItemCubeStack sourceStack = smelter.GetInputHopper();
@@ -544,7 +556,7 @@ public class SmelterMachineWindow : BaseMachineWindow
 					{
 						if(sourceStack != null)
 						{
-							if(WorldScript.mLocalPlayer.mInventory.FitItem(sourceStack) == 0)
+							if(player.mInventory.FitItem(sourceStack) == 0)
 								return;
 						}
 
@@ -562,7 +574,7 @@ public class SmelterMachineWindow : BaseMachineWindow
 				{
 					if(sourceStack != null)
 					{
-						if(WorldScript.mLocalPlayer.mInventory.FitItem(sourceStack) == 0)
+						if(player.mInventory.FitItem(sourceStack) == 0)
 							return;
 					}
 
