@@ -78,6 +78,7 @@ public class SolarPanel : GeneratorEntity
 
 	public override void UnitySuspended()
 	{
+		this.mbLinkedToGO = false;
 		this.maPanels = null;
 	}
 
@@ -286,16 +287,19 @@ public class SolarPanel : GeneratorEntity
 				{
 					this.mbCheckedSolar = true;
 					this.mbSolarBlocked = true;
+					break;
 				}
 				if (CubeHelper.IsCubeSolid(cube))
 				{
 					this.mbCheckedSolar = true;
 					this.mbSolarBlocked = true;
+					break;
 				}
 				if (cube == 0)
 				{
 					this.mbCheckedSolar = true;
 					this.mbSolarBlocked = false;
+					break;
 				}
 			}
 		}
