@@ -651,6 +651,7 @@ public class Solar_MK2 : MachineEntity
 						if (CubeHelper.IsCubeSolid (cube)) {
 							mbCheckedSolar = true;
 							mbSolarBlocked = true;
+							break;
 						}
 						
 						// Air, or passing 128 cells upward, counts as open sky.
