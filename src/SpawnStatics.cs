@@ -103,15 +103,15 @@ public class OverrideGenericAutoCrafterDataEntry
 	public SpawnableObjectEnum? SpawnObject;
 	public string Value;
 	
-	public string LoadingAnimation = "IdleEmpty";
-	public string WorkingAnimation = "Assembly";
-	public string UnloadingAnimation = "IdleComplete";
-	public string CraftingString = "Crafting";
+	public string LoadingAnimation;
+	public string WorkingAnimation;
+	public string UnloadingAnimation;
+	public string CraftingString;
 
-	public float? PowerUsePerSecond = 64f;
-	public float? PowerTransferPerSecond = 100f;
-	public float? MaxPowerStorage = 128f;
-	public float? CraftTime = 15f;
+	public float? PowerUsePerSecond;
+	public float? PowerTransferPerSecond;
+	public float? MaxPowerStorage;
+	public float? CraftTime;
 
 	public bool? OptionalIngredients;
 
