@@ -802,6 +802,16 @@ public class StorageCrate : MachineEntity
 				mnConnectedY = connectedY;
 				mnConnectedZ = connectedZ;
 				mConnectedCrates.Clear();
+				// Wakes the crate and its segment so the FetchCenter state is processed.
+				if (!mbNeedsLowFrequencyUpdate)
+				{
+					mbNeedsLowFrequencyUpdate = true;
+					mSegment.mbNeedsLowFrequencyUpdate = true;
+					if (!mSegment.mbIsQueuedForUpdate)
+					{
+						WorldScript.instance.mSegmentUpdater.AddSegment(mSegment);
+					}
+				}
 			}
 		}
 	}
