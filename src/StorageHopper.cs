@@ -1085,6 +1085,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
     /// </summary>
     public override void UnitySuspended()
     {
+        mbLinkedToGO = false;
         WorkLight = null;
         mHooverPart = null;
         mTextMesh = null;
@@ -3224,6 +3225,11 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
 
                     ItemManager.FitCargo(cargoList, item);
                     maItemInventory[i] = null;
+
+                    if (amountRemaining == 0)
+                    {
+                        break;
+                    }
                 }
             }
         }
