@@ -138,10 +138,9 @@ public partial class SurvivalDigScript : MonoBehaviour
 		{
 			return;
 		}
-		// The drop count comes from the pulse charge, not from the per-swing tally: a full
-		// 2-second pulse at 2.5 ore per second drops 5 stacks, and a pulse under 0.4 seconds drops
-		// none.
-		mnAccumulatedOre = (int)(mrSuperDigPulse * SUPERDIG_ORE_PER_SECOND);
+		// The drop count adds the pulse charge to the per-swing tally: a full 2-second pulse at
+		// 2.5 ore per second adds 5 stacks, and a pulse under 0.4 seconds adds none.
+		mnAccumulatedOre += (int)(mrSuperDigPulse * SUPERDIG_ORE_PER_SECOND);
 		if(mnAccumulatedOre > 0)
 		{
 			CalculateItemSpawnLocation(out var lnX, out var lnY, out var lnZ, out var loInternalOffset);
