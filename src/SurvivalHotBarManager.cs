@@ -824,6 +824,8 @@ public class SurvivalHotBarManager : MonoBehaviour
                 {
                     maSlotBlock[i].spriteName = "empty";
                     maSlotCount[i].text = "0";
+                    maBlockPreviewObjects[i].SetActive(false);
+                    maSlotBlock[i].enabled = true;
 
                     CustomObjectPreview lPreview = maBlockPreviews[i];
                     if (lPreview != null)
