@@ -81,7 +81,7 @@ public class SurvivalReverb : MonoBehaviour
 			mReverb.reverb -= 10;
 		}
 		
-		mReverb.reverbDelay = lrTarg;
+		mReverb.reverbDelay = 0.025f;
 		mReverb.reflectionsDelay = lrRefl;
 	}
 }
