@@ -35,11 +35,16 @@ public class @SurvivalSeekerScript : MonoBehaviour
 
 		this.mPos += this.mVTT * Time.deltaTime * this.mrSpeed;
 		base.transform.position = this.mPos;
-		// Below 5 units remaining, steering, lift and the death timer are skipped; speed decays 5%
+		// Below 5 units remaining, steering and lift are skipped and the death timer is started; speed decays 5%
 		// per frame, so the final approach drifts along the last direction.
 		if (this.mrDistanceLeft < 5.0f)
 		{
 			this.mrSpeed *= 0.95f;
+			if (!this.FlaggedDeathTimer)
+			{
+				Destroy(base.gameObject, 5.0f);
+				this.FlaggedDeathTimer = true;
+			}
 			return;
 		}
 		this.mrSpeed += Time.deltaTime;
