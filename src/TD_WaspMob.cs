@@ -199,6 +199,7 @@ public class TD_WaspMob : MobEntity {
 		if ( mState != State.Dead && mnHealth <= 0 )
 		{
 			SetNewState(State.Dead);
+			mState = State.Dead;
 			PlayerStats.instance.WaspsKilled ++;
 			PlayerStats.instance.MarkStatsDirty();
 			DropLoot();
