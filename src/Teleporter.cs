@@ -130,7 +130,7 @@ public class Teleporter : MachineEntity, PowerConsumerInterface
 
     private void DetermineTeleportCost()
     {
-        if (this.mTargetMarker == null)
+        if (this.mTargetMarker == null || this.mTargetMarker.mLocX == 0)
         {
             mrTeleportCost = 0;
             mrMaxPower = 0;
