@@ -133,7 +133,7 @@ public class TeleporterWindow : BaseMachineWindow
 			}
 			else if (teleporter.IsValidMarker(swapitem)) {
 				ItemStack itemStack = swapitem as ItemStack;
-				if (itemStack.mnAmount > 1) {
+				if (itemStack != null && itemStack.mnAmount > 1) {
 					return false;
 				}
 				teleporter.SwapMarker(swapitem);
