@@ -59,9 +59,9 @@ public class TerrainGenerator
 			lzFrac = fY * octavePow;
 			lyFrac = fZ * octavePow;
 			
-			lxDiv = (int)lxFrac;
-			lyDiv = (int)lyFrac;
-			lzDiv = (int)lzFrac;
+			lxDiv = Mathf.FloorToInt(lxFrac);
+			lyDiv = Mathf.FloorToInt(lyFrac);
+			lzDiv = Mathf.FloorToInt(lzFrac);
 
 			lxDivPlus1 = lxDiv + 1;
 			lyDivPlus1 = lyDiv + 1;
@@ -136,9 +136,9 @@ public class TerrainGenerator
 			lzFrac = fY * octavePow;
 			lyFrac = fZ * octavePow;
 			
-			lxDiv = (int)lxFrac;
-			lyDiv = (int)lyFrac;
-			lzDiv = (int)lzFrac;
+			lxDiv = Mathf.FloorToInt(lxFrac);
+			lyDiv = Mathf.FloorToInt(lyFrac);
+			lzDiv = Mathf.FloorToInt(lzFrac);
 
 			lxDivPlus1 = lxDiv + 1;
 			lyDivPlus1 = lyDiv + 1;
@@ -183,8 +183,8 @@ public class TerrainGenerator
 			float fX = lx * octavePow / zoom;   
 			float fY = ly * octavePow / zoom;   
        			
-			int x1 = (int)fX;       
-			int y1 = (int)fY;      
+			int x1 = Mathf.FloorToInt(fX);       
+			int y1 = Mathf.FloorToInt(fY);      
 			
 			float denominator1 = random( seed, x1, y1, 0 );               
 			float denominator2 = random( seed, x1+1, y1, 0 );
