@@ -365,7 +365,7 @@ public class TorchLightEntity : MonoBehaviour
 					mrTimeUntilNextCheck = 0.1f;
 				}
 			}
-			else
+			else if (!CentralPowerHub.Destroyed)
 			{
 				GetComponent<Light>().enabled = true;
 				mLightMesh.enabled = true;
