@@ -94,7 +94,7 @@ public class TrackStation : MachineEntity
 
     private void CheckStation( Segment checkSegment, long checkX, long checkY, long checkZ )
     {
-        TrackGate station = checkSegment.FetchEntity( eSegmentEntity.MassStorageCrate, checkX, checkY, checkZ ) as TrackGate;
+        TrackGate station = checkSegment.FetchEntity( eSegmentEntity.TrackGate, checkX, checkY, checkZ ) as TrackGate;
         if ( station == null ) return;
         // A gate already owned by any station is left alone, so each gate belongs to at most one
         // station.
