@@ -71,6 +71,7 @@ public class UnitySegmentFluid : MonoBehaviour
         List<int> lTris = new List<int>();
         List<Vector2> lUVs = new List<Vector2>();
         Mesh lMesh = mFluidChild.GetComponent<MeshFilter>().mesh;
+        lMesh.Clear();
         List<Color> lColours = new List<Color>();
         Vector3 lSegmentPos = transform.position;
 
