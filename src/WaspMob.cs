@@ -148,9 +148,9 @@ public class WaspMob : MobEntity {
 		
 		Vector3 lVel = mBlockOffset + mTargetDelta * lrMoveDelta;
 
-		int lnOO_X = (int)mBlockOffset.x;
-		int lnOO_Y = (int)mBlockOffset.y;
-		int lnOO_Z = (int)mBlockOffset.z;
+		int lnOO_X = (int)lVel.x;
+		int lnOO_Y = (int)lVel.y;
+		int lnOO_Z = (int)lVel.z;
 
 		long lnNewX, lnNewY, lnNewZ;
 
@@ -158,9 +158,9 @@ public class WaspMob : MobEntity {
 		lnNewY = mnY + lnOO_Y;
 		lnNewZ = mnZ + lnOO_Z;
 
-		mBlockOffset.x -= lnOO_X;
-		mBlockOffset.y -= lnOO_Y;
-		mBlockOffset.z -= lnOO_Z;
+		lVel.x -= lnOO_X;
+		lVel.y -= lnOO_Y;
+		lVel.z -= lnOO_Z;
 
 
 		
