@@ -107,12 +107,10 @@ public class WorkshopManager
             {
                 // Slot 0 here means "pick a free slot", and HandleSlotSelect resolves it through
                 // AssignToFreeSlot.
-                if (workshop.mSlotID == 0)
-                    HandleSlotSelect(frustrum, workshop, workshop.mSlotID);
-                else if (workshop.mnNonBuildableSlot != -1)
+                if (workshop.mnNonBuildableSlot != -1)
                     HandleNonBuildableSelect(frustrum, workshop, workshop.mnNonBuildableSlot);
                 else
-                    Debug.Log("workshop has no slot selected, no update issued!");
+                    HandleSlotSelect(frustrum, workshop, workshop.mSlotID);
 
                 Debug.Log("workshop updated");
                 workshop.mbDoUpdate = false;
@@ -310,7 +308,7 @@ public class WorkshopManager
             if (workshop.mnNonBuildableSlot == -1)
                 NetworkManager.instance.HandleCustomSlotAssignment(design.mId, workshop.mSlotID, eCustomObjectLoadOrderType.Buildable);
             else
-                NetworkManager.instance.HandleCustomSlotAssignment(design.mId, workshop.mSlotID, eCustomObjectLoadOrderType.NonBuildable);
+                NetworkManager.instance.HandleCustomSlotAssignment(design.mId, (ushort)workshop.mnNonBuildableSlot, eCustomObjectLoadOrderType.NonBuildable);
 
             CustomObjectManager.instance.mbSlotsDirty = true;
             Debug.Log("LF thread - Design created");
