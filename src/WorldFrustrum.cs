@@ -223,11 +223,10 @@ public class WorldFrustrum : FrustrumBase
             return 1;
         }
 
-        // x % 16 is negative for negative coordinates, so this lookup only gives in-segment
-        // offsets for coordinates of zero or more, unlike the & 15 used in Build.
-        int inSegX = (int)(x % 16);
-        int inSegY = (int)(y % 16);
-        int inSegZ = (int)(z % 16);
+        // & 15 gives the in-segment offset for negative coordinates too, as in Build.
+        int inSegX = (int)(x & 15);
+        int inSegY = (int)(y & 15);
+        int inSegZ = (int)(z & 15);
         return seg.GetCubeNoChecking(inSegX, inSegY, inSegZ);
     }
 
@@ -240,9 +239,9 @@ public class WorldFrustrum : FrustrumBase
             return new CubeData();
         }
 
-        int inSegX = (int)(x % 16);
-        int inSegY = (int)(y % 16);
-        int inSegZ = (int)(z % 16);
+        int inSegX = (int)(x & 15);
+        int inSegY = (int)(y & 15);
+        int inSegZ = (int)(z & 15);
         return seg.GetCubeDataNoChecking(inSegX, inSegY, inSegZ);
     }
 
