@@ -457,11 +457,17 @@ public class ZipArchive {
 			string tempPathname = this.cachePathname + "latest_cache.zip";
 
 			if (!DiskUtils.DeleteFile(tempPathname,3)) {
+				if (reopenZipNeeded) {
+					mZip = new ZipFile(mPathname); /* This opens for reading. */
+				}
 				return;
 			}
 
 			if (System.IO.File.Exists(mPathname)) {
 				if (!DiskUtils.CopyFile(mPathname, tempPathname, 3)) {
+					if (reopenZipNeeded) {
+						mZip = new ZipFile(mPathname); /* This opens for reading. */
+					}
 					return;
 				}
 			}
