@@ -97,7 +97,7 @@ public class WorkshopPanel : MonoBehaviour
             int nVertCount = 0;
             int nPolyCount = 0;
 
-            for (int i = 0; i < WorldScript.instance.localPlayerInstance.workshopPreviewMeshes.Length; i++)
+            for (int i = 0; WorldScript.instance.localPlayerInstance.workshopPreviewMeshes != null && i < WorldScript.instance.localPlayerInstance.workshopPreviewMeshes.Length; i++)
             {
                 if (WorldScript.instance.localPlayerInstance.workshopPreviewMeshes == null)
                 {
