@@ -66,6 +66,13 @@ public class MachineTests : IClassFixture<MachineTests.ServerWorld>
 			// One bar waiting with no ore inside is no full output.
 			Game.RunUntil(() => false, 1);
 			Assert.Equal(string.Empty, lSmelter.SmelterError);
+			// Ore taken out by a click on the input while a bar smelts leaves that bar's ore in.
+			Assert.True(lBattery.DeliverPower(100f));
+			lSmelter.AddCubeTypeOre(eCubeTypes.OreCopper, lSmelter.mnOrePerBar + 4);
+			Assert.True(Game.RunUntil(() => lSmelter.meState == OreSmelter.eState.eSmelting, 30));
+			Assert.True(SmelterMachineWindow.TakeOres(WorldScript.mLocalPlayer, lSmelter));
+			Assert.Equal(lSmelter.mnOrePerBar, lSmelter.mnOreCount);
+			Assert.Equal(OreSmelter.eState.eSmelting, lSmelter.meState);
 		});
 	}
 
