@@ -125,11 +125,14 @@ public class ServerTests
 
 		// A world.dat that fails its check is not read: the world starts with default settings and is saved again.
 		File.WriteAllBytes(Path.Combine(lWorld, "world.dat"), new byte[] { 1, 2, 3 });
+		// A longer temp file left by an earlier failed save keeps none of its bytes in the next save.
+		File.WriteAllBytes(Path.Combine(lWorld, "Players/0/persistent.dat.temp"), new byte[65536]);
 		Assert.Contains("Loading world [World]", Run(lDir, 0));
 		lLog = File.ReadAllText(Path.Combine(lDir, "data/output_log.txt"));
 		Assert.Contains("does not match expected CRC", lLog);
 		Assert.True(new FileInfo(Path.Combine(lWorld, "world.dat")).Length > 3);
 		Assert.Equal(DiskUtils.CalculateCrc32(Path.Combine(lWorld, "world.dat")), File.ReadAllText(Path.Combine(lWorld, "world.dat.crc")));
+		Assert.True(new FileInfo(Path.Combine(lWorld, "Players/0/persistent.dat")).Length < 65536);
 	}
 
 	// A headless server keeps no music: the music manager, which calls the survival pet at dawn and dusk, is gone. The
