@@ -16,6 +16,12 @@ public class CommentFaultsJToOTests
 			lIni.SetSection("multiplayer");
 			Assert.Equal("/tmp/a;b#c", lIni.GetString("world path", null));
 			Assert.Equal("127.0.0.1:27012", lIni.GetString("LastServer", null));
+
+			// A section header met again switches back to that section.
+			File.WriteAllText(lPath, "[multiplayer]\nPort=27101\n[config]\nInvertMouse=true\n[multiplayer]\nWhitelist=true\n");
+			lIni.ReadFromDisk();
+			lIni.SetSection("multiplayer");
+			Assert.True(lIni.GetBoolean("Whitelist", false));
 		}
 		finally
 		{
