@@ -27,26 +27,22 @@ public class OverrideItemEntry
     public SpawnableObjectEnum? Object;
     public string Sprite;
     public string Atlas;
-    /// <summary>
-    /// Fields with an initial value keep it when the element is left out, so they are still copied
-    /// and override the ItemEntry defaults unless set to nil.
-    /// </summary>
-    public MaterialCategories? Category = MaterialCategories.Material;
+    public MaterialCategories? Category;
     public string Description;
 
-    public int? MaxDurability = 1;
-    public int? MaxStack = 100;
-    public SuitUpgradeEnum? SuitUpgrade = SuitUpgradeEnum.None;
+    public int? MaxDurability;
+    public int? MaxStack;
+    public SuitUpgradeEnum? SuitUpgrade;
     [XmlArray("ResearchRequirements"), XmlArrayItem("Research")] public List<string> ResearchRequirements;
     [XmlArray("RemoveResearchRequirements"), XmlArrayItem("Research")] public List<string> RemoveResearchRequirements;
     [XmlArray("ScanRequirements"), XmlArrayItem("Scan")] public List<string> ScanRequirements;
     [XmlArray("RemoveScanRequirements"), XmlArrayItem("Scan")] public List<string> RemoveScanRequirements;
     public string UnknownHint;
-    public ItemActions? ItemAction = ItemActions.None;
+    public ItemActions? ItemAction;
     public string ActionParameter = null;
 
 
-    public int? DecomposeValue = 0;
+    public int? DecomposeValue;
 
     public OverrideItemEntry()
     {
