@@ -251,11 +251,7 @@ public class OverrideTerrainDataEntry
 	[XmlArray]
 	[XmlArrayItem("tag")]
 	public List<TerrainData.eTags> removeTags;
-	/// <summary>
-	/// The initializer means an absent element still yields Material, the same as the fallback in
-	/// ToStandardFormat.
-	/// </summary>
-	public MaterialCategories? Category = MaterialCategories.Material;
+	public MaterialCategories? Category;
 
 	/// <summary>
 	/// Returns the first entry whose Value equals the argument. Entries without a Value never
