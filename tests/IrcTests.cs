@@ -56,6 +56,9 @@ public class IrcTests
 				Send(lStream, ":irc.local 001 Player :Welcome");
 				Send(lStream, ":irc.local 376 Player :End of MOTD command");
 				Assert.Equal("JOIN #chat", Line(lStream));
+				// The server pings with its dotted host name; the reply echoes it whole.
+				Send(lStream, "PING :irc.local");
+				Assert.Equal("PONG :irc.local", Line(lStream));
 
 				TextMesh lText = GameObject.Find("IRC Text").GetComponent<TextMesh>();
 				Send(lStream, ":bob!b@127.0.0.1 PRIVMSG #chat :see http://x");
