@@ -223,6 +223,39 @@ public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerW
 	}
 
 	[Fact]
+	public void TrackStationLinksTheTrackGateBesideIt()
+	{
+		mWorld.Run(() =>
+		{
+			long x = X - 20, y = Y + 1, z = Z - 30;
+			Build(x, y - 1, z, eCubeTypes.Rock);
+			Build(x + 1, y - 1, z, eCubeTypes.Rock);
+			Build(x, y, z, eCubeTypes.TrackStation);
+			Build(x + 1, y, z, eCubeTypes.TrackGate);
+			TrackStation lStation = Fetch<TrackStation>(eSegmentEntity.TrackStation, x, y, z);
+			TrackGate lGate = Fetch<TrackGate>(eSegmentEntity.TrackGate, x + 1, y, z);
+			// The station probes one face per update, so all six come round within a few seconds.
+			Assert.True(Game.RunUntil(() => lGate.GetStation() == lStation, 20));
+		});
+	}
+
+	[Fact]
+	public void BeaconUnderARockWithAirAboveItCountsAsCovered()
+	{
+		mWorld.Run(() =>
+		{
+			long x = X - 10, y = Y + 1, z = Z - 30;
+			Build(x, y + 2, z, eCubeTypes.Air);
+			Build(x, y + 1, z, eCubeTypes.Rock);
+			Build(x, y - 1, z, eCubeTypes.Rock);
+			Build(x, y, z, eCubeTypes.FALCOR_Beacon);
+			FALCOR_Beacon lBeacon = Fetch<FALCOR_Beacon>(eSegmentEntity.FALCOR_Beacon, x, y, z);
+			Assert.True(Game.RunUntil(() => lBeacon.mbCheckedSolar, 20));
+			Assert.True(lBeacon.mbSolarBlocked);
+		});
+	}
+
+	[Fact]
 	public void CargoLiftFittedAndPoweredCarriesTheLoadOfTheHopperAtItsBottomStopToTheHopperAtItsTopStop()
 	{
 		mWorld.Run(() =>
