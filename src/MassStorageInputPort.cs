@@ -268,6 +268,7 @@ public class MassStorageInputPort : MachineEntity
 	/// </summary>
 	public override void UnitySuspended()
 	{
+		this.mbLinkedToGO = false;
 		this.CarryDrone = null;
 		if (this.mCarriedObjectItem != null)
 		{
@@ -427,7 +428,7 @@ public class MassStorageInputPort : MachineEntity
 				}
 				this.CarryDrone.transform.position = this.mUnityDronePos + new Vector3(0f, this.mrDroneHeight, 0f);
 				Vector3 vector5 = vector4 - this.CarryDrone.transform.forward;
-				if (vector4 != Vector3.zero)
+				if (num2 > 0f && vector4 != Vector3.zero)
 				{
 					vector5.y = 0f;
 					this.CarryDrone.transform.forward += vector5 * Time.deltaTime * 2.5f;
