@@ -351,6 +351,7 @@ public class CentralPowerHub : MachineEntity
 		// Seems unintuitive, but it's necessary. It's not true unity suspend. NeedsUnitySpawn doesn't even get raised, it's
 		// all handled by when it leaves the frustrum
 
+		mbLinkedToGo = false;
 		maPanels = null;
 
 		DestroyedEffect = null;
