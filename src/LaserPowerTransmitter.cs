@@ -533,6 +533,7 @@ public class LaserPowerTransmitter : MachineEntity, PowerConsumerInterface
 
 	public override void UnitySuspended()
 	{
+		mbLinkedToGO = false;
 		mRotCont = null;
 		ImpactLight = null;
 		TransmissionLight = null;
