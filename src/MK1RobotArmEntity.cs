@@ -91,6 +91,7 @@ public class MK1RobotArmEntity : MachineEntity
 
     public override void UnitySuspended()
     {
+        mbLinkedToGO = false;
         Robot_Arm_Link1_Holder = null;
         Robot_Arm_Swivel_Holder = null;
         Robot_Arm_Link3_Holder = null;
