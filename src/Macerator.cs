@@ -143,6 +143,7 @@ public class Macerator : MachineEntity, PowerConsumerInterface
 
 	public override void UnitySuspended()
 	{
+		mbLinkedToGO = false;
 		RockParticles = null;
 		DustParticles = null;
 		CompletionParticles = null;
