@@ -67,8 +67,9 @@ public class MatterMover : MachineEntity, PowerConsumerInterface
 	}
 	public override void UnitySuspended()
 	{
-		// References into the game object are dropped here. They are looked up again after
-		// DropGameObject clears mbLinkedToGO.
+		// References into the game object are dropped here and mbLinkedToGO is cleared, so they
+		// are looked up again.
+		mbLinkedToGO = false;
 		Beam = null;
 		BeamImpact = null;
 		DebugReadout = null;
