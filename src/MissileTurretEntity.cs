@@ -208,6 +208,7 @@ public class MissileTurretEntity : MachineEntity, PowerConsumerInterface
     //We don't serialise our game object, so we need to remember to remove the remembered refreence to it
     public override void UnitySuspended()
     {
+        mbLinkedToGO = false;
         Turret = null;
         MissileGFX = null;
     }
