@@ -106,6 +106,7 @@ public class PopupTurretEntity : MachineEntity
 
     public override void UnitySuspended()
     {
+        mbLinkedToGO = false;
         Turret = null;
 
         ShootEffect = null;
