@@ -158,6 +158,7 @@ public class PyrothermicGenerator : GeneratorEntity {
     }
 
     public override void UnitySuspended() {
+        mbLinkedToGO = false;
         WorkLight = null;
         WorkSmoke = null;
         EnrichedSmoke = null;
