@@ -872,6 +872,7 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 
 	public override void UnitySuspended()
 	{
+		mbLinkedToGO = false;
 		Biomass_Vat_Linking_Pipes = null;
 		AudioBubbles = null;
 	}
