@@ -1146,11 +1146,9 @@ public class SurvivalPlayerScript : MonoBehaviour
 		mnPingY++;
 		if(mnPingY > lnOtherSize)
 		{
-			mnPingY = -lnOtherSize;
 			mnPingX++;
 			if(mnPingX > lnMax)
 			{
-				mnPingX = -lnMax;
 				// Growth per completed shell: +1 below radius 5. Up to 16 the step is 2 whenever
 				// the grow rate exceeds 1. After that the radius grows by the mode's grow rate.
 				if(mnRad < 5)
@@ -1166,7 +1164,12 @@ public class SurvivalPlayerScript : MonoBehaviour
 				{
 					mnRad += mnRadGrowRate;
 				}
+				lnMax = (mnRad >= maxRadius) ? maxRadius : mnRad;
+				mnPingX = -lnMax;
 			}
+			lnXY = Mathf.Abs(mnPingX);
+			lnOtherSize = (mnRad - lnXY >= maxRadius) ? maxRadius : mnRad-lnXY;
+			mnPingY = -lnOtherSize;
 		}
 		
 		if(mnRad > maxRadius)
