@@ -468,6 +468,10 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			Assert.True(lrDrawn > 1f);
 			Key("Interact", lBattery, eCubeTypes.PowerStorageBlock, 10);
 			Assert.True(SurvivalPowerPanel.mrSuitPower < lrDrawn);
+			// Suspended as when its segment leaves the local view, then updated again, back in view before its object
+			// was dropped: it looks its parts up anew.
+			lBattery.UnitySuspended();
+			Frames(2);
 
 			CentralPowerHub lHub = Fetch<CentralPowerHub>(eSegmentEntity.CentralPowerHub, BaseX, BaseY + 1, BaseZ + 1);
 			Assert.StartsWith("Central Power Hub", Popup(lHub, eCubeTypes.CentralPowerHub));
