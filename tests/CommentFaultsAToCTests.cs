@@ -28,4 +28,20 @@ public class CommentFaultsAToCTests
 		Assert.Equal(0, lEntry.mnMass);
 		Assert.Equal(-1, lEntry.mnX);
 	}
+
+	[Fact]
+	public void CastingBasinSidePartWithNoLinkedCentreShowsItsName()
+	{
+		// As a client makes it, which takes no frustrum.
+		WorldScript.mbIsServer = false;
+		try
+		{
+			ContinuousCastingBasin lSide = new ContinuousCastingBasin(null, 0, 0, 0, eCubeTypes.ContinuousCastingBasin, 0, 0, true);
+			Assert.Equal("Continuous Casting Basin", lSide.GetPopupText());
+		}
+		finally
+		{
+			WorldScript.mbIsServer = true;
+		}
+	}
 }
