@@ -78,4 +78,20 @@ public class CommentFaultsDToIAndTToZTests
 			Directory.Delete(lDir, true);
 		}
 	}
+
+	[Fact]
+	public void ElectricLightSavedBeforeItsModelLinksKeepsItsLoadedMode()
+	{
+		MemoryStream lSaved = new MemoryStream();
+		BinaryWriter lWriter = new BinaryWriter(lSaved);
+		lWriter.Write((int)ElectricLightEntity.eLightMode.Pointlight);
+		lWriter.Write(5f);
+		lWriter.Write(0f);
+		lWriter.Write(0f);
+		ElectricLightEntity lLight = new ElectricLightEntity(null, 0, 0, 0, 0, 0);
+		lLight.Read(new BinaryReader(new MemoryStream(lSaved.ToArray())), 0);
+		MemoryStream lResaved = new MemoryStream();
+		lLight.Write(new BinaryWriter(lResaved));
+		Assert.Equal(lSaved.ToArray(), lResaved.ToArray());
+	}
 }
