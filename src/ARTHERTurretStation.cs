@@ -245,18 +245,18 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
                     // World coordinates are longs with a large origin offset, so the offset is
                     // subtracted before the cast to float; casting the raw value would lose all
                     // precision.
-                    float mShootX = (float)(this.mShootX - 4611686017890516992L);
-                    float mShootY = (float)(this.mShootY - 4611686017890516992L);
-                    float mShootZ = (float)(this.mShootZ - 4611686017890516992L);
+                    float mShootX = (float)(this.mShootX - WorldScript.mDefaultOffset);
+                    float mShootY = (float)(this.mShootY - WorldScript.mDefaultOffset);
+                    float mShootZ = (float)(this.mShootZ - WorldScript.mDefaultOffset);
                     // Adding 0.5 moves the aim point from the cube's corner to its centre.
                     mShootX += 0.5f;
                     mShootY += 0.5f;
                     mShootZ += 0.5f;
                     // This vector points from the target to the turret, not from the turret to the
                     // target, and it is not normalised, so its length grows with distance.
-                    vector.x = (float)(this.mnX - 4611686017890516992L) - mShootX;
-                    vector.y = (float)(this.mnY - 4611686017890516992L) - mShootY;
-                    vector.z = (float)(this.mnZ - 4611686017890516992L) - mShootZ;
+                    vector.x = (float)(this.mnX - WorldScript.mDefaultOffset) - mShootX;
+                    vector.y = (float)(this.mnY - WorldScript.mDefaultOffset) - mShootY;
+                    vector.z = (float)(this.mnZ - WorldScript.mDefaultOffset) - mShootZ;
                     Vector3 vector2 = this.mTurretObject.transform.forward - vector;
                     this.mTurretObject.transform.forward += vector2 * Time.deltaTime;
                     // Volume and pitch follow how far the barrel still has to turn, so a far or

@@ -91,7 +91,7 @@ public class BlobMob : MobEntity
 
 		// Depth is measured from the fixed world-centre Y. Later checks can overwrite earlier
 		// ones, so below -872 always ends as Magma.
-		long depth = mnY - 4611686017890516992L;
+		long depth = mnY - WorldScript.mDefaultOffset;
 		if (depth > -25)
 		{
 			meBlobType = eBlobType.eBlob_Snow;

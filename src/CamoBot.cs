@@ -103,7 +103,7 @@ public class CamoBot : MonoBehaviour
 			}
 			// This is the height relative to a fixed reference level. Outside the band from −300
 			// to −180, the bot stays hidden and only tries a teleport once every 600 frames.
-			int num = (int)(this.mnY - 4611686017890516992L);
+			int num = (int)(this.mnY - WorldScript.mDefaultOffset);
 			if (num < -300 || num > -180)
 			{
 				Vector3 forward = base.transform.forward;

@@ -16,7 +16,7 @@ public class CaveGenerator : RockGenerator
 		// The rock fill must run first: the dig pass only overwrites cells, and the feature passes
 		// test neighbours for type 1.
 		base.GenerateCubes(s,parent,cache);
-		this.GenerateCaves(s,parent,cache, 4611686017890516992L);
+		this.GenerateCaves(s,parent,cache, WorldScript.mDefaultOffset);
 	}
 
 	public void GenerateCaves(Segment s, TerrainGenerator parent, PerlinCache cache, long surfaceLevel)
@@ -93,9 +93,9 @@ public class CaveGenerator : RockGenerator
 						long ffx = s.baseX + ii - 2;
 						long ffy = s.baseY + k - 2;
 						long ffz = s.baseZ + j - 2;
-						long xSpawn = ffx - 4611686017890516992L;
-						long zSpawn = ffz - 4611686017890516992L;
-						long ySpawn = ffy - 4611686017890516992L;
+						long xSpawn = ffx - WorldScript.mDefaultOffset;
+						long zSpawn = ffz - WorldScript.mDefaultOffset;
+						long ySpawn = ffy - WorldScript.mDefaultOffset;
 						//skip anything in the radius of spawn
 						float spawnDist = Mathf.Pow(xSpawn, 2)
 							+ Mathf.Pow(zSpawn, 2)
@@ -157,7 +157,7 @@ public class CaveGenerator : RockGenerator
 							ushort lFeature = GetCaveFeatureFromFeatureDensity(fFeatureDensity);
 
 							//Add it in
-							int segmentHeight = (int)((s.baseY) - 4611686017890516992L);
+							int segmentHeight = (int)((s.baseY) - WorldScript.mDefaultOffset);
 
 							if(lFeature == CubeTypeStalactite)
 							{

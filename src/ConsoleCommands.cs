@@ -213,9 +213,9 @@ public class ConsoleCommands : MonoBehaviour
 		{
 			// World coordinates are stored offset by this constant, so subtracting it gives small
 			// signed values the player can read; the cast to int keeps the low 32 bits.
-			int x = (int)(WorldScript.instance.localPlayerInstance.mWorldX - 4611686017890516992L);
-			int y = (int)(WorldScript.instance.localPlayerInstance.mWorldY - 4611686017890516992L);
-			int z = (int)(WorldScript.instance.localPlayerInstance.mWorldZ - 4611686017890516992L);
+			int x = (int)(WorldScript.instance.localPlayerInstance.mWorldX - WorldScript.mDefaultOffset);
+			int y = (int)(WorldScript.instance.localPlayerInstance.mWorldY - WorldScript.mDefaultOffset);
+			int z = (int)(WorldScript.instance.localPlayerInstance.mWorldZ - WorldScript.mDefaultOffset);
 			// The location goes to chat only when a client connection is running; the console
 			// always gets it.
 			if (NetworkManager.mbClientRunning)

@@ -51,7 +51,7 @@ public class CreativeSurfaceGenerator : LayerGenerator
 		
 				// World origin: y values below are measured relative to it, so negative currYPos
 				// is underground.
-				long originUnit = 4611686017890516992L;
+				long originUnit = WorldScript.mDefaultOffset;
 				bool bPartialGen = false;
 				bool bFullGen = false;
 				

@@ -11,7 +11,7 @@ public class CrystalOreGenerator : RockGenerator
 		public override void GenerateCubes(Segment s,TerrainGenerator parent, PerlinCache cache) 
 		{
 				base.GenerateCubes(s,parent,cache);
-				this.GenerateOres(s,parent,cache, 4611686017890516992L);
+				this.GenerateOres(s,parent,cache, WorldScript.mDefaultOffset);
 		}
 		public void GenerateOres(Segment s, TerrainGenerator parent, PerlinCache cache, long surfaceLevel)
 		{
@@ -67,7 +67,7 @@ public class CrystalOreGenerator : RockGenerator
 				//Bottom Layer
 				float topCutoff, bottomCutoff, thickness, magicNumber, chance;
 				
-				float trueY = s.baseY + y - 4611686017890516992L;
+				float trueY = s.baseY + y - WorldScript.mDefaultOffset;
 				// t is cleared so AddCrystalOre can run; if nothing is placed the original cube
 				// and value are restored.
 				t = 0;

@@ -449,9 +449,9 @@ public class GameManager : MonoBehaviour
 		{
 			UnityEngine.Debug.LogError( "Error, player missing from SpawnPlayerObject" );
 			player = new Player();
-			player.mnWorldX = 4611686017890516992L;
-			player.mnWorldY = 4611686017890516992L;
-			player.mnWorldZ = 4611686017890516992L;
+			player.mnWorldX = WorldScript.mDefaultOffset;
+			player.mnWorldY = WorldScript.mDefaultOffset;
+			player.mnWorldZ = WorldScript.mDefaultOffset;
 			player.mForward = Vector3.forward;
 		}
 		

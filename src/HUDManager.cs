@@ -403,9 +403,9 @@ public class HUDManager : MonoBehaviour {
             // The world coordinates carry a large fixed offset; subtracting it shows positions
             // relative to that origin, so a player standing at the origin reads X:0 rather than a
             // 19-digit number.
-            xString = (WorldScript.mLocalPlayer.mnWorldX - 4611686017890516992L).ToString();
-            yString = (WorldScript.mLocalPlayer.mnWorldY - 4611686017890516992L).ToString();
-            zString = (WorldScript.mLocalPlayer.mnWorldZ - 4611686017890516992L).ToString();
+            xString = (WorldScript.mLocalPlayer.mnWorldX - WorldScript.mDefaultOffset).ToString();
+            yString = (WorldScript.mLocalPlayer.mnWorldY - WorldScript.mDefaultOffset).ToString();
+            zString = (WorldScript.mLocalPlayer.mnWorldZ - WorldScript.mDefaultOffset).ToString();
             xoString = WorldScript.mLocalPlayer.mBlockOffset.x.ToString();
             yoString = WorldScript.mLocalPlayer.mBlockOffset.y.ToString();
             zoString = WorldScript.mLocalPlayer.mBlockOffset.z.ToString();

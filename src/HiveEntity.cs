@@ -267,7 +267,7 @@ public class HiveEntity : MachineEntity
                 return;
             }
 
-            if (lSegment.baseY - 4611686017890516992L > -(24 * 4))
+            if (lSegment.baseY - WorldScript.mDefaultOffset > -(24 * 4))
             {
                 return;
             }

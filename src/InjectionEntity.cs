@@ -197,7 +197,7 @@ public class InjectionEntity : SegmentEntity
                             UnityEngine.Debug.LogWarning("Warning: Injection failed in progress, resetting entity " + mnID + ". checked " + checkedChunks + " segments beforehand");
                             // The large constant is subtracted to print the coordinates relative
                             // to it.
-                            UnityEngine.Debug.Log(string.Format("Check segment [{0}, {1}, {2}]", tX - 4611686017890516992, tY - 4611686017890516992, tZ - 4611686017890516992));
+                            UnityEngine.Debug.Log(string.Format("Check segment [{0}, {1}, {2}]", tX - WorldScript.mDefaultOffset, tY - WorldScript.mDefaultOffset, tZ - WorldScript.mDefaultOffset));
                             UnityEngine.Debug.Log(string.Format("Check Size: x:{0} y:{1} z:{2}\nInjection size: x:{3} y:{4} z:{5}",
                                 chunkX, chunkY, chunkZ, cpX, cpY, cpZ));
 

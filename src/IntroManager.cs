@@ -118,12 +118,12 @@ public class IntroManager
 			// Coordinates are stored with a large fixed origin added, so each axis is logged as
 			// its value minus that origin. The impact search starts 256 blocks above it and 16
 			// blocks to the side.
-			mStartX = (mImpactX = 4611686017890516992L + mDropShipStartOffsetX);
-			mStartY = (mImpactY = 4611686017890516992L + mDropShipStartOffsetY);
-			mStartZ = (mImpactZ = 4611686017890516992L + mDropShipStartOffsetZ);
+			mStartX = (mImpactX = WorldScript.mDefaultOffset + mDropShipStartOffsetX);
+			mStartY = (mImpactY = WorldScript.mDefaultOffset + mDropShipStartOffsetY);
+			mStartZ = (mImpactZ = WorldScript.mDefaultOffset + mDropShipStartOffsetZ);
 
 
-			Debug.Log("Intro starting position at: " + (mStartX - 4611686017890516992L) + ", " + (mStartY - 4611686017890516992L) + ", " + (mStartZ - 4611686017890516992L));
+			Debug.Log("Intro starting position at: " + (mStartX - WorldScript.mDefaultOffset) + ", " + (mStartY - WorldScript.mDefaultOffset) + ", " + (mStartZ - WorldScript.mDefaultOffset));
 
 			int raddius = 2;
 			// Shifting right then left by 4 rounds down to a multiple of 16, the segment origin.
@@ -136,7 +136,7 @@ public class IntroManager
 			// spans 80 blocks along each axis, starting two segments below the impact segment on
 			// each.
 			mIntroFrustrum = SegmentManagerThread.instance.RequestWorldFrustrum(raddius * 2 + 1, x - raddius * 16, y - raddius * 16, z - raddius * 16, false, false);
-			Debug.Log("Intro frustrum at: " + (mIntroFrustrum.mArrayOffsetX - 4611686017890516992L) + ", " + (mIntroFrustrum.mArrayOffsetY - 4611686017890516992L) + ", " + (mIntroFrustrum.mArrayOffsetZ - 4611686017890516992L));
+			Debug.Log("Intro frustrum at: " + (mIntroFrustrum.mArrayOffsetX - WorldScript.mDefaultOffset) + ", " + (mIntroFrustrum.mArrayOffsetY - WorldScript.mDefaultOffset) + ", " + (mIntroFrustrum.mArrayOffsetZ - WorldScript.mDefaultOffset));
 
 			Vector3 impactOffsetTemp = new Vector3(0.0f, -256.0f, 0.0f);
 
@@ -209,8 +209,8 @@ public class IntroManager
 		if (!mIntroFrustrum.ContainsCoords(mImpactX, mImpactY, mImpactZ))
 		{
 			Debug.LogWarning("Intro frustrum doesn't contain impact coords!!!11!. blocks checked: " + blocksChecked);
-			Debug.LogWarning("Impact: " + (mImpactX - 4611686017890516992L) + ", " + (mImpactY - 4611686017890516992L) + ", " + (mImpactZ - 4611686017890516992L));
-			Debug.LogWarning("Frustrum: " + (mIntroFrustrum.mArrayOffsetX - 4611686017890516992L) + ", " + (mIntroFrustrum.mArrayOffsetY - 4611686017890516992L) + ", " + (mIntroFrustrum.mArrayOffsetZ - 4611686017890516992L));
+			Debug.LogWarning("Impact: " + (mImpactX - WorldScript.mDefaultOffset) + ", " + (mImpactY - WorldScript.mDefaultOffset) + ", " + (mImpactZ - WorldScript.mDefaultOffset));
+			Debug.LogWarning("Frustrum: " + (mIntroFrustrum.mArrayOffsetX - WorldScript.mDefaultOffset) + ", " + (mIntroFrustrum.mArrayOffsetY - WorldScript.mDefaultOffset) + ", " + (mIntroFrustrum.mArrayOffsetZ - WorldScript.mDefaultOffset));
 			Debug.LogWarning("Performing shift to compensate");
 			SegmentManagerThread.instance.CheckCenterShift(mIntroFrustrum, mImpactX, mImpactY, mImpactZ, explodeSize);
 			return;
@@ -309,9 +309,9 @@ public class IntroManager
 		}
 
 		// The base search begins 8 blocks along x from the origin, at origin height.
-		mBaseX = 4611686017890516992L + 8L;
-		mBaseY = 4611686017890516992L;
-		mBaseZ = 4611686017890516992L;
+		mBaseX = WorldScript.mDefaultOffset + 8L;
+		mBaseY = WorldScript.mDefaultOffset;
+		mBaseZ = WorldScript.mDefaultOffset;
 
 		mState = IntroState.LocatingBase;
 		mrSearchDistance = 0.0f;
@@ -328,8 +328,8 @@ public class IntroManager
 		if (!mIntroFrustrum.ContainsCoords(mBaseX, mBaseY, mBaseZ))
 		{
 			Debug.LogWarning("Intro frustrum doesn't contain impact coords!!!11!. blocks checked: " + blocksChecked);
-			Debug.LogWarning("Base: " + (mBaseX - 4611686017890516992L) + ", " + (mBaseY - 4611686017890516992L) + ", " + (mBaseZ - 4611686017890516992L));
-			Debug.LogWarning("Frustrum: " + (mIntroFrustrum.mArrayOffsetX - 4611686017890516992L) + ", " + (mIntroFrustrum.mArrayOffsetY - 4611686017890516992L) + ", " + (mIntroFrustrum.mArrayOffsetZ - 4611686017890516992L));
+			Debug.LogWarning("Base: " + (mBaseX - WorldScript.mDefaultOffset) + ", " + (mBaseY - WorldScript.mDefaultOffset) + ", " + (mBaseZ - WorldScript.mDefaultOffset));
+			Debug.LogWarning("Frustrum: " + (mIntroFrustrum.mArrayOffsetX - WorldScript.mDefaultOffset) + ", " + (mIntroFrustrum.mArrayOffsetY - WorldScript.mDefaultOffset) + ", " + (mIntroFrustrum.mArrayOffsetZ - WorldScript.mDefaultOffset));
 			Debug.LogWarning("Performing shift to compensate");
 			SegmentManagerThread.instance.CheckCenterShift(mIntroFrustrum, mBaseX, mBaseY, mBaseZ, explodeSize);
 			return;
@@ -892,9 +892,9 @@ public class IntroManager
 
 		// The player is respawned at a fixed point just off the origin, and that position is saved
 		// as the world's spawn point.
-		mDetachX = 4611686017890516992L + 4L;
-		mDetachY = 4611686017890516992L + 2L;
-		mDetachZ = 4611686017890516992L + 4L;
+		mDetachX = WorldScript.mDefaultOffset + 4L;
+		mDetachY = WorldScript.mDefaultOffset + 2L;
+		mDetachZ = WorldScript.mDefaultOffset + 4L;
 
 		DropShipScript.DropshipSequenceActive = false;
 		UIManager.instance.EndIntroSequence();

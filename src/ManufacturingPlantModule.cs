@@ -48,7 +48,7 @@ public class ManufacturingPlantModule : MachineEntity, PowerConsumerInterface
 			MarkDirtyDelayed();
 			// The offset subtracted here shifts the stored world coordinates for a readable log
 			// line only; the stored values are unchanged.
-			global::UnityEngine.Debug.Log((object)("Found plant at: [" + (mnPlantX - 4611686017890516992L) + ", " + (mnPlantY - 4611686017890516992L) + ", " + (mnPlantZ - 4611686017890516992L) + "]"));
+			global::UnityEngine.Debug.Log((object)("Found plant at: [" + (mnPlantX - WorldScript.mDefaultOffset) + ", " + (mnPlantY - WorldScript.mDefaultOffset) + ", " + (mnPlantZ - WorldScript.mDefaultOffset) + "]"));
 		}
 	}
 

@@ -268,8 +268,8 @@ public class MobSpawnManager
 	{
 		// The world origin sits at this large offset. Subtracting it gives a signed offset from
 		// the centre, which is truncated to int.
-		int num = (int)(lx - 4611686017890516992L);
-		int num2 = (int)(lz - 4611686017890516992L);
+		int num = (int)(lx - WorldScript.mDefaultOffset);
+		int num2 = (int)(lz - WorldScript.mDefaultOffset);
 		// A zero offset counts as positive, so a position exactly on an axis still lands in one
 		// quadrant.
 		if (num == 0)
@@ -387,8 +387,8 @@ public class MobSpawnManager
 			if (mobEntity != null && mobEntity.mType == lType)
 			{
 				// Mob position minus origin, as the caller's position minus origin.
-				int num2 = (int)(mobEntity.mnX - 4611686017890516992L);
-				int num3 = (int)(mobEntity.mnZ - 4611686017890516992L);
+				int num2 = (int)(mobEntity.mnX - WorldScript.mDefaultOffset);
+				int num3 = (int)(mobEntity.mnZ - WorldScript.mDefaultOffset);
 				bool flag = num2 < 0 == lnX < 0;
 				bool flag2 = num3 < 0 == lnZ < 0;
 				if (flag && flag2)
@@ -447,12 +447,12 @@ public class MobSpawnManager
 			{
 				num2 = 272;
 			}
-			long lx = (long)num + 4611686017890516992L;
+			long lx = (long)num + WorldScript.mDefaultOffset;
 			long ly = 4611686017890517056L;
-			long lz = (long)num2 + 4611686017890516992L;
+			long lz = (long)num2 + WorldScript.mDefaultOffset;
 			for (int j = -64; j < 128; j++)
 			{
-				ly = 4611686017890516992L - j;
+				ly = WorldScript.mDefaultOffset - j;
 				Segment segment = WorldScript.instance.GetSegment(lx, ly, lz);
 				// An unloaded segment stops the whole scan for this update and records the column
 				// position in the minecart fields.
@@ -1075,7 +1075,7 @@ public class MobSpawnManager
 		if (mnSpawnCentreX == -1 || mbWonLastRound)
 		{
 			RandomiseSpawn();
-			int quadrantIndexForPos = GetQuadrantIndexForPos((long)mnSpawnCentreX + 4611686017890516992L, (long)mnSpawnCentreZ + 4611686017890516992L);
+			int quadrantIndexForPos = GetQuadrantIndexForPos((long)mnSpawnCentreX + WorldScript.mDefaultOffset, (long)mnSpawnCentreZ + WorldScript.mDefaultOffset);
 			if (SurfaceQuadrantDestroyed[quadrantIndexForPos])
 			{
 				return;
@@ -1208,7 +1208,7 @@ public class MobSpawnManager
 				Console.WriteLine("Attempted to spawn a mob around player " + index + " but apparently there were only " + NetworkManager.instance.mServerThread.mPlayingConnections.Count + " connections. There were " + NetworkManager.instance.mServerThread.mPlayingConnections.Count + " playing connections tho!");
 			}
 		}
-		long num8 = num6 - 4611686017890516992L;
+		long num8 = num6 - WorldScript.mDefaultOffset;
 		// A position of long.MinValue/MaxValue as the band edges means no height limit.
 		if (num8 >= num && num8 <= num2)
 		{
@@ -1242,7 +1242,7 @@ public class MobSpawnManager
 			}
 			if (num11 > 0)
 			{
-				int num12 = GetCountForQuadrant((int)(num5 - 4611686017890516992L), (int)(num7 - 4611686017890516992L), lMobType);
+				int num12 = GetCountForQuadrant((int)(num5 - WorldScript.mDefaultOffset), (int)(num7 - WorldScript.mDefaultOffset), lMobType);
 				if (num12 >= num11)
 				{
 					Debug.LogWarning("Cannot spawn any more " + lMobType + " as there are already " + num12 + " int his quadrant!");

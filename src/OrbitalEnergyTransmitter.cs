@@ -36,11 +36,11 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 	/// These statics, together with mbReadyToFire, mbRequestDischarge and mrGlobalPower, are shared
 	/// by all instances. The most recently constructed centre overwrites the position.
 	/// </summary>
-	public static long OET_X = 4611686017890516992L;
+	public static long OET_X = WorldScript.mDefaultOffset;
 
-	public static long OET_Y = 4611686017890516992L;
+	public static long OET_Y = WorldScript.mDefaultOffset;
 
-	public static long OET_Z = 4611686017890516992L;
+	public static long OET_Z = WorldScript.mDefaultOffset;
 
 	public int mnCurrentSide;
 

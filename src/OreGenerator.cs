@@ -9,7 +9,7 @@ public class OreGenerator : RockGenerator
 		public override void GenerateCubes(Segment s,TerrainGenerator parent, PerlinCache cache) 
 		{
 				base.GenerateCubes(s,parent,cache);
-				this.GenerateOres(s,parent,cache, 4611686017890516992L);
+				this.GenerateOres(s,parent,cache, WorldScript.mDefaultOffset);
 		}
 		public void GenerateOres(Segment s, TerrainGenerator parent, PerlinCache cache, long surfaceLevel)
 		{
@@ -59,7 +59,7 @@ public class OreGenerator : RockGenerator
 		private void AddOres(TerrainGenerator parent, Segment s, int segmentX, int segmentY, int segmentZ, int x, int y, int z, ref ushort t, ref ushort lValue)
 		{
 				ushort defaultI = t;
-				float trueY = s.baseY + y - 4611686017890516992L;
+				float trueY = s.baseY + y - WorldScript.mDefaultOffset;
 				// t starts at 0 so each AddOre can claim the cell; the first ore that matches
 				// wins, so call order sets priority.
 				t = 0;

@@ -129,12 +129,12 @@ public class PlantEntity : SegmentEntity
         // The sum picks a variety inside a band, so the same cube always gets the same plant.
         lFancySum = (mnX / 3) + (mnY / 5) + (mnZ);
 
-        if (mnY - 4611686017890516992L < -168 && mnY - 4611686017890516992L > -200)
+        if (mnY - WorldScript.mDefaultOffset < -168 && mnY - WorldScript.mDefaultOffset > -200)
         {
             mValue = 209;
         }
 
-        if (mnY - 4611686017890516992L < -200 && mnY - 4611686017890516992L > -280)
+        if (mnY - WorldScript.mDefaultOffset < -200 && mnY - WorldScript.mDefaultOffset > -280)
         {
             // The % 7 result can be negative when the sum is negative, which would give a value
             // below 218 here and below 208 overall.
@@ -145,12 +145,12 @@ public class PlantEntity : SegmentEntity
             mFlags = 132;
         }
 
-        if (mnY - 4611686017890516992L < -448 && mnY - 4611686017890516992L > -480)
+        if (mnY - WorldScript.mDefaultOffset < -448 && mnY - WorldScript.mDefaultOffset > -480)
         {
             mValue = 210;
         }
 
-        if (mnY - 4611686017890516992L < -480 && mnY - 4611686017890516992L > -640)
+        if (mnY - WorldScript.mDefaultOffset < -480 && mnY - WorldScript.mDefaultOffset > -640)
         {
             lFancySum = lFancySum % 7;
             mValue = (ushort)(228 + lFancySum);

@@ -157,11 +157,11 @@ public class PlayerPersistentState
         mrHealth = 100f;
         mrArtherPower = 256;
 
-        mnSpiderLoadX = 4611686017890516992;
-        mnSpiderLoadY = 4611686017890516992;
+        mnSpiderLoadX = WorldScript.mDefaultOffset;
+        mnSpiderLoadY = WorldScript.mDefaultOffset;
         mnSpiderLoadZ = 4611686017890517056;
-        mnSpiderPosX = 4611686017890516992;
-        mnSpiderPosY = 4611686017890516992;
+        mnSpiderPosX = WorldScript.mDefaultOffset;
+        mnSpiderPosY = WorldScript.mDefaultOffset;
         mnSpiderPosZ = 4611686017890517056;
 
         mbSpiderDocked = false;

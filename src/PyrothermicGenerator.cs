@@ -69,12 +69,12 @@ public class PyrothermicGenerator : GeneratorEntity {
 		// Only machines below the reference height lose efficiency. Example: built 75 below it, y
 		// becomes -75 + 25 = -50 relative, so (100 - 50) / 100 = 0.5 and the difficulty scalar is
 		// halved.
-		if (y - 4611686017890516992L < 0L)
+		if (y - WorldScript.mDefaultOffset < 0L)
 		{
 			// The +25 offset means the first 25 units below the reference keep full efficiency,
 			// because the ratio clamps to 1.0.
 			y += 25L;
-			float efficiencyChange  = y - 4611686017890516992L;
+			float efficiencyChange  = y - WorldScript.mDefaultOffset;
 	
 			efficiencyChange = 100.0f + efficiencyChange;
 			efficiencyChange /= 100.0f;

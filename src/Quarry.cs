@@ -263,7 +263,7 @@ public class Quarry : MachineEntity, PowerConsumerInterface
 	public override void LowFrequencyUpdate()
 	{
 		// A quarry built more than 25 below this reference height never runs.
-		if (mnY - 4611686017890516992L < -25)
+		if (mnY - WorldScript.mDefaultOffset < -25)
 		{
 			mbBuiltTooLow = true;
 			return;

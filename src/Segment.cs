@@ -1760,7 +1760,7 @@ public class Segment
 	/// </summary>
 	public string GetName()
 	{
-		return string.Format("Segment [{0},{1},{2}]", (baseX - 4611686017890516992L) / 16, (baseY - 4611686017890516992L) / 16, (baseZ - 4611686017890516992L) / 16);
+		return string.Format("Segment [{0},{1},{2}]", (baseX - WorldScript.mDefaultOffset) / 16, (baseY - WorldScript.mDefaultOffset) / 16, (baseZ - WorldScript.mDefaultOffset) / 16);
 	}
 
 	private void DropGameObject()
@@ -1887,7 +1887,7 @@ public class Segment
 
 	public override string ToString()
 	{
-		return "Segment [" + (baseX - 4611686017890516992L) + "][" + (baseY - 4611686017890516992L) + "][" + (baseZ - 4611686017890516992L) + "]";
+		return "Segment [" + (baseX - WorldScript.mDefaultOffset) + "][" + (baseY - WorldScript.mDefaultOffset) + "][" + (baseZ - WorldScript.mDefaultOffset) + "]";
 	}
 
 	public bool IsEligibleForSave()

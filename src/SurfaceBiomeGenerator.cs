@@ -96,8 +96,8 @@ public class SurfaceBiomeGenerator : LayerGenerator {
         // Coordinates are offset by the world origin constant so that noise is sampled relative to
         // the centre of the world; the result is converted to float, so precision falls off far
         // from the origin.
-        float lrX = lX - 4611686017890516992L;
-        float lrY = lY - 4611686017890516992L;
+        float lrX = lX - WorldScript.mDefaultOffset;
+        float lrY = lY - WorldScript.mDefaultOffset;
 
         // The two axes use slightly different divisors, which keeps the noise field from being
         // symmetric about the diagonal.
@@ -112,8 +112,8 @@ public class SurfaceBiomeGenerator : LayerGenerator {
     }
 
     private float GetRain(long lX, long lY) {
-        float lrX = lX - 4611686017890516992L;
-        float lrY = lY - 4611686017890516992L;
+        float lrX = lX - WorldScript.mDefaultOffset;
+        float lrY = lY - WorldScript.mDefaultOffset;
 
         lrX /= 1245.2345f;
         lrY /= 1246.2345f;
@@ -198,8 +198,8 @@ public class SurfaceBiomeGenerator : LayerGenerator {
     /// Has a larger scale than temperature and rain, so height changes over longer distances.
     /// </summary>
     public static float GetHeight(long lX, long lY) {
-        float lrX = lX - 4611686017890516992L;
-        float lrY = lY - 4611686017890516992L;
+        float lrX = lX - WorldScript.mDefaultOffset;
+        float lrY = lY - WorldScript.mDefaultOffset;
 
         lrX /= 5323.2344f;
         lrY /= 5233.2344f;
@@ -210,8 +210,8 @@ public class SurfaceBiomeGenerator : LayerGenerator {
     }
 
     public static float GetRoughness(long lX, long lY) {
-        float lrX = lX - 4611686017890516992L;
-        float lrY = lY - 4611686017890516992L;
+        float lrX = lX - WorldScript.mDefaultOffset;
+        float lrY = lY - WorldScript.mDefaultOffset;
 
         lrX /= 1523.2345f;
         lrY /= 1513.2345f;

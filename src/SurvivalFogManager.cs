@@ -82,7 +82,7 @@ public class SurvivalFogManager : MonoBehaviour
 		RenderSettings.fogDensity += (1f / mrFogDensity - RenderSettings.fogDensity) * Time.deltaTime;
 		// Depth is taken relative to a fixed world Y origin; the cast to int assumes the player
 		// stays within int range of it.
-		long num = WorldScript.instance.localPlayerInstance.mWorldY - 4611686017890516992L;
+		long num = WorldScript.instance.localPlayerInstance.mWorldY - WorldScript.mDefaultOffset;
 		int num2 = (int)num;
 		GlobalDepth = num2;
 		// Depth maps to a 0..1 factor as depth/16 + 2: at depth -16 or above it is 1, at -32 or

@@ -181,7 +181,7 @@ public class SurvivalLocalTemperature : MonoBehaviour {
     {
         // Moves the raw world y to a zero-based depth; the same depth bands as LocalTemperature
         // are used below.
-        y -= 4611686017890516992;
+        y -= WorldScript.mDefaultOffset;
 
         float sunAngle;
         if (SurvivalWeatherManager.mbDayTime)

@@ -64,7 +64,7 @@ public class SurvivalSurfaceGenerator : LayerGenerator {
             Debug.Log("Missing laCubeValues in GenerateCubes in SurfaceGenerator");
         }
 
-        long lStart = 4611686017890516992L;
+        long lStart = WorldScript.mDefaultOffset;
 
         // Both flags are never set in the code shown, so the branches guarded by them always run,
         // or are always skipped.
@@ -302,8 +302,8 @@ public class SurvivalSurfaceGenerator : LayerGenerator {
                 long llX = s.baseX + i - 2;
                 long llZ = s.baseZ + j - 2;
 
-                long llcX = llX - 4611686017890516992L;
-                long llcZ = llZ - 4611686017890516992L;
+                long llcX = llX - WorldScript.mDefaultOffset;
+                long llcZ = llZ - WorldScript.mDefaultOffset;
 
                 float lrDist2 = Mathf.Pow(llcX, 2) + Mathf.Pow(llcZ, 2);
 

@@ -14,9 +14,9 @@ public class SurvivalUnderGroundGenerator : RockGenerator {
         base.GenerateCubes(s, parent, cache);
 
         if (WorldData.meCaveType != WorldData.eCaveType.eNone) {
-            caveGenerator.GenerateCaves(s, parent, cache, 4611686017890516992L);
+            caveGenerator.GenerateCaves(s, parent, cache, WorldScript.mDefaultOffset);
         }
 
-        oreGenerator.GenerateOres(s, parent, cache, 4611686017890516992L);
+        oreGenerator.GenerateOres(s, parent, cache, WorldScript.mDefaultOffset);
     }
 }

@@ -71,7 +71,7 @@ public class SurvivalUndergroundCaveGenerator : LayerGenerator {
             Debug.Log("Missing laCubeValues in GenerateCubes in SurfaceGenerator");
         }
 
-        long lStart = 4611686017890516992L;
+        long lStart = WorldScript.mDefaultOffset;
         
         long mlMinHeight = mLayer.minY;
         long mlMaxHeight = mLayer.maxY;

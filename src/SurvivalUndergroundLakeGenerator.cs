@@ -68,7 +68,7 @@ public class SurvivalUndergroundLakeGenerator : LayerGenerator {
             Debug.Log("Missing laCubeValues in GenerateCubes in SurfaceGenerator");
         }
 
-        long lStart = 4611686017890516992L;
+        long lStart = WorldScript.mDefaultOffset;
 
         long mlMinHeight = mLayer.minY;
         long mlMaxHeight = mLayer.maxY;

@@ -3890,7 +3890,7 @@ public class UIManager : MonoBehaviour {
                     text += "\nUnlinked multiblock";
                 } else {
                     text += "\nState: " + generator.mDigState;
-                    text += "\nDepth: " + (generator.mShaftEndY - 4611686017890516992L);
+                    text += "\nDepth: " + (generator.mShaftEndY - WorldScript.mDefaultOffset);
                     text += "\nGenerator Temperature: " + generator.mrTemperatureAtCenter.ToString("N2") + " Â°C";
                     text += "\nPipe Temperature: " + generator.mrTemperatureAtShaftEnd.ToString("N2") + " Â°C";
                     text += "\nPower per second: " + generator.mrCurrentPPS.ToString("N0");
