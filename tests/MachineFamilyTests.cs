@@ -177,7 +177,7 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 		});
 	}
 
-	// Every machine kind of the list: its block, the value it is placed with, the class it is made as and the
+	// Every machine kind: its block, the value it is placed with, the class it is made as and the
 	// block it works on, placed below it. A large machine is placed as its centre block, except the conduit, which
 	// is only kept whole: it is built as a player builds it, from placement blocks.
 	static readonly object[][] Kinds =

@@ -1,4 +1,4 @@
-// A few rules mended from the first commit's comments, called directly with no world.
+// Rules of legacy schematics and the spawner, called directly with no world.
 using System;
 using System.IO;
 using System.Linq;
@@ -6,7 +6,7 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-public class CommentFaultsSTests
+public class SchematicAndSpawnerTests
 {
 	static void WriteSchematic(string path, int sizeX)
 	{

@@ -1,8 +1,8 @@
 using UnityEngine;
 using Xunit;
 
-// Rules mended from faults the first commit's comments told of, called directly with no world started.
-public class CommentFaultsAToCTests
+// Rules of cube faces, copy-paste entries and casting basin parts, called directly with no world started.
+public class CubeCopyPasteAndCastingBasinTests
 {
 	[Fact]
 	public void TopAndBottomFacesPointUpAndDown()

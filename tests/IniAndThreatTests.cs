@@ -1,8 +1,8 @@
 using System.IO;
 using Xunit;
 
-// Rules mended from the first commit's own comments that can be called with no world started.
-public class CommentFaultsJToOTests
+// Rules of ini values and threat that can be called with no world started.
+public class IniAndThreatTests
 {
 	// A value keeps the rest of its line, ';' and '#' included.
 	[Fact]

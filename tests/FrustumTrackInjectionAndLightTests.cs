@@ -2,9 +2,9 @@ using System;
 using System.IO;
 using Xunit;
 
-// Rules mended from the first commit's comments that can be called without a world: a frustum's far edge, a
-// track network merge and the weighted choice of an injection folder.
-public class CommentFaultsDToIAndTToZTests
+// Rules that can be called without a world: a frustum's far edge, a
+// track network merge, the weighted choice of an injection folder and a light's saved mode.
+public class FrustumTrackInjectionAndLightTests
 {
 	class Node : TrackNode
 	{
