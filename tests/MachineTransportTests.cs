@@ -53,7 +53,7 @@ public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerW
 		}
 	}
 
-	// This helper's kinds: the cube, the value it is placed with and the class it is made as.
+	// The transport kinds: the cube, the value it is placed with and the class it is made as.
 	public static readonly object[][] Kinds =
 	{
 		new object[] { eCubeTypes.AIMover, 0, typeof(AIMover) },
@@ -309,7 +309,7 @@ public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerW
 
 }
 
-// Every kind of this helper's families on a server world of its own: placed, powered and run for a minute, then saved
+// Every transport kind on a server world of its own: placed, powered and run for a minute, then saved
 // on leaving and found again as its own class by a second server that loads the same world.
 public class MachineTransportKindsTests
 {
