@@ -129,7 +129,7 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
         // The count added must equal the size configured.
         if (this.mnNextItem == this.mnSourceItems)
             return;
-        Debug.LogError((object)("Error adding receipe to GAC? - expected " + this.mnSourceItems + " but got" + this.mnNextItem));
+        Debug.LogError("Error adding receipe to GAC? - expected " + this.mnSourceItems + " but got" + this.mnNextItem);
     }
     
     /// <summary>
@@ -220,14 +220,14 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
             if (this.mWrapper == null || !(bool)this.mWrapper.mbHasGameObject)
                 return;
             if (this.mWrapper.mGameObjectList == null)
-                Debug.LogError((object)"GAC missing game object #0?");
+                Debug.LogError("GAC missing game object #0?");
             if ((UnityEngine.Object)this.mWrapper.mGameObjectList[0].gameObject == (UnityEngine.Object)null)
-                Debug.LogError((object)"GAC missing game object #0 (GO)?");
+                Debug.LogError("GAC missing game object #0 (GO)?");
             this.mAnimation = this.mWrapper.mGameObjectList[0].GetComponent<UnityEngine.Animation>();
             if ((UnityEngine.Object)this.mAnimation == (UnityEngine.Object)null)
                 this.mAnimation = this.mWrapper.mGameObjectList[0].GetComponentInChildren<UnityEngine.Animation>();
             if ((UnityEngine.Object)this.mAnimation == (UnityEngine.Object)null)
-                Debug.LogWarning((object)("Error, [" + this.mFriendlyName + "] without animation!?"));
+                Debug.LogWarning("Error, [" + this.mFriendlyName + "] without animation!?");
             if ((UnityEngine.Object)Extensions.Search(this.mWrapper.mGameObjectList[0].gameObject.transform, "WorkParticles") != (UnityEngine.Object)null)
             {
                 this.mWorkParticles = Extensions.Search(this.mWrapper.mGameObjectList[0].gameObject.transform, "WorkParticles").GetComponent<ParticleSystem>();
@@ -298,7 +298,7 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
         if (this.meState == GenericAutoCrafter.eState.eLookingForResources)
         {
             if (this.mCreatedItem != null)
-                Debug.LogError((object)"Error, looking for resources to start new Item, but we're already setup to make one!");
+                Debug.LogError("Error, looking for resources to start new Item, but we're already setup to make one!");
             this.UpdateLookingForResources();
         }
         if (this.meState == GenericAutoCrafter.eState.eCrafting)
@@ -424,7 +424,7 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
                             break;
                         ++num3;
                     }
-                    Debug.LogWarning((object)(this.mFriendlyName + " successfully located all Many To One items, starting to craft now!"));
+                    Debug.LogWarning(this.mFriendlyName + " successfully located all Many To One items, starting to craft now!");
                     this.SetNewState(GenericAutoCrafter.eState.eCrafting);
                 }
                 else
@@ -474,7 +474,7 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
                     if (lnCount == 0)
                         break;
                     if (lnCount < 0)
-                        Debug.LogError((object)("Error, GAC removed too many " + TerrainData.GetNameForCube(lnCubeID) + "!"));
+                        Debug.LogError("Error, GAC removed too many " + TerrainData.GetNameForCube(lnCubeID) + "!");
                 }
             }
         }
@@ -498,7 +498,7 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
                     if (lnMinCount == 0)
                         break;
                     if (lnMinCount < 0)
-                        Debug.LogError((object)("Error, GAC removed too many " + ItemEntry.GetNameFromID(lnItemID) + "!"));
+                        Debug.LogError("Error, GAC removed too many " + ItemEntry.GetNameFromID(lnItemID) + "!");
                 }
             }
         }
@@ -598,14 +598,14 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
         // constructor.
         if (entityVersion == 0)
         {
-            Debug.LogWarning((object)("Old " + this.mFriendlyName + "  loading - skipping deserialisation!"));
+            Debug.LogWarning("Old " + this.mFriendlyName + "  loading - skipping deserialisation!");
         }
         else
         {
             // The recipe comes from ConfigureFromValue in the constructor, so it is already set by
             // the time Read runs.
             if (this.mnCraftedItemID == 0)
-                Debug.LogError((object)"Error, GAC loading, but don't know what sort of item we should be making!");
+                Debug.LogError("Error, GAC loading, but don't know what sort of item we should be making!");
             float num = 0.0f;
             this.meState = (GenericAutoCrafter.eState)reader.ReadInt32();
             this.mrCurrentPower = reader.ReadSingle();
@@ -616,7 +616,7 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
             num = reader.ReadSingle();
             num = reader.ReadSingle();
             num = reader.ReadSingle();
-            Debug.LogWarning((object)("OLD GAC Loading " + this.mFriendlyName + " with mrCraftingTimer of " + this.mrCraftingTimer));
+            Debug.LogWarning("OLD GAC Loading " + this.mFriendlyName + " with mrCraftingTimer of " + this.mrCraftingTimer);
             // The held item is not stored, so a crafter saved while waiting to drop off recreates
             // its product here.
             if (this.meState != GenericAutoCrafter.eState.eLookingToDropOffItem)

@@ -48,7 +48,7 @@ public class ManufacturingPlantModule : MachineEntity, PowerConsumerInterface
 			MarkDirtyDelayed();
 			// The offset subtracted here shifts the stored world coordinates for a readable log
 			// line only; the stored values are unchanged.
-			global::UnityEngine.Debug.Log((object)("Found plant at: [" + (mnPlantX - WorldScript.mDefaultOffset) + ", " + (mnPlantY - WorldScript.mDefaultOffset) + ", " + (mnPlantZ - WorldScript.mDefaultOffset) + "]"));
+			Debug.Log("Found plant at: [" + (mnPlantX - WorldScript.mDefaultOffset) + ", " + (mnPlantY - WorldScript.mDefaultOffset) + ", " + (mnPlantZ - WorldScript.mDefaultOffset) + "]");
 		}
 	}
 
@@ -184,7 +184,7 @@ public class ManufacturingPlantModule : MachineEntity, PowerConsumerInterface
 			ItemCubeStack crateItem = ItemManager.SpawnCubeStack(mCube, mValue, 1);
 			ItemManager.instance.DropItem(crateItem, mnX, mnY, mnZ, Vector3.up * 0.25f);
 		}
-		global::UnityEngine.Debug.Log((object)("Removing disconnected module " + mValue));
+		Debug.Log("Removing disconnected module " + mValue);
 	}
 
 	public override void OnDelete()
@@ -223,7 +223,7 @@ public class ManufacturingPlantModule : MachineEntity, PowerConsumerInterface
 
 	public void PlantConfigurationChanged()
 	{
-		global::UnityEngine.Debug.Log((object)"Plant configuration changed");
+		Debug.Log("Plant configuration changed");
 		// Modules with no plant yet, such as freshly loaded ones, are left alone here.
 		if (mPlant != null && !CheckConnection())
 		{
@@ -388,15 +388,15 @@ public class ManufacturingPlantModule : MachineEntity, PowerConsumerInterface
 		Segment segment = WorldScript.instance.GetSegment(mnPlantX, mnPlantY, mnPlantZ);
 		if (segment != null && segment.mbInitialGenerationComplete)
 		{
-			global::UnityEngine.Debug.Log((object)"Target segment exists");
+			Debug.Log("Target segment exists");
 			ushort cube = segment.GetCube(mnPlantX, mnPlantY, mnPlantZ);
 			if (cube == 520)
 			{
-				global::UnityEngine.Debug.Log((object)"plant block found");
+				Debug.Log("plant block found");
 				mPlant = segment.FetchEntity(eSegmentEntity.ManufacturingPlant, mnPlantX, mnPlantY, mnPlantZ) as ManufacturingPlant;
 				if (!(mPlant == null))
 				{
-					global::UnityEngine.Debug.Log((object)"Previously saved plant found");
+					Debug.Log("Previously saved plant found");
 				}
 			}
 			else
