@@ -82,37 +82,37 @@ public class SurvivalFogManager : MonoBehaviour
 		RenderSettings.fogDensity += (1f / mrFogDensity - RenderSettings.fogDensity) * Time.deltaTime;
 		// Depth is taken relative to a fixed world Y origin; the cast to int assumes the player
 		// stays within int range of it.
-		long num = WorldScript.instance.localPlayerInstance.mWorldY - WorldScript.mDefaultOffset;
-		int num2 = (int)num;
-		GlobalDepth = num2;
+		long lDepth = WorldScript.instance.localPlayerInstance.mWorldY - WorldScript.mDefaultOffset;
+		int lnDepth = (int)lDepth;
+		GlobalDepth = lnDepth;
 		// Depth maps to a 0..1 factor as depth/16 + 2: at depth -16 or above it is 1, at -32 or
 		// below it is 0, and -24 gives 0.5.
-		float num3 = (float)num2 / 16f;
-		num3 += 2f;
-		if(num3 > 1f)
+		float lrDepthFactor = (float)lnDepth / 16f;
+		lrDepthFactor += 2f;
+		if(lrDepthFactor > 1f)
 		{
-			num3 = 1f;
+			lrDepthFactor = 1f;
 		}
-		if(num3 < 0f)
+		if(lrDepthFactor < 0f)
 		{
-			num3 = 0f;
+			lrDepthFactor = 0f;
 		}
-		mrLerpedDepth = num3;
-		float a = num3;
+		mrLerpedDepth = lrDepthFactor;
+		float lrAmbience = lrDepthFactor;
 		// Ambience is capped by the sun angle but never below 0.05, so fog and sky never fade
 		// fully to black from the sun alone.
-		float a2 = SurvivalWeatherManager.mrSunAngle;
-		if(a2 < 0.05f)
+		float lrSunCap = SurvivalWeatherManager.mrSunAngle;
+		if(lrSunCap < 0.05f)
 		{
-			a2 = 0.05f;
+			lrSunCap = 0.05f;
 		}
-		if(a > a2)
+		if(lrAmbience > lrSunCap)
 		{
-			a = a2;
+			lrAmbience = lrSunCap;
 		}
-		mrCurrentAmbience += (a - mrCurrentAmbience) * Time.deltaTime;
-		a = mrCurrentAmbience;
-		mFogCol = Color.Lerp(Color.black, mSnowFogCol, a);
+		mrCurrentAmbience += (lrAmbience - mrCurrentAmbience) * Time.deltaTime;
+		lrAmbience = mrCurrentAmbience;
+		mFogCol = Color.Lerp(Color.black, mSnowFogCol, lrAmbience);
 		if(DifficultySettings.mbConstantDay)
 		{
 			UniStormWeatherSystem_C.instance.currentTimeOfDay = 0.5f;
@@ -122,43 +122,43 @@ public class SurvivalFogManager : MonoBehaviour
 			UniStormWeatherSystem_C.instance.currentTimeOfDay = 0f;
 		}
 		RenderSettings.fogColor = mFogCol;
-		UniStormWeatherSystem_C.instance.MorningAmbientLight = Color.Lerp(Color.black, MorningAmbientLight, a);
-		UniStormWeatherSystem_C.instance.MiddayAmbientLight = Color.Lerp(Color.black, MiddayAmbientLight, a);
-		UniStormWeatherSystem_C.instance.DuskAmbientLight = Color.Lerp(Color.black, DuskAmbientLight, a);
+		UniStormWeatherSystem_C.instance.MorningAmbientLight = Color.Lerp(Color.black, MorningAmbientLight, lrAmbience);
+		UniStormWeatherSystem_C.instance.MiddayAmbientLight = Color.Lerp(Color.black, MiddayAmbientLight, lrAmbience);
+		UniStormWeatherSystem_C.instance.DuskAmbientLight = Color.Lerp(Color.black, DuskAmbientLight, lrAmbience);
 		// These later writes override the lerped ambient values just above, so UniStorm's ambient
 		// lights stay black.
 		UniStormWeatherSystem_C.instance.MorningAmbientLight = Color.black;
 		UniStormWeatherSystem_C.instance.MiddayAmbientLight = Color.black;
 		UniStormWeatherSystem_C.instance.DuskAmbientLight = Color.black;
 		UniStormWeatherSystem_C.instance.NightAmbientLight = Color.black;
-		UniStormWeatherSystem_C.instance.maxLightSnowIntensity = 4000f * num3;
-		UniStormWeatherSystem_C.instance.maxLightSnowDustIntensity = 6f * num3;
-		float num4 = WorldScript.instance.mWorldData.mrWorldTimePlayed / 3600f;
+		UniStormWeatherSystem_C.instance.maxLightSnowIntensity = 4000f * lrDepthFactor;
+		UniStormWeatherSystem_C.instance.maxLightSnowDustIntensity = 6f * lrDepthFactor;
+		float lrStormFactor = WorldScript.instance.mWorldData.mrWorldTimePlayed / 3600f;
 		// The snowstorm cap falls linearly over the first hour played: after 30 minutes at the
 		// surface it is 5000, and after an hour it is 0.
-		num4 = 1f - num4;
-		if(num4 < 0f)
+		lrStormFactor = 1f - lrStormFactor;
+		if(lrStormFactor < 0f)
 		{
-			num4 = 0f;
+			lrStormFactor = 0f;
 		}
-		float num5 = num4 * 10000f * num3;
-		if(num5 < 0f)
+		float lrSnowStormIntensity = lrStormFactor * 10000f * lrDepthFactor;
+		if(lrSnowStormIntensity < 0f)
 		{
-			num5 = 0f;
+			lrSnowStormIntensity = 0f;
 		}
-		UniStormWeatherSystem_C.instance.maxSnowStormIntensity = num5;
-		UniStormWeatherSystem_C.instance.maxHeavySnowDustIntensity = 18f * num3;
-		UniStormWeatherSystem_C.instance.MorningSkyboxTint = Color.Lerp(Color.black, MorningSkyboxTint, a);
-		UniStormWeatherSystem_C.instance.MiddaySkyboxTint = Color.Lerp(Color.black, MiddaySkyboxTint, a);
-		UniStormWeatherSystem_C.instance.DuskSkyboxTint = Color.Lerp(Color.black, DuskSkyboxTint, a);
-		UniStormWeatherSystem_C.instance.NightSkyboxTint = Color.Lerp(Color.black, NightSkyboxTint, a);
+		UniStormWeatherSystem_C.instance.maxSnowStormIntensity = lrSnowStormIntensity;
+		UniStormWeatherSystem_C.instance.maxHeavySnowDustIntensity = 18f * lrDepthFactor;
+		UniStormWeatherSystem_C.instance.MorningSkyboxTint = Color.Lerp(Color.black, MorningSkyboxTint, lrAmbience);
+		UniStormWeatherSystem_C.instance.MiddaySkyboxTint = Color.Lerp(Color.black, MiddaySkyboxTint, lrAmbience);
+		UniStormWeatherSystem_C.instance.DuskSkyboxTint = Color.Lerp(Color.black, DuskSkyboxTint, lrAmbience);
+		UniStormWeatherSystem_C.instance.NightSkyboxTint = Color.Lerp(Color.black, NightSkyboxTint, lrAmbience);
 		// As with ambient, the fog colour replaces the lerped skybox tints just written.
 		UniStormWeatherSystem_C.instance.MorningSkyboxTint = mFogCol;
 		UniStormWeatherSystem_C.instance.MiddaySkyboxTint = mFogCol;
 		UniStormWeatherSystem_C.instance.DuskSkyboxTint = mFogCol;
 		UniStormWeatherSystem_C.instance.NightSkyboxTint = mFogCol;
 		mFakeFogMat.SetColor("_Color", mFogCol);
-		float volume = num3;
+		float volume = lrDepthFactor;
 		// Weather sounds are only capped by depth here, never raised, so whatever volume UniStorm
 		// sets applies below this cap.
 		if(UniStormWeatherSystem_C.instance.rainSound.GetComponent<AudioSource>().volume > volume)
@@ -183,15 +183,15 @@ public class SurvivalFogManager : MonoBehaviour
 			for(int i = 0; i < components.Length; i++)
 			{
 				// Cave sound rises as depth increases, reaching 0.5 once the depth factor hits 0.
-				components[i].volume = (1f - num3) / 2f;
+				components[i].volume = (1f - lrDepthFactor) / 2f;
 			}
 		}
 		// Scene ambient light is capped at 40% of the way from the dark blue base toward white.
-		if(a > 0.4f)
+		if(lrAmbience > 0.4f)
 		{
-			a = 0.4f;
+			lrAmbience = 0.4f;
 		}
-		RenderSettings.ambientLight = Color.Lerp(new Color32(8, 8, 32, 0), Color.white, a);
+		RenderSettings.ambientLight = Color.Lerp(new Color32(8, 8, 32, 0), Color.white, lrAmbience);
 		if(SurvivalParticleManager.instance != null)
 		{
 			SurvivalParticleManager.instance.Snow_Mist.startColor = RenderSettings.ambientLight;
