@@ -758,18 +758,18 @@ public class HUDManager : MonoBehaviour {
 
                     if (SegmentUpdater.UnityMS[i] > 0.15f)
                     {
-                        string uhnaem = SegmentUpdater.NumEntities_Readback[i] + "x" + ((eSegmentEntity)i).ToString() + " " + SegmentUpdater.UnityMS[i] + "Unity ms";
-                        GUI.Box(rect, uhnaem, mStyle);
+                        string lTimingLine = SegmentUpdater.NumEntities_Readback[i] + "x" + ((eSegmentEntity)i).ToString() + " " + SegmentUpdater.UnityMS[i] + "Unity ms";
+                        GUI.Box(rect, lTimingLine, mStyle);
                         rect.y += 48;
                     }
                     else if (SegmentUpdater.UnityPeakMS[i] > 1f)
                     {
-                        string uhnaem = SegmentUpdater.NumEntities_Readback[i] + "x" + ((eSegmentEntity)i).ToString() + " " + SegmentUpdater.UnityPeakMS[i] + "Unity pk";
+                        string lTimingLine = SegmentUpdater.NumEntities_Readback[i] + "x" + ((eSegmentEntity)i).ToString() + " " + SegmentUpdater.UnityPeakMS[i] + "Unity pk";
                         // The displayed peak decays by 2.5% on each GUI pass, so a spike above 1
                         // ms fades off the list after a while instead of staying forever.
                         SegmentUpdater.UnityPeakMS[i] *= 0.975f;
 
-                        GUI.Box(rect, uhnaem, mStyle);
+                        GUI.Box(rect, lTimingLine, mStyle);
                         rect.y += 48;
                     }
                     else
