@@ -34,11 +34,11 @@ public class ChargeExplosive : MachineEntity, BuildByItemInterface, PowerConsume
 
 	private void CalculateChargeLevel()
 	{
-		int num = (int)mrChargeLevel;
+		int lnPreviousLevel = (int)mrChargeLevel;
 		// Charge level is floor(log10(power)) - 1, clamped to 0..10: 1,000 power gives level 2,
 		// 100,000 gives 4, and anything under 100 gives 0.
 		mrChargeLevel = Mathf.Floor(Mathf.Log(mrCurrentPower, CHARGE_EXPONENT) - 1f);
-		if ((int)mrChargeLevel != num)
+		if ((int)mrChargeLevel != lnPreviousLevel)
 		{
 			MarkDirtyDelayed();
 		}
@@ -132,20 +132,20 @@ public class ChargeExplosive : MachineEntity, BuildByItemInterface, PowerConsume
 				{
 					if (i != 0 || j != 0 || k != 0)
 					{
-						long num = mnX + i;
-						long num2 = mnY + j;
-						long num3 = mnZ + k;
-						Segment segment = AttemptGetSegment(num, num2, num3);
+						long lnCheckX = mnX + i;
+						long lnCheckY = mnY + j;
+						long lnCheckZ = mnZ + k;
+						Segment segment = AttemptGetSegment(lnCheckX, lnCheckY, lnCheckZ);
 						if (segment == null)
 						{
 							// An unloaded segment leaves mbCheckedForCore false, so the scan
 							// retries on the next update.
 							return;
 						}
-						ushort cube = segment.GetCube(num, num2, num3);
+						ushort cube = segment.GetCube(lnCheckX, lnCheckY, lnCheckZ);
 						if (cube == 588)
 						{
-							SegmentEntity segmentEntity = segment.FetchEntity(eSegmentEntity.FusionPowerCore, num, num2, num3);
+							SegmentEntity segmentEntity = segment.FetchEntity(eSegmentEntity.FusionPowerCore, lnCheckX, lnCheckY, lnCheckZ);
 							FusionPowerCore fusionPowerCore = segmentEntity as FusionPowerCore;
 							if (fusionPowerCore == null)
 							{
@@ -180,18 +180,18 @@ public class ChargeExplosive : MachineEntity, BuildByItemInterface, PowerConsume
 		int radius = (int)(mrChargeLevel * 5f);
 		if (mrChargeLevel > 0f)
 		{
-			bool flag;
+			bool lbExploded;
 			do
 			{
-				flag = WorldScript.instance.Explode(mnX, mnY, mnZ, radius);
-				if (!flag)
+				lbExploded = WorldScript.instance.Explode(mnX, mnY, mnZ, radius);
+				if (!lbExploded)
 				{
 					// The world explosion can fail, so this retries every 100 ms until it
 					// succeeds, blocking the calling thread meanwhile.
 					Thread.Sleep(100);
 				}
 			}
-			while (!flag);
+			while (!lbExploded);
 		}
 		else
 		{
