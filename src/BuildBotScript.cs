@@ -40,7 +40,7 @@ public class BuildBotScript : MonoBehaviour
 			return;
 		}
 		vector.y = (float)Screen.height - vector.y;
-		string text2 = string.Concat(new object[]
+		string lLabel = string.Concat(new object[]
 		{
 			text,
 			this.mBrain.meJob,
@@ -50,9 +50,9 @@ public class BuildBotScript : MonoBehaviour
 			this.mBrain.meTask
 		});
 		// The label width grows with the text: 4 pixels per character on each side of centre.
-		float num = (float)text2.Length;
-		num *= this.lrNameScale;
-		GUI.Box(new Rect(vector.x - num, vector.y - 24f, num * 2f, 24f), text2);
+		float lrHalfWidth = (float)lLabel.Length;
+		lrHalfWidth *= this.lrNameScale;
+		GUI.Box(new Rect(vector.x - lrHalfWidth, vector.y - 24f, lrHalfWidth * 2f, 24f), lLabel);
 	}
 
 	public MinionBrainScript mBrain;
