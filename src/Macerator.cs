@@ -160,24 +160,24 @@ public class Macerator : MachineEntity, PowerConsumerInterface
 				mnItemsCrushed++;
 				// Gives a percentage from 0 to 99.99 in steps of 0.01. With mrOreChance 25, about
 				// one item in four yields an ore. At 75 or more the ore is far more likely.
-				float num = (float)mRand.Next(10000) / 100f;
-				if (num < mrOreChance)
+				float lrOreRoll = (float)mRand.Next(10000) / 100f;
+				if (lrOreRoll < mrOreChance)
 				{
-					ushort num2 = 0;
+					ushort lOreType = 0;
 					if (mPredeterminedResult == 0)
 					{
-						float num3 = (float)mRand.Next(10000) / 100f;
+						float lrQualityRoll = (float)mRand.Next(10000) / 100f;
 						// The tier shifts the 0 to 99.99 roll upward. At tier 75 the total runs
 						// from 75 to 174.99, so results under 40 or 60 cannot occur. At tier 105
 						// only the bands from 100 upward can be hit.
-						num3 += mrOreTier;
-						num2 = GetOreFromQualityRoll(num3);
+						lrQualityRoll += mrOreTier;
+						lOreType = GetOreFromQualityRoll(lrQualityRoll);
 					}
 					else
 					{
-						num2 = mPredeterminedResult;
+						lOreType = mPredeterminedResult;
 					}
-					ItemCubeStack itemCubeStack = ItemManager.SpawnCubeStack(num2, TerrainData.GetDefaultValue(num2), 1);
+					ItemCubeStack itemCubeStack = ItemManager.SpawnCubeStack(lOreType, TerrainData.GetDefaultValue(lOreType), 1);
 					mGeneratedItem = itemCubeStack;
 					mnItemsMade++;
 				}
@@ -204,11 +204,11 @@ public class Macerator : MachineEntity, PowerConsumerInterface
 			// Time only advances if the whole step's power is available. With rate 10 and total
 			// time 2.5, one item costs 25 power. If a step finds too little power, it makes no
 			// progress at all rather than partial progress.
-			float num4 = mrPowerRate * LowFrequencyThread.mrPreviousUpdateTimeStep;
-			if (mrCurrentPower >= num4)
+			float lrPowerNeeded = mrPowerRate * LowFrequencyThread.mrPreviousUpdateTimeStep;
+			if (mrCurrentPower >= lrPowerNeeded)
 			{
 				mrMaceratingTimeLeft -= LowFrequencyThread.mrPreviousUpdateTimeStep;
-				mrCurrentPower -= num4;
+				mrCurrentPower -= lrPowerNeeded;
 				mbOutOfPower = false;
 				// This flag is read and cleared by UnityUpdate on the main thread.
 				if (mrMaceratingTimeLeft <= 0f)
@@ -346,24 +346,24 @@ public class Macerator : MachineEntity, PowerConsumerInterface
 			mbLinkedToGO = true;
 		}
 		// Animation runs only within 32 units of the player and within 16 units vertically.
-		bool flag = true;
+		bool lbAnimate = true;
 		if (mDistanceToPlayer > 32f)
 		{
-			flag = false;
+			lbAnimate = false;
 		}
 		if (mDotWithPlayerForwards < -4f)
 		{
-			flag = false;
+			lbAnimate = false;
 		}
 		if (mVectorToPlayer.y < -16f)
 		{
-			flag = false;
+			lbAnimate = false;
 		}
 		if (mVectorToPlayer.y > 16f)
 		{
-			flag = false;
+			lbAnimate = false;
 		}
-		if (flag)
+		if (lbAnimate)
 		{
 			if (mrMaceratingTimeLeft > 0f)
 			{
@@ -427,7 +427,7 @@ public class Macerator : MachineEntity, PowerConsumerInterface
 		// comes near.
 		if (mbDoCompletionAnimation)
 		{
-			if (flag)
+			if (lbAnimate)
 			{
 				CompletionParticles.Emit(50);
 			}
