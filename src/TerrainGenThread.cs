@@ -94,21 +94,21 @@ public class TerrainGenThread
 			}
 			perlinCache.mCaveLayout = new PerlinCacheInstance[perlinCache.mnCaveCount];
 			perlinCache.mCaveHeightMap = new PerlinCacheInstance[perlinCache.mnCaveCount];
-			int num = 26;
+			int lnCaveMapSize = 26;
 			for (int i = 0; i < perlinCache.mnCaveCount; i++)
 			{
-				perlinCache.mCaveHeightMap[i] = new PerlinCacheInstance(num, 1, num, 1, 0.5f, 20, mnWorldSeed + 10 + i);
-				perlinCache.mCaveLayout[i] = new PerlinCacheInstance(num, 1, num, 1, 0.5f, 20, mnWorldSeed + 30 + i, 1f);
+				perlinCache.mCaveHeightMap[i] = new PerlinCacheInstance(lnCaveMapSize, 1, lnCaveMapSize, 1, 0.5f, 20, mnWorldSeed + 10 + i);
+				perlinCache.mCaveLayout[i] = new PerlinCacheInstance(lnCaveMapSize, 1, lnCaveMapSize, 1, 0.5f, 20, mnWorldSeed + 30 + i, 1f);
 			}
-			perlinCache.mGlobalCaveRemoval = new PerlinCacheInstance(num, 1, num, 1, 0.5f, 60, mnWorldSeed + 72);
+			perlinCache.mGlobalCaveRemoval = new PerlinCacheInstance(lnCaveMapSize, 1, lnCaveMapSize, 1, 0.5f, 60, mnWorldSeed + 72);
 		}
 		if (WorldData.meTreeLevel != 0)
 		{
-			int num2 = 26;
-			perlinCache.mabTreeLocations = new bool[num2, num2];
-			perlinCache.mTreeDensity = new PerlinCacheInstance(num2, 1, num2, 1, 0.5f, 60, mnWorldSeed + 73);
-			perlinCache.mTreeLocation = new PerlinCacheInstance(num2, 1, num2, 1, 0.5f, 1, mnWorldSeed + 74);
-			perlinCache.mTreeLocation2 = new PerlinCacheInstance(num2, 1, num2, 1, 0.5f, 1, mnWorldSeed + 75);
+			int lnTreeMapSize = 26;
+			perlinCache.mabTreeLocations = new bool[lnTreeMapSize, lnTreeMapSize];
+			perlinCache.mTreeDensity = new PerlinCacheInstance(lnTreeMapSize, 1, lnTreeMapSize, 1, 0.5f, 60, mnWorldSeed + 73);
+			perlinCache.mTreeLocation = new PerlinCacheInstance(lnTreeMapSize, 1, lnTreeMapSize, 1, 0.5f, 1, mnWorldSeed + 74);
+			perlinCache.mTreeLocation2 = new PerlinCacheInstance(lnTreeMapSize, 1, lnTreeMapSize, 1, 0.5f, 1, mnWorldSeed + 75);
 		}
 		return perlinCache;
 	}
@@ -204,48 +204,48 @@ public class TerrainGenThread
 			{
 				continue;
 			}
-			int num = worldFrustrum.mnLoadDim >> 1;
-			int num2 = num;
-			Segment segmentLocal = worldFrustrum.GetSegmentLocal(num2, num2, num2);
+			int lnHalfDim = worldFrustrum.mnLoadDim >> 1;
+			int lnCentre = lnHalfDim;
+			Segment segmentLocal = worldFrustrum.GetSegmentLocal(lnCentre, lnCentre, lnCentre);
 			if (segmentLocal == null)
 			{
 				continue;
 			}
 			if (segmentLocal.mbDoPerlin && !segmentLocal.mbDestroyed)
 			{
-				this.PickSegment(worldFrustrum, num2, num2, num2);
+				this.PickSegment(worldFrustrum, lnCentre, lnCentre, lnCentre);
 				this.mnFrustrumRoundRobinPosition = index;
 				return;
 			}
-			for (int j = 1; j < num * 3; j++)
+			for (int j = 1; j < lnHalfDim * 3; j++)
 			{
-				int num3 = ((j >= num) ? num : j);
-				for (int k = -num3; k <= num3; k++)
+				int lnMaxXOffset = ((j >= lnHalfDim) ? lnHalfDim : j);
+				for (int k = -lnMaxXOffset; k <= lnMaxXOffset; k++)
 				{
-					int num4 = Mathf.Abs(k);
-					int num5 = ((j - num4 >= num) ? num : (j - num4));
-					for (int l = -num5; l <= num5; l++)
+					int lnXDistance = Mathf.Abs(k);
+					int lnMaxYOffset = ((j - lnXDistance >= lnHalfDim) ? lnHalfDim : (j - lnXDistance));
+					for (int l = -lnMaxYOffset; l <= lnMaxYOffset; l++)
 					{
-						int num6 = j - num4 - Mathf.Abs(l);
-						if (num6 >= -num && num6 <= num)
+						int lnZOffset = j - lnXDistance - Mathf.Abs(l);
+						if (lnZOffset >= -lnHalfDim && lnZOffset <= lnHalfDim)
 						{
-							int num7 = num2 + k;
-							int num8 = num2 + l;
-							int num9 = num2 + num6;
-							segmentLocal = worldFrustrum.GetSegmentLocal(num7, num8, num9);
+							int lnX = lnCentre + k;
+							int lnY = lnCentre + l;
+							int lnZ = lnCentre + lnZOffset;
+							segmentLocal = worldFrustrum.GetSegmentLocal(lnX, lnY, lnZ);
 							if (segmentLocal != null && segmentLocal.mbDoPerlin && !segmentLocal.mbDestroyed)
 							{
-								this.PickSegment(worldFrustrum, num7, num8, num9);
+								this.PickSegment(worldFrustrum, lnX, lnY, lnZ);
 								this.mnFrustrumRoundRobinPosition = index;
 								return;
 							}
-							if (num6 != 0)
+							if (lnZOffset != 0)
 							{
-								num9 = num2 - num6;
-								segmentLocal = worldFrustrum.GetSegmentLocal(num7, num8, num9);
+								lnZ = lnCentre - lnZOffset;
+								segmentLocal = worldFrustrum.GetSegmentLocal(lnX, lnY, lnZ);
 								if (segmentLocal != null && segmentLocal.mbDoPerlin && !segmentLocal.mbDestroyed)
 								{
-									this.PickSegment(worldFrustrum, num7, num8, num9);
+									this.PickSegment(worldFrustrum, lnX, lnY, lnZ);
 									this.mnFrustrumRoundRobinPosition = index;
 									return;
 								}
@@ -308,18 +308,18 @@ public class TerrainGenThread
 			return;
 		}
 		this.internalSegment = null;
-		int num = this.internalFrustrum.mnLoadDim - 1;
-		while (num >= this.internalTargetY)
+		int lnY = this.internalFrustrum.mnLoadDim - 1;
+		while (lnY >= this.internalTargetY)
 		{
-			Segment segmentLocalNoChecking = this.internalFrustrum.GetSegmentLocalNoChecking(this.internalTargetX, num, this.internalTargetZ);
+			Segment segmentLocalNoChecking = this.internalFrustrum.GetSegmentLocalNoChecking(this.internalTargetX, lnY, this.internalTargetZ);
 			if (segmentLocalNoChecking != null && segmentLocalNoChecking.mbDoPerlin)
 			{
 				this.internalSegment = segmentLocalNoChecking;
 				return;
 			}
-			num--;
+			lnY--;
 		}
-		if (num <= this.internalTargetY)
+		if (lnY <= this.internalTargetY)
 		{
 			this.internalFrustrum = null;
 		}
