@@ -366,14 +366,14 @@ public class Segment
 			Dictionary<int, List<DynamicCustomObject>>.KeyCollection keys = mDynamicCustoms.Keys;
 			foreach (int item in keys)
 			{
-				List<DynamicCustomObject> list2 = mDynamicCustoms[item];
-				if (list2 == null)
+				List<DynamicCustomObject> lDynamicCustomList = mDynamicCustoms[item];
+				if (lDynamicCustomList == null)
 				{
 					continue;
 				}
-				for (int l = 0; l < list2.Count; l++)
+				for (int l = 0; l < lDynamicCustomList.Count; l++)
 				{
-					DynamicCustomObject dynamicCustomObject = list2[l];
+					DynamicCustomObject dynamicCustomObject = lDynamicCustomList[l];
 					if (dynamicCustomObject.mbHasGameObject)
 					{
 						Object.Destroy(dynamicCustomObject.mGameObject);
@@ -407,9 +407,9 @@ public class Segment
 		{
 			return;
 		}
-		for (int num = 0; num < mMobs.Count; num++)
+		for (int lnMobIndex = 0; lnMobIndex < mMobs.Count; lnMobIndex++)
 		{
-			MobEntity mobEntity = mMobs[num];
+			MobEntity mobEntity = mMobs[lnMobIndex];
 			if (!(mobEntity == null))
 			{
 				mobEntity.DropGameObject();
@@ -490,19 +490,19 @@ public class Segment
 		{
 			return;
 		}
-		bool flag = false;
+		bool lbLocalPlayerFrustrumRemains = false;
 		for (int i = 0; i < maFrustrums.Count; i++)
 		{
 			FrustrumBase frustrumBase = maFrustrums[i];
 			if (frustrumBase.mbLocalPlayerFrustrum)
 			{
-				flag = true;
+				lbLocalPlayerFrustrumRemains = true;
 				break;
 			}
 		}
 		// Only when no local-player frustrum remains are this segment's Unity objects queued for
 		// dropping. Server-side views alone keep the data but not the graphics.
-		if (!flag && mbInLocalFrustrum)
+		if (!lbLocalPlayerFrustrumRemains && mbInLocalFrustrum)
 		{
 			mbInLocalFrustrum = false;
 			mbGraphicsDirty = false;
@@ -546,11 +546,11 @@ public class Segment
 
 	public void UnityUpdate()
 	{
-		int num = 100;
-		bool flag = false;
+		int lnEntityListCount = 100;
+		bool lbUpdatedAny = false;
 		if (mEntities != null)
 		{
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < lnEntityListCount; i++)
 			{
 				List<SegmentEntity> list = mEntities[i];
 				if (list == null || list.Count <= 0)
@@ -567,13 +567,13 @@ public class Segment
 					if (segmentEntity != null && !segmentEntity.mbDelete && segmentEntity.mbNeedsUnityUpdate && (!mbUnityUpdateSuspended || segmentEntity.HasLongRangeGraphics()))
 					{
 						segmentEntity.UnityUpdate();
-						flag = true;
+						lbUpdatedAny = true;
 					}
 				}
 				SegmentUpdater.UnityStopWatch[i].Stop();
 			}
 		}
-		if (!flag)
+		if (!lbUpdatedAny)
 		{
 			mbNeedsUnityUpdate = false;
 		}
@@ -627,7 +627,7 @@ public class Segment
 	private bool AttemptToMoveFluid(int x, int y, int z, int lXDir, int lYDir, int lZDir, ushort lCube)
 	{
 		Segment segment = this;
-		Segment segment2 = this;
+		Segment lTargetSegment = this;
 		if (mbDestroyed)
 		{
 			return false;
@@ -640,7 +640,7 @@ public class Segment
 			Debug.LogError("Error, why is cubes null?");
 			return true;
 		}
-		ushort num = 1;
+		ushort lAirType = 1;
 		ushort lType = lCube;
 		lbFoundFluid = true;
 		long lnX = baseX + x + lXDir;
@@ -650,24 +650,24 @@ public class Segment
 		// Fluid only crosses into a neighbour that is loaded and fully generated.
 		if (lnX < baseX || lnY < baseY || lnZ < baseZ || lnX >= baseX + 16 || lnY >= baseY + 16 || lnZ >= baseZ + 16)
 		{
-			segment2 = WorldScript.instance.GetLocalSegment(lnX, lnY, lnZ);
-			if (segment2 == null)
+			lTargetSegment = WorldScript.instance.GetLocalSegment(lnX, lnY, lnZ);
+			if (lTargetSegment == null)
 			{
 				return false;
 			}
-			if (!segment2.IsSegmentInAGoodState())
+			if (!lTargetSegment.IsSegmentInAGoodState())
 			{
 				return false;
 			}
 		}
-		ushort cube = segment2.GetCube(lnX, lnY, lnZ);
+		ushort cube = lTargetSegment.GetCube(lnX, lnY, lnZ);
 		// A move happens only when the target holds type 1, the type PopulateEmptySegment fills
 		// with. The source becomes type 1 and the target takes the fluid type, so fluid is
 		// swapped, never copied.
-		if (cube == num)
+		if (cube == lAirType)
 		{
-			WorldScript.instance.BuildFromEntity(segment, x, y, z, num, TerrainData.GetDefaultValue(num));
-			WorldScript.instance.BuildFromEntity(segment2, lnX, lnY, lnZ, lType, TerrainData.GetDefaultValue(lType));
+			WorldScript.instance.BuildFromEntity(segment, x, y, z, lAirType, TerrainData.GetDefaultValue(lAirType));
+			WorldScript.instance.BuildFromEntity(lTargetSegment, lnX, lnY, lnZ, lType, TerrainData.GetDefaultValue(lType));
 			mnFluidMoved++;
 			// Only the first such position is recorded while mDelayedSandDropX is -1; later moves
 			// leave the pending values alone. Z and Y are written before X because X is the field
@@ -691,15 +691,15 @@ public class Segment
 			FluidSleepTicks--;
 			return;
 		}
-		int num = 0;
+		int lnMagmaCount = 0;
 		for (int i = 0; i < 4096; i++)
 		{
 			if (maCubes[i] == 168)
 			{
-				num++;
+				lnMagmaCount++;
 			}
 		}
-		mnMagmaCount = num;
+		mnMagmaCount = lnMagmaCount;
 		if (WorldScript.mbIsServer)
 		{
 			mnFluidMoved = 0;
@@ -710,15 +710,15 @@ public class Segment
 				{
 					for (int l = 0; l < 16; l++)
 					{
-						ushort num2 = maCubes[GetIndexLocal(j, l, k)];
+						ushort lCubeType = maCubes[GetIndexLocal(j, l, k)];
 						// Each fluid cube tries straight down first, then the four diagonal-down
 						// neighbours, in a fixed order: -x, +x, -z, +z. The first move that
 						// succeeds stops the chain, so a cube moves at most once per visit to that
 						// cube. Cubes are visited with y increasing from the bottom, so a cube
 						// that moved down can be met again later in the same tick.
-						if (CubeHelper.IsTypeConsideredFluid(num2) && !AttemptToMoveFluid(j, l, k, 0, -1, 0, num2) && !AttemptToMoveFluid(j, l, k, -1, -1, 0, num2) && !AttemptToMoveFluid(j, l, k, 1, -1, 0, num2) && !AttemptToMoveFluid(j, l, k, 0, -1, -1, num2))
+						if (CubeHelper.IsTypeConsideredFluid(lCubeType) && !AttemptToMoveFluid(j, l, k, 0, -1, 0, lCubeType) && !AttemptToMoveFluid(j, l, k, -1, -1, 0, lCubeType) && !AttemptToMoveFluid(j, l, k, 1, -1, 0, lCubeType) && !AttemptToMoveFluid(j, l, k, 0, -1, -1, lCubeType))
 						{
-							AttemptToMoveFluid(j, l, k, 0, -1, 1, num2);
+							AttemptToMoveFluid(j, l, k, 0, -1, 1, lCubeType);
 						}
 					}
 				}
@@ -777,11 +777,11 @@ public class Segment
 					RequestSave();
 				}
 			}
-			bool flag = UpdateEntities();
+			bool lbEntitiesUpdated = UpdateEntities();
 			// When no entity needed an update, the segment drops out of low-frequency updates. Any
 			// pending delayed save is flushed now, because the countdown would no longer be
 			// ticked.
-			if (!flag)
+			if (!lbEntitiesUpdated)
 			{
 				mbNeedsLowFrequencyUpdate = false;
 				if (mrSaveDelay > 0f)
@@ -815,7 +815,7 @@ public class Segment
 	private bool UpdateEntities()
 	{
 		bool result = false;
-		int num = 0;
+		int lnUpdatedCount = 0;
 		if (mEntities != null)
 		{
 			for (int i = 0; i < 100; i++)
@@ -849,7 +849,7 @@ public class Segment
 					}
 					if (segmentEntity.mbNeedsLowFrequencyUpdate)
 					{
-						num++;
+						lnUpdatedCount++;
 						segmentEntity.LowFrequencyUpdate();
 						result = true;
 					}
@@ -860,9 +860,9 @@ public class Segment
 					}
 				}
 				SegmentUpdater.EntityStopWatch[i].Stop();
-				SegmentUpdater.NumEntities[i] += num;
-				SegmentUpdater.TotalUpdatedEntities += num;
-				num = 0;
+				SegmentUpdater.NumEntities[i] += lnUpdatedCount;
+				SegmentUpdater.TotalUpdatedEntities += lnUpdatedCount;
+				lnUpdatedCount = 0;
 			}
 		}
 		return result;
@@ -1178,16 +1178,16 @@ public class Segment
 		if (mDroppedItems.Count > 500)
 		{
 			int count = mDroppedItems.Count;
-			bool flag = false;
+			bool lbFreeSlotFound = false;
 			for (int i = 0; i < count; i++)
 			{
 				if (mDroppedItems[i] == null)
 				{
-					flag = true;
+					lbFreeSlotFound = true;
 					break;
 				}
 			}
-			if (!flag)
+			if (!lbFreeSlotFound)
 			{
 				return false;
 			}
@@ -1619,36 +1619,36 @@ public class Segment
 
 	public int GetIndex(long x, long y, long z)
 	{
-		int num = (int)(x - baseX);
-		int num2 = (int)(y - baseY);
-		int num3 = (int)(z - baseZ);
-		if (num < 0)
+		int lnLocalX = (int)(x - baseX);
+		int lnLocalY = (int)(y - baseY);
+		int lnLocalZ = (int)(z - baseZ);
+		if (lnLocalX < 0)
 		{
-			Debug.LogError("Error, GetIndex had illegal X of " + num);
+			Debug.LogError("Error, GetIndex had illegal X of " + lnLocalX);
 		}
-		if (num2 < 0)
+		if (lnLocalY < 0)
 		{
-			Debug.LogError("Error, GetIndex had illegal Y of " + num2);
+			Debug.LogError("Error, GetIndex had illegal Y of " + lnLocalY);
 		}
-		if (num3 < 0)
+		if (lnLocalZ < 0)
 		{
-			Debug.LogError("Error, GetIndex had illegal Z of " + num3);
+			Debug.LogError("Error, GetIndex had illegal Z of " + lnLocalZ);
 		}
-		if (num > 15)
+		if (lnLocalX > 15)
 		{
-			Debug.LogError("Error, GetIndex had illegal X of " + num);
+			Debug.LogError("Error, GetIndex had illegal X of " + lnLocalX);
 		}
-		if (num2 > 15)
+		if (lnLocalY > 15)
 		{
-			Debug.LogError("Error, GetIndex had illegal Y of " + num2);
+			Debug.LogError("Error, GetIndex had illegal Y of " + lnLocalY);
 		}
-		if (num3 > 15)
+		if (lnLocalZ > 15)
 		{
-			Debug.LogError("Error, GetIndex had illegal Z of " + num3);
+			Debug.LogError("Error, GetIndex had illegal Z of " + lnLocalZ);
 		}
 		// Same y, z, x layout as GetIndexLocal, using offsets from the segment base. The long to
 		// int casts assume the coordinate lies in or near this segment.
-		return (num2 << 8) + (num3 << 4) + num;
+		return (lnLocalY << 8) + (lnLocalZ << 4) + lnLocalX;
 	}
 
 	public ushort GetCube(long x, long y, long z)
@@ -1692,9 +1692,9 @@ public class Segment
 
 	public void GetCubeDataNoChecking(int x, int y, int z, out ushort cubeType, out CubeData cubeData)
 	{
-		int num = (y << 8) + (z << 4) + x;
-		cubeType = maCubes[num];
-		cubeData = maCubeData[num];
+		int lnIndex = (y << 8) + (z << 4) + x;
+		cubeType = maCubes[lnIndex];
+		cubeData = maCubeData[lnIndex];
 	}
 
 	public void SetCubeValueNoChecking(int x, int y, int z, ushort lData)
@@ -1709,9 +1709,9 @@ public class Segment
 
 	public void SetCubeTypeNoChecking(int x, int y, int z, ushort lType, ushort val)
 	{
-		int num = (y << 8) + (z << 4) + x;
-		maCubes[num] = lType;
-		maCubeData[num].mValue = val;
+		int lnIndex = (y << 8) + (z << 4) + x;
+		maCubes[lnIndex] = lType;
+		maCubeData[lnIndex].mValue = val;
 	}
 
 	public void SetFlagsNoChecking(int x, int y, int z, byte flags)
@@ -1744,10 +1744,10 @@ public class Segment
 		}
 		// The game object is placed relative to the player frustum origin, keeping float positions
 		// small.
-		long num = baseX - mPlayerFrustrum.mOriginX;
-		long num2 = baseY - mPlayerFrustrum.mOriginY;
-		long num3 = baseZ - mPlayerFrustrum.mOriginZ;
-		Vector3 position = new Vector3((float)num, (float)num2, (float)num3);
+		long lnOffsetX = baseX - mPlayerFrustrum.mOriginX;
+		long lnOffsetY = baseY - mPlayerFrustrum.mOriginY;
+		long lnOffsetZ = baseZ - mPlayerFrustrum.mOriginZ;
+		Vector3 position = new Vector3((float)lnOffsetX, (float)lnOffsetY, (float)lnOffsetZ);
 		GameObject gameObject = Object.Instantiate(WorldScript.SegmentPrefab, position, Quaternion.identity) as GameObject;
 		this.gameObject = gameObject.GetComponent<SegmentObjectScript>();
 		this.gameObject.mSegment = this;
@@ -1792,13 +1792,13 @@ public class Segment
 	{
 		if (childObjects != null)
 		{
-			for (int num = childObjects.Count - 1; num >= 0; num--)
+			for (int lnChildIndex = childObjects.Count - 1; lnChildIndex >= 0; lnChildIndex--)
 			{
-				SegmentObjectScript segmentObjectScript = childObjects[num];
+				SegmentObjectScript segmentObjectScript = childObjects[lnChildIndex];
 				if (!segmentObjectScript.inUse)
 				{
 					DestroyMeshAndGameObject(segmentObjectScript.gameObject);
-					childObjects.RemoveAt(num);
+					childObjects.RemoveAt(lnChildIndex);
 				}
 			}
 		}
@@ -1828,7 +1828,7 @@ public class Segment
 
 	public SegmentObjectScript GetChildObject(SegmentRendererLayerType layerType, int index)
 	{
-		int num = 0;
+		int lnMatchCount = 0;
 		// Index 0 reuses the main object when it is free and retags its layer. Otherwise matching
 		// objects are counted across the main object and its children, and a new child is made
 		// when none sits at that index. This path assumes gameObject exists once index is not 0.
@@ -1843,7 +1843,7 @@ public class Segment
 		}
 		if (gameObject.layerType == layerType)
 		{
-			num++;
+			lnMatchCount++;
 		}
 		SegmentObjectScript segmentObjectScript = null;
 		if (childObjects != null)
@@ -1852,12 +1852,12 @@ public class Segment
 			{
 				if (childObject.layerType == layerType)
 				{
-					if (num == index)
+					if (lnMatchCount == index)
 					{
 						segmentObjectScript = childObject;
 						break;
 					}
-					num++;
+					lnMatchCount++;
 				}
 			}
 		}
