@@ -419,50 +419,50 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 		}
 		// Required amounts are scaled by the difficulty resource factor and rounded up. Example:
 		// amount 3 with factor 0.5 gives ceil(1.5) = 2.
-		int[] array = new int[mSelectedRecipe.Costs.Count];
-		for (int i = 0; i < array.Length; i++)
+		int[] lIngredientCounts = new int[mSelectedRecipe.Costs.Count];
+		for (int i = 0; i < lIngredientCounts.Length; i++)
 		{
-			array[i] = (int)Mathf.Ceil((float)mSelectedRecipe.Costs[i].Amount * DifficultySettings.mrResourcesFactor);
+			lIngredientCounts[i] = (int)Mathf.Ceil((float)mSelectedRecipe.Costs[i].Amount * DifficultySettings.mrResourcesFactor);
 		}
 		// Each face subtracts what its hopper holds from the remaining counts. An unloaded
 		// neighbour segment aborts the search without setting the idle timer, so the search is
 		// retried on the next update.
-		if (!CheckNeighbourInventory(mnX + 1, mnY, mnZ, array))
+		if (!CheckNeighbourInventory(mnX + 1, mnY, mnZ, lIngredientCounts))
 		{
 			return;
 		}
-		if (!CheckNeighbourInventory(mnX - 1, mnY, mnZ, array))
+		if (!CheckNeighbourInventory(mnX - 1, mnY, mnZ, lIngredientCounts))
 		{
 			return;
 		}
-		if (!CheckNeighbourInventory(mnX, mnY + 1, mnZ, array))
+		if (!CheckNeighbourInventory(mnX, mnY + 1, mnZ, lIngredientCounts))
 		{
 			return;
 		}
-		if (!CheckNeighbourInventory(mnX, mnY - 1, mnZ, array))
+		if (!CheckNeighbourInventory(mnX, mnY - 1, mnZ, lIngredientCounts))
 		{
 			return;
 		}
-		if (!CheckNeighbourInventory(mnX, mnY, mnZ + 1, array))
+		if (!CheckNeighbourInventory(mnX, mnY, mnZ + 1, lIngredientCounts))
 		{
 			return;
 		}
-		if (!CheckNeighbourInventory(mnX, mnY, mnZ - 1, array))
+		if (!CheckNeighbourInventory(mnX, mnY, mnZ - 1, lIngredientCounts))
 		{
 			return;
 		}
 		// Counts at or below zero mean the neighbours together hold enough of that ingredient.
-		bool flag = true;
-		for (int j = 0; j < array.Length; j++)
+		bool lbHaveAll = true;
+		for (int j = 0; j < lIngredientCounts.Length; j++)
 		{
-			if (array[j] > 0)
+			if (lIngredientCounts[j] > 0)
 			{
-				mText = "Missing " + array[j] + "x " + mSelectedRecipe.Costs[j].Name;
-				flag = false;
+				mText = "Missing " + lIngredientCounts[j] + "x " + mSelectedRecipe.Costs[j].Name;
+				lbHaveAll = false;
 				break;
 			}
 		}
-		if (flag)
+		if (lbHaveAll)
 		{
 			mText = string.Empty;
 			Debug.Log("Found ingredients for " + mSelectedRecipe.CraftedName + "! starting refining process");
@@ -487,17 +487,17 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 	/// </summary>
 	private bool CheckNeighbourInventory(long x, long y, long z, int[] ingredientCounts)
 	{
-		bool flag = false;
+		bool lbAnyOutstanding = false;
 		for (int i = 0; i < ingredientCounts.Length; i++)
 		{
-			int num = ingredientCounts[i];
-			if (num > 0)
+			int lnOutstanding = ingredientCounts[i];
+			if (lnOutstanding > 0)
 			{
-				flag = true;
+				lbAnyOutstanding = true;
 				break;
 			}
 		}
-		if (!flag)
+		if (!lbAnyOutstanding)
 		{
 			return true;
 		}
@@ -527,9 +527,9 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 					continue;
 				}
 				CraftCost craftCost = mSelectedRecipe.Costs[j];
-				int num2 = 0;
-				num2 = ((craftCost.ItemType < 0) ? storageHopper.CountHowManyOfType(craftCost.CubeType, craftCost.CubeValue) : storageHopper.CountHowManyOfItem(craftCost.ItemType));
-				ingredientCounts[j] -= num2;
+				int lnHeld = 0;
+				lnHeld = ((craftCost.ItemType < 0) ? storageHopper.CountHowManyOfType(craftCost.CubeType, craftCost.CubeValue) : storageHopper.CountHowManyOfItem(craftCost.ItemType));
+				ingredientCounts[j] -= lnHeld;
 			}
 		}
 		return true;
@@ -541,20 +541,20 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 	/// </summary>
 	private void DeductIngredients()
 	{
-		int[] array = new int[mSelectedRecipe.Costs.Count];
-		for (int i = 0; i < array.Length; i++)
+		int[] lIngredientCounts = new int[mSelectedRecipe.Costs.Count];
+		for (int i = 0; i < lIngredientCounts.Length; i++)
 		{
-			array[i] = (int)Mathf.Ceil((float)mSelectedRecipe.Costs[i].Amount * DifficultySettings.mrResourcesFactor);
+			lIngredientCounts[i] = (int)Mathf.Ceil((float)mSelectedRecipe.Costs[i].Amount * DifficultySettings.mrResourcesFactor);
 		}
-		DeductNeighbourInventory(mnX + 1, mnY, mnZ, array);
-		DeductNeighbourInventory(mnX - 1, mnY, mnZ, array);
-		DeductNeighbourInventory(mnX, mnY + 1, mnZ, array);
-		DeductNeighbourInventory(mnX, mnY - 1, mnZ, array);
-		DeductNeighbourInventory(mnX, mnY, mnZ + 1, array);
-		DeductNeighbourInventory(mnX, mnY, mnZ - 1, array);
-		for (int j = 0; j < array.Length; j++)
+		DeductNeighbourInventory(mnX + 1, mnY, mnZ, lIngredientCounts);
+		DeductNeighbourInventory(mnX - 1, mnY, mnZ, lIngredientCounts);
+		DeductNeighbourInventory(mnX, mnY + 1, mnZ, lIngredientCounts);
+		DeductNeighbourInventory(mnX, mnY - 1, mnZ, lIngredientCounts);
+		DeductNeighbourInventory(mnX, mnY, mnZ + 1, lIngredientCounts);
+		DeductNeighbourInventory(mnX, mnY, mnZ - 1, lIngredientCounts);
+		for (int j = 0; j < lIngredientCounts.Length; j++)
 		{
-			if (array[j] > 0)
+			if (lIngredientCounts[j] > 0)
 			{
 				Debug.Log("Failed to deduct all ingredient costs. manual tampering?");
 				break;
@@ -567,17 +567,17 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 	/// </summary>
 	private void DeductNeighbourInventory(long x, long y, long z, int[] ingredientCounts)
 	{
-		bool flag = false;
+		bool lbAnyOutstanding = false;
 		for (int i = 0; i < ingredientCounts.Length; i++)
 		{
-			int num = ingredientCounts[i];
-			if (num > 0)
+			int lnOutstanding = ingredientCounts[i];
+			if (lnOutstanding > 0)
 			{
-				flag = true;
+				lbAnyOutstanding = true;
 				break;
 			}
 		}
-		if (!flag)
+		if (!lbAnyOutstanding)
 		{
 			return;
 		}
@@ -600,32 +600,32 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 			}
 			for (int j = 0; j < ingredientCounts.Length; j++)
 			{
-				int num2 = ingredientCounts[j];
-				if (num2 <= 0)
+				int lnTakeAmount = ingredientCounts[j];
+				if (lnTakeAmount <= 0)
 				{
 					continue;
 				}
 				CraftCost craftCost = mSelectedRecipe.Costs[j];
 				if (craftCost.ItemType >= 0)
 				{
-					num2 = storageHopper.RemoveInventoryItem(craftCost.ItemType, num2);
-					if (num2 > 0)
+					lnTakeAmount = storageHopper.RemoveInventoryItem(craftCost.ItemType, lnTakeAmount);
+					if (lnTakeAmount > 0)
 					{
 						storageHopper.RequestImmediateNetworkUpdate();
 					}
 				}
 				else
 				{
-					num2 = storageHopper.RemoveInventoryCube(craftCost.CubeType, craftCost.CubeValue, num2);
-					if (num2 > 0)
+					lnTakeAmount = storageHopper.RemoveInventoryCube(craftCost.CubeType, craftCost.CubeValue, lnTakeAmount);
+					if (lnTakeAmount > 0)
 					{
 						storageHopper.RequestImmediateNetworkUpdate();
 					}
 				}
 				// RemoveInventory* returns the amount actually removed, so only that much is taken
 				// off the outstanding count.
-				ingredientCounts[j] -= num2;
-				if (num2 > 0)
+				ingredientCounts[j] -= lnTakeAmount;
+				if (lnTakeAmount > 0)
 				{
 					RequestImmediateNetworkUpdate();
 				}
@@ -640,26 +640,26 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 			return;
 		}
 		// Falls back to forward if the nearest vat offset is zero.
-		Vector3 a = Vector3.forward;
-		float num = float.MaxValue;
+		Vector3 lNearestOffset = Vector3.forward;
+		float lrNearestDistance = float.MaxValue;
 		foreach (RefineryReactorVat mConnectedVat in mConnectedVats)
 		{
-			Vector3 vector = new Vector3(mConnectedVat.mnX - mnX, mConnectedVat.mnY - mnY, mConnectedVat.mnZ - mnZ);
-			float magnitude = vector.magnitude;
-			if (magnitude < num)
+			Vector3 lVatOffset = new Vector3(mConnectedVat.mnX - mnX, mConnectedVat.mnY - mnY, mConnectedVat.mnZ - mnZ);
+			float magnitude = lVatOffset.magnitude;
+			if (magnitude < lrNearestDistance)
 			{
-				a = vector;
-				num = magnitude;
+				lNearestOffset = lVatOffset;
+				lrNearestDistance = magnitude;
 			}
 		}
 		Vector3 direction = Vector3.forward;
-		float num2 = Mathf.Abs(a.x);
-		float num3 = Mathf.Abs(a.y);
-		float num4 = Mathf.Abs(a.z);
+		float lrAbsX = Mathf.Abs(lNearestOffset.x);
+		float lrAbsY = Mathf.Abs(lNearestOffset.y);
+		float lrAbsZ = Mathf.Abs(lNearestOffset.z);
 		// Strict comparisons mean an exact tie between axes leaves the direction as forward.
-		if (num2 > num3 && num2 > num4)
+		if (lrAbsX > lrAbsY && lrAbsX > lrAbsZ)
 		{
-			if (a.x < 0f)
+			if (lNearestOffset.x < 0f)
 			{
 				direction = Vector3.left;
 			}
@@ -668,9 +668,9 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 				direction = Vector3.right;
 			}
 		}
-		if (num3 > num2 && num3 > num4)
+		if (lrAbsY > lrAbsX && lrAbsY > lrAbsZ)
 		{
-			if (a.y < 0f)
+			if (lNearestOffset.y < 0f)
 			{
 				direction = Vector3.down;
 			}
@@ -679,9 +679,9 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 				direction = Vector3.up;
 			}
 		}
-		if (num4 > num2 && num4 > num3)
+		if (lrAbsZ > lrAbsX && lrAbsZ > lrAbsY)
 		{
-			if (a.z < 0f)
+			if (lNearestOffset.z < 0f)
 			{
 				direction = Vector3.back;
 			}
@@ -695,48 +695,48 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 
 	/// <summary>
 	/// Packs the facing into the block flags. The low bit is always set, and the horizontal facing
-	/// index 0 to 3 sits in the top two bits. Example: facing -X gives num 1, so the flags are 1 |
+	/// index 0 to 3 sits in the top two bits. Example: facing -X gives lnFacingIndex 1, so the flags are 1 |
 	/// 64 = 65.
 	/// </summary>
 	private void RotateControllerTo(Vector3 direction)
 	{
-		byte b = 1;
+		byte lFlags = 1;
 		if (direction.y > 0.5f)
 		{
-			b = 132;
+			lFlags = 132;
 		}
 		else if (direction.y < -0.5f)
 		{
-			b = 4;
+			lFlags = 4;
 		}
 		else
 		{
-			int num = 0;
+			int lnFacingIndex = 0;
 			if (direction.x < -0.5f)
 			{
-				num = 1;
+				lnFacingIndex = 1;
 			}
 			else if (direction.z < -0.5f)
 			{
-				num = 2;
+				lnFacingIndex = 2;
 			}
 			if (direction.x > 0.5f)
 			{
-				num = 3;
+				lnFacingIndex = 3;
 			}
-			b = (byte)(1 | (num << 6));
+			lFlags = (byte)(1 | (lnFacingIndex << 6));
 		}
-		if (b == mFlags)
+		if (lFlags == mFlags)
 		{
 			return;
 		}
-		mFlags = b;
+		mFlags = lFlags;
 		// Segment flags are addressed by local coordinates within a 16-cube segment.
 		mSegment.SetFlagsNoChecking((int)(mnX % 16), (int)(mnY % 16), (int)(mnZ % 16), mFlags);
 		mSegment.RequestSave();
 		if (mWrapper != null && mWrapper.mbHasGameObject)
 		{
-			mTargetRotation = SegmentCustomRenderer.GetRotationQuaternion(b);
+			mTargetRotation = SegmentCustomRenderer.GetRotationQuaternion(lFlags);
 			mbRotateModel = true;
 		}
 		Debug.Log("Controller rotated");
@@ -812,19 +812,19 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 	public void CycleRecipe()
 	{
 		List<CraftData> recipesForSet = CraftData.GetRecipesForSet("Refinery");
-		int num = 0;
-		// If the current recipe is not in the set, num ends past the end and wraps to the first
+		int lnRecipeIndex = 0;
+		// If the current recipe is not in the set, lnRecipeIndex ends past the end and wraps to the first
 		// recipe.
-		while (num < recipesForSet.Count && recipesForSet[num] != mSelectedRecipe)
+		while (lnRecipeIndex < recipesForSet.Count && recipesForSet[lnRecipeIndex] != mSelectedRecipe)
 		{
-			num++;
+			lnRecipeIndex++;
 		}
-		num++;
-		if (num >= recipesForSet.Count)
+		lnRecipeIndex++;
+		if (lnRecipeIndex >= recipesForSet.Count)
 		{
-			num = 0;
+			lnRecipeIndex = 0;
 		}
-		mSelectedRecipe = recipesForSet[num];
+		mSelectedRecipe = recipesForSet[lnRecipeIndex];
 		FloatingCombatTextManager.instance.QueueText(mnX, mnY, mnZ, 1f, mSelectedRecipe.CraftedName, Color.cyan, 1.5f).mrStartRadiusRand = 0.25f;
 		MarkDirtyDelayed();
 	}
@@ -855,19 +855,19 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 		{
 			return GetWholeInventory();
 		}
-		ItemBase itemBase2 = ItemManager.CloneItem(itemBase);
-		if (itemBase2.mType == ItemType.ItemCubeStack)
+		ItemBase lSplitItem = ItemManager.CloneItem(itemBase);
+		if (lSplitItem.mType == ItemType.ItemCubeStack)
 		{
 			(itemBase as ItemCubeStack).mnAmount -= amount;
-			(itemBase2 as ItemCubeStack).mnAmount = amount;
+			(lSplitItem as ItemCubeStack).mnAmount = amount;
 		}
-		else if (itemBase2.mType == ItemType.ItemStack)
+		else if (lSplitItem.mType == ItemType.ItemStack)
 		{
 			(itemBase as ItemStack).mnAmount -= amount;
-			(itemBase2 as ItemStack).mnAmount = amount;
+			(lSplitItem as ItemStack).mnAmount = amount;
 		}
 		MarkDirtyDelayed();
-		return itemBase2;
+		return lSplitItem;
 	}
 
 	public override void UnitySuspended()
@@ -961,14 +961,14 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 		// The vat link is not saved. The constructor starts loaded controllers as Unconnected, and
 		// vats re-register through RegisterVat.
 		mOperatingState = (OperatingState)reader.ReadInt32();
-		string text = reader.ReadString();
+		string lCurrentRecipeKey = reader.ReadString();
 		mProgressTimer = reader.ReadSingle();
 		mrCurrentPower = reader.ReadSingle();
-		string text2 = reader.ReadString();
+		string lSelectedRecipeKey = reader.ReadString();
 		mOutputHopper = ItemFile.DeserialiseItem(reader);
 		List<CraftData> recipesForSet = CraftData.GetRecipesForSet("Refinery");
-		mCurrentRecipe = CraftData.SearchForCraftData(text, recipesForSet);
-		mSelectedRecipe = CraftData.SearchForCraftData(text2, recipesForSet);
+		mCurrentRecipe = CraftData.SearchForCraftData(lCurrentRecipeKey, recipesForSet);
+		mSelectedRecipe = CraftData.SearchForCraftData(lSelectedRecipeKey, recipesForSet);
 	}
 
 	public override bool ShouldNetworkUpdate()
