@@ -62,23 +62,23 @@ public class PerlinOctaveCache
 		this.mnYSize = ySize;
 		this.mnZSize = zSize;
 		this.mnSeed = seed;
-		float num = (float)System.Math.Pow(2.0, octaveIndex);
-		int num2 = (int)System.Math.Ceiling(xSize * (num / (float)zoom)) + 2;
-		int num3 = (int)System.Math.Ceiling(ySize * (num / (float)zoom)) + 2;
-		int num4 = (int)System.Math.Ceiling(zSize * (num / (float)zoom)) + 2;
-		this.mRandomCache = new float[num2, num3, num4];
-		this.mnaRandomX = new int[num2];
-		this.mnaRandomY = new int[num3];
-		this.mnaRandomZ = new int[num4];
-		this.mnaRandomXEnd = new int[num2];
-		this.mnaRandomYEnd = new int[num3];
-		this.mnaRandomZEnd = new int[num4];
+		float lrOctaveScale = (float)System.Math.Pow(2.0, octaveIndex);
+		int lnCacheSizeX = (int)System.Math.Ceiling(xSize * (lrOctaveScale / (float)zoom)) + 2;
+		int lnCacheSizeY = (int)System.Math.Ceiling(ySize * (lrOctaveScale / (float)zoom)) + 2;
+		int lnCacheSizeZ = (int)System.Math.Ceiling(zSize * (lrOctaveScale / (float)zoom)) + 2;
+		this.mRandomCache = new float[lnCacheSizeX, lnCacheSizeY, lnCacheSizeZ];
+		this.mnaRandomX = new int[lnCacheSizeX];
+		this.mnaRandomY = new int[lnCacheSizeY];
+		this.mnaRandomZ = new int[lnCacheSizeZ];
+		this.mnaRandomXEnd = new int[lnCacheSizeX];
+		this.mnaRandomYEnd = new int[lnCacheSizeY];
+		this.mnaRandomZEnd = new int[lnCacheSizeZ];
 		this.mraXProp = new float[xSize];
 		this.mraYProp = new float[ySize];
 		this.mraZProp = new float[zSize];
-		this.mnCacheSizeX = num2;
-		this.mnCacheSizeY = num3;
-		this.mnCacheSizeZ = num4;
+		this.mnCacheSizeX = lnCacheSizeX;
+		this.mnCacheSizeY = lnCacheSizeY;
+		this.mnCacheSizeZ = lnCacheSizeZ;
 		this.mbConfigured = true;
 		Debug.LogError("Possible error, perlin octave cache left in null state by call of wrong constructor?");
 	}
@@ -93,23 +93,23 @@ public class PerlinOctaveCache
 		this.mnYSize = ySize;
 		this.mnZSize = zSize;
 		this.mnSeed = seed;
-		float num = (float)System.Math.Pow(2.0, octaveIndex);
-		int num2 = (int)System.Math.Ceiling(xSize * (num / (float)zoomX)) + 2;
-		int num3 = (int)System.Math.Ceiling(ySize * (num / (float)zoomY)) + 2;
-		int num4 = (int)System.Math.Ceiling(zSize * (num / (float)zoomZ)) + 2;
-		this.mRandomCache = new float[num2, num3, num4];
-		this.mnaRandomX = new int[num2];
-		this.mnaRandomY = new int[num3];
-		this.mnaRandomZ = new int[num4];
-		this.mnaRandomXEnd = new int[num2];
-		this.mnaRandomYEnd = new int[num3];
-		this.mnaRandomZEnd = new int[num4];
+		float lrOctaveScale = (float)System.Math.Pow(2.0, octaveIndex);
+		int lnCacheSizeX = (int)System.Math.Ceiling(xSize * (lrOctaveScale / (float)zoomX)) + 2;
+		int lnCacheSizeY = (int)System.Math.Ceiling(ySize * (lrOctaveScale / (float)zoomY)) + 2;
+		int lnCacheSizeZ = (int)System.Math.Ceiling(zSize * (lrOctaveScale / (float)zoomZ)) + 2;
+		this.mRandomCache = new float[lnCacheSizeX, lnCacheSizeY, lnCacheSizeZ];
+		this.mnaRandomX = new int[lnCacheSizeX];
+		this.mnaRandomY = new int[lnCacheSizeY];
+		this.mnaRandomZ = new int[lnCacheSizeZ];
+		this.mnaRandomXEnd = new int[lnCacheSizeX];
+		this.mnaRandomYEnd = new int[lnCacheSizeY];
+		this.mnaRandomZEnd = new int[lnCacheSizeZ];
 		this.mraXProp = new float[xSize];
 		this.mraYProp = new float[ySize];
 		this.mraZProp = new float[zSize];
-		this.mnCacheSizeX = num2;
-		this.mnCacheSizeY = num3;
-		this.mnCacheSizeZ = num4;
+		this.mnCacheSizeX = lnCacheSizeX;
+		this.mnCacheSizeY = lnCacheSizeY;
+		this.mnCacheSizeZ = lnCacheSizeZ;
 		this.mbConfigured = true;
 	}
 
@@ -123,44 +123,44 @@ public class PerlinOctaveCache
 		{
 			Debug.Log("Missing mRandomCache from PerlinCache?");
 		}
-		float num = (float)(1 << this.mnOctaveIndex);
-		double num2 = (double)nodeX / (double)this.mnZoomX;
-		double num3 = (double)nodeY / (double)this.mnZoomY;
-		double num4 = (double)nodeZ / (double)this.mnZoomZ;
-		double num5 = num2 * (double)num;
-		double num6 = num3 * (double)num;
-		double num7 = num4 * (double)num;
-		int num8 = (int)num5;
-		int num9 = (int)num6;
-		int num10 = (int)num7;
-		this.mnFloorX = num8;
-		this.mnFloorY = num9;
-		this.mnFloorZ = num10;
-		double num11 = ((double)nodeX + (double)this.mnXSize - 1.0) / (double)this.mnZoomX;
-		double num12 = ((double)nodeY + (double)this.mnYSize - 1.0) / (double)this.mnZoomY;
-		double num13 = ((double)nodeZ + (double)this.mnZSize - 1.0) / (double)this.mnZoomZ;
-		double num14 = num11 * (double)num;
-		double num15 = num12 * (double)num;
-		double num16 = num13 * (double)num;
-		int num17 = (int)num14 + 1;
-		int num18 = (int)num15 + 1;
-		int num19 = (int)num16 + 1;
-		for (int i = 0; i <= num17 - num8; i++)
+		float lrOctaveScale = (float)(1 << this.mnOctaveIndex);
+		double ldStartX = (double)nodeX / (double)this.mnZoomX;
+		double ldStartY = (double)nodeY / (double)this.mnZoomY;
+		double ldStartZ = (double)nodeZ / (double)this.mnZoomZ;
+		double ldScaledStartX = ldStartX * (double)lrOctaveScale;
+		double ldScaledStartY = ldStartY * (double)lrOctaveScale;
+		double ldScaledStartZ = ldStartZ * (double)lrOctaveScale;
+		int lnFloorX = (int)ldScaledStartX;
+		int lnFloorY = (int)ldScaledStartY;
+		int lnFloorZ = (int)ldScaledStartZ;
+		this.mnFloorX = lnFloorX;
+		this.mnFloorY = lnFloorY;
+		this.mnFloorZ = lnFloorZ;
+		double ldEndX = ((double)nodeX + (double)this.mnXSize - 1.0) / (double)this.mnZoomX;
+		double ldEndY = ((double)nodeY + (double)this.mnYSize - 1.0) / (double)this.mnZoomY;
+		double ldEndZ = ((double)nodeZ + (double)this.mnZSize - 1.0) / (double)this.mnZoomZ;
+		double ldScaledEndX = ldEndX * (double)lrOctaveScale;
+		double ldScaledEndY = ldEndY * (double)lrOctaveScale;
+		double ldScaledEndZ = ldEndZ * (double)lrOctaveScale;
+		int lnEndCellX = (int)ldScaledEndX + 1;
+		int lnEndCellY = (int)ldScaledEndY + 1;
+		int lnEndCellZ = (int)ldScaledEndZ + 1;
+		for (int i = 0; i <= lnEndCellX - lnFloorX; i++)
 		{
-			for (int j = 0; j <= num18 - num9; j++)
+			for (int j = 0; j <= lnEndCellY - lnFloorY; j++)
 			{
-				for (int k = 0; k <= num19 - num10; k++)
+				for (int k = 0; k <= lnEndCellZ - lnFloorZ; k++)
 				{
-					int num20 = i + num8;
-					int num21 = j + num9;
-					int num22 = k + num10;
-					num20 = ((num20 >= 1073741823) ? (num20 - 1073741823) : num20);
-					num21 = ((num21 >= 1073741823) ? (num21 - 1073741823) : num21);
-					num22 = ((num22 >= 1073741823) ? (num22 - 1073741823) : num22);
-					int num23 = this.mnSeed + num20 * 73 + num21 * 179 + num22 * 283;
-					num23 = ((num23 << 13) ^ num23);
-					int num24 = (num23 * (num23 * num23 * 60493 + 19990303) + 1376312589) & 0x7FFFFFFF;
-					this.mRandomCache[i, j, k] = 1f - (float)num24 / 1.07374182E+09f;
+					int lnWrappedX = i + lnFloorX;
+					int lnWrappedY = j + lnFloorY;
+					int lnWrappedZ = k + lnFloorZ;
+					lnWrappedX = ((lnWrappedX >= 1073741823) ? (lnWrappedX - 1073741823) : lnWrappedX);
+					lnWrappedY = ((lnWrappedY >= 1073741823) ? (lnWrappedY - 1073741823) : lnWrappedY);
+					lnWrappedZ = ((lnWrappedZ >= 1073741823) ? (lnWrappedZ - 1073741823) : lnWrappedZ);
+					int lnHash = this.mnSeed + lnWrappedX * 73 + lnWrappedY * 179 + lnWrappedZ * 283;
+					lnHash = ((lnHash << 13) ^ lnHash);
+					int lnRandom = (lnHash * (lnHash * lnHash * 60493 + 19990303) + 1376312589) & 0x7FFFFFFF;
+					this.mRandomCache[i, j, k] = 1f - (float)lnRandom / 1.07374182E+09f;
 				}
 			}
 		}
@@ -176,47 +176,47 @@ public class PerlinOctaveCache
 		{
 			this.mnaRandomZ[n] = -1;
 		}
-		int num25 = 0;
-		for (int num26 = 0; num26 < this.mnXSize; num26++)
+		int lnNextUnsetCell = 0;
+		for (int lnX = 0; lnX < this.mnXSize; lnX++)
 		{
-			double num27 = (double)(nodeX + num26) / (double)this.mnZoomX;
-			double num28 = num27 * (double)num;
-			int num29 = (int)num28;
-			this.mraXProp[num26] = (float)(num28 - (double)num29);
-			if (num29 - this.mnFloorX >= num25)
+			double ldZoomedX = (double)(nodeX + lnX) / (double)this.mnZoomX;
+			double ldScaledX = ldZoomedX * (double)lrOctaveScale;
+			int lnCellX = (int)ldScaledX;
+			this.mraXProp[lnX] = (float)(ldScaledX - (double)lnCellX);
+			if (lnCellX - this.mnFloorX >= lnNextUnsetCell)
 			{
-				this.mnaRandomX[num29 - this.mnFloorX] = num26;
-				num25 = num29 - this.mnFloorX + 1;
+				this.mnaRandomX[lnCellX - this.mnFloorX] = lnX;
+				lnNextUnsetCell = lnCellX - this.mnFloorX + 1;
 			}
-			this.mnaRandomXEnd[num29 - this.mnFloorX] = num26;
+			this.mnaRandomXEnd[lnCellX - this.mnFloorX] = lnX;
 		}
-		num25 = 0;
-		for (int num30 = 0; num30 < this.mnYSize; num30++)
+		lnNextUnsetCell = 0;
+		for (int lnY = 0; lnY < this.mnYSize; lnY++)
 		{
-			double num31 = (double)(nodeY + num30) / (double)this.mnZoomY;
-			double num32 = num31 * (double)num;
-			int num33 = (int)num32;
-			this.mraYProp[num30] = (float)(num32 - (double)num33);
-			if (num33 - this.mnFloorY >= num25)
+			double ldZoomedY = (double)(nodeY + lnY) / (double)this.mnZoomY;
+			double ldScaledY = ldZoomedY * (double)lrOctaveScale;
+			int lnCellY = (int)ldScaledY;
+			this.mraYProp[lnY] = (float)(ldScaledY - (double)lnCellY);
+			if (lnCellY - this.mnFloorY >= lnNextUnsetCell)
 			{
-				this.mnaRandomY[num33 - this.mnFloorY] = num30;
-				num25 = num33 - this.mnFloorY + 1;
+				this.mnaRandomY[lnCellY - this.mnFloorY] = lnY;
+				lnNextUnsetCell = lnCellY - this.mnFloorY + 1;
 			}
-			this.mnaRandomYEnd[num33 - this.mnFloorY] = num30;
+			this.mnaRandomYEnd[lnCellY - this.mnFloorY] = lnY;
 		}
-		num25 = 0;
-		for (int num34 = 0; num34 < this.mnZSize; num34++)
+		lnNextUnsetCell = 0;
+		for (int lnZ = 0; lnZ < this.mnZSize; lnZ++)
 		{
-			double num35 = (double)(nodeZ + num34) / (double)this.mnZoomZ;
-			double num36 = num35 * (double)num;
-			int num37 = (int)num36;
-			this.mraZProp[num34] = (float)(num36 - (double)num37);
-			if (num37 - this.mnFloorZ >= num25)
+			double ldZoomedZ = (double)(nodeZ + lnZ) / (double)this.mnZoomZ;
+			double ldScaledZ = ldZoomedZ * (double)lrOctaveScale;
+			int lnCellZ = (int)ldScaledZ;
+			this.mraZProp[lnZ] = (float)(ldScaledZ - (double)lnCellZ);
+			if (lnCellZ - this.mnFloorZ >= lnNextUnsetCell)
 			{
-				this.mnaRandomZ[num37 - this.mnFloorZ] = num34;
-				num25 = num37 - this.mnFloorZ + 1;
+				this.mnaRandomZ[lnCellZ - this.mnFloorZ] = lnZ;
+				lnNextUnsetCell = lnCellZ - this.mnFloorZ + 1;
 			}
-			this.mnaRandomZEnd[num37 - this.mnFloorZ] = num34;
+			this.mnaRandomZEnd[lnCellZ - this.mnFloorZ] = lnZ;
 		}
 	}
 }
