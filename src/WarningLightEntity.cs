@@ -76,10 +76,10 @@ public class WarningLightEntity : MachineEntity
 	{
 		// The casts truncate toward zero, so the offset only lands on a neighbour when mUp is
 		// close to a whole unit axis.
-		long num = this.mnX - (long)this.mUp.x;
-		long num2 = this.mnY - (long)this.mUp.y;
+		long searchX = this.mnX - (long)this.mUp.x;
+		long searchY = this.mnY - (long)this.mUp.y;
 		long searchZ = this.mnZ - (long)this.mUp.z;
-		Segment segment = base.AttemptGetSegment(num, num2, searchZ);
+		Segment segment = base.AttemptGetSegment(searchX, searchY, searchZ);
 		if (segment == null)
 		{
 			// Resetting the counter restarts the five-tick grace period while the neighbouring
@@ -87,7 +87,7 @@ public class WarningLightEntity : MachineEntity
 			this.mnUpdates = 0;
 			return null;
 		}
-		return segment.SearchEntity(num, num2, searchZ);
+		return segment.SearchEntity(searchX, searchY, searchZ);
 	}
 
 	public override void LowFrequencyUpdate()
@@ -126,10 +126,10 @@ public class WarningLightEntity : MachineEntity
 			// references are cleared so that the branch above detaches the light on the next tick.
 			if (this.mnUpdates % 5 == 0 && this.GetAttachedSegmentEntity() == null)
 			{
-				bool flag = this.mAttachedPCI != null;
-				bool flag2 = this.mAttachedHopper != null;
-				bool flag3 = this.mAttachedConveyor != null;
-				Debug.LogWarning("WL attached entity is now missing!PCI:" + flag.ToString() + ",Hopper:" + flag2.ToString());
+				bool hasPCI = this.mAttachedPCI != null;
+				bool hasHopper = this.mAttachedHopper != null;
+				bool hasConveyor = this.mAttachedConveyor != null;
+				Debug.LogWarning("WL attached entity is now missing!PCI:" + hasPCI.ToString() + ",Hopper:" + hasHopper.ToString());
 				this.mAttachedHopper = null;
 				this.mAttachedPCI = null;
 				this.mAttachedConveyor = null;
@@ -196,16 +196,16 @@ public class WarningLightEntity : MachineEntity
 		}
 		else if (this.mAttachedPCI == null && this.mAttachedHopper == null && this.mAttachedConveyor == null)
 		{
-			long num = this.mnX - (long)this.mUp.x;
-			long num2 = this.mnY - (long)this.mUp.y;
+			long searchX = this.mnX - (long)this.mUp.x;
+			long searchY = this.mnY - (long)this.mUp.y;
 			long searchZ = this.mnZ - (long)this.mUp.z;
-			Segment segment = base.AttemptGetSegment(num, num2, searchZ);
+			Segment segment = base.AttemptGetSegment(searchX, searchY, searchZ);
 			if (segment == null)
 			{
 				this.mnUpdates = 0;
 				return;
 			}
-			SegmentEntity segmentEntity = segment.SearchEntity(num, num2, searchZ);
+			SegmentEntity segmentEntity = segment.SearchEntity(searchX, searchY, searchZ);
 			if (segmentEntity == null)
 			{
 				return;
@@ -277,29 +277,29 @@ public class WarningLightEntity : MachineEntity
 		}
 		// The light is active when the emptiness state matches mbOnWhenEmpty. It is always off
 		// while unattached.
-		bool flag = false;
+		bool isLit = false;
 		if (this.mbAttachedIsEmpty)
 		{
 			if (this.mbOnWhenEmpty)
 			{
-				flag = true;
+				isLit = true;
 			}
 		}
 		else if (!this.mbOnWhenEmpty)
 		{
-			flag = true;
+			isLit = true;
 		}
 		if (!this.mbAttached)
 		{
-			flag = false;
+			isLit = false;
 		}
-		if (this.ActiveObject != null && flag != this.ActiveObject.activeSelf)
+		if (this.ActiveObject != null && isLit != this.ActiveObject.activeSelf)
 		{
-			this.ActiveObject.SetActive(flag);
+			this.ActiveObject.SetActive(isLit);
 		}
 		if (this.mRotCon != null)
 		{
-			if (flag)
+			if (isLit)
 			{
 				if (this.mRotCon.YRot < this.mrRotateSpeed)
 				{
@@ -315,18 +315,18 @@ public class WarningLightEntity : MachineEntity
 		}
 		if (this.mLight != null)
 		{
-			bool flag2 = !flag;
+			bool fadeOut = !isLit;
 			// The light fades out when it is behind the player and beyond 128, or when the dot
 			// product is below a threshold that falls as the quality level rises.
 			if (this.mDotWithPlayerForwards < 0f && this.mDistanceToPlayer > 128f)
 			{
-				flag2 = true;
+				fadeOut = true;
 			}
 			if (this.mDotWithPlayerForwards < (float)(-6 - CamDetail.CurrentQualityLevel))
 			{
-				flag2 = true;
+				fadeOut = true;
 			}
-			if (flag2)
+			if (fadeOut)
 			{
 				// Each frame keeps 90% of the intensity. Below 0.05 the light is disabled and the
 				// active object hidden.
@@ -351,8 +351,8 @@ public class WarningLightEntity : MachineEntity
 					this.ActiveObject.SetActive(true);
 				}
 				this.mLight.enabled = true;
-				float b = 1f;
-				float num = 1f;
+				float targetFactor = 1f;
+				float easeRate = 1f;
 				if (this.mValue == 2 || this.mValue == 3)
 				{
 					if (this.mValue == 3)
@@ -361,19 +361,19 @@ public class WarningLightEntity : MachineEntity
 						// times faster. The red light alternates six ticks on and six ticks off.
 						if (this.mnUpdates % 5 != 0)
 						{
-							b = 0f;
+							targetFactor = 0f;
 						}
-						num = 30f;
+						easeRate = 30f;
 					}
 					if (this.mValue == 2)
 					{
 						if (this.mnUpdates % 12 < 6)
 						{
-							b = 0f;
+							targetFactor = 0f;
 						}
-						num = 1f;
+						easeRate = 1f;
 					}
-					this.mLight.intensity += (b * this.mrLightIntensity - this.mLight.intensity) * Time.deltaTime * num;
+					this.mLight.intensity += (targetFactor * this.mrLightIntensity - this.mLight.intensity) * Time.deltaTime * easeRate;
 				}
 				else
 				{
