@@ -28,11 +28,11 @@ public class HarvesterScript : MonoBehaviour
 		}
 		// Adding 0.5 before truncating gives a new-cell event when the bot crosses a cube's
 		// midline.
-		int num = (int)(this.mPosition.x + 0.5f);
-		int num2 = (int)(this.mPosition.z + 0.5f);
-		if (num != this.mnWorldX || num2 != this.mnWorldZ)
+		int lnCubeX = (int)(this.mPosition.x + 0.5f);
+		int lnCubeZ = (int)(this.mPosition.z + 0.5f);
+		if (lnCubeX != this.mnWorldX || lnCubeZ != this.mnWorldZ)
 		{
-			this.MoveToNewCube(num, num2);
+			this.MoveToNewCube(lnCubeX, lnCubeZ);
 		}
 		// The bot doesn't move forward while a turn is in progress.
 		if (this.mrSpinRemaining != 0f)
@@ -41,24 +41,24 @@ public class HarvesterScript : MonoBehaviour
 			return;
 		}
 		Vector3 forward = base.transform.forward;
-		Vector3 vector = this.mPosition;
-		float num3 = 0f;
+		Vector3 lNewPosition = this.mPosition;
+		float lrSpeed = 0f;
 		if (this.mrSpinRemaining == 0f)
 		{
-			num3 = 1.5f;
+			lrSpeed = 1.5f;
 		}
-		vector += forward * Time.deltaTime * num3;
-		base.transform.position = vector;
+		lNewPosition += forward * Time.deltaTime * lrSpeed;
+		base.transform.position = lNewPosition;
 	}
 
 	private void DoSpin()
 	{
 		// Each frame takes 1 off the remaining turn and turns one degree that way. A 90 turn
 		// therefore takes 90 frames.
-		float num = 1f;
+		float lrTurnStep = 1f;
 		if (this.mrSpinRemaining > 0f)
 		{
-			this.mrSpinRemaining -= num;
+			this.mrSpinRemaining -= lrTurnStep;
 			if (this.mrSpinRemaining < 0f)
 			{
 				this.mrSpinRemaining = 0f;
@@ -66,15 +66,15 @@ public class HarvesterScript : MonoBehaviour
 		}
 		else
 		{
-			num *= -1f;
-			this.mrSpinRemaining -= num;
+			lrTurnStep *= -1f;
+			this.mrSpinRemaining -= lrTurnStep;
 			if (this.mrSpinRemaining > 0f)
 			{
 				this.mrSpinRemaining = 0f;
 			}
 		}
 		this.mnSpins++;
-		base.transform.Rotate(Vector3.up, num);
+		base.transform.Rotate(Vector3.up, lrTurnStep);
 	}
 
 	private void AlignToWorld()
@@ -88,36 +88,36 @@ public class HarvesterScript : MonoBehaviour
 		{
 			return;
 		}
-		ushort cube2 = WorldScript.instance.GetCube(x, y - 1L, z);
-		bool flag = false;
-		bool flag2 = false;
+		ushort lCubeBelow = WorldScript.instance.GetCube(x, y - 1L, z);
+		bool lbInOpenCube = false;
+		bool lbOpenBelow = false;
 		if (cube == 1)
 		{
-			flag = true;
+			lbInOpenCube = true;
 		}
 		if (cube == 62)
 		{
-			flag = true;
+			lbInOpenCube = true;
 		}
-		if (cube2 == 1)
+		if (lCubeBelow == 1)
 		{
-			flag2 = true;
+			lbOpenBelow = true;
 		}
-		if (cube2 == 62)
+		if (lCubeBelow == 62)
 		{
-			flag2 = true;
+			lbOpenBelow = true;
 		}
-		if (flag && flag2)
+		if (lbInOpenCube && lbOpenBelow)
 		{
 			this.mPosition.y = this.mPosition.y - Time.deltaTime;
 		}
-		if (!flag && !flag2)
+		if (!lbInOpenCube && !lbOpenBelow)
 		{
 			this.mPosition.y = this.mPosition.y + Time.deltaTime;
 		}
 		// The bot counts as on the floor once it is in a cube of type 1 or 62 and the cube below
 		// is neither.
-		if (!flag2 && flag)
+		if (!lbOpenBelow && lbInOpenCube)
 		{
 			this.mbOnFloor = true;
 		}
@@ -140,40 +140,40 @@ public class HarvesterScript : MonoBehaviour
 		this.mRight = base.transform.right;
 		// The probe is two units ahead at body height. The way is clear only if that cube is type
 		// 1 or 62 and the cube below it is neither.
-		Vector3 vector = this.mPosition + this.mForwards + this.mForwards + this.lHeightMod;
-		long x = this.mnOffsetX + (long)Mathf.Floor(vector.x);
-		long y = this.mnOffsetY + (long)Mathf.Floor(vector.y);
-		long z = this.mnOffsetZ + (long)Mathf.Floor(vector.z);
+		Vector3 lProbe = this.mPosition + this.mForwards + this.mForwards + this.lHeightMod;
+		long x = this.mnOffsetX + (long)Mathf.Floor(lProbe.x);
+		long y = this.mnOffsetY + (long)Mathf.Floor(lProbe.y);
+		long z = this.mnOffsetZ + (long)Mathf.Floor(lProbe.z);
 		ushort cube = WorldScript.instance.GetCube(x, y, z);
 		if (cube == 0)
 		{
 			return;
 		}
-		ushort cube2 = WorldScript.instance.GetCube(x, y - 1L, z);
-		bool flag = true;
-		if (cube2 == 1 || cube2 == 62)
+		ushort lCubeBelow = WorldScript.instance.GetCube(x, y - 1L, z);
+		bool lbSolidBelow = true;
+		if (lCubeBelow == 1 || lCubeBelow == 62)
 		{
-			flag = false;
+			lbSolidBelow = false;
 		}
-		if (!((cube == 1 || cube == 62) && flag))
+		if (!((cube == 1 || cube == 62) && lbSolidBelow))
 		{
-			vector = this.mPosition - this.mRight + this.lHeightMod;
-			x = this.mnOffsetX + (long)Mathf.Floor(vector.x);
-			y = this.mnOffsetY + (long)Mathf.Floor(vector.y);
-			z = this.mnOffsetZ + (long)Mathf.Floor(vector.z);
-			ushort cube3 = WorldScript.instance.GetCube(x, y, z);
-			vector = this.mPosition + this.mRight + this.lHeightMod;
-			x = this.mnOffsetX + (long)Mathf.Floor(vector.x);
-			y = this.mnOffsetY + (long)Mathf.Floor(vector.y);
-			z = this.mnOffsetZ + (long)Mathf.Floor(vector.z);
-			ushort cube4 = WorldScript.instance.GetCube(x, y, z);
+			lProbe = this.mPosition - this.mRight + this.lHeightMod;
+			x = this.mnOffsetX + (long)Mathf.Floor(lProbe.x);
+			y = this.mnOffsetY + (long)Mathf.Floor(lProbe.y);
+			z = this.mnOffsetZ + (long)Mathf.Floor(lProbe.z);
+			ushort lLeftCube = WorldScript.instance.GetCube(x, y, z);
+			lProbe = this.mPosition + this.mRight + this.lHeightMod;
+			x = this.mnOffsetX + (long)Mathf.Floor(lProbe.x);
+			y = this.mnOffsetY + (long)Mathf.Floor(lProbe.y);
+			z = this.mnOffsetZ + (long)Mathf.Floor(lProbe.z);
+			ushort lRightCube = WorldScript.instance.GetCube(x, y, z);
 			// If the right side is open, the turn becomes 90 and overrides the left side's −90. If
 			// neither side is open, the turn is 180, a reversal.
-			if (cube3 == 1 || cube3 == 62)
+			if (lLeftCube == 1 || lLeftCube == 62)
 			{
 				this.mrSpinRemaining = -90f;
 			}
-			if (cube4 == 1 || cube4 == 62)
+			if (lRightCube == 1 || lRightCube == 62)
 			{
 				this.mrSpinRemaining = 90f;
 			}
@@ -193,18 +193,18 @@ public class HarvesterScript : MonoBehaviour
 			return;
 		}
 		Vector3 position = base.transform.position;
-		Vector3 vector = Camera.current.WorldToScreenPoint(position);
-		vector.y = (float)Screen.height - vector.y;
-		string text = "X:";
-		string text2 = text;
+		Vector3 lScreenPos = Camera.current.WorldToScreenPoint(position);
+		lScreenPos.y = (float)Screen.height - lScreenPos.y;
+		string lXPrefix = "X:";
+		string lLabelStart = lXPrefix;
 		Vector3 position2 = base.transform.position;
-		string str = position2.x.ToString("F2");
-		string str2 = "Z:";
+		string lXValue = position2.x.ToString("F2");
+		string lZPrefix = "Z:";
 		Vector3 position3 = base.transform.position;
-		string text3 = text2 + str + str2 + position3.z.ToString("F2");
-		float a = (float)text3.Length;
-		a *= this.lrNameScale;
-		GUI.Box(new Rect(vector.x - a, vector.y - 24f, a * 2f, 24f), text3);
+		string lLabel = lLabelStart + lXValue + lZPrefix + position3.z.ToString("F2");
+		float lrHalfWidth = (float)lLabel.Length;
+		lrHalfWidth *= this.lrNameScale;
+		GUI.Box(new Rect(lScreenPos.x - lrHalfWidth, lScreenPos.y - 24f, lrHalfWidth * 2f, 24f), lLabel);
 	}
 
 	private int mnUpdates;
