@@ -140,7 +140,7 @@ public class MobSpawnManager
 		Debug.Log("Saving TD state; " + mrTDCountDown + " until next attack");
 		writer.Write(mrTDCountDown);
 		writer.Write(mnSubWaveMax);
-		int num = 0;
+		int lnReserved = 0;
 		writer.Write(TotalWavesSeen);
 		writer.Write(TotalWavesLosses);
 		writer.Write(TotalKills);
@@ -148,10 +148,10 @@ public class MobSpawnManager
 		writer.Write(SurfaceQuadrantDestroyed[1]);
 		writer.Write(SurfaceQuadrantDestroyed[2]);
 		writer.Write(SurfaceQuadrantDestroyed[3]);
-		writer.Write(num);
-		writer.Write(num);
-		writer.Write(num);
-		writer.Write(num);
+		writer.Write(lnReserved);
+		writer.Write(lnReserved);
+		writer.Write(lnReserved);
+		writer.Write(lnReserved);
 		return true;
 	}
 
@@ -166,12 +166,12 @@ public class MobSpawnManager
 			Debug.LogWarning("Can't save MSM because DW.GCWD is null!");
 			return;
 		}
-		string text = lPath + ".temp";
-		string path = lPath + ".crc";
-		string contents = lPath + ".crc.temp";
+		string lTempPath = lPath + ".temp";
+		string lCrcPath = lPath + ".crc";
+		string lCrcTempPath = lPath + ".crc.temp";
 		try
 		{
-			using (FileStream fileStream = new FileStream(text, FileMode.Create, FileAccess.Write))
+			using (FileStream fileStream = new FileStream(lTempPath, FileMode.Create, FileAccess.Write))
 			{
 				using (BinaryWriter binaryWriter = new BinaryWriter(fileStream))
 				{
@@ -180,8 +180,8 @@ public class MobSpawnManager
 					// may still buffer data at this point, so the checksum only covers what has
 					// already reached the FileStream.
 					fileStream.Position = 0L;
-					string contents2 = DiskUtils.CalculateCrc32(fileStream);
-					File.WriteAllText(contents, contents2);
+					string lCrc = DiskUtils.CalculateCrc32(fileStream);
+					File.WriteAllText(lCrcTempPath, lCrc);
 					binaryWriter.Close();
 				}
 			}
@@ -191,12 +191,12 @@ public class MobSpawnManager
 			{
 				File.Delete(lPath);
 			}
-			if (File.Exists(path))
+			if (File.Exists(lCrcPath))
 			{
-				File.Delete(path);
+				File.Delete(lCrcPath);
 			}
-			File.Move(text, lPath);
-			File.Move(contents, path);
+			File.Move(lTempPath, lPath);
+			File.Move(lCrcTempPath, lCrcPath);
 			mbBackupRequired = true;
 			mrSaveDelay = 60f;
 		}
@@ -229,15 +229,15 @@ public class MobSpawnManager
 		SurfaceQuadrantDestroyed[3] = reader.ReadBoolean();
 		// Surface attacks stay active while at least one of the four quadrants is intact. If all
 		// four are destroyed, StartTDWave never starts another wave.
-		bool flag = false;
+		bool lbAnyQuadrantIntact = false;
 		for (int i = 0; i < 4; i++)
 		{
 			if (!SurfaceQuadrantDestroyed[i])
 			{
-				flag = true;
+				lbAnyQuadrantIntact = true;
 			}
 		}
-		mbSurfaceAttacksActive = flag;
+		mbSurfaceAttacksActive = lbAnyQuadrantIntact;
 		// A loaded world is treated as having won its last round, so the next attack picks a fresh
 		// spawn centre and does not divide its starting threat by 5.
 		mbWonLastRound = true;
@@ -268,30 +268,30 @@ public class MobSpawnManager
 	{
 		// The world origin sits at this large offset. Subtracting it gives a signed offset from
 		// the centre, which is truncated to int.
-		int num = (int)(lx - WorldScript.mDefaultOffset);
-		int num2 = (int)(lz - WorldScript.mDefaultOffset);
+		int lnRelX = (int)(lx - WorldScript.mDefaultOffset);
+		int lnRelZ = (int)(lz - WorldScript.mDefaultOffset);
 		// A zero offset counts as positive, so a position exactly on an axis still lands in one
 		// quadrant.
-		if (num == 0)
+		if (lnRelX == 0)
 		{
-			num = 1;
+			lnRelX = 1;
 		}
-		if (num2 == 0)
+		if (lnRelZ == 0)
 		{
-			num2 = 1;
+			lnRelZ = 1;
 		}
 		// Quadrant index: bit 0 is set for positive X, bit 1 for positive Z. Examples: (-5,-5)
 		// gives 0, (+5,-5) gives 1, (-5,+5) gives 2, (+5,+5) gives 3.
-		int num3 = 0;
-		if (num > 0)
+		int lnQuadrant = 0;
+		if (lnRelX > 0)
 		{
-			num3++;
+			lnQuadrant++;
 		}
-		if (num2 > 0)
+		if (lnRelZ > 0)
 		{
-			num3 += 2;
+			lnQuadrant += 2;
 		}
-		return num3;
+		return lnQuadrant;
 	}
 
 	private void UpdateBombardment()
@@ -307,15 +307,15 @@ public class MobSpawnManager
 			SurfaceQuadrantDestroyed[mnForceBombardment] = true;
 			GameManager.DoLocalChat("Quadrant " + mnForceBombardment + " has been cleared!");
 			RequestSave();
-			bool flag = false;
+			bool lbAnyQuadrantIntact = false;
 			for (int i = 0; i < 4; i++)
 			{
 				if (!SurfaceQuadrantDestroyed[i])
 				{
-					flag = true;
+					lbAnyQuadrantIntact = true;
 				}
 			}
-			mbSurfaceAttacksActive = flag;
+			mbSurfaceAttacksActive = lbAnyQuadrantIntact;
 		}
 		// Each explosion is queued one step in advance. The charge effect plays now, and the blast
 		// fires after the queued delay counts down to zero.
@@ -343,17 +343,17 @@ public class MobSpawnManager
 		{
 			mnForceBombardment = -1;
 		}
-		long num = mnBombardX;
-		long num2 = mnBombardY;
-		long num3 = mnBombardZ;
+		long lnStrikeX = mnBombardX;
+		long lnStrikeY = mnBombardY;
+		long lnStrikeZ = mnBombardZ;
 		// Later strikes sink lower, scatter wider and grow bigger. At count 20 a strike is 5 below
 		// the centre, within ±10 on X and Z, with size 10.
-		num2 -= mnBombardmentCount / 4;
-		num += mRand.Next(-(mnBombardmentCount / 2), mnBombardmentCount / 2);
-		num3 += mRand.Next(-(mnBombardmentCount / 2), mnBombardmentCount / 2);
-		mnPreQueuedOrbitalX = num;
-		mnPreQueuedOrbitalY = num2;
-		mnPreQueuedOrbitalZ = num3;
+		lnStrikeY -= mnBombardmentCount / 4;
+		lnStrikeX += mRand.Next(-(mnBombardmentCount / 2), mnBombardmentCount / 2);
+		lnStrikeZ += mRand.Next(-(mnBombardmentCount / 2), mnBombardmentCount / 2);
+		mnPreQueuedOrbitalX = lnStrikeX;
+		mnPreQueuedOrbitalY = lnStrikeY;
+		mnPreQueuedOrbitalZ = lnStrikeZ;
 		mnPreQueuedOrbitalSize = mnBombardmentCount / 2;
 		mnPreQueueDelay = mnBombardDelay;
 		SurvivalParticleManager.TriggerOrbitalChargeGraphics(mnPreQueuedOrbitalX, mnPreQueuedOrbitalY, mnPreQueuedOrbitalZ);
@@ -380,24 +380,24 @@ public class MobSpawnManager
 		{
 			lnZ = 1;
 		}
-		int num = 0;
+		int lnCount = 0;
 		for (int i = 0; i < MobManager.instance.mActiveMobs.Count; i++)
 		{
 			MobEntity mobEntity = MobManager.instance.mActiveMobs[i];
 			if (mobEntity != null && mobEntity.mType == lType)
 			{
 				// Mob position minus origin, as the caller's position minus origin.
-				int num2 = (int)(mobEntity.mnX - WorldScript.mDefaultOffset);
-				int num3 = (int)(mobEntity.mnZ - WorldScript.mDefaultOffset);
-				bool flag = num2 < 0 == lnX < 0;
-				bool flag2 = num3 < 0 == lnZ < 0;
-				if (flag && flag2)
+				int lnMobRelX = (int)(mobEntity.mnX - WorldScript.mDefaultOffset);
+				int lnMobRelZ = (int)(mobEntity.mnZ - WorldScript.mDefaultOffset);
+				bool lbSameSideX = lnMobRelX < 0 == lnX < 0;
+				bool lbSameSideZ = lnMobRelZ < 0 == lnZ < 0;
+				if (lbSameSideX && lbSameSideZ)
 				{
-					num++;
+					lnCount++;
 				}
 			}
 		}
-		return num;
+		return lnCount;
 	}
 
 	/// <summary>
@@ -413,43 +413,43 @@ public class MobSpawnManager
 			{
 				continue;
 			}
-			int num = 0;
-			int num2 = 0;
+			int lnRelX = 0;
+			int lnRelZ = 0;
 			if (i == 0)
 			{
-				num = -272;
+				lnRelX = -272;
 			}
 			if (i == 0)
 			{
-				num2 = -272;
+				lnRelZ = -272;
 			}
 			if (i == 1)
 			{
-				num = -272;
+				lnRelX = -272;
 			}
 			if (i == 1)
 			{
-				num2 = 272;
+				lnRelZ = 272;
 			}
 			if (i == 2)
 			{
-				num = 272;
+				lnRelX = 272;
 			}
 			if (i == 2)
 			{
-				num2 = -272;
+				lnRelZ = -272;
 			}
 			if (i == 3)
 			{
-				num = 272;
+				lnRelX = 272;
 			}
 			if (i == 3)
 			{
-				num2 = 272;
+				lnRelZ = 272;
 			}
-			long lx = (long)num + WorldScript.mDefaultOffset;
+			long lx = (long)lnRelX + WorldScript.mDefaultOffset;
 			long ly = 4611686017890517056L;
-			long lz = (long)num2 + WorldScript.mDefaultOffset;
+			long lz = (long)lnRelZ + WorldScript.mDefaultOffset;
 			for (int j = -64; j < 128; j++)
 			{
 				ly = WorldScript.mDefaultOffset - j;
@@ -518,39 +518,39 @@ public class MobSpawnManager
 		}
 		// These are per-type caps for roaming spawns. Ooze is capped at 15, or 30 on a headless
 		// server; camo is capped at 15. Hard difficulty raises both caps to 100.
-		int num = 15;
+		int lnMaxOoze = 15;
 		if (PersistentSettings.mbHeadlessServer)
 		{
-			num = 30;
+			lnMaxOoze = 30;
 		}
-		int num2 = 15;
+		int lnMaxCamo = 15;
 		if (DifficultySettings.MobDifficulty == DifficultySettings.eMobDifficulty.Hard)
 		{
-			num = 100;
+			lnMaxOoze = 100;
 		}
 		if (DifficultySettings.MobDifficulty == DifficultySettings.eMobDifficulty.Hard)
 		{
-			num2 = 100;
+			lnMaxCamo = 100;
 		}
-		int num3 = 15;
+		int lnMaxWorms = 15;
 		// Roaming spawns are attempted at most once every 5 seconds, with one of each type at most
 		// per attempt.
 		mrSpawnAroundPlayerTime -= MobUpdateThread.mrPreviousUpdateTimeStep;
 		if (mrSpawnAroundPlayerTime < 0f)
 		{
-			if (MobManager.maActiveMobCount[2] < num2)
+			if (MobManager.maActiveMobCount[2] < lnMaxCamo)
 			{
 				SpawnMobAroundPlayer(MobType.CamoBot);
 			}
-			if (MobManager.maActiveMobCount[4] < num)
+			if (MobManager.maActiveMobCount[4] < lnMaxOoze)
 			{
 				SpawnMobAroundPlayer(MobType.OozeBlob);
 			}
-			if (MobManager.maActiveMobCount[20] < num3)
+			if (MobManager.maActiveMobCount[20] < lnMaxWorms)
 			{
 				SpawnMobAroundPlayer(MobType.WormBoss);
 			}
-			if (MobManager.maActiveMobCount[21] < num3)
+			if (MobManager.maActiveMobCount[21] < lnMaxWorms)
 			{
 				SpawnMobAroundPlayer(MobType.WormBossLava);
 			}
@@ -569,46 +569,46 @@ public class MobSpawnManager
 			if (mrTimeUntilNextNuker <= 0f)
 			{
 				mrTimeUntilNextNuker = 1f;
-				long num5 = mRand.Next(-16, 16);
-				long num6 = mRand.Next(-12, -8);
-				long num7 = mRand.Next(-16, 16);
+				long lnNukerX = mRand.Next(-16, 16);
+				long lnNukerY = mRand.Next(-12, -8);
+				long lnNukerZ = mRand.Next(-16, 16);
 				// Offsets from -16..15 are pushed outward by 272, so the spawn lands 256 to 288
 				// blocks from the hub on each axis and never right beside it.
-				if (num5 <= 0)
+				if (lnNukerX <= 0)
 				{
-					num5 -= 272;
+					lnNukerX -= 272;
 				}
-				if (num5 > 0)
+				if (lnNukerX > 0)
 				{
-					num5 += 272;
+					lnNukerX += 272;
 				}
-				if (num7 <= 0)
+				if (lnNukerZ <= 0)
 				{
-					num7 -= 272;
+					lnNukerZ -= 272;
 				}
-				if (num7 > 0)
+				if (lnNukerZ > 0)
 				{
-					num7 += 272;
+					lnNukerZ += 272;
 				}
-				num5 += CentralPowerHub.mnCPH_X;
-				num6 += CentralPowerHub.mnCPH_Y;
-				num7 += CentralPowerHub.mnCPH_Z;
-				int quadrantIndexForPos = GetQuadrantIndexForPos(num5, num7);
+				lnNukerX += CentralPowerHub.mnCPH_X;
+				lnNukerY += CentralPowerHub.mnCPH_Y;
+				lnNukerZ += CentralPowerHub.mnCPH_Z;
+				int quadrantIndexForPos = GetQuadrantIndexForPos(lnNukerX, lnNukerZ);
 				if (SurfaceQuadrantDestroyed[quadrantIndexForPos])
 				{
 					mrTimeUntilNextNuker = 5f;
 				}
 				else
 				{
-					Segment segment = WorldScript.instance.GetSegment(num5, num6, num7);
+					Segment segment = WorldScript.instance.GetSegment(lnNukerX, lnNukerY, lnNukerZ);
 					if (segment == null)
 					{
 						// When the target segment is unloaded or not ready, the spawn is retried
 						// after 1 second.
 						mrTimeUntilNextNuker = 1f;
-						CentralPowerHub.mnMinecartX = num5;
-						CentralPowerHub.mnMinecartY = num6;
-						CentralPowerHub.mnMinecartZ = num7;
+						CentralPowerHub.mnMinecartX = lnNukerX;
+						CentralPowerHub.mnMinecartY = lnNukerY;
+						CentralPowerHub.mnMinecartZ = lnNukerZ;
 						return;
 					}
 					if (!segment.mbInitialGenerationComplete || segment.mbDestroyed)
@@ -616,7 +616,7 @@ public class MobSpawnManager
 						mrTimeUntilNextNuker = 1f;
 						return;
 					}
-					MobEntity mobEntity = MobManager.instance.SpawnMob(MobType.TD_TunnelNuker, segment, num5, num6, num7, Vector3.zero, Vector3.zero);
+					MobEntity mobEntity = MobManager.instance.SpawnMob(MobType.TD_TunnelNuker, segment, lnNukerX, lnNukerY, lnNukerZ, Vector3.zero, Vector3.zero);
 					// After a successful spawn, the next tunnelling attacker comes 60 to 359
 					// seconds later.
 					mrTimeUntilNextNuker = mRand.Next(60, 360);
@@ -633,9 +633,9 @@ public class MobSpawnManager
 	{
 		// Mob type indices 7 and 8 count as ordinary attackers, 9 as heavy and 10 as bosses. An
 		// attack is over only when all three counts reach zero.
-		int num = 0 + MobManager.maActiveMobCount[8];
-		num += MobManager.maActiveMobCount[7];
-		ActiveTDMobs = num;
+		int lnTDMobs = 0 + MobManager.maActiveMobCount[8];
+		lnTDMobs += MobManager.maActiveMobCount[7];
+		ActiveTDMobs = lnTDMobs;
 		ActiveTDHeavyMobs = MobManager.maActiveMobCount[9];
 		ActiveTDBosses = MobManager.maActiveMobCount[10];
 		if (CentralPowerHub.Destroyed)
@@ -706,35 +706,35 @@ public class MobSpawnManager
 			}
 			// Spawns 1/25 of the remaining count each update, with at least one. For example, 60
 			// remaining gives 2 spawns per update.
-			int num2 = mnSubWaveMobCount / 25;
+			int lnSpawnsThisUpdate = mnSubWaveMobCount / 25;
 			if (mnSubWaveMobCount > 0)
 			{
-				if (num2 == 0)
+				if (lnSpawnsThisUpdate == 0)
 				{
-					num2 = 1;
+					lnSpawnsThisUpdate = 1;
 				}
-				for (int i = 0; i < num2; i++)
+				for (int i = 0; i < lnSpawnsThisUpdate; i++)
 				{
 					SpawnMobAndDecrementCount();
 				}
 			}
 			return;
 		}
-		bool flag = false;
+		bool lbCountingDown = false;
 		float baseThreat = GetBaseThreat();
-		float num3 = baseThreat - mrSmoothedBaseThreat;
+		float lrThreatDelta = baseThreat - mrSmoothedBaseThreat;
 		// The smoothed threat moves 1/512 of the way toward the current threat each update. The
 		// countdown only runs while this smoothed value is at least 1.
-		mrSmoothedBaseThreat += num3 / 512f;
+		mrSmoothedBaseThreat += lrThreatDelta / 512f;
 		if (mrSmoothedBaseThreat >= 1f)
 		{
-			flag = true;
+			lbCountingDown = true;
 		}
 		if (CentralPowerHub.Destroyed)
 		{
-			flag = false;
+			lbCountingDown = false;
 		}
-		if (flag)
+		if (lbCountingDown)
 		{
 			mbBaseIsUnthreatening = false;
 			mrTDCountDown -= MobUpdateThread.mrPreviousUpdateTimeStep;
@@ -761,8 +761,8 @@ public class MobSpawnManager
 	{
 		// Starts at a random type index and takes the first type with spawns remaining, wrapping
 		// round to the start of the array.
-		int num = mRand.Next(maMobsToSpawnThisSubWave.Length);
-		for (int j = num; j < num + maMobsToSpawnThisSubWave.Length; j++)
+		int lnStartIndex = mRand.Next(maMobsToSpawnThisSubWave.Length);
+		for (int j = lnStartIndex; j < lnStartIndex + maMobsToSpawnThisSubWave.Length; j++)
 		{
 			int i = j % maMobsToSpawnThisSubWave.Length;
 			if (maMobsToSpawnThisSubWave[i] > 0)
@@ -783,13 +783,13 @@ public class MobSpawnManager
 	{
 		// With threat 10 this gives 44 mobs, or 8 on Normal through integer division, plus 5 for
 		// each agitator.
-		int num = ((int)lrThreat + 1) * 4;
+		int lnCount = ((int)lrThreat + 1) * 4;
 		if (DifficultySettings.MobDifficulty == DifficultySettings.eMobDifficulty.Normal)
 		{
-			num /= 5;
+			lnCount /= 5;
 		}
-		int num2 = SegmentUpdater.mnNumWaspAgitators * 5;
-		return num + num2;
+		int lnAgitatorMobs = SegmentUpdater.mnNumWaspAgitators * 5;
+		return lnCount + lnAgitatorMobs;
 	}
 
 	private void ConfigureSubWaveMakeup()
@@ -805,9 +805,9 @@ public class MobSpawnManager
 		{
 			mnSubWaveMobCount /= 5;
 		}
-		int num = SegmentUpdater.mnNumWaspAgitators * 5;
-		Debug.Log("Wave " + mnSubWaveLevel + " will have " + num + " extra mobs!");
-		mnSubWaveMobCount += num;
+		int lnAgitatorMobs = SegmentUpdater.mnNumWaspAgitators * 5;
+		Debug.Log("Wave " + mnSubWaveLevel + " will have " + lnAgitatorMobs + " extra mobs!");
+		mnSubWaveMobCount += lnAgitatorMobs;
 		for (int j = 0; j < mnSubWaveMobCount; j++)
 		{
 			AddMobToSpawnWave();
@@ -833,47 +833,47 @@ public class MobSpawnManager
 
 	public static float GetHeavyChance(float lrThreat)
 	{
-		int num = (int)lrThreat;
+		int lnThreat = (int)lrThreat;
 		// A roll above 125 out of (75 + 3·threat) becomes heavy. For example, threat 50 gives
 		// 100/225, which is about 0.44. Below threat 17 the chance is 0.
-		int num2 = 75 + num * 3;
-		int num3 = 125;
-		if (num2 < num3)
+		int lnRollRange = 75 + lnThreat * 3;
+		int lnThreshold = 125;
+		if (lnRollRange < lnThreshold)
 		{
 			return 0f;
 		}
-		int num4 = num2 - num3;
-		return (float)num4 / (float)num2;
+		int lnRollsAbove = lnRollRange - lnThreshold;
+		return (float)lnRollsAbove / (float)lnRollRange;
 	}
 
 	public static float GetBossChance(float lrThreat)
 	{
-		int num = (int)lrThreat;
-		int num2 = 75 + num * 3;
-		int num3 = 250;
-		if (num2 < num3)
+		int lnThreat = (int)lrThreat;
+		int lnRollRange = 75 + lnThreat * 3;
+		int lnThreshold = 250;
+		if (lnRollRange < lnThreshold)
 		{
 			return 0f;
 		}
-		int num4 = num2 - num3;
-		return (float)num4 / (float)num2;
+		int lnRollsAbove = lnRollRange - lnThreshold;
+		return (float)lnRollsAbove / (float)lnRollRange;
 	}
 
 	private void AddMobToSpawnWave()
 	{
 		MobType mobType = MobType.TD_Wasp_Fast;
-		int num = 75;
-		num += mnSubWaveLevel * 3;
+		int lnRollRange = 75;
+		lnRollRange += mnSubWaveLevel * 3;
 		// A roll above 75 becomes normal, above 125 heavy, and above 250 boss. A stronger type
 		// spends extra budget: 1, 6 and 35 in total. When a type is at its cap (50 heavies or 10
 		// bosses), the budget is refunded and nothing is added.
-		int num2 = mRand.Next(0, num);
-		if (num2 > 75)
+		int lnRoll = mRand.Next(0, lnRollRange);
+		if (lnRoll > 75)
 		{
 			mobType = MobType.TD_Wasp;
 			mnSubWaveMobCount--;
 		}
-		if (num2 > 125)
+		if (lnRoll > 125)
 		{
 			if (maMobsToSpawnThisSubWave[9] >= 50)
 			{
@@ -883,7 +883,7 @@ public class MobSpawnManager
 			mobType = MobType.TD_Wasp_Heavy;
 			mnSubWaveMobCount -= 5;
 		}
-		if (num2 > 250)
+		if (lnRoll > 250)
 		{
 			if (maMobsToSpawnThisSubWave[10] >= 10)
 			{
@@ -930,47 +930,47 @@ public class MobSpawnManager
 
 	public static float GetBaseThreat()
 	{
-		float num = GameManager.mnBarsLastMin / 20f;
-		if (num == 0f)
+		float lrThreat = GameManager.mnBarsLastMin / 20f;
+		if (lrThreat == 0f)
 		{
-			num = GameManager.mnBarsThisMin / 20f;
+			lrThreat = GameManager.mnBarsThisMin / 20f;
 		}
-		float num2 = GameManager.mrPowerLastMin / 1875f;
-		if (num2 == 0f)
+		float lrPowerThreat = GameManager.mrPowerLastMin / 1875f;
+		if (lrPowerThreat == 0f)
 		{
-			num2 = GameManager.mrPowerThisMin / 1875f;
+			lrPowerThreat = GameManager.mrPowerThisMin / 1875f;
 		}
-		float num3 = (float)GameManager.mnOresLastMin / 275f;
-		if (num3 == 0f)
+		float lrOreThreat = (float)GameManager.mnOresLastMin / 275f;
+		if (lrOreThreat == 0f)
 		{
-			num3 = (float)GameManager.mnOresThisMin / 275f;
+			lrOreThreat = (float)GameManager.mnOresThisMin / 275f;
 		}
-		num += num2;
-		num += num3;
+		lrThreat += lrPowerThreat;
+		lrThreat += lrOreThreat;
 		// A full orbital transmitter alone sets the threat to at least 200, which is also the cap
 		// before agitators.
-		float num4 = OrbitalEnergyTransmitter.mrGlobalPower / OrbitalEnergyTransmitter.mrMaxPower;
-		num4 *= 200f;
-		if (num < num4)
+		float lrOrbitalThreat = OrbitalEnergyTransmitter.mrGlobalPower / OrbitalEnergyTransmitter.mrMaxPower;
+		lrOrbitalThreat *= 200f;
+		if (lrThreat < lrOrbitalThreat)
 		{
-			num = num4;
+			lrThreat = lrOrbitalThreat;
 		}
-		if (num > 200f)
+		if (lrThreat > 200f)
 		{
 			Achievements.UnlockAchievementDelayed(Achievements.eAchievements.eFlySwatter);
-			num = 200f;
+			lrThreat = 200f;
 		}
 		// Each agitator adds 10% of the capped threat. Each calmer subtracts 0.5, and the result
 		// never drops below 0.
-		mrBonusThreat = num * ((float)SegmentUpdater.mnNumWaspAgitators * 0.1f);
-		num += mrBonusThreat;
-		float num5 = (float)SegmentUpdater.mnNumWaspCalmers * 0.5f;
-		num -= num5;
-		if (num < 0f)
+		mrBonusThreat = lrThreat * ((float)SegmentUpdater.mnNumWaspAgitators * 0.1f);
+		lrThreat += mrBonusThreat;
+		float lrCalmerReduction = (float)SegmentUpdater.mnNumWaspCalmers * 0.5f;
+		lrThreat -= lrCalmerReduction;
+		if (lrThreat < 0f)
 		{
-			num = 0f;
+			lrThreat = 0f;
 		}
-		mrPreviousBaseThreat = num;
+		mrPreviousBaseThreat = lrThreat;
 		if (mrSmoothedBaseThreat > mrPeakBaseThreat)
 		{
 			mrPeakBaseThreat = mrSmoothedBaseThreat;
@@ -979,27 +979,27 @@ public class MobSpawnManager
 		// moves 1/64 toward the current threat, once for each condition that holds.
 		if (mrSmoothedBaseThreat < 0.15f)
 		{
-			LerpSmoothedThreatRapidly(num);
+			LerpSmoothedThreatRapidly(lrThreat);
 		}
 		if (GameManager.mnBarsLastMin == 0)
 		{
-			LerpSmoothedThreatRapidly(num);
+			LerpSmoothedThreatRapidly(lrThreat);
 		}
 		if (GameManager.mrPowerLastMin == 0f)
 		{
-			LerpSmoothedThreatRapidly(num);
+			LerpSmoothedThreatRapidly(lrThreat);
 		}
 		if (GameManager.mnOresLastMin == 0)
 		{
-			LerpSmoothedThreatRapidly(num);
+			LerpSmoothedThreatRapidly(lrThreat);
 		}
-		return num;
+		return lrThreat;
 	}
 
 	private static void LerpSmoothedThreatRapidly(float lrThreat)
 	{
-		float num = lrThreat - mrSmoothedBaseThreat;
-		mrSmoothedBaseThreat += num / 64f;
+		float lrThreatDelta = lrThreat - mrSmoothedBaseThreat;
+		mrSmoothedBaseThreat += lrThreatDelta / 64f;
 	}
 
 	private void CalcNextTDTime()
@@ -1088,14 +1088,14 @@ public class MobSpawnManager
 		mbMobsAreSpawning = true;
 		mbAttackUnderway = true;
 		GetBaseThreat();
-		float num = mrSmoothedBaseThreat;
+		float lrStartingWave = mrSmoothedBaseThreat;
 		// After a loss the starting sub-wave is a fifth of the threat. The attack always runs 5
 		// sub-waves past its start.
 		if (!mbWonLastRound)
 		{
-			num /= 5f;
+			lrStartingWave /= 5f;
 		}
-		mnSubWaveLevel = (int)num;
+		mnSubWaveLevel = (int)lrStartingWave;
 		mnSubWaveMax = mnSubWaveLevel + 5;
 		Debug.LogWarning("Starting on wave" + mnSubWaveLevel + " due to base threat of " + GetBaseThreat().ToString("P0") + " - final wave is " + mnSubWaveMax);
 		ConfigureSubWaveMakeup();
@@ -1108,23 +1108,23 @@ public class MobSpawnManager
 		{
 			return;
 		}
-		long num = CentralPowerHub.mnCPH_X + mnSpawnCentreX;
-		long num2 = CentralPowerHub.mnCPH_Y + mnSpawnCentreY;
-		long num3 = CentralPowerHub.mnCPH_Z + mnSpawnCentreZ;
-		int num4 = mRand.Next(-16, 16);
-		int num5 = mRand.Next(0, 16);
-		int num6 = mRand.Next(-16, 16);
-		num += num4;
-		num2 += num5;
-		num3 += num6;
+		long lnSpawnX = CentralPowerHub.mnCPH_X + mnSpawnCentreX;
+		long lnSpawnY = CentralPowerHub.mnCPH_Y + mnSpawnCentreY;
+		long lnSpawnZ = CentralPowerHub.mnCPH_Z + mnSpawnCentreZ;
+		int lnOffsetX = mRand.Next(-16, 16);
+		int lnOffsetY = mRand.Next(0, 16);
+		int lnOffsetZ = mRand.Next(-16, 16);
+		lnSpawnX += lnOffsetX;
+		lnSpawnY += lnOffsetY;
+		lnSpawnZ += lnOffsetZ;
 		bool lbLocationObstructed = false;
-		Segment segment = TryToSpawnTDMobAt(num, num2, num3, out lbLocationObstructed);
+		Segment segment = TryToSpawnTDMobAt(lnSpawnX, lnSpawnY, lnSpawnZ, out lbLocationObstructed);
 		// The facing vector points from the hub toward the spawn centre, with most of its vertical
 		// part removed.
-		Vector3 zero = new Vector3(mnSpawnCentreX - CentralPowerHub.mnCPH_X, mnSpawnCentreY - CentralPowerHub.mnCPH_Y, mnSpawnCentreZ - CentralPowerHub.mnCPH_Z);
-		zero.Normalize();
-		zero.y *= 0.1f;
-		Vector3 look = Vector3.zero;
+		Vector3 lLook = new Vector3(mnSpawnCentreX - CentralPowerHub.mnCPH_X, mnSpawnCentreY - CentralPowerHub.mnCPH_Y, mnSpawnCentreZ - CentralPowerHub.mnCPH_Z);
+		lLook.Normalize();
+		lLook.y *= 0.1f;
+		Vector3 lBlockOffset = Vector3.zero;
 		// On a blocked spot, difficulties other than Normal spawn a tunnelling attacker instead.
 		// This still counts as a failed spawn.
 		if (lbLocationObstructed)
@@ -1135,12 +1135,12 @@ public class MobSpawnManager
 				{
 					Debug.LogError("Uh... confused. ");
 				}
-				MobEntity mobEntity = MobManager.instance.SpawnMob(MobType.TD_TunnelNuker, segment, num, num2, num3, look, zero);
+				MobEntity mobEntity = MobManager.instance.SpawnMob(MobType.TD_TunnelNuker, segment, lnSpawnX, lnSpawnY, lnSpawnZ, lBlockOffset, lLook);
 			}
 		}
 		else if (segment != null)
 		{
-			MobEntity mobEntity2 = MobManager.instance.SpawnMob(lType, segment, num, num2, num3, look, zero);
+			MobEntity lSpawnedMob = MobManager.instance.SpawnMob(lType, segment, lnSpawnX, lnSpawnY, lnSpawnZ, lBlockOffset, lLook);
 			mnMobsSuccessfullySpawned++;
 			return;
 		}
@@ -1149,31 +1149,31 @@ public class MobSpawnManager
 
 	private void SpawnMobAroundPlayer(MobType lMobType)
 	{
-		long num = long.MinValue;
-		long num2 = long.MaxValue;
-		ushort num3 = 0;
+		long lnMinRelY = long.MinValue;
+		long lnMaxRelY = long.MaxValue;
+		ushort lRequiredType = 0;
 		if (lMobType == MobType.WormBoss)
 		{
-			num3 = 68;
+			lRequiredType = 68;
 		}
 		// Only player heights relative to the origin within each type's band allow a spawn. Camo
 		// requires -536..-136, lava worm -1416..-936, and other types have no limit.
-		int num4 = -12;
+		int lnMinOffsetY = -12;
 		if (lMobType == MobType.CamoBot)
 		{
-			num = -536L;
-			num2 = -136L;
+			lnMinRelY = -536L;
+			lnMaxRelY = -136L;
 		}
 		if (lMobType == MobType.WormBossLava)
 		{
-			num = -1416L;
-			num2 = -936L;
-			num3 = 168;
-			num4 = -32;
+			lnMinRelY = -1416L;
+			lnMaxRelY = -936L;
+			lRequiredType = 168;
+			lnMinOffsetY = -32;
 		}
-		long num5 = WorldScript.mLocalPlayer.mnWorldX;
-		long num6 = WorldScript.mLocalPlayer.mnWorldY;
-		long num7 = WorldScript.mLocalPlayer.mnWorldZ;
+		long lnSpawnX = WorldScript.mLocalPlayer.mnWorldX;
+		long lnSpawnY = WorldScript.mLocalPlayer.mnWorldY;
+		long lnSpawnZ = WorldScript.mLocalPlayer.mnWorldZ;
 		if (NetworkManager.mbHostingServer && NetworkManager.ThreadRunning)
 		{
 			int count = NetworkManager.instance.mServerThread.connections.Count;
@@ -1193,9 +1193,9 @@ public class MobSpawnManager
 					}
 					if (networkServerConnection.mPlayer != null)
 					{
-						num5 = networkServerConnection.mPlayer.mnWorldX;
-						num6 = networkServerConnection.mPlayer.mnWorldY;
-						num7 = networkServerConnection.mPlayer.mnWorldZ;
+						lnSpawnX = networkServerConnection.mPlayer.mnWorldX;
+						lnSpawnY = networkServerConnection.mPlayer.mnWorldY;
+						lnSpawnZ = networkServerConnection.mPlayer.mnWorldZ;
 					}
 				}
 				else
@@ -1208,48 +1208,48 @@ public class MobSpawnManager
 				Console.WriteLine("Attempted to spawn a mob around player " + index + " but apparently there were only " + NetworkManager.instance.mServerThread.mPlayingConnections.Count + " connections. There were " + NetworkManager.instance.mServerThread.mPlayingConnections.Count + " playing connections tho!");
 			}
 		}
-		long num8 = num6 - WorldScript.mDefaultOffset;
+		long lnRelY = lnSpawnY - WorldScript.mDefaultOffset;
 		// A position of long.MinValue/MaxValue as the band edges means no height limit.
-		if (num8 >= num && num8 <= num2)
+		if (lnRelY >= lnMinRelY && lnRelY <= lnMaxRelY)
 		{
-			long num9 = mRand.Next(-24, 24);
-			long num10 = mRand.Next(-24, 24);
+			long lnOffsetX = mRand.Next(-24, 24);
+			long lnOffsetZ = mRand.Next(-24, 24);
 			// Offsets are pushed outward to 32..55 blocks from the player on each axis, so nothing
 			// appears right next to them.
-			if (num9 <= 0)
+			if (lnOffsetX <= 0)
 			{
-				num9 -= 32;
+				lnOffsetX -= 32;
 			}
-			if (num9 > 0)
+			if (lnOffsetX > 0)
 			{
-				num9 += 32;
+				lnOffsetX += 32;
 			}
-			if (num10 <= 0)
+			if (lnOffsetZ <= 0)
 			{
-				num10 -= 32;
+				lnOffsetZ -= 32;
 			}
-			if (num10 > 0)
+			if (lnOffsetZ > 0)
 			{
-				num10 += 32;
+				lnOffsetZ += 32;
 			}
-			num5 += num9;
-			num7 += num10;
-			num6 += mRand.Next(num4, 4);
-			int num11 = -1;
+			lnSpawnX += lnOffsetX;
+			lnSpawnZ += lnOffsetZ;
+			lnSpawnY += mRand.Next(lnMinOffsetY, 4);
+			int lnQuadrantCap = -1;
 			if (lMobType == MobType.WormBoss)
 			{
-				num11 = 4;
+				lnQuadrantCap = 4;
 			}
-			if (num11 > 0)
+			if (lnQuadrantCap > 0)
 			{
-				int num12 = GetCountForQuadrant((int)(num5 - WorldScript.mDefaultOffset), (int)(num7 - WorldScript.mDefaultOffset), lMobType);
-				if (num12 >= num11)
+				int lnQuadrantCount = GetCountForQuadrant((int)(lnSpawnX - WorldScript.mDefaultOffset), (int)(lnSpawnZ - WorldScript.mDefaultOffset), lMobType);
+				if (lnQuadrantCount >= lnQuadrantCap)
 				{
-					Debug.LogWarning("Cannot spawn any more " + lMobType + " as there are already " + num12 + " int his quadrant!");
+					Debug.LogWarning("Cannot spawn any more " + lMobType + " as there are already " + lnQuadrantCount + " int his quadrant!");
 					return;
 				}
 			}
-			SpawnMobOnGroundAt(num5, num6, num7, num3, lMobType);
+			SpawnMobOnGroundAt(lnSpawnX, lnSpawnY, lnSpawnZ, lRequiredType, lMobType);
 		}
 	}
 
@@ -1261,7 +1261,7 @@ public class MobSpawnManager
 		// open, it gives up.
 		for (int i = 0; i < 16; i++)
 		{
-			ushort num = lType;
+			ushort lTypeBelow = lType;
 			Segment segment = TryToSpawnMobAt(x, y, z, out lType);
 			if (i == 0 && segment != null)
 			{
@@ -1269,13 +1269,13 @@ public class MobSpawnManager
 			}
 			if (segment != null && i > 0)
 			{
-				if (lRequiredType != 0 && num != lRequiredType)
+				if (lRequiredType != 0 && lTypeBelow != lRequiredType)
 				{
 					continue;
 				}
-				Vector3 zero = Vector3.zero;
+				Vector3 lBlockOffset = Vector3.zero;
 				Vector3 look = WorldScript.mLocalPlayer.mLook;
-				MobEntity mobEntity = MobManager.instance.SpawnMob(lMobType, segment, x, y, z, zero, look);
+				MobEntity mobEntity = MobManager.instance.SpawnMob(lMobType, segment, x, y, z, lBlockOffset, look);
 				break;
 			}
 			y++;
