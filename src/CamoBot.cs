@@ -54,13 +54,13 @@ public class CamoBot : MonoBehaviour
 	{
 		// The spawn point is 4 units ahead of the player and one unit up, then scattered up to ±16
 		// in x and z.
-		Vector3 vector = WorldScript.instance.localPlayerInstance.mPosition + WorldScript.instance.localPlayerInstance.mForwards * 4f + WorldScript.instance.localPlayerInstance.transform.up;
-		vector.x += (float)UnityEngine.Random.Range(-16, 16);
-		vector.z += (float)UnityEngine.Random.Range(-16, 16);
+		Vector3 lSpawnPos = WorldScript.instance.localPlayerInstance.mPosition + WorldScript.instance.localPlayerInstance.mForwards * 4f + WorldScript.instance.localPlayerInstance.transform.up;
+		lSpawnPos.x += (float)UnityEngine.Random.Range(-16, 16);
+		lSpawnPos.z += (float)UnityEngine.Random.Range(-16, 16);
 		long x;
 		long y;
 		long z;
-		WorldScript.instance.mPlayerFrustrum.GetCoordsFromUnity(vector, out x, out y, out z);
+		WorldScript.instance.mPlayerFrustrum.GetCoordsFromUnity(lSpawnPos, out x, out y, out z);
 		this.Spawn(x, y, z);
 		base.transform.position = this.mUnityPos + this.mHeightMod;
 	}
@@ -103,8 +103,8 @@ public class CamoBot : MonoBehaviour
 			}
 			// This is the height relative to a fixed reference level. Outside the band from −300
 			// to −180, the bot stays hidden and only tries a teleport once every 600 frames.
-			int num = (int)(this.mnY - WorldScript.mDefaultOffset);
-			if (num < -300 || num > -180)
+			int lnRelY = (int)(this.mnY - WorldScript.mDefaultOffset);
+			if (lnRelY < -300 || lnRelY > -180)
 			{
 				Vector3 forward = base.transform.forward;
 				forward.y = 0f;
@@ -124,76 +124,76 @@ public class CamoBot : MonoBehaviour
 			this.mrStateTimer += Time.deltaTime;
 			Vector3 unityPos = this.mUnityPos;
 			WorldScript.instance.mPlayerFrustrum.GetCoordsFromUnity(unityPos, out this.mnX, out this.mnY, out this.mnZ);
-			ushort cube = WorldScript.instance.GetCube(this.mnX, this.mnY, this.mnZ);
-			ushort cube2 = WorldScript.instance.GetCube(this.mnX, this.mnY - 1L, this.mnZ);
+			ushort lCube = WorldScript.instance.GetCube(this.mnX, this.mnY, this.mnZ);
+			ushort lCubeBelow = WorldScript.instance.GetCube(this.mnX, this.mnY - 1L, this.mnZ);
 			// A zero cube here or below means the world data isn't loaded. The bot backs off
 			// instead of falling through.
-			if (cube == 0 || cube2 == 0)
+			if (lCube == 0 || lCubeBelow == 0)
 			{
 				this.NullTeleportSleepDelay = 1200;
 				return;
 			}
-			bool flag = CubeHelper.mabIsCubePassable[(int)cube];
-			bool flag2 = CubeHelper.mabIsCubePassable[(int)cube2];
+			bool lbPassable = CubeHelper.mabIsCubePassable[(int)lCube];
+			bool lbPassableBelow = CubeHelper.mabIsCubePassable[(int)lCubeBelow];
 			// The vertical change per frame works out as follows. In open air over open air, it
 			// sinks 0.1. When it is not in a passable cube, it rises: 0.1 if the cube below is
 			// also solid, 0.05 if it isn't. A passable cube over a solid one is resting, so it
 			// gets no vertical change.
-			float num2 = 0f;
-			if (flag && flag2)
+			float lrDriftY = 0f;
+			if (lbPassable && lbPassableBelow)
 			{
-				num2 -= 0.1f;
+				lrDriftY -= 0.1f;
 			}
-			if (!flag && !flag2)
+			if (!lbPassable && !lbPassableBelow)
 			{
-				num2 += 0.05f;
+				lrDriftY += 0.05f;
 			}
-			if (!flag)
+			if (!lbPassable)
 			{
-				num2 += 0.05f;
+				lrDriftY += 0.05f;
 			}
-			if (flag && !flag2)
+			if (lbPassable && !lbPassableBelow)
 			{
 				// While resting, the fractional part of y eases toward zero at 10× deltaTime.
 				// While hiding, x and z ease toward cell centres.
-				float num3 = this.mUnityPos.y - (float)((int)this.mUnityPos.y);
-				if (num3 > 0.01f)
+				float lrFraction = this.mUnityPos.y - (float)((int)this.mUnityPos.y);
+				if (lrFraction > 0.01f)
 				{
-					this.mUnityPos.y = this.mUnityPos.y - num3 * Time.deltaTime * 10f;
+					this.mUnityPos.y = this.mUnityPos.y - lrFraction * Time.deltaTime * 10f;
 				}
 				if (this.meState == CamoBot.eState.Hiding)
 				{
-					num3 = this.mUnityPos.x + 0.5f - (float)((int)(this.mUnityPos.x + 0.5f));
-					this.mUnityPos.x = this.mUnityPos.x - num3 * Time.deltaTime * 10f;
-					num3 = this.mUnityPos.z + 0.5f - (float)((int)(this.mUnityPos.z + 0.5f));
-					this.mUnityPos.z = this.mUnityPos.z - num3 * Time.deltaTime * 10f;
+					lrFraction = this.mUnityPos.x + 0.5f - (float)((int)(this.mUnityPos.x + 0.5f));
+					this.mUnityPos.x = this.mUnityPos.x - lrFraction * Time.deltaTime * 10f;
+					lrFraction = this.mUnityPos.z + 0.5f - (float)((int)(this.mUnityPos.z + 0.5f));
+					this.mUnityPos.z = this.mUnityPos.z - lrFraction * Time.deltaTime * 10f;
 				}
 			}
-			this.mUnityPos.y = this.mUnityPos.y + num2;
+			this.mUnityPos.y = this.mUnityPos.y + lrDriftY;
 			base.transform.position = this.mUnityPos + this.mHeightMod;
-			Vector3 vector = WorldScript.instance.localPlayerInstance.mPosition - base.transform.position;
+			Vector3 lToPlayer = WorldScript.instance.localPlayerInstance.mPosition - base.transform.position;
 			// Hide and reveal checks run only every 12 frames.
 			if (this.mnUpdates % 12 == 0)
 			{
 				// A positive dot means the player is facing toward the bot.
-				float num4 = Vector3.Dot(WorldScript.instance.localPlayerInstance.mForwards, vector);
-				float magnitude = vector.magnitude;
+				float lrDot = Vector3.Dot(WorldScript.instance.localPlayerInstance.mForwards, lToPlayer);
+				float lrDistToPlayer = lToPlayer.magnitude;
 				// UpdateHide is only called below HideDistance or beyond FarFeelingSafeDistance.
 				// Between those distances, the current state holds.
-				if (magnitude < this.HideDistance || magnitude > this.FarFeelingSafeDistance)
+				if (lrDistToPlayer < this.HideDistance || lrDistToPlayer > this.FarFeelingSafeDistance)
 				{
-					this.UpdateHide(magnitude, num4);
+					this.UpdateHide(lrDistToPlayer, lrDot);
 				}
 			}
 			if (this.meState == CamoBot.eState.Hiding && this.mrStateTimer < 5f)
 			{
-				Vector3 forward2 = base.transform.forward;
-				forward2.z *= 0.75f;
-				base.transform.forward = forward2;
+				Vector3 lForward = base.transform.forward;
+				lForward.z *= 0.75f;
+				base.transform.forward = lForward;
 			}
 			if (this.meState == CamoBot.eState.Opening && this.mrStateTimer >= 2f)
 			{
-				if (cube2 != this.mCamoType)
+				if (lCubeBelow != this.mCamoType)
 				{
 					this.SetNewState(CamoBot.eState.LookingForCamo);
 				}
@@ -204,29 +204,29 @@ public class CamoBot : MonoBehaviour
 			}
 			if (this.meState == CamoBot.eState.LookingForCamo)
 			{
-				float num5 = this.mrStateTimer;
-				if (num5 > 3f)
+				float lrWalkSpeed = this.mrStateTimer;
+				if (lrWalkSpeed > 3f)
 				{
-					num5 = 3f;
+					lrWalkSpeed = 3f;
 				}
 				else
 				{
-					base.gameObject.GetComponent<Animation>()["CamoBotWalk"].speed = num5 / 3f;
+					base.gameObject.GetComponent<Animation>()["CamoBotWalk"].speed = lrWalkSpeed / 3f;
 				}
-				Vector3 vector2 = base.transform.forward;
-				Vector3 vector3 = vector2;
-				vector3.y = 0f;
-				this.mUnityPos += vector3 * num5 * Time.deltaTime;
+				Vector3 lHeading = base.transform.forward;
+				Vector3 lFlatHeading = lHeading;
+				lFlatHeading.y = 0f;
+				this.mUnityPos += lFlatHeading * lrWalkSpeed * Time.deltaTime;
 				// The pitch is nudged 1/25 of the way toward the vertical drift each frame.
-				float num6 = (num2 * 10f - vector2.y) / 25f;
-				vector2.y += num6;
-				base.transform.forward = vector2;
+				float lrPitchStep = (lrDriftY * 10f - lHeading.y) / 25f;
+				lHeading.y += lrPitchStep;
+				base.transform.forward = lHeading;
 				// Beyond 16 units (sqrMagnitude over 256), the heading is steered toward a per-bot
 				// offset point around the player.
-				if (vector.sqrMagnitude > 256f)
+				if (lToPlayer.sqrMagnitude > 256f)
 				{
-					Vector3 b = WorldScript.instance.localPlayerInstance.mPosition + new Vector3(this.mrTrackPlayerXMod, 0f, this.mrTrackPlayerZMod) - base.transform.position;
-					base.transform.forward += (b - base.transform.forward) * Time.deltaTime * this.mrSpinRate;
+					Vector3 lToTarget = WorldScript.instance.localPlayerInstance.mPosition + new Vector3(this.mrTrackPlayerXMod, 0f, this.mrTrackPlayerZMod) - base.transform.position;
+					base.transform.forward += (lToTarget - base.transform.forward) * Time.deltaTime * this.mrSpinRate;
 					return;
 				}
 			}
@@ -238,19 +238,19 @@ public class CamoBot : MonoBehaviour
 	{
 		// If the player faces the bot, it hides within BehindHideDist. If the player faces away,
 		// it hides within the larger HideDistance.
-		bool flag = false;
+		bool lbShouldHide = false;
 		if (lrDot > 0f)
 		{
 			if (lrDistToPlayer < this.BehindHideDist)
 			{
-				flag = true;
+				lbShouldHide = true;
 			}
 		}
 		else if (lrDot < 0f && lrDistToPlayer < this.HideDistance)
 		{
-			flag = true;
+			lbShouldHide = true;
 		}
-		if (flag)
+		if (lbShouldHide)
 		{
 			// Closing needs more than 0.2 s in the current state, which stops the bot flickering
 			// between open and closed.
