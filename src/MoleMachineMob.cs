@@ -78,8 +78,8 @@ public class MoleMachineMob : MobEntity
 		}
 		if ((bool)WorldScript.mbIsServer)
 		{
-			int num = rand.Next(0, 100);
-			if (num < (int)((float)lnDamage * 2.5f))
+			int lnRoll = rand.Next(0, 100);
+			if (lnRoll < (int)((float)lnDamage * 2.5f))
 			{
 				Drop(GetDropType(), 1);
 			}
@@ -96,8 +96,8 @@ public class MoleMachineMob : MobEntity
 
 	private void Drop(ushort lType, int lCount)
 	{
-		ItemBase @object = ItemManager.SpawnCubeStack(lType, TerrainData.GetDefaultValue(lType), lCount);
-		ItemManager.instance.DropItem(@object, mnX, mnY, mnZ, Vector3.zero);
+		ItemBase lItem = ItemManager.SpawnCubeStack(lType, TerrainData.GetDefaultValue(lType), lCount);
+		ItemManager.instance.DropItem(lItem, mnX, mnY, mnZ, Vector3.zero);
 	}
 
 	private ushort GetDropType()
@@ -171,50 +171,50 @@ public class MoleMachineMob : MobEntity
 		mBlockOffset.y = 0f;
 		// Distance this step is speed 1 × time step. At a 0.05 s step, the mob moves 0.05 of a
 		// block.
-		float num = 1f * MobUpdateThread.mrPreviousUpdateTimeStep;
+		float lrStep = 1f * MobUpdateThread.mrPreviousUpdateTimeStep;
 		mMoveTime -= MobUpdateThread.mrPreviousUpdateTimeStep;
-		Vector3 vector = mBlockOffset + mMoveDelta * num;
+		Vector3 lNewOffset = mBlockOffset + mMoveDelta * lrStep;
 		CheckFalling();
-		int num2 = (int)mBlockOffset.x;
-		int num3 = (int)mBlockOffset.y;
-		int num4 = (int)mBlockOffset.z;
+		int lnBlocksX = (int)mBlockOffset.x;
+		int lnBlocksY = (int)mBlockOffset.y;
+		int lnBlocksZ = (int)mBlockOffset.z;
 		// Whole blocks in the offset are carried into the block coordinates and subtracted from
 		// the new offset.
-		if (num2 != 0 || num3 != 0 || num4 != 0)
+		if (lnBlocksX != 0 || lnBlocksY != 0 || lnBlocksZ != 0)
 		{
-			long mnX = this.mnX + num2;
-			long num5 = mnY + num3;
-			long num6 = mnZ + num4;
-			vector.x -= num2;
-			vector.y -= num3;
-			vector.z -= num4;
-			if (!MobManager.instance.MoveMob(this, mnX, num5, num6, vector))
+			long lnNewX = this.mnX + lnBlocksX;
+			long lnNewY = mnY + lnBlocksY;
+			long lnNewZ = mnZ + lnBlocksZ;
+			lNewOffset.x -= lnBlocksX;
+			lNewOffset.y -= lnBlocksY;
+			lNewOffset.z -= lnBlocksZ;
+			if (!MobManager.instance.MoveMob(this, lnNewX, lnNewY, lnNewZ, lNewOffset))
 			{
 				SetNewState(State.Idle);
 				Debug.Log("MoleMachine Move failed");
 			}
 			// Digs one block 2 up and 6 ahead along deltaZ, then a 5×5 face (x −2..2, y 0..4) 5
 			// ahead. Only deltaZ sets the direction.
-			long lBuildX = mnX;
-			long num7 = num5 + 2;
-			long num8 = num6 + (long)deltaZ * 6L;
-			Vector3 mLastDebugLPos = WorldScript.instance.mPlayerFrustrum.GetCoordsToUnity(lBuildX, num7, num8);
-			SurvivalParticleManager.mLastDebugLFPos = mLastDebugLPos;
-			DigOut(lBuildX, num7, num8);
-			num8 = num6 + deltaZ * 5;
+			long lBuildX = lnNewX;
+			long lBuildY = lnNewY + 2;
+			long lBuildZ = lnNewZ + (long)deltaZ * 6L;
+			Vector3 lDebugPos = WorldScript.instance.mPlayerFrustrum.GetCoordsToUnity(lBuildX, lBuildY, lBuildZ);
+			SurvivalParticleManager.mLastDebugLFPos = lDebugPos;
+			DigOut(lBuildX, lBuildY, lBuildZ);
+			lBuildZ = lnNewZ + deltaZ * 5;
 			for (int i = -2; i < 3; i++)
 			{
 				for (int j = 0; j < 5; j++)
 				{
-					lBuildX = mnX + i;
-					num7 = num5 + j;
-					DigOut(lBuildX, num7, num8);
+					lBuildX = lnNewX + i;
+					lBuildY = lnNewY + j;
+					DigOut(lBuildX, lBuildY, lBuildZ);
 				}
 			}
 		}
 		else
 		{
-			mBlockOffset = vector;
+			mBlockOffset = lNewOffset;
 		}
 		if (mMoveTime <= 0f)
 		{
@@ -239,18 +239,18 @@ public class MoleMachineMob : MobEntity
 	/// </summary>
 	private bool CheckFalling()
 	{
-		ushort cube = GetCube(mnX, mnY - 1, mnZ);
-		if (CubeHelper.IsTypeConsideredPassable(cube))
+		ushort lCubeBelow = GetCube(mnX, mnY - 1, mnZ);
+		if (CubeHelper.IsTypeConsideredPassable(lCubeBelow))
 		{
 			MobManager.instance.MoveMob(this, mnX, mnY - 1, mnZ, mBlockOffset);
 			CheckFalling();
 			return true;
 		}
-		ushort cube2 = GetCube(mnX, mnY, mnZ);
-		ushort cube3 = GetCube(mnX, mnY + 1, mnZ);
-		if (!CubeHelper.IsTypeConsideredPassable(cube2))
+		ushort lCube = GetCube(mnX, mnY, mnZ);
+		ushort lCubeAbove = GetCube(mnX, mnY + 1, mnZ);
+		if (!CubeHelper.IsTypeConsideredPassable(lCube))
 		{
-			if (CubeHelper.IsTypeConsideredPassable(cube3))
+			if (CubeHelper.IsTypeConsideredPassable(lCubeAbove))
 			{
 				MobManager.instance.MoveMob(this, mnX, mnY + 1, mnZ, mBlockOffset);
 			}
@@ -305,11 +305,11 @@ public class MoleMachineMob : MobEntity
 		}
 		// Tests the blocks one above ground level, one and two steps ahead. Both must be loaded
 		// (non-zero) and passable, or the mob retries after 1 second.
-		ushort cube = GetCube(mnX + deltaX, mnY + deltaY + 1, mnZ + deltaZ);
-		ushort cube2 = GetCube(mnX + deltaX + deltaX, mnY + deltaY + deltaY + 1, mnZ + deltaZ + deltaZ);
-		if (cube != 0 && cube2 != 0)
+		ushort lCubeAhead = GetCube(mnX + deltaX, mnY + deltaY + 1, mnZ + deltaZ);
+		ushort lCubeTwoAhead = GetCube(mnX + deltaX + deltaX, mnY + deltaY + deltaY + 1, mnZ + deltaZ + deltaZ);
+		if (lCubeAhead != 0 && lCubeTwoAhead != 0)
 		{
-			if (!CubeHelper.IsTypeConsideredPassable(cube) || !CubeHelper.IsTypeConsideredPassable(cube2))
+			if (!CubeHelper.IsTypeConsideredPassable(lCubeAhead) || !CubeHelper.IsTypeConsideredPassable(lCubeTwoAhead))
 			{
 				idleTime = 1f;
 				return;
