@@ -91,36 +91,36 @@ public class Wasp : MonoBehaviour
 		{
 			return;
 		}
-		GameObject obj = (GameObject)Object.Instantiate(ExplodeEffect, base.transform.position, Quaternion.identity);
-		obj.SetActive(true);
+		GameObject lExplosion = (GameObject)Object.Instantiate(ExplodeEffect, base.transform.position, Quaternion.identity);
+		lExplosion.SetActive(true);
 		PlayerStats.instance.WaspsKilled++;
 		PlayerStats.instance.MarkStatsDirty();
-		// num is 0, 2 or 4 and 2 becomes 4, giving base IDs 4002 or 4006, or 4000 for an armoured
+		// lnItemID is 0, 2 or 4 and 2 becomes 4, giving base IDs 4002 or 4006, or 4000 for an armoured
 		// wasp rolling 0; a roll of 0 to 90 (91 in 100) then subtracts one, and the floor keeps
 		// the result at least 4000.
-		int num = Random.Range(0, 3);
-		num *= 2;
-		if (num == 0 && mbHeavilyArmoured)
+		int lnItemID = Random.Range(0, 3);
+		lnItemID *= 2;
+		if (lnItemID == 0 && mbHeavilyArmoured)
 		{
-			num = -2;
+			lnItemID = -2;
 		}
-		if (num == 2)
+		if (lnItemID == 2)
 		{
-			num += 2;
+			lnItemID += 2;
 		}
-		num += 4002;
+		lnItemID += 4002;
 		if (Random.Range(0, 100) <= 90)
 		{
-			num--;
+			lnItemID--;
 		}
-		if (num < 4000)
+		if (lnItemID < 4000)
 		{
-			num = 4000;
+			lnItemID = 4000;
 		}
-		ItemBase itemBase = ItemManager.SpawnItem(num);
+		ItemBase itemBase = ItemManager.SpawnItem(lnItemID);
 		if (itemBase == null)
 		{
-			Debug.LogError("Error, old wasp couldn't spawn item ID " + num);
+			Debug.LogError("Error, old wasp couldn't spawn item ID " + lnItemID);
 		}
 		else
 		{
@@ -217,32 +217,32 @@ public class Wasp : MonoBehaviour
 			}
 			Vector3 unityPos = mUnityPos;
 			WorldScript.instance.mPlayerFrustrum.GetCoordsFromUnity(unityPos, out mnX, out mnY, out mnZ);
-			ushort cube = WorldScript.instance.GetCube(mnX, mnY - 1, mnZ);
-			ushort cube2 = WorldScript.instance.GetCube(mnX, mnY - 3, mnZ);
-			ushort cube3 = WorldScript.instance.GetCube((long)(forward.x * 5f) + mnX, mnY, (long)(forward.z * 5f) + mnZ);
+			ushort lCubeBelow = WorldScript.instance.GetCube(mnX, mnY - 1, mnZ);
+			ushort lCubeFarBelow = WorldScript.instance.GetCube(mnX, mnY - 3, mnZ);
+			ushort lCubeAhead = WorldScript.instance.GetCube((long)(forward.x * 5f) + mnX, mnY, (long)(forward.z * 5f) + mnZ);
 			// Unloaded terrain reads as 0; the wasp then sleeps 1200 frames before teleporting
 			// back near the player.
-			if (cube == 0 || cube2 == 0)
+			if (lCubeBelow == 0 || lCubeFarBelow == 0)
 			{
 				NullTeleportSleepDelay = 1200;
 				return;
 			}
-			bool flag = CubeHelper.mabIsCubePassable[cube];
-			bool flag2 = CubeHelper.mabIsCubePassable[cube2];
-			bool flag3 = CubeHelper.mabIsCubePassable[cube3];
-			if (!flag3)
+			bool lbPassableBelow = CubeHelper.mabIsCubePassable[lCubeBelow];
+			bool lbPassableFarBelow = CubeHelper.mabIsCubePassable[lCubeFarBelow];
+			bool lbPassableAhead = CubeHelper.mabIsCubePassable[lCubeAhead];
+			if (!lbPassableAhead)
 			{
 				mrSpeed *= 0.75f;
 			}
-			if (!flag)
+			if (!lbPassableBelow)
 			{
 				mrYVel += Time.deltaTime * 5f;
 			}
-			if (!flag2)
+			if (!lbPassableFarBelow)
 			{
 				mrYVel += Time.deltaTime;
 			}
-			if (flag2 && flag)
+			if (lbPassableFarBelow && lbPassableBelow)
 			{
 				mrYVel -= Time.deltaTime;
 			}
@@ -266,8 +266,8 @@ public class Wasp : MonoBehaviour
 					return;
 				}
 				Vector3 toPlayer = WorldScript.instance.localPlayerInstance.mPosition - mUnityPos;
-				float num = Vector3.Dot(forward, toPlayer);
-				if (num > 0f)
+				float lrCalmDot = Vector3.Dot(forward, toPlayer);
+				if (lrCalmDot > 0f)
 				{
 					if (toPlayer.sqrMagnitude < 256f)
 					{
@@ -277,12 +277,12 @@ public class Wasp : MonoBehaviour
 				return;
 			}
 			// Panic raises the buzz pitch, capped at 2.
-			float num2 = mrPanicTimer + 0.1f;
-			if (num2 > 2f)
+			float lrPitch = mrPanicTimer + 0.1f;
+			if (lrPitch > 2f)
 			{
-				num2 = 2f;
+				lrPitch = 2f;
 			}
-			GetComponent<AudioSource>().pitch = num2;
+			GetComponent<AudioSource>().pitch = lrPitch;
 			mrPanicTimer -= Time.deltaTime;
 			if (mrSpeed < 5f)
 			{
@@ -292,12 +292,12 @@ public class Wasp : MonoBehaviour
 			{
 				return;
 			}
-			Vector3 vector = WorldScript.instance.localPlayerInstance.mPosition - mUnityPos;
-			float num3 = Vector3.Dot(forward, vector);
-			if (num3 > 0f)
+			Vector3 lToPlayer = WorldScript.instance.localPlayerInstance.mPosition - mUnityPos;
+			float lrPanicDot = Vector3.Dot(forward, lToPlayer);
+			if (lrPanicDot > 0f)
 			{
 				mrPanicTimer += 0.125f;
-				if (vector.sqrMagnitude < 256f && mrSpinRate == 0f)
+				if (lToPlayer.sqrMagnitude < 256f && mrSpinRate == 0f)
 				{
 					mrSpinTime = 0f;
 				}
