@@ -196,24 +196,24 @@ public abstract class MobEntity
 			{
 				// The mob is visible if either ray reaches the player unobstructed. A ray that
 				// hits a missing segment forces it hidden.
-				bool flag = false;
+				bool lbVisible = false;
 				if (!mRequestF.mResult.mbHitSomething)
 				{
-					flag = true;
+					lbVisible = true;
 				}
 				if (!mRequestC.mResult.mbHitSomething)
 				{
-					flag = true;
+					lbVisible = true;
 				}
 				if (mRequestF.mResult.mbHitNullSegment)
 				{
-					flag = false;
+					lbVisible = false;
 				}
 				if (mRequestC.mResult.mbHitNullSegment)
 				{
-					flag = false;
+					lbVisible = false;
 				}
-				mbRaycastVisible = flag;
+				mbRaycastVisible = lbVisible;
 				mRequestF = null;
 				mRequestC = null;
 			}
@@ -221,13 +221,13 @@ public abstract class MobEntity
 			// ever in flight.
 			if (mRequestF == null && mRequestC == null)
 			{
-				long num = mnX;
-				long num2 = mnY;
-				long num3 = mnZ;
-				num += (long)(mLook.x * 2f);
-				num2 += (long)(mLook.y * 2f);
-				num3 += (long)(mLook.z * 2f);
-				mRequestF = RaycastManager.instance.RequestRaycast(num, num2, num3, Vector3.zero, WorldScript.mLocalPlayer.mnWorldX, WorldScript.mLocalPlayer.mnWorldY, WorldScript.mLocalPlayer.mnWorldZ, new Vector3(0f, 1.75f, 0f) + WorldScript.mLocalPlayer.mBlockOffset);
+				long lnRayX = mnX;
+				long lnRayY = mnY;
+				long lnRayZ = mnZ;
+				lnRayX += (long)(mLook.x * 2f);
+				lnRayY += (long)(mLook.y * 2f);
+				lnRayZ += (long)(mLook.z * 2f);
+				mRequestF = RaycastManager.instance.RequestRaycast(lnRayX, lnRayY, lnRayZ, Vector3.zero, WorldScript.mLocalPlayer.mnWorldX, WorldScript.mLocalPlayer.mnWorldY, WorldScript.mLocalPlayer.mnWorldZ, new Vector3(0f, 1.75f, 0f) + WorldScript.mLocalPlayer.mBlockOffset);
 				mRequestF.mbTravelThroughTransparency = true;
 				mRequestF.mbTravelThroughEntities = true;
 				mRequestC = RaycastManager.instance.RequestRaycast(mnX, mnY, mnZ, Vector3.zero, WorldScript.mLocalPlayer.mnWorldX, WorldScript.mLocalPlayer.mnWorldY, WorldScript.mLocalPlayer.mnWorldZ, new Vector3(0f, 1.75f, 0f) + WorldScript.mLocalPlayer.mBlockOffset);
@@ -260,12 +260,12 @@ public abstract class MobEntity
 				mbRaycastVisible = true;
 				return;
 			}
-			long mnWorldX = WorldScript.mLocalPlayer.mnWorldX;
-			long mnWorldY = WorldScript.mLocalPlayer.mnWorldY;
-			long mnWorldZ = WorldScript.mLocalPlayer.mnWorldZ;
+			long lnPlayerX = WorldScript.mLocalPlayer.mnWorldX;
+			long lnPlayerY = WorldScript.mLocalPlayer.mnWorldY;
+			long lnPlayerZ = WorldScript.mLocalPlayer.mnWorldZ;
 			// Mob minus player, so the vector points from the player toward the mob. The dot
 			// product below is not normalised and grows with distance.
-			mVectorToPlayer = new Vector3(mnX - mnWorldX, mnY - mnWorldY, mnZ - mnWorldZ);
+			mVectorToPlayer = new Vector3(mnX - lnPlayerX, mnY - lnPlayerY, mnZ - lnPlayerZ);
 			mDistanceToPlayer = mVectorToPlayer.magnitude;
 			mDotWithPlayerForwards = Vector3.Dot(WorldScript.instance.localPlayerInstance.mForwards, mVectorToPlayer);
 		}
