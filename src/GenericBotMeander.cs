@@ -30,10 +30,10 @@ public class GenericBotMeander : MonoBehaviour
 		{
 			return;
 		}
-		WorldFrustrum mPlayerFrustrum = WorldScript.instance.mPlayerFrustrum;
-		this.mnOffsetX = mPlayerFrustrum.mOriginX;
-		this.mnOffsetY = mPlayerFrustrum.mOriginY;
-		this.mnOffsetZ = mPlayerFrustrum.mOriginZ;
+		WorldFrustrum lFrustrum = WorldScript.instance.mPlayerFrustrum;
+		this.mnOffsetX = lFrustrum.mOriginX;
+		this.mnOffsetY = lFrustrum.mOriginY;
+		this.mnOffsetZ = lFrustrum.mOriginZ;
 		this.mUnityPosition = base.transform.position;
 		this.mTarget = WorldScript.instance.localPlayerInstance.gameObject;
 		if (this.mTarget == null)
@@ -72,7 +72,7 @@ public class GenericBotMeander : MonoBehaviour
 			return;
 		}
 		this.mnUpdates++;
-		Vector3 vector = this.mVel * Time.deltaTime;
+		Vector3 lStep = this.mVel * Time.deltaTime;
 		// The target velocity decays 1% per frame and sinks by deltaTime a second until its y
 		// reaches −0.75. Left alone, this pulls the bot down.
 		this.mTargetVel *= 0.99f;
@@ -80,8 +80,8 @@ public class GenericBotMeander : MonoBehaviour
 		{
 			this.mTargetVel.y = this.mTargetVel.y - Time.deltaTime;
 		}
-		Vector3 vector2 = this.mVel;
-		vector2.y /= 2f;
+		Vector3 lFacing = this.mVel;
+		lFacing.y /= 2f;
 		this.mrFlightTimer += Time.deltaTime;
 		// After 15 s of flight at a speed below 1, the bot lands. Once it has been touching ground
 		// for over 5 s, it picks a new heading.
@@ -109,34 +109,34 @@ public class GenericBotMeander : MonoBehaviour
 				this.mbLanding = false;
 			}
 		}
-		else if (vector2 != Vector3.zero)
+		else if (lFacing != Vector3.zero)
 		{
-			base.transform.forward = vector2;
+			base.transform.forward = lFacing;
 		}
 		// The velocity closes 10% per second of the gap to the target velocity.
-		Vector3 b = this.mTargetVel - this.mVel;
-		this.mVel += b * Time.deltaTime * 0.1f;
-		this.mUnityPosition += vector;
+		Vector3 lVelGap = this.mTargetVel - this.mVel;
+		this.mVel += lVelGap * Time.deltaTime * 0.1f;
+		this.mUnityPosition += lStep;
 		long x = this.mnOffsetX + (long)Mathf.Floor(this.mUnityPosition.x);
 		// The probe sits 0.5 plus the hover height below the bot. Landing sets the hover height to
 		// 0, and nothing here sets it back.
 		long y = this.mnOffsetY + (long)Mathf.Floor(this.mUnityPosition.y - 0.5f - this.mrHoverHeight);
 		long z = this.mnOffsetZ + (long)Mathf.Floor(this.mUnityPosition.z);
-		ushort cube = WorldScript.instance.GetCube(x, y, z);
-		bool flag = false;
-		if (cube == 1)
+		ushort lProbeCube = WorldScript.instance.GetCube(x, y, z);
+		bool lbAirOrWater = false;
+		if (lProbeCube == 1)
 		{
-			flag = true;
+			lbAirOrWater = true;
 		}
-		if (cube == 62)
+		if (lProbeCube == 62)
 		{
-			flag = true;
+			lbAirOrWater = true;
 		}
-		if (cube == 0)
+		if (lProbeCube == 0)
 		{
 			this.mbIntersectingGround = false;
 		}
-		else if (flag)
+		else if (lbAirOrWater)
 		{
 			this.mbIntersectingGround = false;
 		}
@@ -180,16 +180,16 @@ public class GenericBotMeander : MonoBehaviour
 			return;
 		}
 		Vector3 position = base.transform.position;
-		Vector3 vector = Camera.current.WorldToScreenPoint(position);
-		if (vector.z < 0f)
+		Vector3 lScreenPos = Camera.current.WorldToScreenPoint(position);
+		if (lScreenPos.z < 0f)
 		{
 			return;
 		}
-		vector.y = (float)Screen.height - vector.y;
+		lScreenPos.y = (float)Screen.height - lScreenPos.y;
 		string info = this.Info;
-		float a = (float)info.Length;
-		a *= this.lrNameScale;
-		GUI.Box(new Rect(vector.x - a, vector.y - 24f, a * 2f, 24f), info);
+		float lrHalfWidth = (float)info.Length;
+		lrHalfWidth *= this.lrNameScale;
+		GUI.Box(new Rect(lScreenPos.x - lrHalfWidth, lScreenPos.y - 24f, lrHalfWidth * 2f, 24f), info);
 	}
 
 	public long mnOffsetX;
