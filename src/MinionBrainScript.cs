@@ -361,10 +361,10 @@ public class MinionBrainScript {
     /// <summary>
     /// Speed 3 is set after SetNewGoal, whose SetNewJob resets mrSpeed to 1.
     /// </summary>
-    public void Build(ref Vector3 vector3, byte p)
+    public void Build(ref Vector3 lTarg, byte lOrderData)
     {
-        SetTarget(ref vector3);
-        mnOrderData = p;
+        SetTarget(ref lTarg);
+        mnOrderData = lOrderData;
         mnOrderData++;
         mnOrderData--;
         mrBuildTimer = 0f;
