@@ -111,9 +111,9 @@ public class SpiderFoot : MonoBehaviour
 			{
 				return;
 			}
-			float x = base.transform.position.x - mBody.transform.position.x;
-			float y = base.transform.position.z - mBody.transform.position.z;
-			mVecToBody = new Vector2(x, y);
+			float lrOffsetX = base.transform.position.x - mBody.transform.position.x;
+			float lrOffsetZ = base.transform.position.z - mBody.transform.position.z;
+			mVecToBody = new Vector2(lrOffsetX, lrOffsetZ);
 			mrRestDist = mVecToBody.magnitude;
 			mVecToBody.Normalize();
 			mbInitialised = true;
@@ -158,102 +158,102 @@ public class SpiderFoot : MonoBehaviour
 				Debug.Log("Spider is in bonkers position?");
 				return;
 			}
-			Segment localSegment = WorldScript.instance.GetLocalSegment(mPosX, mPosY, mPosZ);
-			Segment segment;
+			Segment lFootSegment = WorldScript.instance.GetLocalSegment(mPosX, mPosY, mPosZ);
+			Segment lSegmentBelow;
 			// The cube below lies in the segment beneath only when the foot's Y is the bottom
 			// layer of a 16-high segment, e.g. Y 32 gives (31 % 16) == 15.
 			if ((mPosY - 1) % 16 == 15)
 			{
-				segment = WorldScript.instance.GetLocalSegment(mPosX, mPosY - 1, mPosZ);
+				lSegmentBelow = WorldScript.instance.GetLocalSegment(mPosX, mPosY - 1, mPosZ);
 			}
 			else
 			{
-				segment = localSegment;
+				lSegmentBelow = lFootSegment;
 			}
-			ushort num = 0;
-			ushort num2 = 0;
-			if (localSegment != null && localSegment.IsSegmentInAGoodState())
+			ushort lFootCube = 0;
+			ushort lUnderCube = 0;
+			if (lFootSegment != null && lFootSegment.IsSegmentInAGoodState())
 			{
-				num = localSegment.GetCube(mPosX, mPosY, mPosZ);
+				lFootCube = lFootSegment.GetCube(mPosX, mPosY, mPosZ);
 			}
-			if (segment != null && segment.IsSegmentInAGoodState())
+			if (lSegmentBelow != null && lSegmentBelow.IsSegmentInAGoodState())
 			{
-				num2 = segment.GetCube(mPosX, mPosY - 1, mPosZ);
+				lUnderCube = lSegmentBelow.GetCube(mPosX, mPosY - 1, mPosZ);
 			}
 			// Type 0 means the segment is missing or not ready, so the foot eases toward its rest
 			// spot instead of probing terrain.
-			if (num == 0)
+			if (lFootCube == 0)
 			{
 				mbFootInNullSpace = true;
-				float x2 = mBody.mPos.x + mVecToBody.x * mrRestDist;
-				float z = mBody.mPos.z + mVecToBody.y * mrRestDist;
-				float y2 = mBody.mPos.y + RestHeight;
-				Vector3 b = new Vector3(x2, y2, z);
-				int num3 = (int)(mPosY - WorldScript.mLocalPlayer.mnWorldY);
+				float lrRestX = mBody.mPos.x + mVecToBody.x * mrRestDist;
+				float lrRestZ = mBody.mPos.z + mVecToBody.y * mrRestDist;
+				float lrRestY = mBody.mPos.y + RestHeight;
+				Vector3 lRestTarget = new Vector3(lrRestX, lrRestY, lrRestZ);
+				int lnRelY = (int)(mPosY - WorldScript.mLocalPlayer.mnWorldY);
 				if (CentralPowerHub.mnCPH_X != 0L)
 				{
-					num3 = (int)(mPosY - CentralPowerHub.mnCPH_Y);
-					int num4 = (int)(mPosX - CentralPowerHub.mnCPH_X);
-					int num5 = (int)(mPosZ - CentralPowerHub.mnCPH_Z);
-					if (num4 < -16)
+					lnRelY = (int)(mPosY - CentralPowerHub.mnCPH_Y);
+					int lnRelX = (int)(mPosX - CentralPowerHub.mnCPH_X);
+					int lnRelZ = (int)(mPosZ - CentralPowerHub.mnCPH_Z);
+					if (lnRelX < -16)
 					{
-						b.x += 1f;
+						lRestTarget.x += 1f;
 					}
-					if (num4 > 16)
+					if (lnRelX > 16)
 					{
-						b.x -= 1f;
+						lRestTarget.x -= 1f;
 					}
-					if (num5 < -16)
+					if (lnRelZ < -16)
 					{
-						b.z += 1f;
+						lRestTarget.z += 1f;
 					}
-					if (num5 > 16)
+					if (lnRelZ > 16)
 					{
-						b.z -= 1f;
+						lRestTarget.z -= 1f;
 					}
-					if (num3 < -16)
+					if (lnRelY < -16)
 					{
-						b.y += 1f;
+						lRestTarget.y += 1f;
 					}
-					if (num3 > 16)
+					if (lnRelY > 16)
 					{
-						b.y -= 1f;
+						lRestTarget.y -= 1f;
 					}
 				}
 				// Without a hub the vertical nudge is taken against the player.
-				else if (num3 < -16)
+				else if (lnRelY < -16)
 				{
-					b.y += 1f;
+					lRestTarget.y += 1f;
 				}
-				else if (num3 > 16)
+				else if (lnRelY > 16)
 				{
-					b.y -= 1f;
+					lRestTarget.y -= 1f;
 				}
 				if (mPosY < 4611686017890516942L)
 				{
 					mrTimeUntilNextUpdate = 0.1f;
-					b.y += 10f;
+					lRestTarget.y += 10f;
 				}
 				mrTimeUntilNextUpdate = 0.1f;
 				// Moves one fifteenth of the remaining gap per call, e.g. 15 units away leaves 14
 				// after one step.
-				mFootPos += (b - mFootPos) / 15f;
+				mFootPos += (lRestTarget - mFootPos) / 15f;
 				return;
 			}
-			if (TerrainData.mEntries[num] != null)
+			if (TerrainData.mEntries[lFootCube] != null)
 			{
-				mFootType = TerrainData.mEntries[num].Name;
+				mFootType = TerrainData.mEntries[lFootCube].Name;
 			}
-			if (TerrainData.mEntries[num2] != null)
+			if (TerrainData.mEntries[lUnderCube] != null)
 			{
-				mUnderType = TerrainData.mEntries[num2].Name;
+				mUnderType = TerrainData.mEntries[lUnderCube].Name;
 			}
-			bool flag = CubeHelper.IsTypeConsideredPassable(num);
-			bool flag2 = CubeHelper.IsTypeConsideredPassable(num2);
+			bool lbFootPassable = CubeHelper.IsTypeConsideredPassable(lFootCube);
+			bool lbUnderPassable = CubeHelper.IsTypeConsideredPassable(lUnderCube);
 			mbEmbedded = false;
 			// Both cubes open means no ground, so the foot sinks; both solid means it is buried
 			// and rises.
-			if (flag && flag2)
+			if (lbFootPassable && lbUnderPassable)
 			{
 				mFootPos.y -= Time.deltaTime * 4f;
 				mbGrounded = false;
@@ -262,7 +262,7 @@ public class SpiderFoot : MonoBehaviour
 				mDebugStr = "In Air";
 				mrTimeUntilNextUpdate = 0f;
 			}
-			if (!flag && !flag2)
+			if (!lbFootPassable && !lbUnderPassable)
 			{
 				mFootPos.y += Time.deltaTime * 5f;
 				mbGrounded = false;
@@ -274,7 +274,7 @@ public class SpiderFoot : MonoBehaviour
 			}
 			// Open at the foot and solid beneath is the only grounded case; the footfall sound
 			// plays only on the transition into it.
-			if (flag && !flag2)
+			if (lbFootPassable && !lbUnderPassable)
 			{
 				if (!mbGrounded)
 				{
@@ -303,12 +303,12 @@ public class SpiderFoot : MonoBehaviour
 		if (meState == eState.eMovingFoot)
 		{
 			mrTimeUntilNextUpdate = 0f;
-			Vector3 vector = mLandPos - mFootPos;
+			Vector3 lToLand = mLandPos - mFootPos;
 			// Horizontal moves close a share of the gap each frame while height only rises; after
 			// one second the foot returns to planted and the planted pass lowers it onto the
 			// ground.
-			mFootPos.x += vector.x * Time.deltaTime * 2.5f;
-			mFootPos.z += vector.z * Time.deltaTime * 2.5f;
+			mFootPos.x += lToLand.x * Time.deltaTime * 2.5f;
+			mFootPos.z += lToLand.z * Time.deltaTime * 2.5f;
 			mFootPos.y += Time.deltaTime * 2.25f;
 			if (mrStateTimer > 1f)
 			{
@@ -321,10 +321,10 @@ public class SpiderFoot : MonoBehaviour
 	public void CalculateError()
 	{
 		CalcIdealPos();
-		float num = 0f;
-		num += Mathf.Abs(mCurrentIdealPos.x - mFootPos.x);
-		num += Mathf.Abs(mCurrentIdealPos.z - mFootPos.z);
-		mrCurrentError = num;
+		float lrError = 0f;
+		lrError += Mathf.Abs(mCurrentIdealPos.x - mFootPos.x);
+		lrError += Mathf.Abs(mCurrentIdealPos.z - mFootPos.z);
+		mrCurrentError = lrError;
 	}
 
 	public void MoveToIdealPos()
@@ -349,20 +349,20 @@ public class SpiderFoot : MonoBehaviour
 		{
 			mrErrorDistMod = mrRestDist;
 		}
-		float num = mrRestDist - mrErrorDistMod;
-		if (num < 1f)
+		float lrDist = mrRestDist - mrErrorDistMod;
+		if (lrDist < 1f)
 		{
-			num = 1f;
+			lrDist = 1f;
 		}
-		float num2 = mBody.mPos.x + mVecToBody.x * num;
-		float num3 = mBody.mPos.z + mVecToBody.y * num;
-		float num4 = mBody.mPos.y + RestHeight;
-		num2 = Mathf.Round(num2);
-		num4 = Mathf.Round(num4);
-		num3 = Mathf.Round(num3);
-		Vector3 vector = new Vector3(num2, num4, num3);
-		vector += mBody.SpiderBotHead.transform.forward * (mBody.mrSpeed * 1f);
-		mCurrentIdealPos = vector;
+		float lrX = mBody.mPos.x + mVecToBody.x * lrDist;
+		float lrZ = mBody.mPos.z + mVecToBody.y * lrDist;
+		float lrY = mBody.mPos.y + RestHeight;
+		lrX = Mathf.Round(lrX);
+		lrY = Mathf.Round(lrY);
+		lrZ = Mathf.Round(lrZ);
+		Vector3 lIdealPos = new Vector3(lrX, lrY, lrZ);
+		lIdealPos += mBody.SpiderBotHead.transform.forward * (mBody.mrSpeed * 1f);
+		mCurrentIdealPos = lIdealPos;
 		// Adding 0.5 after rounding puts the target at a block centre, e.g. 3.2 becomes 3.5.
 		mCurrentIdealPos.x = Mathf.Round(mCurrentIdealPos.x) + 0.5f;
 		mCurrentIdealPos.y = Mathf.Round(mCurrentIdealPos.y) + 0.5f;
@@ -371,22 +371,22 @@ public class SpiderFoot : MonoBehaviour
 
 	private void xOnGUI()
 	{
-		float num = 4f;
+		float lrCharWidth = 4f;
 		if (Camera.main == null)
 		{
 			return;
 		}
 		Vector3 position = base.transform.position;
-		Vector3 vector = Camera.main.WorldToScreenPoint(position);
-		if (vector.z < 0f)
+		Vector3 lScreenPos = Camera.main.WorldToScreenPoint(position);
+		if (lScreenPos.z < 0f)
 		{
 			return;
 		}
-		vector.y = (float)Screen.height - vector.y;
+		lScreenPos.y = (float)Screen.height - lScreenPos.y;
 		string debugStr = mDebugStr;
-		float num2 = debugStr.Length;
-		num2 *= num;
-		GUI.Box(new Rect(vector.x - num2, vector.y - 24f, num2 * 2f, 24f), debugStr);
-		GUI.Box(new Rect(vector.x - num2, vector.y, num2 * 2f, 24f), mrErrorDistMod.ToString("F2"));
+		float lrHalfWidth = debugStr.Length;
+		lrHalfWidth *= lrCharWidth;
+		GUI.Box(new Rect(lScreenPos.x - lrHalfWidth, lScreenPos.y - 24f, lrHalfWidth * 2f, 24f), debugStr);
+		GUI.Box(new Rect(lScreenPos.x - lrHalfWidth, lScreenPos.y, lrHalfWidth * 2f, 24f), mrErrorDistMod.ToString("F2"));
 	}
 }
