@@ -45,25 +45,25 @@ public class SpiderHead : MonoBehaviour
 			}
 			else
 			{
-				Vector3 b = new Vector3(SpiderBody.HeadX, SpiderBody.HeadY, SpiderBody.HeadZ);
+				Vector3 lHeadForward = new Vector3(SpiderBody.HeadX, SpiderBody.HeadY, SpiderBody.HeadZ);
 				// Assigning forward here normalises it, so the blend only changes direction, not
 				// length.
-				base.transform.forward += (b - base.transform.forward) * Time.deltaTime;
+				base.transform.forward += (lHeadForward - base.transform.forward) * Time.deltaTime;
 			}
 		}
 		else if (!WorldScript.mbIsServer)
 		{
-			Vector3 b2 = new Vector3(SpiderBody.HeadX, SpiderBody.HeadY, SpiderBody.HeadZ);
-			base.transform.forward += (b2 - base.transform.forward) * Time.deltaTime;
+			Vector3 lHeadForward = new Vector3(SpiderBody.HeadX, SpiderBody.HeadY, SpiderBody.HeadZ);
+			base.transform.forward += (lHeadForward - base.transform.forward) * Time.deltaTime;
 		}
 		else
 		{
 			// Turns toward the body's mVTT vector with a dead zone of 0.1 on the sideways dot
 			// product so the head does not jitter when nearly aligned.
-			Vector3 mVTT = mBody.mVTT;
-			float num = Vector3.Dot(mVTT, base.transform.right);
-			float num2 = Vector3.Dot(mVTT, base.transform.forward);
-			if (num2 < 0f)
+			Vector3 lVTT = mBody.mVTT;
+			float lrSideDot = Vector3.Dot(lVTT, base.transform.right);
+			float lrForwardDot = Vector3.Dot(lVTT, base.transform.forward);
+			if (lrForwardDot < 0f)
 			{
 				mbHeadFacingWrongWay = true;
 			}
@@ -71,11 +71,11 @@ public class SpiderHead : MonoBehaviour
 			{
 				mbHeadFacingWrongWay = false;
 			}
-			if (num < -0.1f)
+			if (lrSideDot < -0.1f)
 			{
 				base.transform.Rotate(0f, -0.2f * Time.deltaTime * 60f, 0f);
 			}
-			if (num > 0.1f)
+			if (lrSideDot > 0.1f)
 			{
 				base.transform.Rotate(0f, 0.2f * Time.deltaTime * 60f, 0f);
 			}
