@@ -21,11 +21,11 @@ public class ARTHERScript_Basic : MonoBehaviour
 	{
 		this.mnUpdates++;
 		this.mPosition = base.transform.position;
-		int num = Mathf.FloorToInt(this.mPosition.x);
-		int num2 = Mathf.FloorToInt(this.mPosition.z);
-		if (num != this.mnWorldX || num2 != this.mnWorldZ)
+		int lnCubeX = Mathf.FloorToInt(this.mPosition.x);
+		int lnCubeZ = Mathf.FloorToInt(this.mPosition.z);
+		if (lnCubeX != this.mnWorldX || lnCubeZ != this.mnWorldZ)
 		{
-			this.MoveToNewCube(num, num2);
+			this.MoveToNewCube(lnCubeX, lnCubeZ);
 		}
 		// The bot turns only on 10 frames out of every 120. The random start count in Start
 		// staggers when each bot turns.
@@ -35,11 +35,11 @@ public class ARTHERScript_Basic : MonoBehaviour
 		}
 		Vector3 forward = base.transform.forward;
 		Vector3 vector = this.mPosition;
-		float num3 = vector.y;
+		float lrHeight = vector.y;
 		// The bot closes the gap to the target height at a rate proportional to that gap. Example:
 		// with a gap of 2 at 60 fps, it moves about 0.033 this frame.
-		float num4 = this.mrCubeHeight - num3;
-		vector.y += num4 * Time.deltaTime;
+		float lrHeightGap = this.mrCubeHeight - lrHeight;
+		vector.y += lrHeightGap * Time.deltaTime;
 		vector += forward * Time.deltaTime * 1.1f;
 		base.transform.position = vector;
 	}
@@ -56,32 +56,32 @@ public class ARTHERScript_Basic : MonoBehaviour
 		{
 			return;
 		}
-		ushort cube2 = WorldScript.instance.GetCube(x, y - 1L, z);
-		bool flag = false;
-		bool flag2 = false;
+		ushort lCubeBelow = WorldScript.instance.GetCube(x, y - 1L, z);
+		bool lbCubeIsAirOrWater = false;
+		bool lbBelowIsAirOrWater = false;
 		if (cube == 1)
 		{
-			flag = true;
+			lbCubeIsAirOrWater = true;
 		}
 		if (cube == 62)
 		{
-			flag = true;
+			lbCubeIsAirOrWater = true;
 		}
-		if (cube2 == 1)
+		if (lCubeBelow == 1)
 		{
-			flag2 = true;
+			lbBelowIsAirOrWater = true;
 		}
-		if (cube2 == 62)
+		if (lCubeBelow == 62)
 		{
-			flag2 = true;
+			lbBelowIsAirOrWater = true;
 		}
 		// Both cubes of type 1 or 62 means the bot steps down. Neither means it steps up. A mixed
 		// pair holds the height.
-		if (flag && flag2)
+		if (lbCubeIsAirOrWater && lbBelowIsAirOrWater)
 		{
 			this.mrCubeHeight -= 1f;
 		}
-		if (!flag && !flag2)
+		if (!lbCubeIsAirOrWater && !lbBelowIsAirOrWater)
 		{
 			this.mrCubeHeight += 1f;
 		}
@@ -102,12 +102,12 @@ public class ARTHERScript_Basic : MonoBehaviour
 		Vector3 position = base.transform.position;
 		Vector3 vector = Camera.current.WorldToScreenPoint(position);
 		vector.y = (float)Screen.height - vector.y;
-		string text = this.mrCubeHeight.ToString();
-		float a = (float)text.Length;
-		a *= this.lrNameScale;
+		string lsHeightLabel = this.mrCubeHeight.ToString();
+		float lrHalfWidth = (float)lsHeightLabel.Length;
+		lrHalfWidth *= this.lrNameScale;
 		// This replaces the computed width with a fixed half-width of 16 pixels.
-		a = 16f;
-		GUI.Box(new Rect(vector.x - a, vector.y - 24f, a * 2f, 24f), text);
+		lrHalfWidth = 16f;
+		GUI.Box(new Rect(vector.x - lrHalfWidth, vector.y - 24f, lrHalfWidth * 2f, 24f), lsHeightLabel);
 	}
 
 	public long mnOffsetX;
