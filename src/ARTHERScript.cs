@@ -31,20 +31,20 @@ public class ARTHERScript : MonoBehaviour
 		this.mPower.Update(Time.deltaTime);
 		this.mBrain.Update(this.mPosition, Time.deltaTime);
 		this.mnUpdates++;
-		int num = Mathf.FloorToInt(this.mPosition.x);
-		int num2 = Mathf.FloorToInt(this.mPosition.z);
-		if (num != this.mnWorldX || num2 != this.mnWorldZ)
+		int lnCubeX = Mathf.FloorToInt(this.mPosition.x);
+		int lnCubeZ = Mathf.FloorToInt(this.mPosition.z);
+		if (lnCubeX != this.mnWorldX || lnCubeZ != this.mnWorldZ)
 		{
-			this.MoveToNewCube(num, num2);
+			this.MoveToNewCube(lnCubeX, lnCubeZ);
 		}
 		Vector3 vector = base.transform.forward;
 		// The new heading is the average of the current facing and the brain's target vector.
 		// Example: forward (1,0,0) and target (0,0,1) give (0.5,0,0.5).
 		vector += this.mBrain.mVecToTarg;
 		vector /= 2f;
-		Vector3 vector2 = this.mPosition;
-		vector2 += vector * Time.deltaTime * 1.1f;
-		base.transform.position = vector2;
+		Vector3 lNewPosition = this.mPosition;
+		lNewPosition += vector * Time.deltaTime * 1.1f;
+		base.transform.position = lNewPosition;
 	}
 
 	private void MoveToNewCube(int lnCubeX, int lnCubeZ)
@@ -58,32 +58,32 @@ public class ARTHERScript : MonoBehaviour
 		{
 			return;
 		}
-		ushort cube2 = WorldScript.instance.GetCube(x, y - 1L, z);
-		bool flag = false;
-		bool flag2 = false;
+		ushort lCubeBelow = WorldScript.instance.GetCube(x, y - 1L, z);
+		bool lbCubeIsAirOrWater = false;
+		bool lbBelowIsAirOrWater = false;
 		if (cube == 1)
 		{
-			flag = true;
+			lbCubeIsAirOrWater = true;
 		}
 		if (cube == 62)
 		{
-			flag = true;
+			lbCubeIsAirOrWater = true;
 		}
-		if (cube2 == 1)
+		if (lCubeBelow == 1)
 		{
-			flag2 = true;
+			lbBelowIsAirOrWater = true;
 		}
-		if (cube2 == 62)
+		if (lCubeBelow == 62)
 		{
-			flag2 = true;
+			lbBelowIsAirOrWater = true;
 		}
 		// If both the cube and the one below are type 1 or 62, the bot goes down a level. If
 		// neither is, it goes up a level. A mixed pair leaves the height unchanged.
-		if (flag && flag2)
+		if (lbCubeIsAirOrWater && lbBelowIsAirOrWater)
 		{
 			this.mrCubeHeight -= 1f;
 		}
-		if (!flag && !flag2)
+		if (!lbCubeIsAirOrWater && !lbBelowIsAirOrWater)
 		{
 			this.mrCubeHeight += 1f;
 		}
@@ -106,12 +106,12 @@ public class ARTHERScript : MonoBehaviour
 		// WorldToScreenPoint measures y from the bottom of the screen, but GUI measures from the
 		// top, so y is flipped.
 		vector.y = (float)Screen.height - vector.y;
-		string text = this.mrCubeHeight.ToString();
-		float a = (float)text.Length;
-		a *= this.lrNameScale;
+		string lsHeightLabel = this.mrCubeHeight.ToString();
+		float lrHalfWidth = (float)lsHeightLabel.Length;
+		lrHalfWidth *= this.lrNameScale;
 		// This overrides the length-based width, so the label is always 32 pixels wide.
-		a = 16f;
-		GUI.Box(new Rect(vector.x - a, vector.y - 24f, a * 2f, 24f), text);
+		lrHalfWidth = 16f;
+		GUI.Box(new Rect(vector.x - lrHalfWidth, vector.y - 24f, lrHalfWidth * 2f, 24f), lsHeightLabel);
 	}
 
 	public MinionBrainScript mBrain;
