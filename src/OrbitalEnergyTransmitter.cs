@@ -161,27 +161,27 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 				for (int k = MB_MIN_X; k <= MB_MAX_X; k++)
 				{
 					long cubeX = mnX + k;
-					long num = mnY + i;
+					long cubeY = mnY + i;
 					long cubeZ = mnZ + j;
 					if (k == 0 && i == 0 && j == 0)
 					{
 						continue;
 					}
-					if (deletedBlock != null && cubeX == deletedBlock.mnX && num == deletedBlock.mnY && cubeZ == deletedBlock.mnZ)
+					if (deletedBlock != null && cubeX == deletedBlock.mnX && cubeY == deletedBlock.mnY && cubeZ == deletedBlock.mnZ)
 					{
 						continue;
 					}
-					Segment segment = WorldScript.instance.GetSegment(cubeX, num, cubeZ);
+					Segment segment = WorldScript.instance.GetSegment(cubeX, cubeY, cubeZ);
 					if (segment == null || !segment.mbInitialGenerationComplete || segment.mbDestroyed)
 					{
 						mMBMState = MachineEntity.MBMState.Delinking;
 						RequestLowFrequencyUpdates();
 						return;
 					}
-					ushort cube = segment.GetCube(cubeX, num, cubeZ);
+					ushort cube = segment.GetCube(cubeX, cubeY, cubeZ);
 					if (cube == 544)
 					{
-						OrbitalEnergyTransmitter orbitalEnergyTransmitter = segment.FetchEntity(eSegmentEntity.OrbitalEnergyTransmitter, cubeX, num, cubeZ) as OrbitalEnergyTransmitter;
+						OrbitalEnergyTransmitter orbitalEnergyTransmitter = segment.FetchEntity(eSegmentEntity.OrbitalEnergyTransmitter, cubeX, cubeY, cubeZ) as OrbitalEnergyTransmitter;
 						if (orbitalEnergyTransmitter == null)
 						{
 							Debug.LogWarning("Failed to refind a OET entity? wut?");
@@ -221,21 +221,21 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 				for (int k = MB_MIN_X; k <= MB_MAX_X; k++)
 				{
 					long cubeX = mnX + k;
-					long num = mnY + i;
+					long cubeY = mnY + i;
 					long cubeZ = mnZ + j;
 					if (k == 0 && i == 0 && j == 0)
 					{
 						continue;
 					}
-					Segment segment = AttemptGetSegment(cubeX, num, cubeZ);
+					Segment segment = AttemptGetSegment(cubeX, cubeY, cubeZ);
 					if (segment == null)
 					{
 						return;
 					}
-					ushort cube = segment.GetCube(cubeX, num, cubeZ);
+					ushort cube = segment.GetCube(cubeX, cubeY, cubeZ);
 					if (cube == 544)
 					{
-						OrbitalEnergyTransmitter orbitalEnergyTransmitter = segment.FetchEntity(eSegmentEntity.OrbitalEnergyTransmitter, cubeX, num, cubeZ) as OrbitalEnergyTransmitter;
+						OrbitalEnergyTransmitter orbitalEnergyTransmitter = segment.FetchEntity(eSegmentEntity.OrbitalEnergyTransmitter, cubeX, cubeY, cubeZ) as OrbitalEnergyTransmitter;
 						if (orbitalEnergyTransmitter == null)
 						{
 							return;
@@ -293,7 +293,7 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 		long cubeX = lastX;
 		long cubeY = lastY;
 		long cubeZ = lastZ;
-		int num = 0;
+		int extent = 0;
 		for (int i = 0; i < 100; i++)
 		{
 			cubeX += x;
@@ -301,12 +301,12 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 			cubeZ += z;
 			if (IsCubeThisMachine(cubeX, cubeY, cubeZ, frustrum))
 			{
-				num++;
+				extent++;
 				continue;
 			}
 			break;
 		}
-		return num;
+		return extent;
 	}
 
 	private static bool IsCubeThisMachine(long checkX, long checkY, long checkZ, WorldFrustrum frustrum)
@@ -350,38 +350,38 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 		// Cheap first filter: count contiguous placement blocks on both sides of the new one, plus
 		// the block itself. For example, 4 to the left, 4 to the right and the block itself give
 		// 9, which meets MB_X.
-		int num = GetExtents(-1, 0, 0, lastX, lastY, lastZ, frustrum);
-		num += GetExtents(1, 0, 0, lastX, lastY, lastZ, frustrum);
-		num++;
-		if (MB_X > num)
+		int spanX = GetExtents(-1, 0, 0, lastX, lastY, lastZ, frustrum);
+		spanX += GetExtents(1, 0, 0, lastX, lastY, lastZ, frustrum);
+		spanX++;
+		if (MB_X > spanX)
 		{
 			return;
 		}
-		int num2 = GetExtents(0, -1, 0, lastX, lastY, lastZ, frustrum);
-		num2 += GetExtents(0, 1, 0, lastX, lastY, lastZ, frustrum);
-		num2++;
-		if (MB_Y > num2)
+		int spanY = GetExtents(0, -1, 0, lastX, lastY, lastZ, frustrum);
+		spanY += GetExtents(0, 1, 0, lastX, lastY, lastZ, frustrum);
+		spanY++;
+		if (MB_Y > spanY)
 		{
 			return;
 		}
-		int num3 = GetExtents(0, 0, -1, lastX, lastY, lastZ, frustrum);
-		num3 += GetExtents(0, 0, 1, lastX, lastY, lastZ, frustrum);
-		num3++;
-		if (MB_Z > num3)
+		int spanZ = GetExtents(0, 0, -1, lastX, lastY, lastZ, frustrum);
+		spanZ += GetExtents(0, 0, 1, lastX, lastY, lastZ, frustrum);
+		spanZ++;
+		if (MB_Z > spanZ)
 		{
 			return;
 		}
-		Debug.LogWarning("OET is detecting test span of " + num + ":" + num2 + ":" + num3);
+		Debug.LogWarning("OET is detecting test span of " + spanX + ":" + spanY + ":" + spanZ);
 		// Each cell is a candidate centre, stored as an offset from the placed block shifted by
 		// MB_MAX. All candidates start as valid.
-		bool[,,] array = new bool[MB_X, MB_Y, MB_Z];
+		bool[,,] candidateCentres = new bool[MB_X, MB_Y, MB_Z];
 		for (int i = MB_MIN_Y; i <= MB_MAX_Y; i++)
 		{
 			for (int j = MB_MIN_Z; j <= MB_MAX_Z; j++)
 			{
 				for (int k = MB_MIN_X; k <= MB_MAX_X; k++)
 				{
-					array[k + MB_MAX_X, i + MB_MAX_Y, j + MB_MAX_Z] = true;
+					candidateCentres[k + MB_MAX_X, i + MB_MAX_Y, j + MB_MAX_Z] = true;
 				}
 			}
 		}
@@ -404,31 +404,31 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 						return;
 					}
 					ushort cube = segment.GetCube(lastX + n, lastY + l, lastZ + m);
-					bool flag = false;
+					bool isPlacementBlock = false;
 					if (cube == 600)
 					{
 						ushort mValue = segment.GetCubeData(lastX + n, lastY + l, lastZ + m).mValue;
 						if (mValue == 5)
 						{
-							flag = true;
+							isPlacementBlock = true;
 						}
 					}
-					if (flag)
+					if (isPlacementBlock)
 					{
 						continue;
 					}
-					for (int num4 = MB_MIN_Y; num4 <= MB_MAX_Y; num4++)
+					for (int toCentreY = MB_MIN_Y; toCentreY <= MB_MAX_Y; toCentreY++)
 					{
-						for (int num5 = MB_MIN_Z; num5 <= MB_MAX_Z; num5++)
+						for (int toCentreZ = MB_MIN_Z; toCentreZ <= MB_MAX_Z; toCentreZ++)
 						{
-							for (int num6 = MB_MIN_X; num6 <= MB_MAX_X; num6++)
+							for (int toCentreX = MB_MIN_X; toCentreX <= MB_MAX_X; toCentreX++)
 							{
-								int num7 = n + num6;
-								int num8 = l + num4;
-								int num9 = m + num5;
-								if (num7 >= MB_MIN_X && num7 <= MB_MAX_X && num8 >= MB_MIN_Y && num8 <= MB_MAX_Y && num9 >= MB_MIN_Z && num9 <= MB_MAX_Z)
+								int centreX = n + toCentreX;
+								int centreY = l + toCentreY;
+								int centreZ = m + toCentreZ;
+								if (centreX >= MB_MIN_X && centreX <= MB_MAX_X && centreY >= MB_MIN_Y && centreY <= MB_MAX_Y && centreZ >= MB_MIN_Z && centreZ <= MB_MAX_Z)
 								{
-									array[num7 + MB_MAX_X, num8 + MB_MAX_Y, num9 + MB_MAX_Z] = false;
+									candidateCentres[centreX + MB_MAX_X, centreY + MB_MAX_Y, centreZ + MB_MAX_Z] = false;
 								}
 							}
 						}
@@ -436,39 +436,39 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 				}
 			}
 		}
-		int num10 = 0;
-		for (int num11 = MB_MIN_Y; num11 <= MB_MAX_Y; num11++)
+		int validCentreCount = 0;
+		for (int centreY = MB_MIN_Y; centreY <= MB_MAX_Y; centreY++)
 		{
-			for (int num12 = MB_MIN_Z; num12 <= MB_MAX_Z; num12++)
+			for (int centreZ = MB_MIN_Z; centreZ <= MB_MAX_Z; centreZ++)
 			{
-				for (int num13 = MB_MIN_X; num13 <= MB_MAX_X; num13++)
+				for (int centreX = MB_MIN_X; centreX <= MB_MAX_X; centreX++)
 				{
-					if (array[num13 + MB_MAX_X, num11 + MB_MAX_Y, num12 + MB_MAX_Z])
+					if (candidateCentres[centreX + MB_MAX_X, centreY + MB_MAX_Y, centreZ + MB_MAX_Z])
 					{
-						num10++;
+						validCentreCount++;
 					}
 				}
 			}
 		}
 		// More than one surviving centre is ambiguous, so nothing is built rather than guessing.
-		if (num10 > 1)
+		if (validCentreCount > 1)
 		{
-			Debug.LogWarning("Warning, OE has too many valid positions (" + num10 + ")");
+			Debug.LogWarning("Warning, OE has too many valid positions (" + validCentreCount + ")");
 			return;
 		}
-		if (num10 == 0)
+		if (validCentreCount == 0)
 		{
 			return;
 		}
-		for (int num14 = MB_MIN_Y; num14 <= MB_MAX_Y; num14++)
+		for (int centreY = MB_MIN_Y; centreY <= MB_MAX_Y; centreY++)
 		{
-			for (int num15 = MB_MIN_Z; num15 <= MB_MAX_Z; num15++)
+			for (int centreZ = MB_MIN_Z; centreZ <= MB_MAX_Z; centreZ++)
 			{
-				for (int num16 = MB_MIN_X; num16 <= MB_MAX_X; num16++)
+				for (int centreX = MB_MIN_X; centreX <= MB_MAX_X; centreX++)
 				{
-					if (array[num16 + MB_MAX_X, num14 + MB_MAX_Y, num15 + MB_MAX_Z])
+					if (candidateCentres[centreX + MB_MAX_X, centreY + MB_MAX_Y, centreZ + MB_MAX_Z])
 					{
-						if (BuildMultiBlockMachine(frustrum, lastX + num16, lastY + num14, lastZ + num15))
+						if (BuildMultiBlockMachine(frustrum, lastX + centreX, lastY + centreY, lastZ + centreZ))
 						{
 							return;
 						}
@@ -477,7 +477,7 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 				}
 			}
 		}
-		if (num10 != 0)
+		if (validCentreCount != 0)
 		{
 			Debug.LogError("Error, thought we found a valid position, but failed to build the OET?");
 		}
@@ -626,12 +626,12 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 			mChargeGlow = mWrapper.mGameObjectList[0].transform.Search("ChargeGlow").gameObject;
 			return;
 		}
-		float num = mrCurrentPower / mrMaxPower;
+		float chargeFraction = mrCurrentPower / mrMaxPower;
 		// While charging, the glow climbs by the frame time toward the charge fraction. Otherwise
 		// it decays by 10% per frame.
 		if (mrPowerDeltaPPS > 1f)
 		{
-			if (mrMainGlow < num)
+			if (mrMainGlow < chargeFraction)
 			{
 				mrMainGlow += Time.deltaTime;
 			}
@@ -639,7 +639,7 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 		}
 		else
 		{
-			if (mrMainGlow > num)
+			if (mrMainGlow > chargeFraction)
 			{
 				mrMainGlow *= 0.9f;
 			}
@@ -693,8 +693,8 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 	/// </summary>
 	public override void LowFrequencyUpdate()
 	{
-		float num = mrCurrentPower - mrPreviousPower;
-		mrPowerDelta += (num - mrPowerDelta) / 5f;
+		float powerChange = mrCurrentPower - mrPreviousPower;
+		mrPowerDelta += (powerChange - mrPowerDelta) / 5f;
 		mrPowerDeltaPPS = mrPowerDelta / LowFrequencyThread.mrPreviousUpdateTimeStep;
 		mrPreviousPower = mrCurrentPower;
 		UpdatePlayerDistanceInfo();
@@ -743,51 +743,51 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 	/// </summary>
 	private void RoundRobinSide(out int y, out int x, out int z)
 	{
-		int num = 9;
+		int sideCellCount = 9;
 		if (mnCurrentSide == 0)
 		{
 			y = mnCurrentSideIndex / MB_Z + MB_MIN_Y;
 			x = MB_MIN_X - 1;
 			z = mnCurrentSideIndex % MB_Z + MB_MIN_Z;
-			num = MB_Y * MB_Z;
+			sideCellCount = MB_Y * MB_Z;
 		}
 		else if (mnCurrentSide == 1)
 		{
 			y = mnCurrentSideIndex / MB_Z + MB_MIN_Y;
 			x = MB_MAX_X + 1;
 			z = mnCurrentSideIndex % MB_Z + MB_MIN_Z;
-			num = MB_Y * MB_Z;
+			sideCellCount = MB_Y * MB_Z;
 		}
 		else if (mnCurrentSide == 2)
 		{
 			y = mnCurrentSideIndex / MB_X + MB_MIN_Y;
 			x = mnCurrentSideIndex % MB_X + MB_MIN_X;
 			z = MB_MAX_Z + 1;
-			num = MB_Y * MB_X;
+			sideCellCount = MB_Y * MB_X;
 		}
 		else if (mnCurrentSide == 3)
 		{
 			y = mnCurrentSideIndex / MB_X + MB_MIN_Y;
 			x = mnCurrentSideIndex % MB_X + MB_MIN_X;
 			z = MB_MIN_Z - 1;
-			num = MB_Y * MB_X;
+			sideCellCount = MB_Y * MB_X;
 		}
 		else if (mnCurrentSide == 4)
 		{
 			y = MB_MIN_Y - 1;
 			x = mnCurrentSideIndex / MB_Z + MB_MIN_X;
 			z = mnCurrentSideIndex % MB_Z + MB_MIN_Z;
-			num = MB_X * MB_Z;
+			sideCellCount = MB_X * MB_Z;
 		}
 		else
 		{
 			y = MB_MAX_Y + 1;
 			x = mnCurrentSideIndex / MB_Z + MB_MIN_X;
 			z = mnCurrentSideIndex % MB_Z + MB_MIN_Z;
-			num = MB_X * MB_Z;
+			sideCellCount = MB_X * MB_Z;
 		}
 		mnCurrentSideIndex++;
-		if (mnCurrentSideIndex == num)
+		if (mnCurrentSideIndex == sideCellCount)
 		{
 			mnCurrentSideIndex = 0;
 			mnCurrentSide = (mnCurrentSide + 1) % 6;
@@ -798,33 +798,33 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 	{
 		RoundRobinSide(out var y, out var x, out var z);
 		long cubeX = x + mnX;
-		long num = y + mnY;
+		long cubeY = y + mnY;
 		long cubeZ = z + mnZ;
-		Segment segment = AttemptGetSegment(cubeX, num, cubeZ);
+		Segment segment = AttemptGetSegment(cubeX, cubeY, cubeZ);
 		if (segment == null)
 		{
 			return;
 		}
-		ushort cube = segment.GetCube(cubeX, num, cubeZ);
+		ushort cube = segment.GetCube(cubeX, cubeY, cubeZ);
 		if (!CubeHelper.HasEntity(cube))
 		{
 			return;
 		}
-		SegmentEntity segmentEntity = segment.SearchEntity(cubeX, num, cubeZ);
+		SegmentEntity segmentEntity = segment.SearchEntity(cubeX, cubeY, cubeZ);
 		StorageHopper storageHopper = segmentEntity as StorageHopper;
 		// Drops deleted hoppers, stepping back the index after each removal. Clearing the found
 		// hopper if it is already listed keeps the list free of duplicates.
 		for (int i = 0; i < mExtractInventories.Count; i++)
 		{
-			StorageHopper storageHopper2 = mExtractInventories[i];
-			if (storageHopper2 != null)
+			StorageHopper listedHopper = mExtractInventories[i];
+			if (listedHopper != null)
 			{
-				if (storageHopper2.mbDelete)
+				if (listedHopper.mbDelete)
 				{
 					mExtractInventories.RemoveAt(i);
 					i--;
 				}
-				else if (storageHopper2 == storageHopper)
+				else if (listedHopper == storageHopper)
 				{
 					storageHopper = null;
 				}
