@@ -36,8 +36,8 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
     {
         // Low power means mrShotPower is below one shot's cost. This file never adds to
         // mrShotPower, and power from DeliverPower goes into mrCurrentPower.
-        bool flag = this.mrShotPower < this.PowerPerShot;
-        if (flag)
+        bool lbBelowShotCost = this.mrShotPower < this.PowerPerShot;
+        if (lbBelowShotCost)
         {
             this.mbPowerLow = true;
         }
@@ -48,8 +48,8 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
         bool ARTHERDocked = this.ARTHERDocked;
         if (ARTHERDocked)
         {
-            bool flag2 = !this.mbTrackingAndFiringAtTarget;
-            if (flag2)
+            bool lbNotTracking = !this.mbTrackingAndFiringAtTarget;
+            if (lbNotTracking)
             {
                 // With low power no search or raycast is started, so an idle turret costs nothing
                 // until power returns.
@@ -57,8 +57,8 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
                 {
                     return;
                 }
-                bool flag4 = this.mTargetMob == null;
-                if (flag4)
+                bool lbNoTarget = this.mTargetMob == null;
+                if (lbNoTarget)
                 {
                     // A search is attempted only here, and any old raycast is cleared so the next
                     // target gets a fresh line-of-sight check.
@@ -67,8 +67,8 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
                 }
                 else
                 {
-                    bool flag3 = this.raycast == null;
-                    if (flag3)
+                    bool lbNoRaycast = this.raycast == null;
+                    if (lbNoRaycast)
                     {
                         // The raycast is asynchronous. This update only files the request, and
                         // later updates poll mResult until it is set.
@@ -80,8 +80,8 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
                     }
                     else
                     {
-                        bool flag5 = this.raycast.mResult != null;
-                        if (flag5)
+                        bool lbHasRaycastResult = this.raycast.mResult != null;
+                        if (lbHasRaycastResult)
                         {
                             // A clear line of sight starts tracking. The swing timer is set to 1
                             // so the first shot fires about a second later, giving the barrel time
@@ -105,15 +105,15 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
             }
             else
             {
-                bool flag6 = this.mTargetMob == null;
-                if (flag6)
+                bool lbNoTarget = this.mTargetMob == null;
+                if (lbNoTarget)
                 {
                     this.mbTrackingAndFiringAtTarget = false;
                 }
                 else
                 {
-                    bool flag7 = !this.mTargetMob.mbActive;
-                    if (flag7)
+                    bool lbTargetInactive = !this.mTargetMob.mbActive;
+                    if (lbTargetInactive)
                     {
                         this.mbTrackingAndFiringAtTarget = false;
                         this.mTargetMob = null;
@@ -121,8 +121,8 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
                     }
                     else
                     {
-                        bool flag8 = (int)this.mTargetMob.mnHealth <= 0;
-                        if (flag8)
+                        bool lbTargetDead = (int)this.mTargetMob.mnHealth <= 0;
+                        if (lbTargetDead)
                         {
                             this.mbTrackingAndFiringAtTarget = false;
                             this.mTargetMob = null;
@@ -134,15 +134,15 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
                             this.mShootX = this.mTargetMob.mnX;
                             this.mShootY = this.mTargetMob.mnY;
                             this.mShootZ = this.mTargetMob.mnZ;
-                            bool flag9 = this.mbPowerLow;
-                            if (!flag9)
+                            bool lbPowerLow = this.mbPowerLow;
+                            if (!lbPowerLow)
                             {
                                 // The timer counts down in low-frequency time. Adding 2 after each
                                 // shot keeps the rate at one shot every 2 seconds, and any
                                 // overshoot carries over instead of being lost.
                                 this.mrSwingTimer -= LowFrequencyThread.mrPreviousUpdateTimeStep;
-                                bool flag10 = this.mrSwingTimer < 0f;
-                                if (flag10)
+                                bool lbShotDue = this.mrSwingTimer < 0f;
+                                if (lbShotDue)
                                 {
                                     this.mrShotPower -= this.PowerPerShot;
                                     this.mrSwingTimer += 2f;
@@ -150,8 +150,8 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
                                     this.mrTimeSinceShoot = 0f;
                                     // Each shot deals 33 damage, so a mob with 100 health needs 4
                                     // shots, about 7 seconds counting the 1 second wind-up.
-                                    bool flag11 = (int)this.mTargetMob.TakeDamage(33) <= 0;
-                                    if (flag11)
+                                    bool lbTargetKilled = (int)this.mTargetMob.TakeDamage(33) <= 0;
+                                    if (lbTargetKilled)
                                     {
                                         this.mnKills++;
                                         MobSpawnManager.AddKill();
@@ -176,11 +176,11 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
     {
         // The child objects are looked up once, when the wrapper first has a GameObject, and stay
         // cached until DropGameObject.
-        bool flag = !this.mbLinkedToGO;
-        if (flag)
+        bool lbNotLinked = !this.mbLinkedToGO;
+        if (lbNotLinked)
         {
-            bool flag2 = this.mWrapper == null || !this.mWrapper.mbHasGameObject;
-            if (flag2)
+            bool lbNoGameObject = this.mWrapper == null || !this.mWrapper.mbHasGameObject;
+            if (lbNoGameObject)
             {
                 return;
             }
@@ -192,8 +192,8 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
         bool ARTHERDocked = this.ARTHERDocked;
         if (ARTHERDocked)
         {
-            bool flag3 = !this.mbTrackingAndFiringAtTarget;
-            if (flag3)
+            bool lbNotTracking = !this.mbTrackingAndFiringAtTarget;
+            if (lbNotTracking)
             {
                 // While idle, volume and pitch fall by 5% every frame. When there is power, the
                 // floors below stop them at 0.2 and 0.75 so an idle hum remains.
@@ -208,8 +208,8 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
                 }
                 else
                 {
-                    bool flag4 = this.mrTimeSinceShoot > 5f;
-                    if (flag4)
+                    bool lbShotLongAgo = this.mrTimeSinceShoot > 5f;
+                    if (lbShotLongAgo)
                     {
                         this.mTurretObject.transform.forward += (Vector3.forward - this.mTurretObject.transform.forward) * Time.deltaTime;
                     }
@@ -219,13 +219,13 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
                         // the vertical axis, and after that it settles facing forward.
                         this.mTurretObject.transform.Rotate(0f, 1f, 0f);
                     }
-                    bool flag5 = this.mTurretObject.GetComponent<AudioSource>().volume < 0.2f;
-                    if (flag5)
+                    bool lbVolumeBelowFloor = this.mTurretObject.GetComponent<AudioSource>().volume < 0.2f;
+                    if (lbVolumeBelowFloor)
                     {
                         this.mTurretObject.GetComponent<AudioSource>().volume = 0.2f;
                     }
-                    bool flag6 = this.mTurretObject.GetComponent<AudioSource>().pitch < 0.75f;
-                    if (flag6)
+                    bool lbPitchBelowFloor = this.mTurretObject.GetComponent<AudioSource>().pitch < 0.75f;
+                    if (lbPitchBelowFloor)
                     {
                         this.mTurretObject.GetComponent<AudioSource>().pitch = 0.75f;
                     }
@@ -233,15 +233,15 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
             }
             else
             {
-                bool flag7 = this.mbPowerLow;
-                if (flag7)
+                bool lbPowerLow = this.mbPowerLow;
+                if (lbPowerLow)
                 {
                     this.mTurretObject.GetComponent<AudioSource>().volume *= 0.975f;
                     this.mTurretObject.GetComponent<AudioSource>().pitch *= 0.975f;
                 }
                 else
                 {
-                    Vector3 vector;
+                    Vector3 lTargetToTurret;
                     // World coordinates are longs with a large origin offset, so the offset is
                     // subtracted before the cast to float; casting the raw value would lose all
                     // precision.
@@ -254,28 +254,28 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
                     mShootZ += 0.5f;
                     // This vector points from the target to the turret, not from the turret to the
                     // target, and it is not normalised, so its length grows with distance.
-                    vector.x = (float)(this.mnX - WorldScript.mDefaultOffset) - mShootX;
-                    vector.y = (float)(this.mnY - WorldScript.mDefaultOffset) - mShootY;
-                    vector.z = (float)(this.mnZ - WorldScript.mDefaultOffset) - mShootZ;
-                    Vector3 vector2 = this.mTurretObject.transform.forward - vector;
-                    this.mTurretObject.transform.forward += vector2 * Time.deltaTime;
+                    lTargetToTurret.x = (float)(this.mnX - WorldScript.mDefaultOffset) - mShootX;
+                    lTargetToTurret.y = (float)(this.mnY - WorldScript.mDefaultOffset) - mShootY;
+                    lTargetToTurret.z = (float)(this.mnZ - WorldScript.mDefaultOffset) - mShootZ;
+                    Vector3 lAimDifference = this.mTurretObject.transform.forward - lTargetToTurret;
+                    this.mTurretObject.transform.forward += lAimDifference * Time.deltaTime;
                     // Volume and pitch follow how far the barrel still has to turn, so a far or
                     // swinging target sounds louder. The value 250 sets how that length maps to
                     // the 0–1 range.
-                    this.mTurretObject.GetComponent<AudioSource>().volume = vector2.magnitude / 250f;
-                    this.mTurretObject.GetComponent<AudioSource>().pitch = vector2.magnitude / 250f;
+                    this.mTurretObject.GetComponent<AudioSource>().volume = lAimDifference.magnitude / 250f;
+                    this.mTurretObject.GetComponent<AudioSource>().pitch = lAimDifference.magnitude / 250f;
                 }
             }
             this.mrTimeSinceShoot += Time.deltaTime;
             // The flash stays on for the 0.5 seconds set by each shot, timed in frame time
             // independently of the firing logic.
-            bool flag8 = this.mrMuzzleTimer > 0f;
-            if (flag8)
+            bool lbFlashOn = this.mrMuzzleTimer > 0f;
+            if (lbFlashOn)
             {
                 this.mrMuzzleTimer -= Time.deltaTime;
                 this.mMuzzleFlash.SetActive(true);
-                bool flag9 = this.mrMuzzleTimer <= 0f;
-                if (flag9)
+                bool lbFlashEnded = this.mrMuzzleTimer <= 0f;
+                if (lbFlashEnded)
                 {
                     this.mMuzzleFlash.SetActive(false);
                 }
@@ -302,20 +302,20 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
         int i = 0;
         for (;;)
         {
-            bool flag = i >= lnMaxSearches;
-            if (flag)
+            bool lbSearchesDone = i >= lnMaxSearches;
+            if (lbSearchesDone)
             {
                 break;
             }
-            float num2 = this.mrRange * (float)(i + 1) / (float)lnMaxSearches;
-            bool flag2 = num2 < 8f;
-            if (flag2)
+            float lrSearchRange = this.mrRange * (float)(i + 1) / (float)lnMaxSearches;
+            bool lbBelowMinRange = lrSearchRange < 8f;
+            if (lbBelowMinRange)
             {
-                num2 = 8f;
+                lrSearchRange = 8f;
             }
-            this.SearchForTarget(num2);
-            bool flag3 = this.mTargetMob != null;
-            if (flag3)
+            this.SearchForTarget(lrSearchRange);
+            bool lbFoundTarget = this.mTargetMob != null;
+            if (lbFoundTarget)
             {
                 break;
             }
@@ -330,43 +330,43 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
     private void SearchForTarget(float lrRange)
     {
         int count = MobManager.instance.mActiveMobs.Count;
-        bool flag = count == 0;
-        if (!flag)
+        bool lbNoMobs = count == 0;
+        if (!lbNoMobs)
         {
             // The window start is chosen from [0, count-32), kept at least [0,1) so that
             // Random.Next always gets a valid upper bound when there are fewer than 33 mobs.
-            int num = count - 32;
-            bool flag2 = num < 1;
-            if (flag2)
+            int lnMaxStart = count - 32;
+            bool lbMaxStartBelowOne = lnMaxStart < 1;
+            if (lbMaxStartBelowOne)
             {
-                num = 1;
+                lnMaxStart = 1;
             }
-            int num2 = this.rand.Next(0, num);
-            bool flag3 = num2 < 0;
-            if (flag3)
+            int lnWindowStart = this.rand.Next(0, lnMaxStart);
+            bool lbStartNegative = lnWindowStart < 0;
+            if (lbStartNegative)
             {
-                num2 = 0;
+                lnWindowStart = 0;
             }
             // The window length is random from 0 to 31, so a call may check no mobs at all; the
             // end is clamped to count.
-            int num3 = num2 + this.rand.Next(0, 32);
-            bool flag4 = num3 >= count;
-            if (flag4)
+            int lnWindowEnd = lnWindowStart + this.rand.Next(0, 32);
+            bool lbEndPastCount = lnWindowEnd >= count;
+            if (lbEndPastCount)
             {
-                num3 = count;
+                lnWindowEnd = count;
             }
-            for (int num4 = num2; num4 < num3; num4++)
+            for (int lnMobIndex = lnWindowStart; lnMobIndex < lnWindowEnd; lnMobIndex++)
             {
-                MobEntity mobEntity = MobManager.instance.mActiveMobs[num4];
-                bool flag5 = mobEntity != null;
-                if (flag5)
+                MobEntity mobEntity = MobManager.instance.mActiveMobs[lnMobIndex];
+                bool lbMobExists = mobEntity != null;
+                if (lbMobExists)
                 {
-                    bool flag6 = !mobEntity.mbHostile;
-                    if (!flag6)
+                    bool lbNotHostile = !mobEntity.mbHostile;
+                    if (!lbNotHostile)
                     {
                         // Mobs at exactly zero health still pass this test.
-                        bool flag7 = (int)mobEntity.mnHealth < 0;
-                        if (!flag7)
+                        bool lbHealthNegative = (int)mobEntity.mnHealth < 0;
+                        if (!lbHealthNegative)
                         {
                             bool flag8 = true;
                             if (flag8)
@@ -377,8 +377,8 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
                                 lhs.x = mobEntity.mnX - this.mnX;
                                 lhs.y = mobEntity.mnY - this.mnY;
                                 lhs.z = mobEntity.mnZ - this.mnZ;
-                                bool flag9 = lhs.magnitude < lrRange;
-                                if (flag9)
+                                bool lbInRange = lhs.magnitude < lrRange;
+                                if (lbInRange)
                                 {
                                     // The scan does not stop here, so the last mob in the window
                                     // within range wins, not the nearest one.
@@ -424,9 +424,9 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
     public bool DeliverPower(float amount)
     {
         // A delivery larger than the spare room is refused as a whole, not partly accepted.
-        bool flag = amount > this.GetRemainingPowerCapacity();
+        bool lbExceedsCapacity = amount > this.GetRemainingPowerCapacity();
         bool result;
-        if (flag)
+        if (lbExceedsCapacity)
         {
             result = false;
         }
