@@ -515,10 +515,10 @@ public class CraftingPanelLabel : MonoBehaviour
 
 	private List<HandbookContextEntry> ContextualHelpHandler()
 	{
-		List<HandbookContextEntry> list = new List<HandbookContextEntry>();
+		List<HandbookContextEntry> helpEntries = new List<HandbookContextEntry>();
 		if (!Crafting_Background_Panel.activeSelf)
 		{
-			return list;
+			return helpEntries;
 		}
 		// The highlight may be -1 or left over from a longer result list, so it is range-checked
 		// before use.
@@ -529,14 +529,14 @@ public class CraftingPanelLabel : MonoBehaviour
 			// identify the output.
 			if (craftData.CraftableItemType >= 0)
 			{
-				list.Add(HandbookContextEntry.Material(850, craftData.CraftableItemType, "Selected Recipe"));
+				helpEntries.Add(HandbookContextEntry.Material(850, craftData.CraftableItemType, "Selected Recipe"));
 			}
 			else
 			{
-				list.Add(HandbookContextEntry.Material(850, craftData.CraftableCubeType, craftData.CraftableCubeValue, "Selected Recipe"));
+				helpEntries.Add(HandbookContextEntry.Material(850, craftData.CraftableCubeType, craftData.CraftableCubeValue, "Selected Recipe"));
 			}
 		}
-		return list;
+		return helpEntries;
 	}
 
 	private void UpdateModules()
@@ -761,20 +761,20 @@ public class CraftingPanelLabel : MonoBehaviour
 					}
 					CraftCost craftCost = craftData.Costs[k];
 					string iconName = CraftData.GetIconName(craftCost);
-					string text = craftCost.Amount.ToString();
-					Color iconColor2 = CraftData.GetIconColor(craftCost);
-					Color white = Color.white;
+					string amountText = craftCost.Amount.ToString();
+					Color costIconColor = CraftData.GetIconColor(craftCost);
+					Color countColor = Color.white;
 					// Shortfall colouring applies only when the displayed recipe is also the
 					// selected one, since mSelectedRecipeCostAvailable describes the selected
 					// recipe.
 					if ((mCurrentRecipe == mSelectedRecipe || mCurrentRecipe == null) && !mSelectedPlant.mSelectedRecipeCostAvailable[k])
 					{
-						white = Color.red;
+						countColor = Color.red;
 					}
 					Util.SetNGUIIcon(QueueSlotSprite[k], iconName);
-					QueueSlotSprite[k].color = iconColor2;
-					QueueSlotCountLabel[k].text = text;
-					QueueSlotCountLabel[k].color = white;
+					QueueSlotSprite[k].color = costIconColor;
+					QueueSlotCountLabel[k].text = amountText;
+					QueueSlotCountLabel[k].color = countColor;
 				}
 			}
 			ItemBase mOutputHopper = mSelectedPlant.mOutputHopper;
@@ -785,12 +785,12 @@ public class CraftingPanelLabel : MonoBehaviour
 			}
 			else
 			{
-				string iconName2;
+				string outputIconName;
 				int iconCount;
-				Color iconColor3;
-				Util.GetIconAndCount(mOutputHopper, out iconName2, out iconCount, out iconColor3);
-				Util.SetNGUIIcon(Queue_Output_Icon, iconName2);
-				Queue_Output_Icon.color = iconColor3;
+				Color outputIconColor;
+				Util.GetIconAndCount(mOutputHopper, out outputIconName, out iconCount, out outputIconColor);
+				Util.SetNGUIIcon(Queue_Output_Icon, outputIconName);
+				Queue_Output_Icon.color = outputIconColor;
 				Queue_ProcessingSlot_Label.text = iconCount.ToString();
 			}
 			mbQueueDirty = false;
@@ -845,35 +845,35 @@ public class CraftingPanelLabel : MonoBehaviour
 			return;
 		}
 		CraftData craftData = mSearchResults[newHighlight];
-		string text = string.Empty;
+		string descriptionText = string.Empty;
 		if (!string.IsNullOrEmpty(craftData.Description))
 		{
-			text = text + craftData.Description + "\n";
+			descriptionText = descriptionText + craftData.Description + "\n";
 		}
 		if (CubeHelper.IsDapperDLCBlock(craftData.CraftableCubeType, craftData.CraftableCubeValue))
 		{
 			if (DLCOwnership.mbHasDapperDLC)
 			{
-				text = text + "Thank you for buying the Dapper DLC pack!";
+				descriptionText = descriptionText + "Thank you for buying the Dapper DLC pack!";
 			}
 			else
 			{
-				text = text + "This requires the Dapper DLC pack!";
+				descriptionText = descriptionText + "This requires the Dapper DLC pack!";
 			}
 		}
 		if (CubeHelper.IsT4Block(craftData.CraftableCubeType, craftData.CraftableCubeValue) && !DLCOwnership.mbHasPatreon && !DLCOwnership.mbHasT4)
 		{
-			text += "This will require the Frozen Factory Expansion pack! (Coming soon!)";
+			descriptionText += "This will require the Frozen Factory Expansion pack! (Coming soon!)";
 		}
-		ItemInfo_Description_Label.text = text;
-		string text2 = CraftData.GetName(craftData);
+		ItemInfo_Description_Label.text = descriptionText;
+		string titleText = CraftData.GetName(craftData);
 		int craftedAmount = craftData.CraftedAmount;
 		// Recipes giving more than one show the count, e.g. "Plate x4".
 		if (craftedAmount > 1)
 		{
-			text2 = text2 + " x" + craftedAmount;
+			titleText = titleText + " x" + craftedAmount;
 		}
-		ItemInfo_Title_Label.text = text2;
+		ItemInfo_Title_Label.text = titleText;
 		Util.SetNGUIIcon(Info_Preview_Icon, CraftData.GetIconName(craftData));
 		for (int i = 0; i < 5; i++)
 		{
@@ -882,7 +882,7 @@ public class CraftingPanelLabel : MonoBehaviour
 			Ingredients[i].spriteName = "empty";
 		}
 		int count = craftData.Costs.Count;
-		bool flag = true;
+		bool canCraft = true;
 		for (int j = 0; j < count; j++)
 		{
 			// Only five material slots exist; further costs are logged and skipped, and do not
@@ -893,46 +893,46 @@ public class CraftingPanelLabel : MonoBehaviour
 				continue;
 			}
 			CraftCost cost = craftData.Costs[j];
-			int num = 0;
+			int heldCount = 0;
 			// A cube type of 0 means the cost is an item; -1 for item type means neither is set.
 			if (cost.CubeType != 0)
 			{
-				num = WorldScript.mLocalPlayer.mInventory.GetCubeTypeCountValue(cost.CubeType, cost.CubeValue);
+				heldCount = WorldScript.mLocalPlayer.mInventory.GetCubeTypeCountValue(cost.CubeType, cost.CubeValue);
 			}
 			else if (cost.ItemType != -1)
 			{
-				num = WorldScript.mLocalPlayer.mInventory.GetItemCount(cost.ItemType);
+				heldCount = WorldScript.mLocalPlayer.mInventory.GetItemCount(cost.ItemType);
 			}
 			else
 			{
 				Debug.Log("Error, crafting item had neither CubeTypes nor Items?");
 			}
-			bool flag2 = num >= cost.Amount;
+			bool hasEnough = heldCount >= cost.Amount;
 			string iconName = CraftData.GetIconName(cost);
 			string name = CraftData.GetName(cost);
-			string text3 = cost.Amount.ToString();
+			string amountText = cost.Amount.ToString();
 			// Unresearched cube costs are masked and always disable the craft button, even if
 			// enough is held.
 			if (cost.CubeType != 0 && !WorldScript.mLocalPlayer.mResearch.IsKnown(cost.CubeType, cost.CubeValue))
 			{
 				iconName = "Unknown";
 				name = "Unknown Material";
-				text3 = "?";
-				flag = false;
+				amountText = "?";
+				canCraft = false;
 			}
 			Util.SetNGUIIcon(Ingredients[j], iconName);
 			Materials_Slot_Title_Label[j].text = name;
-			Materials_Slot_Quantity_Label[j].text = num + " / " + text3;
-			if (flag2)
+			Materials_Slot_Quantity_Label[j].text = heldCount + " / " + amountText;
+			if (hasEnough)
 			{
 				Materials_Slot_Quantity_Label[j].color = Color.green;
 				continue;
 			}
 			Materials_Slot_Quantity_Label[j].color = Color.red;
-			flag = false;
+			canCraft = false;
 		}
 		// The button is shown only when every displayed cost is known and covered.
-		Craft_Button_On.gameObject.SetActive(flag);
+		Craft_Button_On.gameObject.SetActive(canCraft);
 	}
 
 	private bool AreMatsAvailable(CraftData lData)
@@ -978,35 +978,35 @@ public class CraftingPanelLabel : MonoBehaviour
 
 	private void UpdateSearchResults()
 	{
-		List<CraftData> list = CraftData.maCraftData;
+		List<CraftData> categoryRecipes = CraftData.maCraftData;
 		if (mnSelectedCategory > 0)
 		{
 			CraftingCategory craftingCategory = mAvailableCategories[mnSelectedCategory - 1];
-			list = craftingCategory.recipes;
+			categoryRecipes = craftingCategory.recipes;
 		}
-		List<CraftData> eligibleRecipes = CraftingManager.GetEligibleRecipes(WorldScript.mLocalPlayer, list, mnCurrentTier, mUseMode == UseMode.SelfCrafting, mSelectedModule, availableModulesLookup);
+		List<CraftData> eligibleRecipes = CraftingManager.GetEligibleRecipes(WorldScript.mLocalPlayer, categoryRecipes, mnCurrentTier, mUseMode == UseMode.SelfCrafting, mSelectedModule, availableModulesLookup);
 		if (mSelectedPlant != null)
 		{
 			eligibleRecipes = mSelectedPlant.FilterAvailableRecipes(eligibleRecipes);
 		}
 		// Stores the checkbox state so Update can spot a change and refilter.
 		mbHaveMatsSelected = HaveMats_CheckBox.isChecked;
-		string text = (mSearchString ?? string.Empty).Trim().ToLower();
+		string searchText = (mSearchString ?? string.Empty).Trim().ToLower();
 		bool isChecked = HaveMats_CheckBox.isChecked;
-		// The copy into list2 avoids changing eligibleRecipes while it is being enumerated.
-		if (isChecked || text.Length > 0)
+		// The copy into recipesCopy avoids changing eligibleRecipes while it is being enumerated.
+		if (isChecked || searchText.Length > 0)
 		{
-			List<CraftData> list2 = new List<CraftData>();
-			list2.AddRange(eligibleRecipes);
+			List<CraftData> recipesCopy = new List<CraftData>();
+			recipesCopy.AddRange(eligibleRecipes);
 			eligibleRecipes.Clear();
-			foreach (CraftData item in list2)
+			foreach (CraftData item in recipesCopy)
 			{
 				if (isChecked && !AreMatsAvailable(item))
 				{
 					continue;
 				}
 				// Name search is a case-insensitive substring match on the trimmed text.
-				if (text.Length > 0 && !item.CraftedName.ToLower().Contains(text))
+				if (searchText.Length > 0 && !item.CraftedName.ToLower().Contains(searchText))
 				{
 					continue;
 				}
@@ -1050,10 +1050,10 @@ public class CraftingPanelLabel : MonoBehaviour
 	/// </summary>
 	private void DropSurplusEntries(int usedCount)
 	{
-		for (int num = mCurrentEntries.Count - 1; num >= usedCount; num--)
+		for (int index = mCurrentEntries.Count - 1; index >= usedCount; index--)
 		{
-			mCurrentEntries[num].Destroy();
-			mCurrentEntries.RemoveAt(num);
+			mCurrentEntries[index].Destroy();
+			mCurrentEntries.RemoveAt(index);
 		}
 	}
 
@@ -1069,12 +1069,12 @@ public class CraftingPanelLabel : MonoBehaviour
 				continue;
 			}
 			BlueprintEntry blueprintEntry = GetBlueprintEntry(i);
-			string text = CraftData.GetName(craftData);
+			string titleText = CraftData.GetName(craftData);
 			if (craftData.CraftedAmount > 1)
 			{
-				text = text + " x" + craftData.CraftedAmount;
+				titleText = titleText + " x" + craftData.CraftedAmount;
 			}
-			blueprintEntry.Blueprints_Slot_Title_Label.text = text;
+			blueprintEntry.Blueprints_Slot_Title_Label.text = titleText;
 			if (craftData.CraftableItemType >= 0)
 			{
 				blueprintEntry.Blueprints_Slot_Quantity_Label.text = WorldScript.mLocalPlayer.mInventory.GetItemCount(craftData.CraftableItemType).ToString();
@@ -1202,7 +1202,7 @@ public class CraftingPanelLabel : MonoBehaviour
 		CraftData craftData = mSearchResults[mnBluePrintHighlight];
 		// Materials are checked before anything is given; they are removed only after the output
 		// was added.
-		bool flag = AreMatsAvailable(craftData);
+		bool matsAvailable = AreMatsAvailable(craftData);
 		if (CubeHelper.IsDapperDLCBlock(craftData.CraftableCubeType, craftData.CraftableCubeValue))
 		{
 			DLCOwnership.CheckDLC();
@@ -1217,7 +1217,7 @@ public class CraftingPanelLabel : MonoBehaviour
 				return;
 			}
 		}
-		if (!flag)
+		if (!matsAvailable)
 		{
 			if (!lbSilent)
 			{
@@ -1409,9 +1409,9 @@ public class CraftingPanelLabel : MonoBehaviour
 			{
 				if (mSelectedPlant != null && mnBluePrintHighlight >= 0)
 				{
-					int num = mnAmount;
+					int amount = mnAmount;
 					CraftData currentBluePrintHighlight = GetCurrentBluePrintHighlight();
-					if (currentBluePrintHighlight != null && SetRecipe(WorldScript.mLocalPlayer, mSelectedPlant, currentBluePrintHighlight.Key, num))
+					if (currentBluePrintHighlight != null && SetRecipe(WorldScript.mLocalPlayer, mSelectedPlant, currentBluePrintHighlight.Key, amount))
 					{
 						AudioHUDManager.instance.HUDIn();
 					}
@@ -1594,19 +1594,19 @@ public class CraftingPanelLabel : MonoBehaviour
 			// The amount is everything before the first "x", so a recipe key may itself contain
 			// "x"; a payload starting with "x" (no amount) or with no "x" at all is dropped.
 			// Example: "25xFoo" gives amount 25 and key "Foo".
-			int num2 = nic.payload.IndexOf("x");
-			if (num2 <= 0)
+			int separatorIndex = nic.payload.IndexOf("x");
+			if (separatorIndex <= 0)
 			{
 				break;
 			}
 			int amount;
 			// A negative or non-numeric amount is rejected here, so only zero or positive amounts
 			// reach SetRecipe from the network.
-			if (!int.TryParse(nic.payload.Substring(0, num2), out amount) || amount < 0)
+			if (!int.TryParse(nic.payload.Substring(0, separatorIndex), out amount) || amount < 0)
 			{
 				break;
 			}
-			string recipeKey = nic.payload.Substring(num2 + 1, nic.payload.Length - num2 - 1);
+			string recipeKey = nic.payload.Substring(separatorIndex + 1, nic.payload.Length - separatorIndex - 1);
 			// Unknown recipe keys are dropped before SetRecipe, which does not check the lookup
 			// result itself.
 			if (CraftData.SearchForCraftData(recipeKey, CraftData.maCraftData) == null)
