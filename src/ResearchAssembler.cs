@@ -89,12 +89,12 @@ public class ResearchAssembler : MachineEntity, PowerConsumerInterface
 		{
 			// Power drawn this tick is rate times elapsed time, e.g. 64 per second over a 0.5 s
 			// step costs 32 units.
-			float num = this.mrPowerPerSecond * LowFrequencyThread.mrPreviousUpdateTimeStep;
+			float powerCost = this.mrPowerPerSecond * LowFrequencyThread.mrPreviousUpdateTimeStep;
 			// Crafting stalls without losing progress when stored power does not exceed this
 			// tick's cost; the timer only advances when power is paid.
-			if (this.mrCurrentPower > num)
+			if (this.mrCurrentPower > powerCost)
 			{
-				this.mrCurrentPower -= num;
+				this.mrCurrentPower -= powerCost;
 				this.mrCraftingTimer -= LowFrequencyThread.mrPreviousUpdateTimeStep;
 				if (this.mrCraftingTimer <= 0f)
 				{
@@ -174,31 +174,31 @@ public class ResearchAssembler : MachineEntity, PowerConsumerInterface
 		{
 			if (this.maAttachedHoppers[i].CountHowManyOfItem(PCBType) > 1)
 			{
-				int num = this.GetPlateCountInAttachedHoppers(PlateType);
-				if (num >= 6)
+				int plateCount = this.GetPlateCountInAttachedHoppers(PlateType);
+				if (plateCount >= 6)
 				{
 					// The pod item is created before ingredients are removed, so it exists even if
 					// removal falls short; shortfalls are only logged.
 					this.mTargetCreation = ItemManager.SpawnItem(ExperimentType);
 					this.maAttachedHoppers[i].RemoveInventoryItem(PCBType, 2);
-					int num2 = 6;
+					int platesLeft = 6;
 					for (int j = 0; j < this.mnNumAttachedHoppers; j++)
 					{
 						// Each hopper gives up to the remaining count, e.g. 4 from the first
 						// leaves 2 to take from the next.
-						num2 -= this.RemovePlatesFromHopper(this.maAttachedHoppers[j], PlateType, num2);
-						if (num2 < 0)
+						platesLeft -= this.RemovePlatesFromHopper(this.maAttachedHoppers[j], PlateType, platesLeft);
+						if (platesLeft < 0)
 						{
 							Debug.LogError("Error, we removed too many plates!");
 						}
-						if (num2 <= 0)
+						if (platesLeft <= 0)
 						{
 							break;
 						}
 					}
-					if (num2 > 0)
+					if (platesLeft > 0)
 					{
-						Debug.LogError("Error, we tried to remove 6 plates, but still need to remove " + num2 + "!");
+						Debug.LogError("Error, we tried to remove 6 plates, but still need to remove " + platesLeft + "!");
 					}
 					this.SetNewState(ResearchAssembler.eState.eCrafting);
 					break;
@@ -213,43 +213,43 @@ public class ResearchAssembler : MachineEntity, PowerConsumerInterface
 	/// </summary>
 	private void UpdateAttachedHoppers(bool lbInput)
 	{
-		int num = 0;
+		int hopperCount = 0;
 		for (int i = 0; i < 6; i++)
 		{
-			long num2 = this.mnX;
-			long num3 = this.mnY;
-			long num4 = this.mnZ;
+			long checkX = this.mnX;
+			long checkY = this.mnY;
+			long checkZ = this.mnZ;
 			if (i == 0)
 			{
-				num2 -= 1L;
+				checkX -= 1L;
 			}
 			if (i == 1)
 			{
-				num2 += 1L;
+				checkX += 1L;
 			}
 			if (i == 2)
 			{
-				num3 -= 1L;
+				checkY -= 1L;
 			}
 			if (i == 3)
 			{
-				num3 += 1L;
+				checkY += 1L;
 			}
 			if (i == 4)
 			{
-				num4 -= 1L;
+				checkZ -= 1L;
 			}
 			if (i == 5)
 			{
-				num4 += 1L;
+				checkZ += 1L;
 			}
-			Segment segment = this.AttemptGetSegment(num2, num3, num4);
+			Segment segment = this.AttemptGetSegment(checkX, checkY, checkZ);
 			if (segment != null)
 			{
-				ushort cube = segment.GetCube(num2, num3, num4);
+				ushort cube = segment.GetCube(checkX, checkY, checkZ);
 				if (cube == 505)
 				{
-					StorageHopper storageHopper = segment.FetchEntity(eSegmentEntity.StorageHopper, num2, num3, num4) as StorageHopper;
+					StorageHopper storageHopper = segment.FetchEntity(eSegmentEntity.StorageHopper, checkX, checkY, checkZ) as StorageHopper;
 					if (storageHopper != null)
 					{
 						if (storageHopper.mPermissions != StorageHopper.ePermissions.Locked)
@@ -265,8 +265,8 @@ public class ResearchAssembler : MachineEntity, PowerConsumerInterface
 											// Hoppers are packed to the front of the array, so
 											// only the first mnNumAttachedHoppers entries are
 											// valid afterwards.
-											this.maAttachedHoppers[num] = storageHopper;
-											num++;
+											this.maAttachedHoppers[hopperCount] = storageHopper;
+											hopperCount++;
 										}
 									}
 								}
@@ -276,7 +276,7 @@ public class ResearchAssembler : MachineEntity, PowerConsumerInterface
 				}
 			}
 		}
-		this.mnNumAttachedHoppers = num;
+		this.mnNumAttachedHoppers = hopperCount;
 	}
 
 	private int RemovePlatesFromHopper(StorageHopper lHopper, int PlateType, int platesToRemove)
@@ -286,12 +286,12 @@ public class ResearchAssembler : MachineEntity, PowerConsumerInterface
 
 	private int GetPlateCountInAttachedHoppers(int mnPlateID)
 	{
-		int num = 0;
+		int plateCount = 0;
 		for (int i = 0; i < this.mnNumAttachedHoppers; i++)
 		{
-			num += this.maAttachedHoppers[i].CountHowManyOfItem(mnPlateID);
+			plateCount += this.maAttachedHoppers[i].CountHowManyOfItem(mnPlateID);
 		}
-		return num;
+		return plateCount;
 	}
 
 	public float GetRemainingPowerCapacity()
