@@ -18,14 +18,14 @@ public class MassStorageInputPort : MachineEntity
 
 	private bool IsCrateCloseEnough(MassStorageCrate lCrate)
 	{
-		float num = (float)this.mnX - (float)lCrate.mnX;
-		float num2 = (float)this.mnY - (float)lCrate.mnY;
-		float num3 = (float)this.mnZ - (float)lCrate.mnZ;
-		Vector3 vector = new Vector3(num, num2, num3);
+		float offsetX = (float)this.mnX - (float)lCrate.mnX;
+		float offsetY = (float)this.mnY - (float)lCrate.mnY;
+		float offsetZ = (float)this.mnZ - (float)lCrate.mnZ;
+		Vector3 offset = new Vector3(offsetX, offsetY, offsetZ);
 		// Squared distances are compared, so no square root is needed. With a limit of 1, only a
 		// crate with zero offset counts as close. With a limit of 3, an offset of (2,0,2) gives 8
 		// < 9, so it passes.
-		return vector.sqrMagnitude < this.mrMaxSearchDistance * this.mrMaxSearchDistance;
+		return offset.sqrMagnitude < this.mrMaxSearchDistance * this.mrMaxSearchDistance;
 	}
 
 	public override void LowFrequencyUpdate()
@@ -310,10 +310,10 @@ public class MassStorageInputPort : MachineEntity
 			{
 				// While idle or searching, the drone slowly turns to face slightly off the port's
 				// forward direction.
-				Vector3 vector = this.mForwards;
-				vector.x += 0.1f;
-				vector.Normalize();
-				this.CarryDrone.transform.forward += (vector - this.CarryDrone.transform.forward) * Time.deltaTime * 0.5f;
+				Vector3 idleFacing = this.mForwards;
+				idleFacing.x += 0.1f;
+				idleFacing.Normalize();
+				this.CarryDrone.transform.forward += (idleFacing - this.CarryDrone.transform.forward) * Time.deltaTime * 0.5f;
 			}
 			if (this.meState == MassStorageInputPort.eState.SendingDrone)
 			{
@@ -323,10 +323,10 @@ public class MassStorageInputPort : MachineEntity
 				{
 					return;
 				}
-				Vector3 vector2 = this.mUnityDroneTarget - this.mUnityDronePos;
-				float num = vector2.magnitude;
-				vector2 /= num;
-				if (num < 0.1f)
+				Vector3 toTarget = this.mUnityDroneTarget - this.mUnityDronePos;
+				float targetDistance = toTarget.magnitude;
+				toTarget /= targetDistance;
+				if (targetDistance < 0.1f)
 				{
 					this.mrDroneHeight -= Time.deltaTime;
 					if (this.mrDroneHeight < -0.75f)
@@ -354,16 +354,16 @@ public class MassStorageInputPort : MachineEntity
 					}
 					else
 					{
-						this.mUnityDronePos += vector2 * Time.deltaTime;
+						this.mUnityDronePos += toTarget * Time.deltaTime;
 					}
 				}
 				this.CarryDrone.transform.position = this.mUnityDronePos + new Vector3(0f, this.mrDroneHeight, 0f);
-				Vector3 vector3 = vector2 - this.CarryDrone.transform.forward;
+				Vector3 targetTurn = toTarget - this.CarryDrone.transform.forward;
 				// Only the horizontal heading is eased, so the drone stays upright while turning.
-				if (vector2 != Vector3.zero)
+				if (toTarget != Vector3.zero)
 				{
-					vector3.y = 0f;
-					this.CarryDrone.transform.forward += vector3 * Time.deltaTime * 2.5f;
+					targetTurn.y = 0f;
+					this.CarryDrone.transform.forward += targetTurn * Time.deltaTime * 2.5f;
 				}
 			}
 			// The carried model is rebuilt whenever the carried item changes: on pickup, after
@@ -395,12 +395,12 @@ public class MassStorageInputPort : MachineEntity
 			}
 			if (this.meState == MassStorageInputPort.eState.RetrievingDrone)
 			{
-				Vector3 vector4 = this.mUnityDroneRestPos - this.mUnityDronePos;
-				float num2 = vector4.magnitude;
-				vector4 /= num2;
+				Vector3 toRest = this.mUnityDroneRestPos - this.mUnityDronePos;
+				float restDistance = toRest.magnitude;
+				toRest /= restDistance;
 				// Near the rest point the drone snaps onto it and descends. The trip ends when its
 				// height falls below 0.
-				if (num2 < 0.1f)
+				if (restDistance < 0.1f)
 				{
 					this.mrDroneHeight -= Time.deltaTime;
 					this.mUnityDronePos = this.mUnityDroneRestPos;
@@ -423,15 +423,15 @@ public class MassStorageInputPort : MachineEntity
 					}
 					else
 					{
-						this.mUnityDronePos += vector4 * Time.deltaTime;
+						this.mUnityDronePos += toRest * Time.deltaTime;
 					}
 				}
 				this.CarryDrone.transform.position = this.mUnityDronePos + new Vector3(0f, this.mrDroneHeight, 0f);
-				Vector3 vector5 = vector4 - this.CarryDrone.transform.forward;
-				if (num2 > 0f && vector4 != Vector3.zero)
+				Vector3 restTurn = toRest - this.CarryDrone.transform.forward;
+				if (restDistance > 0f && toRest != Vector3.zero)
 				{
-					vector5.y = 0f;
-					this.CarryDrone.transform.forward += vector5 * Time.deltaTime * 2.5f;
+					restTurn.y = 0f;
+					this.CarryDrone.transform.forward += restTurn * Time.deltaTime * 2.5f;
 				}
 			}
 			return;
