@@ -258,18 +258,18 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
             }
             if (!((UnityEngine.Object)this.mWorkParticles != (UnityEngine.Object)null))
                 return;
-            float num = 0.0f;
+            float targetEmissionRate = 0.0f;
             if (this.meState == GenericAutoCrafter.eState.eCrafting)
-                num = this.mrWorkParticleRate;
+                targetEmissionRate = this.mrWorkParticleRate;
             // Emission targets zero when the machine is behind the player or farther than 32 units
             // away, so distant particles fade out.
             if ((double)this.mDotWithPlayerForwards < -4.0)
-                num = 0.0f;
+                targetEmissionRate = 0.0f;
             if ((double)this.mDistanceToPlayer > 32.0)
-                num = 0.0f;
+                targetEmissionRate = 0.0f;
             // Eases the rate toward its target by a deltaTime fraction each frame. With target 20,
             // current 0 and deltaTime 0.05, the rate rises by 1.
-            this.mWorkParticles.emissionRate += (num - this.mWorkParticles.emissionRate) * Time.deltaTime;
+            this.mWorkParticles.emissionRate += (targetEmissionRate - this.mWorkParticles.emissionRate) * Time.deltaTime;
         }
     }
     
@@ -306,10 +306,10 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
             // Crafting only advances while stored power strictly exceeds this tick's cost. For
             // example, 8 power per second over a 0.5 s step costs 4. If power is short, the timer
             // stays frozen rather than running slowly.
-            float num = this.mrPowerPerSecond * LowFrequencyThread.mrPreviousUpdateTimeStep;
-            if ((double)this.mrCurrentPower > (double)num)
+            float powerCost = this.mrPowerPerSecond * LowFrequencyThread.mrPreviousUpdateTimeStep;
+            if ((double)this.mrCurrentPower > (double)powerCost)
             {
-                this.mrCurrentPower -= num;
+                this.mrCurrentPower -= powerCost;
                 this.mrCraftingTimer -= LowFrequencyThread.mrPreviousUpdateTimeStep;
                 if ((double)this.mrCraftingTimer <= 0.0)
                 {
@@ -378,12 +378,12 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
         }
         else if (this.meState == GenericAutoCrafter.eState.eLookingForResources)
         {
-            int num1 = this.SourceCubes.Length;
-            if (num1 > 0)
+            int sourceCubeCount = this.SourceCubes.Length;
+            if (sourceCubeCount > 0)
             {
                 // Every cube is checked before any is removed, so a missing ingredient never
                 // consumes the others.
-                for (int index = 0; index < num1; ++index)
+                for (int index = 0; index < sourceCubeCount; ++index)
                 {
                     if (this.CountCubes(this.SourceCubes[index]) <= 0)
                     {
@@ -391,24 +391,24 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
                         return;
                     }
                 }
-                for (int index = 0; index < num1; ++index)
+                for (int index = 0; index < sourceCubeCount; ++index)
                     this.CollectCubesFromAttachedHoppers(this.SourceCubes[index], 1);
                 this.SetNewState(GenericAutoCrafter.eState.eCrafting);
             }
             else if (this.mnNeededOptionalItems > 0)
             {
-                int num2 = 0;
+                int foundOptionalItems = 0;
                 for (int index = 0; index < this.mnSourceItems; ++index)
-                    num2 += this.CountItem(this.SourceItemOptionalID[index]);
+                    foundOptionalItems += this.CountItem(this.SourceItemOptionalID[index]);
                 // Any mix of the listed items counts toward the total. For example, ten needed
                 // from five kinds could be four of one kind and six of another.
-                if (num2 >= this.mnNeededOptionalItems)
+                if (foundOptionalItems >= this.mnNeededOptionalItems)
                 {
                     int mnNeededOptionalItems = this.mnNeededOptionalItems;
-                    int num3 = 0;
+                    int passCount = 0;
                     // Takes one of each available kind per pass, round robin, until the total is
                     // met. The pass count is capped at 999.
-                    while (num3 < 999)
+                    while (passCount < 999)
                     {
                         for (int index = 0; index < this.mnSourceItems; ++index)
                         {
@@ -422,7 +422,7 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
                         }
                         if (mnNeededOptionalItems <= 0)
                             break;
-                        ++num3;
+                        ++passCount;
                     }
                     Debug.LogWarning(this.mFriendlyName + " successfully located all Many To One items, starting to craft now!");
                     this.SetNewState(GenericAutoCrafter.eState.eCrafting);
@@ -432,7 +432,7 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
                     this.mUIString = "Looking in attached hopper for:";
                     for (int index = 0; index < this.mnSourceItems; ++index)
                         this.mUIString = this.mUIString + "\n-" + ItemEntry.GetNameFromID(this.SourceItemOptionalID[index]) + string.Empty;
-                    this.mUIString = this.mUIString + "\nFound " + num2 + " of " + this.mnNeededOptionalItems + " items.";
+                    this.mUIString = this.mUIString + "\nFound " + foundOptionalItems + " of " + this.mnNeededOptionalItems + " items.";
                 }
             }
             else
@@ -462,10 +462,10 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
         {
             if (this.maAttachedHoppers[Index].mPermissions != StorageHopper.ePermissions.Locked && this.maAttachedHoppers[Index].mPermissions != StorageHopper.ePermissions.AddOnly)
             {
-                int num = this.maAttachedHoppers[Index].CountHowManyOfType(lnCubeID, ushort.MaxValue);
-                if (num != 0)
+                int heldCount = this.maAttachedHoppers[Index].CountHowManyOfType(lnCubeID, ushort.MaxValue);
+                if (heldCount != 0)
                 {
-                    int toRemove = num;
+                    int toRemove = heldCount;
                     if (toRemove > lnCount)
                         toRemove = lnCount;
                     for (int index = 0; index < toRemove; ++index)
@@ -486,10 +486,10 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
         {
             if (this.maAttachedHoppers[Index].mPermissions != StorageHopper.ePermissions.Locked && this.maAttachedHoppers[Index].mPermissions != StorageHopper.ePermissions.AddOnly)
             {
-                int num = this.maAttachedHoppers[Index].CountHowManyOfItem(lnItemID);
-                if (num != 0)
+                int heldCount = this.maAttachedHoppers[Index].CountHowManyOfItem(lnItemID);
+                if (heldCount != 0)
                 {
-                    int toRemove = num;
+                    int toRemove = heldCount;
                     if (toRemove > lnMinCount)
                         toRemove = lnMinCount;
                     for (int index = 0; index < toRemove; ++index)
@@ -510,13 +510,13 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
     /// </summary>
     private int CountItem(int lnItemID)
     {
-        int num = 0;
+        int itemCount = 0;
         for (int Index = 0; Index < this.mnNumAttachedHoppers; ++Index)
         {
             if (this.maAttachedHoppers[Index].mPermissions != StorageHopper.ePermissions.Locked && this.maAttachedHoppers[Index].mPermissions != StorageHopper.ePermissions.AddOnly)
-                num += this.maAttachedHoppers[Index].CountHowManyOfItem(lnItemID);
+                itemCount += this.maAttachedHoppers[Index].CountHowManyOfItem(lnItemID);
         }
-        return num;
+        return itemCount;
     }
     
     /// <summary>
@@ -525,37 +525,37 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
     /// </summary>
     private int CountCubes(ushort lCube)
     {
-        int num = 0;
+        int cubeCount = 0;
         for (int Index = 0; Index < this.mnNumAttachedHoppers; ++Index)
         {
             if (this.maAttachedHoppers[Index].mPermissions != StorageHopper.ePermissions.Locked && this.maAttachedHoppers[Index].mPermissions != StorageHopper.ePermissions.AddOnly)
-                num += this.maAttachedHoppers[Index].CountHowManyOfType(lCube, ushort.MaxValue);
+                cubeCount += this.maAttachedHoppers[Index].CountHowManyOfType(lCube, ushort.MaxValue);
         }
-        return num;
+        return cubeCount;
     }
     
     private void UpdateAttachedHoppers(bool lbInput)
     {
-        int index1 = 0;
+        int hopperCount = 0;
         this.mnNumInvalidAttachedHoppers = 0;
         // The six passes cover the face neighbours: -x, +x, -y, +y, -z, +z. Usable hoppers are
         // packed to the front of maAttachedHoppers, which is why that array has six slots.
-        for (int index2 = 0; index2 < 6; ++index2)
+        for (int face = 0; face < 6; ++face)
         {
             long x = this.mnX;
             long y = this.mnY;
             long z = this.mnZ;
-            if (index2 == 0)
+            if (face == 0)
                 --x;
-            if (index2 == 1)
+            if (face == 1)
                 ++x;
-            if (index2 == 2)
+            if (face == 2)
                 --y;
-            if (index2 == 3)
+            if (face == 3)
                 ++y;
-            if (index2 == 4)
+            if (face == 4)
                 --z;
-            if (index2 == 5)
+            if (face == 5)
                 ++z;
             Segment segment = this.AttemptGetSegment(x, y, z);
             if (segment != null && (int)segment.GetCube(x, y, z) == 505)
@@ -570,16 +570,16 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
                 // adds and have free space. False means it is gathering ingredients, so the hopper
                 // must allow removal and hold something. The assignment inside the condition
                 // stores the hopper only once every other check has passed.
-                if (attachedHopper != null && attachedHopper.mPermissions != StorageHopper.ePermissions.Locked && (!lbInput && attachedHopper.mPermissions != StorageHopper.ePermissions.AddOnly || lbInput && attachedHopper.mPermissions != StorageHopper.ePermissions.RemoveOnly) && ((!lbInput || attachedHopper.mnStorageFree > 0) && ((lbInput || attachedHopper.mnStorageUsed != 0) && (this.maAttachedHoppers[index1] = attachedHopper) != null)))
+                if (attachedHopper != null && attachedHopper.mPermissions != StorageHopper.ePermissions.Locked && (!lbInput && attachedHopper.mPermissions != StorageHopper.ePermissions.AddOnly || lbInput && attachedHopper.mPermissions != StorageHopper.ePermissions.RemoveOnly) && ((!lbInput || attachedHopper.mnStorageFree > 0) && ((lbInput || attachedHopper.mnStorageUsed != 0) && (this.maAttachedHoppers[hopperCount] = attachedHopper) != null)))
                 {
                     --this.mnNumInvalidAttachedHoppers;
-                    ++index1;
+                    ++hopperCount;
                 }
             }
         }
         // Entries at or past this count may hold hoppers from an earlier scan and must not be
         // read.
-        this.mnNumAttachedHoppers = index1;
+        this.mnNumAttachedHoppers = hopperCount;
     }
     
     public override int GetVersion()
@@ -606,16 +606,16 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
             // the time Read runs.
             if (this.mnCraftedItemID == 0)
                 Debug.LogError("Error, GAC loading, but don't know what sort of item we should be making!");
-            float num = 0.0f;
+            float skippedValue = 0.0f;
             this.meState = (GenericAutoCrafter.eState)reader.ReadInt32();
             this.mrCurrentPower = reader.ReadSingle();
             this.mrCraftingTimer = reader.ReadSingle();
             // These five floats are read only to advance past the slots Write fills with zeros.
-            num = reader.ReadSingle();
-            num = reader.ReadSingle();
-            num = reader.ReadSingle();
-            num = reader.ReadSingle();
-            num = reader.ReadSingle();
+            skippedValue = reader.ReadSingle();
+            skippedValue = reader.ReadSingle();
+            skippedValue = reader.ReadSingle();
+            skippedValue = reader.ReadSingle();
+            skippedValue = reader.ReadSingle();
             Debug.LogWarning("OLD GAC Loading " + this.mFriendlyName + " with mrCraftingTimer of " + this.mrCraftingTimer);
             // The held item is not stored, so a crafter saved while waiting to drop off recreates
             // its product here.
@@ -631,15 +631,15 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
     /// </summary>
     public override void Write(BinaryWriter writer)
     {
-        float num = 0.0f;
+        float padding = 0.0f;
         writer.Write((int)this.meState);
         writer.Write(this.mrCurrentPower);
         writer.Write(this.mrCraftingTimer);
-        writer.Write(num);
-        writer.Write(num);
-        writer.Write(num);
-        writer.Write(num);
-        writer.Write(num);
+        writer.Write(padding);
+        writer.Write(padding);
+        writer.Write(padding);
+        writer.Write(padding);
+        writer.Write(padding);
     }
     
     /// <summary>
