@@ -104,26 +104,26 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 	private void DeconstructMachineFromCentre(T4_Battery deletedBlock)
 	{
 		Debug.LogWarning("Deconstructing T4_PSB into placement blocks");
-		for (int num = MB_MIN_Y; num <= MB_MAX_Y; num++)
+		for (int offsetY = MB_MIN_Y; offsetY <= MB_MAX_Y; offsetY++)
 		{
-			for (int num2 = MB_MIN_Z; num2 <= MB_MAX_Z; num2++)
+			for (int offsetZ = MB_MIN_Z; offsetZ <= MB_MAX_Z; offsetZ++)
 			{
-				for (int num3 = MB_MIN_X; num3 <= MB_MAX_X; num3++)
+				for (int offsetX = MB_MIN_X; offsetX <= MB_MAX_X; offsetX++)
 				{
-					long num4 = mnX + num3;
-					long num5 = mnY + num;
-					long num6 = mnZ + num2;
-					if (num3 == 0 && num == 0 && num2 == 0)
+					long blockX = mnX + offsetX;
+					long blockY = mnY + offsetY;
+					long blockZ = mnZ + offsetZ;
+					if (offsetX == 0 && offsetY == 0 && offsetZ == 0)
 					{
 						continue;
 					}
 					// Skips the block that is being deleted, since it is already leaving the world
 					// and must not be rebuilt as a placement block.
-					if (deletedBlock != null && num4 == deletedBlock.mnX && num5 == deletedBlock.mnY && num6 == deletedBlock.mnZ)
+					if (deletedBlock != null && blockX == deletedBlock.mnX && blockY == deletedBlock.mnY && blockZ == deletedBlock.mnZ)
 					{
 						continue;
 					}
-					Segment segment = WorldScript.instance.GetSegment(num4, num5, num6);
+					Segment segment = WorldScript.instance.GetSegment(blockX, blockY, blockZ);
 					// If a neighbouring segment is not loaded, the centre switches to Delinking
 					// and retries from LowFrequencyUpdate. Blocks already converted in this pass
 					// stay converted, and later passes skip them because they are no longer cube
@@ -134,12 +134,12 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 						RequestLowFrequencyUpdates();
 						return;
 					}
-					ushort cube = segment.GetCube(num4, num5, num6);
+					ushort cube = segment.GetCube(blockX, blockY, blockZ);
 					if (cube != 546)
 					{
 						continue;
 					}
-					T4_Battery t4_Battery = segment.FetchEntity(eSegmentEntity.PowerStorageBlock_T4, num4, num5, num6) as T4_Battery;
+					T4_Battery t4_Battery = segment.FetchEntity(eSegmentEntity.PowerStorageBlock_T4, blockX, blockY, blockZ) as T4_Battery;
 					if (t4_Battery == null)
 					{
 						Debug.LogWarning("Failed to refind a T4_PSB entity? wut?");
@@ -166,33 +166,33 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 
 	private void LinkMultiBlockMachine()
 	{
-		for (int num = MB_MIN_Y; num <= MB_MAX_Y; num++)
+		for (int offsetY = MB_MIN_Y; offsetY <= MB_MAX_Y; offsetY++)
 		{
-			for (int num2 = MB_MIN_Z; num2 <= MB_MAX_Z; num2++)
+			for (int offsetZ = MB_MIN_Z; offsetZ <= MB_MAX_Z; offsetZ++)
 			{
-				for (int num3 = MB_MIN_X; num3 <= MB_MAX_X; num3++)
+				for (int offsetX = MB_MIN_X; offsetX <= MB_MAX_X; offsetX++)
 				{
-					long num4 = mnX + num3;
-					long num5 = mnY + num;
-					long num6 = mnZ + num2;
-					if (num3 == 0 && num == 0 && num2 == 0)
+					long blockX = mnX + offsetX;
+					long blockY = mnY + offsetY;
+					long blockZ = mnZ + offsetZ;
+					if (offsetX == 0 && offsetY == 0 && offsetZ == 0)
 					{
 						continue;
 					}
 					// Returns without finishing if a segment is not ready. The state stays
 					// ReacquiringLink, so the next low-frequency update tries again.
-					Segment segment = AttemptGetSegment(num4, num5, num6);
+					Segment segment = AttemptGetSegment(blockX, blockY, blockZ);
 					if (segment == null)
 					{
 						return;
 					}
-					ushort cube = segment.GetCube(num4, num5, num6);
+					ushort cube = segment.GetCube(blockX, blockY, blockZ);
 					if (cube != 546)
 					{
 						Debug.LogWarning("Found badly formed T4_PSB?");
 						continue;
 					}
-					T4_Battery t4_Battery = segment.FetchEntity(eSegmentEntity.PowerStorageBlock_T4, num4, num5, num6) as T4_Battery;
+					T4_Battery t4_Battery = segment.FetchEntity(eSegmentEntity.PowerStorageBlock_T4, blockX, blockY, blockZ) as T4_Battery;
 					if (t4_Battery == null)
 					{
 						return;
@@ -242,24 +242,24 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 
 	private static int GetExtents(int x, int y, int z, long lastX, long lastY, long lastZ, WorldFrustrum frustrum)
 	{
-		long num = lastX;
-		long num2 = lastY;
-		long num3 = lastZ;
-		int num4 = 0;
+		long checkX = lastX;
+		long checkY = lastY;
+		long checkZ = lastZ;
+		int runLength = 0;
 		// Stops after 100 steps so a long line of placement blocks cannot loop without end.
 		for (int i = 0; i < 100; i++)
 		{
-			num += x;
-			num2 += y;
-			num3 += z;
-			if (IsCubeThisMachine(num, num2, num3, frustrum))
+			checkX += x;
+			checkY += y;
+			checkZ += z;
+			if (IsCubeThisMachine(checkX, checkY, checkZ, frustrum))
 			{
-				num4++;
+				runLength++;
 				continue;
 			}
 			break;
 		}
-		return num4;
+		return runLength;
 	}
 
 	private static bool IsCubeThisMachine(long checkX, long checkY, long checkZ, WorldFrustrum frustrum)
@@ -298,41 +298,41 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 		}
 		// Counts the placement blocks in an unbroken run on each side of the last placed block,
 		// plus the block itself. This is a cheap early exit before the 5×5×5 scan.
-		int extents = GetExtents(-1, 0, 0, lastX, lastY, lastZ, frustrum);
-		extents += GetExtents(1, 0, 0, lastX, lastY, lastZ, frustrum);
-		extents++;
-		if (MB_X > extents)
+		int extentsX = GetExtents(-1, 0, 0, lastX, lastY, lastZ, frustrum);
+		extentsX += GetExtents(1, 0, 0, lastX, lastY, lastZ, frustrum);
+		extentsX++;
+		if (MB_X > extentsX)
 		{
-			Debug.LogWarning("T4_PSB isn't big enough along X(" + extents + ")");
+			Debug.LogWarning("T4_PSB isn't big enough along X(" + extentsX + ")");
 			return;
 		}
-		int extents2 = GetExtents(0, -1, 0, lastX, lastY, lastZ, frustrum);
-		extents2 += GetExtents(0, 1, 0, lastX, lastY, lastZ, frustrum);
-		extents2++;
-		if (MB_Y > extents2)
+		int extentsY = GetExtents(0, -1, 0, lastX, lastY, lastZ, frustrum);
+		extentsY += GetExtents(0, 1, 0, lastX, lastY, lastZ, frustrum);
+		extentsY++;
+		if (MB_Y > extentsY)
 		{
-			Debug.LogWarning("T4_PSB isn't big enough along Y(" + extents2 + ")");
+			Debug.LogWarning("T4_PSB isn't big enough along Y(" + extentsY + ")");
 			return;
 		}
-		int extents3 = GetExtents(0, 0, -1, lastX, lastY, lastZ, frustrum);
-		extents3 += GetExtents(0, 0, 1, lastX, lastY, lastZ, frustrum);
-		extents3++;
-		if (MB_Z > extents3)
+		int extentsZ = GetExtents(0, 0, -1, lastX, lastY, lastZ, frustrum);
+		extentsZ += GetExtents(0, 0, 1, lastX, lastY, lastZ, frustrum);
+		extentsZ++;
+		if (MB_Z > extentsZ)
 		{
-			Debug.LogWarning("T4_PSB isn't big enough along Z(" + extents3 + ")");
+			Debug.LogWarning("T4_PSB isn't big enough along Z(" + extentsZ + ")");
 			return;
 		}
-		Debug.LogWarning("T4_PSB is detecting test span of " + extents + ":" + extents2 + ":" + extents3);
+		Debug.LogWarning("T4_PSB is detecting test span of " + extentsX + ":" + extentsY + ":" + extentsZ);
 		// Indexed from 0 to 2 by adding MB_MAX_*. Each entry is a candidate centre offset from the
 		// last placed block, and all of them start out valid.
-		bool[,,] array = new bool[MB_X, MB_Y, MB_Z];
+		bool[,,] validCenters = new bool[MB_X, MB_Y, MB_Z];
 		for (int i = MB_MIN_Y; i <= MB_MAX_Y; i++)
 		{
 			for (int j = MB_MIN_Z; j <= MB_MAX_Z; j++)
 			{
 				for (int k = MB_MIN_X; k <= MB_MAX_X; k++)
 				{
-					array[k + MB_MAX_X, i + MB_MAX_Y, j + MB_MAX_Z] = true;
+					validCenters[k + MB_MAX_X, i + MB_MAX_Y, j + MB_MAX_Z] = true;
 				}
 			}
 		}
@@ -356,31 +356,31 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 						return;
 					}
 					ushort cube = segment.GetCube(lastX + n, lastY + l, lastZ + m);
-					bool flag = false;
+					bool isPlacementBlock = false;
 					if (cube == 600)
 					{
 						ushort mValue = segment.GetCubeData(lastX + n, lastY + l, lastZ + m).mValue;
 						if (mValue == 6)
 						{
-							flag = true;
+							isPlacementBlock = true;
 						}
 					}
-					if (flag)
+					if (isPlacementBlock)
 					{
 						continue;
 					}
-					for (int num = MB_MIN_Y; num <= MB_MAX_Y; num++)
+					for (int spanY = MB_MIN_Y; spanY <= MB_MAX_Y; spanY++)
 					{
-						for (int num2 = MB_MIN_Z; num2 <= MB_MAX_Z; num2++)
+						for (int spanZ = MB_MIN_Z; spanZ <= MB_MAX_Z; spanZ++)
 						{
-							for (int num3 = MB_MIN_X; num3 <= MB_MAX_X; num3++)
+							for (int spanX = MB_MIN_X; spanX <= MB_MAX_X; spanX++)
 							{
-								int num4 = n + num3;
-								int num5 = l + num;
-								int num6 = m + num2;
-								if (num4 >= MB_MIN_X && num4 <= MB_MAX_X && num5 >= MB_MIN_Y && num5 <= MB_MAX_Y && num6 >= MB_MIN_Z && num6 <= MB_MAX_Z)
+								int centerX = n + spanX;
+								int centerY = l + spanY;
+								int centerZ = m + spanZ;
+								if (centerX >= MB_MIN_X && centerX <= MB_MAX_X && centerY >= MB_MIN_Y && centerY <= MB_MAX_Y && centerZ >= MB_MIN_Z && centerZ <= MB_MAX_Z)
 								{
-									array[num4 + MB_MAX_X, num5 + MB_MAX_Y, num6 + MB_MAX_Z] = false;
+									validCenters[centerX + MB_MAX_X, centerY + MB_MAX_Y, centerZ + MB_MAX_Z] = false;
 								}
 							}
 						}
@@ -388,40 +388,40 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 				}
 			}
 		}
-		int num7 = 0;
-		for (int num8 = MB_MIN_Y; num8 <= MB_MAX_Y; num8++)
+		int validCenterCount = 0;
+		for (int centerY = MB_MIN_Y; centerY <= MB_MAX_Y; centerY++)
 		{
-			for (int num9 = MB_MIN_Z; num9 <= MB_MAX_Z; num9++)
+			for (int centerZ = MB_MIN_Z; centerZ <= MB_MAX_Z; centerZ++)
 			{
-				for (int num10 = MB_MIN_X; num10 <= MB_MAX_X; num10++)
+				for (int centerX = MB_MIN_X; centerX <= MB_MAX_X; centerX++)
 				{
-					if (array[num10 + MB_MAX_X, num8 + MB_MAX_Y, num9 + MB_MAX_Z])
+					if (validCenters[centerX + MB_MAX_X, centerY + MB_MAX_Y, centerZ + MB_MAX_Z])
 					{
-						num7++;
+						validCenterCount++;
 					}
 				}
 			}
 		}
 		// More than one valid centre means the placement blocks form a larger solid than 3×3×3, so
 		// nothing is built rather than picking one at random.
-		if (num7 > 1)
+		if (validCenterCount > 1)
 		{
-			Debug.LogWarning("Warning, OE has too many valid positions (" + num7 + ")");
+			Debug.LogWarning("Warning, OE has too many valid positions (" + validCenterCount + ")");
 			return;
 		}
-		if (num7 == 0)
+		if (validCenterCount == 0)
 		{
 			return;
 		}
-		for (int num11 = MB_MIN_Y; num11 <= MB_MAX_Y; num11++)
+		for (int centerY = MB_MIN_Y; centerY <= MB_MAX_Y; centerY++)
 		{
-			for (int num12 = MB_MIN_Z; num12 <= MB_MAX_Z; num12++)
+			for (int centerZ = MB_MIN_Z; centerZ <= MB_MAX_Z; centerZ++)
 			{
-				for (int num13 = MB_MIN_X; num13 <= MB_MAX_X; num13++)
+				for (int centerX = MB_MIN_X; centerX <= MB_MAX_X; centerX++)
 				{
-					if (array[num13 + MB_MAX_X, num11 + MB_MAX_Y, num12 + MB_MAX_Z])
+					if (validCenters[centerX + MB_MAX_X, centerY + MB_MAX_Y, centerZ + MB_MAX_Z])
 					{
-						if (BuildMultiBlockMachine(frustrum, lastX + num13, lastY + num11, lastZ + num12))
+						if (BuildMultiBlockMachine(frustrum, lastX + centerX, lastY + centerY, lastZ + centerZ))
 						{
 							return;
 						}
@@ -430,7 +430,7 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 				}
 			}
 		}
-		if (num7 != 0)
+		if (validCenterCount != 0)
 		{
 			Debug.LogError("Error, thought we found a valid position, but failed to build the T4_PSB?");
 		}
@@ -591,14 +591,14 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 			}
 			else
 			{
-				float num = mrPowerBarLerp * 2f;
+				float targetPitch = mrPowerBarLerp * 2f;
 				if (!component.isPlaying)
 				{
 					component.Play();
-					component.pitch = num;
+					component.pitch = targetPitch;
 					component.volume = 0f;
 				}
-				component.pitch += (num - component.pitch) * Time.deltaTime;
+				component.pitch += (targetPitch - component.pitch) * Time.deltaTime;
 				if (mrNormalisedPower < 0.1f)
 				{
 					// The volume fades in over the lowest 10 % of charge, so at 5 % charge it is
@@ -683,40 +683,40 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 				{
 					continue;
 				}
-				float num = mrCurrentPower;
+				float transferAmount = mrCurrentPower;
 				float maximumDeliveryRate = powerConsumerInterface.GetMaximumDeliveryRate();
-				float val = powerConsumerInterface.GetRemainingPowerCapacity();
+				float freeCapacity = powerConsumerInterface.GetRemainingPowerCapacity();
 				SegmentEntity segmentEntity = powerConsumerInterface as SegmentEntity;
 				// When feeding another battery, only 1/25 of the current charge is offered per
 				// update, and nothing is offered if the target already holds more than this
 				// battery. This keeps two batteries from passing charge back and forth.
 				if (segmentEntity.mType == eSegmentEntity.PowerStorageBlock_T4 || segmentEntity.mType == eSegmentEntity.PowerStorageBlock_T5)
 				{
-					float num2 = powerConsumerInterface.GetMaxPower() - powerConsumerInterface.GetRemainingPowerCapacity();
-					if (num2 > mrCurrentPower)
+					float targetStoredPower = powerConsumerInterface.GetMaxPower() - powerConsumerInterface.GetRemainingPowerCapacity();
+					if (targetStoredPower > mrCurrentPower)
 					{
 						continue;
 					}
-					num /= 25f;
+					transferAmount /= 25f;
 				}
 				// The amount is limited by the consumer's rate, then by this battery's rate, then
 				// by the consumer's free space. For example, with 270000 stored it is capped at
 				// 10000 by mrMaxTransferRate.
-				if (num > maximumDeliveryRate)
+				if (transferAmount > maximumDeliveryRate)
 				{
-					num = maximumDeliveryRate;
+					transferAmount = maximumDeliveryRate;
 				}
-				if (num > mrMaxTransferRate)
+				if (transferAmount > mrMaxTransferRate)
 				{
-					num = mrMaxTransferRate;
+					transferAmount = mrMaxTransferRate;
 				}
-				if (num > val)
+				if (transferAmount > freeCapacity)
 				{
-					num = val;
+					transferAmount = freeCapacity;
 				}
-				if (num > 0f && powerConsumerInterface.DeliverPower(num))
+				if (transferAmount > 0f && powerConsumerInterface.DeliverPower(transferAmount))
 				{
-					mrCurrentPower -= num;
+					mrCurrentPower -= transferAmount;
 					MarkDirtyDelayed();
 				}
 			}
