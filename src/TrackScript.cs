@@ -64,32 +64,32 @@ public class TrackScript
 		{
 			Debug.LogError("Track piece can't configure without type being set!");
 		}
-		float num = 0f;
+		float lrAngle = 0f;
 		if (this.meType == eType.eStraight)
 		{
 			if (this.meDirection == eDirection.eNorth)
 			{
 				this.mNextPos = this.mPos + new Vector3(0f, 0f, 1f);
-				num = 180f;
+				lrAngle = 180f;
 			}
 			if (this.meDirection == eDirection.eSouth)
 			{
 				this.mNextPos = this.mPos + new Vector3(0f, 0f, -1f);
-				num = 0f;
+				lrAngle = 0f;
 			}
 			if (this.meDirection == eDirection.eWest)
 			{
 				this.mNextPos = this.mPos + new Vector3(-1f, 0f, 0f);
-				num = -90f;
+				lrAngle = -90f;
 			}
 			if (this.meDirection == eDirection.eEast)
 			{
 				this.mNextPos = this.mPos + new Vector3(1f, 0f, 0f);
-				num = 90f;
+				lrAngle = 90f;
 			}
 			if (this.Owner != null)
 			{
-				this.Owner.transform.Rotate(Vector3.up, num);
+				this.Owner.transform.Rotate(Vector3.up, lrAngle);
 			}
 		}
 		if (this.meType == eType.eSlope45Up)
@@ -97,34 +97,34 @@ public class TrackScript
 			if (this.meDirection == eDirection.eNorth)
 			{
 				this.mNextPos = this.mPos + new Vector3(0f, 1f, 1f);
-				num = 0f;
+				lrAngle = 0f;
 			}
 			if (this.meDirection == eDirection.eSouth)
 			{
 				this.mNextPos = this.mPos + new Vector3(0f, 1f, -1f);
-				num = 180f;
+				lrAngle = 180f;
 			}
 			if (this.meDirection == eDirection.eWest)
 			{
 				this.mNextPos = this.mPos + new Vector3(-1f, 1f, 0f);
-				num = -90f;
+				lrAngle = -90f;
 			}
 			if (this.meDirection == eDirection.eEast)
 			{
 				this.mNextPos = this.mPos + new Vector3(1f, 1f, 0f);
-				num = 90f;
+				lrAngle = 90f;
 			}
 			if (this.Owner != null)
 			{
-				this.Owner.transform.Rotate(Vector3.up, num);
+				this.Owner.transform.Rotate(Vector3.up, lrAngle);
 			}
 			// Unlike the straight case, this runs without a null check on Owner.
-			this.Owner.GetComponent<TrackInfoRenderer>().Info = "Slope :" + num.ToString("F2");
+			this.Owner.GetComponent<TrackInfoRenderer>().Info = "Slope :" + lrAngle.ToString("F2");
 		}
 		if (this.meType == eType.eCurve)
 		{
 			// The default of 45 is kept only if the previous direction matches no case below.
-			num = 45f;
+			lrAngle = 45f;
 			if (this.meDirection == eDirection.eNorth)
 			{
 				this.mNextPos = this.mPos + new Vector3(0f, 0f, 1f);
@@ -147,11 +147,11 @@ public class TrackScript
 			{
 				if (this.PreviousTrackPiece.meDirection == eDirection.eNorth)
 				{
-					num = 180f;
+					lrAngle = 180f;
 				}
 				if (this.PreviousTrackPiece.meDirection == eDirection.eSouth)
 				{
-					num = -90f;
+					lrAngle = -90f;
 				}
 				if (this.PreviousTrackPiece.meDirection == eDirection.eWest)
 				{
@@ -166,11 +166,11 @@ public class TrackScript
 			{
 				if (this.PreviousTrackPiece.meDirection == eDirection.eNorth)
 				{
-					num = 90f;
+					lrAngle = 90f;
 				}
 				if (this.PreviousTrackPiece.meDirection == eDirection.eSouth)
 				{
-					num = 0f;
+					lrAngle = 0f;
 				}
 				if (this.PreviousTrackPiece.meDirection == eDirection.eWest)
 				{
@@ -193,11 +193,11 @@ public class TrackScript
 				}
 				if (this.PreviousTrackPiece.meDirection == eDirection.eWest)
 				{
-					num = 90f;
+					lrAngle = 90f;
 				}
 				if (this.PreviousTrackPiece.meDirection == eDirection.eEast)
 				{
-					num = 180f;
+					lrAngle = 180f;
 				}
 			}
 			if (this.meDirection == eDirection.eNorth)
@@ -212,18 +212,18 @@ public class TrackScript
 				}
 				if (this.PreviousTrackPiece.meDirection == eDirection.eWest)
 				{
-					num = 0f;
+					lrAngle = 0f;
 				}
 				if (this.PreviousTrackPiece.meDirection == eDirection.eEast)
 				{
-					num = -90f;
+					lrAngle = -90f;
 				}
 			}
 			// Info is set before the Owner null check below.
-			this.Owner.GetComponent<TrackInfoRenderer>().Info = this.meDirection.ToString() + " from " + this.PreviousTrackPiece.meDirection.ToString() + " angle " + num.ToString("F0");
+			this.Owner.GetComponent<TrackInfoRenderer>().Info = this.meDirection.ToString() + " from " + this.PreviousTrackPiece.meDirection.ToString() + " angle " + lrAngle.ToString("F0");
 			if (this.Owner != null)
 			{
-				this.Owner.transform.Rotate(Vector3.up, num);
+				this.Owner.transform.Rotate(Vector3.up, lrAngle);
 			}
 		}
 	}
