@@ -67,51 +67,51 @@ public class Wasp_Calmer : MachineEntity, PowerConsumerInterface
 		}
 		else
 		{
-			float num = (32f - mDistanceToPlayer) / 3.2f;
-			if (num < 0f)
+			float lrTargetRate = (32f - mDistanceToPlayer) / 3.2f;
+			if (lrTargetRate < 0f)
 			{
-				num = 0f;
+				lrTargetRate = 0f;
 			}
 			if (mbWellBehindPlayer)
 			{
-				num = 0f;
+				lrTargetRate = 0f;
 			}
-			if (mEmitter.emissionRate < num)
+			if (mEmitter.emissionRate < lrTargetRate)
 			{
 				mEmitter.emissionRate += Time.deltaTime;
 			}
-			if (mEmitter.emissionRate > num)
+			if (mEmitter.emissionRate > lrTargetRate)
 			{
 				mEmitter.emissionRate -= Time.deltaTime;
 			}
 		}
-		bool flag = true;
+		bool lbVisible = true;
 		if (mSegment.mbOutOfView)
 		{
-			flag = false;
+			lbVisible = false;
 		}
 		if (mDistanceToPlayer > CamDetail.SegmentDrawDistance * 0.33f)
 		{
-			flag = false;
+			lbVisible = false;
 		}
-		if (flag != mBase.activeSelf)
+		if (lbVisible != mBase.activeSelf)
 		{
-			mBase.SetActive(flag);
+			mBase.SetActive(lbVisible);
 		}
-		// The cylinder flag is recomputed from scratch with a half-draw-distance limit,
+		// The cylinder's lbVisible is recomputed from scratch with a half-draw-distance limit,
 		// independent of the base's one-third limit.
-		flag = true;
+		lbVisible = true;
 		if (mSegment.mbOutOfView)
 		{
-			flag = false;
+			lbVisible = false;
 		}
 		if (mDistanceToPlayer > CamDetail.SegmentDrawDistance * 0.5f)
 		{
-			flag = false;
+			lbVisible = false;
 		}
-		if (flag != mCylinder.activeSelf)
+		if (lbVisible != mCylinder.activeSelf)
 		{
-			mCylinder.SetActive(flag);
+			mCylinder.SetActive(lbVisible);
 		}
 		mRotCont.YRot = mEmitter.emissionRate / 10f;
 	}
