@@ -71,48 +71,48 @@ public class Wasp_Agitator : MachineEntity, PowerConsumerInterface
 		{
 			// Target rate falls linearly with distance: 0 units gives 10, 16 units gives 5, 32
 			// units or more gives 0.
-			float num = (32f - mDistanceToPlayer) / 3.2f;
-			if (num < 0f)
+			float lrTargetRate = (32f - mDistanceToPlayer) / 3.2f;
+			if (lrTargetRate < 0f)
 			{
-				num = 0f;
+				lrTargetRate = 0f;
 			}
 			if (mbWellBehindPlayer)
 			{
-				num = 0f;
+				lrTargetRate = 0f;
 			}
 			// Steps toward the target by deltaTime per frame, so a rate change of 10 takes about
 			// 10 seconds.
-			if (mEmitter.emissionRate < num)
+			if (mEmitter.emissionRate < lrTargetRate)
 			{
 				mEmitter.emissionRate += Time.deltaTime;
 			}
-			if (mEmitter.emissionRate > num)
+			if (mEmitter.emissionRate > lrTargetRate)
 			{
 				mEmitter.emissionRate -= Time.deltaTime;
 			}
 		}
-		bool flag = true;
+		bool lbVisible = true;
 		if (mSegment.mbOutOfView)
 		{
-			flag = false;
+			lbVisible = false;
 		}
-		// The base hides beyond a third of draw distance; the cylinder keeps the same flag and
+		// The base hides beyond a third of draw distance; the cylinder keeps the same lbVisible and
 		// also hides beyond two thirds, so it never shows while out of view.
 		if (mDistanceToPlayer > CamDetail.SegmentDrawDistance * 0.33f)
 		{
-			flag = false;
+			lbVisible = false;
 		}
-		if (flag != mBase.activeSelf)
+		if (lbVisible != mBase.activeSelf)
 		{
-			mBase.SetActive(flag);
+			mBase.SetActive(lbVisible);
 		}
 		if (mDistanceToPlayer > CamDetail.SegmentDrawDistance * 0.66f)
 		{
-			flag = false;
+			lbVisible = false;
 		}
-		if (flag != mCylinder.activeSelf)
+		if (lbVisible != mCylinder.activeSelf)
 		{
-			mCylinder.SetActive(flag);
+			mCylinder.SetActive(lbVisible);
 		}
 		// Spin speed follows emission, so a starved device slows to a stop.
 		mRotCont.YRot = mEmitter.emissionRate / 10f;
