@@ -38,17 +38,17 @@ public class Achievements : MonoBehaviour
 		this.AddAchievement(Achievements.eAchievements.eIAmLegend, "I am Legend", "Make it to Legendary rank", 150);
 		this.AddAchievement(Achievements.eAchievements.eForeman, "Foreman", "Build 1,000 blocks using the Li'l Builder", 50);
 		this.AddAchievement(Achievements.eAchievements.eSwissCheese, "SwissCheese", "Remove 1,000 blocks using the Li'l Digger", 50);
-		int num = 0;
+		int lnTotalValue = 0;
 		for (int i = 0; i < 87; i++)
 		{
-			num += Achievements.maAchievements[i].mnValue;
+			lnTotalValue += Achievements.maAchievements[i].mnValue;
 		}
 		Debug.Log(string.Concat(new object[]
 		{
 			"Achievement Manager configured ",
 			87,
 			" achievements, totalling ",
-			num
+			lnTotalValue
 		}));
 	}
 
@@ -69,13 +69,13 @@ public class Achievements : MonoBehaviour
 		}
 		// The enum value is the array index, so enum members must stay in order and below the
 		// array size.
-		int num = (int)lAch;
-		Achievements.maAchievements[num].Achieved = false;
-		Achievements.maAchievements[num].mName = lName;
-		Achievements.maAchievements[num].mDescription = lDesc;
-		Achievements.maAchievements[num].mnValue = lnValue;
-		Achievements.maAchievements[num].mnUniqueString = lnUniqueString;
-		Achievements.maAchievements[num].mnGoal = lnTargetValue;
+		int lnIndex = (int)lAch;
+		Achievements.maAchievements[lnIndex].Achieved = false;
+		Achievements.maAchievements[lnIndex].mName = lName;
+		Achievements.maAchievements[lnIndex].mDescription = lDesc;
+		Achievements.maAchievements[lnIndex].mnValue = lnValue;
+		Achievements.maAchievements[lnIndex].mnUniqueString = lnUniqueString;
+		Achievements.maAchievements[lnIndex].mnGoal = lnTargetValue;
 	}
 
 	private void AddAchievement(Achievements.eAchievements lAch, string lName, string lDesc, int lnValue, string lnUniqueString)
@@ -113,17 +113,17 @@ public class Achievements : MonoBehaviour
 
 	public void CheckAchievements(bool lbLoadTime)
 	{
-		bool flag = true;
+		bool lbAllAchieved = true;
 		// Only the first 86 entries are checked. That covers every entry before eForce, except
 		// ePerfectionist itself.
 		for (int i = 0; i < 86; i++)
 		{
 			if (i != (int)Achievements.eAchievements.ePerfectionist && !Achievements.maAchievements[i].Achieved)
 			{
-				flag = false;
+				lbAllAchieved = false;
 			}
 		}
-		if (flag)
+		if (lbAllAchieved)
 		{
 			this.UnlockAchievement(Achievements.eAchievements.ePerfectionist, false);
 		}
