@@ -87,16 +87,16 @@ public class RaygunProjectile : MonoBehaviour
 		}
 		if (WorldScript.instance != null && mrGroundIgnoreTime <= 0f)
 		{
-			long lWorldX2 = 0L;
-			long lWorldY2 = 0L;
-			long lWorldZ2 = 0L;
-			WorldScript.instance.mPlayerFrustrum.GetCoordsFromUnity(mTrans.position, out lWorldX2, out lWorldY2, out lWorldZ2);
+			long lWorldX = 0L;
+			long lWorldY = 0L;
+			long lWorldZ = 0L;
+			WorldScript.instance.mPlayerFrustrum.GetCoordsFromUnity(mTrans.position, out lWorldX, out lWorldY, out lWorldZ);
 			// Block lookup runs only when the projectile enters a new block coordinate.
-			if (lWorldX2 != mnX || lWorldY2 != mnY || lWorldZ2 != mnZ)
+			if (lWorldX != mnX || lWorldY != mnY || lWorldZ != mnZ)
 			{
-				mnX = lWorldX2;
-				mnY = lWorldY2;
-				mnZ = lWorldZ2;
+				mnX = lWorldX;
+				mnY = lWorldY;
+				mnZ = lWorldZ;
 				ushort localCube = WorldScript.instance.GetLocalCube(mnX, mnY, mnZ);
 				if (!CubeHelper.IsTypeConsideredPassable(localCube))
 				{
@@ -120,28 +120,28 @@ public class RaygunProjectile : MonoBehaviour
 					ImpactEffect.Emit(15);
 					if (mbSpiderBlasterSFX && WorldScript.mbIsServer)
 					{
-						bool flag = false;
+						bool lbReplaceable = false;
 						if (localCube == 21)
 						{
-							flag = true;
+							lbReplaceable = true;
 						}
 						if (localCube == 4)
 						{
-							flag = true;
+							lbReplaceable = true;
 						}
 						if (localCube == 68)
 						{
-							flag = true;
+							lbReplaceable = true;
 						}
 						if (localCube == 14)
 						{
-							flag = true;
+							lbReplaceable = true;
 						}
 						if (localCube == 16)
 						{
-							flag = true;
+							lbReplaceable = true;
 						}
-						if (flag)
+						if (lbReplaceable)
 						{
 							Segment localSegment = WorldScript.instance.GetLocalSegment(mnX, mnY, mnZ);
 							if (localSegment != null && localSegment.IsSegmentInAGoodState())
@@ -177,20 +177,20 @@ public class RaygunProjectile : MonoBehaviour
 	private void DamageMob(MobEntity lMob)
 	{
 		int mnHealth = lMob.mnHealth;
-		int num = lMob.mnStartHealth;
+		int lnStartHealth = lMob.mnStartHealth;
 		// Raises the recorded start health when current health exceeds it, keeping the colour
 		// ratio at most 1.
-		if (mnHealth > num)
+		if (mnHealth > lnStartHealth)
 		{
 			lMob.mnStartHealth = mnHealth;
-			num = mnHealth;
+			lnStartHealth = mnHealth;
 		}
 		// Avoids dividing by zero for mobs with a zero start health.
-		if (num == 0)
+		if (lnStartHealth == 0)
 		{
-			num = 1;
+			lnStartHealth = 1;
 		}
-		Color mColour = Color.Lerp(Color.red, Color.green, (float)mnHealth / (float)num);
+		Color mColour = Color.Lerp(Color.red, Color.green, (float)mnHealth / (float)lnStartHealth);
 		FloatingCombatTextManager.instance.QueueText(base.transform.position, 0.75f, mnDamage.ToString(), mColour, 1f);
 		if (ImpactEffect == null)
 		{
