@@ -43,7 +43,7 @@ public class CogScript : MonoBehaviour
 	private void Update()
 	{
 		// Weapons not listed below keep the current visibility rather than forcing one.
-		bool flag = mbRendererEnabled;
+		bool lbVisible = mbRendererEnabled;
 		// Work runs only when the weapon or the upgrade state changes, so gaining the upgrade
 		// while holding the drill still swaps the glow.
 		if (meWeapon != WeaponSelectScript.meActiveWeapon || mbHadMK2 != WeaponSelectScript.mbHadMK2Gun)
@@ -52,31 +52,31 @@ public class CogScript : MonoBehaviour
 			mbHadMK2 = WeaponSelectScript.mbHadMK2Gun;
 			if (meWeapon == eWeaponType.eNone)
 			{
-				flag = false;
+				lbVisible = false;
 			}
 			if (meWeapon == eWeaponType.eTutorialNone)
 			{
-				flag = true;
+				lbVisible = true;
 			}
 			if (meWeapon == eWeaponType.eLaserDrill)
 			{
-				flag = true;
+				lbVisible = true;
 			}
 			if (meWeapon == eWeaponType.eWeatherStaff)
 			{
-				flag = true;
+				lbVisible = true;
 			}
 			if (meWeapon == eWeaponType.ePaintGun)
 			{
-				flag = true;
+				lbVisible = true;
 			}
 			if (meWeapon == eWeaponType.eHandheldScanner)
 			{
-				flag = true;
+				lbVisible = true;
 			}
 			if (meWeapon == eWeaponType.eRayGun)
 			{
-				flag = false;
+				lbVisible = false;
 			}
 			if (IsCogs)
 			{
@@ -131,9 +131,9 @@ public class CogScript : MonoBehaviour
 			}
 		}
 		// The renderer is written only when visibility changes, not every frame.
-		if (mbRendererEnabled != flag)
+		if (mbRendererEnabled != lbVisible)
 		{
-			mbRendererEnabled = flag;
+			mbRendererEnabled = lbVisible;
 			GetComponent<Renderer>().enabled = mbRendererEnabled;
 		}
 	}
