@@ -49,37 +49,37 @@ public class PhysicsObjectScript : MonoBehaviour
 		Vector3 b = this.mVel * Time.deltaTime;
 		Vector3 mUnityPosition = this.mUnityPosition;
 		// Probes one unit ahead along the motion, not at the new position.
-		Vector3 vector = this.mUnityPosition + b.normalized;
+		Vector3 lProbePos = this.mUnityPosition + b.normalized;
 		this.mUnityPosition += b;
-		long x = this.mnOffsetX + (long)Mathf.Floor(vector.x);
+		long x = this.mnOffsetX + (long)Mathf.Floor(lProbePos.x);
 		// Lowered by mrFloorOffset so the object rests on the floor rather than inside it.
-		long y = this.mnOffsetY + (long)Mathf.Floor(vector.y - this.mrFloorOffset);
-		long z = this.mnOffsetZ + (long)Mathf.Floor(vector.z);
+		long y = this.mnOffsetY + (long)Mathf.Floor(lProbePos.y - this.mrFloorOffset);
+		long z = this.mnOffsetZ + (long)Mathf.Floor(lProbePos.z);
 		ushort cube = WorldScript.instance.GetCube(x, y, z);
-		bool flag = false;
+		bool lbPassable = false;
 		// Cube types 1 and 62 are treated like air, so the object falls through them.
 		if (cube == 1)
 		{
-			flag = true;
+			lbPassable = true;
 		}
 		if (cube == 62)
 		{
-			flag = true;
+			lbPassable = true;
 		}
-		float num = this.mrGravity * Time.deltaTime;
+		float lrGravityStep = this.mrGravity * Time.deltaTime;
 		// Clamps the gravity step to -1 per frame so a long frame can't make a huge jump.
-		if (num < -1f)
+		if (lrGravityStep < -1f)
 		{
-			num = -1f;
+			lrGravityStep = -1f;
 		}
 		if (cube == 0)
 		{
-			this.mVel.y += num;
+			this.mVel.y += lrGravityStep;
 			this.mrSleepTime = 1f;
 		}
-		else if (flag)
+		else if (lbPassable)
 		{
-			this.mVel.y += num;
+			this.mVel.y += lrGravityStep;
 			this.mrSleepTime = 1f;
 		}
 		else
