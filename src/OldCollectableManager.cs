@@ -96,12 +96,12 @@ public class OldCollectableManager : MonoBehaviour
 		else
 		{
 			// Other modes allow 512, or only 32 while the frame rate is below 30.
-			int num = 512;
+			int lnMaxCollectables = 512;
 			if (CamDetail.FPS < 30f)
 			{
-				num = 32;
+				lnMaxCollectables = 32;
 			}
-			if (this.maCollectables.Count > num)
+			if (this.maCollectables.Count > lnMaxCollectables)
 			{
 				// The update counter walks through the list, checking one candidate per frame;
 				// resources and craftable items are never culled this way.
@@ -208,21 +208,21 @@ public class OldCollectableManager : MonoBehaviour
 			{
 				continue;
 			}
-			Vector3 vector = lPos - component.mUnityPosition;
-			float sqrMagnitude = vector.sqrMagnitude;
+			Vector3 lOffset = lPos - component.mUnityPosition;
+			float sqrMagnitude = lOffset.sqrMagnitude;
 			if (sqrMagnitude < lrMagRange)
 			{
 				// Pull falls off linearly with squared distance: at half the range,
 				// sqrMagnitude/range is 0.25, giving 0.75 × strength.
-				float num = sqrMagnitude / lrMagRange;
-				num = 1f - num;
-				num *= lrMagStrength;
-				vector.Normalize();
+				float lrPull = sqrMagnitude / lrMagRange;
+				lrPull = 1f - lrPull;
+				lrPull *= lrMagStrength;
+				lOffset.Normalize();
 				// Only items moving slower than 2 units per second get more pull, which caps the
 				// speed gained from the magnet.
 				if (component.mVel.sqrMagnitude < 4f)
 				{
-					component.mVel += num * vector;
+					component.mVel += lrPull * lOffset;
 				}
 				if (sqrMagnitude < lrCollectRange)
 				{
