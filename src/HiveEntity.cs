@@ -983,10 +983,10 @@ public class HiveEntity : MachineEntity
             // The bonus applies only with two or more players. Example: 3 players add 3000.
             if (lnPlayerBonus > 1)
             {
-                int lnPlayerBonus2 = lnPlayerBonus * 1000;
-                lnScore += lnPlayerBonus2;
+                int lnBonusScore = lnPlayerBonus * 1000;
+                lnScore += lnBonusScore;
                 ServerConsole.SendGlobalMessage("Hivemind killed! Score was " + lnScore + "(Player Bonus was " +
-                                                lnPlayerBonus2 + ")");
+                                                lnBonusScore + ")");
             }
             else
                 ServerConsole.SendGlobalMessage("Hivemind killed! Score was " + lnScore);
