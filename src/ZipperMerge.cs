@@ -71,24 +71,24 @@ public class ZipperMerge : MachineEntity, PowerConsumerInterface
 			// The first linked frame only finds the dial; it starts turning on the next frame.
 			return;
 		}
-		Vector3 vector = -mRight;
+		Vector3 lDialTarget = -mRight;
 		if (mbNextIsA)
 		{
-			vector = -vector;
+			lDialTarget = -lDialTarget;
 		}
 		// Points the dial at the side to be taken next, tilted slightly forward, easing toward it
 		// at a rate of 15 per second.
-		vector += mForwards * 0.1f;
-		Merger_Dial.transform.forward += (vector - Merger_Dial.transform.forward) * Time.deltaTime * 15f;
+		lDialTarget += mForwards * 0.1f;
+		Merger_Dial.transform.forward += (lDialTarget - Merger_Dial.transform.forward) * Time.deltaTime * 15f;
 	}
 
 	public override void LowFrequencyUpdate()
 	{
 		mnLFUpdates++;
-		float num = 2f * LowFrequencyThread.mrPreviousUpdateTimeStep;
+		float lrPowerCost = 2f * LowFrequencyThread.mrPreviousUpdateTimeStep;
 		// Value 1 is the powered mode and needs 2 power per second of step time; value 0 runs
 		// unpowered but only on every third update.
-		if (mValue == 1 && mrCurrentPower < num)
+		if (mValue == 1 && mrCurrentPower < lrPowerCost)
 		{
 			return;
 		}
@@ -113,7 +113,7 @@ public class ZipperMerge : MachineEntity, PowerConsumerInterface
 				output.RequestImmediateNetworkUpdate();
 				input.RequestImmediateNetworkUpdate();
 				mbDoHandoffAnim = true;
-				mrCurrentPower -= num;
+				mrCurrentPower -= lrPowerCost;
 				mbNextIsA = !mbNextIsA;
 			}
 			// This second check reads the input again after any item transfer, so it depends on
@@ -125,7 +125,7 @@ public class ZipperMerge : MachineEntity, PowerConsumerInterface
 				output.RequestImmediateNetworkUpdate();
 				input.RequestImmediateNetworkUpdate();
 				mbDoHandoffAnim = true;
-				mrCurrentPower -= num;
+				mrCurrentPower -= lrPowerCost;
 				mbNextIsA = !mbNextIsA;
 			}
 		}
@@ -217,8 +217,8 @@ public class ZipperMerge : MachineEntity, PowerConsumerInterface
 		// Only accepts a conveyor that points into this machine: its facing must line up with the
 		// offset to here (dot product above 0.9).
 		Vector3 lhs = new Vector3(mnX - conveyorEntity.mnX, mnY - conveyorEntity.mnY, mnZ - conveyorEntity.mnZ);
-		float num = Vector3.Dot(lhs, conveyorEntity.mForwards);
-		if (num > 0.9f)
+		float lrAlignment = Vector3.Dot(lhs, conveyorEntity.mForwards);
+		if (lrAlignment > 0.9f)
 		{
 			return conveyorEntity;
 		}
