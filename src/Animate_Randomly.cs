@@ -22,16 +22,16 @@ public class Animate_Randomly : MonoBehaviour
 			return;
 		}
 		// The integer overload of Range excludes the upper bound, so every index is valid.
-		int num = UnityEngine.Random.Range(0, mAnims.Length);
-		if (base.gameObject.GetComponent<Animation>().GetClip(mAnims[num]) == null)
+		int lnAnimIndex = UnityEngine.Random.Range(0, mAnims.Length);
+		if (base.gameObject.GetComponent<Animation>().GetClip(mAnims[lnAnimIndex]) == null)
 		{
-			Debug.LogError(base.gameObject.name + " tried to play animation " + mAnims[num] + " but [Animation] reported this clip didn't exist!");
+			Debug.LogError(base.gameObject.name + " tried to play animation " + mAnims[lnAnimIndex] + " but [Animation] reported this clip didn't exist!");
 			UnityEngine.Object.Destroy(this);
 			return;
 		}
-		base.gameObject.GetComponent<Animation>().Play(mAnims[num]);
+		base.gameObject.GetComponent<Animation>().Play(mAnims[lnAnimIndex]);
 		float speed = UnityEngine.Random.Range(MinRate, MaxRate);
-		base.gameObject.GetComponent<Animation>()[mAnims[num]].speed = speed;
+		base.gameObject.GetComponent<Animation>()[mAnims[lnAnimIndex]].speed = speed;
 		UnityEngine.Object.Destroy(this);
 	}
 }
