@@ -46,11 +46,11 @@ public class PhysicsObjectScript : MonoBehaviour
 
 	private void Update()
 	{
-		Vector3 b = this.mVel * Time.deltaTime;
+		Vector3 lStep = this.mVel * Time.deltaTime;
 		Vector3 mUnityPosition = this.mUnityPosition;
 		// Probes one unit ahead along the motion, not at the new position.
-		Vector3 lProbePos = this.mUnityPosition + b.normalized;
-		this.mUnityPosition += b;
+		Vector3 lProbePos = this.mUnityPosition + lStep.normalized;
+		this.mUnityPosition += lStep;
 		long x = this.mnOffsetX + (long)Mathf.Floor(lProbePos.x);
 		// Lowered by mrFloorOffset so the object rests on the floor rather than inside it.
 		long y = this.mnOffsetY + (long)Mathf.Floor(lProbePos.y - this.mrFloorOffset);
