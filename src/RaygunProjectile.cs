@@ -35,8 +35,8 @@ public class RaygunProjectile : MonoBehaviour
 		}
 		mrGroundIgnoreTime -= Time.deltaTime;
 		// Speed scales with damage: 10 gives 1.0x, 60 gives 1.2x, below 10 goes slower.
-		float d = 1f + (float)(mnDamage - 10) / 250f;
-		mTrans.position += mTrans.forward * Time.deltaTime * Speed * d;
+		float lrSpeedScale = 1f + (float)(mnDamage - 10) / 250f;
+		mTrans.position += mTrans.forward * Time.deltaTime * Speed * lrSpeedScale;
 		mrPrevTimeStep = Time.deltaTime;
 		// Taking the absolute value keeps the lifetime counting down even if the frame delta is
 		// negative.
