@@ -7,14 +7,14 @@ public class CraftPanel_DoCraft : MonoBehaviour
 		if (!isDown)
 		{
 			CraftingPanelLabel.instance.DoCraft(false);
-			int num = 0;
+			int lnExtraCrafts = 0;
 			if (Input.GetKey(KeyCode.LeftControl))
 			{
-				num = 24;
+				lnExtraCrafts = 24;
 			}
-			if (num > 0)
+			if (lnExtraCrafts > 0)
 			{
-				for (int i = 0; i < num; i++)
+				for (int i = 0; i < lnExtraCrafts; i++)
 				{
 					CraftingPanelLabel.instance.DoCraft(true);
 				}
