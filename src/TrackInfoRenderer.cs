@@ -15,14 +15,14 @@ public class TrackInfoRenderer : MonoBehaviour
 		if (!(this.Info == string.Empty) && !(Camera.current == null))
 		{
 			Vector3 position = base.transform.position;
-			Vector3 vector = Camera.current.WorldToScreenPoint(position);
-			if (!(vector.z < 0f))
+			Vector3 lScreenPos = Camera.current.WorldToScreenPoint(position);
+			if (!(lScreenPos.z < 0f))
 			{
-				vector.y = (float)Screen.height - vector.y;
+				lScreenPos.y = (float)Screen.height - lScreenPos.y;
 				string info = this.Info;
-				float num = info.Length;
-				num *= this.lrNameScale;
-				GUI.Box(new Rect(vector.x - num, vector.y - 24f, num * 2f, 24f), info);
+				float lrHalfWidth = info.Length;
+				lrHalfWidth *= this.lrNameScale;
+				GUI.Box(new Rect(lScreenPos.x - lrHalfWidth, lScreenPos.y - 24f, lrHalfWidth * 2f, 24f), info);
 			}
 		}
 	}
