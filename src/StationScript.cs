@@ -29,17 +29,17 @@ public class StationScript : MonoBehaviour
 		if (!(this.Info == string.Empty) && !(Camera.current == null))
 		{
 			Vector3 position = base.transform.position;
-			Vector3 vector = Camera.current.WorldToScreenPoint(position);
-			if (!(vector.z < 0f))
+			Vector3 lScreenPos = Camera.current.WorldToScreenPoint(position);
+			if (!(lScreenPos.z < 0f))
 			{
 				// Screen y points up while GUI y points down, hence the flip.
-				vector.y = (float)Screen.height - vector.y;
+				lScreenPos.y = (float)Screen.height - lScreenPos.y;
 				string info = this.Info;
-				float num = info.Length;
+				float lrHalfWidth = info.Length;
 				// The box width is 8 pixels per character, centred on the point: 5 characters
 				// gives a 40 wide box.
-				num *= this.lrNameScale;
-				GUI.Box(new Rect(vector.x - num, vector.y - 24f, num * 2f, 24f), info);
+				lrHalfWidth *= this.lrNameScale;
+				GUI.Box(new Rect(lScreenPos.x - lrHalfWidth, lScreenPos.y - 24f, lrHalfWidth * 2f, 24f), info);
 			}
 		}
 	}
