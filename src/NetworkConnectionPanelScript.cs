@@ -54,13 +54,13 @@ public class NetworkConnectionPanelScript : MonoBehaviour
 
 	public void ButtonClick(string name)
 	{
-		string text = Host_Input_Label.text;
-		bool flag = name.Equals("Host_Connect_JoinButton");
+		string lHost = Host_Input_Label.text;
+		bool lbJoinPressed = name.Equals("Host_Connect_JoinButton");
 		// An empty host is never passed on; the dialog still closes and returns to the management
 		// panel.
-		if (flag && !string.IsNullOrEmpty(text))
+		if (lbJoinPressed && !string.IsNullOrEmpty(lHost))
 		{
-			MainMenuCamScript.instance.ServerManagementPanel.HostnameEntered(text, editIndex);
+			MainMenuCamScript.instance.ServerManagementPanel.HostnameEntered(lHost, editIndex);
 		}
 		MainMenuCamScript.instance.ServerManagementPanel.Show();
 		MainMenuCamScript.mbEditingTextField = false;
