@@ -23,16 +23,16 @@ public class BalanceLODForFPS : MonoBehaviour
 	{
 		if (PersistentSettings.AutoBalanceFrameRate)
 		{
-			float num = PersistentSettings.TargetFrameRate;
+			float lrTargetFPS = PersistentSettings.TargetFrameRate;
 			mnUpdates++;
-			if (CamDetail.FPS >= num && QualitySettings.lodBias < mrMaxLODBias)
+			if (CamDetail.FPS >= lrTargetFPS && QualitySettings.lodBias < mrMaxLODBias)
 			{
 				// Changes by 0.25 per second, so the full 0.5 to 8 range takes 30 seconds to
 				// cross.
 				QualitySettings.lodBias += Time.deltaTime * 0.25f;
 			}
 			// An FPS of zero means no measurement yet, so detail is not reduced.
-			if (CamDetail.FPS <= num - 5f && CamDetail.FPS > 0f && QualitySettings.lodBias > mrMinLODBias)
+			if (CamDetail.FPS <= lrTargetFPS - 5f && CamDetail.FPS > 0f && QualitySettings.lodBias > mrMinLODBias)
 			{
 				QualitySettings.lodBias -= Time.deltaTime * 0.25f;
 			}
