@@ -284,8 +284,8 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
         else
         {
             // When not docked the barrel returns to the block's own facing and the sound is muted.
-            Vector3 lhs = SegmentCustomRenderer.GetRotationQuaternion(this.mFlags) * Vector3.forward;
-            this.mTurretObject.transform.forward += (lhs - this.mTurretObject.transform.forward) * Time.deltaTime;
+            Vector3 lBlockForward = SegmentCustomRenderer.GetRotationQuaternion(this.mFlags) * Vector3.forward;
+            this.mTurretObject.transform.forward += (lBlockForward - this.mTurretObject.transform.forward) * Time.deltaTime;
             this.mMuzzleFlash.SetActive(false);
             this.mTurretObject.GetComponent<AudioSource>().volume = 0f;
             this.mTurretObject.GetComponent<AudioSource>().pitch = 0f;
@@ -368,16 +368,16 @@ public class ARTHERTurretStation : MachineEntity, PowerConsumerInterface
                         bool lbHealthNegative = (int)mobEntity.mnHealth < 0;
                         if (!lbHealthNegative)
                         {
-                            bool flag8 = true;
-                            if (flag8)
+                            bool lbCheckRange = true;
+                            if (lbCheckRange)
                             {
-                                Vector3 lhs = default(Vector3);
+                                Vector3 lMobOffset = default(Vector3);
                                 // Offsets are taken as long differences before going into the
                                 // float vector, which keeps the relative position precise.
-                                lhs.x = mobEntity.mnX - this.mnX;
-                                lhs.y = mobEntity.mnY - this.mnY;
-                                lhs.z = mobEntity.mnZ - this.mnZ;
-                                bool lbInRange = lhs.magnitude < lrRange;
+                                lMobOffset.x = mobEntity.mnX - this.mnX;
+                                lMobOffset.y = mobEntity.mnY - this.mnY;
+                                lMobOffset.z = mobEntity.mnZ - this.mnZ;
+                                bool lbInRange = lMobOffset.magnitude < lrRange;
                                 if (lbInRange)
                                 {
                                     // The scan does not stop here, so the last mob in the window
