@@ -42,9 +42,9 @@ public class BridgeBuildScript : MonoBehaviour
 			this.mnXPos++;
 		}
 		// Coordinates are offsets from the world centre constant.
-		long num = 4611686017890516992L + (long)this.mnBaseX + (long)this.mnXPos;
-		long num2 = 4611686017890516992L + (long)this.mnBridgeHeight;
-		long num3 = 4611686017890516992L + (long)this.mnBaseZ + (long)this.mnBridgeStroke;
+		long lnX = 4611686017890516992L + (long)this.mnBaseX + (long)this.mnXPos;
+		long lnY = 4611686017890516992L + (long)this.mnBridgeHeight;
+		long lnZ = 4611686017890516992L + (long)this.mnBaseZ + (long)this.mnBridgeStroke;
 		PlayerBuilder mBuilder = WorldScript.instance.localPlayerInstance.mBuilder;
 		// The edge rows get four-block rails above the deck, and every cell clears the headroom
 		// up to 11 blocks above.
@@ -52,15 +52,15 @@ public class BridgeBuildScript : MonoBehaviour
 		{
 			for (int i = 1; i < 5; i++)
 			{
-				mBuilder.Build(num, num2 + (long)i, num3, 11, 0);
+				mBuilder.Build(lnX, lnY + (long)i, lnZ, 11, 0);
 			}
 		}
-		mBuilder.Build(num, num2, num3, 22, 0);
+		mBuilder.Build(lnX, lnY, lnZ, 22, 0);
 		for (int j = (this.mnBridgeStroke == 0 || this.mnBridgeStroke == this.BridgeWidth - 1) ? 5 : 1; j < 12; j++)
 		{
-			mBuilder.Build(num, num2 + (long)j, num3, 1, 0);
+			mBuilder.Build(lnX, lnY + (long)j, lnZ, 1, 0);
 		}
-		this.BuildSystem.transform.position = WorldScript.instance.mPlayerFrustrum.GetCoordsToUnity(num, num2, num3);
+		this.BuildSystem.transform.position = WorldScript.instance.mPlayerFrustrum.GetCoordsToUnity(lnX, lnY, lnZ);
 		this.BuildSystem.Emit(100);
 	}
 
