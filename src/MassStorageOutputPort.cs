@@ -457,8 +457,8 @@ public class MassStorageOutputPort : MachineEntity
 				}
 				else
 				{
-					int num = (int)ItemEntry.mEntries[Exemplar.mnItemID].Object;
-					GameObject gameObject = SpawnableObjectManagerScript.instance.maSpawnableObjects[num];
+					int lnObjectIndex = (int)ItemEntry.mEntries[Exemplar.mnItemID].Object;
+					GameObject gameObject = SpawnableObjectManagerScript.instance.maSpawnableObjects[lnObjectIndex];
 					HoloPreview = UnityEngine.Object.Instantiate(gameObject, mWrapper.mGameObjectList[0].gameObject.transform.position + new Vector3(0f, 1.5f, 0f), Quaternion.identity) as GameObject;
 					HoloPreview.transform.parent = mWrapper.mGameObjectList[0].gameObject.transform;
 					if (HoloPreview.GetComponent<Renderer>() != null)
@@ -484,10 +484,10 @@ public class MassStorageOutputPort : MachineEntity
 		{
 			// The drone at rest turns toward the machine's facing, nudged by 0.1 on x and
 			// renormalised. It eases at half a unit per second.
-			Vector3 vector = mForwards;
-			vector.x += 0.1f;
-			vector.Normalize();
-			CarryDrone.transform.forward += (vector - CarryDrone.transform.forward) * Time.deltaTime * 0.5f;
+			Vector3 lTargetForwards = mForwards;
+			lTargetForwards.x += 0.1f;
+			lTargetForwards.Normalize();
+			CarryDrone.transform.forward += (lTargetForwards - CarryDrone.transform.forward) * Time.deltaTime * 0.5f;
 			if (Thrust_Particles.activeSelf)
 			{
 				Thrust_Particles.SetActive(false);
@@ -522,8 +522,8 @@ public class MassStorageOutputPort : MachineEntity
 				}
 				return;
 			}
-			int num = (int)ItemEntry.mEntries[mCarriedItem.mnItemID].Object;
-			GameObject gameObject = SpawnableObjectManagerScript.instance.maSpawnableObjects[num];
+			int lnObjectIndex = (int)ItemEntry.mEntries[mCarriedItem.mnItemID].Object;
+			GameObject gameObject = SpawnableObjectManagerScript.instance.maSpawnableObjects[lnObjectIndex];
 			mCarriedObjectItem = UnityEngine.Object.Instantiate(gameObject, CarryDroneClamp.transform.position, CarryDroneClamp.transform.rotation) as GameObject;
 			mCarriedObjectItem.transform.parent = CarryDroneClamp.transform;
 			mCarriedObjectItem.transform.localPosition = Vector3.zero;
@@ -536,11 +536,11 @@ public class MassStorageOutputPort : MachineEntity
 	{
 		if (meState == eState.RetrievingDrone)
 		{
-			Vector3 vector = mUnityDroneRestPos - mUnityDronePos;
-			float magnitude = vector.magnitude;
+			Vector3 lDirection = mUnityDroneRestPos - mUnityDronePos;
+			float magnitude = lDirection.magnitude;
 			// When the drone is already at the rest position, the magnitude is 0. The vector
 			// becomes NaN, which is why the forward update below is guarded by the magnitude check.
-			vector /= magnitude;
+			lDirection /= magnitude;
 			// Once over the rest point, the drone descends. mrCarryTimer 0 lets the low-frequency
 			// side move on to DroppingOff.
 			if (magnitude < 0.1f)
@@ -569,15 +569,15 @@ public class MassStorageOutputPort : MachineEntity
 				}
 				else
 				{
-					mUnityDronePos += vector * Time.deltaTime;
+					mUnityDronePos += lDirection * Time.deltaTime;
 				}
 			}
 			CarryDrone.transform.position = mUnityDronePos + new Vector3(0f, mrDroneHeight, 0f);
-			Vector3 vector2 = vector - CarryDrone.transform.forward;
-			vector2.y = 0f;
-			if (magnitude > 0f && vector2 != Vector3.zero)
+			Vector3 lForwardsDelta = lDirection - CarryDrone.transform.forward;
+			lForwardsDelta.y = 0f;
+			if (magnitude > 0f && lForwardsDelta != Vector3.zero)
 			{
-				CarryDrone.transform.forward += vector2 * Time.deltaTime * 2.5f;
+				CarryDrone.transform.forward += lForwardsDelta * Time.deltaTime * 2.5f;
 			}
 		}
 	}
@@ -597,9 +597,9 @@ public class MassStorageOutputPort : MachineEntity
 		}
 		if (!(mUnityDroneTarget == Vector3.zero))
 		{
-			Vector3 vector = mUnityDroneTarget - mUnityDronePos;
-			float magnitude = vector.magnitude;
-			vector /= magnitude;
+			Vector3 lDirection = mUnityDroneTarget - mUnityDronePos;
+			float magnitude = lDirection.magnitude;
+			lDirection /= magnitude;
 			if (magnitude < 0.1f)
 			{
 				mrDroneHeight -= Time.deltaTime;
@@ -623,13 +623,13 @@ public class MassStorageOutputPort : MachineEntity
 				}
 				else
 				{
-					mUnityDronePos += vector * Time.deltaTime;
+					mUnityDronePos += lDirection * Time.deltaTime;
 				}
 			}
 			CarryDrone.transform.position = mUnityDronePos + new Vector3(0f, mrDroneHeight, 0f);
-			Vector3 vector2 = vector - CarryDrone.transform.forward;
-			vector2.y = 0f;
-			CarryDrone.transform.forward += vector2 * Time.deltaTime * 2.5f;
+			Vector3 lForwardsDelta = lDirection - CarryDrone.transform.forward;
+			lForwardsDelta.y = 0f;
+			CarryDrone.transform.forward += lForwardsDelta * Time.deltaTime * 2.5f;
 		}
 	}
 
@@ -638,7 +638,7 @@ public class MassStorageOutputPort : MachineEntity
 		for (int i = 0; i < 4; i++)
 		{
 			long lStartX = mnX;
-			long num = mnY;
+			long lStartY = mnY;
 			long lStartZ = mnZ;
 			if (i == 0)
 			{
@@ -656,22 +656,22 @@ public class MassStorageOutputPort : MachineEntity
 			{
 				lStartZ++;
 			}
-			Segment segment = AttemptGetSegment(lStartX, num, lStartZ);
+			Segment segment = AttemptGetSegment(lStartX, lStartY, lStartZ);
 			if (segment == null)
 			{
-				segment = WorldScript.instance.GetSegment(lStartX, num, lStartZ);
+				segment = WorldScript.instance.GetSegment(lStartX, lStartY, lStartZ);
 				if (segment == null)
 				{
 					Debug.Log("LookForAttachedStorage did not find segment");
 					continue;
 				}
 			}
-			ushort cube = segment.GetCube(lStartX, num, lStartZ);
+			ushort cube = segment.GetCube(lStartX, lStartY, lStartZ);
 			if (cube != 527)
 			{
 				continue;
 			}
-			MassStorageCrate massStorageCrate = segment.FetchEntity(eSegmentEntity.MassStorageCrate, lStartX, num, lStartZ) as MassStorageCrate;
+			MassStorageCrate massStorageCrate = segment.FetchEntity(eSegmentEntity.MassStorageCrate, lStartX, lStartY, lStartZ) as MassStorageCrate;
 			if (!(massStorageCrate == null))
 			{
 				if (massStorageCrate.mbIsCenter || massStorageCrate.GetCenter() != null)
