@@ -48,13 +48,13 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
     public override void LowFrequencyUpdate()
     {
         this.mnTimeSinceBuild++;
-        bool flag = this.mnSearchDistance >= this.mnMaxSearchDistance;
-        if (flag)
+        bool lbAtMaxDistance = this.mnSearchDistance >= this.mnMaxSearchDistance;
+        if (lbAtMaxDistance)
         {
             return;
         }
-        bool flag2 = !this.mbHasHopper;
-        if (flag2)
+        bool lbNoHopper = !this.mbHasHopper;
+        if (lbNoHopper)
         {
             StorageHopper storageHopper = null;
             // LookForHopper checks a different face on each call, chosen by mnLFUpdates % 6, and
@@ -63,20 +63,20 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
             {
                 storageHopper = this.LookForHopper();
                 this.mnLFUpdates++;
-                bool flag3 = storageHopper != null;
-                if (flag3)
+                bool lbHopperOnFace = storageHopper != null;
+                if (lbHopperOnFace)
                 {
                     break;
                 }
             }
-            bool flag4 = storageHopper != null;
-            if (flag4)
+            bool lbHopperFound = storageHopper != null;
+            if (lbHopperFound)
             {
                 this.mbHasHopper = true;
             }
         }
-        bool flag5 = this.meCarriedObject == AutoBuilder.eCarriedObject.eNone;
-        if (flag5)
+        bool lbCarryingNothing = this.meCarriedObject == AutoBuilder.eCarriedObject.eNone;
+        if (lbCarryingNothing)
         {
             // This extra increment moves the starting face forward, so the faces tried are not the
             // same on every update.
@@ -86,19 +86,19 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
             {
                 storageHopper2 = this.LookForHopper();
                 this.mnLFUpdates++;
-                bool flag6 = storageHopper2 != null;
-                if (flag6)
+                bool lbHopperOnFace = storageHopper2 != null;
+                if (lbHopperOnFace)
                 {
                     break;
                 }
             }
-            bool flag7 = storageHopper2 == null;
-            if (flag7)
+            bool lbNoHopperFound = storageHopper2 == null;
+            if (lbNoHopperFound)
             {
                 // The hopper flag is cleared only after more than 6 updates without a build, so a
                 // short gap between hoppers does not reset it.
-                bool flag8 = this.mnTimeSinceBuild > 6;
-                if (flag8)
+                bool lbLongSinceBuild = this.mnTimeSinceBuild > 6;
+                if (lbLongSinceBuild)
                 {
                     this.mbHasHopper = false;
                 }
@@ -107,22 +107,22 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
             this.mbHasHopper = true;
             // Items are tried in a fixed order: basic conveyor, conveyor, transport pipe, then
             // track. One unit of the first one present is taken.
-            bool flag9 = storageHopper2.RemoveInventoryCube(513, 11, 1) == 1;
-            if (flag9)
+            bool lbTookBasicConveyor = storageHopper2.RemoveInventoryCube(513, 11, 1) == 1;
+            if (lbTookBasicConveyor)
             {
                 this.meCarriedObject = AutoBuilder.eCarriedObject.ebBasicConveyor;
             }
             else
             {
-                bool flag10 = storageHopper2.RemoveInventoryCube(513, 0, 1) == 1;
-                if (flag10)
+                bool lbTookConveyor = storageHopper2.RemoveInventoryCube(513, 0, 1) == 1;
+                if (lbTookConveyor)
                 {
                     this.meCarriedObject = AutoBuilder.eCarriedObject.eConveyor;
                 }
                 else
                 {
-                    bool flag11 = storageHopper2.RemoveInventoryCube(513, 2, 1) == 1;
-                    if (flag11)
+                    bool lbTookTransportPipe = storageHopper2.RemoveInventoryCube(513, 2, 1) == 1;
+                    if (lbTookTransportPipe)
                     {
                         this.meCarriedObject = AutoBuilder.eCarriedObject.eTransportPipe;
                     }
@@ -130,8 +130,8 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
                     {
                         // Track is taken only when the builder faces horizontally, so a builder
                         // facing up or down never lays rails.
-                        bool flag12 = this.mForwards.y == 0f && storageHopper2.RemoveInventoryCube(538, 0, 1) == 1;
-                        if (flag12)
+                        bool lbTookTrack = this.mForwards.y == 0f && storageHopper2.RemoveInventoryCube(538, 0, 1) == 1;
+                        if (lbTookTrack)
                         {
                             this.meCarriedObject = AutoBuilder.eCarriedObject.eMinecartTrack;
                             Debug.LogWarning("Found a minecart track!");
@@ -139,20 +139,20 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
                     }
                 }
             }
-            bool flag13 = this.meCarriedObject == AutoBuilder.eCarriedObject.eNone;
-            if (flag13)
+            bool lbTookNothing = this.meCarriedObject == AutoBuilder.eCarriedObject.eNone;
+            if (lbTookNothing)
             {
                 return;
             }
-            bool flag14 = this.mePreviousCarriedObject == AutoBuilder.eCarriedObject.eNone;
-            if (flag14)
+            bool lbNoPreviousCarried = this.mePreviousCarriedObject == AutoBuilder.eCarriedObject.eNone;
+            if (lbNoPreviousCarried)
             {
                 this.mePreviousCarriedObject = this.meCarriedObject;
             }
         }
         // After each build step the builder waits 3 low-frequency updates.
-        bool flag15 = this.mnBuildDelay > 0;
-        if (flag15)
+        bool lbWaiting = this.mnBuildDelay > 0;
+        if (lbWaiting)
         {
             this.mnBuildDelay--;
         }
@@ -161,8 +161,8 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
             // Each step costs PowerPerBuild plus the current distance, so the cube 100 ahead costs
             // 148. A distance of 0, set when blocked, stops building until the builder is rotated
             // or reloaded.
-            bool flag16 = this.mnSearchDistance > 0 && this.mrCurrentPower >= this.PowerPerBuild + (float)this.mnSearchDistance;
-            if (flag16)
+            bool lbCanAffordBuild = this.mnSearchDistance > 0 && this.mrCurrentPower >= this.PowerPerBuild + (float)this.mnSearchDistance;
+            if (lbCanAffordBuild)
             {
                 this.mrCurrentPower -= this.PowerPerBuild + (float)this.mnSearchDistance;
                 this.UpdateSearch();
@@ -177,82 +177,82 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
     /// </summary>
     private StorageHopper LookForHopper()
     {
-        long num = this.mnX;
-        long num2 = this.mnY;
-        long num3 = this.mnZ;
-        int num4 = 0;
-        int num5 = 0;
-        int num6 = 0;
-        bool flag = this.mnLFUpdates % 6 == 0;
-        if (flag)
+        long lnCheckX = this.mnX;
+        long lnCheckY = this.mnY;
+        long lnCheckZ = this.mnZ;
+        int lnOffsetX = 0;
+        int lnOffsetY = 0;
+        int lnOffsetZ = 0;
+        bool lbFaceMinusX = this.mnLFUpdates % 6 == 0;
+        if (lbFaceMinusX)
         {
-            num4--;
+            lnOffsetX--;
         }
-        bool flag2 = this.mnLFUpdates % 6 == 1;
-        if (flag2)
+        bool lbFacePlusX = this.mnLFUpdates % 6 == 1;
+        if (lbFacePlusX)
         {
-            num4++;
+            lnOffsetX++;
         }
-        bool flag3 = this.mnLFUpdates % 6 == 2;
-        if (flag3)
+        bool lbFaceMinusY = this.mnLFUpdates % 6 == 2;
+        if (lbFaceMinusY)
         {
-            num5--;
+            lnOffsetY--;
         }
-        bool flag4 = this.mnLFUpdates % 6 == 3;
-        if (flag4)
+        bool lbFacePlusY = this.mnLFUpdates % 6 == 3;
+        if (lbFacePlusY)
         {
-            num5++;
+            lnOffsetY++;
         }
-        bool flag5 = this.mnLFUpdates % 6 == 4;
-        if (flag5)
+        bool lbFaceMinusZ = this.mnLFUpdates % 6 == 4;
+        if (lbFaceMinusZ)
         {
-            num6--;
+            lnOffsetZ--;
         }
-        bool flag6 = this.mnLFUpdates % 6 == 5;
-        if (flag6)
+        bool lbFacePlusZ = this.mnLFUpdates % 6 == 5;
+        if (lbFacePlusZ)
         {
-            num6++;
+            lnOffsetZ++;
         }
-        num += (long)num4;
-        num2 += (long)num5;
-        num3 += (long)num6;
-        Segment segment = base.AttemptGetSegment(num, num2, num3);
-        bool flag7 = segment == null;
+        lnCheckX += (long)lnOffsetX;
+        lnCheckY += (long)lnOffsetY;
+        lnCheckZ += (long)lnOffsetZ;
+        Segment segment = base.AttemptGetSegment(lnCheckX, lnCheckY, lnCheckZ);
+        bool lbNoSegment = segment == null;
         StorageHopper result;
-        if (flag7)
+        if (lbNoSegment)
         {
             result = null;
         }
         else
         {
-            ushort cube = segment.GetCube(num, num2, num3);
-            bool flag8 = cube == 505;
-            if (flag8)
+            ushort cube = segment.GetCube(lnCheckX, lnCheckY, lnCheckZ);
+            bool lbHopperCube = cube == 505;
+            if (lbHopperCube)
             {
-                StorageHopper storageHopper = (StorageHopper)segment.FetchEntity(eSegmentEntity.StorageHopper, num, num2, num3);
-                bool flag9 = storageHopper == null;
-                if (flag9)
+                StorageHopper storageHopper = (StorageHopper)segment.FetchEntity(eSegmentEntity.StorageHopper, lnCheckX, lnCheckY, lnCheckZ);
+                bool lbNoHopperEntity = storageHopper == null;
+                if (lbNoHopperEntity)
                 {
                     result = null;
                 }
                 else
                 {
-                    bool flag10 = storageHopper.mPermissions == StorageHopper.ePermissions.AddOnly;
-                    if (flag10)
+                    bool lbAddOnly = storageHopper.mPermissions == StorageHopper.ePermissions.AddOnly;
+                    if (lbAddOnly)
                     {
                         result = null;
                     }
                     else
                     {
-                        bool flag11 = storageHopper.mPermissions == StorageHopper.ePermissions.Locked;
-                        if (flag11)
+                        bool lbLocked = storageHopper.mPermissions == StorageHopper.ePermissions.Locked;
+                        if (lbLocked)
                         {
                             result = null;
                         }
                         else
                         {
-                            bool flag12 = storageHopper.mnStorageUsed == 0;
-                            if (flag12)
+                            bool lbEmpty = storageHopper.mnStorageUsed == 0;
+                            if (lbEmpty)
                             {
                                 result = null;
                             }
@@ -274,53 +274,53 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
 
     private void UpdateSearch()
     {
-        bool flag = this.meCarriedObject == AutoBuilder.eCarriedObject.eNone;
-        if (!flag)
+        bool lbCarryingNothing = this.meCarriedObject == AutoBuilder.eCarriedObject.eNone;
+        if (!lbCarryingNothing)
         {
-            long num = this.mnX;
-            long num2 = this.mnY;
-            long num3 = this.mnZ;
+            long lnTargetX = this.mnX;
+            long lnTargetY = this.mnY;
+            long lnTargetZ = this.mnZ;
             // The target is the cube mnSearchDistance steps ahead. The cast truncates, so a facing
             // off the axes would be rounded toward the builder.
-            num += (long)(this.mForwards.x * (float)this.mnSearchDistance);
-            num2 += (long)(this.mForwards.y * (float)this.mnSearchDistance);
-            num3 += (long)(this.mForwards.z * (float)this.mnSearchDistance);
-            bool flag2 = this.mnX == num && this.mnY == num2 && this.mnZ == num3;
-            if (flag2)
+            lnTargetX += (long)(this.mForwards.x * (float)this.mnSearchDistance);
+            lnTargetY += (long)(this.mForwards.y * (float)this.mnSearchDistance);
+            lnTargetZ += (long)(this.mForwards.z * (float)this.mnSearchDistance);
+            bool lbTargetIsSelf = this.mnX == lnTargetX && this.mnY == lnTargetY && this.mnZ == lnTargetZ;
+            if (lbTargetIsSelf)
             {
                 Debug.LogError("Error, AutoBuilder is about to kill itself");
             }
-            Segment segment = base.AttemptGetSegment(num, num2, num3);
-            bool flag3 = segment == null;
-            if (!flag3)
+            Segment segment = base.AttemptGetSegment(lnTargetX, lnTargetY, lnTargetZ);
+            bool lbNoSegment = segment == null;
+            if (!lbNoSegment)
             {
-                ushort cube = segment.GetCube(num, num2, num3);
-                ushort mValue = segment.GetCubeData(num, num2, num3).mValue;
-                bool flag4 = false;
+                ushort cube = segment.GetCube(lnTargetX, lnTargetY, lnTargetZ);
+                ushort mValue = segment.GetCubeData(lnTargetX, lnTargetY, lnTargetZ).mValue;
+                bool lbSameAsCarried = false;
                 // A cube that already holds the same item and value as the one carried is passed
                 // over, and the item is kept for the next cube.
-                bool flag5 = cube == 513 && (int)mValue == 11 && this.meCarriedObject == AutoBuilder.eCarriedObject.ebBasicConveyor;
-                if (flag5)
+                bool lbSameBasicConveyor = cube == 513 && (int)mValue == 11 && this.meCarriedObject == AutoBuilder.eCarriedObject.ebBasicConveyor;
+                if (lbSameBasicConveyor)
                 {
-                    flag4 = true;
+                    lbSameAsCarried = true;
                 }
-                bool flag6 = cube == 513 && (int)mValue == 0 && this.meCarriedObject == AutoBuilder.eCarriedObject.eConveyor;
-                if (flag6)
+                bool lbSameConveyor = cube == 513 && (int)mValue == 0 && this.meCarriedObject == AutoBuilder.eCarriedObject.eConveyor;
+                if (lbSameConveyor)
                 {
-                    flag4 = true;
+                    lbSameAsCarried = true;
                 }
-                bool flag7 = cube == 513 && (int)mValue == 2 && this.meCarriedObject == AutoBuilder.eCarriedObject.eTransportPipe;
-                if (flag7)
+                bool lbSameTransportPipe = cube == 513 && (int)mValue == 2 && this.meCarriedObject == AutoBuilder.eCarriedObject.eTransportPipe;
+                if (lbSameTransportPipe)
                 {
-                    flag4 = true;
+                    lbSameAsCarried = true;
                 }
-                bool flag8 = cube == 538 && (int)mValue == 0 && this.meCarriedObject == AutoBuilder.eCarriedObject.eMinecartTrack;
-                if (flag8)
+                bool lbSameTrack = cube == 538 && (int)mValue == 0 && this.meCarriedObject == AutoBuilder.eCarriedObject.eMinecartTrack;
+                if (lbSameTrack)
                 {
-                    flag4 = true;
+                    lbSameAsCarried = true;
                 }
-                bool flag9 = flag4;
-                if (flag9)
+                bool lbSkip = lbSameAsCarried;
+                if (lbSkip)
                 {
                     this.mnSearchDistance++;
                     this.Blocked = false;
@@ -329,8 +329,8 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
                 {
                     // Entities, objects and ore block the line. The distance becomes 0, which
                     // stops further building, and the carried item is kept.
-                    bool flag10 = CubeHelper.HasEntity(cube) || CubeHelper.HasObject(cube) || CubeHelper.IsOre(cube);
-                    if (flag10)
+                    bool lbObstructed = CubeHelper.HasEntity(cube) || CubeHelper.HasObject(cube) || CubeHelper.IsOre(cube);
+                    if (lbObstructed)
                     {
                         this.Blocked = true;
                         this.mnSearchDistance = 0;
@@ -338,27 +338,27 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
                     }
                     else
                     {
-                        bool flag11 = this.meCarriedObject == AutoBuilder.eCarriedObject.ebBasicConveyor;
-                        if (flag11)
+                        bool lbCarryingBasicConveyor = this.meCarriedObject == AutoBuilder.eCarriedObject.ebBasicConveyor;
+                        if (lbCarryingBasicConveyor)
                         {
                             // The piece is placed using the builder's own rotation flags, so it
                             // faces the same way as the builder.
-                            WorldScript.instance.BuildOrientationFromEntity(segment, num, num2, num3, 513, 11, this.mFlags);
+                            WorldScript.instance.BuildOrientationFromEntity(segment, lnTargetX, lnTargetY, lnTargetZ, 513, 11, this.mFlags);
                         }
-                        bool flag12 = this.meCarriedObject == AutoBuilder.eCarriedObject.eConveyor;
-                        if (flag12)
+                        bool lbCarryingConveyor = this.meCarriedObject == AutoBuilder.eCarriedObject.eConveyor;
+                        if (lbCarryingConveyor)
                         {
-                            WorldScript.instance.BuildOrientationFromEntity(segment, num, num2, num3, 513, 0, this.mFlags);
+                            WorldScript.instance.BuildOrientationFromEntity(segment, lnTargetX, lnTargetY, lnTargetZ, 513, 0, this.mFlags);
                         }
-                        bool flag13 = this.meCarriedObject == AutoBuilder.eCarriedObject.eTransportPipe;
-                        if (flag13)
+                        bool lbCarryingTransportPipe = this.meCarriedObject == AutoBuilder.eCarriedObject.eTransportPipe;
+                        if (lbCarryingTransportPipe)
                         {
-                            WorldScript.instance.BuildOrientationFromEntity(segment, num, num2, num3, 513, 2, this.mFlags);
+                            WorldScript.instance.BuildOrientationFromEntity(segment, lnTargetX, lnTargetY, lnTargetZ, 513, 2, this.mFlags);
                         }
-                        bool flag14 = this.meCarriedObject == AutoBuilder.eCarriedObject.eMinecartTrack;
-                        if (flag14)
+                        bool lbCarryingTrack = this.meCarriedObject == AutoBuilder.eCarriedObject.eMinecartTrack;
+                        if (lbCarryingTrack)
                         {
-                            WorldScript.instance.BuildOrientationFromEntity(segment, num, num2, num3, 538, 0, this.mFlags);
+                            WorldScript.instance.BuildOrientationFromEntity(segment, lnTargetX, lnTargetY, lnTargetZ, 538, 0, this.mFlags);
                         }
                         // After placing, the builder is empty, so the next update takes a new item
                         // from the hopper before moving further out.
@@ -375,11 +375,11 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
 
     public override void UnityUpdate()
     {
-        bool flag = !this.mbLinkedToGO;
-        if (flag)
+        bool lbNotLinked = !this.mbLinkedToGO;
+        if (lbNotLinked)
         {
-            bool flag2 = this.mWrapper == null || !this.mWrapper.mbHasGameObject;
-            if (flag2)
+            bool lbNoGameObject = this.mWrapper == null || !this.mWrapper.mbHasGameObject;
+            if (lbNoGameObject)
             {
                 return;
             }
@@ -387,34 +387,34 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
             this.WorkLight = this.mWrapper.mGameObjectList[0].gameObject.transform.Search("WorkLight").gameObject.GetComponent<Light>();
             this.mbLinkedToGO = true;
         }
-        Vector3 vector = this.mWrapper.mGameObjectList[0].gameObject.transform.position;
+        Vector3 lTargetPos = this.mWrapper.mGameObjectList[0].gameObject.transform.position;
         // The builder arm hovers over the last cube it handled. Once the end of the line is
         // reached it goes back home.
-        int num = this.mnSearchDistance - 1;
-        bool flag3 = this.mnSearchDistance == this.mnMaxSearchDistance;
-        if (flag3)
+        int lnArmDistance = this.mnSearchDistance - 1;
+        bool lbEndReached = this.mnSearchDistance == this.mnMaxSearchDistance;
+        if (lbEndReached)
         {
-            num = 0;
+            lnArmDistance = 0;
         }
-        vector.x += (float)((long)(this.mForwards.x * (float)num));
-        vector.y += (float)((long)(this.mForwards.y * (float)num));
-        vector.z += (float)((long)(this.mForwards.z * (float)num));
-        vector += this.mUp * 0.5f;
-        Vector3 vector2 = vector - this.Builder.transform.position;
-        bool flag4 = vector2.sqrMagnitude > 1f;
-        if (flag4)
+        lTargetPos.x += (float)((long)(this.mForwards.x * (float)lnArmDistance));
+        lTargetPos.y += (float)((long)(this.mForwards.y * (float)lnArmDistance));
+        lTargetPos.z += (float)((long)(this.mForwards.z * (float)lnArmDistance));
+        lTargetPos += this.mUp * 0.5f;
+        Vector3 lVelocity = lTargetPos - this.Builder.transform.position;
+        bool lbFar = lVelocity.sqrMagnitude > 1f;
+        if (lbFar)
         {
-            vector2.Normalize();
+            lVelocity.Normalize();
         }
         // The return home is 8 times faster than moving along the line.
-        bool flag5 = num == 0;
-        if (flag5)
+        bool lbGoingHome = lnArmDistance == 0;
+        if (lbGoingHome)
         {
-            vector2 *= 8f;
+            lVelocity *= 8f;
         }
-        this.Builder.transform.position += vector2 * Time.deltaTime;
-        bool flag6 = this.mnSearchDistance == this.mnMaxSearchDistance;
-        if (flag6)
+        this.Builder.transform.position += lVelocity * Time.deltaTime;
+        bool lbLineDone = this.mnSearchDistance == this.mnMaxSearchDistance;
+        if (lbLineDone)
         {
             // The work light turns green when the line is done, red when power is low and blue
             // while working.
@@ -422,8 +422,8 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
         }
         else
         {
-            bool flag7 = this.mrCurrentPower < this.PowerPerBuild;
-            if (flag7)
+            bool lbLowPower = this.mrCurrentPower < this.PowerPerBuild;
+            if (lbLowPower)
             {
                 this.WorkLight.color = Color.Lerp(this.WorkLight.color, Color.red, 0.01f);
             }
@@ -467,9 +467,9 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
 
     public bool DeliverPower(float amount)
     {
-        bool flag = amount > this.GetRemainingPowerCapacity();
+        bool lbOverCapacity = amount > this.GetRemainingPowerCapacity();
         bool result;
-        if (flag)
+        if (lbOverCapacity)
         {
             result = false;
         }
@@ -495,15 +495,15 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
     {
         writer.Write(this.mnSearchDistance);
         writer.Write(false);
-        float num = 0f;
+        float lrPlaceholder = 0f;
         writer.Write((int)this.meCarriedObject);
-        writer.Write(num);
-        writer.Write(num);
-        writer.Write(num);
-        writer.Write(num);
-        writer.Write(num);
-        writer.Write(num);
-        writer.Write(num);
+        writer.Write(lrPlaceholder);
+        writer.Write(lrPlaceholder);
+        writer.Write(lrPlaceholder);
+        writer.Write(lrPlaceholder);
+        writer.Write(lrPlaceholder);
+        writer.Write(lrPlaceholder);
+        writer.Write(lrPlaceholder);
     }
 
     public override void Read(BinaryReader reader, int entityVersion)
