@@ -105,21 +105,21 @@ public class CentralPowerHubPanelScript : MonoBehaviour
 				return false;
 			}
 		}
-		float num = 60f * period;
-		if (cph.mrRemainingCapacity < num)
+		float lrPowerToAdd = 60f * period;
+		if (cph.mrRemainingCapacity < lrPowerToAdd)
 		{
-			num = cph.mrRemainingCapacity;
+			lrPowerToAdd = cph.mrRemainingCapacity;
 		}
-		if (player == WorldScript.mLocalPlayer && SurvivalPowerPanel.mrSuitPower < num)
+		if (player == WorldScript.mLocalPlayer && SurvivalPowerPanel.mrSuitPower < lrPowerToAdd)
 		{
-			num = SurvivalPowerPanel.mrSuitPower;
+			lrPowerToAdd = SurvivalPowerPanel.mrSuitPower;
 		}
-		if (num > 0f)
+		if (lrPowerToAdd > 0f)
 		{
-			cph.mrCurrentPower += num;
+			cph.mrCurrentPower += lrPowerToAdd;
 			if (player == WorldScript.mLocalPlayer)
 			{
-				SurvivalPowerPanel.mrSuitPower -= num;
+				SurvivalPowerPanel.mrSuitPower -= lrPowerToAdd;
 			}
 			cph.MarkDirtyDelayed();
 			return true;
@@ -137,21 +137,21 @@ public class CentralPowerHubPanelScript : MonoBehaviour
 				return false;
 			}
 		}
-		float num = 120f * period;
-		if (cph.mrCurrentPower < num)
+		float lrPowerToTake = 120f * period;
+		if (cph.mrCurrentPower < lrPowerToTake)
 		{
-			num = cph.mrCurrentPower;
+			lrPowerToTake = cph.mrCurrentPower;
 		}
-		if (player == WorldScript.mLocalPlayer && SurvivalPowerPanel.mrSuitFreeCapacity < num)
+		if (player == WorldScript.mLocalPlayer && SurvivalPowerPanel.mrSuitFreeCapacity < lrPowerToTake)
 		{
-			num = SurvivalPowerPanel.mrSuitFreeCapacity;
+			lrPowerToTake = SurvivalPowerPanel.mrSuitFreeCapacity;
 		}
-		if (num > 0f)
+		if (lrPowerToTake > 0f)
 		{
-			cph.mrCurrentPower -= num;
+			cph.mrCurrentPower -= lrPowerToTake;
 			if (player == WorldScript.mLocalPlayer)
 			{
-				SurvivalPowerPanel.mrSuitPower += num;
+				SurvivalPowerPanel.mrSuitPower += lrPowerToTake;
 			}
 			cph.MarkDirtyDelayed();
 			return true;
