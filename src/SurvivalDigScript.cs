@@ -153,16 +153,16 @@ public partial class SurvivalDigScript : MonoBehaviour
 			}
 			Debug.Log("Dropping " + mnAccumulatedOre + " accumulated ore");
 			Vector3 loTemp = new Vector3(0.5f, 0.5f, 0.5f);
-			Vector3 vector2 = mOwner.mPlayerBlockPicker.selectBlockPos + loTemp;
-			Vector2 vector3 = Vector2.zero;
+			Vector3 lvParticlePos = mOwner.mPlayerBlockPicker.selectBlockPos + loTemp;
+			Vector2 lvTextureOffset = Vector2.zero;
 			int topTexture = TerrainData.GetTopTexture(lDigTarget, lVal);
 			Rect terrainUV = TerrainUV.GetTerrainUV(topTexture);
-			vector3.x = terrainUV.x;
-			vector3.y = terrainUV.y;
-			SuperDigOrePulseParticles.GetComponent<Renderer>().material.SetTextureOffset("_MainTex", vector3);
-			SuperDigOrePulseParticles.transform.position = vector2;
+			lvTextureOffset.x = terrainUV.x;
+			lvTextureOffset.y = terrainUV.y;
+			SuperDigOrePulseParticles.GetComponent<Renderer>().material.SetTextureOffset("_MainTex", lvTextureOffset);
+			SuperDigOrePulseParticles.transform.position = lvParticlePos;
 			SuperDigOrePulseParticles.Emit(150);
-			DigDust.transform.position = vector2;
+			DigDust.transform.position = lvParticlePos;
 			DigDust.Emit(75);
 			AudioHUDManager.instance.DeleteRubble(WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockPos);
 			mrSuperDigPulse = 0f;
@@ -203,43 +203,43 @@ public partial class SurvivalDigScript : MonoBehaviour
 		lbSuperBuilding = false;
 		lDigTarget = mOwner.mPlayerBlockPicker.selectBlockType;
 		lVal = mOwner.mPlayerBlockPicker.selectBlockValue;
-		bool num = BuildPermissionScript.IsResource(lDigTarget);
-		bool flag = false;
+		bool lbIsResource = BuildPermissionScript.IsResource(lDigTarget);
+		bool lbValuableMachine = false;
 		if(CubeHelper.IsMultiBlockMachine(lDigTarget))
 		{
-			flag = true;
+			lbValuableMachine = true;
 		}
 		if(lDigTarget == 537)
 		{
-			flag = true;
+			lbValuableMachine = true;
 		}
 		// Multiblock machines and block type 537 are refused unless Left Shift is held; the return
 		// skips the hardness check and all digging.
-		if(flag && !Input.GetKey(KeyCode.LeftShift))
+		if(lbValuableMachine && !Input.GetKey(KeyCode.LeftShift))
 		{
 			AudioHUDManager.instance.HUDFailAlt();
 			if(CubeHelper.IsMultiBlockMachine(lDigTarget))
 			{
 				UIManager.instance.SetInfoText("Hold Left-Shift to dismantle MultiBlock Machines!", 2f, false);
 			}
-			string text = "Valuable machine!";
+			string lText = "Valuable machine!";
 			if(CubeHelper.IsMultiBlockMachine(lDigTarget))
 			{
-				text = "Multiblock machine!";
+				lText = "Multiblock machine!";
 			}
 			if(lDigTarget == 537)
 			{
-				text = "Quarry!";
+				lText = "Quarry!";
 			}
-			Vector3 vector = new Vector3(0.5f, 1f, 0.5f);
-			Vector3 lvPos = mOwner.mPlayerBlockPicker.selectBlockPos + vector;
+			Vector3 lvOffset = new Vector3(0.5f, 1f, 0.5f);
+			Vector3 lvPos = mOwner.mPlayerBlockPicker.selectBlockPos + lvOffset;
 			if(UnityEngine.Random.Range(0, 10) == 0)
 			{
 				FloatingCombatTextManager.instance.QueueText(lvPos - mOwner.mPlayer.mForward * 0.1f, 1.5f, "Hold LeftShift to break this!", Color.cyan, 1.5f);
 			}
 			else
 			{
-				FloatingCombatTextManager.instance.QueueText(lvPos, 1.05f, text, Color.red, 1f);
+				FloatingCombatTextManager.instance.QueueText(lvPos, 1.05f, lText, Color.red, 1f);
 			}
 			return;
 		}
@@ -257,7 +257,7 @@ public partial class SurvivalDigScript : MonoBehaviour
 			if(SurvivalPowerPanel.mrSuitPower > mrSuperDigCost * Time.deltaTime)
 			{
 				SurvivalPowerPanel.mrSuitPower -= mrSuperDigCost * Time.deltaTime;
-				if(num)
+				if(lbIsResource)
 				{
 					// A zeroed swing timer on a resource lets every super-dig frame take a wear
 					// swing instead of waiting out mrSwingSpeed.
@@ -274,18 +274,18 @@ public partial class SurvivalDigScript : MonoBehaviour
 				mrSuperDigDelay = 0.1f;
 				SuperDigObj.SetActive(value: true);
 				LaserDrillEmission.GetComponent<Light>().enabled = true;
-				Vector3 pos3 = mOwner.mPlayerBlockPicker.selectBlockPos + new Vector3(0.5f, 0.5f, 0.5f);
-				SuperDigNanoEffect.transform.position = pos3;
+				Vector3 lvBeamCentre = mOwner.mPlayerBlockPicker.selectBlockPos + new Vector3(0.5f, 0.5f, 0.5f);
+				SuperDigNanoEffect.transform.position = lvBeamCentre;
 				SuperDigNanoEffect.Emit(1);
-				pos3 += LaserDrillEmission.transform.position;
-				pos3 /= 2f;
+				lvBeamCentre += LaserDrillEmission.transform.position;
+				lvBeamCentre /= 2f;
 				SuperDigObj.transform.rotation = Quaternion.identity;
 				SuperDigObj.transform.LookAt(LaserDrillEmission.transform.position);
-				Vector3 vector2 = mOwner.mPlayerBlockPicker.selectBlockPos - LaserDrillEmission.transform.position;
-				float magnitude = vector2.magnitude;
+				Vector3 lvBeam = mOwner.mPlayerBlockPicker.selectBlockPos - LaserDrillEmission.transform.position;
+				float magnitude = lvBeam.magnitude;
 				// The beam eases a quarter of the way toward the midpoint between block and
 				// emitter each frame, and its length tracks half the distance.
-				SuperDigObj.transform.position += (pos3 - SuperDigObj.transform.position) / 4f;
+				SuperDigObj.transform.position += (lvBeamCentre - SuperDigObj.transform.position) / 4f;
 				Vector3 b = new Vector3(0.25f * mrSuperDigPulse, 0.25f * mrSuperDigPulse, magnitude / 2f);
 				SuperDigObj.transform.localScale += (b - SuperDigObj.transform.localScale) * Time.deltaTime * 15f;
 				mrSuperDigPulse += Time.deltaTime;
@@ -325,19 +325,19 @@ public partial class SurvivalDigScript : MonoBehaviour
 		{
 			mrSwingTimer = mrSwingSpeed;
 			mrValDebounceTimer -= Time.deltaTime;
-			if(num)
+			if(lbIsResource)
 			{
 				if(mrValDebounceTimer < 0f)
 				{
 					// The floor value for ore is 0 when players may dig ore and 1 otherwise; an
 					// ore already at that floor is removed only in the first case, and in either
 					// case the swing stops here.
-					ushort num2 = 0;
+					ushort lFloorVal = 0;
 					if(!SurvivalData.CanPlayerDigOre)
 					{
-						num2 = 1;
+						lFloorVal = 1;
 					}
-					if(lVal == num2)
+					if(lVal == lFloorVal)
 					{
 						if(SurvivalData.CanPlayerDigOre)
 						{
@@ -352,42 +352,42 @@ public partial class SurvivalDigScript : MonoBehaviour
 					{
 						lVal = 16484;
 					}
-					ushort num3 = 25;
+					ushort lValStep = 25;
 					if(PlayerInventory.mbPlayerHasMK2BuildGun)
 					{
-						num3 = 100;
+						lValStep = 100;
 					}
 					// Subtracting only when lVal exceeds the step keeps the ushort from wrapping
 					// below zero.
-					if(lVal <= num3)
+					if(lVal <= lValStep)
 					{
-						lVal = num2;
+						lVal = lFloorVal;
 					}
 					else
 					{
-						lVal -= num3;
+						lVal -= lValStep;
 					}
 					mrValDebounceTimer = mrValRate;
-					if(lVal < num2)
+					if(lVal < lFloorVal)
 					{
-						lVal = num2;
+						lVal = lFloorVal;
 					}
 					long mnX = mOwner.mPlayerBlockPicker.selectBlockX;
 					long mnY = mOwner.mPlayerBlockPicker.selectBlockY;
 					long mnZ = mOwner.mPlayerBlockPicker.selectBlockZ;
 					mOwner.mBuilder.BuildImmediate(mnX, mnY, mnZ, lDigTarget, lVal);
 				}
-				Vector3 vector3 = new Vector3(0.5f, 1f, 0.5f);
-				int num4 = 30;
+				Vector3 lvTextOffset = new Vector3(0.5f, 1f, 0.5f);
+				int lnRollRange = 30;
 				// Range over ints returns 0..29, so the chance of extraction is
 				// mrSuccessProbability out of 30, and that chance grows by one per second since
 				// the last success.
-				float num5 = UnityEngine.Random.Range(0, num4);
-				if(num5 < mrSuccessProbability)
+				float lrRoll = UnityEngine.Random.Range(0, lnRollRange);
+				if(lrRoll < mrSuccessProbability)
 				{
 					mrSuccessProbability = 0f;
 					mnAccumulatedOre++;
-					vector3.y += 0.125f;
+					lvTextOffset.y += 0.125f;
 				}
 				else if(SurvivalData.GiveRubbleOnExtractionFail && !lbSuperBuilding)
 				{
@@ -400,14 +400,14 @@ public partial class SurvivalDigScript : MonoBehaviour
 					lNetworkDroppedItemData.mBlockInternalOffset = loInternalOffset;
 					if(MobSpawnManager.mbBaseIsUnthreatening)
 					{
-						Vector3 vector4 = mOwner.mPlayerBlockPicker.selectBlockPos + vector3;
+						Vector3 lvTextPos = mOwner.mPlayerBlockPicker.selectBlockPos + lvTextOffset;
 						if(UnityEngine.Random.Range(0, 10) == 0)
 						{
-							FloatingCombatTextManager.instance.QueueText(vector4 - mOwner.mPlayer.mForward * 0.1f, 1.5f, "Use Left Ctrl to SuperDig!", Color.cyan, 1.5f);
+							FloatingCombatTextManager.instance.QueueText(lvTextPos - mOwner.mPlayer.mForward * 0.1f, 1.5f, "Use Left Ctrl to SuperDig!", Color.cyan, 1.5f);
 						}
 						else
 						{
-							FloatingCombatTextManager.instance.QueueText(vector4, 1.05f, "Rubble!", Color.red, 1f);
+							FloatingCombatTextManager.instance.QueueText(lvTextPos, 1.05f, "Rubble!", Color.red, 1f);
 						}
 					}
 					ARTHERPetSurvival.mbRubbleSpawned = true;
@@ -431,24 +431,24 @@ public partial class SurvivalDigScript : MonoBehaviour
 		}
 		mOwner.mBuilder.Dig(mOwner.mPlayerBlockPicker.selectBlockSegment, mOwner.mPlayerBlockPicker.selectBlockX, mOwner.mPlayerBlockPicker.selectBlockY, mOwner.mPlayerBlockPicker.selectBlockZ);
 		Vector3 loTemp = new Vector3(0.5f, 1f, 0.5f);
-		float num = 2f;
+		float lrThrowForce = 2f;
 		// Craftable blocks are thrown with half the force.
 		if(CraftingManager.IsCraftable(lDigTarget))
 		{
-			num *= 0.5f;
+			lrThrowForce *= 0.5f;
 		}
 		if(BuildPermissionScript.ShouldDropBlock(lDigTarget))
 		{
-			ItemManager.DropNewCubeStack(mOwner.mPlayerBlockPicker.selectBlockType, mOwner.mPlayerBlockPicker.selectBlockValue, 1, mOwner.mPlayerBlockPicker.selectBlockX, mOwner.mPlayerBlockPicker.selectBlockY, mOwner.mPlayerBlockPicker.selectBlockZ, -mOwner.mForwards * num);
+			ItemManager.DropNewCubeStack(mOwner.mPlayerBlockPicker.selectBlockType, mOwner.mPlayerBlockPicker.selectBlockValue, 1, mOwner.mPlayerBlockPicker.selectBlockX, mOwner.mPlayerBlockPicker.selectBlockY, mOwner.mPlayerBlockPicker.selectBlockZ, -mOwner.mForwards * lrThrowForce);
 		}
-		Vector3 vector2 = mOwner.mPlayerBlockPicker.selectBlockPos + loTemp;
-		Vector2 vector3 = Vector2.zero;
+		Vector3 lvParticlePos = mOwner.mPlayerBlockPicker.selectBlockPos + loTemp;
+		Vector2 lvTextureOffset = Vector2.zero;
 		int topTexture = TerrainData.GetTopTexture(lDigTarget, lVal);
 		Rect terrainUV = TerrainUV.GetTerrainUV(topTexture);
-		vector3.x = terrainUV.x;
-		vector3.y = terrainUV.y;
-		DigParticles.GetComponent<Renderer>().material.SetTextureOffset("_MainTex", vector3);
-		DigParticles.transform.position = vector2;
+		lvTextureOffset.x = terrainUV.x;
+		lvTextureOffset.y = terrainUV.y;
+		DigParticles.GetComponent<Renderer>().material.SetTextureOffset("_MainTex", lvTextureOffset);
+		DigParticles.transform.position = lvParticlePos;
 		DigParticles.Emit(30);
 		AudioHUDManager.instance.Delete(WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockPos);
 		mOwner.mStats.DeleteABlock();
