@@ -421,11 +421,11 @@ public class NetworkServerThread
 
     private bool NetworkUpdate()
     {
-        bool flag = io.ReadIncomingPackets();
-        flag = SendOutgoingPackets() || flag;
+        bool didWork = io.ReadIncomingPackets();
+        didWork = SendOutgoingPackets() || didWork;
         UpdatePlayerCount();
         CheckDiskLoading();
-        return flag;
+        return didWork;
     }
 
     private void CheckDiskLoading()
@@ -447,14 +447,14 @@ public class NetworkServerThread
 
     private void UpdatePlayerCount()
     {
-        int num = 0;
+        int playerCount = 0;
 
         // The host's own player counts towards the total, alongside each connection that has a
         // Player and has said hello. One still in the Handshake state is not counted: the server
         // list's query connection stays there until it closes, and is no player.
         if (WorldScript.mbHasPlayer)
         {
-            num++;
+            playerCount++;
         }
 
         for (int i = 0; i < connections.Count; i++)
@@ -462,10 +462,10 @@ public class NetworkServerThread
             Player p = connections[i].mPlayer;
             if (p != null && connections[i].mState != eNetworkConnectionState.Handshake)
             {
-                num++;
+                playerCount++;
             }
         }
-        mnCurrentPlayerCount = num;
+        mnCurrentPlayerCount = playerCount;
     }
 
     private bool SendOutgoingPackets()
@@ -477,27 +477,27 @@ public class NetworkServerThread
 
         bool result = false;
 
-        bool flag = SendShiftData();
-        result = (flag || result);
-        flag = SendWorldData();
-        result = (flag || result);
-        flag = SendBuildData();
-        result = (flag || result);
-        flag = SendEntityData();
-        result = (flag || result);
-        flag = SendChatEntries();
-        result = (flag || result);
-        flag = SendTeleportData();
-        result = (flag || result);
-        flag = SendDroppedItemData();
-        result = (flag || result);
-        flag = SendMobData();
-        result = (flag || result);
+        bool sent = SendShiftData();
+        result = (sent || result);
+        sent = SendWorldData();
+        result = (sent || result);
+        sent = SendBuildData();
+        result = (sent || result);
+        sent = SendEntityData();
+        result = (sent || result);
+        sent = SendChatEntries();
+        result = (sent || result);
+        sent = SendTeleportData();
+        result = (sent || result);
+        sent = SendDroppedItemData();
+        result = (sent || result);
+        sent = SendMobData();
+        result = (sent || result);
 
         if (PlayerResearch.mbShareResearch)
         {
-            flag = SendResearchData();
-            result = (flag || result);
+            sent = SendResearchData();
+            result = (sent || result);
         }
 
         // Player positions are sent at most every 0.1 s, whatever the loop rate.
@@ -548,7 +548,7 @@ public class NetworkServerThread
             robin = 0;
         }
 
-        bool flag = false;
+        bool served = false;
         for (int i = robin; i < connections.Count; i++)
         {
             NetworkServerConnection connection = connections[i];
@@ -573,7 +573,7 @@ public class NetworkServerThread
                 if (HandleWorldData(connection))
                 {
                     mWorldDataRobinPosition = i + 1;
-                    flag = true;
+                    served = true;
                     break;
                 }
             }
@@ -581,7 +581,7 @@ public class NetworkServerThread
 
         // The wrap-around pass covers connections before the start point. It skips the null checks
         // of the first pass and relies on HandleWorldData's own state checks.
-        if (!flag)
+        if (!served)
         {
             for (int i = 0; i < robin; i++)
             {
@@ -589,13 +589,13 @@ public class NetworkServerThread
                 if (HandleWorldData(connection))
                 {
                     mWorldDataRobinPosition = i + 1;
-                    flag = true;
+                    served = true;
                     break;
                 }
             }
         }
 
-        return flag;
+        return served;
     }
 
     private bool HandleWorldData(NetworkServerConnection connection)
@@ -746,10 +746,10 @@ public class NetworkServerThread
 
         // The search starts at the frustum centre and walks outward in shells of equal Manhattan
         // distance i, so the closest segments are sent first. Example: mnLoadDim 9 gives a
-        // half-width num of 4, and i runs 0..11 because a corner is at most 3*4 away.
-        int num = worldFrustrum.mnLoadDim >> 1;
-        int num2 = num;
-        bool flag = false;
+        // half-width halfWidth of 4, and i runs 0..11 because a corner is at most 3*4 away.
+        int halfWidth = worldFrustrum.mnLoadDim >> 1;
+        int centre = halfWidth;
+        bool waitingOnSegment = false;
 
         // TryEnter is used instead of blocking so that one busy frustum does not stall the network
         // loop for everyone. It is reported as "not finished" in the same way as the shift case.
@@ -761,25 +761,25 @@ public class NetworkServerThread
         }
         try
         {
-            for (int i = 0; i < num * 3; i++)
+            for (int i = 0; i < halfWidth * 3; i++)
             {
                 // Clamping j to the half-width keeps every x offset inside the cube. The y offset
-                // (num5) and the z offset (num6) are then chosen so that |j|+|k|+|z| equals i.
-                int num3 = (i < num) ? i : num;
-                for (int j = -num3; j <= num3; j++)
+                // (kLimit) and the z offset (zOffset) are then chosen so that |j|+|k|+|z| equals i.
+                int jLimit = (i < halfWidth) ? i : halfWidth;
+                for (int j = -jLimit; j <= jLimit; j++)
                 {
-                    int num4 = Mathf.Abs(j);
-                    int num5 = (i - num4 < num) ? (i - num4) : num;
-                    for (int k = -num5; k <= num5; k++)
+                    int absJ = Mathf.Abs(j);
+                    int kLimit = (i - absJ < halfWidth) ? (i - absJ) : halfWidth;
+                    for (int k = -kLimit; k <= kLimit; k++)
                     {
-                        int num6 = i - num4 - Mathf.Abs(k);
-                        if (num6 >= -num && num6 <= num)
+                        int zOffset = i - absJ - Mathf.Abs(k);
+                        if (zOffset >= -halfWidth && zOffset <= halfWidth)
                         {
-                            int x = num2 + j;
-                            int j2 = num2 + k;
-                            int num8 = num2 + num6;
+                            int x = centre + j;
+                            int y = centre + k;
+                            int z = centre + zOffset;
 
-                            index = worldFrustrum.GetLocalIndex(x, j2, num8);
+                            index = worldFrustrum.GetLocalIndex(x, y, z);
                             if (worldFrustrum.maSegmentsSent == null || worldFrustrum.maSegments == null)
                             {
                                 segment = null;
@@ -798,17 +798,17 @@ public class NetworkServerThread
                                 // An unsent cell whose segment is missing or still generating sets
                                 // the flag. The method then returns true with a null segment, and
                                 // the caller keeps waiting rather than sending "frustum complete".
-                                flag = true;
+                                waitingOnSegment = true;
                             }
 
-                            // Each (j,k) pair fixes |z|, so the mirrored cell at -num6 is tried as
-                            // well. When num6 is 0 the two cells are the same, so the mirror is
+                            // Each (j,k) pair fixes |z|, so the mirrored cell at -zOffset is tried as
+                            // well. When zOffset is 0 the two cells are the same, so the mirror is
                             // skipped.
-                            if (num6 != 0)
+                            if (zOffset != 0)
                             {
-                                num8 = num2 - num6;
+                                z = centre - zOffset;
 
-                                index = worldFrustrum.GetLocalIndex(x, j2, num8);
+                                index = worldFrustrum.GetLocalIndex(x, y, z);
                                 if (!worldFrustrum.maSegmentsSent[index])
                                 {
                                     if (worldFrustrum.maSegments == null)
@@ -825,7 +825,7 @@ public class NetworkServerThread
                                         worldFrustrum.maSegmentsSent[index] = true;
                                         return true;
                                     }
-                                    flag = true;
+                                    waitingOnSegment = true;
                                 }
                             }
                         }
@@ -840,7 +840,7 @@ public class NetworkServerThread
 
         segment = null;
         index = -1;
-        return flag;
+        return waitingOnSegment;
     }
 
     private bool SendBuildData()
@@ -1523,49 +1523,49 @@ public class NetworkServerThread
             UnityEngine.Debug.LogError("nsc.mPlayer.mFrustrum.maSegments is null in UpdateNextEntitySegment!");
             return false;
         }
-        int num;
+        int segmentIndex;
         // Starts one past the segment serviced last time and wraps round. One segment's entities
         // are pushed per player each entity interval, so every occupied segment is refreshed in
         // turn.
-        int num2 = nsc.mnEntityUpdateRoundRobinPosition + 1;
-        int num3 = nsc.mPlayer.mFrustrum.maSegments.Length;
+        int startIndex = nsc.mnEntityUpdateRoundRobinPosition + 1;
+        int segmentCount = nsc.mPlayer.mFrustrum.maSegments.Length;
         Segment segment = null;
-        bool flag = false;
+        bool foundSegment = false;
 
-        num = num2;
-        for (; num < num3; num++)
+        segmentIndex = startIndex;
+        for (; segmentIndex < segmentCount; segmentIndex++)
         {
-            segment = nsc.mPlayer.mFrustrum.maSegments[num];
+            segment = nsc.mPlayer.mFrustrum.maSegments[segmentIndex];
             if (segment != null && segment.mbInitialGenerationComplete && !segment.mbDestroyed && segment.HasEntities())
             {
-                flag = true;
+                foundSegment = true;
                 break;
             }
         }
 
-        if (!flag)
+        if (!foundSegment)
         {
-            num = 0;
+            segmentIndex = 0;
             // The wrap includes the previous position, so a frustum with a single occupied segment
             // still refreshes it every time.
-            for (; num <= nsc.mnEntityUpdateRoundRobinPosition; num++)
+            for (; segmentIndex <= nsc.mnEntityUpdateRoundRobinPosition; segmentIndex++)
             {
-                segment = nsc.mPlayer.mFrustrum.maSegments[num];
+                segment = nsc.mPlayer.mFrustrum.maSegments[segmentIndex];
                 if (segment != null && segment.mbInitialGenerationComplete && !segment.mbDestroyed && segment.HasEntities())
                 {
-                    flag = true;
+                    foundSegment = true;
                     break;
                 }
             }
         }
 
-        if (flag)
+        if (foundSegment)
         {
             segment.PushEntityUpdates(nsc.mEntityUpdates);
-            nsc.mnEntityUpdateRoundRobinPosition = num;
+            nsc.mnEntityUpdateRoundRobinPosition = segmentIndex;
         }
 
-        return flag;
+        return foundSegment;
     }
 
     private void InternalUpdate()
@@ -1578,12 +1578,12 @@ public class NetworkServerThread
             {
                 mStopwatch.Reset();
                 mStopwatch.Start();
-                bool flag = false;
-                flag = NetworkUpdate();
+                bool didWork = false;
+                didWork = NetworkUpdate();
 
                 // When nothing was sent, the thread sleeps for up to 50 ms. KickThread or Close
                 // wakes it early. When work was done, it only yields so backlog drains quickly.
-                if (!flag)
+                if (!didWork)
                 {
                     this.ewh.WaitOne(50);
                 }
