@@ -783,26 +783,26 @@ public class SegmentMeshEmbedder
 			{
 				// Bit i of meFlags marks a connection on one of the six sides. A set bit draws a
 				// link, a clear bit draws a cap.
-				byte flag = (byte)(1<<i);
+				byte sideBit = (byte)(1<<i);
 
 				SegmentEmbeddedMesh source = null;
 				bool maybePlug = false;
-				if ( (flag & data.meFlags) > 0 )
+				if ( (sideBit & data.meFlags) > 0 )
 				{
 					source = mWireLink;
-					ushort neighbour = GetConnectedCube( flag, cubeCache );
+					ushort neighbour = GetConnectedCube( sideBit, cubeCache );
 					if ( CubeHelper.IsMachine( neighbour ) )
 					{
 						maybePlug = true;
 					}
-					Debug.Log( "rendering wire link for " + flag );
+					Debug.Log( "rendering wire link for " + sideBit );
 				}
 				else
 				{
 					source = mWireCap;
 				}
 
-				Quaternion rotation = SegmentCustomRenderer.GetRotationQuaternion( flag );
+				Quaternion rotation = SegmentCustomRenderer.GetRotationQuaternion( sideBit );
 				int sideTex = TerrainData.GetTopTexture( 570, 0 );
 				Rect uvRect = segmentUVCoord.GetSprite( sideTex );
 
@@ -890,29 +890,29 @@ public class SegmentMeshEmbedder
 	/// This maps a single connection bit to a fixed slot in the neighbour cube cache. Any value
 	/// other than one of the six single bits throws.
 	/// </summary>
-	private ushort GetConnectedCube( byte flag, ushort[] cubeCache )
+	private ushort GetConnectedCube( byte sideBit, ushort[] cubeCache )
 	{
-		if ( flag == 1 ) // left
+		if ( sideBit == 1 ) // left
 		{
 			return cubeCache[22];
 		}
-		else if ( flag == 2 ) // right
+		else if ( sideBit == 2 ) // right
 		{
 			return cubeCache[4];
 		}
-		else if ( flag == 4 ) // bottom
+		else if ( sideBit == 4 ) // bottom
 		{
 			return cubeCache[10];
 		}
-		else if ( flag == 8 ) // top
+		else if ( sideBit == 8 ) // top
 		{
 			return cubeCache[16];
 		}
-		else if ( flag == 16 ) // back
+		else if ( sideBit == 16 ) // back
 		{
 			return cubeCache[14];
 		}
-		else if ( flag == 32 ) // front
+		else if ( sideBit == 32 ) // front
 		{
 			return cubeCache[12];
 		}
