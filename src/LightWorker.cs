@@ -607,10 +607,10 @@ public class LightWorker
 	 */
 	private void FillOneEdgeCube (int x1, int y1, int z1, Segment edgeSegment, int x2, int y2, int z2)
 	{
-		int cube1 = targetSegment.maCubes[(y1 << 8) + (z1 << 4) + x1];
+		int lTargetCube = targetSegment.maCubes[(y1 << 8) + (z1 << 4) + x1];
 		// Light enters only cubes that are transparent or hollow. Solid edge cubes block the
 		// neighbour's edge light completely.
-		if (CubeHelper.IsCubeTransparent (cube1) || CubeHelper.IsCubeHollow (cube1))
+		if (CubeHelper.IsCubeTransparent (lTargetCube) || CubeHelper.IsCubeHollow (lTargetCube))
 		{
 			if (edgeSegment.mbIsEmpty)
 			{
@@ -619,7 +619,7 @@ public class LightWorker
 					CubeData data1 = targetSegment.maCubeData[(y1 << 8) + (z1 << 4) + x1];
 					// An empty sunlit neighbour counts as a full-strength level 15 source across
 					// the whole shared face.
-					byte by = CubeHelper.GetReducedLightlevel (15, cube1);
+					byte by = CubeHelper.GetReducedLightlevel (15, lTargetCube);
 					if (by > data1.mSunLightLevel)
 					{
 						StartFloodSunlight (targetSegment, x1, y1, z1, 1, 1, 1, by, false,  0);
@@ -629,8 +629,8 @@ public class LightWorker
 			else
 			{
 				CubeData data1 = targetSegment.maCubeData[(y1 << 8) + (z1 << 4) + x1];
-				int cube2 = edgeSegment.maCubes[(y2 << 8) + (z2 << 4) + x2];
-				if (!CubeHelper.IsCubeTransparent (cube2) && !CubeHelper.IsCubeHollow (cube2)) {
+				int lEdgeCube = edgeSegment.maCubes[(y2 << 8) + (z2 << 4) + x2];
+				if (!CubeHelper.IsCubeTransparent (lEdgeCube) && !CubeHelper.IsCubeHollow (lEdgeCube)) {
 					return;
 				}
 				CubeData data2 = edgeSegment.maCubeData[(y2 << 8) + (z2 << 4) + x2];
@@ -639,7 +639,7 @@ public class LightWorker
 				// neighbour has nothing left to pass on after reduction.
 				if (data1.mSunLightLevel < 15 && data2.mSunLightLevel > 1)
 				{
-					reducedLight = CubeHelper.GetReducedLightlevel (data2.mSunLightLevel, cube1);
+					reducedLight = CubeHelper.GetReducedLightlevel (data2.mSunLightLevel, lTargetCube);
 					if (reducedLight > data1.mSunLightLevel)
 					{
 						StartFloodSunlight (targetSegment, x1, y1, z1, 1, 1, 1, reducedLight, false,  0);
@@ -647,7 +647,7 @@ public class LightWorker
 				}
 				if (data2.mTorchLightLevel > 1)
 				{
-					reducedLight = CubeHelper.GetReducedLightlevel (data2.mTorchLightLevel, cube1);
+					reducedLight = CubeHelper.GetReducedLightlevel (data2.mTorchLightLevel, lTargetCube);
 					if (reducedLight > data1.mTorchLightLevel)
 					{
 						FloodFillTorchlight (targetSegment, x1 + 16, y1 + 16, z1 + 16, reducedLight, false,  0);
@@ -655,7 +655,7 @@ public class LightWorker
 				}
 				if (data2.mLavaLightLevel > 1)
 				{
-					reducedLight = CubeHelper.GetReducedLightlevel (data2.mLavaLightLevel, cube1);
+					reducedLight = CubeHelper.GetReducedLightlevel (data2.mLavaLightLevel, lTargetCube);
 					if (reducedLight > data1.mLavaLightLevel)
 					{
 						FloodFillLavalight (targetSegment, x1 + 16, y1 + 16, z1 + 16, reducedLight, false,  0);
