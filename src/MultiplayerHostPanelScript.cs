@@ -389,8 +389,8 @@ public class MultiplayerHostPanelScript : MonoBehaviour
 		{
 			// The highlight number in the object name is one-based and becomes a zero-based row
 			// index; "Hosting_Players_Highlight3" gives 2.
-			var num = int.Parse( name.Substring("Hosting_Players_Highlight".Length)) - 1;
-			SetPlayerHighlight(num);		
+			var highlightRow = int.Parse( name.Substring("Hosting_Players_Highlight".Length)) - 1;
+			SetPlayerHighlight(highlightRow);		
 		}
 		if(name.Equals("Hosting_Players_PageUp_Button"))
 		{
@@ -478,8 +478,8 @@ public class MultiplayerHostPanelScript : MonoBehaviour
 	{
 		if(name.StartsWith("Hosting_Blacklist_Highlight"))
 		{
-			var num = int.Parse( name.Substring("Hosting_Blacklist_Highlight".Length)) - 1;
-			SetBlacklistHighlight(num);		
+			var highlightRow = int.Parse( name.Substring("Hosting_Blacklist_Highlight".Length)) - 1;
+			SetBlacklistHighlight(highlightRow);		
 		}
 		if(name.Equals("Hosting_Blacklist_PageUp_Button"))
 		{
@@ -514,8 +514,8 @@ public class MultiplayerHostPanelScript : MonoBehaviour
 	{
 		if(name.StartsWith("Hosting_Whitelist_Highlight"))
 		{
-			var num = int.Parse( name.Substring("Hosting_Whitelist_Highlight".Length)) - 1;
-			SetWhitelistHighlight(num);		
+			var highlightRow = int.Parse( name.Substring("Hosting_Whitelist_Highlight".Length)) - 1;
+			SetWhitelistHighlight(highlightRow);		
 		}
 		if(name.Equals("Hosting_Whitelist_PageUp_Button"))
 		{
