@@ -1605,14 +1605,14 @@ public class ARTHERPetSurvival : MonoBehaviour {
             long lWorldZ = mnOffsetZ + (long)Mathf.Floor(lv3Pos.z);
 
             Segment lLocalSegment = WorldScript.instance.GetLocalSegment(lWorldX, lWorldY, lWorldZ);
-            Segment lLocalSegment2 = WorldScript.instance.GetLocalSegment(lWorldX, lWorldY - 1L, lWorldZ);
+            Segment lBelowSegment = WorldScript.instance.GetLocalSegment(lWorldX, lWorldY - 1L, lWorldZ);
 
             // Physics runs only when both this block and the one below are loaded. Otherwise
             // mrNullTimer counts up.
-            if (lLocalSegment != null && lLocalSegment2 != null && lLocalSegment.IsSegmentInAGoodState() && lLocalSegment2.IsSegmentInAGoodState())
+            if (lLocalSegment != null && lBelowSegment != null && lLocalSegment.IsSegmentInAGoodState() && lBelowSegment.IsSegmentInAGoodState())
             {
                 ushort lCubeType = lLocalSegment.GetCube(lWorldX, lWorldY, lWorldZ);
-                ushort lCubeType2 = lLocalSegment2.GetCube(lWorldX, lWorldY - 1L, lWorldZ);
+                ushort lBelowCubeType = lBelowSegment.GetCube(lWorldX, lWorldY - 1L, lWorldZ);
 
                 bool lbAir = true;
                 bool lbBelowAir = true;
@@ -1621,7 +1621,7 @@ public class ARTHERPetSurvival : MonoBehaviour {
                     lbAir = false;
                 }
 
-                if (CubeHelper.IsTypeConsideredPassable(lCubeType2) || lCubeType2 == 0)
+                if (CubeHelper.IsTypeConsideredPassable(lBelowCubeType) || lBelowCubeType == 0)
                 {
                     lbBelowAir = false;
                 }
