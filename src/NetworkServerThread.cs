@@ -746,7 +746,7 @@ public class NetworkServerThread
 
         // The search starts at the frustum centre and walks outward in shells of equal Manhattan
         // distance i, so the closest segments are sent first. Example: mnLoadDim 9 gives a
-        // half-width halfWidth of 4, and i runs 0..11 because a corner is at most 3*4 away.
+        // halfWidth of 4, and i runs 0..11 because a corner is at most 3*4 away.
         int halfWidth = worldFrustrum.mnLoadDim >> 1;
         int centre = halfWidth;
         bool waitingOnSegment = false;
