@@ -38,16 +38,16 @@ public class GeothermalGenerator : MachineEntity
 			{
 				for (int k = MB_MIN_X; k <= MB_MAX_X; k++)
 				{
-					long num = mnX + k;
-					long num2 = mnY + i;
-					long num3 = mnZ + j;
+					long blockX = mnX + k;
+					long blockY = mnY + i;
+					long blockZ = mnZ + j;
 					// Skips the centre itself and the block already being deleted, since that one
 					// is removed by the deletion in progress.
-					if (k == 0 && i == 0 && j == 0 || (deletedBlock != null && num == deletedBlock.mnX && num2 == deletedBlock.mnY && num3 == deletedBlock.mnZ))
+					if (k == 0 && i == 0 && j == 0 || (deletedBlock != null && blockX == deletedBlock.mnX && blockY == deletedBlock.mnY && blockZ == deletedBlock.mnZ))
 					{
 						continue;
 					}
-					Segment segment = WorldScript.instance.GetSegment(num, num2, num3);
+					Segment segment = WorldScript.instance.GetSegment(blockX, blockY, blockZ);
 					// If any segment in the footprint is not ready, the teardown is deferred: the
 					// state becomes Delinking and LowFrequencyUpdate retries it later.
 					if (segment == null || !segment.mbInitialGenerationComplete || segment.mbDestroyed)
@@ -56,9 +56,9 @@ public class GeothermalGenerator : MachineEntity
 						RequestLowFrequencyUpdates();
 						return;
 					}
-					if (segment.GetCube(num, num2, num3) == 590)
+					if (segment.GetCube(blockX, blockY, blockZ) == 590)
 					{
-						GeothermalGenerator geothermalGenerator = segment.FetchEntity(eSegmentEntity.GeothermalGenerator, num, num2, num3) as GeothermalGenerator;
+						GeothermalGenerator geothermalGenerator = segment.FetchEntity(eSegmentEntity.GeothermalGenerator, blockX, blockY, blockZ) as GeothermalGenerator;
 						if (geothermalGenerator == null)
 						{
 							Debug.LogWarning("Failed to refind a GEOTHERMAL entity? wut?");
@@ -95,23 +95,23 @@ public class GeothermalGenerator : MachineEntity
 			{
 				for (int k = MB_MIN_X; k <= MB_MAX_X; k++)
 				{
-					long num = mnX + k;
-					long num2 = mnY + i;
-					long num3 = mnZ + j;
+					long blockX = mnX + k;
+					long blockY = mnY + i;
+					long blockZ = mnZ + j;
 					if (k == 0 && i == 0 && j == 0)
 					{
 						continue;
 					}
-					Segment segment = AttemptGetSegment(num, num2, num3);
+					Segment segment = AttemptGetSegment(blockX, blockY, blockZ);
 					if (segment == null)
 					{
 						// A missing segment or entity aborts linking without a state change, so
 						// ReacquiringLink stays set and the next low-frequency update tries again.
 						return;
 					}
-					if (segment.GetCube(num, num2, num3) == 590)
+					if (segment.GetCube(blockX, blockY, blockZ) == 590)
 					{
-						GeothermalGenerator geothermalGenerator = segment.FetchEntity(eSegmentEntity.GeothermalGenerator, num, num2, num3) as GeothermalGenerator;
+						GeothermalGenerator geothermalGenerator = segment.FetchEntity(eSegmentEntity.GeothermalGenerator, blockX, blockY, blockZ) as GeothermalGenerator;
 						if (geothermalGenerator == null)
 						{
 							return;
@@ -168,23 +168,23 @@ public class GeothermalGenerator : MachineEntity
 
 	private static int GetExtents(int x, int y, int z, long lastX, long lastY, long lastZ, WorldFrustrum frustrum)
 	{
-		long num = lastX;
-		long num2 = lastY;
-		long num3 = lastZ;
-		int num4 = 0;
+		long checkX = lastX;
+		long checkY = lastY;
+		long checkZ = lastZ;
+		int runLength = 0;
 		for (int i = 0; i < 100; i++)
 		{
-			num += x;
-			num2 += y;
-			num3 += z;
-			if (IsCubeThisMachine(num, num2, num3, frustrum))
+			checkX += x;
+			checkY += y;
+			checkZ += z;
+			if (IsCubeThisMachine(checkX, checkY, checkZ, frustrum))
 			{
-				num4++;
+				runLength++;
 				continue;
 			}
 			break;
 		}
-		return num4;
+		return runLength;
 	}
 
 	private static bool IsCubeThisMachine(long checkX, long checkY, long checkZ, WorldFrustrum frustrum)
@@ -225,45 +225,45 @@ public class GeothermalGenerator : MachineEntity
 		// Extents count contiguous placement cubes (type 600, value 11) each way from the last
 		// placed block, capped at 100 per direction, plus one for the block itself. Example: 2 to
 		// the left and 2 to the right gives 5, which meets MB_X.
-		int extents = GetExtents(-1, 0, 0, lastX, lastY, lastZ, frustrum);
-		extents += GetExtents(1, 0, 0, lastX, lastY, lastZ, frustrum);
-		extents++;
-		if (MB_X > extents)
+		int extentsX = GetExtents(-1, 0, 0, lastX, lastY, lastZ, frustrum);
+		extentsX += GetExtents(1, 0, 0, lastX, lastY, lastZ, frustrum);
+		extentsX++;
+		if (MB_X > extentsX)
 		{
-			Debug.LogWarning("GEOTHERMAL isn't big enough along X(" + extents + ")");
+			Debug.LogWarning("GEOTHERMAL isn't big enough along X(" + extentsX + ")");
 		}
 		else
 		{
-			int extents2 = GetExtents(0, -1, 0, lastX, lastY, lastZ, frustrum);
-			extents2 += GetExtents(0, 1, 0, lastX, lastY, lastZ, frustrum);
-			extents2++;
-			if (MB_Y > extents2)
+			int extentsY = GetExtents(0, -1, 0, lastX, lastY, lastZ, frustrum);
+			extentsY += GetExtents(0, 1, 0, lastX, lastY, lastZ, frustrum);
+			extentsY++;
+			if (MB_Y > extentsY)
 			{
-				Debug.LogWarning("GEOTHERMAL isn't big enough along Y(" + extents2 + ")");
+				Debug.LogWarning("GEOTHERMAL isn't big enough along Y(" + extentsY + ")");
 			}
 			else
 			{
-				int extents3 = GetExtents(0, 0, -1, lastX, lastY, lastZ, frustrum);
-				extents3 += GetExtents(0, 0, 1, lastX, lastY, lastZ, frustrum);
-				extents3++;
-				if (MB_Z > extents3)
+				int extentsZ = GetExtents(0, 0, -1, lastX, lastY, lastZ, frustrum);
+				extentsZ += GetExtents(0, 0, 1, lastX, lastY, lastZ, frustrum);
+				extentsZ++;
+				if (MB_Z > extentsZ)
 				{
-					Debug.LogWarning("GEOTHERMAL isn't big enough along Z(" + extents3 + ")");
+					Debug.LogWarning("GEOTHERMAL isn't big enough along Z(" + extentsZ + ")");
 				}
 				else
 				{
-					Debug.LogWarning("GEOTHERMAL is detecting test span of " + extents + ":" + extents2 + ":" + extents3);
+					Debug.LogWarning("GEOTHERMAL is detecting test span of " + extentsX + ":" + extentsY + ":" + extentsZ);
 					// Marks every pattern-local offset at which a 5x3x5 centre could sit so that
 					// the last placed block falls inside it; indices are offsets shifted by MB_MAX
 					// so they start at 0.
-					bool[,,] array = new bool[MB_X, MB_Y, MB_Z];
+					bool[,,] validCenters = new bool[MB_X, MB_Y, MB_Z];
 					for (int i = MB_MIN_Y; i <= MB_MAX_Y; i++)
 					{
 						for (int j = MB_MIN_Z; j <= MB_MAX_Z; j++)
 						{
 							for (int k = MB_MIN_X; k <= MB_MAX_X; k++)
 							{
-								array[k + MB_MAX_X, i + MB_MAX_Y, j + MB_MAX_Z] = true;
+								validCenters[k + MB_MAX_X, i + MB_MAX_Y, j + MB_MAX_Z] = true;
 							}
 						}
 					}
@@ -285,30 +285,30 @@ public class GeothermalGenerator : MachineEntity
 									return;
 								}
 								ushort cube = segment.GetCube(lastX + n, lastY + l, lastZ + m);
-								bool flag = false;
+								bool isPlacementBlock = false;
 								if (cube == 600 && segment.GetCubeData(lastX + n, lastY + l, lastZ + m).mValue == 11)
 								{
-									flag = true;
+									isPlacementBlock = true;
 								}
-								if (flag)
+								if (isPlacementBlock)
 								{
 									continue;
 								}
-								for (int num = MB_MIN_Y; num <= MB_MAX_Y; num++)
+								for (int spanY = MB_MIN_Y; spanY <= MB_MAX_Y; spanY++)
 								{
-									for (int num2 = MB_MIN_Z; num2 <= MB_MAX_Z; num2++)
+									for (int spanZ = MB_MIN_Z; spanZ <= MB_MAX_Z; spanZ++)
 									{
-										for (int num3 = MB_MIN_X; num3 <= MB_MAX_X; num3++)
+										for (int spanX = MB_MIN_X; spanX <= MB_MAX_X; spanX++)
 										{
-											int num4 = n + num3;
-											int num5 = l + num;
-											int num6 = m + num2;
+											int centerX = n + spanX;
+											int centerY = l + spanY;
+											int centerZ = m + spanZ;
 											// Only offsets that are still inside the pattern range
 											// are cleared, so cubes beyond reach of any candidate
 											// leave the array untouched.
-											if (num4 >= MB_MIN_X && num4 <= MB_MAX_X && num5 >= MB_MIN_Y && num5 <= MB_MAX_Y && num6 >= MB_MIN_Z && num6 <= MB_MAX_Z)
+											if (centerX >= MB_MIN_X && centerX <= MB_MAX_X && centerY >= MB_MIN_Y && centerY <= MB_MAX_Y && centerZ >= MB_MIN_Z && centerZ <= MB_MAX_Z)
 											{
-												array[num4 + MB_MAX_X, num5 + MB_MAX_Y, num6 + MB_MAX_Z] = false;
+												validCenters[centerX + MB_MAX_X, centerY + MB_MAX_Y, centerZ + MB_MAX_Z] = false;
 											}
 										}
 									}
@@ -316,41 +316,41 @@ public class GeothermalGenerator : MachineEntity
 							}
 						}
 					}
-					int num7 = 0;
-					for (int num8 = MB_MIN_Y; num8 <= MB_MAX_Y; num8++)
+					int validCenterCount = 0;
+					for (int centerY = MB_MIN_Y; centerY <= MB_MAX_Y; centerY++)
 					{
-						for (int num9 = MB_MIN_Z; num9 <= MB_MAX_Z; num9++)
+						for (int centerZ = MB_MIN_Z; centerZ <= MB_MAX_Z; centerZ++)
 						{
-							for (int num10 = MB_MIN_X; num10 <= MB_MAX_X; num10++)
+							for (int centerX = MB_MIN_X; centerX <= MB_MAX_X; centerX++)
 							{
-								if (array[num10 + MB_MAX_X, num8 + MB_MAX_Y, num9 + MB_MAX_Z])
+								if (validCenters[centerX + MB_MAX_X, centerY + MB_MAX_Y, centerZ + MB_MAX_Z])
 								{
-									num7++;
+									validCenterCount++;
 								}
 							}
 						}
 					}
 					// Exactly one surviving centre is required; with more than one the build would
 					// be ambiguous, with zero the blocks do not form a full machine yet.
-					if (num7 > 1)
+					if (validCenterCount > 1)
 					{
-						Debug.LogWarning("Warning, OE has too many valid positions (" + num7 + ")");
+						Debug.LogWarning("Warning, OE has too many valid positions (" + validCenterCount + ")");
 					}
 					else
 					{
-						if (num7 == 0)
+						if (validCenterCount == 0)
 						{
 							return;
 						}
-						for (int num11 = MB_MIN_Y; num11 <= MB_MAX_Y; num11++)
+						for (int centerY = MB_MIN_Y; centerY <= MB_MAX_Y; centerY++)
 						{
-							for (int num12 = MB_MIN_Z; num12 <= MB_MAX_Z; num12++)
+							for (int centerZ = MB_MIN_Z; centerZ <= MB_MAX_Z; centerZ++)
 							{
-								for (int num13 = MB_MIN_X; num13 <= MB_MAX_X; num13++)
+								for (int centerX = MB_MIN_X; centerX <= MB_MAX_X; centerX++)
 								{
-									if (array[num13 + MB_MAX_X, num11 + MB_MAX_Y, num12 + MB_MAX_Z])
+									if (validCenters[centerX + MB_MAX_X, centerY + MB_MAX_Y, centerZ + MB_MAX_Z])
 									{
-										if (BuildMultiBlockMachine(frustrum, lastX + num13, lastY + num11, lastZ + num12))
+										if (BuildMultiBlockMachine(frustrum, lastX + centerX, lastY + centerY, lastZ + centerZ))
 										{
 											return;
 										}
@@ -359,7 +359,7 @@ public class GeothermalGenerator : MachineEntity
 								}
 							}
 						}
-						if (num7 != 0)
+						if (validCenterCount != 0)
 						{
 							Debug.LogError("Error, thought we found a valid position, but failed to build the GEOTHERMAL?");
 						}
@@ -540,7 +540,7 @@ public class GeothermalGenerator : MachineEntity
 
 	private void RoundRobinSide(out int y, out int u, out int v)
 	{
-		bool flag = false;
+		bool sideComplete = false;
 		// Sides 0, 1, 4 and 5 are the 3x5 walls at x or z = plus or minus 3, each 15 cubes; sides
 		// 2 and 3 are the 5x5 faces at y = plus or minus 2, each 25 cubes. Example: index 7 on
 		// side 0 gives y = 0, v = 0.
@@ -552,7 +552,7 @@ public class GeothermalGenerator : MachineEntity
 			mnCurrentSideIndex++;
 			if (mnCurrentSideIndex == 15)
 			{
-				flag = true;
+				sideComplete = true;
 			}
 		}
 		else if (mnCurrentSide == 1)
@@ -563,7 +563,7 @@ public class GeothermalGenerator : MachineEntity
 			mnCurrentSideIndex++;
 			if (mnCurrentSideIndex == 15)
 			{
-				flag = true;
+				sideComplete = true;
 			}
 		}
 		else if (mnCurrentSide == 2)
@@ -574,7 +574,7 @@ public class GeothermalGenerator : MachineEntity
 			mnCurrentSideIndex++;
 			if (mnCurrentSideIndex == 25)
 			{
-				flag = true;
+				sideComplete = true;
 			}
 		}
 		else if (mnCurrentSide == 3)
@@ -585,7 +585,7 @@ public class GeothermalGenerator : MachineEntity
 			mnCurrentSideIndex++;
 			if (mnCurrentSideIndex == 25)
 			{
-				flag = true;
+				sideComplete = true;
 			}
 		}
 		else if (mnCurrentSide == 4)
@@ -596,7 +596,7 @@ public class GeothermalGenerator : MachineEntity
 			mnCurrentSideIndex++;
 			if (mnCurrentSideIndex == 15)
 			{
-				flag = true;
+				sideComplete = true;
 			}
 		}
 		else
@@ -607,10 +607,10 @@ public class GeothermalGenerator : MachineEntity
 			mnCurrentSideIndex++;
 			if (mnCurrentSideIndex == 15)
 			{
-				flag = true;
+				sideComplete = true;
 			}
 		}
-		if (flag)
+		if (sideComplete)
 		{
 			mnCurrentSideIndex = 0;
 			mnCurrentSide = (mnCurrentSide + 1) % 6;
@@ -688,18 +688,18 @@ public class GeothermalGenerator : MachineEntity
 		// Power depends on the absolute temperature difference. Below 825 it scales linearly from
 		// 0 to 1; above 825 it rises from 1 to 10 over the next 325 degrees. Example: a difference
 		// of 987.5 gives 1 + 0.5 * 9 = 5.5, so about 1002.6 power per second.
-		float num = Mathf.Abs(mrTemperatureAtShaftEnd - mrTemperatureAtCenter);
-		float num2 = 0f;
-		if (num < 825f)
+		float temperatureDifference = Mathf.Abs(mrTemperatureAtShaftEnd - mrTemperatureAtCenter);
+		float powerFactor = 0f;
+		if (temperatureDifference < 825f)
 		{
-			num2 = num / 825f;
+			powerFactor = temperatureDifference / 825f;
 		}
-		if (num > 825f)
+		if (temperatureDifference > 825f)
 		{
-			float num3 = (num - 825f) / 325f;
-			num2 = 1f + Mathf.Clamp01(num3) * 9f;
+			float boostFraction = (temperatureDifference - 825f) / 325f;
+			powerFactor = 1f + Mathf.Clamp01(boostFraction) * 9f;
 		}
-		mrCurrentPPS = 182.29167f * num2 * mrPowerGenerationScalar;
+		mrCurrentPPS = 182.29167f * powerFactor * mrPowerGenerationScalar;
 		// Scaled by the real time step so output does not depend on the update rate, and capped at
 		// mrMaxPower.
 		mrCurrentPower += mrCurrentPPS * LowFrequencyThread.mrPreviousUpdateTimeStep;
@@ -756,22 +756,22 @@ public class GeothermalGenerator : MachineEntity
 		// One neighbouring cube is checked per update, cycling through the six faces of a shell
 		// one cube outside the 5x3x5 footprint.
 		RoundRobinSide(out var y, out var x, out var z);
-		long x2 = x + mnX;
-		long y2 = y + mnY;
-		long z2 = z + mnZ;
-		Segment segment = AttemptGetSegment(x2, y2, z2);
+		long checkX = x + mnX;
+		long checkY = y + mnY;
+		long checkZ = z + mnZ;
+		Segment segment = AttemptGetSegment(checkX, checkY, checkZ);
 		if (segment != null)
 		{
-			ushort cube = segment.GetCube(x2, y2, z2);
+			ushort cube = segment.GetCube(checkX, checkY, checkZ);
 			// Cube 505 is treated as a storage hopper and used as a pipe source; any other cube
 			// with an entity is tried as a power consumer.
 			if (cube == 505)
 			{
-				AddAttachedHopper(segment, x2, y2, z2);
+				AddAttachedHopper(segment, checkX, checkY, checkZ);
 			}
 			else if (CubeHelper.HasEntity(cube))
 			{
-				AddAttachedPCI(segment, x2, y2, z2);
+				AddAttachedPCI(segment, checkX, checkY, checkZ);
 			}
 		}
 	}
@@ -781,17 +781,17 @@ public class GeothermalGenerator : MachineEntity
 		StorageHopper storageHopper = checkSegment.FetchEntity(eSegmentEntity.StorageHopper, tx, ty, tz) as StorageHopper;
 		for (int i = 0; i < mAttachedHoppers.Count; i++)
 		{
-			StorageHopper storageHopper2 = mAttachedHoppers[i];
-			if (storageHopper2 == null)
+			StorageHopper attachedHopper = mAttachedHoppers[i];
+			if (attachedHopper == null)
 			{
 				continue;
 			}
-			if (storageHopper2.mbDelete)
+			if (attachedHopper.mbDelete)
 			{
 				mAttachedHoppers.RemoveAt(i);
 				i--;
 			}
-			else if (storageHopper2 == storageHopper)
+			else if (attachedHopper == storageHopper)
 			{
 				storageHopper = null;
 			}
@@ -810,17 +810,17 @@ public class GeothermalGenerator : MachineEntity
 		PowerConsumerInterface powerConsumerInterface = segmentEntity as PowerConsumerInterface;
 		for (int i = 0; i < mAttachedPCI.Count; i++)
 		{
-			PowerConsumerInterface powerConsumerInterface2 = mAttachedPCI[i];
-			if (powerConsumerInterface2 == null)
+			PowerConsumerInterface attachedPCI = mAttachedPCI[i];
+			if (attachedPCI == null)
 			{
 				continue;
 			}
-			if ((powerConsumerInterface2 as SegmentEntity).mbDelete)
+			if ((attachedPCI as SegmentEntity).mbDelete)
 			{
 				mAttachedPCI.RemoveAt(i);
 				i--;
 			}
-			else if (powerConsumerInterface2 == powerConsumerInterface)
+			else if (attachedPCI == powerConsumerInterface)
 			{
 				powerConsumerInterface = null;
 			}
