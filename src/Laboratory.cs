@@ -110,14 +110,14 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 	{
 		// Each cell marks one candidate centre offset (indexed [x+1, y+1, z+1]) within one block
 		// of this one; candidates start valid and are struck out below.
-		bool[,,] array = new bool[3, 3, 3];
+		bool[,,] validCenters = new bool[3, 3, 3];
 		for (int i = -1; i <= 1; i++)
 		{
 			for (int j = -1; j <= 1; j++)
 			{
 				for (int k = -1; k <= 1; k++)
 				{
-					array[k + 1, i + 1, j + 1] = true;
+					validCenters[k + 1, i + 1, j + 1] = true;
 				}
 			}
 		}
@@ -139,7 +139,7 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 							return;
 						}
 						ushort cube = segment.GetCube(this.mnX + (long)n, this.mnY + (long)l, this.mnZ + (long)m);
-						bool flag = false;
+						bool isUnlinkedLab = false;
 						// Only cube 535 blocks still in LookingForLink count as lab parts; a 535
 						// block already linked to another lab strikes out candidates like any
 						// other block.
@@ -154,25 +154,25 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 							}
 							if (laboratory.mLabState == Laboratory.LabState.LookingForLink)
 							{
-								flag = true;
+								isUnlinkedLab = true;
 							}
 						}
-						if (!flag)
+						if (!isUnlinkedLab)
 						{
 							// Strikes out every candidate centre within one block of this unusable
 							// cell, because that centre's 3x3x3 would include it.
-							for (int num2 = -1; num2 <= 1; num2++)
+							for (int spanY = -1; spanY <= 1; spanY++)
 							{
-								for (int num3 = -1; num3 <= 1; num3++)
+								for (int spanZ = -1; spanZ <= 1; spanZ++)
 								{
-									for (int num4 = -1; num4 <= 1; num4++)
+									for (int spanX = -1; spanX <= 1; spanX++)
 									{
-										int num5 = n + num4;
-										int num6 = l + num2;
-										int num7 = m + num3;
-										if (num5 >= -1 && num5 <= 1 && num6 >= -1 && num6 <= 1 && num7 >= -1 && num7 <= 1)
+										int centerX = n + spanX;
+										int centerY = l + spanY;
+										int centerZ = m + spanZ;
+										if (centerX >= -1 && centerX <= 1 && centerY >= -1 && centerY <= 1 && centerZ >= -1 && centerZ <= 1)
 										{
-											array[num5 + 1, num6 + 1, num7 + 1] = false;
+											validCenters[centerX + 1, centerY + 1, centerZ + 1] = false;
 										}
 									}
 								}
@@ -182,25 +182,25 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 				}
 			}
 		}
-		int num8 = 0;
-		for (int num9 = -1; num9 <= 1; num9++)
+		int validCenterCount = 0;
+		for (int centerY = -1; centerY <= 1; centerY++)
 		{
-			for (int num10 = -1; num10 <= 1; num10++)
+			for (int centerZ = -1; centerZ <= 1; centerZ++)
 			{
-				for (int num11 = -1; num11 <= 1; num11++)
+				for (int centerX = -1; centerX <= 1; centerX++)
 				{
-					if (array[num11 + 1, num9 + 1, num10 + 1])
+					if (validCenters[centerX + 1, centerY + 1, centerZ + 1])
 					{
-						num8++;
+						validCenterCount++;
 					}
 				}
 			}
 		}
 		// No valid centre means this block stays in LookingForLink and takes no further action
 		// here.
-		if (num8 > 0)
+		if (validCenterCount > 0)
 		{
-			Debug.Log("Found " + num8 + " valid lab link positions");
+			Debug.Log("Found " + validCenterCount + " valid lab link positions");
 		}
 		else
 		{
@@ -208,15 +208,15 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 		}
 		// The first valid centre in y, then z, then x order wins, so with several valid centres
 		// the choice is fixed by this order.
-		for (int num12 = -1; num12 <= 1; num12++)
+		for (int centerY = -1; centerY <= 1; centerY++)
 		{
-			for (int num13 = -1; num13 <= 1; num13++)
+			for (int centerZ = -1; centerZ <= 1; centerZ++)
 			{
-				for (int num14 = -1; num14 <= 1; num14++)
+				for (int centerX = -1; centerX <= 1; centerX++)
 				{
-					if (array[num14 + 1, num12 + 1, num13 + 1])
+					if (validCenters[centerX + 1, centerY + 1, centerZ + 1])
 					{
-						this.Linklab(this.mnX + (long)num14, this.mnY + (long)num12, this.mnZ + (long)num13);
+						this.Linklab(this.mnX + (long)centerX, this.mnY + (long)centerY, this.mnZ + (long)centerZ);
 						return;
 					}
 				}
@@ -312,25 +312,25 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 			{
 				for (int k = -1; k <= 1; k++)
 				{
-					long num = this.mnX + (long)k;
-					long num2 = this.mnY + (long)i;
-					long num3 = this.mnZ + (long)j;
+					long blockX = this.mnX + (long)k;
+					long blockY = this.mnY + (long)i;
+					long blockZ = this.mnZ + (long)j;
 					if (k != 0 || i != 0 || j != 0)
 					{
 						// The deleted block is skipped because it is already being removed.
-						if (num != deletedlabBlock.mnX || num2 != deletedlabBlock.mnY || num3 != deletedlabBlock.mnZ)
+						if (blockX != deletedlabBlock.mnX || blockY != deletedlabBlock.mnY || blockZ != deletedlabBlock.mnZ)
 						{
-							Segment segment = WorldScript.instance.GetSegment(num, num2, num3);
+							Segment segment = WorldScript.instance.GetSegment(blockX, blockY, blockZ);
 							if (segment == null || !segment.mbInitialGenerationComplete || segment.mbDestroyed)
 							{
 								// An unloaded segment stops the teardown part way, leaving the
 								// remaining blocks in place.
 								return;
 							}
-							ushort cube = segment.GetCube(num, num2, num3);
+							ushort cube = segment.GetCube(blockX, blockY, blockZ);
 							if (cube == 535)
 							{
-								Laboratory laboratory = segment.FetchEntity(eSegmentEntity.Laboratory, num, num2, num3) as Laboratory;
+								Laboratory laboratory = segment.FetchEntity(eSegmentEntity.Laboratory, blockX, blockY, blockZ) as Laboratory;
 								if (laboratory == null)
 								{
 									Debug.LogWarning("Failed to refind a lab entity? wut?");
@@ -395,19 +395,19 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 			{
 				for (int k = -1; k <= 1; k++)
 				{
-					long num = this.mnX + (long)k;
-					long num2 = this.mnY + (long)i;
-					long num3 = this.mnZ + (long)j;
+					long blockX = this.mnX + (long)k;
+					long blockY = this.mnY + (long)i;
+					long blockZ = this.mnZ + (long)j;
 					if (k != 0 || i != 0 || j != 0)
 					{
-						Segment segment = this.AttemptGetSegment(num, num2, num3);
+						Segment segment = this.AttemptGetSegment(blockX, blockY, blockZ);
 						if (segment == null)
 						{
 							// Returns while any neighbouring segment or entity is missing, staying
 							// in ReacquiringLink so a later LowFrequencyUpdate tries again.
 							return;
 						}
-						ushort cube = segment.GetCube(num, num2, num3);
+						ushort cube = segment.GetCube(blockX, blockY, blockZ);
 						if (cube != 535)
 						{
 							// A non-535 block in the ring is logged but does not stop the link.
@@ -415,7 +415,7 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 						}
 						else
 						{
-							Laboratory laboratory = segment.FetchEntity(eSegmentEntity.Laboratory, num, num2, num3) as Laboratory;
+							Laboratory laboratory = segment.FetchEntity(eSegmentEntity.Laboratory, blockX, blockY, blockZ) as Laboratory;
 							if (laboratory == null)
 							{
 								return;
@@ -492,9 +492,9 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 		{
 			// Glow scales with stored power: fraction f gives (f - 0.125) * 8, so 12.5% power
 			// gives 0, 25% gives 1 and a full 3000 gives 7.
-			float num = this.mrCurrentPower / this.mrMaxPower;
+			float powerFraction = this.mrCurrentPower / this.mrMaxPower;
 			MaterialPropertyBlock materialPropertyBlock = new MaterialPropertyBlock();
-			materialPropertyBlock.AddFloat("_GlowMult", (num - 0.125f) * 8f);
+			materialPropertyBlock.AddFloat("_GlowMult", (powerFraction - 0.125f) * 8f);
 			this.LaboratoryBase.GetComponent<Renderer>().SetPropertyBlock(materialPropertyBlock);
 		}
 	}
@@ -580,34 +580,34 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 		int offsetX;
 		int offsetZ;
 		this.RoundRobinSide(out offsetY, out offsetX, out offsetZ);
-		long num = (long)offsetX + this.mnX;
-		long num2 = (long)offsetY + this.mnY;
-		long num3 = (long)offsetZ + this.mnZ;
-		Segment segment = this.AttemptGetSegment(num, num2, num3);
+		long checkX = (long)offsetX + this.mnX;
+		long checkY = (long)offsetY + this.mnY;
+		long checkZ = (long)offsetZ + this.mnZ;
+		Segment segment = this.AttemptGetSegment(checkX, checkY, checkZ);
 		if (segment == null)
 		{
 			return;
 		}
-		ushort cube = segment.GetCube(num, num2, num3);
+		ushort cube = segment.GetCube(checkX, checkY, checkZ);
 		if (!CubeHelper.HasEntity(cube))
 		{
 			return;
 		}
-		SegmentEntity segmentEntity = segment.SearchEntity(num, num2, num3);
+		SegmentEntity segmentEntity = segment.SearchEntity(checkX, checkY, checkZ);
 		StorageHopper storageHopper = segmentEntity as StorageHopper;
 		// Also prunes deleted hoppers; i is stepped back so the element shifted into slot i is not
 		// skipped.
 		for (int i = 0; i < this.mExtractInventories.Count; i++)
 		{
-			StorageHopper storageHopper2 = this.mExtractInventories[i];
-			if (storageHopper2 != null)
+			StorageHopper attachedHopper = this.mExtractInventories[i];
+			if (attachedHopper != null)
 			{
-				if (storageHopper2.mbDelete)
+				if (attachedHopper.mbDelete)
 				{
 					this.mExtractInventories.RemoveAt(i);
 					i--;
 				}
-				else if (storageHopper2 == storageHopper)
+				else if (attachedHopper == storageHopper)
 				{
 					// A hopper already in the list is not added twice.
 					storageHopper = null;
@@ -666,22 +666,22 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 		// (negative item ID) use TerrainData.
 		for (int i = 0; i < storageHopper.maItemInventory.Length; i++)
 		{
-			ItemBase itemBase2 = storageHopper.maItemInventory[i];
-			if (itemBase2 != null)
+			ItemBase slotItem = storageHopper.maItemInventory[i];
+			if (slotItem != null)
 			{
-				if (itemBase2.mnItemID >= 0)
+				if (slotItem.mnItemID >= 0)
 				{
-					ItemEntry itemEntry = ItemEntry.mEntries[itemBase2.mnItemID];
+					ItemEntry itemEntry = ItemEntry.mEntries[slotItem.mnItemID];
 					if (itemEntry.DecomposeValue > 0)
 					{
 						Debug.LogWarning("Lab got object with decompose value of " + itemEntry.DecomposeValue);
-						itemBase = itemBase2;
+						itemBase = slotItem;
 						break;
 					}
 				}
 				else
 				{
-					ItemCubeStack itemCubeStack = itemBase2 as ItemCubeStack;
+					ItemCubeStack itemCubeStack = slotItem as ItemCubeStack;
 					TerrainDataEntry terrainDataEntry = TerrainData.mEntries[(int)itemCubeStack.mCubeType];
 					if (terrainDataEntry.DecomposeValue > 0)
 					{
@@ -704,8 +704,8 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 		}
 		else
 		{
-			ItemCubeStack itemCubeStack2 = itemBase as ItemCubeStack;
-			this.mCurrentProcessingItem = ItemManager.SpawnCubeStack(itemCubeStack2.mCubeType, itemCubeStack2.mCubeValue, 1);
+			ItemCubeStack chosenCubeStack = itemBase as ItemCubeStack;
+			this.mCurrentProcessingItem = ItemManager.SpawnCubeStack(chosenCubeStack.mCubeType, chosenCubeStack.mCubeValue, 1);
 		}
 		this.mrProgress = 0f;
 		this.mState = Laboratory.OperationalState.Processing;
@@ -716,8 +716,8 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 		}
 		else
 		{
-			ItemCubeStack itemCubeStack3 = itemBase as ItemCubeStack;
-			storageHopper.RemoveInventoryCube(itemCubeStack3.mCubeType, itemCubeStack3.mCubeValue, 1);
+			ItemCubeStack chosenCubeStack = itemBase as ItemCubeStack;
+			storageHopper.RemoveInventoryCube(chosenCubeStack.mCubeType, chosenCubeStack.mCubeValue, 1);
 		}
 	}
 
@@ -756,25 +756,25 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 				// Power cost per update is value * 1000 * time step; progress per update is time
 				// step / 15, so any item takes about 15 seconds. Example: value 2 with a 0.5 s
 				// step costs 1000 power per update.
-				float num = (float)decomposeValue * this.mrBaseDecomposePower * LowFrequencyThread.mrPreviousUpdateTimeStep;
-				float num2 = 1f;
-				num2 *= LowFrequencyThread.mrPreviousUpdateTimeStep / this.mrBaseDecomposeTime;
+				float powerCost = (float)decomposeValue * this.mrBaseDecomposePower * LowFrequencyThread.mrPreviousUpdateTimeStep;
+				float progressStep = 1f;
+				progressStep *= LowFrequencyThread.mrPreviousUpdateTimeStep / this.mrBaseDecomposeTime;
 				// With too little stored power nothing is spent and progress does not advance this
 				// update; a cost above mrMaxPower (3000) can never be met.
-				if (this.mrCurrentPower >= num)
+				if (this.mrCurrentPower >= powerCost)
 				{
-					if (num > this.mrCurrentPower)
+					if (powerCost > this.mrCurrentPower)
 					{
 						Debug.LogError(string.Concat(new object[]
 						{
 							"Error, we calculated we need ",
-							num,
+							powerCost,
 							" but we only have ",
 							this.mrCurrentPower
 						}));
 					}
-					this.mrCurrentPower -= num;
-					this.mrProgress += num2;
+					this.mrCurrentPower -= powerCost;
+					this.mrProgress += progressStep;
 					if (this.mrProgress >= 1f)
 					{
 						this.FinishDecomposing(decomposeValue);
@@ -927,12 +927,12 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 			{
 				// Requirements are copied because the Amount values are counted down as items are
 				// consumed, which must not change the shared research entry.
-				ProjectItemRequirement projectItemRequirement2 = new ProjectItemRequirement();
-				projectItemRequirement2.ItemID = projectItemRequirement.ItemID;
-				projectItemRequirement2.CubeType = projectItemRequirement.CubeType;
-				projectItemRequirement2.CubeValue = projectItemRequirement.CubeValue;
-				projectItemRequirement2.Amount = projectItemRequirement.Amount;
-				this.mRemainingItemRequirements.Add(projectItemRequirement2);
+				ProjectItemRequirement requirementCopy = new ProjectItemRequirement();
+				requirementCopy.ItemID = projectItemRequirement.ItemID;
+				requirementCopy.CubeType = projectItemRequirement.CubeType;
+				requirementCopy.CubeValue = projectItemRequirement.CubeValue;
+				requirementCopy.Amount = projectItemRequirement.Amount;
+				this.mRemainingItemRequirements.Add(requirementCopy);
 				if (projectItemRequirement.Key == null)
 				{
 					Debug.LogError("Error, requirement had a null key");
@@ -987,13 +987,13 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 				this.mState = Laboratory.OperationalState.Processing;
 				// Example: a 0.5 s step costs 500 power and adds 0.5 / 15 progress, so each item
 				// takes about 15 seconds.
-				float num = this.mrBaseDecomposePower * LowFrequencyThread.mrPreviousUpdateTimeStep;
-				float num2 = 1f;
-				num2 *= LowFrequencyThread.mrPreviousUpdateTimeStep / this.mrBaseDecomposeTime;
-				if (this.mrCurrentPower >= num)
+				float powerCost = this.mrBaseDecomposePower * LowFrequencyThread.mrPreviousUpdateTimeStep;
+				float progressStep = 1f;
+				progressStep *= LowFrequencyThread.mrPreviousUpdateTimeStep / this.mrBaseDecomposeTime;
+				if (this.mrCurrentPower >= powerCost)
 				{
-					this.mrCurrentPower -= num;
-					this.mrCurrentRequirementProgress += num2;
+					this.mrCurrentPower -= powerCost;
+					this.mrCurrentRequirementProgress += progressStep;
 					if (this.mrCurrentRequirementProgress >= 1f)
 					{
 						this.mCurrentProcessingItem = null;
@@ -1028,8 +1028,8 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 			ItemBase itemBase = null;
 			for (int i = 0; i < storageHopper.maItemInventory.Length; i++)
 			{
-				ItemBase itemBase2 = storageHopper.maItemInventory[i];
-				if (itemBase2 != null)
+				ItemBase slotItem = storageHopper.maItemInventory[i];
+				if (slotItem != null)
 				{
 					// Cube stacks match only cube requirements by both type and value; other items
 					// match by item ID.
@@ -1038,22 +1038,22 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 						while (enumerator.MoveNext())
 						{
 							ProjectItemRequirement thisreq = enumerator.Current;
-							if (itemBase2.mType == ItemType.ItemCubeStack)
+							if (slotItem.mType == ItemType.ItemCubeStack)
 							{
 								if (thisreq.ItemID >= 0)
 								{
 									continue;
 								}
-								ItemCubeStack itemCubeStack = itemBase2 as ItemCubeStack;
+								ItemCubeStack itemCubeStack = slotItem as ItemCubeStack;
 								if (itemCubeStack.mCubeType == thisreq.CubeType && itemCubeStack.mCubeValue == thisreq.CubeValue)
 								{
-									itemBase = itemBase2;
+									itemBase = slotItem;
 									break;
 								}
 							}
-							else if (itemBase2.mnItemID == thisreq.ItemID)
+							else if (slotItem.mnItemID == thisreq.ItemID)
 							{
-								itemBase = itemBase2;
+								itemBase = slotItem;
 								break;
 							}
 						}
@@ -1115,9 +1115,9 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 				}
 				else
 				{
-					ItemCubeStack itemCubeStack2 = itemBase as ItemCubeStack;
-					this.mCurrentProcessingItem = ItemManager.SpawnCubeStack(itemCubeStack2.mCubeType, itemCubeStack2.mCubeValue, 1);
-					storageHopper.RemoveInventoryCube(itemCubeStack2.mCubeType, itemCubeStack2.mCubeValue, 1);
+					ItemCubeStack chosenCubeStack = itemBase as ItemCubeStack;
+					this.mCurrentProcessingItem = ItemManager.SpawnCubeStack(chosenCubeStack.mCubeType, chosenCubeStack.mCubeValue, 1);
+					storageHopper.RemoveInventoryCube(chosenCubeStack.mCubeType, chosenCubeStack.mCubeValue, 1);
 				}
 				// Counts down the first requirement matching the taken item and drops it at zero;
 				// break stops the loop right after RemoveAt, so no index is skipped.
@@ -1135,8 +1135,8 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 					}
 					if (projectItemRequirement.ItemID < 0 && itemBase.mnItemID < 0)
 					{
-						ItemCubeStack itemCubeStack3 = itemBase as ItemCubeStack;
-						if (projectItemRequirement.CubeType == itemCubeStack3.mCubeType && projectItemRequirement.CubeValue == itemCubeStack3.mCubeValue)
+						ItemCubeStack chosenCubeStack = itemBase as ItemCubeStack;
+						if (projectItemRequirement.CubeType == chosenCubeStack.mCubeType && projectItemRequirement.CubeValue == chosenCubeStack.mCubeValue)
 						{
 							projectItemRequirement.Amount--;
 							if (projectItemRequirement.Amount == 0)
@@ -1208,9 +1208,9 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 		writer.Write(this.mnCurrentRequiredCube.value);
 		writer.Write(this.mrCurrentRequirementProgress);
 		// A zero count is written first and overwritten once the real count is known.
-		long position2 = writer.BaseStream.Position;
-		int num = 0;
-		writer.Write(num);
+		long countPosition = writer.BaseStream.Position;
+		int requirementCount = 0;
+		writer.Write(requirementCount);
 		for (int i = 0; i < this.mRemainingItemRequirements.Count; i++)
 		{
 			ProjectItemRequirement projectItemRequirement = this.mRemainingItemRequirements[i];
@@ -1218,15 +1218,15 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 			writer.Write(projectItemRequirement.CubeType);
 			writer.Write(projectItemRequirement.CubeValue);
 			writer.Write(projectItemRequirement.Amount);
-			num++;
+			requirementCount++;
 		}
 		// The placeholder is already 0, so an empty list needs no seek back.
-		if (num > 0)
+		if (requirementCount > 0)
 		{
-			long position3 = writer.BaseStream.Position;
-			writer.BaseStream.Seek(position2, SeekOrigin.Begin);
-			writer.Write(num);
-			writer.BaseStream.Seek(position3, SeekOrigin.Begin);
+			long endPosition = writer.BaseStream.Position;
+			writer.BaseStream.Seek(countPosition, SeekOrigin.Begin);
+			writer.Write(requirementCount);
+			writer.BaseStream.Seek(endPosition, SeekOrigin.Begin);
 		}
 	}
 
@@ -1258,14 +1258,14 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 			this.mnBankedRP = reader.ReadInt32();
 			this.mCurrentProcessingItem = ItemFile.DeserialiseItem(reader);
 			this.mrProgress = reader.ReadSingle();
-			string text = reader.ReadString();
-			if (string.IsNullOrEmpty(text))
+			string projectKey = reader.ReadString();
+			if (string.IsNullOrEmpty(projectKey))
 			{
 				this.mCurrentProject = null;
 			}
 			else
 			{
-				this.mCurrentProject = ResearchDataEntry.GetResearchDataEntry(text);
+				this.mCurrentProject = ResearchDataEntry.GetResearchDataEntry(projectKey);
 			}
 			this.mnCurrentRequiredItem = reader.ReadInt32();
 			this.mnCurrentRequiredCube = CubeType.Invalid;
@@ -1273,8 +1273,8 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 			this.mnCurrentRequiredCube.value = reader.ReadInt32();
 			this.mrCurrentRequirementProgress = reader.ReadSingle();
 			this.mRemainingItemRequirements.Clear();
-			int num = reader.ReadInt32();
-			for (int i = 0; i < num; i++)
+			int requirementCount = reader.ReadInt32();
+			for (int i = 0; i < requirementCount; i++)
 			{
 				ProjectItemRequirement projectItemRequirement = new ProjectItemRequirement();
 				projectItemRequirement.ItemID = reader.ReadInt32();
@@ -1293,9 +1293,9 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 			this.mnTotalProjectItemCount = 0;
 			if (this.mCurrentProject != null && this.mCurrentProject.ProjectItemRequirements != null)
 			{
-				foreach (ProjectItemRequirement projectItemRequirement2 in this.mCurrentProject.ProjectItemRequirements)
+				foreach (ProjectItemRequirement fullRequirement in this.mCurrentProject.ProjectItemRequirements)
 				{
-					this.mnTotalProjectItemCount += projectItemRequirement2.Amount;
+					this.mnTotalProjectItemCount += fullRequirement.Amount;
 				}
 			}
 		}
@@ -1312,14 +1312,14 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 	/// </summary>
 	public static void CheckLaboratory(WorldFrustrum frustrum, long lastX, long lastY, long lastZ)
 	{
-		bool[,,] array = new bool[3, 3, 3];
+		bool[,,] validCenters = new bool[3, 3, 3];
 		for (int i = -1; i <= 1; i++)
 		{
 			for (int j = -1; j <= 1; j++)
 			{
 				for (int k = -1; k <= 1; k++)
 				{
-					array[k + 1, i + 1, j + 1] = true;
+					validCenters[k + 1, i + 1, j + 1] = true;
 				}
 			}
 		}
@@ -1337,29 +1337,29 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 							return;
 						}
 						ushort cube = segment.GetCube(lastX + (long)n, lastY + (long)l, lastZ + (long)m);
-						bool flag = false;
+						bool isPlacementBlock = false;
 						if (cube == 600)
 						{
 							ushort value = segment.GetCubeData(lastX + (long)n, lastY + (long)l, lastZ + (long)m).mValue;
 							if (value == Laboratory.PLACEMENT_VALUE)
 							{
-								flag = true;
+								isPlacementBlock = true;
 							}
 						}
-						if (!flag)
+						if (!isPlacementBlock)
 						{
-							for (int num = -1; num <= 1; num++)
+							for (int spanY = -1; spanY <= 1; spanY++)
 							{
-								for (int num2 = -1; num2 <= 1; num2++)
+								for (int spanZ = -1; spanZ <= 1; spanZ++)
 								{
-									for (int num3 = -1; num3 <= 1; num3++)
+									for (int spanX = -1; spanX <= 1; spanX++)
 									{
-										int num4 = n + num3;
-										int num5 = l + num;
-										int num6 = m + num2;
-										if (num4 >= -1 && num4 <= 1 && num5 >= -1 && num5 <= 1 && num6 >= -1 && num6 <= 1)
+										int centerX = n + spanX;
+										int centerY = l + spanY;
+										int centerZ = m + spanZ;
+										if (centerX >= -1 && centerX <= 1 && centerY >= -1 && centerY <= 1 && centerZ >= -1 && centerZ <= 1)
 										{
-											array[num4 + 1, num5 + 1, num6 + 1] = false;
+											validCenters[centerX + 1, centerY + 1, centerZ + 1] = false;
 										}
 									}
 								}
@@ -1369,31 +1369,31 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 				}
 			}
 		}
-		int num7 = 0;
-		for (int num8 = -1; num8 <= 1; num8++)
+		int validCenterCount = 0;
+		for (int centerY = -1; centerY <= 1; centerY++)
 		{
-			for (int num9 = -1; num9 <= 1; num9++)
+			for (int centerZ = -1; centerZ <= 1; centerZ++)
 			{
-				for (int num10 = -1; num10 <= 1; num10++)
+				for (int centerX = -1; centerX <= 1; centerX++)
 				{
-					if (array[num10 + 1, num8 + 1, num9 + 1])
+					if (validCenters[centerX + 1, centerY + 1, centerZ + 1])
 					{
-						num7++;
+						validCenterCount++;
 					}
 				}
 			}
 		}
 		// With no valid position the loop below finds none and nothing is built.
-		Debug.Log("Found " + num7 + " valid lab positions");
-		for (int num11 = -1; num11 <= 1; num11++)
+		Debug.Log("Found " + validCenterCount + " valid lab positions");
+		for (int centerY = -1; centerY <= 1; centerY++)
 		{
-			for (int num12 = -1; num12 <= 1; num12++)
+			for (int centerZ = -1; centerZ <= 1; centerZ++)
 			{
-				for (int num13 = -1; num13 <= 1; num13++)
+				for (int centerX = -1; centerX <= 1; centerX++)
 				{
-					if (array[num13 + 1, num11 + 1, num12 + 1])
+					if (validCenters[centerX + 1, centerY + 1, centerZ + 1])
 					{
-						Laboratory.BuildLab(frustrum, lastX + (long)num13, lastY + (long)num11, lastZ + (long)num12);
+						Laboratory.BuildLab(frustrum, lastX + (long)centerX, lastY + (long)centerY, lastZ + (long)centerZ);
 						return;
 					}
 				}
@@ -1436,9 +1436,9 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 		finally
 		{
 			// Runs even after an early return, so every segment put into processing is ended.
-			foreach (Segment segment2 in hashSet)
+			foreach (Segment processingSegment in hashSet)
 			{
-				segment2.EndProcessing();
+				processingSegment.EndProcessing();
 			}
 			WorldScript.instance.mNodeWorkerThread.KickNodeWorkerThread();
 		}
