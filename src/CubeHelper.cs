@@ -129,7 +129,7 @@ public abstract class CubeHelper
 	{
 		// Type 570 uses flags without using orientation. It is the same type that
 		// HasEmbeddedObject reports.
-		return UsesOrientation (lType) || lType == 570;
+		return UsesOrientation (lType) || lType == eCubeTypes.CopperWire;
 	}
 	public static bool HasEntity(int lType)
 	{
@@ -151,7 +151,7 @@ public abstract class CubeHelper
 
 	public static bool HasEmbeddedObject(int lType)
 	{
-		if(lType == 570)
+		if(lType == eCubeTypes.CopperWire)
 			return true;
 		return false;
 	}
@@ -172,23 +172,23 @@ public abstract class CubeHelper
 	/// <returns>true if its heavily gen'd</returns>
 	public static bool IsT4Block(ushort lCube, ushort lValue)
 	{
-		if(lCube== 700)
+		if(lCube== eCubeTypes.T4_Conduit)
 			return true;
-		if(lCube== 592)
+		if(lCube== eCubeTypes.MB_Ore_Extractor_Drill)
 			return true;
-		if(lCube== 593)
+		if(lCube== eCubeTypes.MB_Ore_Extractor_Motor)
 			return true;
-		if(lCube== 590)
+		if(lCube== eCubeTypes.GeothermalGenerator)
 			return true;
-		if(lCube== 591)
+		if(lCube== eCubeTypes.HeatConductingPipe)
 			return true;
-		if(lCube== 599)
+		if(lCube== eCubeTypes.CastingPipe)
 			return true;
-		if(lCube== 598)
+		if(lCube== eCubeTypes.ContinuousCastingBasin)
 			return true;
-		if(lCube== 597)
+		if(lCube== eCubeTypes.BlastFurnace)
 			return true;
-		if(lCube== 600)
+		if(lCube== eCubeTypes.MachinePlacementBlock)
 		{
 			switch(lValue)
 			{
@@ -208,9 +208,9 @@ public abstract class CubeHelper
 
 	public static bool IsDapperDLCBlock(ushort lCube, ushort lValue)
 	{
-		if(lCube == 148)
+		if(lCube == eCubeTypes.PumpkinTorch)
 			return true;
-		if(lCube == 149)
+		if(lCube == eCubeTypes.SnowmanTorch)
 			return true;
 		if(lCube == 143 || lCube == 144 || lCube == 145 || lCube == 146)
 			return true;
@@ -224,9 +224,9 @@ public abstract class CubeHelper
 	/// <param name="lType">type</param>
 	private static bool IsTypeConsideredFluidGen(int lType)
 	{
-		if(lType == 169)
+		if(lType == eCubeTypes.SandFluid)
 			return true;
-		if(lType == 168)
+		if(lType == eCubeTypes.MagmaFluid)
 			return true;
 		return false;
 	}
@@ -242,33 +242,33 @@ public abstract class CubeHelper
 	/// </summary>
 	private static bool IsTypeConsideredPassableOld(int lType)
 	{
-		if(lType == 1)
+		if(lType == eCubeTypes.Air)
 			return true;
-		if(lType == 62)
+		if(lType == eCubeTypes.Water)
 			return true;
-		if(lType == 63)
+		if(lType == eCubeTypes.WaterSpawner)
 			return true;
-		if(lType == 20)
+		if(lType == eCubeTypes.Torch)
 			return true;
-		if(lType == 39)
+		if(lType == eCubeTypes.BlueLight)
 			return true;
-		if(lType == 76)
+		if(lType == eCubeTypes.RedLight)
 			return true;
-		if(lType == 72)
+		if(lType == eCubeTypes.GreenLight)
 			return true;
-		if(lType == 78)
+		if(lType == eCubeTypes.EmergencyLight)
 			return true;
-		if(lType == 73)
+		if(lType == eCubeTypes.OrangeLight)
 			return true;
-		if(lType == 74)
+		if(lType == eCubeTypes.PurpleLight)
 			return true;
-		if(lType == 75)
+		if(lType == eCubeTypes.RainbowLight)
 			return true;
-		if(lType == 77)
+		if(lType == eCubeTypes.WhiteLight)
 			return true;
-		if(lType == 9)
+		if(lType == eCubeTypes.TNT)
 			return true;
-		if(lType == 61)
+		if(lType == eCubeTypes.EasterEgg)
 			return true;
 		// The custom range 32512 to 48896 is treated as impassable, non-solid, non-glass and
 		// non-hollow, but transparent.
@@ -343,10 +343,10 @@ public abstract class CubeHelper
 	{
 		// Types 0, 1, 62 and 63 are transparent even though they lie outside the custom range and
 		// are not looked up in TerrainData.
-		if( leType == 1
-		   || leType == 0
-		   || leType == 63
-		   || leType == 62 )
+		if( leType == eCubeTypes.Air
+		   || leType == eCubeTypes.NULL
+		   || leType == eCubeTypes.WaterSpawner
+		   || leType == eCubeTypes.Water )
 			return true;
 
 		// The guard covers only the upper end of the range. A negative type still reaches
@@ -393,27 +393,27 @@ public abstract class CubeHelper
 	{
 		// These types are never solid, whatever TerrainData says. The same set appears in the
 		// passable list.
-		if( leType == 9 )
+		if( leType == eCubeTypes.TNT )
 			return false;
 
-		if( leType == 1
-		   || leType == 20
-		   || leType == 39
-		   || leType == 72
-		   || leType == 73
-		   || leType == 74
-		   || leType == 75
-		   || leType == 76
-		   || leType == 77
-		   || leType == 78
-		   || leType == 61
-		   || leType == 0
+		if( leType == eCubeTypes.Air
+		   || leType == eCubeTypes.Torch
+		   || leType == eCubeTypes.BlueLight
+		   || leType == eCubeTypes.GreenLight
+		   || leType == eCubeTypes.OrangeLight
+		   || leType == eCubeTypes.PurpleLight
+		   || leType == eCubeTypes.RainbowLight
+		   || leType == eCubeTypes.RedLight
+		   || leType == eCubeTypes.WhiteLight
+		   || leType == eCubeTypes.EmergencyLight
+		   || leType == eCubeTypes.EasterEgg
+		   || leType == eCubeTypes.NULL
 		   ){
 			return false;
 		}
-		if( leType == 63)
+		if( leType == eCubeTypes.WaterSpawner)
 			return false;
-		if( leType == 62)
+		if( leType == eCubeTypes.Water)
 			return false;
 
 		if( IsCustomOld( leType )){
@@ -446,7 +446,7 @@ public abstract class CubeHelper
 
 	public static bool IsCustomOld(int leType)
 	{
-		return leType >= 32512 && leType <= 48896;
+		return leType >= eCubeTypes.CustomMin && leType <= eCubeTypes.CustomMax;
 	}
 
 	public static bool IsCustom(int leType)
@@ -469,59 +469,59 @@ public abstract class CubeHelper
 
 
 	public static bool IsHighCalorie( ushort lCube ){
-		return	lCube == 16 ||
-				lCube == 103 ||
-				lCube == 105 ||
-				lCube == 104 ||
-				lCube == 14 ||
-				lCube == 80 ||
-				lCube == 87 ||
-				lCube == 170 ||
-				lCube == 165;
+		return	lCube == eCubeTypes.Leaves ||
+				lCube == eCubeTypes.LeavesOrange ||
+				lCube == eCubeTypes.LeavesRed ||
+				lCube == eCubeTypes.LeavesYellow ||
+				lCube == eCubeTypes.Tree ||
+				lCube == eCubeTypes.TreeStump ||
+				lCube == eCubeTypes.OreCoal ||
+				lCube == eCubeTypes.OreEnrichedCoal ||
+				lCube == eCubeTypes.AlienPlant;
 	}
 	public static bool IsGarbage( ushort lCube ){
-		return	lCube == 4 || lCube == 2 || 
-				lCube == 21 ||
-				lCube == 3 ||
-				lCube == 199 ||
-				lCube == 200 ||
-				lCube == 24 ||
-				lCube == 12 ||
-				lCube == 169 ||
-				lCube == 168 ||  
-				lCube == 7;
+		return	lCube == eCubeTypes.Dirt || lCube == eCubeTypes.Grass || 
+				lCube == eCubeTypes.Snow ||
+				lCube == eCubeTypes.Rock ||
+				lCube == eCubeTypes.RoughHewnRock ||
+				lCube == eCubeTypes.DeepStone ||
+				lCube == eCubeTypes.RoughHewnRockOld ||
+				lCube == eCubeTypes.Bedrock ||
+				lCube == eCubeTypes.SandFluid ||
+				lCube == eCubeTypes.MagmaFluid ||  
+				lCube == eCubeTypes.Rubble;
 	}
 
 
 	public static bool IsSmeltableOre( ushort lCube ){
-		return	lCube == 88 || 
-				lCube == 84 || 
-				lCube == 86 || 
-				lCube == 85 || 
-				lCube == 89 || 
-				lCube == 150 || 
-				lCube == 153 || 
-				lCube == 152 || 
-				lCube == 151 || 
-				lCube == 90 || 
-				lCube == 91 || 
-				lCube == 92 || 
-				lCube == 93 || 
-				lCube == 94;
+		return	lCube == eCubeTypes.OreCopper || 
+				lCube == eCubeTypes.OreIron || 
+				lCube == eCubeTypes.OreGold || 
+				lCube == eCubeTypes.OreLithium || 
+				lCube == eCubeTypes.OreTin || 
+				lCube == eCubeTypes.OreNickel || 
+				lCube == eCubeTypes.OreBioMass || 
+				lCube == eCubeTypes.OreCrystal || 
+				lCube == eCubeTypes.OreTitanium || 
+				lCube == eCubeTypes.OreEmerald_T4_1 || 
+				lCube == eCubeTypes.OreDiamond_T4_2 || 
+				lCube == eCubeTypes.OreRuby_T5_1 || 
+				lCube == eCubeTypes.Magmacite || 
+				lCube == eCubeTypes.Uranium_T7;
 	}
 	public static bool IsIngottableOre( ushort lCube ){
-		return	lCube == 88 || 
-				lCube == 84 || 
-				lCube == 86 || 
-				lCube == 85 || 
-				lCube == 89 || 
-				lCube == 150 || 
-				lCube == 151 || 
-				lCube == 90 || 
-				lCube == 91 || 
-				lCube == 92 || 
-				lCube == 93 || 
-				lCube == 94 ;
+		return	lCube == eCubeTypes.OreCopper || 
+				lCube == eCubeTypes.OreIron || 
+				lCube == eCubeTypes.OreGold || 
+				lCube == eCubeTypes.OreLithium || 
+				lCube == eCubeTypes.OreTin || 
+				lCube == eCubeTypes.OreNickel || 
+				lCube == eCubeTypes.OreTitanium || 
+				lCube == eCubeTypes.OreEmerald_T4_1 || 
+				lCube == eCubeTypes.OreDiamond_T4_2 || 
+				lCube == eCubeTypes.OreRuby_T5_1 || 
+				lCube == eCubeTypes.Magmacite || 
+				lCube == eCubeTypes.Uranium_T7 ;
 	}
 
 	public static bool IsOre( ushort lCube )
@@ -651,24 +651,24 @@ public abstract class CubeHelper
 	public static bool IsMultiBlockMachine(ushort lCube)
 	{
 		if(
-			lCube == 587 ||
-			lCube == 590 ||
-			lCube == 592 ||
-			lCube == 593 ||
-			lCube == 597 ||
-			lCube == 598 ||
-			lCube == 600 ||
-			lCube == 601 ||
-			lCube == 544 ||
-			lCube == 546 ||
-			lCube == 547 ||
-			lCube == 548 ||
-			lCube == 549 ||
-			lCube == 523 ||
-			lCube == 524 ||
-			lCube == 535 ||
-			lCube == 677 ||
-			lCube == 700
+			lCube == eCubeTypes.FusionPowerPylon ||
+			lCube == eCubeTypes.GeothermalGenerator ||
+			lCube == eCubeTypes.MB_Ore_Extractor_Drill ||
+			lCube == eCubeTypes.MB_Ore_Extractor_Motor ||
+			lCube == eCubeTypes.BlastFurnace ||
+			lCube == eCubeTypes.ContinuousCastingBasin ||
+			lCube == eCubeTypes.MachinePlacementBlock ||
+			lCube == eCubeTypes.CargoLiftController ||
+			lCube == eCubeTypes.OrbitalEnergyTransmitter ||
+			lCube == eCubeTypes.PowerStorageBlock_T4 ||
+			lCube == eCubeTypes.PowerStorageBlock_T5 ||
+			lCube == eCubeTypes.SolarPanel_MK2 ||
+			lCube == eCubeTypes.Turret_MK4 ||
+			lCube == eCubeTypes.RefineryReactorVat ||
+			lCube == eCubeTypes.JetTurbineGenerator ||
+			lCube == eCubeTypes.Laboratory ||
+			lCube == eCubeTypes.SpiderBotBase ||
+			lCube == eCubeTypes.T4_Conduit
 			)
 			return true;
 
