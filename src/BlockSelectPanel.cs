@@ -586,7 +586,7 @@ public class BlockSelectPanel : UnityEngine.MonoBehaviour
         // the same type so both passes count alike.
         for (ushort cube = 0; cube < 65535; cube++)
         {
-            if (cube == 1)
+            if (cube == eCubeTypes.Air)
             {
                 continue;
             }
@@ -935,7 +935,7 @@ public class BlockSelectPanel : UnityEngine.MonoBehaviour
         var total = 0;
         for (ushort cube = 0; cube < 65535; cube++)
         {
-            if (cube == 1)
+            if (cube == eCubeTypes.Air)
             {
                 continue;
             }

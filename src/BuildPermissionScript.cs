@@ -177,7 +177,7 @@ public class BuildPermissionScript
     /// </summary>
     private bool IsForbiddenInSurvival(ushort lCube)
     {
-        if (lCube == 501)
+        if (lCube == eCubeTypes.ConfigurableLight)
             return true;
 
         return false;
@@ -188,32 +188,32 @@ public class BuildPermissionScript
     /// </summary>
     public static bool ShouldDropBlock(ushort lCube)
     {
-        if (lCube == 523)
+        if (lCube == eCubeTypes.RefineryReactorVat)
             return false;
-        if (lCube == 524)
-            return false;
-
-        if (lCube == 534)
+        if (lCube == eCubeTypes.JetTurbineGenerator)
             return false;
 
-        if (lCube == 548)
+        if (lCube == eCubeTypes.DeployedExplosive)
             return false;
 
-        if (lCube == 547)
+        if (lCube == eCubeTypes.SolarPanel_MK2)
+            return false;
+
+        if (lCube == eCubeTypes.PowerStorageBlock_T5)
             return false;
         
-        if (lCube == 546)
+        if (lCube == eCubeTypes.PowerStorageBlock_T4)
             return false;
-        if (lCube == 544)
-            return false;
-
-        if (lCube == 535)
+        if (lCube == eCubeTypes.OrbitalEnergyTransmitter)
             return false;
 
-        if (lCube == 587)
+        if (lCube == eCubeTypes.Laboratory)
             return false;
 
-        if (lCube == 588)
+        if (lCube == eCubeTypes.FusionPowerPylon)
+            return false;
+
+        if (lCube == eCubeTypes.FusionPowerCore)
             return false;
         return true;
     }

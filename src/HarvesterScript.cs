@@ -91,19 +91,19 @@ public class HarvesterScript : MonoBehaviour
 		ushort lCubeBelow = WorldScript.instance.GetCube(x, y - 1L, z);
 		bool lbInOpenCube = false;
 		bool lbOpenBelow = false;
-		if (cube == 1)
+		if (cube == eCubeTypes.Air)
 		{
 			lbInOpenCube = true;
 		}
-		if (cube == 62)
+		if (cube == eCubeTypes.Water)
 		{
 			lbInOpenCube = true;
 		}
-		if (lCubeBelow == 1)
+		if (lCubeBelow == eCubeTypes.Air)
 		{
 			lbOpenBelow = true;
 		}
-		if (lCubeBelow == 62)
+		if (lCubeBelow == eCubeTypes.Water)
 		{
 			lbOpenBelow = true;
 		}
@@ -145,17 +145,17 @@ public class HarvesterScript : MonoBehaviour
 		long y = this.mnOffsetY + (long)Mathf.Floor(lProbe.y);
 		long z = this.mnOffsetZ + (long)Mathf.Floor(lProbe.z);
 		ushort cube = WorldScript.instance.GetCube(x, y, z);
-		if (cube == 0)
+		if (cube == eCubeTypes.NULL)
 		{
 			return;
 		}
 		ushort lCubeBelow = WorldScript.instance.GetCube(x, y - 1L, z);
 		bool lbSolidBelow = true;
-		if (lCubeBelow == 1 || lCubeBelow == 62)
+		if (lCubeBelow == eCubeTypes.Air || lCubeBelow == eCubeTypes.Water)
 		{
 			lbSolidBelow = false;
 		}
-		if (!((cube == 1 || cube == 62) && lbSolidBelow))
+		if (!((cube == eCubeTypes.Air || cube == eCubeTypes.Water) && lbSolidBelow))
 		{
 			lProbe = this.mPosition - this.mRight + this.lHeightMod;
 			x = this.mnOffsetX + (long)Mathf.Floor(lProbe.x);
@@ -169,11 +169,11 @@ public class HarvesterScript : MonoBehaviour
 			ushort lRightCube = WorldScript.instance.GetCube(x, y, z);
 			// If the right side is open, the turn becomes 90 and overrides the left side's −90. If
 			// neither side is open, the turn is 180, a reversal.
-			if (lLeftCube == 1 || lLeftCube == 62)
+			if (lLeftCube == eCubeTypes.Air || lLeftCube == eCubeTypes.Water)
 			{
 				this.mrSpinRemaining = -90f;
 			}
-			if (lRightCube == 1 || lRightCube == 62)
+			if (lRightCube == eCubeTypes.Air || lRightCube == eCubeTypes.Water)
 			{
 				this.mrSpinRemaining = 90f;
 			}

@@ -84,11 +84,11 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
             {
                 if (SurvivalPlayerScript.meTutorialState < SurvivalPlayerScript.eTutorialState.GetIron)
                 {
-                    AddCube(87, 0);
-                    AddCube(87, 0);
-                    AddCube(87, 0);
-                    AddCube(87, 0);
-                    AddCube(87, 0);
+                    AddCube(eCubeTypes.OreCoal, 0);
+                    AddCube(eCubeTypes.OreCoal, 0);
+                    AddCube(eCubeTypes.OreCoal, 0);
+                    AddCube(eCubeTypes.OreCoal, 0);
+                    AddCube(eCubeTypes.OreCoal, 0);
                     Debug.LogWarning("Finished adding free coal!");
                 }
             }
@@ -620,7 +620,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
         }
 
 
-        if (lCube == 505)
+        if (lCube == eCubeTypes.StorageHopper)
         {
             StorageHopper lHopper = checkSegment.FetchEntity(eSegmentEntity.StorageHopper, checkX, checkY, checkZ) as StorageHopper;
 
@@ -690,7 +690,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
             return;
         }
 
-        if (lCube == 503 && mnStorageFree > 0)
+        if (lCube == eCubeTypes.OreExtractor && mnStorageFree > 0)
         {
             OreExtractor lExtractor = checkSegment.FetchEntity(eSegmentEntity.OreExtractor, checkX, checkY, checkZ) as OreExtractor;
 
@@ -728,7 +728,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
             }
         }
 
-        if (lCube == 522 && mnStorageFree > 0)
+        if (lCube == eCubeTypes.RefineryController && mnStorageFree > 0)
         {
             RefineryController lRefinery = checkSegment.FetchEntity(eSegmentEntity.RefineryController, checkX, checkY, checkZ) as RefineryController;
 
@@ -756,7 +756,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
             }
         }
 
-        if (lCube == 520 && mnStorageFree > 0)
+        if (lCube == eCubeTypes.ManufacturingPlant && mnStorageFree > 0)
         {
             ManufacturingPlant mPlant = checkSegment.FetchEntity(eSegmentEntity.ManufacturingPlant, checkX, checkY, checkZ) as ManufacturingPlant;
 
@@ -766,7 +766,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
             }
         }
 
-        if (lCube == 521 && mnStorageFree > 0)
+        if (lCube == eCubeTypes.ManufacturingPlantModule && mnStorageFree > 0)
         {
             ManufacturingPlantModule module = checkSegment.FetchEntity(eSegmentEntity.ManufacturingPlantModule, checkX, checkY, checkZ) as ManufacturingPlantModule;
             if (module != null && module.mPlant != null)
@@ -814,7 +814,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
             return;
         }
 
-        if (lCube == 502 && WorldScript.mbIsServer)
+        if (lCube == eCubeTypes.CentralPowerHub && WorldScript.mbIsServer)
         {
             CentralPowerHub hub = checkSegment.FetchEntity(eSegmentEntity.CentralPowerHub, checkX, checkY, checkZ) as CentralPowerHub;
             if (hub != null)
@@ -894,7 +894,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
             }
         }
 
-        if (lCube == 509 && WorldScript.mbIsServer)
+        if (lCube == eCubeTypes.PyrothermicGenerator && WorldScript.mbIsServer)
         {
             PyrothermicGenerator machine = checkSegment.FetchEntity(eSegmentEntity.PyrothermicGenerator, checkX, checkY, checkZ) as PyrothermicGenerator;
             if (machine != null)
@@ -973,7 +973,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
             }
         }
 
-        if (lCube == 677)
+        if (lCube == eCubeTypes.SpiderBotBase)
         {
             SpiderBotBase lBase = checkSegment.FetchEntity(eSegmentEntity.SpiderBotBase, checkX, checkY, checkZ) as SpiderBotBase;
 
@@ -2248,14 +2248,14 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
     {
         if (lType == eRequestType.eNone)
         {
-            cubeType = 0;
+            cubeType = eCubeTypes.NULL;
             cubeValue = 0;
             return;
         }
 
         if (mnStorageUsed == 0 || lType == eRequestType.eBarsOnly || lType == eRequestType.eAnyCraftedItem)
         {
-            cubeType = 0;
+            cubeType = eCubeTypes.NULL;
             cubeValue = 0;
             return;
         }
@@ -2390,7 +2390,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
 
                 if (lType == eRequestType.eCrystals)
                 {
-                    if (lCubeStack.mCubeType != 152)
+                    if (lCubeStack.mCubeType != eCubeTypes.OreCrystal)
                     {
                         continue;
                     }
@@ -2398,7 +2398,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
 
                 if(lType == eRequestType.eGems)
                 {
-                    if(lCubeStack.mCubeType != 162)
+                    if(lCubeStack.mCubeType != eCubeTypes.Crystal)
                     {
                         continue;
                     }
@@ -2406,7 +2406,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
 
                 if (lType == eRequestType.eBioMass)
                 {
-                    if (lCubeStack.mCubeType != 153)
+                    if (lCubeStack.mCubeType != eCubeTypes.OreBioMass)
                     {
                         continue;
                     }
@@ -2433,7 +2433,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
                 return;
             }
         }
-        cubeType = 0;
+        cubeType = eCubeTypes.NULL;
         cubeValue = 0;
     }
 
@@ -2446,14 +2446,14 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
     {
         if (lType == eRequestType.eNone)
         {
-            cubeType = 0;
+            cubeType = eCubeTypes.NULL;
             cubeValue = 0;
             return;
         }
 
         if (mnStorageUsed == 0 || lType == eRequestType.eBarsOnly || lType == eRequestType.eAnyCraftedItem || lType == eRequestType.eOrganic)
         {
-            cubeType = 0;
+            cubeType = eCubeTypes.NULL;
             cubeValue = 0;
             return;
         }
@@ -2574,7 +2574,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
 
             if (lType == eRequestType.eCrystals)
             {
-                if (lCubeStack.mCubeType != 152)
+                if (lCubeStack.mCubeType != eCubeTypes.OreCrystal)
                 {
                     continue;
                 }
@@ -2582,7 +2582,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
 
             if(lType == eRequestType.eGems)
             {
-                if(lCubeStack.mCubeType != 162)
+                if(lCubeStack.mCubeType != eCubeTypes.Crystal)
                 {
                     continue;
                 }
@@ -2590,7 +2590,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
 
             if (lType == eRequestType.eBioMass)
             {
-                if (lCubeStack.mCubeType != 153)
+                if (lCubeStack.mCubeType != eCubeTypes.OreBioMass)
                 {
                     continue;
                 }
@@ -2617,7 +2617,7 @@ public class StorageHopper : MachineEntity, PowerConsumerInterface
             return;
         }
 
-        cubeType = 0;
+        cubeType = eCubeTypes.NULL;
         cubeValue = 0;
     }
 

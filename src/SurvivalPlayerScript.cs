@@ -182,7 +182,7 @@ public class SurvivalPlayerScript : MonoBehaviour
 			if(DifficultySettings.mbEasyResources)
 			{
 				//give a few recipes
-				WorldScript.mLocalPlayer.mResearch.GiveResearch((ushort)87,TerrainData.GetDefaultValue((ushort)87));
+				WorldScript.mLocalPlayer.mResearch.GiveResearch(eCubeTypes.OreCoal,TerrainData.GetDefaultValue(eCubeTypes.OreCoal));
 
 				CraftData stuff = CraftData.GetCraftDataForType((ushort)(100 + 421),(ushort)50);
 				WorldScript.mLocalPlayer.mResearch.GiveResearch(stuff);
@@ -693,7 +693,7 @@ public class SurvivalPlayerScript : MonoBehaviour
 			if(mbScanning == false)
 			{
 				// A scan never starts on block type 0.
-				if(lType != 0)
+				if(lType != eCubeTypes.NULL)
 				{
 					mScanTimer = scanTime;
 					mScanType = lType;
@@ -877,69 +877,69 @@ public class SurvivalPlayerScript : MonoBehaviour
 		{
 
 
-			if(lCube == 88)
+			if(lCube == eCubeTypes.OreCopper)
 			{
 				//Green
 				lInitCol = new Color(0.05f,0.85f,0.1f,0.05f);
 			}
-			if(lCube == 84)
+			if(lCube == eCubeTypes.OreIron)
 			{
 				
 				//Gold
 				lInitCol = new Color(1.0f,0.3f,0.1f,0.05f);
 			}
-			if(lCube == 89)
+			if(lCube == eCubeTypes.OreTin)
 			{
 				//Blue
 				lInitCol = new Color(0.15f,0.25f,0.9f,0.05f);
 			}
-			if(lCube == 85)
+			if(lCube == eCubeTypes.OreLithium)
 			{
 				//Cyan
 				lInitCol = new Color(0.05f,0.9f,0.85f,0.05f);
 			}
-			if(lCube == 153)
+			if(lCube == eCubeTypes.OreBioMass)
 			{
 				//Diamond
 				lInitCol = new Color(0.05f,0.35f,0.85f,0.05f);
 			}
-			if(lCube == 151)
+			if(lCube == eCubeTypes.OreTitanium)
 			{
 				//Cobalt
 				lInitCol = new Color(0.15f,0.2f,1.0f,0.05f);
 			}
-			if(lCube == 86)
+			if(lCube == eCubeTypes.OreGold)
 			{
 				//Iron
 				lInitCol = new Color(1.0f,1.0f,0.1f,0.05f);
 			}
-			if(lCube == 150)
+			if(lCube == eCubeTypes.OreNickel)
 			{
 				//cobalt
 				lInitCol = new Color(0.15f,0.6f,0.4f,0.05f);
 			}
-			if (lCube == 94)
+			if (lCube == eCubeTypes.Uranium_T7)
 			{
 				//Fel
 				lInitCol = new Color(0.75f,1.0f,0.0f,0.05f);
 				
 			}
-			if(lCube == 91)
+			if(lCube == eCubeTypes.OreDiamond_T4_2)
 			{
 				//red
 				lInitCol = new Color(1.0f,0.0f,0.0f,0.05f);
 			}
-			if(lCube == 90)
+			if(lCube == eCubeTypes.OreEmerald_T4_1)
 			{
 				//blue
 				lInitCol = new Color(0.0f,0.0f,1.0f,0.05f);
 			}
-			if(lCube == 92)
+			if(lCube == eCubeTypes.OreRuby_T5_1)
 			{
 				//green
 				lInitCol = new Color(0.0f,1.0f,0.0f,0.05f);
 			}
-			if(lCube == 568)
+			if(lCube == eCubeTypes.HardenedResin)
 			{
 				//SECRET SCANNABLE OBJECT!
 				lInitCol = new Color(0.025f,0.025f,0.035f,0.075f);
@@ -1005,13 +1005,13 @@ public class SurvivalPlayerScript : MonoBehaviour
 				}
 				else if(mPingMode == ePingMode.Air)
 				{
-					if(lCube == 1)
+					if(lCube == eCubeTypes.Air)
 						lbFound = true;
 				}
 				
 				if(mPingMode == ePingMode.ColoredOre)
 				{
-					if(lCube == 568)
+					if(lCube == eCubeTypes.HardenedResin)
 					{
 						lbFound = true;
 					}
@@ -1087,13 +1087,13 @@ public class SurvivalPlayerScript : MonoBehaviour
 					}
 					else if(mPingMode == ePingMode.Air)
 					{
-						if(lCube == 1)
+						if(lCube == eCubeTypes.Air)
 							lbFound = true;
 					}
 					
 					if(mPingMode == ePingMode.ColoredOre)
 					{
-						if(lCube == 568)
+						if(lCube == eCubeTypes.HardenedResin)
 						{
 							lbFound = true;
 						}
@@ -1185,19 +1185,19 @@ public class SurvivalPlayerScript : MonoBehaviour
 	{
 		GameObject lPOBJ = mPingObj;
 		// These block types use the alternate marker prefab.
-		if(CubeType == 568)
+		if(CubeType == eCubeTypes.HardenedResin)
 		{
 			lPOBJ = mPingObj_Alt;
 		}
-		if(CubeType == 86)//Iron
+		if(CubeType == eCubeTypes.OreGold)//Iron
 		{
 			lPOBJ = mPingObj_Alt;
 		}
-		if(CubeType == 150)//Cobalt Raw
+		if(CubeType == eCubeTypes.OreNickel)//Cobalt Raw
 		{
 			lPOBJ = mPingObj_Alt;
 		}
-		if(CubeType == 151)//Cobalt
+		if(CubeType == eCubeTypes.OreTitanium)//Cobalt
 		{
 			lPOBJ = mPingObj_Alt;
 		}
@@ -1210,11 +1210,11 @@ public class SurvivalPlayerScript : MonoBehaviour
 	bool UnknownMaterialPing(ushort lCube,ushort lValue)
 	{
 		// These block types never count as unknown, even when they are not researched.
-		if(lCube == 1)
+		if(lCube == eCubeTypes.Air)
 			return false;
-		if(lCube == 165)
+		if(lCube == eCubeTypes.AlienPlant)
 			return false;
-		if(lCube == 162)
+		if(lCube == eCubeTypes.Crystal)
 			return false;
 
 		return (!WorldScript.mLocalPlayer.mResearch.IsKnown(lCube,lValue));
@@ -1367,7 +1367,7 @@ public class SurvivalPlayerScript : MonoBehaviour
 		ushort lCube = WorldScript.instance.mPlayerFrustrum.GetCube(x, y, z);
 		
 		// Type 0 ends the fill in that direction.
-		if (lCube == 0)
+		if (lCube == eCubeTypes.NULL)
 			return;
 		
 		if (lCube == searchType)
