@@ -61,19 +61,19 @@ public class ARTHERScript : MonoBehaviour
 		ushort lCubeBelow = WorldScript.instance.GetCube(x, y - 1L, z);
 		bool lbCubeIsAirOrWater = false;
 		bool lbBelowIsAirOrWater = false;
-		if (cube == 1)
+		if (cube == eCubeTypes.Air)
 		{
 			lbCubeIsAirOrWater = true;
 		}
-		if (cube == 62)
+		if (cube == eCubeTypes.Water)
 		{
 			lbCubeIsAirOrWater = true;
 		}
-		if (lCubeBelow == 1)
+		if (lCubeBelow == eCubeTypes.Air)
 		{
 			lbBelowIsAirOrWater = true;
 		}
-		if (lCubeBelow == 62)
+		if (lCubeBelow == eCubeTypes.Water)
 		{
 			lbBelowIsAirOrWater = true;
 		}

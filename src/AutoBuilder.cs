@@ -226,7 +226,7 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
         else
         {
             ushort cube = segment.GetCube(lnCheckX, lnCheckY, lnCheckZ);
-            bool lbHopperCube = cube == 505;
+            bool lbHopperCube = cube == eCubeTypes.StorageHopper;
             if (lbHopperCube)
             {
                 StorageHopper storageHopper = (StorageHopper)segment.FetchEntity(eSegmentEntity.StorageHopper, lnCheckX, lnCheckY, lnCheckZ);
@@ -299,22 +299,22 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
                 bool lbSameAsCarried = false;
                 // A cube that already holds the same item and value as the one carried is passed
                 // over, and the item is kept for the next cube.
-                bool lbSameBasicConveyor = cube == 513 && (int)mValue == 11 && this.meCarriedObject == AutoBuilder.eCarriedObject.ebBasicConveyor;
+                bool lbSameBasicConveyor = cube == eCubeTypes.Conveyor && (int)mValue == 11 && this.meCarriedObject == AutoBuilder.eCarriedObject.ebBasicConveyor;
                 if (lbSameBasicConveyor)
                 {
                     lbSameAsCarried = true;
                 }
-                bool lbSameConveyor = cube == 513 && (int)mValue == 0 && this.meCarriedObject == AutoBuilder.eCarriedObject.eConveyor;
+                bool lbSameConveyor = cube == eCubeTypes.Conveyor && (int)mValue == 0 && this.meCarriedObject == AutoBuilder.eCarriedObject.eConveyor;
                 if (lbSameConveyor)
                 {
                     lbSameAsCarried = true;
                 }
-                bool lbSameTransportPipe = cube == 513 && (int)mValue == 2 && this.meCarriedObject == AutoBuilder.eCarriedObject.eTransportPipe;
+                bool lbSameTransportPipe = cube == eCubeTypes.Conveyor && (int)mValue == 2 && this.meCarriedObject == AutoBuilder.eCarriedObject.eTransportPipe;
                 if (lbSameTransportPipe)
                 {
                     lbSameAsCarried = true;
                 }
-                bool lbSameTrack = cube == 538 && (int)mValue == 0 && this.meCarriedObject == AutoBuilder.eCarriedObject.eMinecartTrack;
+                bool lbSameTrack = cube == eCubeTypes.MinecartTrack && (int)mValue == 0 && this.meCarriedObject == AutoBuilder.eCarriedObject.eMinecartTrack;
                 if (lbSameTrack)
                 {
                     lbSameAsCarried = true;

@@ -158,7 +158,7 @@ public class BFL9000 : MachineEntity, PowerConsumerInterface
 
 				// Cube 1 is what BuildFromEntity writes into a cut cell, so cells already cut are
 				// skipped.
-				if(cube != 1){
+				if(cube != eCubeTypes.Air){
 					int lx = (int)(xx - segment.baseX);
 					int ly = (int)(yy - segment.baseY);
 					int lz = (int)(zz - segment.baseZ);

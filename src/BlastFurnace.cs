@@ -13,7 +13,7 @@ public class BlastFurnace : MachineEntity, PowerConsumerInterface
 	public const ushort COMPONENT_VALUE = 0;
 	public const ushort CENTER_VALUE = 1;
 	public const string SHORT_NAME = "BLAST FURNACE";
-	public const ushort CUBE_TYPE = 597;
+	public const ushort CUBE_TYPE = eCubeTypes.BlastFurnace;
 	public const SpawnableObjectEnum SPAWNABLE_OBJECT = SpawnableObjectEnum.BlastFurnace;
 	public const eSegmentEntity SEGMENT_ENTITY = eSegmentEntity.BlastFurnace;
 	public const float SMELT_TIME = 3.0f;
@@ -336,7 +336,7 @@ public class BlastFurnace : MachineEntity, PowerConsumerInterface
 		}
 
 		ushort cube = segment.GetCube(checkX, checkY, checkZ);
-		if (cube != 600)
+		if (cube != eCubeTypes.MachinePlacementBlock)
 			return false;
 
 		ushort value = segment.GetCubeData(checkX, checkY, checkZ).mValue;
@@ -450,7 +450,7 @@ public class BlastFurnace : MachineEntity, PowerConsumerInterface
 
 					//If there is a valid block (being this BLAST FURNACE)
 					bool bIsValidBlock = false;
-					if (cube == 600)
+					if (cube == eCubeTypes.MachinePlacementBlock)
 					{
 						ushort value = segment.GetCubeData(lastX + xi, lastY + yi, lastZ + zi).mValue;
 						if (value == PLACEMENT_VALUE)
@@ -740,7 +740,7 @@ public class BlastFurnace : MachineEntity, PowerConsumerInterface
 
 		ushort cube = segment.GetCube(x, y, z);
 
-		if (cube == 598)
+		if (cube == eCubeTypes.ContinuousCastingBasin)
 		{
 			// Pipe leads to a basin? Save a reference to it!
 			ContinuousCastingBasin basin = segment.FetchEntity(eSegmentEntity.ContinuousCastingBasin, x, y, z) as ContinuousCastingBasin;
@@ -761,7 +761,7 @@ public class BlastFurnace : MachineEntity, PowerConsumerInterface
 				}
 			}
 		}
-		else if (cube == 599)
+		else if (cube == eCubeTypes.CastingPipe)
 		{
 			// If there's a pipe, push on down it to find the actual end
 
@@ -1462,11 +1462,11 @@ public class BlastFurnace : MachineEntity, PowerConsumerInterface
 		}
 
 		ushort checkCube = checkSegment.GetCube(tx, ty, tz);
-		if(checkCube == 505)
+		if(checkCube == eCubeTypes.StorageHopper)
 		{
 			AddAttachedHopper(checkSegment, tx, ty, tz);
 		}
-		else if (checkCube == 527)
+		else if (checkCube == eCubeTypes.MassStorageCrate)
 		{
 			AddAttachedMassStorage(checkSegment, tx, ty, tz);
 		}

@@ -321,7 +321,7 @@ public class CamoBot : MonoBehaviour
 
 	public float FarFeelingSafeDistance = 72f;
 
-	private ushort mCamoType = 199;
+	private ushort mCamoType = eCubeTypes.RoughHewnRock;
 
 	private float mrStateTimer;
 

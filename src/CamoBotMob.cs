@@ -273,7 +273,7 @@ public class CamoBotMob : MobEntity
 		{
 			// Standing on cube 504 that holds a PowerStorageBlock starts draining. The search
 			// returns before any fall or unstick check.
-			if (cubeUnder == 504) // Grab a power block
+			if (cubeUnder == eCubeTypes.PowerStorageBlock) // Grab a power block
 			{
 				Segment lgSeg = WorldScript.instance.GetSegment (mnX, mnY - 1, mnZ);
 				if (lgSeg != null && lgSeg.mbInitialGenerationComplete && lgSeg.mbDestroyed == false)
@@ -494,7 +494,7 @@ public class CamoBotMob : MobEntity
 		// Checks cube 504 at the neighbouring cell on the bot's own level before grabbing that
 		// entity.
 		ushort cubeUnder = GetCube (mnX + deltaX, mnY + deltaY, mnZ + deltaZ);
-		if (cubeUnder == 504) // Grab a power block
+		if (cubeUnder == eCubeTypes.PowerStorageBlock) // Grab a power block
 		{
 			mSuckTarget = (PowerStorageBlock)lPSB;
 			SetNewState (State.SuckingPower);

@@ -6,10 +6,10 @@ using UnityEngine;
 /// </summary>
 public class CaveGenerator : RockGenerator 
 {
-	private const ushort CubeTypeStalactite = 162;
-	private const ushort CubeTypeCalcite = 165;
-	private const ushort CubeTypeMushroom = 166;
-	private const ushort CubeTypeMulti = 567;
+	private const ushort CubeTypeStalactite = eCubeTypes.Crystal;
+	private const ushort CubeTypeCalcite = eCubeTypes.AlienPlant;
+	private const ushort CubeTypeMushroom = eCubeTypes.ArachnidRock;
+	private const ushort CubeTypeMulti = eCubeTypes.HiveSpawn;
 
 	public override void GenerateCubes(Segment s,TerrainGenerator parent, PerlinCache cache) 
 	{
@@ -123,14 +123,14 @@ public class CaveGenerator : RockGenerator
 					//'Dig' section
 					if(cavePerlin >= mfCaveDensityStandard) 
 					{
-						cache.maCubes[ii,k,j] = (ushort) 1;
+						cache.maCubes[ii,k,j] = eCubeTypes.Air;
 						cache.maCubeValues[ii,k,j] = (ushort) 0;
 					}
 					else 
 					{
 						// Any cell not dug and not already air counts as content, so a fully
 						// carved chunk keeps mbHasContent false.
-						if(cache.maCubes[ii,k,j] != (ushort) 1)
+						if(cache.maCubes[ii,k,j] != eCubeTypes.Air)
 							cache.mbHasContent =  true;
 					}
 				}
@@ -146,7 +146,7 @@ public class CaveGenerator : RockGenerator
 				{
 					float fCaveDensity = cache.mCaves.maData[ii,j,k];
 					//Add detail to the carved out caves
-					if(cache.maCubes[ii,j+1,k] == 1 && cache.maCubes[ii,j,k] != 1 && fCaveDensity < mfCaveDensityStandard)
+					if(cache.maCubes[ii,j+1,k] == eCubeTypes.Air && cache.maCubes[ii,j,k] != eCubeTypes.Air && fCaveDensity < mfCaveDensityStandard)
 					{
 						float fDetailLevel = 0.5f/9000.0f; //Drip amount
 						if(fCaveDensity >= mfCaveDensityStandard - fDetailLevel)
@@ -200,7 +200,7 @@ public class CaveGenerator : RockGenerator
 
 					// Cells with solid above and below and density just under the threshold get
 					// the CubeTypeMulti block; this band is far narrower than the feature band.
-					if(cache.maCubes[ii,j+1,ij] != 1 && cache.maCubes[ii,j,ij] != 1 && fCaveDensity < mfCaveDensityStandard)
+					if(cache.maCubes[ii,j+1,ij] != eCubeTypes.Air && cache.maCubes[ii,j,ij] != eCubeTypes.Air && fCaveDensity < mfCaveDensityStandard)
 					{
 						float fDetailLevel = 4e-07f; // Drip amount
 						if(fCaveDensity >= mfCaveDensityStandard - fDetailLevel)
@@ -376,7 +376,7 @@ public class CaveGenerator : RockGenerator
 									          z - j + halfSize + excess - 2])
 									{
 										
-										laCubes[x,y,z] = (ushort) 1;
+										laCubes[x,y,z] = eCubeTypes.Air;
 										laCubeValue[x,y,z] = (ushort) 0;
 									}
 								}

@@ -303,11 +303,11 @@ public class CentralPowerHub : MachineEntity
 			else
 			{
 				mrCaloriesInConsumedMaterial = SurvivalData.DefaultJoule;
-				if (lType == 170)
+				if (lType == eCubeTypes.OreEnrichedCoal)
 					mrCaloriesInConsumedMaterial = SurvivalData.EnrichedFossileJoule;
-				if (lType == 87)
+				if (lType == eCubeTypes.OreCoal)
 					mrCaloriesInConsumedMaterial = SurvivalData.FossileJoule;
-				if (lType == 5 || lType == 46 || lType == 14 || lType == 80 || lType == 165)
+				if (lType == eCubeTypes.Wood || lType == eCubeTypes.WoodInlay || lType == eCubeTypes.Tree || lType == eCubeTypes.TreeStump || lType == eCubeTypes.AlienPlant)
 					mrCaloriesInConsumedMaterial = SurvivalData.WoodenJoule;
 				mrTimeLeftToConsumeMaterial = SurvivalData.ResourceBurnTime;
 				// Burn is spread evenly over the burn time, e.g. 600 joules over 60 seconds gives
@@ -1164,7 +1164,7 @@ public class CentralPowerHub : MachineEntity
 					if ( lSegment == null || !lSegment.mbInitialGenerationComplete || lSegment.mbDestroyed )
 						return;
 					ushort lCube = lSegment.GetCube(mnX+checkX, mnY+checkY, mnZ+checkZ );
-					if ( lCube == 502 )
+					if ( lCube == eCubeTypes.CentralPowerHub )
 					{
 						CentralPowerHub lCPH = lSegment.FetchEntity( eSegmentEntity.CentralPowerHub, mnX + checkX, mnY + checkY, mnZ + checkZ ) as CentralPowerHub;
 						if ( lCPH != null )

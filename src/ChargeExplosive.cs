@@ -143,7 +143,7 @@ public class ChargeExplosive : MachineEntity, BuildByItemInterface, PowerConsume
 							return;
 						}
 						ushort cube = segment.GetCube(lnCheckX, lnCheckY, lnCheckZ);
-						if (cube == 588)
+						if (cube == eCubeTypes.FusionPowerCore)
 						{
 							SegmentEntity segmentEntity = segment.FetchEntity(eSegmentEntity.FusionPowerCore, lnCheckX, lnCheckY, lnCheckZ);
 							FusionPowerCore fusionPowerCore = segmentEntity as FusionPowerCore;

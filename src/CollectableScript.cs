@@ -367,9 +367,9 @@ public class CollectableScript : MonoBehaviour {
 		
 		// Cube values 0, 1 and 62 are treated as passable, so the item keeps falling through them.
 		bool lbAir = false;
-		if (rCube == 1)
+		if (rCube == eCubeTypes.Air)
 		{ lbAir = true; }
-		if (rCube == 62)
+		if (rCube == eCubeTypes.Water)
 		{ lbAir = true; }
 		if (rCube == 0)
 		{ lbAir = true; }

@@ -138,27 +138,27 @@ public class CraftingManager
 	public static string GetElementNameFromString (ushort lType)
 	{
 		string lElement = "??";
-		if (lType == 84) // Red
+		if (lType == eCubeTypes.OreIron) // Red
 		{
 			return "Fe";
 		}
-		else if (lType == 85) // green
+		else if (lType == eCubeTypes.OreLithium) // green
 		{
 			return "Li";
 		}
-		else if (lType == 86) // blue
+		else if (lType == eCubeTypes.OreGold) // blue
 		{
 			return "Au";
 		}
-        else if( lType == 87 ) // carbon
+        else if( lType == eCubeTypes.OreCoal ) // carbon
         {
             return "Coal";
         }
-        else if( lType == 88 ) // copper
+        else if( lType == eCubeTypes.OreCopper ) // copper
         {
             return "Cu";
         }
-        else if( lType == 89) // tin
+        else if( lType == eCubeTypes.OreTin) // tin
         {
             return "Sn";
         }

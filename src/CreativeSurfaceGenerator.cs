@@ -69,7 +69,7 @@ public class CreativeSurfaceGenerator : LayerGenerator
 						{
 								for(int k=0;k<20;k++)
 								{
-										ushort lCube = 1;
+										ushort lCube = eCubeTypes.Air;
 										ushort lValue = 0; // lighting
 										long currYPos = s.baseY + k - originUnit;
 				
@@ -140,31 +140,31 @@ public class CreativeSurfaceGenerator : LayerGenerator
 												lCombinedPerlin -= y*2;
 												if(lCombinedPerlin > 0.3f)
 												{
-														lCube = 24;
+														lCube = eCubeTypes.RoughHewnRockOld;
 												}
 					
 												// Any positive result is solid, which also covers
 												// the 0.3 test above.
 												if(lCombinedPerlin > 0f)
 												{
-														lCube = 24;
+														lCube = eCubeTypes.RoughHewnRockOld;
 												}
 										}
 										else if(bFullGen)
 										{
 												if(currYPos <= 0L)
 												{
-														lCube = 24;
+														lCube = eCubeTypes.RoughHewnRockOld;
 												}
 										}
 										else if(bPartialGen)
 										{
-												lCube = 24;
+												lCube = eCubeTypes.RoughHewnRockOld;
 										}
 										
 										laCubes[ii,k,j] = lCube;
 										laCubeValue[ii,k,j] = lValue;
-										if(lCube != 1)
+										if(lCube != eCubeTypes.Air)
 												cache.mbHasContent = true;
 								}
 						}
@@ -182,30 +182,30 @@ public class CreativeSurfaceGenerator : LayerGenerator
 										for(int k=19;k >=0;k--)
 										{
 												ushort cube = laCubes[ii,k,j];
-												if(cube == 24)
+												if(cube == eCubeTypes.RoughHewnRockOld)
 												{
 														// Surface cells in the bottom two layers become type
 														// 13 instead of the climate block.
 														if(k <= fillDepth)
 														{
-																laCubes[ii,k,j] = 13;
+																laCubes[ii,k,j] = eCubeTypes.Sand;
 														}
 														else
 														{
 																laCubes[ii,k,j] = climateBlock;
 																if(cache.mStandard.maData[ii, k, j] > 0.7f)
-																	laCubes[ii, k, j] = 24;
+																	laCubes[ii, k, j] = eCubeTypes.RoughHewnRockOld;
 																if(cache.mStandard.maData[ii, k, j] > 0.725f)
-																	laCubes[ii, k, j] = 21;
+																	laCubes[ii, k, j] = eCubeTypes.Snow;
 														}
 														//Fill edges so there isnt a bunch of abrupt drops
-														if(k > 1 && laCubes[ii, k - 1, j] == 24 && laCubes[ii, k - 2, j] == 24)
+														if(k > 1 && laCubes[ii, k - 1, j] == eCubeTypes.RoughHewnRockOld && laCubes[ii, k - 2, j] == eCubeTypes.RoughHewnRockOld)
 														{
-																laCubes[ii,k-1, j] = 4;
+																laCubes[ii,k-1, j] = eCubeTypes.Dirt;
 														}
 														break;
 												}
-												else if(cube == 1 || cube == 62) //Air or water
+												else if(cube == eCubeTypes.Air || cube == eCubeTypes.Water) //Air or water
 												{
 														continue;
 												}
@@ -229,9 +229,9 @@ public class CreativeSurfaceGenerator : LayerGenerator
 								{
 										for(int k = 0; k < 20; k ++)
 										{
-												if(laCubes[i, k, j] == (ushort)62)
+												if(laCubes[i, k, j] == eCubeTypes.Water)
 												{
-														laCubes[i, k, j] = (ushort)1;
+														laCubes[i, k, j] = eCubeTypes.Air;
 												}
 										}
 								}
@@ -253,7 +253,7 @@ public class CreativeSurfaceGenerator : LayerGenerator
 										// A tree spot is solid ground under air with standard
 										// noise between 0.24 and 0.865, and tree noise above
 										// 0.997.
-										if(cache.maCubes[i, k + 1, j] == (ushort)1 && cache.maCubes[i, k, j] != (ushort)1 && cache.mStandard.maData[i, k, j] > 0.24f && cache.mStandard.maData[i, k, j] < 0.865f)
+										if(cache.maCubes[i, k + 1, j] == eCubeTypes.Air && cache.maCubes[i, k, j] != eCubeTypes.Air && cache.mStandard.maData[i, k, j] > 0.24f && cache.mStandard.maData[i, k, j] < 0.865f)
 										{
 												float fLocationCheck = 0.997f;
 												

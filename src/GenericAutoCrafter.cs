@@ -118,7 +118,7 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
             // A crafted ID of -1 makes SpawnItem build a cube stack from mnItemType, mnItemValue
             // and mnItemCount instead of an item.
             this.mnCraftedItemID = -1;
-            this.mnItemType = (ushort)170;
+            this.mnItemType = eCubeTypes.OreEnrichedCoal;
             this.mnItemValue = TerrainData.GetDefaultValue(this.mnItemType);
             this.mnItemCount = 1;
             this.mTargetItemName = TerrainData.GetNameForCube(this.mnItemType);
@@ -558,7 +558,7 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
             if (face == 5)
                 ++z;
             Segment segment = this.AttemptGetSegment(x, y, z);
-            if (segment != null && (int)segment.GetCube(x, y, z) == 505)
+            if (segment != null && (int)segment.GetCube(x, y, z) == eCubeTypes.StorageHopper)
             {
                 // Every neighbouring hopper block is counted here and uncounted below once it
                 // proves usable. The result is the number of hopper blocks that exist but cannot

@@ -124,11 +124,11 @@ public class GenericBotMeander : MonoBehaviour
 		long z = this.mnOffsetZ + (long)Mathf.Floor(this.mUnityPosition.z);
 		ushort lProbeCube = WorldScript.instance.GetCube(x, y, z);
 		bool lbAirOrWater = false;
-		if (lProbeCube == 1)
+		if (lProbeCube == eCubeTypes.Air)
 		{
 			lbAirOrWater = true;
 		}
-		if (lProbeCube == 62)
+		if (lProbeCube == eCubeTypes.Water)
 		{
 			lbAirOrWater = true;
 		}

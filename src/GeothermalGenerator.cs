@@ -56,7 +56,7 @@ public class GeothermalGenerator : MachineEntity
 						RequestLowFrequencyUpdates();
 						return;
 					}
-					if (segment.GetCube(blockX, blockY, blockZ) == 590)
+					if (segment.GetCube(blockX, blockY, blockZ) == eCubeTypes.GeothermalGenerator)
 					{
 						GeothermalGenerator geothermalGenerator = segment.FetchEntity(eSegmentEntity.GeothermalGenerator, blockX, blockY, blockZ) as GeothermalGenerator;
 						if (geothermalGenerator == null)
@@ -109,7 +109,7 @@ public class GeothermalGenerator : MachineEntity
 						// ReacquiringLink stays set and the next low-frequency update tries again.
 						return;
 					}
-					if (segment.GetCube(blockX, blockY, blockZ) == 590)
+					if (segment.GetCube(blockX, blockY, blockZ) == eCubeTypes.GeothermalGenerator)
 					{
 						GeothermalGenerator geothermalGenerator = segment.FetchEntity(eSegmentEntity.GeothermalGenerator, blockX, blockY, blockZ) as GeothermalGenerator;
 						if (geothermalGenerator == null)
@@ -195,7 +195,7 @@ public class GeothermalGenerator : MachineEntity
 			return false;
 		}
 		ushort cube = segment.GetCube(checkX, checkY, checkZ);
-		if (cube != 600)
+		if (cube != eCubeTypes.MachinePlacementBlock)
 		{
 			return false;
 		}
@@ -286,7 +286,7 @@ public class GeothermalGenerator : MachineEntity
 								}
 								ushort cube = segment.GetCube(lastX + n, lastY + l, lastZ + m);
 								bool isPlacementBlock = false;
-								if (cube == 600 && segment.GetCubeData(lastX + n, lastY + l, lastZ + m).mValue == 11)
+								if (cube == eCubeTypes.MachinePlacementBlock && segment.GetCubeData(lastX + n, lastY + l, lastZ + m).mValue == 11)
 								{
 									isPlacementBlock = true;
 								}
@@ -645,7 +645,7 @@ public class GeothermalGenerator : MachineEntity
 		mShaftEndY--;
 		mrTemperatureAtShaftEnd = SurvivalLocalTemperature.GetTemperatureAtDepth(mShaftEndY);
 		mDigState = DigState.Digging;
-		if (cube != 591)
+		if (cube != eCubeTypes.HeatConductingPipe)
 		{
 			WorldScript.instance.BuildOrientationFromEntity(segment, mnX, mShaftEndY, mnZ, 591, mPipeValue, 65);
 			// The pipe is consumed only when a new pipe cube is actually placed.
@@ -765,7 +765,7 @@ public class GeothermalGenerator : MachineEntity
 			ushort cube = segment.GetCube(checkX, checkY, checkZ);
 			// Cube 505 is treated as a storage hopper and used as a pipe source; any other cube
 			// with an entity is tried as a power consumer.
-			if (cube == 505)
+			if (cube == eCubeTypes.StorageHopper)
 			{
 				AddAttachedHopper(segment, checkX, checkY, checkZ);
 			}
@@ -920,7 +920,7 @@ public class GeothermalGenerator : MachineEntity
 
 	public const string SHORT_NAME = "GEOTHERMAL";
 
-	public const ushort CUBE_TYPE = 590;
+	public const ushort CUBE_TYPE = eCubeTypes.GeothermalGenerator;
 
 	public const SpawnableObjectEnum SPAWNABLE_OBJECT = SpawnableObjectEnum.GeothermalGenerator;
 

@@ -577,17 +577,17 @@ public class HiveEntity : MachineEntity
             lbCollision = true;
         }
 
-        if (lnCurrentLocationCube == 23)
+        if (lnCurrentLocationCube == eCubeTypes.ReinforcedCobble)
         {
             lbCollision = true;
         }
 
-        if (lnCurrentLocationCube == 11)
+        if (lnCurrentLocationCube == eCubeTypes.ReinforcedWood)
         {
             lbCollision = true;
         }
 
-        if (lnCurrentLocationCube == 22)
+        if (lnCurrentLocationCube == eCubeTypes.ReinforcedRock)
         {
             lbCollision = true;
         }
@@ -707,17 +707,17 @@ public class HiveEntity : MachineEntity
             lbCollision = true;
         }
 
-        if (lnCurrentLocationCube == 23)
+        if (lnCurrentLocationCube == eCubeTypes.ReinforcedCobble)
         {
             lbCollision = true;
         }
 
-        if (lnCurrentLocationCube == 11)
+        if (lnCurrentLocationCube == eCubeTypes.ReinforcedWood)
         {
             lbCollision = true;
         }
 
-        if (lnCurrentLocationCube == 22)
+        if (lnCurrentLocationCube == eCubeTypes.ReinforcedRock)
         {
             lbCollision = true;
         }

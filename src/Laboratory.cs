@@ -143,7 +143,7 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 						// Only cube 535 blocks still in LookingForLink count as lab parts; a 535
 						// block already linked to another lab strikes out candidates like any
 						// other block.
-						if (cube == 535)
+						if (cube == eCubeTypes.Laboratory)
 						{
 							Laboratory laboratory = segment.FetchEntity(eSegmentEntity.Laboratory, this.mnX + (long)n, this.mnY + (long)l, this.mnZ + (long)m) as Laboratory;
 							if (laboratory == null)
@@ -247,7 +247,7 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 				return;
 			}
 			ushort cube = segment.GetCube(centerX, centerY, centerZ);
-			if (cube == 535)
+			if (cube == eCubeTypes.Laboratory)
 			{
 				laboratory = (segment.FetchEntity(eSegmentEntity.Laboratory, centerX, centerY, centerZ) as Laboratory);
 				if (laboratory == null)
@@ -328,7 +328,7 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 								return;
 							}
 							ushort cube = segment.GetCube(blockX, blockY, blockZ);
-							if (cube == 535)
+							if (cube == eCubeTypes.Laboratory)
 							{
 								Laboratory laboratory = segment.FetchEntity(eSegmentEntity.Laboratory, blockX, blockY, blockZ) as Laboratory;
 								if (laboratory == null)
@@ -408,7 +408,7 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 							return;
 						}
 						ushort cube = segment.GetCube(blockX, blockY, blockZ);
-						if (cube != 535)
+						if (cube != eCubeTypes.Laboratory)
 						{
 							// A non-535 block in the ring is logged but does not stop the link.
 							Debug.LogWarning("Found badly formed lab?");
@@ -1338,7 +1338,7 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 						}
 						ushort cube = segment.GetCube(lastX + (long)n, lastY + (long)l, lastZ + (long)m);
 						bool isPlacementBlock = false;
-						if (cube == 600)
+						if (cube == eCubeTypes.MachinePlacementBlock)
 						{
 							ushort value = segment.GetCubeData(lastX + (long)n, lastY + (long)l, lastZ + (long)m).mValue;
 							if (value == Laboratory.PLACEMENT_VALUE)

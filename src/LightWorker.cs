@@ -553,14 +553,14 @@ public class LightWorker
 						StartFloodSunlight(targetSegment, lnZBlock, lnXBlock, lnYBlock, 1, 1, 1, 15, false,  0);
 						lLight++;
 					}
-					if (lCube == 20)
+					if (lCube == eCubeTypes.Torch)
 					{
 						// torch
 						targetSegment.maCubeData[(lnXBlock << 8) + (lnYBlock << 4) + lnZBlock].mTorchLightLevel = 15;
 						StartFloodTorchlight(targetSegment, lnZBlock, lnXBlock, lnYBlock, 1, 1, 1, 15, false,  0);
 						lLight++;
 					}
-					if (lCube == 39 || lCube == 72 || lCube == 73 || lCube == 74 || lCube == 75	|| lCube == 76 || lCube == 77 || lCube == 78)
+					if (lCube == eCubeTypes.BlueLight || lCube == eCubeTypes.GreenLight || lCube == eCubeTypes.OrangeLight || lCube == eCubeTypes.PurpleLight || lCube == eCubeTypes.RainbowLight	|| lCube == eCubeTypes.RedLight || lCube == eCubeTypes.WhiteLight || lCube == eCubeTypes.EmergencyLight)
 					{
 						// lava
 						targetSegment.maCubeData[(lnXBlock << 8) + (lnYBlock << 4) + lnZBlock].mLavaLightLevel = 15;
@@ -1009,7 +1009,7 @@ public class LightWorker
 		CubeData lData = targetSegment.maCubeData[lnIndex];
 		// Cube 20 is treated as a torch and cubes 39 and 72–78 as lava, the same sets that
 		// FillOwnLighting uses.
-		if (lCube == 20)
+		if (lCube == eCubeTypes.Torch)
 		{
 			if (lData.mTorchLightLevel < 15)
 			{
@@ -1020,11 +1020,11 @@ public class LightWorker
 		{
 			if (lData.mLavaLightLevel < 15)
 			{
-				if (lCube == 39)
+				if (lCube == eCubeTypes.BlueLight)
 				{
 					StartFloodLavalight (targetSegment, lOrder.x, lOrder.y, lOrder.z, 1, 1, 1, 15, lbLookIntoNodes,  0);
 				}
-				else if ((lCube >= 72) && (lCube <= 78))
+				else if ((lCube >= eCubeTypes.GreenLight) && (lCube <= eCubeTypes.EmergencyLight))
 				{
 					StartFloodLavalight (targetSegment, lOrder.x, lOrder.y, lOrder.z, 1, 1, 1, 15, lbLookIntoNodes,  0);
 				}

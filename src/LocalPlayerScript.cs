@@ -444,19 +444,19 @@ public class LocalPlayerScript : MonoBehaviour
                 // Cube types 200, 199, 3 and 7 get a shorter 0.5 s notice.
                 if ( lastTempItem.mType == ItemType.ItemCubeStack )
                 {
-                    if ( ((ItemCubeStack)lastTempItem).mCubeType == 200 )
+                    if ( ((ItemCubeStack)lastTempItem).mCubeType == eCubeTypes.DeepStone )
                     {
                         timeout = 0.5f;
                     }
-                    if ( ((ItemCubeStack)lastTempItem).mCubeType == 199 )
+                    if ( ((ItemCubeStack)lastTempItem).mCubeType == eCubeTypes.RoughHewnRock )
                     {
                         timeout = 0.5f;
                     }
-                    if ( ((ItemCubeStack)lastTempItem).mCubeType == 3 )
+                    if ( ((ItemCubeStack)lastTempItem).mCubeType == eCubeTypes.Rock )
                     {
                         timeout = 0.5f;
                     }
-                    if ( ((ItemCubeStack)lastTempItem).mCubeType == 7 )
+                    if ( ((ItemCubeStack)lastTempItem).mCubeType == eCubeTypes.Rubble )
                     {
                         timeout = 0.5f;
                     }
@@ -2785,7 +2785,7 @@ public class LocalPlayerScript : MonoBehaviour
                             bool jump_cancelled = true;
                             // Jumping on cube type 518 first tries its teleporter. Only if that
                             // fails does a normal jump follow.
-                            if ( mGroundCube == 518 )
+                            if ( mGroundCube == eCubeTypes.Teleporter )
                             {
                                 Teleporter teleport = (Teleporter)mGroundSegment.FetchEntity( eSegmentEntity.Teleporter, mWorldX, mWorldY - 1, mWorldZ );
                                 if ( teleport == null )

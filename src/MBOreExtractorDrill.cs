@@ -43,7 +43,7 @@ public class MBOreExtractorDrill : MachineEntity
     public const ushort COMPONENT_VALUE = 0;
     public const ushort CENTER_VALUE = 1;
     public const string SHORT_NAME = "TRENCHER DRILL";
-    public const ushort CUBE_TYPE = 592;
+    public const ushort CUBE_TYPE = eCubeTypes.MB_Ore_Extractor_Drill;
     public const SpawnableObjectEnum SPAWNABLE_OBJECT = SpawnableObjectEnum.MB_Ore_Extractor_Drill;
     public const eSegmentEntity SEGMENT_ENTITY = eSegmentEntity.MB_Ore_Extractor_Drill;
     public const float ENTRY_POINT_CHECK_INTERVAL = 5.0f;  // How often the machine checks the nine blocks in front to find an entry point
@@ -464,7 +464,7 @@ public class MBOreExtractorDrill : MachineEntity
 
         // Check the cube type is a placement block
         ushort curCube = curSeg.GetCube(checkX, checkY, checkZ);
-        if (curCube != 600)
+        if (curCube != eCubeTypes.MachinePlacementBlock)
             return false;
 
         // Check the cube value
@@ -574,7 +574,7 @@ public class MBOreExtractorDrill : MachineEntity
                     // Check the cube type is a placement block
                     ushort cubeType = curSeg.GetCube(lastX + x, lastY + z, lastZ + y);
                     bool possible = false;
-                    if (cubeType == 600)
+                    if (cubeType == eCubeTypes.MachinePlacementBlock)
                     {
                         // Check the cube value
                         ushort curValue = curSeg.GetCubeData(lastX + x, lastY + z, lastZ + y).mValue;
@@ -1610,7 +1610,7 @@ public class MBOreExtractorDrill : MachineEntity
         ushort curCube = curSeg.GetCube(tx, ty, tz);
         // The motor's centre block is identified by its cube type together with value 1. A motor
         // already holding a drill is skipped.
-        if (curCube != 593)
+        if (curCube != eCubeTypes.MB_Ore_Extractor_Motor)
             return;
 
         ushort curValue = curSeg.GetCubeData(tx, ty, tz).mValue;

@@ -19,7 +19,7 @@ public class MBOreExtractorMotor : MachineEntity, PowerConsumerInterface
     public new const string SHORT_NAME  = "Trencher MOTOR";
 
     // cube type of the built machine
-    public new const ushort CUBE_TYPE = 593;
+    public new const ushort CUBE_TYPE = eCubeTypes.MB_Ore_Extractor_Motor;
 
     // This is the spawnable object type reference value
     public new const SpawnableObjectEnum SPAWNABLE_OBJECT = SpawnableObjectEnum.MB_Ore_Extractor_Motor;
@@ -28,10 +28,10 @@ public class MBOreExtractorMotor : MachineEntity, PowerConsumerInterface
     public new const eSegmentEntity SEGMENT_ENTITY = eSegmentEntity.MB_Ore_Extractor_Motor;
 
     // cube type of the generic machine placement block
-    private const ushort PLACEMENT_CUBE_TYPE = 600;
+    private const ushort PLACEMENT_CUBE_TYPE = eCubeTypes.MachinePlacementBlock;
     // cube types of the storage this motor can deliver to
-    private const ushort STORAGE_HOPPER_CUBE_TYPE = 505;
-    private const ushort MASS_STORAGE_CRATE_CUBE_TYPE = 527;
+    private const ushort STORAGE_HOPPER_CUBE_TYPE = eCubeTypes.StorageHopper;
+    private const ushort MASS_STORAGE_CRATE_CUBE_TYPE = eCubeTypes.MassStorageCrate;
 
     // ore Extractor specific
     public const int BASE_RATE = 200;

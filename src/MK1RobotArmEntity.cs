@@ -466,55 +466,55 @@ public class MK1RobotArmEntity : MachineEntity
     {
         if (mOreCollectionType == 0)
         {
-            mOreCollectionType = 84;
+            mOreCollectionType = eCubeTypes.OreIron;
             return;
         }
-        if (mOreCollectionType == 84)
+        if (mOreCollectionType == eCubeTypes.OreIron)
         {
-            mOreCollectionType = 87;
+            mOreCollectionType = eCubeTypes.OreCoal;
             return;
         }
-        if (mOreCollectionType == 87)
+        if (mOreCollectionType == eCubeTypes.OreCoal)
         {
-            mOreCollectionType = 88;
+            mOreCollectionType = eCubeTypes.OreCopper;
             return;
         }
-        if (mOreCollectionType == 88)
+        if (mOreCollectionType == eCubeTypes.OreCopper)
         {
-            mOreCollectionType = 89;
+            mOreCollectionType = eCubeTypes.OreTin;
             return;
         }
-        if (mOreCollectionType == 89)
+        if (mOreCollectionType == eCubeTypes.OreTin)
         {
-            mOreCollectionType = 85;
+            mOreCollectionType = eCubeTypes.OreLithium;
             return;
         }
-        if (mOreCollectionType == 85)
+        if (mOreCollectionType == eCubeTypes.OreLithium)
         {
-            mOreCollectionType = 86;
+            mOreCollectionType = eCubeTypes.OreGold;
             return;
         }
-        if (mOreCollectionType == 86)
+        if (mOreCollectionType == eCubeTypes.OreGold)
         {
-            mOreCollectionType = 150;
+            mOreCollectionType = eCubeTypes.OreNickel;
             return;
         }
-        if (mOreCollectionType == 150)
+        if (mOreCollectionType == eCubeTypes.OreNickel)
         {
-            mOreCollectionType = 151;
+            mOreCollectionType = eCubeTypes.OreTitanium;
             return;
         }
-        if (mOreCollectionType == 151)
+        if (mOreCollectionType == eCubeTypes.OreTitanium)
         {
-            mOreCollectionType = 152;
+            mOreCollectionType = eCubeTypes.OreCrystal;
             return;
         }
-        if (mOreCollectionType == 152)
+        if (mOreCollectionType == eCubeTypes.OreCrystal)
         {
-            mOreCollectionType = 153;
+            mOreCollectionType = eCubeTypes.OreBioMass;
             return;
         }
-        if (mOreCollectionType == 153)
+        if (mOreCollectionType == eCubeTypes.OreBioMass)
         {
             mOreCollectionType = 0;            
             return;
@@ -840,7 +840,7 @@ public class MK1RobotArmEntity : MachineEntity
         }
         ushort cube = s.GetCube(x, y, z);
         // The flag was cleared on entry, so any failed step here leaves it false.
-        if (cube == 513)
+        if (cube == eCubeTypes.Conveyor)
         {
             // Find our Conveyor
             ConveyorEntity conveyor = (ConveyorEntity)s.FetchEntity(eSegmentEntity.Conveyor, x, y, z);
@@ -869,7 +869,7 @@ public class MK1RobotArmEntity : MachineEntity
             return null;
         }
         ushort cube = s.GetCube(x, y, z);
-        if (cube == 513)
+        if (cube == eCubeTypes.Conveyor)
         {
             // Find our Conveyor
             ConveyorEntity conveyor = (ConveyorEntity)s.FetchEntity(eSegmentEntity.Conveyor, x, y, z);

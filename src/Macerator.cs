@@ -115,15 +115,15 @@ public class Macerator : MachineEntity, PowerConsumerInterface
 		if (mCarriedItem.mType == ItemType.ItemCubeStack)
 		{
 			ItemCubeStack itemCubeStack = mCarriedItem as ItemCubeStack;
-			if (itemCubeStack.mCubeType == 5)
+			if (itemCubeStack.mCubeType == eCubeTypes.Wood)
 			{
 				mPredeterminedResult = 153;
 			}
-			if (itemCubeStack.mCubeType == 40)
+			if (itemCubeStack.mCubeType == eCubeTypes.Logs)
 			{
 				mPredeterminedResult = 153;
 			}
-			if (itemCubeStack.mCubeType == 16)
+			if (itemCubeStack.mCubeType == eCubeTypes.Leaves)
 			{
 				mPredeterminedResult = 153;
 			}
@@ -310,7 +310,7 @@ public class Macerator : MachineEntity, PowerConsumerInterface
 			}
 			ushort cube = segment.GetCube(x, y, z);
 			// Only blocks of type 505 are considered, before any entity lookup.
-			if (cube != 505)
+			if (cube != eCubeTypes.StorageHopper)
 			{
 				continue;
 			}

@@ -17,7 +17,7 @@ public class MantisBot : MonoBehaviour
     int mnUpdates;
     bool mbVisible;
     public Vector3 mHeightMod = new Vector3(0f, 0.5f, 0f);
-    ushort mCamoType = 199;
+    ushort mCamoType = eCubeTypes.RoughHewnRock;
     bool mbInitialised = false;
     float BehindHideDist = 32f;
     float HideDistance = 48f;

@@ -96,7 +96,7 @@ public class ManufacturingPlant : MachineEntity, PowerConsumerInterface
         {
             ushort lCube = lSegment.GetCube(x, y, z);
 
-            if (lCube == 521) // Plant module ID
+            if (lCube == eCubeTypes.ManufacturingPlantModule) // Plant module ID
             {
                 SegmentEntity lEntity = lSegment.FetchEntity(eSegmentEntity.ManufacturingPlantModule, x, y, z);
                 ManufacturingPlantModule lManufacturingPlantModule = lEntity as ManufacturingPlantModule;
@@ -162,7 +162,7 @@ public class ManufacturingPlant : MachineEntity, PowerConsumerInterface
         {
             ushort lCube = lSegment.GetCube(x, y, z);
 
-            if (lCube == 521) // Plant module ID
+            if (lCube == eCubeTypes.ManufacturingPlantModule) // Plant module ID
             {
                 SegmentEntity lEntity = lSegment.FetchEntity(eSegmentEntity.ManufacturingPlantModule, x, y, z);
                 ManufacturingPlantModule lManufacturingPlantModule = lEntity as ManufacturingPlantModule;
@@ -729,7 +729,7 @@ public class ManufacturingPlant : MachineEntity, PowerConsumerInterface
 
         ushort lCube = lSegment.GetCube(x, y, z);
 
-        if (lCube == 505) // Hopper ID
+        if (lCube == eCubeTypes.StorageHopper) // Hopper ID
         {
             StorageHopper lHopper = lSegment.FetchEntity(eSegmentEntity.StorageHopper, x, y, z) as StorageHopper;
 
@@ -831,7 +831,7 @@ public class ManufacturingPlant : MachineEntity, PowerConsumerInterface
         }
         ushort lCube = lSegment.GetCube(x, y, z);
 
-        if (lCube == 505) // Hopper ID
+        if (lCube == eCubeTypes.StorageHopper) // Hopper ID
         {
             StorageHopper lHopper = lSegment.FetchEntity(eSegmentEntity.StorageHopper, x, y, z) as StorageHopper;
 

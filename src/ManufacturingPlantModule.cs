@@ -215,7 +215,7 @@ public class ManufacturingPlantModule : MachineEntity, PowerConsumerInterface
 	private void NeighbourChanged(long x, long y, long z)
 	{
 		Segment segment = WorldScript.instance.GetSegment(x, y, z);
-		if (segment != null && segment.mbInitialGenerationComplete && segment.GetCube(x, y, z) == 521)
+		if (segment != null && segment.mbInitialGenerationComplete && segment.GetCube(x, y, z) == eCubeTypes.ManufacturingPlantModule)
 		{
 			(segment.FetchEntity(eSegmentEntity.ManufacturingPlantModule, x, y, z) as ManufacturingPlantModule)?.PlantConfigurationChanged();
 		}
@@ -390,7 +390,7 @@ public class ManufacturingPlantModule : MachineEntity, PowerConsumerInterface
 		{
 			Debug.Log("Target segment exists");
 			ushort cube = segment.GetCube(mnPlantX, mnPlantY, mnPlantZ);
-			if (cube == 520)
+			if (cube == eCubeTypes.ManufacturingPlant)
 			{
 				Debug.Log("plant block found");
 				mPlant = segment.FetchEntity(eSegmentEntity.ManufacturingPlant, mnPlantX, mnPlantY, mnPlantZ) as ManufacturingPlant;

@@ -6,7 +6,7 @@ using System.IO;
 
 public class MassStorageCrate : MachineEntity
 {
-    private const ushort STORAGE_CRATE_CUBE_TYPE = 527;
+    private const ushort STORAGE_CRATE_CUBE_TYPE = eCubeTypes.MassStorageCrate;
 
     public ItemBase[] mItems;
 

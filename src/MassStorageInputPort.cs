@@ -231,7 +231,7 @@ public class MassStorageInputPort : MachineEntity
 				}
 			}
 			ushort cube = segment.GetCube(x, y, z);
-			if (cube == 527)
+			if (cube == eCubeTypes.MassStorageCrate)
 			{
 				MassStorageCrate massStorageCrate = segment.FetchEntity(eSegmentEntity.MassStorageCrate, x, y, z) as MassStorageCrate;
 				if (massStorageCrate == null)

@@ -348,7 +348,7 @@ public class MassStorageOutputPort : MachineEntity
 			}
 			ushort cube = segment.GetCube(lStartX, lStartY, lStartZ);
 			// 505 is the hopper cube and 513 the conveyor cube, matched by raw cube value.
-			if (cube == 505)
+			if (cube == eCubeTypes.StorageHopper)
 			{
 				StorageHopper storageHopper = segment.FetchEntity(eSegmentEntity.StorageHopper, lStartX, lStartY, lStartZ) as StorageHopper;
 				// Hoppers that are Locked or RemoveOnly are skipped. AddItem returning false
@@ -360,7 +360,7 @@ public class MassStorageOutputPort : MachineEntity
 				}
 				continue;
 			}
-			if (cube == 513)
+			if (cube == eCubeTypes.Conveyor)
 			{
 				ConveyorEntity conveyorEntity = segment.FetchEntity(eSegmentEntity.Conveyor, lStartX, lStartY, lStartZ) as ConveyorEntity;
 				// A conveyor only takes the item when it is ready and its lock timer is exactly
@@ -667,7 +667,7 @@ public class MassStorageOutputPort : MachineEntity
 				}
 			}
 			ushort cube = segment.GetCube(lStartX, lStartY, lStartZ);
-			if (cube != 527)
+			if (cube != eCubeTypes.MassStorageCrate)
 			{
 				continue;
 			}

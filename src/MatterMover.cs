@@ -317,13 +317,13 @@ public class MatterMover : MachineEntity, PowerConsumerInterface
 				
 				if(CubeHelper.IsCubeSolid(cube) || CubeHelper.HasEntity(cube))
 				{
-					if(cube==505)
+					if(cube==eCubeTypes.StorageHopper)
 					{
 						mEntityX = xx; mEntityY = yy; mEntityZ = zz;
 						
 						mbCannotFindStorageHopper = false;
 					}
-					else if(cube==588)
+					else if(cube==eCubeTypes.FusionPowerCore)
 					{
 						mEntityX = xx; mEntityY = yy; mEntityZ = zz;
 						

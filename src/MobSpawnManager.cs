@@ -478,14 +478,14 @@ public class MobSpawnManager
 				{
 					continue;
 				}
-				if (cubeNoChecking == 651)
+				if (cubeNoChecking == eCubeTypes.SurfaceHiveSpawn)
 				{
 					// Setting j beyond the loop bound and breaking ends this column, and the scan
 					// moves on to the next quadrant.
 					j = 999;
 					break;
 				}
-				if (cubeNoChecking == 68 || WorldScript.instance.mWorldData.mrWorldTimePlayed > 3600f)
+				if (cubeNoChecking == eCubeTypes.Giger || WorldScript.instance.mWorldData.mrWorldTimePlayed > 3600f)
 				{
 					WorldScript.instance.BuildFromEntity(segment, lx, ly, lz, 651, TerrainData.GetDefaultValue(651));
 					j = 999;
@@ -1154,7 +1154,7 @@ public class MobSpawnManager
 		ushort lRequiredType = 0;
 		if (lMobType == MobType.WormBoss)
 		{
-			lRequiredType = 68;
+			lRequiredType = eCubeTypes.Giger;
 		}
 		// Only player heights relative to the origin within each type's band allow a spawn. Camo
 		// requires -536..-136, lava worm -1416..-936, and other types have no limit.
@@ -1168,7 +1168,7 @@ public class MobSpawnManager
 		{
 			lnMinRelY = -1416L;
 			lnMaxRelY = -936L;
-			lRequiredType = 168;
+			lRequiredType = eCubeTypes.MagmaFluid;
 			lnMinOffsetY = -32;
 		}
 		long lnSpawnX = WorldScript.mLocalPlayer.mnWorldX;

@@ -159,7 +159,7 @@ public class ModManager : MonoBehaviour {
                 // These fields mirror the base values that Distribute uses. Allocation reads and
                 // advances the counters inside mModMappings, not these fields.
                 mnNextFreeItemId = 10000;
-                mnNextFreeCubeType = 48897;
+                mnNextFreeCubeType = eCubeTypes.ModMin;
 
                 mModMappingsFile.MarkReady();
                 WorldLoadState.NotifyLoadedModMappingsFile();
@@ -176,7 +176,7 @@ public class ModManager : MonoBehaviour {
                 mModMappings.Distribute();
 
                 mnNextFreeItemId = 10000;
-                mnNextFreeCubeType = 48897;
+                mnNextFreeCubeType = eCubeTypes.ModMin;
 
                 mModMappingsFile.MarkReady();
                 WorldLoadState.NotifyLoadedModMappingsFile();
@@ -931,7 +931,7 @@ public class ModMappings
         // Counters restart at their base values and are then raised past every ID already stored,
         // because the XML file does not save the counters. Example: stored items 10000 and 10004
         // give NextFreeItemId 10005.
-        NextFreeCubeType = 48897;
+        NextFreeCubeType = eCubeTypes.ModMin;
         NextFreeItemId = 10000;
 
         ItemsByKey.Clear();

@@ -14,7 +14,7 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 
 	public const string SHORT_NAME = "OET";
 
-	public const ushort CUBE_TYPE = 544;
+	public const ushort CUBE_TYPE = eCubeTypes.OrbitalEnergyTransmitter;
 
 	public const SpawnableObjectEnum SPAWNABLE_OBJECT = SpawnableObjectEnum.OrbitalEnergyTransmitter;
 
@@ -179,7 +179,7 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 						return;
 					}
 					ushort cube = segment.GetCube(cubeX, cubeY, cubeZ);
-					if (cube == 544)
+					if (cube == eCubeTypes.OrbitalEnergyTransmitter)
 					{
 						OrbitalEnergyTransmitter orbitalEnergyTransmitter = segment.FetchEntity(eSegmentEntity.OrbitalEnergyTransmitter, cubeX, cubeY, cubeZ) as OrbitalEnergyTransmitter;
 						if (orbitalEnergyTransmitter == null)
@@ -233,7 +233,7 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 						return;
 					}
 					ushort cube = segment.GetCube(cubeX, cubeY, cubeZ);
-					if (cube == 544)
+					if (cube == eCubeTypes.OrbitalEnergyTransmitter)
 					{
 						OrbitalEnergyTransmitter orbitalEnergyTransmitter = segment.FetchEntity(eSegmentEntity.OrbitalEnergyTransmitter, cubeX, cubeY, cubeZ) as OrbitalEnergyTransmitter;
 						if (orbitalEnergyTransmitter == null)
@@ -316,7 +316,7 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 		{
 			return false;
 		}
-		if (segment.GetCube(checkX, checkY, checkZ) != 600)
+		if (segment.GetCube(checkX, checkY, checkZ) != eCubeTypes.MachinePlacementBlock)
 		{
 			return false;
 		}
@@ -405,7 +405,7 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 					}
 					ushort cube = segment.GetCube(lastX + n, lastY + l, lastZ + m);
 					bool isPlacementBlock = false;
-					if (cube == 600)
+					if (cube == eCubeTypes.MachinePlacementBlock)
 					{
 						ushort mValue = segment.GetCubeData(lastX + n, lastY + l, lastZ + m).mValue;
 						if (mValue == 5)

@@ -58,11 +58,11 @@ public class PhysicsObjectScript : MonoBehaviour
 		ushort cube = WorldScript.instance.GetCube(x, y, z);
 		bool lbPassable = false;
 		// Cube types 1 and 62 are treated like air, so the object falls through them.
-		if (cube == 1)
+		if (cube == eCubeTypes.Air)
 		{
 			lbPassable = true;
 		}
-		if (cube == 62)
+		if (cube == eCubeTypes.Water)
 		{
 			lbPassable = true;
 		}

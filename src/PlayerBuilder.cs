@@ -103,13 +103,13 @@ public class PlayerBuilder
 				}
 			}
 
-			if (leType == 537)
+			if (leType == eCubeTypes.Quarry)
 			{
 				//Wind generator
 				return;
 			}
 			
-			if (leType == 502)
+			if (leType == eCubeTypes.CentralPowerHub)
 			{
 				//Solar panel
 				return;
@@ -121,19 +121,19 @@ public class PlayerBuilder
 				return;
 			}
 			
-			if (leType == 1)
+			if (leType == eCubeTypes.Air)
 			{
 				//Warning! Allowing air to be roated can catastrophically corrupt the world
 				//if you attempt to rotate chunks of air together
 				return;
 			}
 
-			if (leType == 700)
+			if (leType == eCubeTypes.T4_Conduit)
 			{
 				return;
 			}
 
-			if (leType == 503)
+			if (leType == eCubeTypes.OreExtractor)
 			{
 				//Mass driver base
 				return;
@@ -311,101 +311,101 @@ public class PlayerBuilder
 	}
 	public void OverrideBlockTypeAndValueForMultiblocks()
 	{
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 544) // Sign
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.OrbitalEnergyTransmitter) // Sign
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600; // Multi-block
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock; // Multi-block
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 5;
 		}
 
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 546) // Paintable Block
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.PowerStorageBlock_T4) // Paintable Block
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 6;
 		}
 
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 700)// Ghost Block
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.T4_Conduit)// Ghost Block
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 16;
 		}
 
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 547) // Check-point
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.PowerStorageBlock_T5) // Check-point
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 7;
 		}
 
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 548) // Player Wall
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.SolarPanel_MK2) // Player Wall
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 8;
 		}
 
 	
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 587) // Logic monitor
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.FusionPowerPylon) // Logic monitor
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 10;
 		}
 
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 523) // Cryo Pod Wall
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.RefineryReactorVat) // Cryo Pod Wall
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 1;
 		}
 
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 524) // Jet turbine+intake
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.JetTurbineGenerator) // Jet turbine+intake
 		{
 			Debug.LogError ("Error, player Picked the jet turbine, but we dont know if it was intake or housing");
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 2;
 		}
 
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 535) // Food Crate
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.Laboratory) // Food Crate
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 4;
 		}
 
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 590) // Boss Spawner
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.GeothermalGenerator) // Boss Spawner
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 11;
 		}
 
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 592) // Sword Factory
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.MB_Ore_Extractor_Drill) // Sword Factory
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 12;
 		}
 
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 593) // Weapon Workbench
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.MB_Ore_Extractor_Motor) // Weapon Workbench
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 13;
 		}
 
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 597) // Turret Build Table
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.BlastFurnace) // Turret Build Table
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 14;
 		}
 
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 598) // Turret Stand
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.ContinuousCastingBasin) // Turret Stand
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 15;
 		}
 
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 601) // Captured monster
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.CargoLiftController) // Captured monster
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 17;
 		}
 
-		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == 677) // Terminal
+		if (mLocalPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.SpiderBotBase) // Terminal
 		{
-			mLocalPlayer.mPlayerBlockPicker.selectBlockType = 600;
+			mLocalPlayer.mPlayerBlockPicker.selectBlockType = eCubeTypes.MachinePlacementBlock;
 			mLocalPlayer.mPlayerBlockPicker.selectBlockValue = 18;
 		}
 	}
@@ -437,7 +437,7 @@ public class PlayerBuilder
 			}
 			else if( CubeHelper.HasEmbeddedObject( mPlayer.mBuildType ) )
 			{
-				if (mPlayer.mBuildType == 570)
+				if (mPlayer.mBuildType == eCubeTypes.CopperWire)
 				{
 					//wire
 					BuildWire( );
@@ -477,7 +477,7 @@ public class PlayerBuilder
 				SurvivalParticleManager.instance.NetworkBuildParticles.transform.forward = rot;
 				SurvivalParticleManager.instance.NetworkBuildParticles.Emit(50);
 
-				if (mPlayer.mBuildType == 20)
+				if (mPlayer.mBuildType == eCubeTypes.Torch)
 				{
 					//torch
 					SurvivalLocalTemperature.mbJustBuiltTorch = true;
@@ -552,7 +552,7 @@ public class PlayerBuilder
 		{
 			return false;
 		}
-		if (cube == 570) //wire
+		if (cube == eCubeTypes.CopperWire) //wire
 		{
 			CubeData cubeData = mPlayer.mFrustrum.GetCubeData(x, y, z);
 			byte flags = (byte)(cubeData.meFlags | sourceflag);
@@ -569,7 +569,7 @@ public class PlayerBuilder
 			SegmentEntity entity = segment.SearchEntity(x, y, z);
 			if (entity as PowerConsumerInterface != null || 
 			    entity as GeneratorEntity != null ||
-			    cube == 524)
+			    cube == eCubeTypes.JetTurbineGenerator)
 			{
 				return true;
 			}

@@ -11,7 +11,7 @@ public class PlayerCollision {
 	/// Magma is excluded from the solid checks below so the player can walk into it;
 	/// CheckPlayerSurroundings reports it separately.
 	/// </summary>
-	private const ushort MagmaCubeType = 168;
+	private const ushort MagmaCubeType = eCubeTypes.MagmaFluid;
 	
 	public LocalPlayerScript player;
 	private Vector3[] boundaryPoints;

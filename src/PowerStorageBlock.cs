@@ -110,7 +110,7 @@ public class PowerStorageBlock : MachineEntity, PowerConsumerInterface
 		ushort cube = checkSegment.GetCube(checkX, checkY, checkZ);
 
 		// Do we have a power storage block here?
-		if (cube == 504)
+		if (cube == eCubeTypes.PowerStorageBlock)
 		{
 			mnTouchingPSB++;
 			PowerStorageBlock psb = checkSegment.FetchEntity(eSegmentEntity.PowerStorageBlock, checkX, checkY, checkZ) as PowerStorageBlock;

@@ -85,7 +85,7 @@ public class Quarry : MachineEntity, PowerConsumerInterface
 
 	public bool mbUserHasConfirmedQuarry;
 
-	private ushort mReplaceType = 1;
+	private ushort mReplaceType = eCubeTypes.Air;
 
 	private int mnBuildShuntX;
 
@@ -530,7 +530,7 @@ public class Quarry : MachineEntity, PowerConsumerInterface
 		}
 		CubeData cubeData = segment.GetCubeData(checkX, checkY, checkZ);
 		bool undiggable = false;
-		if (cube == 168)
+		if (cube == eCubeTypes.MagmaFluid)
 		{
 			undiggable = true;
 		}
@@ -679,7 +679,7 @@ public class Quarry : MachineEntity, PowerConsumerInterface
 			Segment segment = AttemptGetSegment(checkX, checkY, checkZ);
 			// mnTotalHoppers counts every hopper cube, even locked ones, so "missing" can be told
 			// apart from "unusable".
-			if (segment == null || segment.GetCube(checkX, checkY, checkZ) != 505)
+			if (segment == null || segment.GetCube(checkX, checkY, checkZ) != eCubeTypes.StorageHopper)
 			{
 				continue;
 			}

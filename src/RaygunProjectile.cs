@@ -121,23 +121,23 @@ public class RaygunProjectile : MonoBehaviour
 					if (mbSpiderBlasterSFX && WorldScript.mbIsServer)
 					{
 						bool lbReplaceable = false;
-						if (localCube == 21)
+						if (localCube == eCubeTypes.Snow)
 						{
 							lbReplaceable = true;
 						}
-						if (localCube == 4)
+						if (localCube == eCubeTypes.Dirt)
 						{
 							lbReplaceable = true;
 						}
-						if (localCube == 68)
+						if (localCube == eCubeTypes.Giger)
 						{
 							lbReplaceable = true;
 						}
-						if (localCube == 14)
+						if (localCube == eCubeTypes.Tree)
 						{
 							lbReplaceable = true;
 						}
-						if (localCube == 16)
+						if (localCube == eCubeTypes.Leaves)
 						{
 							lbReplaceable = true;
 						}

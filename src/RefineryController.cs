@@ -173,7 +173,7 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 			return false;
 		}
 		ushort cube = segment.GetCube(coords.x, coords.y, coords.z);
-		if (cube == 523)
+		if (cube == eCubeTypes.RefineryReactorVat)
 		{
 			RefineryReactorVat refineryReactorVat = segment.FetchEntity(eSegmentEntity.RefineryReactorVat, coords.x, coords.y, coords.z) as RefineryReactorVat;
 			if (refineryReactorVat == null)
@@ -206,7 +206,7 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 			return false;
 		}
 		ushort cube = segment.GetCube(x, y, z);
-		if (cube == 523)
+		if (cube == eCubeTypes.RefineryReactorVat)
 		{
 			RefineryReactorVat refineryReactorVat = segment.FetchEntity(eSegmentEntity.RefineryReactorVat, x, y, z) as RefineryReactorVat;
 			if (refineryReactorVat == null)
@@ -507,7 +507,7 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 			return false;
 		}
 		ushort cube = segment.GetCube(x, y, z);
-		if (cube == 505)
+		if (cube == eCubeTypes.StorageHopper)
 		{
 			StorageHopper storageHopper = segment.FetchEntity(eSegmentEntity.StorageHopper, x, y, z) as StorageHopper;
 			if (storageHopper == null)
@@ -587,7 +587,7 @@ public class RefineryController : MachineEntity, PowerConsumerInterface
 			return;
 		}
 		ushort cube = segment.GetCube(x, y, z);
-		if (cube == 505)
+		if (cube == eCubeTypes.StorageHopper)
 		{
 			StorageHopper storageHopper = segment.FetchEntity(eSegmentEntity.StorageHopper, x, y, z) as StorageHopper;
 			if (storageHopper == null)

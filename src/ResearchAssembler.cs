@@ -247,7 +247,7 @@ public class ResearchAssembler : MachineEntity, PowerConsumerInterface
 			if (segment != null)
 			{
 				ushort cube = segment.GetCube(checkX, checkY, checkZ);
-				if (cube == 505)
+				if (cube == eCubeTypes.StorageHopper)
 				{
 					StorageHopper storageHopper = segment.FetchEntity(eSegmentEntity.StorageHopper, checkX, checkY, checkZ) as StorageHopper;
 					if (storageHopper != null)

@@ -640,7 +640,7 @@ public class Segment
 			Debug.LogError("Error, why is cubes null?");
 			return true;
 		}
-		ushort lAirType = 1;
+		ushort lAirType = eCubeTypes.Air;
 		ushort lType = lCube;
 		lbFoundFluid = true;
 		long lnX = baseX + x + lXDir;
@@ -672,7 +672,7 @@ public class Segment
 			// Only the first such position is recorded while mDelayedSandDropX is -1; later moves
 			// leave the pending values alone. Z and Y are written before X because X is the field
 			// tested.
-			if (lCube == 169 && SurvivalParticleManager.mDelayedSandDropX == -1)
+			if (lCube == eCubeTypes.SandFluid && SurvivalParticleManager.mDelayedSandDropX == -1)
 			{
 				SurvivalParticleManager.mDelayedSandDropZ = baseZ + z;
 				SurvivalParticleManager.mDelayedSandDropY = baseY + y;
@@ -694,7 +694,7 @@ public class Segment
 		int lnMagmaCount = 0;
 		for (int i = 0; i < 4096; i++)
 		{
-			if (maCubes[i] == 168)
+			if (maCubes[i] == eCubeTypes.MagmaFluid)
 			{
 				lnMagmaCount++;
 			}
@@ -1487,7 +1487,7 @@ public class Segment
 		byte b = (byte)(mbSunLit ? 15 : 0);
 		for (int i = 0; i < maCubes.Length; i++)
 		{
-			maCubes[i] = 1;
+			maCubes[i] = eCubeTypes.Air;
 			CubeData cubeData = default(CubeData);
 			cubeData.meFlags = 0;
 			cubeData.mSunLightLevel = b;

@@ -776,7 +776,7 @@ public class SegmentMeshEmbedder
 		currentMaterialWidth = mRenderer.mParent.currentMaterialWidth;
 		currentMaterialHeight = mRenderer.mParent.currentMaterialHeight;
 
-		if ( cube == 570 )
+		if ( cube == eCubeTypes.CopperWire )
 		{
 			Debug.Log( "Render wire with flags: " + data.meFlags );
 			for ( int i = 0; i < 6; i ++ )

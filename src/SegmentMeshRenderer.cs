@@ -436,7 +436,7 @@ public class SegmentMeshRenderer
                                     // type with flags 63. 63 sets all six facet bits tested in
                                     // AddFacets (1, 2, 4, 8, 16, 32), so the block falls through
                                     // and draws as a plain cube with every face.
-                                    cube = 32511;
+                                    cube = eCubeTypes.WorkshopBlock;
                                     data.meFlags = 63;
                                 }
                                 else if (renderState == SegmentCustomRenderState.Dynamic)
@@ -1058,7 +1058,7 @@ public class SegmentMeshRenderer
                 for (int y = 0; y < 3; y++)
                 {
                     // Every neighbour becomes cube 1 with default data.
-                    cubeCache[y * 9 + z * 3 + x] = 1;
+                    cubeCache[y * 9 + z * 3 + x] = eCubeTypes.Air;
                     cubeDataCache[y * 9 + z * 3 + x] = new CubeData();
                 }
             }

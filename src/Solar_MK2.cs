@@ -9,7 +9,7 @@ public class Solar_MK2 : MachineEntity
 	public const ushort COMPONENT_VALUE = 0;
 	public const ushort CENTER_VALUE = 1;
 	public const string SHORT_NAME = "SOLAR_MK2";
-	public const ushort CUBE_TYPE = 548;
+	public const ushort CUBE_TYPE = eCubeTypes.SolarPanel_MK2;
 	public const SpawnableObjectEnum SPAWNABLE_OBJECT = SpawnableObjectEnum.SolarPanel_T2;
 	public const eSegmentEntity SEGMENT_ENTITY = eSegmentEntity.SolarPanel_MK2;
 	public bool mbIsCenter = false;
@@ -267,7 +267,7 @@ public class Solar_MK2 : MachineEntity
 		}
 		
 		ushort cube = s.GetCube (checkX, checkY, checkZ);
-		if (cube != 600) {
+		if (cube != eCubeTypes.MachinePlacementBlock) {
 			return false;
 		}
 		
@@ -372,7 +372,7 @@ public class Solar_MK2 : MachineEntity
 					
 					ushort cube = s.GetCube (lastX + sX, lastY + sY, lastZ + sZ);
 					bool isRadarBlock = false;
-					if (cube == 600) {
+					if (cube == eCubeTypes.MachinePlacementBlock) {
 						ushort value = s.GetCubeData (lastX + sX, lastY + sY, lastZ + sZ).mValue;
 						if (value == PLACEMENT_VALUE) {
 							isRadarBlock = true;
@@ -719,18 +719,18 @@ public class Solar_MK2 : MachineEntity
 	
 	private bool AllowableConnectionEntity (ushort lCubeType)
 	{
-		if (lCubeType == 546) {
+		if (lCubeType == eCubeTypes.PowerStorageBlock_T4) {
 			return true;
 		}
-		if (lCubeType == 547) {
-			return true;
-		}
-		
-		if (lCubeType == 535) {
+		if (lCubeType == eCubeTypes.PowerStorageBlock_T5) {
 			return true;
 		}
 		
-		if (lCubeType == 523) {
+		if (lCubeType == eCubeTypes.Laboratory) {
+			return true;
+		}
+		
+		if (lCubeType == eCubeTypes.RefineryReactorVat) {
 			return true;
 		}
 		

@@ -14,7 +14,7 @@ public class SpiderBotBase : MachineEntity, PowerConsumerInterface
     public const ushort COMPONENT_VALUE = 0; // Value used in the game generation phase to indicate if a cube is an actual Component or not (uses cube.mValue)
     public const ushort CENTER_VALUE    = 1; // Value used in the game generation phase to indicate this block is the "center" of the machine and will drive the logic of it (uses cube.mCubeType)
     public const string SHORT_NAME = "SB_Base";
-    public const ushort CUBE_TYPE = 677;
+    public const ushort CUBE_TYPE = eCubeTypes.SpiderBotBase;
     public const SpawnableObjectEnum SPAWNABLE_OBJECT = SpawnableObjectEnum.SpiderBotBase;
     public const eSegmentEntity SEGMENT_ENTITY = eSegmentEntity.SpiderBotBase;
     #endregion
@@ -268,7 +268,7 @@ public class SpiderBotBase : MachineEntity, PowerConsumerInterface
             return false;
 
         ushort lCube = lSeg.GetCube(checkX , checkY , checkZ);
-        if ( lCube != 600 )
+        if ( lCube != eCubeTypes.MachinePlacementBlock )
             return false;
 
         ushort lVal = lSeg.GetCubeData(checkX , checkY , checkZ).mValue;
@@ -353,7 +353,7 @@ public class SpiderBotBase : MachineEntity, PowerConsumerInterface
                     ushort lCube = lTargetSegment.GetCube(lastX + lTX , lastY + lTY , lastZ + lTZ);
 
                     bool lbIsValidPosition = false;
-                    if ( lCube == 600 )
+                    if ( lCube == eCubeTypes.MachinePlacementBlock )
                     {
                         ushort lVal = lTargetSegment.GetCubeData(lastX + lTX , lastY + lTY , lastZ + lTZ).mValue;
                         if ( lVal == PLACEMENT_VALUE )

@@ -245,7 +245,7 @@ public class StorageCrate : MachineEntity
 		}
 
 		ushort lNeighborCube = lTargetSegment.GetCube(x, y, z);
-		if (lNeighborCube == 526)
+		if (lNeighborCube == eCubeTypes.StorageCrate)
 		{
 			StorageCrate lStorageCrate = lTargetSegment.FetchEntity(eSegmentEntity.StorageCrate, x, y, z) as StorageCrate;
 			if (lStorageCrate == null)
@@ -283,7 +283,7 @@ public class StorageCrate : MachineEntity
 		}
 
 		ushort lNeighborCube = lTargetSegment.GetCube(mnConnectedX, mnConnectedY, mnConnectedZ);
-		if (lNeighborCube == 526)
+		if (lNeighborCube == eCubeTypes.StorageCrate)
 		{
 			StorageCrate lStorageCrate = lTargetSegment.FetchEntity(eSegmentEntity.StorageCrate, mnConnectedX, mnConnectedY, mnConnectedZ) as StorageCrate;
 			if (lStorageCrate == null)
@@ -522,7 +522,7 @@ public class StorageCrate : MachineEntity
 			}
 
 			ushort lNeighborCube = lTargetSegment.GetCube(neighborX, neighborY, neighborZ);
-			if (lNeighborCube == 526)
+			if (lNeighborCube == eCubeTypes.StorageCrate)
 			{
 				StorageCrate lStorageCrate = lTargetSegment.FetchEntity(eSegmentEntity.StorageCrate, neighborX, neighborY, neighborZ) as StorageCrate;
 				if (lStorageCrate == null)
@@ -761,7 +761,7 @@ public class StorageCrate : MachineEntity
 					}
 
 					ushort lCube = lTargetSegment.GetCube(connectedCratesX[i], connectedCratesY[i], connectedCratesZ[i]);
-					if (lCube == 526)
+					if (lCube == eCubeTypes.StorageCrate)
 					{
 						StorageCrate lStorageCrate = lTargetSegment.FetchEntity(eSegmentEntity.StorageCrate, connectedCratesX[i], connectedCratesY[i], connectedCratesZ[i]) as StorageCrate;
 						if (lStorageCrate == null)

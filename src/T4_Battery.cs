@@ -13,7 +13,7 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 
 	public const string SHORT_NAME = "T4_PSB";
 
-	public const ushort CUBE_TYPE = 546;
+	public const ushort CUBE_TYPE = eCubeTypes.PowerStorageBlock_T4;
 
 	public const SpawnableObjectEnum SPAWNABLE_OBJECT = SpawnableObjectEnum.PowerStorageBlock_MK4;
 
@@ -135,7 +135,7 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 						return;
 					}
 					ushort cube = segment.GetCube(blockX, blockY, blockZ);
-					if (cube != 546)
+					if (cube != eCubeTypes.PowerStorageBlock_T4)
 					{
 						continue;
 					}
@@ -187,7 +187,7 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 						return;
 					}
 					ushort cube = segment.GetCube(blockX, blockY, blockZ);
-					if (cube != 546)
+					if (cube != eCubeTypes.PowerStorageBlock_T4)
 					{
 						Debug.LogWarning("Found badly formed T4_PSB?");
 						continue;
@@ -270,7 +270,7 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 			return false;
 		}
 		ushort cube = segment.GetCube(checkX, checkY, checkZ);
-		if (cube != 600)
+		if (cube != eCubeTypes.MachinePlacementBlock)
 		{
 			return false;
 		}
@@ -357,7 +357,7 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 					}
 					ushort cube = segment.GetCube(lastX + n, lastY + l, lastZ + m);
 					bool isPlacementBlock = false;
-					if (cube == 600)
+					if (cube == eCubeTypes.MachinePlacementBlock)
 					{
 						ushort mValue = segment.GetCubeData(lastX + n, lastY + l, lastZ + m).mValue;
 						if (mValue == 6)

@@ -10,7 +10,7 @@ public class T4_Conduit : MachineEntity
 	public const ushort CENTER_VALUE = 1;
 
 	public const string SHORT_NAME = "T4_COND";
-	public const ushort CUBE_TYPE = 700;
+	public const ushort CUBE_TYPE = eCubeTypes.T4_Conduit;
 	public const SpawnableObjectEnum SPAWNABLE_OBJECT = SpawnableObjectEnum.T4_Conduit;
 	public const eSegmentEntity SEGMENT_ENTITY = eSegmentEntity.T4_Conduit;
 
@@ -427,7 +427,7 @@ public class T4_Conduit : MachineEntity
 			return false;
 		
 		ushort usCube = lastCubeSegment.GetCube(checkX, checkY, checkZ);
-		if (usCube != 600)
+		if (usCube != eCubeTypes.MachinePlacementBlock)
 			return false;
 		
 		ushort lValue = lastCubeSegment.GetCubeData(checkX, checkY, checkZ).mValue;
@@ -1082,7 +1082,7 @@ public class T4_Conduit : MachineEntity
         }
 
         ushort cube = s.GetCube(lookX, lookY, lookZ);
-        if (cube == 546)
+        if (cube == eCubeTypes.PowerStorageBlock_T4)
         {
             T4_Battery mBattery = (T4_Battery)s.FetchEntity(eSegmentEntity.PowerStorageBlock_T4, lookX, lookY, lookZ);
             if (mBattery == null)

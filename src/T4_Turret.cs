@@ -227,7 +227,7 @@ public class T4_Turret : MachineEntity, PowerConsumerInterface
 			return false;
 		}
 		ushort cube = checkSegment.GetCube (checkX , checkY , checkZ );
-		if (cube != 600)
+		if (cube != eCubeTypes.MachinePlacementBlock)
 		{
 			return false;
 		}
@@ -326,7 +326,7 @@ public class T4_Turret : MachineEntity, PowerConsumerInterface
 					}
 					ushort cube = cubeSegment.GetCube (lastX + x, lastY + y, lastZ + z);
 					bool isTurretPart = false;
-					if (cube == 600)
+					if (cube == eCubeTypes.MachinePlacementBlock)
 					{
 						ushort value = cubeSegment.GetCubeData (lastX + x, lastY + y, lastZ + z).mValue;
 						if (value == PLACEMENT_VALUE)
@@ -522,7 +522,7 @@ public class T4_Turret : MachineEntity, PowerConsumerInterface
 	public const ushort COMPONENT_VALUE = 0;
 	public const ushort CENTER_VALUE = 1;
 	public const string SHORT_NAME = "T4_TURRET";
-	public const ushort CUBE_TYPE = 549;
+	public const ushort CUBE_TYPE = eCubeTypes.Turret_MK4;
 	public const SpawnableObjectEnum SPAWNABLE_OBJECT = SpawnableObjectEnum.Turret_T4;
 	public const eSegmentEntity SEGMENT_ENTITY = eSegmentEntity.Turret_T4;
 

@@ -1101,7 +1101,7 @@ public class TerrainData : MonoBehaviour
     	TerrainDataEntry [] examples = new TerrainDataEntry[1];
     	
     	examples[0] = new TerrainDataEntry ();
-    	examples[0].CubeType = 1;
+    	examples[0].CubeType = eCubeTypes.Air;
     	examples[0].Name = "Air"; 
     	examples[0].IconName = "Air Icon"; 
     	examples[0].Description = "Test entry description";

@@ -283,7 +283,7 @@ public class TerrainGenerator
 								if (s.mbDestroyed)
 									return false;
 
-								if(thisCube == 1)
+								if(thisCube == eCubeTypes.Air)
 									s.mbSegmentIsSolid = false;
 
 								s.SetCubeTypeNoChecking( xx,yy,zz, thisCube, thisValue );

@@ -337,7 +337,7 @@ public class UIManager : MonoBehaviour {
             if ((WorldScript.instance != null) && (WorldScript.instance.localPlayerInstance != null) && (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker != null)) {
 
                 // 513 is the conveyor type, the same value UpdateConveyorPopup checks.
-                if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 513) {
+                if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.Conveyor) {
                     ConveyorEntity conv = (ConveyorEntity)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
                     if ((conv != null) && (conv.mrMynockCounter > 0f)) {
                         ret.Add(HandbookContextEntry.Guide(599, "Mynocks"));
@@ -1546,7 +1546,7 @@ public class UIManager : MonoBehaviour {
     /// cannot also close it in the same frame.
     /// </summary>
     void UpdateConfigurableLight() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 501) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.ConfigurableLight) {
             if (!Light_Edit_Popup_Panel.activeSelf) {
                 Debug.Log("Enabling panel");
                 Light_Edit_Popup_Panel.GetComponent<UIPanel>().alpha = 0.0f;
@@ -1605,7 +1605,7 @@ public class UIManager : MonoBehaviour {
     /// stored ore.
     /// </summary>
     private void UpdateOreExtractorPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 503) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.OreExtractor) {
             OreExtractor extractor = (OreExtractor)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (extractor != null) {
                 String lsText = "Ore Extractor";
@@ -1669,7 +1669,7 @@ public class UIManager : MonoBehaviour {
     /// 562 is the lift manual override, 561 the lift compressor, 558 the tier 1 lift.
     /// </summary>
     private void UpdateLiftPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 562) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.Lift_ManualControl) {
             LiftManualControlEntity entity = (LiftManualControlEntity)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (entity != null) {
                 string strInfo = "Lift Manual Override module";
@@ -1679,7 +1679,7 @@ public class UIManager : MonoBehaviour {
                 SetInfoText(strInfo, DEFAULT_MACHINE_POPUP_TIME);
             }
         }
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 561) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.Lift_Compressor) {
             LiftCompressorEntity entity = (LiftCompressorEntity)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (entity != null) {
                 string strInfo = "Lift Compression Module";
@@ -1695,7 +1695,7 @@ public class UIManager : MonoBehaviour {
                 SetInfoText(strInfo, DEFAULT_MACHINE_POPUP_TIME);
             }
         }
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 558) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.T1_Lift) {
             T1_LiftEntity entity = (T1_LiftEntity)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (entity != null) {
                 // Button Updaters
@@ -1775,7 +1775,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateAutoExcavatorPopup(){
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 517) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.AutoExcavator) {
             AutoExcavator extractor = (AutoExcavator)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (extractor != null) {
 
@@ -1802,7 +1802,7 @@ public class UIManager : MonoBehaviour {
     /// 540 is the ARTHER turret. Shot power is stored ×10, so 10 shows as 100%.
     /// </summary>
     private void UpdateARTHERTurretPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 540) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.ARTHERTurret) {
             ARTHERTurretStation station = (ARTHERTurretStation)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (station != null) {
                 float lrPower = station.mrShotPower / 10f;
@@ -1832,7 +1832,7 @@ public class UIManager : MonoBehaviour {
     /// right now.
     /// </summary>
     private void UpdateARTHERRechargePopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 532) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.ARTHERRechargeStation) {
             ARTHERRechargeStation station = (ARTHERRechargeStation)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (station != null) {
                 string lstrText = "ARTHER Recharge Station\nPower : " + station.mrCurrentPower.ToString("F0") + "/" + station.mrMaxPower.ToString("F0");
@@ -1856,7 +1856,7 @@ public class UIManager : MonoBehaviour {
     }
     
     private void UpdateFALCORBeacon() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 676) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.FALCOR_Beacon) {
             FALCOR_Beacon station = (FALCOR_Beacon)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (station != null) {
                 string lstrText = "FALCOR Beacon";
@@ -1882,7 +1882,7 @@ public class UIManager : MonoBehaviour {
     }
     
     private void UpdateFALCORBase() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 675) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.FALCOR) {
             FALCOR station = (FALCOR)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (station != null) {
                 string lstrText = "FALCOR";
@@ -1913,7 +1913,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateAutoUpgraderPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 545) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.AutoUpgrader) {
             AutoUpgrader station = (AutoUpgrader)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (station != null) {
                 string lstrText = "AutoUpgrader";
@@ -1950,7 +1950,7 @@ public class UIManager : MonoBehaviour {
     /// or is blocked.
     /// </summary>
     private void UpdateAutoBuilderPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 533) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.AutoBuilder) {
             AutoBuilder station = (AutoBuilder)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (station != null) {
                 string lstrText = "AutoBuilder";
@@ -2012,7 +2012,7 @@ public class UIManager : MonoBehaviour {
     /// there is none, nothing is shown.
     /// </summary>
     private void UpdateSpiderBotbasePopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 677) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.SpiderBotBase) {
             SpiderBotBase station = (SpiderBotBase)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (station != null) {
                 if (!station.mbIsCenter) {
@@ -2052,7 +2052,7 @@ public class UIManager : MonoBehaviour {
     /// state.
     /// </summary>
     private void UpdateSolarMK2Popup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 548) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.SolarPanel_MK2) {
             Solar_MK2 entity = (Solar_MK2)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (entity != null) {
                 if (!entity.mbIsCenter) {
@@ -2095,7 +2095,7 @@ public class UIManager : MonoBehaviour {
     /// multiblock centre first.
     /// </summary>
     private void UpdateMultiBlockBattery() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 546) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.PowerStorageBlock_T4) {
             T4_Battery entity = (T4_Battery)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (entity != null) {
                 if (!entity.mbIsCenter) {
@@ -2112,7 +2112,7 @@ public class UIManager : MonoBehaviour {
                 SetInfoText(lsText, DEFAULT_MACHINE_POPUP_TIME);
             }
         }
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 547) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.PowerStorageBlock_T5) {
             T5_Battery entity = (T5_Battery)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (entity != null) {
                 if (!entity.mbIsCenter) {
@@ -2132,7 +2132,7 @@ public class UIManager : MonoBehaviour {
                 SetInfoText(lsText, DEFAULT_MACHINE_POPUP_TIME);
             }
         }
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 700) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.T4_Conduit) {
             T4_Conduit entity = (T4_Conduit)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (entity != null) {
                 if (!entity.mbIsCenter) {
@@ -2157,7 +2157,7 @@ public class UIManager : MonoBehaviour {
     /// an empty title.
     /// </summary>
     private void UpdateSolarPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 506) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.SolarPanel) {
             SolarPanel entity = (SolarPanel)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (entity != null) {
                 String lsText = string.Empty;
@@ -2204,13 +2204,13 @@ public class UIManager : MonoBehaviour {
     /// </summary>
     private void UpdateSmelterPopup() {
         OreSmelter entity = null;
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 515) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.ForcedInduction) {
             ForcedInduction lxForcedInduction = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as ForcedInduction;
             if (lxForcedInduction != null) {
                 entity = lxForcedInduction.AttachedSmelter;
             }
         }
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 512) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.OreSmelter) {
             entity = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as OreSmelter;
         }
         if (entity != null) {
@@ -2280,7 +2280,7 @@ public class UIManager : MonoBehaviour {
     /// no text is shown.
     /// </summary>
     private void UpdateAIMoverPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 510) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.AIMover) {
             AIMover mover = (AIMover)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (mover != null) {
                 mover.mnSearchCount = 16384;
@@ -2293,7 +2293,7 @@ public class UIManager : MonoBehaviour {
     /// loaded yet.
     /// </summary>
     private void UpdateRefineryPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 523) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.RefineryReactorVat) {
             RefineryReactorVat vat = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as RefineryReactorVat;
             string lsText = "Refinery Reactor Vat";
             if (vat != null) {
@@ -2311,7 +2311,7 @@ public class UIManager : MonoBehaviour {
             }
             SetInfoText(lsText, DEFAULT_MACHINE_POPUP_TIME);
         }
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 522) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.RefineryController) {
             RefineryController controller = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as RefineryController;
             string lsText = "Refinery Controller";
             if (controller != null) {
@@ -2350,7 +2350,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateJetTurbinePopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 524) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.JetTurbineGenerator) {
             JetTurbineGenerator turbine = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as JetTurbineGenerator;
             string lsText = "Jet Turbine Generator";
             if ((turbine != null) && (turbine.mLinkedCenter != null)) {
@@ -2371,7 +2371,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateRobotArmPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 563) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.MK1RobotArm) {
             MK1RobotArmEntity arm = (MK1RobotArmEntity)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (arm == null) {
                 return;
@@ -2396,7 +2396,7 @@ public class UIManager : MonoBehaviour {
     /// built, so the figures shown this frame are already the reset ones.
     /// </summary>
     private void UpdatePyrothermicGeneratorPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 509) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.PyrothermicGenerator) {
             PyrothermicGenerator generator = (PyrothermicGenerator)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (generator == null) {
                 return;
@@ -2427,7 +2427,7 @@ public class UIManager : MonoBehaviour {
     /// </summary>
     private void UpdateStorageHopperBlockPopup() {
         mRetakeDebounce -= Time.deltaTime;
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 505) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.StorageHopper) {
             StorageHopper hopper = (StorageHopper)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (hopper != null) {
                 string lsText = string.Empty;
@@ -2568,7 +2568,7 @@ public class UIManager : MonoBehaviour {
     /// shows the totals held by its centre.
     /// </summary>
     private void UpdateMassStorageCratePopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 527) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.MassStorageCrate) {
             MassStorageCrate crate = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as MassStorageCrate;
             if (crate != null) {
                 string lsText = "Mass Storage Crate";
@@ -2593,7 +2593,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateMassStorageInputPortPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 528) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.MassStorageInputPort) {
             MassStorageInputPort port = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as MassStorageInputPort;
             if (port != null) {
                 string lsText = "Mass Storage Input Port";
@@ -2656,7 +2656,7 @@ public class UIManager : MonoBehaviour {
     /// exemplar, or clears it when nothing is selected.
     /// </summary>
     private void UpdateMassStorageOutputPortPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 529) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.MassStorageOutputPort) {
             MassStorageOutputPort port = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as MassStorageOutputPort;
             if (port != null) {
                 string lsText = "Mass Storage Output Port";
@@ -2710,7 +2710,7 @@ public class UIManager : MonoBehaviour {
     /// 526 is the storage crate. Shown total storage is 2 per crate, so a stack of 3 shows 6.
     /// </summary>
     private void UpdateStorageCratePopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 526) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.StorageCrate) {
             StorageCrate crate = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as StorageCrate;
             if (crate != null) {
                 string lsText = "Storage Crate";
@@ -2735,7 +2735,7 @@ public class UIManager : MonoBehaviour {
     /// frame. When the block is not selected, both are released so a held transfer cannot carry on.
     /// </summary>
     private void UpdatePSBPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 504) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.PowerStorageBlock) {
             PowerStorageBlock storage = (PowerStorageBlock)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (storage != null) {
                 string lsText = "Power Storage\nPower : " + storage.mrCurrentPower.ToString("F0") + "/" + storage.mrMaxPower.ToString("F0");
@@ -2776,7 +2776,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateZipperMergePopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 586) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.ZipperMerge) {
             string lsText = "Automated Zipper Merge\n(Patent Pending)";
             SetInfoText(lsText, DEFAULT_MACHINE_POPUP_TIME);
         }
@@ -2787,7 +2787,7 @@ public class UIManager : MonoBehaviour {
     /// value decides the final title.
     /// </summary>
     private void UpdateConveyorPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 513) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.Conveyor) {
             ConveyorEntity conveyor = (ConveyorEntity)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (conveyor != null) {
                 string lsText = "Conveyor Belt";
@@ -2987,7 +2987,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateBFL9000Popup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 508) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.BFL9000) {
             BFL9000 laser = (BFL9000)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (laser != null) {
                 string lsText = "BFL-9000";
@@ -3000,7 +3000,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateLaserPowerPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 507) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.LaserPowerTransmitter) {
             LaserPowerTransmitter laser = (LaserPowerTransmitter)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (laser != null) {
                 string lsText = "Laser Power Transmitter";
@@ -3043,7 +3043,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateMatterMoverPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 511) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.MatterMover) {
             MatterMover mover = (MatterMover)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (mover != null) {
                 string lsText = "Matter Mover\nPower : " + mover.mrCurrentPower.ToString("N0") + "/" + mover.mrMaxPower.ToString("N0");
@@ -3074,7 +3074,7 @@ public class UIManager : MonoBehaviour {
     /// 534 is the chargeable explosive. The fuse is lit on release of Shift+E.
     /// </summary>
     private void UpdateChargeableExplosive() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 534) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.DeployedExplosive) {
             ChargeExplosive explosive = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as ChargeExplosive;
             if (explosive != null) {
                 string lsText = "Chargeable Explosive\nCurrent Power Charge: " + explosive.mrCurrentPower.ToString("N0");
@@ -3094,7 +3094,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateTeleporter() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 518) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.Teleporter) {
             Teleporter teleporter = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as Teleporter;
             if (teleporter != null) {
                 string lsText = "Teleporter";
@@ -3123,7 +3123,7 @@ public class UIManager : MonoBehaviour {
     /// state.
     /// </summary>
     private void UpdateLaunchPadPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 164) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.LaunchPad) {
             LaunchPad pad = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as LaunchPad;
             if (pad != null) {
                 string lsText = "Launch Pad";
@@ -3196,7 +3196,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateElectricLightPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 167) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.ElectricLight) {
             ElectricLightEntity light = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as ElectricLightEntity;
             if (light != null) {
                 string lsText = "Electric Light";
@@ -3212,7 +3212,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateWarningLightPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 1000) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.WarningLight) {
             WarningLightEntity light = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as WarningLightEntity;
             if (light != null) {
                 string lsText = light.mName;
@@ -3241,7 +3241,7 @@ public class UIManager : MonoBehaviour {
     /// title.
     /// </summary>
     private void UpdateMissileTurretPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 542) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.MissileTurret) {
             MissileTurretEntity turret = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as MissileTurretEntity;
             if (turret != null) {
                 string lsText = "Error value of " + turret.mValue;
@@ -3298,7 +3298,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdatePopupTurretPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 516) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.PopupTurret) {
             PopupTurretEntity turret = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as PopupTurretEntity;
             if (turret != null) {
                 // The range display grows at 2 per second up to 1 while looked at; holding
@@ -3349,7 +3349,7 @@ public class UIManager : MonoBehaviour {
     /// branch returns once it has shown its text.
     /// </summary>
     private void UpdateMineCartControl() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 539) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.MinecartControl) {
             if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockValue == 0) {
                 MinecartFactory factory = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as MinecartFactory;
                 if (factory != null) {
@@ -3408,7 +3408,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateMaceratorPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 531) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.Macerator) {
             Macerator mac = (Macerator)WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity;
             if (mac != null) {
                 String lsText = "Macerator\nPower : " + mac.mrCurrentPower.ToString("F2") + "/" + mac.mrMaxPower + "\nTime left:" + mac.mrMaceratingTimeLeft.ToString("F2");
@@ -3419,7 +3419,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateServerMonitorPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 595) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.ServerMonitor) {
             ServerMonitor monitorEntity = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as ServerMonitor;
             if (monitorEntity != null) {
                 monitorEntity.mrViewTime = 1f;
@@ -3428,7 +3428,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateOrbitalStrikePopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 650) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.OrbitalStrikeController) {
             OrbitalStrikeController strike = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as OrbitalStrikeController;
             if (strike != null) {
                 String lsText = "Orbital Strike Controller";
@@ -3455,7 +3455,7 @@ public class UIManager : MonoBehaviour {
     /// the heavy and boss chances, multiplied by 5, with bosses capped at 50.
     /// </summary>
     private void UpdateThreatScannerPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 541) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.ThreatScanner) {
             ThreatScanner scan = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as ThreatScanner;
             if (scan != null) {
                 if (!WorldScript.mbIsServer) {
@@ -3557,7 +3557,7 @@ public class UIManager : MonoBehaviour {
     /// to 128.
     /// </summary>
     private void UpdateMobSpawnPopup(){
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 569) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.MobSpawner) {
             MobSpawner spawner = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as MobSpawner;
             if (spawner != null) {
                 String lstrTxt = "Mob Spawner";
@@ -3592,7 +3592,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateGeologicalSurveyPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 519) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.GeologicalSurveyor) {
             GeologicalSurveyor scan = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as GeologicalSurveyor;
             if (scan != null) {
                 string lsText = "Geological Surveyor";
@@ -3614,7 +3614,7 @@ public class UIManager : MonoBehaviour {
     /// the text and returns, so only one is shown at a time.
     /// </summary>
     private void UpdateQuarryPopup() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 537) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.Quarry) {
             Quarry scan = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as Quarry;
             if (scan != null) {
                 string lsText = "Quarry";
@@ -3700,7 +3700,7 @@ public class UIManager : MonoBehaviour {
     }
 
 	private void UpdateTrackGate() {
-		if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 580) {
+		if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.TrackGate) {
 			TrackGate gate = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as TrackGate;
 			if (gate != null) {
 				if(Input.GetButtonDown("Interact") && AllowInteracting){
@@ -3731,11 +3731,11 @@ public class UIManager : MonoBehaviour {
 	}
 
     private void UpdateGenericCrafter() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 543) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.GenericCraftingStation) {
             string text = "You have an old and bugged machine in your world" + "\n. I recommend you macerate this one, then make a brand new one, with my apologies - LordaFen";
             SetInfoText(text, DEFAULT_MACHINE_POPUP_TIME);
         }
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 596) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.GenericCraftingStationNEW) {
             GenericAutoCrafterNew machine = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as GenericAutoCrafterNew;
             if (machine != null) {
                 string text = "-" + machine.mFriendlyName + "-";
@@ -3766,7 +3766,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateResearchAssembler(){
-                if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 536) {
+                if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.ResearchAssembler) {
             ResearchAssembler machine = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as ResearchAssembler;
             if (machine != null) {
                 string text = "Research Pod Assembler";
@@ -3815,7 +3815,7 @@ public class UIManager : MonoBehaviour {
     /// 544 is the orbital transmitter. Maximum power is shared by all transmitters.
     /// </summary>
     private void UpdateOrbitalPowerTransmitter(){
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 544) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.OrbitalEnergyTransmitter) {
             OrbitalEnergyTransmitter trans = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as OrbitalEnergyTransmitter;
             if (trans != null) {
                 if(trans.mLinkedCenter != null){
@@ -3839,7 +3839,7 @@ public class UIManager : MonoBehaviour {
     /// requirement's progress rather than overall progress.
     /// </summary>
     private void UpdateLaboratory() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 535) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.Laboratory) {
             Laboratory trans = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as Laboratory;
             if (trans != null) {
                 if (trans.mLinkedCenter != null) {
@@ -3877,7 +3877,7 @@ public class UIManager : MonoBehaviour {
     }
 
     private void UpdateGeothermalGenerator() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 590) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.GeothermalGenerator) {
             GeothermalGenerator generator = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as GeothermalGenerator;
 
             if (generator != null) {
@@ -3909,8 +3909,8 @@ public class UIManager : MonoBehaviour {
     /// Interact release.
     /// </summary>
     private void UpdateCraftingPopup() {
-        if ((WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 520)
-            || (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 521)) {
+        if ((WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.ManufacturingPlant)
+            || (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.ManufacturingPlantModule)) {
             if (!Crafting_Popup_Panel.activeSelf) {
                 Debug.Log("Activating popup");
                 Crafting_Popup_Panel.GetComponent<UIPanel>().alpha = 0.0f;
@@ -3923,7 +3923,7 @@ public class UIManager : MonoBehaviour {
                 Crafting_Popup_Panel.GetComponent<UIPanel>().alpha -= Time.deltaTime;
             } else {
                 ManufacturingPlant plant = null;
-                if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 520) {
+                if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.ManufacturingPlant) {
                     plant = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as ManufacturingPlant;
                 } else {
                     ManufacturingPlantModule module = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as ManufacturingPlantModule;
@@ -4010,7 +4010,7 @@ public class UIManager : MonoBehaviour {
     /// </summary>
     private void UpdateCentralPowerHubPopup() {
 
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 502) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.CentralPowerHub) {
             if (!Central_Power_Hub_Popup_Panel.activeSelf) {
                 Central_Power_Hub_Popup_Panel.GetComponent<UIPanel>().alpha = 0.0f;
                 Central_Power_Hub_Popup_Panel.SetActive(true);
@@ -4077,7 +4077,7 @@ public class UIManager : MonoBehaviour {
     /// 514 is the research station. Looking away closes the research panel.
     /// </summary>
     private void UpdateResearchPanel() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType != 514) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType != eCubeTypes.ResearchStation) {
             if (mResearchPanel.mbActive) {
                 mResearchPanel.Hide();
             }
@@ -4110,7 +4110,7 @@ public class UIManager : MonoBehaviour {
     /// and T change the offset and mode.
     /// </summary>
     private void UpdateFusionPowerMonitor() {
-        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 589) {
+        if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.FusionPowerMonitor) {
             FusionPowerMonitor entity = WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectedEntity as FusionPowerMonitor;
             if (entity != null) {
                 string text = "Fusion Power Monitor";
@@ -4253,7 +4253,7 @@ public class UIManager : MonoBehaviour {
     /// </summary>
     private void UpdateSignPopup() {
         if (WorldScript.instance.localPlayerInstance != null) {
-            if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == 500) {
+            if (WorldScript.instance.localPlayerInstance.mPlayerBlockPicker.selectBlockType == eCubeTypes.Sign) {
                 if (!SignEditPrompt.activeSelf) {
                     SignEditPrompt.GetComponent<UIPanel>().alpha = 0.0f;
                     SignEditPrompt.SetActive(true);

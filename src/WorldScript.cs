@@ -2318,7 +2318,7 @@ public class WorldScript : MonoBehaviour
                             ushort currentCube = lSegment.GetCube((long)lnWorldX, (long)lnWorldY, (long)lnWorldZ);
                             // Stone cells are counted as skipped. In the lower half, one in 50 of
                             // those with a non-1 cube below gets type 166 queued instead.
-                            if (currentCube == 1)
+                            if (currentCube == eCubeTypes.Air)
                             { //2 ores in the ground, add extra at the top so the underground looks better
 
 
@@ -2346,15 +2346,15 @@ public class WorldScript : MonoBehaviour
                                 {
                                     lbSkip = true;
                                 }
-                                if (currentCube == 23)
+                                if (currentCube == eCubeTypes.ReinforcedCobble)
                                 {
                                     lbSkip = true;
                                 }
-                                if (currentCube == 11)
+                                if (currentCube == eCubeTypes.ReinforcedWood)
                                 {
                                     lbSkip = true;
                                 }
-                                if (currentCube == 22)
+                                if (currentCube == eCubeTypes.ReinforcedRock)
                                 {
                                     lbSkip = true;
                                 }

@@ -145,7 +145,7 @@ public class ZipperMerge : MachineEntity, PowerConsumerInterface
 			return null;
 		}
 		// Both neighbours must be conveyor cubes with value 513 and a fetched conveyor entity.
-		if (segment.GetCube(x, y, z) != 513)
+		if (segment.GetCube(x, y, z) != eCubeTypes.Conveyor)
 		{
 			return null;
 		}
@@ -192,7 +192,7 @@ public class ZipperMerge : MachineEntity, PowerConsumerInterface
 		{
 			return null;
 		}
-		if (segment.GetCube(x, y, z) != 513)
+		if (segment.GetCube(x, y, z) != eCubeTypes.Conveyor)
 		{
 			return null;
 		}
