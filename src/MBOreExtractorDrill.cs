@@ -1538,19 +1538,19 @@ public class MBOreExtractorDrill : MachineEntity
     {
         switch ( oreFound )
         {
-            case 84:
-            case 85:
-            case 88:
-            case 89:
+            case eCubeTypes.OreIron:
+            case eCubeTypes.OreLithium:
+            case eCubeTypes.OreCopper:
+            case eCubeTypes.OreTin:
                 mrEfficiencyBonus = 0.75f;
                 break;
-            case 86:
-            case 150:
-            case 151:
+            case eCubeTypes.OreGold:
+            case eCubeTypes.OreNickel:
+            case eCubeTypes.OreTitanium:
                 mrEfficiencyBonus = 0.625f;
                 break;
-            case 152:
-            case 153:
+            case eCubeTypes.OreCrystal:
+            case eCubeTypes.OreBioMass:
                 mrEfficiencyBonus = 0.5f;
                 break;
             default:

@@ -161,9 +161,9 @@ public class ManufacturingPlantModule : MachineEntity, PowerConsumerInterface
 		{
 			switch (segment.GetCube(x, y, z))
 			{
-			case 520:
+			case eCubeTypes.ManufacturingPlant:
 				return segment.FetchEntity(eSegmentEntity.ManufacturingPlant, x, y, z) as ManufacturingPlant;
-			case 521:
+			case eCubeTypes.ManufacturingPlantModule:
 				// A neighbouring module counts as a link to whatever plant it holds, so modules
 				// can chain away from the plant. Its plant may still be null, for example before
 				// its LowFrequencyUpdate has run.
@@ -299,9 +299,9 @@ public class ManufacturingPlantModule : MachineEntity, PowerConsumerInterface
 		{
 			switch (segment.GetCube(x, y, z))
 			{
-			case 520:
+			case eCubeTypes.ManufacturingPlant:
 				return segment.FetchEntity(eSegmentEntity.ManufacturingPlant, x, y, z) as ManufacturingPlant;
-			case 521:
+			case eCubeTypes.ManufacturingPlantModule:
 			{
 				ManufacturingPlantModule manufacturingPlantModule = segment.FetchEntity(eSegmentEntity.ManufacturingPlantModule, x, y, z) as ManufacturingPlantModule;
 				if (manufacturingPlantModule != null && !visitedModules.Contains(manufacturingPlantModule) && !queuedModules.Contains(manufacturingPlantModule))
@@ -366,7 +366,7 @@ public class ManufacturingPlantModule : MachineEntity, PowerConsumerInterface
 		{
 			switch (segment.GetCube(x, y, z))
 			{
-			case 521:
+			case eCubeTypes.ManufacturingPlantModule:
 				return segment.FetchEntity(eSegmentEntity.ManufacturingPlantModule, x, y, z) as ManufacturingPlantModule;
 			}
 		}

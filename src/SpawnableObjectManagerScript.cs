@@ -216,13 +216,13 @@ public class SpawnableObjectManagerScript : MonoBehaviour
 	public SpawnableObjectEnum GetSpawnableType(ushort cube, byte flags, ushort Value) {
 
 		switch (cube) {
-		case 148:
+		case eCubeTypes.PumpkinTorch:
 			return SpawnableObjectEnum.Pumpkin_Torch;
-		case 149:
+		case eCubeTypes.SnowmanTorch:
 			return SpawnableObjectEnum.Snowman_Torch;
-		case 651:
+		case eCubeTypes.SurfaceHiveSpawn:
 			return SpawnableObjectEnum.SurfaceHive;
-		case 538:
+		case eCubeTypes.MinecartTrack:
 			{
 				// Track 538: Value 1 gives a corner, 2 a slope, anything else a straight piece.
 				if (Value == 1)
@@ -232,12 +232,12 @@ public class SpawnableObjectManagerScript : MonoBehaviour
 				else
 					return SpawnableObjectEnum.Minecart_Track_Straight;
 			}
-		case 539:
+		case eCubeTypes.MinecartControl:
 			{
 				Debug.LogWarning ("MinecartControl!");
 				return SpawnableObjectEnum.Minecart_Track_Straight;
 			}
-		case 20:
+		case eCubeTypes.Torch:
 			{
 				// Flag bit 1 gives a floor torch and bit 2 a roof torch; floor wins if both are
 				// set, and neither gives a wall torch.
@@ -248,7 +248,7 @@ public class SpawnableObjectManagerScript : MonoBehaviour
 				else
 					return SpawnableObjectEnum.TorchWall;
 			}
-		case 163:
+		case eCubeTypes.RocketComponent:
         {
                 if (Value == 0)
                     return SpawnableObjectEnum.BasicRocketFramework;
@@ -269,7 +269,7 @@ public class SpawnableObjectManagerScript : MonoBehaviour
 			// Unknown values break out and fall to UnknownItem at the end.
 			break;
         }
-		case 81: {
+		case eCubeTypes.CreativeWaterLarge: {
 				switch (Value) {
 				case 0:
 					return SpawnableObjectEnum.CreativeWaterSmall;
@@ -282,11 +282,11 @@ public class SpawnableObjectManagerScript : MonoBehaviour
 				}
 				break;
 			}
-		case 166:
+		case eCubeTypes.ArachnidRock:
 			return SpawnableObjectEnum.Arachnid_Rock;
-		case 591:
+		case eCubeTypes.HeatConductingPipe:
 			return SpawnableObjectEnum.HeatConductantPipe;
-		case 599:
+		case eCubeTypes.CastingPipe:
 			{
 				switch(Value)
 				{
@@ -299,7 +299,7 @@ public class SpawnableObjectManagerScript : MonoBehaviour
 				// Values other than 0 and 1 give LaserReciever.
 				return SpawnableObjectEnum.LaserReciever;
 			}
-		case 602:
+		case eCubeTypes.RackRail:
 			return SpawnableObjectEnum.RackRail;
 		default:
 			return SpawnableObjectEnum.UnknownItem;
