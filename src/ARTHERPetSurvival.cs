@@ -1616,12 +1616,12 @@ public class ARTHERPetSurvival : MonoBehaviour {
 
                 bool lbAir = true;
                 bool lbBelowAir = true;
-                if (CubeHelper.IsTypeConsideredPassable(lCubeType) || lCubeType == 0)
+                if (CubeHelper.IsTypeConsideredPassable(lCubeType) || lCubeType == eCubeTypes.NULL)
                 {
                     lbAir = false;
                 }
 
-                if (CubeHelper.IsTypeConsideredPassable(lBelowCubeType) || lBelowCubeType == 0)
+                if (CubeHelper.IsTypeConsideredPassable(lBelowCubeType) || lBelowCubeType == eCubeTypes.NULL)
                 {
                     lbBelowAir = false;
                 }

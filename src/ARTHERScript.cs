@@ -54,7 +54,7 @@ public class ARTHERScript : MonoBehaviour
 		long z = this.mnOffsetZ + (long)Mathf.Floor(this.mPosition.z);
 		ushort cube = WorldScript.instance.GetCube(x, y, z);
 		// A zero cube is treated as "no data here", so the height is left alone.
-		if (cube == 0)
+		if (cube == eCubeTypes.NULL)
 		{
 			return;
 		}

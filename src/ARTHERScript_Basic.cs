@@ -52,7 +52,7 @@ public class ARTHERScript_Basic : MonoBehaviour
 		ushort cube = WorldScript.instance.GetCube(x, y, z);
 		// A zero cube means no data, so the height and the remembered cell stay as they are and
 		// the check runs again next frame.
-		if (cube == 0)
+		if (cube == eCubeTypes.NULL)
 		{
 			return;
 		}

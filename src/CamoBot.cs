@@ -128,7 +128,7 @@ public class CamoBot : MonoBehaviour
 			ushort lCubeBelow = WorldScript.instance.GetCube(this.mnX, this.mnY - 1L, this.mnZ);
 			// A zero cube here or below means the world data isn't loaded. The bot backs off
 			// instead of falling through.
-			if (lCube == 0 || lCubeBelow == 0)
+			if (lCube == eCubeTypes.NULL || lCubeBelow == eCubeTypes.NULL)
 			{
 				this.NullTeleportSleepDelay = 1200;
 				return;

@@ -371,12 +371,12 @@ public class CollectableScript : MonoBehaviour {
 		{ lbAir = true; }
 		if (rCube == eCubeTypes.Water)
 		{ lbAir = true; }
-		if (rCube == 0)
+		if (rCube == eCubeTypes.NULL)
 		{ lbAir = true; }
 		
 		// Any fall resets the sleep timer, so the item has to stay in contact for a full second
 		// before it counts as grounded.
-		if (rCube == 0)
+		if (rCube == eCubeTypes.NULL)
 		{
 			mVel.y += mrGravity * Time.deltaTime;
 			mrSleepTime = 1f;

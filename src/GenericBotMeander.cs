@@ -132,7 +132,7 @@ public class GenericBotMeander : MonoBehaviour
 		{
 			lbAirOrWater = true;
 		}
-		if (lProbeCube == 0)
+		if (lProbeCube == eCubeTypes.NULL)
 		{
 			this.mbIntersectingGround = false;
 		}

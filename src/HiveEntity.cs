@@ -553,7 +553,7 @@ public class HiveEntity : MachineEntity
         ushort lnCurrentLocationCube = GetCubeType(lX,lY,lZ);
         // GetCubeType returns 0 for a segment that is unloaded, ungenerated or destroyed, so 0 is
         // never treated as a real cube here.
-        if (lnCurrentLocationCube == 0)     //we are out of frustrum...
+        if (lnCurrentLocationCube == eCubeTypes.NULL)     //we are out of frustrum...
         {
             return false; //bail out.
         }
@@ -684,7 +684,7 @@ public class HiveEntity : MachineEntity
         //Let's make sure the position we want to use is actually valid
 	
         ushort lnCurrentLocationCube = GetCubeType(mnX + mnSearchX, mnY + mnSearchY, mnZ + mnSearchZ);
-        if (lnCurrentLocationCube == 0) //we are out of frustrum...
+        if (lnCurrentLocationCube == eCubeTypes.NULL) //we are out of frustrum...
         {
             return false; //bail out.
         }

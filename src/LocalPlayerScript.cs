@@ -2508,7 +2508,7 @@ public class LocalPlayerScript : MonoBehaviour
                 // The modulo assumes positive world coords. It gives the block's index within the
                 // 16-cube segment.
                 ushort cube = segment.GetCubeNoChecking( (int)(mWorldX % 16), (int)(lnY % 16), (int)(lnZ % 16) );
-                if ( cube != 0 && !CubeHelper.IsTypeConsideredPassable( cube ) )
+                if ( cube != eCubeTypes.NULL && !CubeHelper.IsTypeConsideredPassable( cube ) )
                 {
                     data.mPosition.y += 8.0f * Time.deltaTime;
                 }

@@ -103,7 +103,7 @@ public class MantisBot : MonoBehaviour
         float lrYMod = 0f;
         // Cube type 0 in either slot triggers a respawn in front of the player. It reuses the
         // spawn formula but does not touch mnX/mnY/mnZ.
-        if (lOnCube == 0 || lOnCube2 == 0)
+        if (lOnCube == eCubeTypes.NULL || lOnCube2 == eCubeTypes.NULL)
         {//respawn
             Vector3 lNewPosition = WorldScript.instance.localPlayerInstance.mPosition + (WorldScript.instance.localPlayerInstance.mForwards * 4f) + WorldScript.instance.localPlayerInstance.gameObject.transform.up;
             lNewPosition.x += UnityEngine.Random.Range(-8, 8);

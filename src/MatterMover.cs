@@ -310,7 +310,7 @@ public class MatterMover : MachineEntity, PowerConsumerInterface
 				ushort cube = seg.GetCube(xx,yy,zz);
 				
 				// Cube 0 ends the whole update, with no sleep set and the cached target cleared.
-				if(cube==0)
+				if(cube==eCubeTypes.NULL)
 				{
 					return;
 				}

@@ -474,7 +474,7 @@ public class MobSpawnManager
 				// The modulo by 16 gives the cube's coordinate inside its 16-cube segment. This
 				// relies on the world offset being a multiple of 16.
 				ushort cubeNoChecking = segment.GetCubeNoChecking((int)(lx % 16), (int)(ly % 16), (int)(lz % 16));
-				if (cubeNoChecking == 0 || CubeHelper.IsTypeConsideredPassable(cubeNoChecking))
+				if (cubeNoChecking == eCubeTypes.NULL || CubeHelper.IsTypeConsideredPassable(cubeNoChecking))
 				{
 					continue;
 				}
@@ -1307,7 +1307,7 @@ public class MobSpawnManager
 			return segment;
 		}
 		ushort cubeNoChecking = segment.GetCubeNoChecking((int)(x % 16), (int)(y % 16), (int)(z % 16));
-		if (cubeNoChecking == 0)
+		if (cubeNoChecking == eCubeTypes.NULL)
 		{
 			return null;
 		}
@@ -1342,7 +1342,7 @@ public class MobSpawnManager
 		}
 		ushort cubeNoChecking = segment.GetCubeNoChecking((int)(x % 16), (int)(y % 16), (int)(z % 16));
 		lType = cubeNoChecking;
-		if (cubeNoChecking == 0)
+		if (cubeNoChecking == eCubeTypes.NULL)
 		{
 			return null;
 		}

@@ -307,7 +307,7 @@ public class MoleMachineMob : MobEntity
 		// (non-zero) and passable, or the mob retries after 1 second.
 		ushort lCubeAhead = GetCube(mnX + deltaX, mnY + deltaY + 1, mnZ + deltaZ);
 		ushort lCubeTwoAhead = GetCube(mnX + deltaX + deltaX, mnY + deltaY + deltaY + 1, mnZ + deltaZ + deltaZ);
-		if (lCubeAhead != 0 && lCubeTwoAhead != 0)
+		if (lCubeAhead != eCubeTypes.NULL && lCubeTwoAhead != eCubeTypes.NULL)
 		{
 			if (!CubeHelper.IsTypeConsideredPassable(lCubeAhead) || !CubeHelper.IsTypeConsideredPassable(lCubeTwoAhead))
 			{

@@ -1139,7 +1139,7 @@ public class NetworkClientIO
         for (int i = 0; i < design.maCubes.Length; i++)
         {
             UInt16 type = design.maCubes[i];
-            if (type == 0 || type == eCubeTypes.Air) continue;
+            if (type == eCubeTypes.NULL || type == eCubeTypes.Air) continue;
             ++cubeCount;
         }
     }

@@ -72,7 +72,7 @@ public class PhysicsObjectScript : MonoBehaviour
 		{
 			lrGravityStep = -1f;
 		}
-		if (cube == 0)
+		if (cube == eCubeTypes.NULL)
 		{
 			this.mVel.y += lrGravityStep;
 			this.mrSleepTime = 1f;

@@ -295,7 +295,7 @@ public class SolarPanel : GeneratorEntity
 					this.mbSolarBlocked = true;
 					break;
 				}
-				if (cube == 0)
+				if (cube == eCubeTypes.NULL)
 				{
 					this.mbCheckedSolar = true;
 					this.mbSolarBlocked = false;

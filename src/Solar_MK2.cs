@@ -655,7 +655,7 @@ public class Solar_MK2 : MachineEntity
 						}
 						
 						// Air, or passing 128 cells upward, counts as open sky.
-						if ((cube == 0) || (mnSolarCheckLength > 128)) {
+						if ((cube == eCubeTypes.NULL) || (mnSolarCheckLength > 128)) {
 							mbSolarBlocked = false;
 							mbCheckedSolar = true;
 						}

@@ -182,7 +182,7 @@ public class SpiderFoot : MonoBehaviour
 			}
 			// Type 0 means the segment is missing or not ready, so the foot eases toward its rest
 			// spot instead of probing terrain.
-			if (lFootCube == 0)
+			if (lFootCube == eCubeTypes.NULL)
 			{
 				mbFootInNullSpace = true;
 				float lrRestX = mBody.mPos.x + mVecToBody.x * mrRestDist;

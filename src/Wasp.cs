@@ -222,7 +222,7 @@ public class Wasp : MonoBehaviour
 			ushort lCubeAhead = WorldScript.instance.GetCube((long)(forward.x * 5f) + mnX, mnY, (long)(forward.z * 5f) + mnZ);
 			// Unloaded terrain reads as 0; the wasp then sleeps 1200 frames before teleporting
 			// back near the player.
-			if (lCubeBelow == 0 || lCubeFarBelow == 0)
+			if (lCubeBelow == eCubeTypes.NULL || lCubeFarBelow == eCubeTypes.NULL)
 			{
 				NullTeleportSleepDelay = 1200;
 				return;

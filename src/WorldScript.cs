@@ -2139,7 +2139,7 @@ public class WorldScript : MonoBehaviour
                                     // the segment and the cube below is not 1.
                                     if (y <= -(int)(size / 2)) //stalactites, makes underground look great
                                     {
-                                        if (lStalacmiteType != 0 && lY > 1 && lSegment.GetCube((long)(lnWorldX), (long)(lnWorldY - 1), (long)(lnWorldZ)) != 1)
+                                        if (lStalacmiteType != 0 && lY > 1 && lSegment.GetCube((long)(lnWorldX), (long)(lnWorldY - 1), (long)(lnWorldZ)) != eCubeTypes.Air)
                                         {
                                             // One in 100 qualifying cells overwrites the
                                             // remembered position, so the last hit is the one
