@@ -107,21 +107,21 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
             this.mbHasHopper = true;
             // Items are tried in a fixed order: basic conveyor, conveyor, transport pipe, then
             // track. One unit of the first one present is taken.
-            bool lbTookBasicConveyor = storageHopper2.RemoveInventoryCube(513, 11, 1) == 1;
+            bool lbTookBasicConveyor = storageHopper2.RemoveInventoryCube(eCubeTypes.Conveyor, 11, 1) == 1;
             if (lbTookBasicConveyor)
             {
                 this.meCarriedObject = AutoBuilder.eCarriedObject.ebBasicConveyor;
             }
             else
             {
-                bool lbTookConveyor = storageHopper2.RemoveInventoryCube(513, 0, 1) == 1;
+                bool lbTookConveyor = storageHopper2.RemoveInventoryCube(eCubeTypes.Conveyor, 0, 1) == 1;
                 if (lbTookConveyor)
                 {
                     this.meCarriedObject = AutoBuilder.eCarriedObject.eConveyor;
                 }
                 else
                 {
-                    bool lbTookTransportPipe = storageHopper2.RemoveInventoryCube(513, 2, 1) == 1;
+                    bool lbTookTransportPipe = storageHopper2.RemoveInventoryCube(eCubeTypes.Conveyor, 2, 1) == 1;
                     if (lbTookTransportPipe)
                     {
                         this.meCarriedObject = AutoBuilder.eCarriedObject.eTransportPipe;
@@ -130,7 +130,7 @@ public class AutoBuilder : MachineEntity, PowerConsumerInterface
                     {
                         // Track is taken only when the builder faces horizontally, so a builder
                         // facing up or down never lays rails.
-                        bool lbTookTrack = this.mForwards.y == 0f && storageHopper2.RemoveInventoryCube(538, 0, 1) == 1;
+                        bool lbTookTrack = this.mForwards.y == 0f && storageHopper2.RemoveInventoryCube(eCubeTypes.MinecartTrack, 0, 1) == 1;
                         if (lbTookTrack)
                         {
                             this.meCarriedObject = AutoBuilder.eCarriedObject.eMinecartTrack;

@@ -125,7 +125,7 @@ public class ForcedInduction : MachineEntity, PowerConsumerInterface
                 mnLFUpdates = 0;
                 return;
             }
-            if (lSegment.GetCube(mnX, mnY - 1, mnZ) == 512)
+            if (lSegment.GetCube(mnX, mnY - 1, mnZ) == eCubeTypes.OreSmelter)
             {
                 SegmentEntity lEntity = lSegment.FetchEntity(eSegmentEntity.OreSmelter, mnX, mnY - 1, mnZ);
                 if (lEntity == null)

@@ -113,7 +113,7 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
             this.mrMaxTransferRate = 1024f;
             this.mFriendlyName = "Organic Coal Enricher";
             this.ConfigItemReceipeStorage(1);
-            this.AddCube((ushort)87, 1);
+            this.AddCube(eCubeTypes.OreCoal, 1);
             this.mrMaxPower = 8f;
             // A crafted ID of -1 makes SpawnItem build a cube stack from mnItemType, mnItemValue
             // and mnItemCount instead of an item.
@@ -123,7 +123,7 @@ public class GenericAutoCrafter : MachineEntity, PowerConsumerInterface
             this.mnItemCount = 1;
             this.mTargetItemName = TerrainData.GetNameForCube(this.mnItemType);
             if (WorldScript.mbIsServer)
-                WorldScript.mLocalPlayer.mResearch.GiveResearch((ushort)170, (ushort)0);
+                WorldScript.mLocalPlayer.mResearch.GiveResearch(eCubeTypes.OreEnrichedCoal, (ushort)0);
         }
         // Each Add call writes at mnNextItem, so the matching Config storage call must come first.
         // The count added must equal the size configured.

@@ -25,7 +25,7 @@ public class GeothermalGenerator : MachineEntity
 			{
 				mrPowerGenerationScalar *= 5f;
 			}
-			mPipeValue = TerrainData.GetDefaultValue(591);
+			mPipeValue = TerrainData.GetDefaultValue(eCubeTypes.HeatConductingPipe);
 		}
 	}
 
@@ -675,7 +675,7 @@ public class GeothermalGenerator : MachineEntity
 				mAttachedHoppers.RemoveAt(i);
 				i--;
 			}
-			else if (storageHopper.mPermissions != StorageHopper.ePermissions.Locked && storageHopper.mPermissions != StorageHopper.ePermissions.AddOnly && storageHopper.RemoveInventoryCube(591, mPipeValue, 1) > 0)
+			else if (storageHopper.mPermissions != StorageHopper.ePermissions.Locked && storageHopper.mPermissions != StorageHopper.ePermissions.AddOnly && storageHopper.RemoveInventoryCube(eCubeTypes.HeatConductingPipe, mPipeValue, 1) > 0)
 			{
 				return true;
 			}

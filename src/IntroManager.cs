@@ -485,7 +485,7 @@ public class IntroManager
 				// x and 2 on z from the base.
 				for (int by = -8; by < 2; by++)
 				{
-					if (!BuildBaseBlock(groundx, groundy + by, groundz, 87, (ushort)TerrainData.GetDefaultValue(87)))
+					if (!BuildBaseBlock(groundx, groundy + by, groundz, eCubeTypes.OreCoal, (ushort)TerrainData.GetDefaultValue(eCubeTypes.OreCoal)))
 					{
 						mStateTimer = 1f;
 					}
@@ -504,15 +504,15 @@ public class IntroManager
 				{
 					mStateTimer = 1f;
 				}
-				if (!BuildBaseBlockOrientation(groundx - 1L, groundy, groundz, 154, (ushort)TerrainData.GetDefaultValue(154), 65))
+				if (!BuildBaseBlockOrientation(groundx - 1L, groundy, groundz, eCubeTypes.ChevronBlackYellow, (ushort)TerrainData.GetDefaultValue(eCubeTypes.ChevronBlackYellow), 65))
 				{
 					mStateTimer = 1f;
 				}
-				if (!BuildBaseBlockOrientation(groundx - 1L, groundy, groundz - 1L, 154, (ushort)TerrainData.GetDefaultValue(154), 65))
+				if (!BuildBaseBlockOrientation(groundx - 1L, groundy, groundz - 1L, eCubeTypes.ChevronBlackYellow, (ushort)TerrainData.GetDefaultValue(eCubeTypes.ChevronBlackYellow), 65))
 				{
 					mStateTimer = 1f;
 				}
-				if (!BuildBaseBlockOrientation(groundx - 2L, groundy, groundz, 154, (ushort)TerrainData.GetDefaultValue(154), 65))
+				if (!BuildBaseBlockOrientation(groundx - 2L, groundy, groundz, eCubeTypes.ChevronBlackYellow, (ushort)TerrainData.GetDefaultValue(eCubeTypes.ChevronBlackYellow), 65))
 				{
 					mStateTimer = 1f;
 				}

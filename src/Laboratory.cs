@@ -1409,7 +1409,7 @@ public class Laboratory : MachineEntity, PowerConsumerInterface
 		HashSet<Segment> hashSet = new HashSet<Segment>();
 		try
 		{
-			WorldScript.mLocalPlayer.mResearch.GiveResearch(535, 0);
+			WorldScript.mLocalPlayer.mResearch.GiveResearch(eCubeTypes.Laboratory, 0);
 			for (int i = -1; i <= 1; i++)
 			{
 				for (int j = -1; j <= 1; j++)

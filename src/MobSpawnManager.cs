@@ -487,7 +487,7 @@ public class MobSpawnManager
 				}
 				if (cubeNoChecking == eCubeTypes.Giger || WorldScript.instance.mWorldData.mrWorldTimePlayed > 3600f)
 				{
-					WorldScript.instance.BuildFromEntity(segment, lx, ly, lz, 651, TerrainData.GetDefaultValue(651));
+					WorldScript.instance.BuildFromEntity(segment, lx, ly, lz, eCubeTypes.SurfaceHiveSpawn, TerrainData.GetDefaultValue(eCubeTypes.SurfaceHiveSpawn));
 					j = 999;
 					break;
 				}

@@ -228,7 +228,7 @@ public class MoleMachineMob : MobEntity
 		// Missing, ungenerated or destroyed segments are left untouched.
 		if (!(segment == null) && segment.mbInitialGenerationComplete && !segment.mbDestroyed)
 		{
-			WorldScript.instance.BuildFromEntity(segment, lBuildX, lBuildY, lBuildZ, 1, TerrainData.GetDefaultValue(1));
+			WorldScript.instance.BuildFromEntity(segment, lBuildX, lBuildY, lBuildZ, eCubeTypes.Air, TerrainData.GetDefaultValue(eCubeTypes.Air));
 		}
 	}
 

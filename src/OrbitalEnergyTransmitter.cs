@@ -495,7 +495,7 @@ public class OrbitalEnergyTransmitter : MachineEntity, PowerConsumerInterface
 		bool result = true;
 		try
 		{
-			WorldScript.mLocalPlayer.mResearch.GiveResearch(544, 0);
+			WorldScript.mLocalPlayer.mResearch.GiveResearch(eCubeTypes.OrbitalEnergyTransmitter, 0);
 			for (int i = MB_MIN_Y; i <= MB_MAX_Y; i++)
 			{
 				for (int j = MB_MIN_Z; j <= MB_MAX_Z; j++)

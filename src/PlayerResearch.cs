@@ -1015,11 +1015,11 @@ public class PlayerResearch
             GiveResearch(i);
         }
 
-        GiveResearch((ushort)1, (ushort)0);
-        GiveResearch((ushort)514, (ushort)0);
-        GiveResearch((ushort)520, (ushort)0);
-        GiveResearch((ushort)512, (ushort)0);
-        GiveResearch((ushort)502, (ushort)0);
+        GiveResearch(eCubeTypes.Air, (ushort)0);
+        GiveResearch(eCubeTypes.ResearchStation, (ushort)0);
+        GiveResearch(eCubeTypes.ManufacturingPlant, (ushort)0);
+        GiveResearch(eCubeTypes.OreSmelter, (ushort)0);
+        GiveResearch(eCubeTypes.CentralPowerHub, (ushort)0);
     }
     #endregion
 

@@ -351,7 +351,7 @@ public class Quarry : MachineEntity, PowerConsumerInterface
 		StorageHopper chevronHopper = null;
 		for (int i = 0; i < mnNumAttachedHoppers; i++)
 		{
-			if (maAttachedHoppers[i].CountHowManyOfType(124, TerrainData.GetDefaultValue(124)) <= 0)
+			if (maAttachedHoppers[i].CountHowManyOfType(eCubeTypes.ChevronRedWhite, TerrainData.GetDefaultValue(eCubeTypes.ChevronRedWhite)) <= 0)
 			{
 				continue;
 			}
@@ -385,7 +385,7 @@ public class Quarry : MachineEntity, PowerConsumerInterface
 					mbMissingChevrons = false;
 					if (BuildChevron(checkX, checkY, checkZ, 124))
 					{
-						if (!chevronHopper.RemoveInventoryCube(124))
+						if (!chevronHopper.RemoveInventoryCube(eCubeTypes.ChevronRedWhite))
 						{
 							Debug.LogError("Error, storage hopper said it had chevrons, but it didn't seem to!");
 						}

@@ -149,7 +149,7 @@ public class RaygunProjectile : MonoBehaviour
 								// Server-side enemy shots place block type 1 at the struck
 								// coordinate if it is one of the listed types and its segment is
 								// in a good state.
-								WorldScript.instance.BuildFromEntity(localSegment, mnX, mnY, mnZ, 1, TerrainData.GetDefaultValue(1));
+								WorldScript.instance.BuildFromEntity(localSegment, mnX, mnY, mnZ, eCubeTypes.Air, TerrainData.GetDefaultValue(eCubeTypes.Air));
 							}
 						}
 					}

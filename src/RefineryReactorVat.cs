@@ -927,7 +927,7 @@ public class RefineryReactorVat : MachineEntity, PowerConsumerInterface
 		{
 			// Research is granted to the local player before building, so it is granted even if
 			// the build stops early.
-			WorldScript.mLocalPlayer.mResearch.GiveResearch(523, 0);
+			WorldScript.mLocalPlayer.mResearch.GiveResearch(eCubeTypes.RefineryReactorVat, 0);
 			for (int i = -1; i <= 1; i++) {
 				for (int j = -1; j <= 1; j++) {
 					for (int k = -1; k <= 1; k++) {

@@ -189,7 +189,7 @@ public class SurvivalPlayerScript : MonoBehaviour
 			}
 			else
 			{
-				WorldScript.mLocalPlayer.mResearch.GiveResearch((ushort)5, TerrainData.GetDefaultValue((ushort)5));
+				WorldScript.mLocalPlayer.mResearch.GiveResearch(eCubeTypes.Wood, TerrainData.GetDefaultValue(eCubeTypes.Wood));
 			}
 		}
 	}

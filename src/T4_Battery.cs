@@ -444,7 +444,7 @@ public class T4_Battery : MachineEntity, PowerConsumerInterface
 		bool result = true;
 		try
 		{
-			WorldScript.mLocalPlayer.mResearch.GiveResearch(546, 0);
+			WorldScript.mLocalPlayer.mResearch.GiveResearch(eCubeTypes.PowerStorageBlock_T4, 0);
 			for (int i = MB_MIN_Y; i <= MB_MAX_Y; i++)
 			{
 				for (int j = MB_MIN_Z; j <= MB_MAX_Z; j++)

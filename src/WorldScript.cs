@@ -1991,7 +1991,7 @@ public class WorldScript : MonoBehaviour
 
 
                             //	What follows will likly be deprecated, but don't have time to refine
-                            if (lSegment.GetCube((long)lnWorldX, (long)lnWorldY, (long)lnWorldZ) == 1)
+                            if (lSegment.GetCube((long)lnWorldX, (long)lnWorldY, (long)lnWorldZ) == eCubeTypes.Air)
                             {
                                 count2++; //more for debug
                             }
@@ -2325,12 +2325,12 @@ public class WorldScript : MonoBehaviour
                                 count2++; //more for debug
                                 if (y <= -(int)(size / 2))
                                 {
-                                    if (lnOffsetY > 1 && lSegment.GetCube((long)(lnWorldX), (long)(lnWorldY - 1), (long)(lnWorldZ)) != 1) //make sure there's something to stick to.
+                                    if (lnOffsetY > 1 && lSegment.GetCube((long)(lnWorldX), (long)(lnWorldY - 1), (long)(lnWorldZ)) != eCubeTypes.Air) //make sure there's something to stick to.
                                     {
                                         if (random.Next(0, 50) == 0)
                                         {
                                             //another quick way of putting ideal ore in empty space
-                                            BuildFromEntity(lSegment, lnWorldX, lnWorldY, lnWorldZ, 166, TerrainData.GetDefaultValue(166));
+                                            BuildFromEntity(lSegment, lnWorldX, lnWorldY, lnWorldZ, eCubeTypes.ArachnidRock, TerrainData.GetDefaultValue(eCubeTypes.ArachnidRock));
                                         }
                                     }
                                 }
