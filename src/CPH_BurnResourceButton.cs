@@ -7,37 +7,37 @@ public class CPH_BurnResourceButton : MonoBehaviour
         if (isDown && CentralPowerHubPanelScript.instance.mSelectedHub != null && CentralPowerHubPanelScript.instance.mSelectedHub.mrTimeLeftToConsumeMaterial <= 0f)
         {
             ushort lType = 0;
-            if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(87) > 0) //BM
+            if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(eCubeTypes.OreCoal) > 0) //BM
             {
-                lType = 87;
+                lType = eCubeTypes.OreCoal;
             }
-            else if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(5) > 0) //Wood
+            else if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(eCubeTypes.Wood) > 0) //Wood
             {
-                lType = 5;
+                lType = eCubeTypes.Wood;
             }
-            else if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(46) > 0) //Bio-Fuel
+            else if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(eCubeTypes.WoodInlay) > 0) //Bio-Fuel
             {
-                lType = 46;
+                lType = eCubeTypes.WoodInlay;
             }
-            else if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(14) > 0) //Coal
+            else if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(eCubeTypes.Tree) > 0) //Coal
             {
-                lType = 14;
+                lType = eCubeTypes.Tree;
             }
-            else if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(80) > 0) //Sapling
+            else if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(eCubeTypes.TreeStump) > 0) //Sapling
             {
-                lType = 80;
+                lType = eCubeTypes.TreeStump;
             }
-            else if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(21) > 0) //Hazmat Chute
+            else if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(eCubeTypes.Snow) > 0) //Hazmat Chute
             {
-                lType = 21;
+                lType = eCubeTypes.Snow;
             }
-            else if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(4) > 0) //Metal Parts
+            else if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(eCubeTypes.Dirt) > 0) //Metal Parts
             {
-                lType = 4;
+                lType = eCubeTypes.Dirt;
             }
-            else if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(199) > 0) //Carbon Fibre Plates
+            else if (WorldScript.mLocalPlayer.mInventory.GetCubeTypeCount(eCubeTypes.RoughHewnRock) > 0) //Carbon Fibre Plates
             {
-                lType = 199;
+                lType = eCubeTypes.RoughHewnRock;
             }
             if (lType != 0 && CentralPowerHubPanelScript.BurnResource(WorldScript.mLocalPlayer, CentralPowerHubPanelScript.instance.mSelectedHub, lType))
             {

@@ -174,7 +174,7 @@ public class CreeperEntity : MachineEntity
 
         // On reaching the target cube, the offset resets so a new tendril starts from the spawner,
         // whether or not the entity lookup succeeds.
-        if (lType == 503)
+        if (lType == eCubeTypes.OreExtractor)
         {
             Debug.LogWarning("Alien Tendril has successfully snared an OE!");
             Segment lSegment = AttemptGetSegment(mnX + mnSearchX, mnY + mnSearchY, mnZ + mnSearchZ);
@@ -199,7 +199,7 @@ public class CreeperEntity : MachineEntity
             return;
         }
         // Passing through existing tendril cubes only moves the head on, without building.
-        if (lType == 565 || lType == 566)
+        if (lType == eCubeTypes.CreeperSpawn || lType == eCubeTypes.CreeperTendril)
         {
             UpdateTendrilSearch();
             return;
@@ -209,9 +209,9 @@ public class CreeperEntity : MachineEntity
         bool bOccupied = false;
         if (TerrainData.hasEntity(lType)) bOccupied = true;
         if (TerrainData.hasObject(lType)) bOccupied = true;
-        if (lType == 23) bOccupied = true;
-        if (lType == 11) bOccupied = true;
-        if (lType == 22) bOccupied = true;
+        if (lType == eCubeTypes.ReinforcedCobble) bOccupied = true;
+        if (lType == eCubeTypes.ReinforcedWood) bOccupied = true;
+        if (lType == eCubeTypes.ReinforcedRock) bOccupied = true;
 
 
 
@@ -327,7 +327,7 @@ public class CreeperEntity : MachineEntity
             return;
         }
 
-        if (lType == 503)
+        if (lType == eCubeTypes.OreExtractor)
         {
             SetNewState(eState.ExtendingTendril);
             Debug.LogWarning("Alien Tendril located vibrations from Ore Extractor and is seeking it!");

@@ -6,7 +6,7 @@ using UnityEngine;
 public class CrystalOreGenerator : RockGenerator 
 {
 		public ushort mAddValue = 100;
-		public ushort mAddType = 152;
+		public ushort mAddType = eCubeTypes.OreCrystal;
 
 		public override void GenerateCubes(Segment s,TerrainGenerator parent, PerlinCache cache) 
 		{

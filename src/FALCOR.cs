@@ -671,7 +671,7 @@ public class FALCOR : MachineEntity, PowerConsumerInterface
             Segment lSegment = this.AttemptGetSegment(lAttachedHopperX, lAttachedHopperY, lAttachedHopperZ);
             if (lSegment == null) { continue; }
             ushort lType = lSegment.GetCube(lAttachedHopperX, lAttachedHopperY, lAttachedHopperZ);
-            if (lType == 505)
+            if (lType == eCubeTypes.StorageHopper)
             {
                 // This counter is raised for each hopper-type cube and lowered for each accepted
                 // one.

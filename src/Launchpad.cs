@@ -404,7 +404,7 @@ public class LaunchPad : MachineEntity, PowerConsumerInterface
         }
 
         ushort lnType = checkSegment.GetCube(checkX, checkY, checkZ);
-        if (lnType == 163)
+        if (lnType == eCubeTypes.RocketComponent)
         {
             CubeData checkData = checkSegment.GetCubeData(checkX, checkY, checkZ);
             SpawnableObjectEnum Spawnable = SpawnableObjectManagerScript.instance.GetSpawnableType(lnType, 0, checkData.mValue);

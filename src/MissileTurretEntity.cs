@@ -482,7 +482,7 @@ public class MissileTurretEntity : MachineEntity, PowerConsumerInterface
             if (lSegment != null)
             {
                 ushort lType = lSegment.GetCube(lnX, lnY, lnZ);
-                if (lType == 505) // 505 is the storage hopper cube
+                if (lType == eCubeTypes.StorageHopper) // 505 is the storage hopper cube
                 {
                     // Counted as invalid first, then un-counted if it passes every filter. What
                     // remains is the number of hoppers that were seen but rejected.

@@ -73,7 +73,7 @@ public class PlayerBuildToMeScript : MonoBehaviour {
 			if ( Input.GetButton( "Fast Build" ) )
 			{
 				mPlayer = WorldScript.mLocalPlayer;
-				if ( mPlayer.mBuildType == 526 )
+				if ( mPlayer.mBuildType == eCubeTypes.StorageCrate )
 					return;
 
 				mbBuild2MeActive = true;

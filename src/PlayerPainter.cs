@@ -145,7 +145,7 @@ public class PlayerPainter
                     long lZ = mPlayer.mPlayerFrustrum.mOriginZ + (int)mPlayer.mPlayerBlockPicker.selectBlockPos.z;
 
                     //Colourise torches
-                    if (mPlayer.mPlayerBlockPicker.selectBlockType == 20)
+                    if (mPlayer.mPlayerBlockPicker.selectBlockType == eCubeTypes.Torch)
                     {
                         DLCOwnership.CheckDLC();
                         if (DLCOwnership.mbHasDapperDLC == true)

@@ -327,33 +327,33 @@ public class PyrothermicGenerator : GeneratorEntity {
         WorkSmoke = BurnSmoke;
         // Type 170 selects a different particle system as well as a different colour. Types 5, 0
         // and 87 share the burn smoke and differ only in lifetime.
-        if (mBurnType == 170) {
+        if (mBurnType == eCubeTypes.OreEnrichedCoal) {
             WorkSmoke = EnrichedSmoke;
         }
 
         if (mBurnType == 0) {
             WorkSmoke.startColor = Color.white;
         }
-        if (mBurnType == 5) {
+        if (mBurnType == eCubeTypes.Wood) {
             WorkSmoke.startColor = Color.white;
         }
-        if (mBurnType == 87) {
+        if (mBurnType == eCubeTypes.OreCoal) {
             WorkSmoke.startColor = Color.white;
         }
-        if (mBurnType == 170) {
+        if (mBurnType == eCubeTypes.OreEnrichedCoal) {
             WorkSmoke.startColor = Color.green;
         }
 
         if (mBurnType == 0) {
             WorkSmoke.startLifetime = 0.5f;
         }
-        if (mBurnType == 5) {
+        if (mBurnType == eCubeTypes.Wood) {
             WorkSmoke.startLifetime = 1.0f;
         }
-        if (mBurnType == 87) {
+        if (mBurnType == eCubeTypes.OreCoal) {
             WorkSmoke.startLifetime = 2.0f;
         }
-        if (mBurnType == 170) {
+        if (mBurnType == eCubeTypes.OreEnrichedCoal) {
             WorkSmoke.startLifetime = 2.5f;
         }
 
@@ -382,14 +382,14 @@ public class PyrothermicGenerator : GeneratorEntity {
         mBurnType = 0;
         mnBurns++;
 
-        if (lType == 170) {
+        if (lType == eCubeTypes.OreEnrichedCoal) {
             mrCaloriesInConsumedMaterial = SurvivalData.EnrichedFossileJoule;
             // Stats with Burning of Coal
             GameManager.mnCoalBurned += 1;
             GameManager.mnTotalCoalBurnedInCurrentMinute += 1;
             mBurnType = lType;
         }
-        if (lType == 87) {
+        if (lType == eCubeTypes.OreCoal) {
             mrCaloriesInConsumedMaterial = SurvivalData.FossileJoule;
             // Stats with Burning of Coal
             GameManager.mnCoalBurned += 1;
@@ -398,14 +398,14 @@ public class PyrothermicGenerator : GeneratorEntity {
         }
 
         // All these item types burn with the wooden energy value.
-        if (lType == 5 ||
-            lType == 46 ||
-            lType == 14 ||
-                lType == 80 ||
-            lType == 165) {
+        if (lType == eCubeTypes.Wood ||
+            lType == eCubeTypes.WoodInlay ||
+            lType == eCubeTypes.Tree ||
+                lType == eCubeTypes.TreeStump ||
+            lType == eCubeTypes.AlienPlant) {
 
             mrCaloriesInConsumedMaterial = SurvivalData.WoodenJoule;
-            mBurnType = 5;
+            mBurnType = eCubeTypes.Wood;
         }
 
         // Every fuel burns for the same time. Richer fuel therefore gives a higher

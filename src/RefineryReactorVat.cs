@@ -98,7 +98,7 @@ public class RefineryReactorVat : MachineEntity, PowerConsumerInterface
 					// Check if any of the blocks are vat blocks which are not already placed
 					ushort ct_CubeValue = ct_Seg.GetCube(mnX + k, mnY + i, mnZ + j);
 					bool ct_IsVat = false;
-					if (ct_CubeValue == 523) {
+					if (ct_CubeValue == eCubeTypes.RefineryReactorVat) {
 						RefineryReactorVat ct_VatBlock = ct_Seg.FetchEntity(eSegmentEntity.RefineryReactorVat, mnX + k, mnY + i, mnZ + j) as RefineryReactorVat;
 						// A vat cube with no entity yet also aborts. Treating it as a non-vat
 						// would wrongly clear candidates.
@@ -201,7 +201,7 @@ public class RefineryReactorVat : MachineEntity, PowerConsumerInterface
 				return;
 			}
 			ushort center_CubeValue = center_Seg.GetCube(centerX, centerY, centerZ);
-			if (center_CubeValue == 523)
+			if (center_CubeValue == eCubeTypes.RefineryReactorVat)
 			{
 				centerVat = center_Seg.FetchEntity(eSegmentEntity.RefineryReactorVat, centerX, centerY, centerZ) as RefineryReactorVat;
 				if (centerVat == null)
@@ -446,7 +446,7 @@ public class RefineryReactorVat : MachineEntity, PowerConsumerInterface
 						
 						// Check if any of the blocks are vat blocks which are not already placed
 						ushort ct_CubeValue = ct_Seg.GetCube (x, y, z);
-						if (ct_CubeValue == 523) {
+						if (ct_CubeValue == eCubeTypes.RefineryReactorVat) {
 							RefineryReactorVat ct_VatBlock = ct_Seg.FetchEntity (eSegmentEntity.RefineryReactorVat, x, y, z) as RefineryReactorVat;
 							if (ct_VatBlock == null) {
 								// No entity - refuse to do anything this frame!
@@ -522,7 +522,7 @@ public class RefineryReactorVat : MachineEntity, PowerConsumerInterface
 		
 		// Check this block is indeed a controller
 		ushort ct_CubeValue = ct_Seg.GetCube(x, y, z);
-		if (ct_CubeValue == 522) {
+		if (ct_CubeValue == eCubeTypes.RefineryController) {
 			controller = ct_Seg.FetchEntity(eSegmentEntity.RefineryController, x, y, z) as RefineryController;
 			if (controller == null) {
 				// No entity
@@ -562,7 +562,7 @@ public class RefineryReactorVat : MachineEntity, PowerConsumerInterface
 						}
 
 						ushort vat_cube = vat_Seg.GetCube(x, y, z);
-						if (vat_cube == 523) {
+						if (vat_cube == eCubeTypes.RefineryReactorVat) {
 							// Got a vat - deal with it
 							RefineryReactorVat vat_vat = vat_Seg.FetchEntity(eSegmentEntity.RefineryReactorVat, x, y, z) as RefineryReactorVat;
 							if (vat_vat == null) {
@@ -626,7 +626,7 @@ public class RefineryReactorVat : MachineEntity, PowerConsumerInterface
 		
 		// Check this block is indeed a vat
 		ushort ct_CubeValue = ct_Seg.GetCube(x, y, z);
-		if (ct_CubeValue == 523) {
+		if (ct_CubeValue == eCubeTypes.RefineryReactorVat) {
 			RefineryReactorVat neighbourReactor = ct_Seg.FetchEntity(eSegmentEntity.RefineryReactorVat, x, y, z) as RefineryReactorVat;
 			if (neighbourReactor == null) {
 				return false;
@@ -854,7 +854,7 @@ public class RefineryReactorVat : MachineEntity, PowerConsumerInterface
 					// Check if any of the blocks are vat blocks which are not already placed
 					ushort ct_CubeValue = ct_Seg.GetCube(lastX + k, lastY + i, lastZ + j);
 					bool ct_IsVat = false;
-					if (ct_CubeValue == 600) {
+					if (ct_CubeValue == eCubeTypes.MachinePlacementBlock) {
 						ushort ct_PlacementValue = ct_Seg.GetCubeData(lastX + k, lastY + i, lastZ + j).mValue;
 						if (ct_PlacementValue == 1) {
 							// Blocks marked as vats that have no registered vat-links
