@@ -14,7 +14,6 @@ public class SmelterMachineWindow : BaseMachineWindow
 	public const string InterfaceTakeBars = "TakeBars";
 
 	static bool dirty = false;
-	private static Player dragPlayer;
 	OreSmelter.eState lastState;
 	ushort lastInputType = 0;
 	int lastInputCount = 0;
@@ -305,15 +304,7 @@ public class SmelterMachineWindow : BaseMachineWindow
 
 	public static bool FeedOres(Player player, OreSmelter smelter, ItemBase sourceItem)
 	{		
-		dragPlayer = player;
-		try
-		{
-			HandleItemDragStatic("input_hopper", sourceItem, DummyDragDelegate, smelter);
-		}
-		finally
-		{
-			dragPlayer = null;
-		}
+		HandleItemDragStatic("input_hopper", sourceItem, DummyDragDelegate, smelter, player);
 		return true;
 	}
 
@@ -458,10 +449,10 @@ public class SmelterMachineWindow : BaseMachineWindow
 	
 	public override void HandleItemDrag(string name, ItemBase draggedItem, DragAndDropManager.DragRemoveItem dragDelegate, SegmentEntity targetEntity)
 	{
-		HandleItemDragStatic(name, draggedItem, dragDelegate, targetEntity);
+		HandleItemDragStatic(name, draggedItem, dragDelegate, targetEntity, WorldScript.mLocalPlayer);
 	}
 
-	public static void HandleItemDragStatic(string name, ItemBase draggedItem, DragAndDropManager.DragRemoveItem dragDelegate, SegmentEntity targetEntity)
+	public static void HandleItemDragStatic(string name, ItemBase draggedItem, DragAndDropManager.DragRemoveItem dragDelegate, SegmentEntity targetEntity, Player player)
 	{
 		OreSmelter smelter = targetEntity as OreSmelter;
 		if(name.Equals("input_hopper"))
@@ -474,7 +465,6 @@ public class SmelterMachineWindow : BaseMachineWindow
 			if(!smelter.IsValidIngredient(draggedItem))
 				return;
 
-			Player player = dragPlayer != null ? dragPlayer : WorldScript.mLocalPlayer;
 			if(!player.mResearch.IsKnown(draggedStack.mCubeType, draggedStack.mCubeValue))
 				return;
 			
