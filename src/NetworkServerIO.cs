@@ -1400,6 +1400,10 @@ public class NetworkServerIO
 			return;
 		}
 
+		if (connection.mState != eNetworkConnectionState.WaitingOnWorldData && connection.mState != eNetworkConnectionState.Playing) {
+			return;
+		}
+
 		connection.mState = eNetworkConnectionState.Playing;
 		double update = inc.ReadTime(true);
 
