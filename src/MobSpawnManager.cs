@@ -130,8 +130,12 @@ public class MobSpawnManager
 		maMobsToSpawnThisSubWave = new int[23];
 		lPath = DiskWorld.GetCurrentWorldDir();
 		// Same file name as TD_FILE; Save writes here, with ".temp", ".crc" and ".crc.temp"
-		// siblings next to it.
-		lPath = lPath + Path.DirectorySeparatorChar + "Survival_TD.dat";
+		// siblings next to it. Until the world's folder is known the path stays null, and Update
+		// sets it when it registers the file.
+		if (lPath != null)
+		{
+			lPath = lPath + Path.DirectorySeparatorChar + "Survival_TD.dat";
+		}
 		mnSubWaveLevel = 0;
 	}
 
@@ -171,7 +175,7 @@ public class MobSpawnManager
 		string lCrcTempPath = lPath + ".crc.temp";
 		try
 		{
-			using (FileStream fileStream = new FileStream(lTempPath, FileMode.Create, FileAccess.Write))
+			using (FileStream fileStream = new FileStream(lTempPath, FileMode.Create, FileAccess.ReadWrite))
 			{
 				using (BinaryWriter binaryWriter = new BinaryWriter(fileStream))
 				{
@@ -652,6 +656,7 @@ public class MobSpawnManager
 				if (currentWorldDir != null)
 				{
 					currentWorldDir = currentWorldDir + Path.DirectorySeparatorChar + "Survival_TD.dat";
+					lPath = currentWorldDir;
 					mTdFile = WorldScript.instance.mDiskThread.RegisterManagedFile(SaveTdFile, LoadTdFile, currentWorldDir);
 					mTdFile.RequestLoad();
 					return;

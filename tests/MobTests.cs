@@ -137,4 +137,18 @@ public class MobTests : IClassFixture<MobTests.ServerWorld>
 			Assert.Equal(string.Empty, ExceptionsSince(lFrom));
 		});
 	}
+
+	// The tower-defence state as MobSpawnManager.Save writes it, with the checksum that the world's loader checks it by.
+	[Fact]
+	public void TheTowerDefenceStateIsSavedWithItsChecksum()
+	{
+		mWorld.Run(() =>
+		{
+			string lPath = Path.Combine(DiskWorld.GetCurrentWorldDir(), "Survival_TD.dat");
+			File.Delete(lPath + ".crc");
+			MobUpdateThread.instance.mMobSpawnManager.Save();
+			Assert.True(File.Exists(lPath + ".crc"), "no checksum written");
+			Assert.Equal(DiskUtils.CalculateCrc32(lPath), File.ReadAllText(lPath + ".crc"));
+		});
+	}
 }
