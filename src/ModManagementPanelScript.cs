@@ -643,12 +643,14 @@ public class ModManagementPanelScript : MonoBehaviour
             // back button clicked.
             if (name.Equals("Mod_Management_Back_Button"))
             {
-                // The saved list is fully rebuilt from the menu. Server-pinned mods are left out,
-                // so joining a server does not change the player's own choices.
+                // The saved list is fully rebuilt from the menu. Server-pinned mods keep the
+                // player's own saved entry, if any, so joining a server does not change the
+                // player's own choices.
                 mModSettings.Mods.Clear();
                 
                 foreach (ModMenuEntry entry in modEntries)
                 {
+                    ActivatedMod savedMod;
                     if (entry.Active && !entry.RunningOnServer)
                     {
                         ActivatedMod activatedMod = new ActivatedMod();
@@ -656,6 +658,10 @@ public class ModManagementPanelScript : MonoBehaviour
                         activatedMod.Version = entry.Version;
                         activatedMod.Locked = entry.Locked;
                         mModSettings.Mods.Add(activatedMod);
+                    }
+                    else if (entry.RunningOnServer && mActivatedModsById.TryGetValue(entry.Id, out savedMod))
+                    {
+                        mModSettings.Mods.Add(savedMod);
                     }
                 }
                 

@@ -219,6 +219,40 @@ public class MenuTests : IClassFixture<MenuTests.DedicatedServer>
 		});
 	}
 
+	// A mod that the player saved as active for a server, which that server runs too: the mod panel that the server
+	// list's mod button opens keeps the player's own entry when it is left by its back button.
+	[Fact]
+	public void AModSavedForAServerThatRunsItStaysSavedAfterTheModPanel()
+	{
+		Game.Isolated(() =>
+		{
+			string lDir = Path.Combine(Game.DataFolder, "menu-server-mods");
+			string lShared = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
+			Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", lDir);
+			try
+			{
+				Directory.CreateDirectory(Path.Combine(lDir, "Mods/Tester.MenuMod/1"));
+				File.WriteAllText(Path.Combine(lDir, "Mods/Tester.MenuMod/1/mod.config"), "<ModConfiguration><Name>Menu Mod</Name><Version>1</Version></ModConfiguration>");
+				StartMultiplayer();
+				ModServerSettings lServer = new ModServerSettings();
+				lServer.Mods.Add(new ServerMod { Id = "Tester.MenuMod", Name = "Menu Mod", Version = 1 });
+				ModSettings lMine = new ModSettings();
+				lMine.Mods.Add(new ActivatedMod { Id = "Tester.MenuMod", Version = 1 });
+				// As the server list's mod button opens it for a server entry.
+				MainMenuCamScript.instance.ServerManagementPanel.Hide();
+				MainMenuCamScript.instance.ModManagementPanel.Show(true, lServer, lMine);
+				Assert.Equal("This mod is required on this server", Label("Mod_Slot#1_Ping_Label"));
+				Click("Mod_Management_Back_Button");
+				Assert.NotNull(GameObject.Find("ServerManagementPanel"));
+				Assert.Contains(lMine.Mods, m => m.Id == "Tester.MenuMod");
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", lShared);
+			}
+		});
+	}
+
 	[Fact]
 	public void ExitQuits()
 	{
