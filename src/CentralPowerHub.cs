@@ -1342,6 +1342,11 @@ public class CentralPowerHub : MachineEntity
 		return true;
 	}
 
+	public override int GetVersion()
+	{
+		return 1;
+	}
+
 	public override void Write(System.IO.BinaryWriter writer)
 	{
 		if (!mbIsCenter)
@@ -1355,12 +1360,9 @@ public class CentralPowerHub : MachineEntity
 		writer.Write(Health);
 		writer.Write(Destroyed);
 
-		// Only the low byte of each consumption value survives a save: the cast truncates toward
-		// zero and wraps modulo 256, so 300.7 seconds is stored as 44. Read restores these three
-		// from single bytes in the same order.
-		writer.Write((byte) mrTimeLeftToConsumeMaterial);
-		writer.Write((byte) mrCaloriesPerSec);
-		writer.Write((byte) mrCaloriesLeftToConsume);
+		writer.Write(mrTimeLeftToConsumeMaterial);
+		writer.Write(mrCaloriesPerSec);
+		writer.Write(mrCaloriesLeftToConsume);
 
 		writer.Write(mnMissilesFired);
 		writer.Write(mrStoredTimeOfDay);
@@ -1373,8 +1375,8 @@ public class CentralPowerHub : MachineEntity
 			return;
 
 		// Field order here mirrors Write exactly: four floats, health, destroyed flag, three
-		// bytes, missile count, time of day. Changing one side without the other misaligns every
-		// later value.
+		// consumption floats, missile count, time of day. Changing one side without the other
+		// misaligns every later value.
 		mrCurrentPower = reader.ReadSingle();
 		mrMaxPower = reader.ReadSingle();
 
@@ -1388,11 +1390,19 @@ public class CentralPowerHub : MachineEntity
 		Debug.LogWarning( "CPH loaded with health of " + Health );
 		Destroyed = reader.ReadBoolean();
 
-		// These three bytes must be read in the same order Write emits them; each comes back as a
-		// whole number from 0 to 255.
-		mrTimeLeftToConsumeMaterial = reader.ReadByte();
-		mrCaloriesPerSec = reader.ReadByte();
-		mrCaloriesLeftToConsume = reader.ReadByte();
+		// Version 0 saves kept these three as single bytes, each a whole number from 0 to 255.
+		if (entityVersion == 0)
+		{
+			mrTimeLeftToConsumeMaterial = reader.ReadByte();
+			mrCaloriesPerSec = reader.ReadByte();
+			mrCaloriesLeftToConsume = reader.ReadByte();
+		}
+		else
+		{
+			mrTimeLeftToConsumeMaterial = reader.ReadSingle();
+			mrCaloriesPerSec = reader.ReadSingle();
+			mrCaloriesLeftToConsume = reader.ReadSingle();
+		}
 
 		// Values above one million or below zero are reset to zero, so a corrupt count cannot
 		// carry forward.

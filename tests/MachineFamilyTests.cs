@@ -55,7 +55,17 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 			// The base is laid out round the hub's centre block (IntroManager.UpdateSpawnBase), with easy resources.
 			WorldData lData = WorldScript.instance.mWorldData;
 			long x = lData.mCPHCoordX, y = lData.mCPHCoordY - 1, z = lData.mCPHCoordZ - 1;
-			Fetch<CentralPowerHub>(x, y + 1, z + 1);
+			CentralPowerHub lHub = Fetch<CentralPowerHub>(x, y + 1, z + 1);
+
+			// A hub burning coal, saved and read back (a hub of its own, out of the world's updates): its fuel is kept whole.
+			CentralPowerHub lBurning = new CentralPowerHub(lHub.mSegment, x, y + 1, z + 1, eCubeTypes.CentralPowerHub, 0, 0);
+			lBurning.AddResourceToConsume(eCubeTypes.OreCoal);
+			MemoryStream lSaved = new MemoryStream();
+			lBurning.Write(new BinaryWriter(lSaved));
+			CentralPowerHub lRead = new CentralPowerHub(lHub.mSegment, x, y + 1, z + 1, eCubeTypes.CentralPowerHub, 0, 0);
+			lRead.Read(new BinaryReader(new MemoryStream(lSaved.ToArray())), lBurning.GetVersion());
+			Assert.Equal(lBurning.mrCaloriesLeftToConsume, lRead.mrCaloriesLeftToConsume);
+			Assert.Equal(lBurning.mrTimeLeftToConsumeMaterial, lRead.mrTimeLeftToConsumeMaterial);
 			Fetch<ResearchStation>(x, y, z + 3);
 			ManufacturingPlant lPlant = Fetch<ManufacturingPlant>(x - 2, y, z + 1);
 			Assert.Equal(50, Fetch<ManufacturingPlantModule>(x - 2, y + 1, z + 1).mValue);
