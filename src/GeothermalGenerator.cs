@@ -861,7 +861,7 @@ public class GeothermalGenerator : MachineEntity
 
 	public override bool ShouldSave()
 	{
-		return false;
+		return true;
 	}
 
 	public override void Write(BinaryWriter writer)

@@ -304,6 +304,10 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 					if (lConsumer.GetRemainingPowerCapacity() > 0) lConsumer.DeliverPower(lConsumer.GetRemainingPowerCapacity());
 				Game.RunUntil(() => false, 60);
 				None(NewExceptions(lFrom));
+				// A generator holding power when the world is left.
+				GeothermalGenerator lGenerator = lMade.OfType<GeothermalGenerator>().Single();
+				lGenerator.mrCurrentPower = 100f;
+				lGenerator.MarkDirtyDelayed();
 				Game.Server.Leave();
 
 				// Each segment as the next start reads it, through the world's own disk code (as ServerTests does).
@@ -313,6 +317,7 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 				Dictionary<string, Segment> lSegments = new Dictionary<string, Segment>();
 				Dictionary<string, ZipArchive> lArchives = new Dictionary<string, ZipArchive>();
 				string[] lLoadedAs = new string[Kinds.Length];
+				float lLoadedPower = 0f;
 				for (int i = 0; i < Kinds.Length; i++)
 				{
 					long x = lAt[i][0], y = lAt[i][1], z = lAt[i][2];
@@ -332,8 +337,10 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 					}
 					SegmentEntity lEntity = lLoaded.SearchEntity(x, y, z);
 					lLoadedAs[i] = lLoaded.GetCube(x, y, z) + " " + (lEntity == null ? "none" : lEntity.GetType().Name);
+					if (lEntity is GeothermalGenerator) lLoadedPower = ((GeothermalGenerator)lEntity).mrCurrentPower;
 				}
 				None(string.Join(", ", Enumerable.Range(0, Kinds.Length).Where(i => lLoadedAs[i] != Kinds[i][0] + " " + Kinds[i][2]).Select(i => Kinds[i][2] + " loaded as " + lLoadedAs[i]).ToArray()));
+				Assert.True(lLoadedPower >= 100f, "the generator's power loaded as " + lLoadedPower);
 				None(NewExceptions(lFrom));
 			});
 		}
