@@ -1556,7 +1556,7 @@ public class BlastFurnace : MachineEntity, PowerConsumerInterface
 
 	public override bool ShouldSave()
 	{
-		return false;
+		return true;
 	}
 
 	/// <summary>

@@ -317,7 +317,7 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 				Dictionary<string, Segment> lSegments = new Dictionary<string, Segment>();
 				Dictionary<string, ZipArchive> lArchives = new Dictionary<string, ZipArchive>();
 				string[] lLoadedAs = new string[Kinds.Length];
-				float lLoadedPower = 0f;
+				float lLoadedPower = 0f, lFurnacePower = 0f;
 				for (int i = 0; i < Kinds.Length; i++)
 				{
 					long x = lAt[i][0], y = lAt[i][1], z = lAt[i][2];
@@ -338,9 +338,11 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 					SegmentEntity lEntity = lLoaded.SearchEntity(x, y, z);
 					lLoadedAs[i] = lLoaded.GetCube(x, y, z) + " " + (lEntity == null ? "none" : lEntity.GetType().Name);
 					if (lEntity is GeothermalGenerator) lLoadedPower = ((GeothermalGenerator)lEntity).mrCurrentPower;
+					if (lEntity is BlastFurnace) lFurnacePower = ((BlastFurnace)lEntity).mrCurrentPower;
 				}
 				None(string.Join(", ", Enumerable.Range(0, Kinds.Length).Where(i => lLoadedAs[i] != Kinds[i][0] + " " + Kinds[i][2]).Select(i => Kinds[i][2] + " loaded as " + lLoadedAs[i]).ToArray()));
 				Assert.True(lLoadedPower >= 100f, "the generator's power loaded as " + lLoadedPower);
+				Assert.True(lFurnacePower > 0f, "the blast furnace's power loaded as " + lFurnacePower);
 				None(NewExceptions(lFrom));
 			});
 		}
