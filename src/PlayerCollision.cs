@@ -700,7 +700,7 @@ public class PlayerCollision {
 	
 	/// <summary>
 	/// Returns true if this point is blocked by a cube, a collider, or a segment that is not ready.
-	/// partialBlocksFound is set by reference only through the caller's flag name.
+	/// partialBlocksFound is set when a collider blocks the point, so the caller samples more heights.
 	/// </summary>
 	private bool ResolveBoundaryPoint(ResolveMovementResults data,
 													long sourcePosX, long sourcePosY, long sourcePosZ,
@@ -757,6 +757,7 @@ public class PlayerCollision {
 				if(newOffsetY > colliderOffsetY + collider.mrOffsetY && newOffsetY < colliderOffsetY + collider.mrOffsetY + collider.mrSizeY){
 				
 					if(newOffsetZ > colliderOffsetZ + collider.mrOffsetZ && newOffsetZ < colliderOffsetZ + collider.mrOffsetZ +  collider.mrSizeZ){
+						partialBlocksFound = true;
 						
 						
 						

@@ -426,6 +426,29 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 		});
 	}
 
+	[Fact]
+	public void AMoveIntoOneColliderAlsoMeetsAShortColliderBetweenTheSampledHeights()
+	{
+		mWorld.Run(() =>
+		{
+			LocalPlayerScript lPlayer = WorldScript.instance.localPlayerInstance;
+			Vector3 lAt = lPlayer.mPosition;
+			// Eight blocks above the player, mid-cube, in open air: a diagonal step goes through unhindered.
+			lAt = new Vector3(Mathf.Floor(lAt.x) + 0.5f, Mathf.Floor(lAt.y) + 8.1f, Mathf.Floor(lAt.z) + 0.5f);
+			Vector3 lStep = new Vector3(0.1f, 0f, 0.1f);
+			Assert.Equal(lStep, lPlayer.mPlayerCollision.ResolveMovement(false, true, false, lStep, lAt, 0f).mVelocity);
+			long x = (long)Mathf.Floor(lAt.x) + lPlayer.mPlayerFrustrum.mOriginX, y = (long)Mathf.Floor(lAt.y) + lPlayer.mPlayerFrustrum.mOriginY, z = (long)Mathf.Floor(lAt.z) + lPlayer.mPlayerFrustrum.mOriginZ;
+			// A bar ahead along x at the body's height, and a short one ahead along z at the knees, which the feet, body
+			// and head samples pass over and under.
+			int lBar = lPlayer.RegisterCollider(x, y, z, 0.85f, 0.9f, -1.5f, 1f, 0.2f, 4f, 0f, 0f, 0f);
+			int lShort = lPlayer.RegisterCollider(x, y, z, -1.5f, 0.5f, 0.85f, 4f, 0.15f, 1f, 0f, 0f, 0f);
+			Vector3 lResolved = lPlayer.mPlayerCollision.ResolveMovement(false, true, false, lStep, lAt, 0f).mVelocity;
+			lPlayer.UnregisterCollider(lShort);
+			lPlayer.UnregisterCollider(lBar);
+			Assert.Equal(Vector3.zero, lResolved);
+		});
+	}
+
 
 	// A creative world of its own, entered again in a second start: the program runs one world per process at a time.
 	public class EnteredAgain
