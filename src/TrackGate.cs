@@ -474,8 +474,8 @@ public class TrackGate : MachineEntity, TrackNode
             mTrackGateScript.ForwardLaserImpact.SetActive(true);
             Transform impactTransform = mTrackGateScript.ForwardLaserImpact.transform;
             Vector3 f = impactTransform.forward;
-            // Pushes the impact marker out along its own facing by the beam length.
-            impactTransform.position += beamLength * f;
+            // Places the impact marker at the beam's end, the beam length out from the laser along its facing.
+            impactTransform.position = mTrackGateScript.ForwardLaser.transform.position + beamLength * f;
         }
 
         if (mBackwardState == TrackBeamState.Hidden)
@@ -508,7 +508,7 @@ public class TrackGate : MachineEntity, TrackNode
             mTrackGateScript.BackwardLaserImpact.SetActive(true);
             Transform impactTransform = mTrackGateScript.BackwardLaserImpact.transform;
             Vector3 f = impactTransform.forward;
-            impactTransform.position += beamLength * f;
+            impactTransform.position = mTrackGateScript.BackwardLaser.transform.position + beamLength * f;
         }
     }
 

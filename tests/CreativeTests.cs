@@ -449,6 +449,30 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 		});
 	}
 
+	[Fact]
+	public void ATrackGatesBeamEndMarkersStayAtTheBeamEndsWhenTheGateIsRedrawn()
+	{
+		mWorld.Run(() =>
+		{
+			Player lPlayer = WorldScript.mLocalPlayer;
+			long x = lPlayer.mnWorldX, y = lPlayer.mnWorldY + 8, z = lPlayer.mnWorldZ - 20;
+			Assert.True(WorldScript.instance.localPlayerInstance.mPlayerFrustrum.Build(x, y, z, eCubeTypes.TrackGate));
+			TrackGate lGate = null;
+			Assert.True(Game.RunUntil(() => (lGate = WorldScript.instance.GetSegment(x, y, z).SearchEntity(x, y, z) as TrackGate) != null && lGate.mWrapper != null && lGate.mWrapper.mbHasGameObject, 10));
+			TrackGateScript lScript = lGate.mWrapper.mGameObjectList[0].GetComponent<TrackGateScript>();
+			// The first drawing moves the markers out from the gate to the ends of its searching beams.
+			Assert.True(Game.RunUntil(() => lScript.ForwardLaserImpact.transform.position != lScript.ForwardLaser.transform.position && lScript.BackwardLaserImpact.transform.position != lScript.BackwardLaser.transform.position, 5));
+			Vector3 lForward = lScript.ForwardLaserImpact.transform.position, lBackward = lScript.BackwardLaserImpact.transform.position;
+			// A turn of 45 degrees and back redraws both beams twice, their length unchanged.
+			lGate.RotateClockWise();
+			Game.RunUntil(() => false, 1);
+			lGate.RotateCounterClockWise();
+			Game.RunUntil(() => false, 1);
+			Assert.Equal(lForward, lScript.ForwardLaserImpact.transform.position);
+			Assert.Equal(lBackward, lScript.BackwardLaserImpact.transform.position);
+		});
+	}
+
 
 	// A creative world of its own, entered again in a second start: the program runs one world per process at a time.
 	public class EnteredAgain
