@@ -2,7 +2,7 @@ using UnityEngine;
 
 /// <summary>
 /// Hook projectile that flies from its forward direction under light gravity until it lands in a
-/// non-passable cube or in air.
+/// non-passable cube or reaches unloaded terrain.
 /// </summary>
 public class GrappleHookScript : MonoBehaviour
 {
