@@ -247,10 +247,6 @@ public abstract class MobEntity
 		mDistanceToPlayer = 999f;
 		if (GameState.GameStarted && GameState.PlayerSpawned && !(WorldScript.mLocalPlayer == null))
 		{
-			if (DoThreadedRaycastVis)
-			{
-				UpdateRayCastVis();
-			}
 			mbInPlayerRange = mSegment.mbInLocalFrustrum;
 			// Outside the frustum, pending rays are dropped and the mob is treated as visible.
 			if (!mbInPlayerRange)
@@ -268,6 +264,10 @@ public abstract class MobEntity
 			mVectorToPlayer = new Vector3(mnX - lnPlayerX, mnY - lnPlayerY, mnZ - lnPlayerZ);
 			mDistanceToPlayer = mVectorToPlayer.magnitude;
 			mDotWithPlayerForwards = Vector3.Dot(WorldScript.instance.localPlayerInstance.mForwards, mVectorToPlayer);
+			if (DoThreadedRaycastVis)
+			{
+				UpdateRayCastVis();
+			}
 		}
 	}
 }

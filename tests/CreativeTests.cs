@@ -473,6 +473,28 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 		});
 	}
 
+	[Fact]
+	public void AMinecartBuriedInTheRockUnderThePlayerIsHiddenByItsRaysAndOneInTheOpenAirAboveIsSeen()
+	{
+		mWorld.Run(() =>
+		{
+			Player lPlayer = WorldScript.mLocalPlayer;
+			// Its distance is measured before its rays to the player's eye are cast, as each mob update does.
+			Func<long, Minecart_Entity> lCart = (dy) =>
+			{
+				Minecart_Entity lNew = new Minecart_Entity(Minecart_Entity.eMinecartType.Basic);
+				lNew.mnX = lPlayer.mnWorldX; lNew.mnY = lPlayer.mnWorldY + dy; lNew.mnZ = lPlayer.mnWorldZ;
+				Assert.True(Game.RunUntil(() => (lNew.mSegment = WorldScript.instance.GetSegment(lNew.mnX, lNew.mnY, lNew.mnZ)) != null && lNew.mSegment.mbInitialGenerationComplete, 20));
+				return lNew;
+			};
+			Minecart_Entity lBuried = lCart(-20), lAbove = lCart(20);
+			Assert.True(Game.RunUntil(() => { lBuried.UpdatePlayerDistanceInfo(); return !lBuried.mbRaycastVisible; }, 10));
+			Assert.Equal(20f, lBuried.mDistanceToPlayer);
+			lAbove.mbRaycastVisible = false;
+			Assert.True(Game.RunUntil(() => { lAbove.UpdatePlayerDistanceInfo(); return lAbove.mbRaycastVisible; }, 10));
+		});
+	}
+
 
 	// A creative world of its own, entered again in a second start: the program runs one world per process at a time.
 	public class EnteredAgain
