@@ -257,7 +257,8 @@ public class MinionBrainScript {
     }
     void GetTargetPosition()
     {
-        if (meJob == eJob.eGetOrders)
+        // A return point that DoBuild has set is kept; a new minion heads for the throne itself.
+        if (meJob == eJob.eGetOrders && mFinalTarg == Vector3.zero)
         {
             mFinalTarg = OldMobManagerScript.instance.mThronePos;
         }

@@ -151,4 +151,25 @@ public class MobTests : IClassFixture<MobTests.ServerWorld>
 			Assert.Equal(DiskUtils.CalculateCrc32(lPath), File.ReadAllText(lPath + ".crc"));
 		});
 	}
+
+	[Fact]
+	public void ABuilderMinionThatHasBuiltWorksOutItsRouteBackToItsPointBesideTheThrone()
+	{
+		mWorld.Run(() =>
+		{
+			MinionBrainScript lBrain = new MinionBrainScript(new MinionPowerScript());
+			Vector3 lSite = OldMobManagerScript.instance.mThronePos + new Vector3(30f, 0f, 30f);
+			lBrain.Build(ref lSite, 0);
+			// Arrived at the site, it builds for five seconds, then picks where to return to.
+			lBrain.meTask = MinionBrainScript.eTask.eBuilding;
+			lBrain.Update(lSite, 6f);
+			Assert.Equal(MinionBrainScript.eJob.eGetOrders, lBrain.meJob);
+			Vector3 lReturn = lBrain.mFinalTarg;
+			Assert.Equal(OldMobManagerScript.instance.mThronePos.y + 4f, lReturn.y);
+			lBrain.Update(lSite, 0.1f);
+			lBrain.Update(lSite, 0.1f);
+			Assert.Equal(MinionBrainScript.eTask.eGetNextBlockInRoute, lBrain.meTask);
+			Assert.Equal(lReturn, lBrain.mFinalTarg);
+		});
+	}
 }
