@@ -489,9 +489,11 @@ public class UniStormWeatherSystem_C : MonoBehaviour
 				currentTimeOfDay += Time.deltaTime / dayLength;
 			}
 
-			// Wraps by subtracting one, so an overshoot such as 1.02 carries into 0.02.
+			// Wraps by subtracting one and marks hour 24, so the next frame's reset counts the new
+			// day and starts it at 0.
 			if (currentTimeOfDay > 1.0f) {
 				currentTimeOfDay--;
+				Hour = 24;
 			}
 
 			// Maps the midday peak of 0.5 to 1.0, with a floor of 0.25 at night. The clamp to

@@ -136,7 +136,7 @@ public class ServerTests
 	}
 
 	// A headless server keeps no music: the music manager, which calls the survival pet at dawn and dusk, is gone. The
-	// weather's clock is set just before each hour: two dawns and the dusk between them.
+	// weather's clock is set just before each hour: two dawns and the dusk between them, then midnight.
 	[Fact]
 	public void TheServerRunsThroughTwoInGameDawnsAndADuskWithNoException()
 	{
@@ -156,6 +156,10 @@ public class ServerTests
 				Assert.True(Game.RunUntil(() => (int)lWeather.hourCounter == lHour, 10), "hour " + lWeather.hourCounter);
 				Game.RunUntil(() => false, 1);
 			}
+			// Just before midnight: the clock runs into the next day.
+			float lDay = lWeather.dayCounter;
+			lWeather.currentTimeOfDay = (24 - 0.02f) / 24f;
+			Assert.True(Game.RunUntil(() => lWeather.dayCounter != lDay, 10), "day " + lWeather.dayCounter + " at hour " + lWeather.hourCounter);
 			string lLog = Game.LogSince(lFrom);
 			Assert.DoesNotContain("at AudioMusicManager", lLog);
 			Assert.DoesNotContain("Exception", lLog);
