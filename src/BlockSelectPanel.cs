@@ -508,7 +508,7 @@ public class BlockSelectPanel : UnityEngine.MonoBehaviour
                     }
                 }
 
-                if (!described)
+                if (!described && entry.Values != null)
                 {
                     for (int index = 0; index < entry.Values.Count; index++)
                     {
