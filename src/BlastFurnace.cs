@@ -1130,7 +1130,7 @@ public class BlastFurnace : MachineEntity, PowerConsumerInterface
 				{
 					mAttachedHoppers.RemoveAt(hopperI);
 				}
-				else
+				else if (hopper.mPermissions == StorageHopper.ePermissions.AddAndRemove || hopper.mPermissions == StorageHopper.ePermissions.RemoveOnly)
 				{
 					for(int costI = 0; costI < mCurrentRecipe.Costs.Count; costI ++)
 					{

@@ -187,6 +187,43 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 		});
 	}
 
+	[Fact]
+	public void BlastFurnaceTakesARecipesOreOnlyFromAHopperThatLetsItBeRemoved()
+	{
+		mWorld.Run(() =>
+		{
+			// The furnace from its placement blocks, 3 by 7 by 3; the casting basin, 5 by 3 by 5, whose side meets the
+			// furnace's inlet two below and two along -x from the centre.
+			long x = X - 14, y = Y + 12, z = Z - 14;
+			for (int i = -1; i <= 1; i++)
+				for (int j = -3; j <= 3; j++)
+					for (int k = -1; k <= 1; k++)
+						Build(x + i, y + j, z + k, eCubeTypes.MachinePlacementBlock, BlastFurnace.PLACEMENT_VALUE);
+			for (int i = -2; i <= 2; i++)
+				for (int j = -1; j <= 1; j++)
+					for (int k = -2; k <= 2; k++)
+						Build(x - 4 + i, y - 3 + j, z + k, eCubeTypes.MachinePlacementBlock, ContinuousCastingBasin.PLACEMENT_VALUE);
+			Assert.True(Game.RunUntil(() => WorldScript.instance.GetCube(x + 1, y + 3, z + 1) == eCubeTypes.MachinePlacementBlock && WorldScript.instance.GetCube(x - 2, y - 2, z + 2) == eCubeTypes.MachinePlacementBlock, 10));
+			StructureDetectionScript.instance.VoxelBuilt(WorldScript.mLocalPlayer.mFrustrum, x + 1, y + 3, z + 1, eCubeTypes.MachinePlacementBlock, BlastFurnace.PLACEMENT_VALUE);
+			StructureDetectionScript.instance.VoxelBuilt(WorldScript.mLocalPlayer.mFrustrum, x - 2, y - 2, z + 2, eCubeTypes.MachinePlacementBlock, ContinuousCastingBasin.PLACEMENT_VALUE);
+			BlastFurnace lFurnace = null;
+			Assert.True(Game.RunUntil(() => (lFurnace = WorldScript.instance.GetSegment(x, y, z).SearchEntity(x, y, z) as BlastFurnace) != null && lFurnace.mbIsCenter, 20));
+
+			// Two hoppers on its +x side with a bar's ore each; the furnace finds the locked one first.
+			Build(x + 2, y - 3, z - 1, eCubeTypes.StorageHopper);
+			Build(x + 2, y - 3, z, eCubeTypes.StorageHopper);
+			StorageHopper lLocked = Fetch<StorageHopper>(x + 2, y - 3, z - 1);
+			StorageHopper lOpen = Fetch<StorageHopper>(x + 2, y - 3, z);
+			lLocked.mPermissions = StorageHopper.ePermissions.Locked;
+			Assert.True(lLocked.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreIron, 0, 8)));
+			Assert.True(lOpen.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreIron, 0, 8)));
+
+			Assert.True(Game.RunUntil(() => lFurnace.mCurrentRecipe != null, 60), lFurnace.mOperatingState.ToString());
+			Assert.Equal(8, lLocked.CountHowManyOfType(eCubeTypes.OreIron, 0));
+			Assert.Equal(0, lOpen.CountHowManyOfType(eCubeTypes.OreIron, 0));
+		});
+	}
+
 	// Every machine kind: its block, the value it is placed with, the class it is made as and the
 	// block it works on, placed below it. A large machine is placed as its centre block, except the conduit, which
 	// is only kept whole: it is built as a player builds it, from placement blocks.
