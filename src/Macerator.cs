@@ -115,6 +115,7 @@ public class Macerator : MachineEntity, PowerConsumerInterface
 		if (mCarriedItem.mType == ItemType.ItemCubeStack)
 		{
 			ItemCubeStack itemCubeStack = mCarriedItem as ItemCubeStack;
+			mPredeterminedResult = 0;
 			if (itemCubeStack.mCubeType == eCubeTypes.Wood)
 			{
 				mPredeterminedResult = 153;
@@ -127,7 +128,6 @@ public class Macerator : MachineEntity, PowerConsumerInterface
 			{
 				mPredeterminedResult = 153;
 			}
-			mPredeterminedResult = 0;
 		}
 		else
 		{

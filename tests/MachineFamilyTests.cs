@@ -224,6 +224,20 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 		});
 	}
 
+	[Fact]
+	public void MaceratorGivenLogsHasBiomassAsItsSetResult()
+	{
+		mWorld.Run(() =>
+		{
+			long x = X + 10, y = Y + 3, z = Z + 6;
+			Build(x, y, z, eCubeTypes.Macerator);
+			Macerator lMacerator = Fetch<Macerator>(x, y, z);
+			Assert.True(lMacerator.ReadyToMacerate());
+			lMacerator.GiveItemToMacerate(ItemManager.SpawnCubeStack(eCubeTypes.Logs, 0, 1));
+			Assert.Equal(eCubeTypes.OreBioMass, lMacerator.mPredeterminedResult);
+		});
+	}
+
 	// Every machine kind: its block, the value it is placed with, the class it is made as and the
 	// block it works on, placed below it. A large machine is placed as its centre block, except the conduit, which
 	// is only kept whole: it is built as a player builds it, from placement blocks.
