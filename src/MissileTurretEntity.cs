@@ -647,8 +647,9 @@ public class MissileTurretEntity : MachineEntity, PowerConsumerInterface
 
         // A hit is pending only while the turret holds its target.
         bool lbHitPending = Target != null && DamageDelay > 0;
-        // A hit in flight goes on to land while the reload runs; LoadMissile then counts the timer.
-        if (mrLoadTimer > 0 && !lbHitPending)
+        // A hit in flight goes on to land, and a loaded missile goes on being aimed and fired, while
+        // the reload runs; LoadMissile then counts the timer.
+        if (mrLoadTimer > 0 && !lbHitPending && mnLoadedMissileCount == 0)
         {
             mrLoadTimer -= LowFrequencyThread.mrPreviousUpdateTimeStep;
             return;

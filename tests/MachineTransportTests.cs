@@ -301,6 +301,33 @@ public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerW
 		});
 	}
 
+	[Fact]
+	public void TwoSlotMissileTurretWithOneMissileLoadedTakesAimWhileItReloadsTheOther()
+	{
+		mWorld.Run(() =>
+		{
+			// High in the air, with a hopper of two missiles beside it and a mob of great health 70 blocks along x, above it
+			// (the turret sights from the corner of the cell on top of it).
+			long x = X - 40, y = Y + 50, z = Z - 45;
+			Build(x, y, z, eCubeTypes.MissileTurret, 1);
+			Build(x, y, z + 1, eCubeTypes.StorageHopper);
+			MissileTurretEntity lTurret = Fetch<MissileTurretEntity>(eSegmentEntity.MissileTurret, x, y, z);
+			StorageHopper lHopper = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x, y, z + 1);
+			ItemBase lMissiles = ItemManager.SpawnItem(ItemEntry.GetIDFromKey("BasicMissile", true));
+			ItemManager.SetItemCount(lMissiles, 2);
+			Assert.True(lHopper.AddItem(lMissiles));
+			Power(new SegmentEntity[] { lTurret });
+			Assert.True(Game.RunUntil(() => lTurret.mnLoadedMissileCount == 1, 10));
+			Assert.True(lTurret.mrLoadTimer > 10f);
+
+			Assert.True(Game.RunUntil(() => WorldScript.instance.GetSegment(x + 70, y + 5, z) != null && WorldScript.instance.GetSegment(x + 70, y + 5, z).mbInitialGenerationComplete, 30));
+			MobEntity lMob = MobManager.instance.SpawnMob(MobType.TestMob, WorldScript.instance.GetSegment(x + 70, y + 5, z), x + 70, y + 5, z, Vector3.zero, Vector3.forward);
+			lMob.mnHealth = 1200000;
+			Assert.True(Game.RunUntil(() => lTurret.Target == lMob, 8));
+			Assert.Equal(1, lTurret.mnLoadedMissileCount);
+		});
+	}
+
 	// The exceptions in a part of the log: each starts a line with its type's name.
 	internal static string[] Exceptions(string log)
 	{
