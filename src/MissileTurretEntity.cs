@@ -907,8 +907,9 @@ public class MissileTurretEntity : MachineEntity, PowerConsumerInterface
                         // Sends the slot's own ID, so the client shows the model of the missile fired.
                         mnClientPreviousMissileID = maStoredMissiles[i];
                         RequestImmediateNetworkUpdate();
-                        // Hands the visual launch to UnityUpdate on the main thread. Damage is
-                        // applied here after DamageDelay.
+                        // Hands the visual launch of this slot's missile to UnityUpdate on the main
+                        // thread. Damage is applied here after DamageDelay.
+                        mnLoadedMissileID = maStoredMissiles[i];
                         mnRequestMissileFire = i;
                         mnNextMissileDamage = GetDamageFromMissile(maStoredMissiles[i]);
                         maStoredMissiles[i] = 0;

@@ -500,6 +500,36 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 	}
 
 	[Fact]
+	public void MissileTurretLoadedFromAHopperThatIsThenEmptyLaunchesBothItsMissilesAtAMobAboveIt()
+	{
+		Run(() =>
+		{
+			// A two-slot turret in the air by the base loads the two missiles of the hopper beside it, 15 seconds
+			// apart; a mob of great health then comes 70 blocks straight above it (it sights from the cell on top).
+			long x = BaseX + 8, y = BaseY + 8, z = BaseZ - 8;
+			Assert.True(WorldScript.instance.BuildOrientationFromEntity(WorldScript.instance.GetSegment(x, y, z), x, y, z, eCubeTypes.MissileTurret, 1, 0));
+			Assert.True(WorldScript.instance.BuildOrientationFromEntity(WorldScript.instance.GetSegment(x, y, z + 1), x, y, z + 1, eCubeTypes.StorageHopper, 0, 1));
+			MissileTurretEntity lTurret = Fetch<MissileTurretEntity>(eSegmentEntity.MissileTurret, x, y, z);
+			StorageHopper lHopper = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x, y, z + 1);
+			ItemBase lMissiles = ItemManager.SpawnItem(ItemEntry.GetIDFromKey("BasicMissile", true));
+			ItemManager.SetItemCount(lMissiles, 2);
+			Assert.True(lHopper.AddItem(lMissiles));
+			Assert.True(lTurret.DeliverPower(lTurret.GetRemainingPowerCapacity()));
+			Assert.True(Game.RunUntil(() => lTurret.mnLoadedMissileCount == 2, 30));
+			Assert.Equal(0, lHopper.mnStorageUsed);
+
+			Assert.True(Game.RunUntil(() => WorldScript.instance.GetSegment(x, y + 70, z) != null && WorldScript.instance.GetSegment(x, y + 70, z).mbInitialGenerationComplete, 30));
+			int lnFired = CentralPowerHub.mnMissilesFired;
+			MobEntity lMob = MobManager.instance.SpawnMob(MobType.TestMob, WorldScript.instance.GetSegment(x, y + 70, z), x, y + 70, z, Vector3.zero, Vector3.forward);
+			lMob.mnHealth = 1200000;
+			// Each launch is shown by the turret's object in the frame after it is fired.
+			Assert.True(Game.RunUntil(() => CentralPowerHub.mnMissilesFired == lnFired + 2, 40));
+			Frames(3);
+			Assert.Equal(0, lTurret.mnLoadedMissileCount);
+		});
+	}
+
+	[Fact]
 	public void DeathShowsItsPanelAndTheRespawnButtonBringsThePlayerBack()
 	{
 		Run(() =>
