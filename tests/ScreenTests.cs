@@ -351,6 +351,9 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 			{
 				Click("Multiplayer_Hosting_Players_Button_Off");
 				Assert.True(Game.RunUntil(() => !string.IsNullOrEmpty(GameObject.Find("Hosting_Players_Playername2").GetComponent<UILabel>().text), 60));
+				// Its player's files, which have the host's name here, are loaded before the kick, not during a later test.
+				Player lJoined = NetworkManager.instance.mServerThread.GetConnections().Find(c => c.mPlayer != null).mPlayer;
+				Assert.True(Game.RunUntil(() => lJoined.CheckReady(WorldScript.meGameMode), 30));
 				Click("Hosting_Players_Highlight2");
 				Click("Hosting_Kick_Button");
 				Assert.True(Game.RunUntil(() => File.ReadAllText(lClientLog).Contains("[Network] Disconnected: Kicked"), 10));
