@@ -859,6 +859,7 @@ public class Weapon
 		}
 		catch(System.Exception)
 		{
+			throw;
 		}
 		finally
 		{

@@ -44,4 +44,15 @@ public class CubeCopyPasteAndCastingBasinTests
 			WorldScript.mbIsServer = true;
 		}
 	}
+
+	// A save file cut short is an error to the caller, not a weapon loaded as if whole.
+	[Fact]
+	public void LoadingAWeaponFromATruncatedSaveFileThrows()
+	{
+		Game.Isolated(() =>
+		{
+			System.IO.File.WriteAllBytes(Application.dataPath + "\\Weapon_cut.sav", new byte[4]);
+			Assert.ThrowsAny<System.Exception>(() => new Weapon(3).LoadGunFromFile("cut"));
+		});
+	}
 }
