@@ -829,6 +829,7 @@ public class Weapon
 		}
 		catch(System.Exception)
 		{
+			throw;
 		}
 		finally
 		{

@@ -55,4 +55,15 @@ public class CubeCopyPasteAndCastingBasinTests
 			Assert.ThrowsAny<System.Exception>(() => new Weapon(3).LoadGunFromFile("cut"));
 		});
 	}
+
+	// A save that cannot be written, here because a folder stands where the file goes, is an error to the caller.
+	[Fact]
+	public void SavingAWeaponWhereTheFileCannotBeWrittenThrows()
+	{
+		Game.Isolated(() =>
+		{
+			System.IO.Directory.CreateDirectory(Application.dataPath + "\\Weapon_blocked.sav");
+			Assert.ThrowsAny<System.Exception>(() => new Weapon(3).SaveGunToFile("blocked"));
+		});
+	}
 }
