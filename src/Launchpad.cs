@@ -218,12 +218,12 @@ public class LaunchPad : MachineEntity, PowerConsumerInterface
             // d is the wet-to-dry mass ratio, e.g. (1500 + 10) / 10 = 151.
             float n = (lrFuelMass + lrDryMass);
             float d = n / (lrDryMass);
-            RocketManager.DeltaV = Mathf.Log(d * lrAverageISP * 9.81f);
+            RocketManager.DeltaV = lrAverageISP * 9.81f * Mathf.Log(d);
             Debug.LogWarning("DeltaV was " + RocketManager.DeltaV);
 
             // This second result overwrites the first; lrAverageISP is a sum until divided by the
             // engine count here.
-            RocketManager.DeltaV = Mathf.Log(d * (lrAverageISP / lnNumEngines) * 9.81f);
+            RocketManager.DeltaV = (lrAverageISP / lnNumEngines) * 9.81f * Mathf.Log(d);
             Debug.LogWarning("OR DeltaV was " + RocketManager.DeltaV);
         }
 
