@@ -651,7 +651,7 @@ public class T4_Conduit : MachineEntity
 			mMBMState = MBMState.Delinking;
 			if( mbIsCenter )
 			{
-				DeconstructMachineFromCentre( null );
+				DeconstructMachineFromCentre( this );
 			}
 			else
 			{

@@ -238,6 +238,30 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 		});
 	}
 
+	[Fact]
+	public void T4ConduitWhoseCentreIsRemovedDropsOnePlacementBlockForEachOfItsNineBlocks()
+	{
+		mWorld.Run(() =>
+		{
+			// Built whole, facing the large battery it needs, away from the player.
+			long x = X + 20, y = Y + 6, z = Z + 16;
+			BuildFromPlacementBlocks(x, y, z + 2, 1, eMachineBaseTypes.T4Battery, 0);
+			BuildFromPlacementBlocks(x, y, z, 0, eMachineBaseTypes.T4Conduit, ALONG_Z);
+			T4_Conduit lConduit = null;
+			Assert.True(Game.RunUntil(() => (lConduit = WorldScript.instance.GetSegment(x, y, z).SearchEntity(x, y, z) as T4_Conduit) != null && lConduit.mbIsCenter && lConduit.mMBMState == MachineEntity.MBMState.Linked, 20));
+			HashSet<Segment> lSegments = new HashSet<Segment>();
+			for (int i = -1; i <= 1; i++)
+				for (int j = -3; j <= 1; j++)
+					lSegments.Add(WorldScript.instance.GetSegment(x + i, y + j, z));
+			Func<int> lDropped = () => lSegments.Sum(s => s == null || s.mDroppedItems == null ? 0 : s.mDroppedItems.Count(d => d != null && d.mItem is ItemCubeStack && ((ItemCubeStack)d.mItem).mCubeType == eCubeTypes.MachinePlacementBlock && ((ItemCubeStack)d.mItem).mCubeValue == T4_Conduit.PLACEMENT_VALUE));
+			int lBefore = lDropped();
+
+			Build(x, y, z, eCubeTypes.Air);
+			Assert.True(Game.RunUntil(() => WorldScript.instance.GetCube(x + 1, y + 1, z) == eCubeTypes.Air && WorldScript.instance.GetCube(x - 1, y - 1, z) == eCubeTypes.Air, 10));
+			Assert.Equal(lBefore + 9, lDropped());
+		});
+	}
+
 	// Every machine kind: its block, the value it is placed with, the class it is made as and the
 	// block it works on, placed below it. A large machine is placed as its centre block, except the conduit, which
 	// is only kept whole: it is built as a player builds it, from placement blocks.
