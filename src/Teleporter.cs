@@ -158,8 +158,8 @@ public class Teleporter : MachineEntity, PowerConsumerInterface
 
     public bool AttemptFetchMarker(Player player)
     {
-        // Only the local player's inventory is searched; the first location item found becomes the
-        // marker.
+        // Only the local player's inventory is searched; the first location item found is taken
+        // from it as the marker.
         if (player != WorldScript.mLocalPlayer)
         {
             return false;
@@ -168,6 +168,7 @@ public class Teleporter : MachineEntity, PowerConsumerInterface
         if (markeritem != null)
         {
             mTargetMarker = markeritem as ItemLocation;
+            player.mInventory.RemoveSpecificItem(markeritem);
 
             DetermineTeleportCost();
             MarkDirtyDelayed();

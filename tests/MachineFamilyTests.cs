@@ -239,6 +239,27 @@ public class MachineFamilyTests : IClassFixture<MachineFamilyTests.ServerWorld>
 	}
 
 	[Fact]
+	public void TeleporterMarkerFetchedByItsSlotAndTakenBackLeavesTheInventoryWithOneMarker()
+	{
+		mWorld.Run(() =>
+		{
+			long x = X + 12, y = Y + 3, z = Z - 6;
+			Build(x, y, z, eCubeTypes.Teleporter);
+			Teleporter lTeleporter = Fetch<Teleporter>(x, y, z);
+			PlayerInventory lInventory = WorldScript.mLocalPlayer.mInventory;
+			int lMarker = ItemEntry.GetIDFromKey("LocationMarker", true);
+			int lHeld = lInventory.GetItemCount(lMarker);
+			Assert.True(lInventory.AddItem(ItemManager.SpawnItem(lMarker)));
+			// The marker slot clicked twice, as the window's user does: the marker goes in, then back out.
+			TeleporterWindow lWindow = new TeleporterWindow();
+			Assert.True(lWindow.ButtonClicked("Marker", lTeleporter));
+			Assert.Equal(lHeld, lInventory.GetItemCount(lMarker));
+			Assert.True(lWindow.ButtonClicked("Marker", lTeleporter));
+			Assert.Equal(lHeld + 1, lInventory.GetItemCount(lMarker));
+		});
+	}
+
+	[Fact]
 	public void T4ConduitWhoseCentreIsRemovedDropsOnePlacementBlockForEachOfItsNineBlocks()
 	{
 		mWorld.Run(() =>
