@@ -119,15 +119,16 @@ public class MissileTurretEntity : MachineEntity, PowerConsumerInterface
 
         // The array is rebuilt at the tier's size, so the saved count never resizes it.
         maStoredMissiles = new int[mnMaxMissiles];
-        // While a client shot is pending, the incoming slot values are read and discarded. The
-        // slots are left cleared, so the missile already fired locally does not reappear from a
-        // server update.
+        // While a client shot is pending, the incoming slot values are read and discarded. Slot 0
+        // keeps the missile being fired, as the shot block set it, so the launch still shows it.
         if (mrClientShotDelayTimer > 0)
         {
             for (int x = 0; x < lnStoredCount; x++)
             {
                 int _temp = reader.ReadInt32();
             }
+            if (maStoredMissiles.Length > 0)
+                maStoredMissiles[0] = mnClientPreviousMissileID;
         }
         else
         {
