@@ -831,6 +831,7 @@ public class BlockSelectPanel : UnityEngine.MonoBehaviour
             {
                 CustomObjectPreviewManager.instance.ClearPreview(preview);
                 this.maBlockPreviews[slot] = null;
+                this.maBlockPreviewObjects[slot].SetActive(false);
             }
         }
     }

@@ -381,6 +381,32 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 	}
 
 	[Fact]
+	public void ABlockSelectSlotThatAFilterLeavesEmptyNoLongerShowsItsCustomBlock()
+	{
+		mWorld.Run(() =>
+		{
+			// A new design in a free custom block slot; the Detail Block box lists only custom blocks, each shown by its mesh.
+			CustomObjectManager.instance.CreateBuildableDesign(CustomObjectManager.instance.GetFirstFreeSlot(), 4);
+			Press("Build Gun");
+			Assert.True(Game.RunUntil(() => WeaponSelectScript.meActiveWeapon == eWeaponType.eLaserDrill, 5));
+			Press("Block Select");
+			UICheckbox lDetail = GameObject.Find("Tag_DetailBlock_Checkbox").GetComponent<UICheckbox>();
+			UICheckbox lFluid = GameObject.Find("Tag_Fluid_Checkbox").GetComponent<UICheckbox>();
+			GameObject[] lMeshes = BlockSelectPanel.instance.maBlockPreviewObjects;
+			lDetail.isChecked = true;
+			Assert.True(Game.RunUntil(() => Array.Exists(lMeshes, o => o.activeSelf), 5));
+			// Ticking Fluid as well leaves no block listed, and no slot keeps a mesh.
+			lFluid.isChecked = true;
+			Game.RunUntil(() => false, 1);
+			Assert.DoesNotContain(lMeshes, o => o.activeSelf);
+			lFluid.isChecked = false;
+			lDetail.isChecked = false;
+			Press("Block Select");
+			Assert.Null(GameObject.Find("BlockSelect_Panel"));
+		});
+	}
+
+	[Fact]
 	public void AWorkshopDesignIsMadeInsideAWorkshopAndBuiltAsABlock()
 	{
 		mWorld.Run(() =>
