@@ -394,6 +394,21 @@ public class ScreenTests : IClassFixture<ScreenTests.SurvivalWorld>
 	}
 
 	[Fact]
+	public void TwoChatLinesSentTogetherAreBothShown()
+	{
+		Run(() =>
+		{
+			// With the panel closed, both recent lines stand one above the other.
+			ChatPanelScript.AddSystemMessage("first of two");
+			ChatPanelScript.AddSystemMessage("second of two");
+			Frames(2);
+			UILabel[] lShown = GameObject.Find("DisplayLabelHolder").GetComponentsInChildren<UILabel>();
+			Assert.Contains(lShown, l => l.text.Contains("first of two"));
+			Assert.Contains(lShown, l => l.text.Contains("second of two"));
+		});
+	}
+
+	[Fact]
 	public void ItemSplitTakesTheTypedAmountIntoTheTargetSlot()
 	{
 		Run(() =>

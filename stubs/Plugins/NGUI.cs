@@ -53,8 +53,8 @@ public class UILabel : UIWidget
 
 	public string text { get { return mText; } set { mText = value ?? ""; } }
 
-	// One line of text in pixels: the label's scale is the font size.
-	public float lineHeight { get { return transform.localScale.y; } }
+	// Maximum height of the label in pixels, as set on it (the text is not cut to it here).
+	public int lineHeight;
 
 	// The text as it is laid out: wrapped to lineWidth.
 	public string processedText
