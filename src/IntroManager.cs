@@ -155,6 +155,7 @@ public class IntroManager
 		else
 		{
 			mState = IntroState.WaitingOnServer;
+			MainCamera = Camera.main;
 		}
 
 		Debug.LogWarning("Intro sequence started");
