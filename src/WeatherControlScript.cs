@@ -51,6 +51,14 @@ public class WeatherControlScript : MonoBehaviour
 
 	private int mnUpdates;
 
+	/// <summary>
+	/// A scroll or page key seen by Update, kept until the next physics step takes it, so that it
+	/// is taken once however many steps a frame runs, and not lost in a frame that runs none.
+	/// </summary>
+	private bool mbScrollDown;
+
+	private bool mbScrollUp;
+
 	private void Start()
 	{
 		meCurrentWeather = eWeatherType.eDayNight;
@@ -72,6 +80,18 @@ public class WeatherControlScript : MonoBehaviour
 	{
 	}
 
+	private void Update()
+	{
+		if (Input.GetKeyDown(KeyCode.PageDown) || Input.GetAxis("Mouse ScrollWheel") < 0f)
+		{
+			mbScrollDown = true;
+		}
+		if (Input.GetKeyDown(KeyCode.PageUp) || Input.GetAxis("Mouse ScrollWheel") > 0f)
+		{
+			mbScrollUp = true;
+		}
+	}
+
 	private void FixedUpdate()
 	{
 		// Frame counter used only to throttle snow emission to every tenth physics step.
@@ -80,6 +100,9 @@ public class WeatherControlScript : MonoBehaviour
 		// every step.
 		if (WeaponSelectScript.meActiveWeapon != eWeaponType.eWeatherStaff)
 		{
+			// A scroll made while the staff is away, or the one that put it away, is not kept for its
+			// return.
+			mbScrollDown = mbScrollUp = false;
 			if (mbActive)
 			{
 				mbActive = false;
@@ -90,8 +113,9 @@ public class WeatherControlScript : MonoBehaviour
 		bool bGlowing = false;
 		mbActive = true;
 		eWeatherType eNewWeather = meCurrentWeather;
-		if (Input.GetKeyDown(KeyCode.PageDown) || Input.GetAxis("Mouse ScrollWheel") < 0f)
+		if (mbScrollDown)
 		{
+			mbScrollDown = false;
 			// Shift or Control held while scrolling leaves the mode unchanged.
 			if (!Input.GetKey(KeyCode.LeftShift) && !Input.GetKey(KeyCode.LeftControl))
 			{
@@ -103,8 +127,9 @@ public class WeatherControlScript : MonoBehaviour
 				}
 			}
 		}
-		if (Input.GetKeyDown(KeyCode.PageUp) || Input.GetAxis("Mouse ScrollWheel") > 0f)
+		if (mbScrollUp)
 		{
+			mbScrollUp = false;
 			if (!Input.GetKey(KeyCode.LeftShift) && !Input.GetKey(KeyCode.LeftControl))
 			{
 				eNewWeather++;

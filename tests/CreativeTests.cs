@@ -521,6 +521,37 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 		});
 	}
 
+	[Fact]
+	public void TheWeatherStaffGoesOnOneModeForEachScroll()
+	{
+		mWorld.Run(() =>
+		{
+			// The staff's controller, on an object of its own that stays active while the staff is put away.
+			GameObject lControl = new GameObject("weather control");
+			WeatherControlScript lStaff = lControl.AddComponent<WeatherControlScript>();
+			lStaff.StaffMeteorMeteor = new GameObject("staff meteor");
+			lStaff.SunMoonPivotObject = new GameObject("sun and moon");
+			lStaff.StormGlowObject = new GameObject("storm glow");
+			lStaff.RainParticles = lStaff.SunParticles = lStaff.SnowParticles = lStaff.LightningParticles = lControl.AddComponent<ParticleSystem>();
+			Press("Weather Staff");
+			Assert.True(Game.RunUntil(() => WeaponSelectScript.meActiveWeapon == eWeaponType.eWeatherStaff, 5));
+			Assert.Equal(WeatherControlScript.eWeatherType.eDayNight, WeatherControlScript.meCurrentWeather);
+
+			// Page Up in a slow frame, one that runs several physics steps, goes on to the next mode only, once.
+			long lLog = Game.LogLength;
+			System.Threading.Thread.Sleep(100);
+			Press("PageUp");
+			Game.RunUntil(() => false, 1);
+			Assert.Equal(WeatherControlScript.eWeatherType.eMeteor, WeatherControlScript.meCurrentWeather);
+			Assert.Equal(2, Game.LogSince(lLog).Split(new[] { "New Weather" }, StringSplitOptions.None).Length);
+
+			Press("Build Gun");
+			Assert.True(Game.RunUntil(() => WeatherControlScript.meCurrentWeather == WeatherControlScript.eWeatherType.eDayNight, 5));
+			UnityEngine.Object.Destroy(lControl);
+			PlayerLoop.Step();
+		});
+	}
+
 
 	// A creative world of its own, entered again in a second start: the program runs one world per process at a time.
 	public class EnteredAgain
