@@ -96,8 +96,8 @@ public class WeatherControlScript : MonoBehaviour
 	{
 		// Frame counter used only to throttle snow emission to every tenth physics step.
 		mnUpdates++;
-		// Leaving the staff restores day/night once, on the first step after the switch, not on
-		// every step.
+		// Leaving the staff restores day/night and its models once, on the first step after the
+		// switch, not on every step.
 		if (WeaponSelectScript.meActiveWeapon != eWeaponType.eWeatherStaff)
 		{
 			// A scroll made while the staff is away, or the one that put it away, is not kept for its
@@ -107,6 +107,8 @@ public class WeatherControlScript : MonoBehaviour
 			{
 				mbActive = false;
 				meCurrentWeather = eWeatherType.eDayNight;
+				SunMoonPivotObject.SetActive(true);
+				StaffMeteorMeteor.SetActive(false);
 			}
 			return;
 		}

@@ -522,7 +522,7 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 	}
 
 	[Fact]
-	public void TheWeatherStaffGoesOnOneModeForEachScroll()
+	public void TheWeatherStaffGoesOnOneModeForEachScrollAndIsTakenAgainInDayAndNightMode()
 	{
 		mWorld.Run(() =>
 		{
@@ -545,8 +545,15 @@ public class CreativeTests : IClassFixture<CreativeTests.CreativeWorld>
 			Assert.Equal(WeatherControlScript.eWeatherType.eMeteor, WeatherControlScript.meCurrentWeather);
 			Assert.Equal(2, Game.LogSince(lLog).Split(new[] { "New Weather" }, StringSplitOptions.None).Length);
 
+			// Put away and taken again, it is in day and night mode, with the sun and moon shown and the meteor not.
 			Press("Build Gun");
 			Assert.True(Game.RunUntil(() => WeatherControlScript.meCurrentWeather == WeatherControlScript.eWeatherType.eDayNight, 5));
+			Press("Weather Staff");
+			Game.RunUntil(() => false, 1);
+			Assert.True(lStaff.SunMoonPivotObject.activeSelf);
+			Assert.False(lStaff.StaffMeteorMeteor.activeSelf);
+			Press("Build Gun");
+			Game.RunUntil(() => false, 1);
 			UnityEngine.Object.Destroy(lControl);
 			PlayerLoop.Step();
 		});
