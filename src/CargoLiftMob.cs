@@ -470,9 +470,9 @@ public class CargoLiftMob : MobEntity
             }
         }
 
-        // Caps upward speed at the remaining distance so a single step cannot carry the lift past
-        // the target.
-        if(dist < mrSpeed)
+        // Caps the speed, upward or downward, at the remaining distance so a single step cannot
+        // carry the lift past the target.
+        if((dist > 0 && dist < mrSpeed) || (dist < 0 && dist > mrSpeed))
         {
             mrSpeed = dist;
         }
