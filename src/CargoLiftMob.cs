@@ -627,8 +627,8 @@ public class CargoLiftMob : MobEntity
 
     /// <summary>
     /// Drops deleted hoppers from the list while checking it. The hopper is added only if it is not
-    /// already attached and either is Unrestricted or matches the required permission in the checks
-    /// made inside the loop.
+    /// already attached and either is Unrestricted or matches the required permission, also when
+    /// the list is empty.
     /// </summary>
     private void AddAttachedHopper(Segment checkSegment, long tx, long ty, long tz, StorageHopper.ePermissions permission)
     {
@@ -650,15 +650,11 @@ public class CargoLiftMob : MobEntity
                     {
                         hopper = null;
                     }
-                    else if (hopper != null && (hopper.mPermissions != StorageHopper.ePermissions.AddAndRemove) && (hopper.mPermissions != permission))
-                    {
-                        hopper = null;
-                    }
                 }
             }
         }
 
-        if (hopper != null)
+        if (hopper != null && (hopper.mPermissions == StorageHopper.ePermissions.AddAndRemove || hopper.mPermissions == permission))
         {
             mAttachedHoppers.Add(hopper);
         }

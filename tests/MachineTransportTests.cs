@@ -302,19 +302,27 @@ public class MachineTransportTests : IClassFixture<MachineTransportTests.ServerW
 	}
 
 	[Fact]
-	public void CargoLiftComesBackDownOntoItsBottomStopWithoutPassingIt()
+	public void CargoLiftTakesNothingFromAnAddOnlyHopperAtItsBottomStopAndComesBackDownOntoTheStopWithoutPassingIt()
 	{
 		mWorld.Run(() =>
 		{
 			long x = X + 30, z = Z - 35, lBottom = ((Y >> 4) << 4) + 16, lTop = lBottom + 4;
 			for (long y = lBottom; y <= lTop + 1; y++) Build(x, y, z, eCubeTypes.Air);
 			Build(x, lTop + 2, z, eCubeTypes.Rock);
+			Build(x + 2, lBottom, z, eCubeTypes.StorageHopper);
 			Place(Kinds.First(k => (ushort)k[0] == eCubeTypes.CargoLiftController), x, lBottom - 3, z);
 			CargoLiftController lController = Fetch<CargoLiftController>(eSegmentEntity.CargoLiftController, x, lBottom - 3, z);
+			StorageHopper lFrom = Fetch<StorageHopper>(eSegmentEntity.StorageHopper, x + 2, lBottom, z);
+			Assert.True(lFrom.AddItem(ItemManager.SpawnCubeStack(eCubeTypes.OreCopper, 0, 5)));
+			// Add and remove, remove only, add only: a car may only unload into it.
+			lFrom.TogglePermissions();
+			lFrom.TogglePermissions();
+			Assert.Equal(StorageHopper.ePermissions.AddOnly, lFrom.mPermissions);
 			Func<CargoLiftMob> lCar = () => (CargoLiftMob)MobManager.instance.mActiveMobs.Find(m => m is CargoLiftMob && m.mnX == x && m.mnZ == z);
 			lController.SwapLift(ItemManager.SpawnItem(ItemEntry.GetIDFromKey(CargoLiftController.LIFT_ITEM_KEY, true)));
 			Power(new SegmentEntity[] { lController });
 			Assert.True(Game.RunUntil(() => lCar() != null && lCar().mOperatingState == CargoLiftMob.OperatingState.TravellingDown, 60));
+			Assert.Equal(5, lFrom.CountHowManyOfType(eCubeTypes.OreCopper, 0));
 			// The car slows down as it nears the bottom stop and stops on it, as it does at the top.
 			float lLowest = lTop - lBottom;
 			Assert.True(Game.RunUntil(() => { lLowest = Math.Min(lLowest, lCar().mnY - lBottom + lCar().mRenderOffset); return lCar().mOperatingState == CargoLiftMob.OperatingState.Loading; }, 30));
