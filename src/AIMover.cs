@@ -387,7 +387,8 @@ public class AIMover : MachineEntity, PowerConsumerInterface
                                 {
                                     this.mrAIWaitTimer = 0;
                                     // Only ore is requested. If the hopper returns type 0, the
-                                    // robot goes back to waiting orders.
+                                    // source is dropped and the robot goes back to waiting orders,
+                                    // so a new search starts.
                                     sh.GetSpecificCube(StorageHopper.eRequestType.eOreOnly, out meHeldItemType, out meHeldItemValue);
 
                                     if (this.meHeldItemType == 0)
@@ -395,6 +396,7 @@ public class AIMover : MachineEntity, PowerConsumerInterface
                                         Debug.Log("AI Collected NULL type? Giving up and going back to base!");
                                         SetAIState(eAIState.eWaitingOrders);
                                         this.mbAIPathReady = false;
+                                        this.mnFromHopperX = long.MinValue;
                                     }
                                     else
                                     {
