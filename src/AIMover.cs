@@ -443,6 +443,7 @@ public class AIMover : MachineEntity, PowerConsumerInterface
                             Debug.Log("FROM Hopper no longer exists!");
                             SetAIState(eAIState.eWaitingOrders);
                             this.mbAIPathReady = false;
+                            this.mnFromHopperX = long.MinValue;
                         }
                     }
                 }
