@@ -652,7 +652,7 @@ public class CustomObjectManager
 	
 	/// <summary>
 	/// The reverse of PopulateSlots: writes the current file name for each ID before the slot file
-	/// is saved. A buildable ID with no matching design is cleared.
+	/// is saved. An ID with no matching design is cleared.
 	/// </summary>
 	private void UpdateSlotsFile()
 	{
@@ -691,6 +691,12 @@ public class CustomObjectManager
 			else
 			{
 				CustomObjectDesign design = this.GetDesign(id);
+				if (design == null)
+				{
+					this.mFile.mNonBuildableSlotFile[i] = null;
+					this.mNonBuildableSlots[i] = NO_DESIGN;
+					continue;
+				}
 				this.mFile.mNonBuildableSlotFile[i] = design.mFileName;
 			}
 		}
